@@ -1,0 +1,219 @@
+using System;
+using System.Linq;
+using DigitalStorage;
+using DigitalStorage.DBFS;
+using DigitalStorage.Documents;
+using System.Xml.Serialization;
+using DSLCommon;
+using DSLCommon.DSL.Utilities;
+using CFDStamp.Interface;
+using Stamping.Entities.Json;
+using DSLCommon.Entities.XML;
+using DSLCommon.Utilities.Fiscal.CFDI;
+using Stamping.Entities;
+using System.Security.Cryptography.X509Certificates;
+using DSLCommon.CFDI;
+using System.Xml.Schema;
+using System.IO;
+using Stamping.BusinessLayer;
+using SaciEntities.Sessions.Etc;
+
+namespace CFDStamp.Documents
+{
+    /// <summary>
+    /// Journal-entries document (PolizasPeriodo 1.1). It is schema-validated, turned into its
+    /// original string through the 1.1 XSLT, and sealed with the taxpayer's stored certificate.
+    /// </summary>
+    public class Accounting: DocumentAccounting, IFiscalDocument
+    {
+        /// <summary>
+        /// XSLT para la cadena original
+        /// </summary>
+        public const String kFileNameXSLT1_1 = "PolizasPeriodo_1_1.xslt";
+
+        protected readonly String _pathXSLT;
+        protected readonly ControlTagSaci _controlTag;
+        protected readonly System.Guid _guidCertificate;
+        
+        /// <summary>
+        /// Loads the document by guid. It reads the XSLT folder from the "Fiscal" settings so that
+        /// Issue and GetOriginalString can build the stylesheet path.
+        /// </summary>
+        public Accounting(String indexName, System.Guid guidCertificate, System.Guid guidDocument,ControlTagSaci controlTag)
+            : base(indexName, guidDocument,controlTag.timeZone)
+		{
+            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _controlTag = controlTag;
+            _guidCertificate = guidCertificate;
+        }
+
+        /// <summary>
+        /// Sets neither _pathXSLT nor _guidCertificate, so both keep their defaults. PreIssue needs
+        /// neither of them.
+        /// </summary>
+        public Accounting(String indexName, System.Guid guidDocument, Polizas_1_1 document,ControlTagSaci controlTag)
+            : base(indexName, guidDocument, document,controlTag.timeZone)
+        {
+            _controlTag = controlTag;
+        }
+
+        /// <summary>
+        /// Sets everything Issue needs: the XSLT folder, the certificate guid and the control tag.
+        /// </summary>
+        public Accounting(String indexName, System.Guid guidCertificate, System.Guid guidDocument, Polizas_1_1 document,ControlTagSaci controlTag)
+            : base(indexName, guidDocument, document, controlTag.timeZone)
+        {
+            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _controlTag = controlTag;
+            _guidCertificate = guidCertificate;
+        }
+
+        /// <summary>
+        /// Pre Emisión metodo sin certificado
+        /// </summary>
+        public void PreIssue() 
+        {
+            // Runs schema validation only; no certificate is read and no seal is made. A
+            // validation failure becomes ExceptionDSL code "12023", which is logged and rethrown.
+            try
+            {
+                ValidateXMLResponse response = ValidateDocument(_controlTag.timeZone);
+
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+
+            }
+            catch (Exception ex)
+            {
+                String.Concat(ex.Message, " | ");
+                Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Accounting.PreIssue", null));
+                throw ex;
+            }
+        }
+
+        /// <summary>
+        /// Emisión metodo con certificado
+        /// </summary>
+        public void Issue(String password)
+		{
+			try
+			{
+                // Validation comes first so that the original string is built from the validated
+                // XML returned in xmlValid.
+                ValidateXMLResponse response = ValidateDocument(_controlTag.timeZone);
+
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+
+                string xmlBase = response.xmlValid;
+                // Trimming and removing the byte order mark U+FEFF keep stray leading characters
+                // out of the XSLT input, since any change to the original string changes the seal.
+                String originalSt = this.GetOriginalString(xmlBase.Trim().Replace("\uFEFF", ""));
+
+                DocumentCertificate serieDoc = new DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC);
+                serieDoc.GetDocument();
+
+                // The certificate must match the password before any key is used. A mismatch
+                // raises code "12001".
+                ValidateCerResponse responseCert = serieDoc.ValidateDocument(password);
+
+                if (responseCert.HasError)
+                    throw new ExceptionDSL(responseCert.GetErrorMessageFromArray(responseCert.ErrorMessage), "12001");
+                
+                try
+                {
+
+                    // Both temporary file names share one fresh GUID so that concurrent issues do
+                    // not collide. The paths are relative to the process working directory.
+                    Guid v = Guid.NewGuid();
+                    String pathKey = v.ToString() + ".key";
+                    String pathXml = v.ToString() + ".xml";
+                    String signature = "";
+
+                    Certificado cert = (Certificado)serieDoc.GetDocument();
+
+                    // LlavePrivada is stored as base64. The decoded bytes go to disk because
+                    // MakeSignaturePKI takes a key file path and the password.
+                    byte[] keyCert = Convert.FromBase64String(cert.LlavePrivada);
+
+                    MakeCert.WriteCertificate(pathKey, keyCert);
+
+                    DSLCommon.Utilities.FileUtils file = new DSLCommon.Utilities.FileUtils("", pathXml);
+                    file.Write(xmlBase);
+
+                    // The seal signs the original string, not the XML itself.
+                    signature = BLCryptographicService.MakeSignaturePKI(originalSt, pathKey, password);
+
+                    // The certificate number, seal and public certificate are stored together, so
+                    // all three come from the same Certificado.
+                    this._document.noCertificado = cert.CertificateInf.SerialNumber;
+                    this._document.Sello = signature;
+                    this._document.Certificado = cert.LlavePublica;
+
+                    File.Delete(pathKey);
+                    File.Delete(pathXml);
+
+                }
+                catch (Exception ex)
+                {
+                    String.Concat(ex.Message, " | ");
+                    Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Accounting.Issue", null));
+                    throw ex;
+                }
+
+                // Validates again because the document now carries Sello, noCertificado and
+                // Certificado, and these must also satisfy the schema.
+                response = ValidateDocument(_controlTag.timeZone);
+
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+            }
+			catch (Exception ex)
+			{
+                String.Concat(ex.Message, " | ");
+                Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Accounting.Issue", null));
+				throw ex;
+			}            
+        }
+
+        /// <summary>
+        /// Obtiene la cadena original del XML con el XSLT configurado.
+        /// </summary>
+        /// <param name="xml">XML del documento</param>
+        protected String GetOriginalString(String xml)
+        {
+            String xsltPath = String.Empty;
+            // Example: a folder of "C:\xslt" gives "C:\xslt\PolizasPeriodo_1_1.xslt".
+            xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_1);
+
+            return ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
+        }
+
+        /// <summary>
+        /// Serializes the current document in the control tag's time zone, then transforms it, so
+        /// the result reflects in-memory changes.
+        /// </summary>
+        public String GetOriginalStringComprobante()
+        {
+            String xml = String.Empty;
+            xml = FiscalDocumentSerializer.SerializeAccounting(_document, _controlTag.timeZone);
+            return GetOriginalString(xml);
+        }
+        
+        /// <summary>
+        /// Accounting documents have no fiscal stamp, so this always returns an empty string.
+        /// </summary>
+        public String GetOriginalStringTimbreFiscal(string xml)
+        {
+            return "";
+        }
+
+        /// <summary>
+        /// Always null, for the same reason.
+        /// </summary>
+        public TimbreFiscalDigital GetTimbreFiscal()
+        {
+            return null;
+        }
+    }
+}

@@ -1,0 +1,223 @@
+using DSLCommon;
+using DSLCommon.CFDI;
+using DSLCommon.Utilities;
+using Microsoft.Practices.EnterpriseLibrary.Logging;
+using DalrirenEntities.Sessions.Etc;
+using System;
+using CFDStamp.Interface;
+using DigitalStorage.Documents;
+using Stamping.BusinessLayer;
+
+namespace CFDStamp.Documents
+{
+    /// <summary>
+    /// Wraps a version 1.1 trial-balance report for signing. Validation is inherited from the base
+    /// document, and this class adds the original string and the seal.
+    /// </summary>
+    public class BriefAccounting : DocumentBriefAccounting, IFiscalDocument
+    {
+
+        #region Atributos
+
+        protected readonly string _pathXSLT;
+        protected readonly ControlTagDalriren _controlTag;
+        protected readonly Guid _guidCertificate;
+
+        /// <summary>
+        /// Stylesheet file name, joined to the configured PathXSLT folder to build the canonical
+        /// original string.
+        /// </summary>
+        public const String kFileNameXSLT1_1 = "BalanzaComprobacion_1_1.xslt";
+        #endregion
+
+        #region constructor
+        public BriefAccounting(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagDalriren controlTag)
+            :base(indexName, guidDocument, controlTag.timeZone)
+        {
+            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _controlTag = controlTag;
+            _guidCertificate = guidCertificate;
+        }
+
+        public BriefAccounting(string indexName, Guid guidDocument, Balanza_1_1 document, ControlTagDalriren controlTag)
+            :base(indexName, guidDocument, document, controlTag.timeZone)
+        {
+            _controlTag = controlTag;
+        }
+
+        public BriefAccounting(string indexName, Guid guidCertificate, Guid guidDocument, Balanza_1_1 document, ControlTagDalriren controlTag)
+            :base(indexName, guidDocument, document, controlTag.timeZone)
+        {
+            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _controlTag = controlTag;
+            _guidCertificate = guidCertificate;
+        }
+        #endregion
+
+        #region IFiscalDocument Members
+
+        /// <summary>
+        /// Checks the report against its schema and writes nothing to it. Any failure is logged and
+        /// rethrown, with code 12023 for schema errors.
+        /// </summary>
+        public void PreIssue()
+        {
+            try
+            {
+                ValidateXMLResponse response = base.ValidateDocument(_controlTag.timeZone);
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+            }
+            catch (Exception ex)
+            {
+                string message = ex.Message + " | ";
+                // log this exception
+                LogEntry _logEntry;
+
+                _logEntry = new LogEntry();
+                _logEntry.Message = DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace;
+                _logEntry.Categories.Add("ExceptionHandling");
+                _logEntry.EventId = 1;
+                _logEntry.Priority = 1;
+                _logEntry.Severity = System.Diagnostics.TraceEventType.Error;
+                _logEntry.Title = "BriefAccounting.PreIssue";
+                Logger.Write(_logEntry);
+                throw ex;
+            }
+        }
+
+        /// <summary>
+        /// Steps run in a fixed order: validate, build the original string, check the certificate,
+        /// sign, fill in the seal fields, then validate again. The original string is built before
+        /// Sello, noCertificado and Certificado are assigned, so it never contains the new seal.
+        /// </summary>
+        public void Issue(string password)
+        {
+            try
+            {
+                ValidateXMLResponse response = base.ValidateDocument(_controlTag.timeZone);
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+
+                string xmlValid = response.xmlValid;
+                // Leading whitespace and every U+FEFF byte-order mark are removed, so the
+                // stylesheet receives bare XML.
+                string cadenaOriginalStr = this.GetOriginalString(xmlValid.Trim().Replace("\ufeff", string.Empty));
+                DocumentCertificate docCer = new DocumentCertificate(_indexName, _guidCertificate, _document.RFC);
+                docCer.GetDocument();
+                // The password is checked against the stored certificate before the private key
+                // ever reaches disk. Code 12001 separates certificate failures from schema
+                // failures (12023).
+                ValidateCerResponse response3 = docCer.ValidateDocument(password);
+
+                if (response3.HasError)
+                    throw new ExceptionDSL(response3.GetErrorMessageFromArray(response3.ErrorMessage), "12001");
+
+                try
+                {
+                    // A fresh GUID names the temporary files, so two reports signed at the same
+                    // moment never share a file. A relative name resolves against the process
+                    // working directory.
+                    Guid guid = Guid.NewGuid();
+                    string strLocation = (guid.ToString() + ".key");
+                    string strSourceFilename = (guid.ToString()) + ".xml";
+                    string valor = "";
+                    Certificado cer = (Certificado)docCer.GetDocument();
+                    // The private key is stored as Base64. It is decoded and written to a file
+                    // because MakeSignaturePKI takes a key path rather than bytes.
+                    byte[] key = Convert.FromBase64String(cer.LlavePrivada);
+
+                    MakeCert.WriteCertificate(strLocation, key);
+                    FileUtils utils = new FileUtils("", strSourceFilename);
+                    utils.Write(xmlValid);
+
+                    valor = BLCryptographicService.MakeSignaturePKI(cadenaOriginalStr, strLocation, password);
+
+                    // These three fields are set only after signing returns, so a failed signature
+                    // leaves the report without them.
+                    _document.noCertificado = cer.CertificateInf.SerialNumber;
+                    _document.Sello = valor;
+                    _document.Certificado = cer.LlavePublica;
+                    // The temporary files are deleted here only after signing and field assignment
+                    // have both succeeded.
+                    System.IO.File.Delete(strLocation);
+                    System.IO.File.Delete(strSourceFilename);
+                }
+                catch (Exception ex)
+                {
+                    string message = ex.Message + " | ";
+                    // log this exception
+                    LogEntry logEntry;
+
+                    logEntry = new LogEntry();
+                    logEntry.Message = DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace;
+                    logEntry.Categories.Add("ExceptionHandling");
+                    logEntry.EventId = 1;
+                    logEntry.Priority = 1;
+                    logEntry.Severity = System.Diagnostics.TraceEventType.Error;
+                    logEntry.Title = "BriefAccounting.Issue";
+                    Logger.Write(logEntry);
+                    throw ex;
+                }
+
+                // Validates again so the newly written seal and certificate fields are also
+                // checked against the schema before Issue returns.
+                response = base.ValidateDocument(_controlTag.timeZone);
+
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+            }
+            catch (Exception ex)
+            {
+                string message = ex.Message + " | ";
+                // log this exception
+                LogEntry logEntry;
+
+                logEntry = new LogEntry();
+                logEntry.Message = DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace;
+                logEntry.Categories.Add("ExceptionHandling");
+                logEntry.EventId = 1;
+                logEntry.Priority = 1;
+                logEntry.Severity = System.Diagnostics.TraceEventType.Error;
+                logEntry.Title = "BriefAccounting.Issue";
+                Logger.Write(logEntry);
+                throw ex;
+            }
+        }
+
+        public string GetOriginalString(string xml)
+        {
+            string originalStrValue = string.Empty;
+
+            // For example, PathXSLT "C:\xslt" gives "C:\xslt\BalanzaComprobacion_1_1.xslt".
+            string xsltDirectory = System.IO.Path.Combine(_pathXSLT, kFileNameXSLT1_1);
+
+            originalStrValue = ComprobanteXML.generaCadenaOriginal(xsltDirectory, xml);
+
+            return originalStrValue;
+        }
+        public string GetOriginalStringComprobante()
+        {
+            string xmlBalanza = string.Empty;
+
+            xmlBalanza = FiscalDocumentSerializer.SerializeBriefAccounting(_document, _controlTag.timeZone);
+
+            return GetOriginalString(xmlBalanza);
+        }
+        /// <summary>
+        /// This document type carries no fiscal stamp, so an empty string is always returned.
+        /// </summary>
+        public string GetOriginalStringTimbreFiscal(string xml)
+        {
+            return string.Empty;
+        }
+        /// <summary>
+        /// Always null, since no stamp exists for this document type.
+        /// </summary>
+        public TimbreFiscalDigital GetTimbreFiscal()
+        {
+            return null; 
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,248 @@
+using DSLCommon;
+using DSLCommon.CFDI;
+using DSLCommon.Utilities;
+using Microsoft.Practices.EnterpriseLibrary.Logging;
+using DalrirenEntities.Sessions.Etc;
+using System;
+using CFDStamp.Interface;
+using DigitalStorage;
+using DigitalStorage.Documents;
+using Stamping.BusinessLayer;
+using StorageBaseEntities;
+
+namespace CFDStamp.Documents
+{
+    /// <summary>
+    /// Version 1.3 trial-balance report. The certificate can be loaded from either of two storage
+    /// back ends.
+    /// </summary>
+    public class BriefAccounting_1_3 : DocumentBriefAccounting_1_3, IFiscalDocument
+    {
+
+        #region Atributos
+
+        protected readonly string _pathXSLT;
+        protected readonly ControlTagDalriren _controlTag;
+        protected readonly Guid _guidCertificate;
+
+        /// <summary>
+        /// The name keeps the 1_1 suffix, but this class uses the 1_2 stylesheet.
+        /// </summary>
+        public const String kFileNameXSLT1_1 = "BalanzaComprobacion_1_2.xslt";
+
+        private const string STR_COMPANY = "company";
+        private const string STR_SESSION = "session";
+        #endregion
+
+        #region constructor
+        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagDalriren controlTag)
+            : base(indexName, guidDocument, controlTag.timeZone)
+        {
+            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _controlTag = controlTag;
+            _guidCertificate = guidCertificate;
+        }
+
+        public BriefAccounting_1_3(string indexName, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagDalriren controlTag)
+            : base(indexName, guidDocument, document, controlTag.timeZone)
+        {
+            _controlTag = controlTag;
+        }
+
+        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagDalriren controlTag)
+            : base(indexName, guidDocument, document, controlTag.timeZone)
+        {
+            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _controlTag = controlTag;
+            _guidCertificate = guidCertificate;
+        }
+        #endregion
+
+        #region IFiscalDocument Members
+
+        /// <summary>
+        /// Schema check only, with nothing written to the report. Failures are logged and rethrown
+        /// with code 12023.
+        /// </summary>
+        public void PreIssue()
+        {
+            try
+            {
+                ValidateXMLResponse response = base.ValidateDocument(_controlTag.timeZone);
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+            }
+            catch (Exception ex)
+            {
+                string message = ex.Message + " | ";
+                // log this exception
+                LogEntry _logEntry;
+
+                _logEntry = new LogEntry();
+                _logEntry.Message = DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace;
+                _logEntry.Categories.Add("ExceptionHandling");
+                _logEntry.EventId = 1;
+                _logEntry.Priority = 1;
+                _logEntry.Severity = System.Diagnostics.TraceEventType.Error;
+                _logEntry.Title = "BriefAccounting.PreIssue";
+                Logger.Write(_logEntry);
+                throw ex;
+            }
+        }
+
+        /// <summary>
+        /// Same order as the 1.1 report: validate, build the original string, check the
+        /// certificate, sign, assign the seal fields, validate again. The original string is built
+        /// before the seal fields change.
+        /// </summary>
+        public void Issue(string password)
+        {
+            try
+            {
+                ValidateXMLResponse response = base.ValidateDocument(_controlTag.timeZone);
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+
+                string xmlValid = response.xmlValid;
+                // Trimming and removing U+FEFF hands the stylesheet bare XML with no byte-order
+                // mark.
+                string cadenaOriginalStr = this.GetOriginalString(xmlValid.Trim().Replace("\ufeff", string.Empty));
+
+                // Both are placeholders, replaced in whichever storage branch runs below.
+                ValidateCerResponse response3 = new ValidateCerResponse();
+                Certificado cer = new Certificado();
+
+                // The comparison with "Lucene" is exact and case-sensitive. Every other storage
+                // name falls through to the session-free lookup.
+                if (StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false).Equals("Lucene"))
+                {
+                    DigitalStorage.Documents.DocumentCertificate docCer = new DigitalStorage.Documents.DocumentCertificate(_indexName, _guidCertificate, _document.RFC);
+                    cer = (Certificado)docCer.GetDocument();
+                    response3 = docCer.ValidateDocument(password);
+                }
+                else
+                {
+                    DigitalStorage.DigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
+                    cer = (Certificado)digitalStorage.getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), _document.RFC);
+                    // Wraps the certificate already loaded above, so the password check reuses it
+                    // without another fetch.
+                    StorageBaseEntities.DocumentCertificate storageDocument = new StorageBaseEntities.DocumentCertificate(_indexName, _guidCertificate, _document.RFC, cer);
+                    response3 = storageDocument.ValidateDocument(password);
+                }
+
+                // Code 12001 marks a certificate or password failure, raised before any key file
+                // is written.
+                if (response3.HasError)
+                    throw new ExceptionDSL(response3.GetErrorMessageFromArray(response3.ErrorMessage), "12001");
+
+                try
+                {
+                    // The GUID-based names keep concurrent issues from overwriting each other's
+                    // key or XML file in the working directory.
+                    Guid guid = Guid.NewGuid();
+                    string strLocation = (guid.ToString() + ".key");
+                    string strSourceFilename = (guid.ToString()) + ".xml";
+                    string valor = "";
+
+                    // The stored key is Base64. It is written to disk because the signing service
+                    // reads the key from a file path.
+                    byte[] key = Convert.FromBase64String(cer.LlavePrivada);
+
+                    MakeCert.WriteCertificate(strLocation, key);
+                    FileUtils utils = new FileUtils("", strSourceFilename);
+                    utils.Write(xmlValid);
+
+                    valor = BLCryptographicService.MakeSignaturePKI(cadenaOriginalStr, strLocation, password);
+
+                    // Assigned only after MakeSignaturePKI returns, so a signing failure leaves
+                    // these fields as they were.
+                    _document.noCertificado = cer.CertificateInf.SerialNumber;
+                    _document.Sello = valor;
+                    _document.Certificado = cer.LlavePublica;
+                    // Reached only when signing and assignment have succeeded.
+                    System.IO.File.Delete(strLocation);
+                    System.IO.File.Delete(strSourceFilename);
+                }
+                catch (Exception ex)
+                {
+                    string message = ex.Message + " | ";
+                    // log this exception
+                    LogEntry logEntry;
+
+                    logEntry = new LogEntry();
+                    logEntry.Message = DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace;
+                    logEntry.Categories.Add("ExceptionHandling");
+                    logEntry.EventId = 1;
+                    logEntry.Priority = 1;
+                    logEntry.Severity = System.Diagnostics.TraceEventType.Error;
+                    logEntry.Title = "BriefAccounting.Issue";
+                    Logger.Write(logEntry);
+                    throw ex;
+                }
+
+                // Revalidation covers the seal, certificate number and public certificate just
+                // written.
+                response = base.ValidateDocument(_controlTag.timeZone);
+
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+            }
+            catch (Exception ex)
+            {
+                string message = ex.Message + " | ";
+                // log this exception
+                LogEntry logEntry;
+
+                logEntry = new LogEntry();
+                logEntry.Message = DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace;
+                logEntry.Categories.Add("ExceptionHandling");
+                logEntry.EventId = 1;
+                logEntry.Priority = 1;
+                logEntry.Severity = System.Diagnostics.TraceEventType.Error;
+                logEntry.Title = "BriefAccounting.Issue";
+                Logger.Write(logEntry);
+                throw ex;
+            }
+        }
+
+        public string GetOriginalString(string xml)
+        {
+            string originalStrValue = string.Empty;
+
+            // For example, PathXSLT "C:\xslt" gives "C:\xslt\BalanzaComprobacion_1_2.xslt".
+            string xsltDirectory = System.IO.Path.Combine(_pathXSLT, kFileNameXSLT1_1);
+
+            originalStrValue = ComprobanteXML.generaCadenaOriginal(xsltDirectory, xml);
+
+            return originalStrValue;
+        }
+
+        public string GetOriginalStringComprobante()
+        {
+            string xmlBalanza = string.Empty;
+
+            // Serializes the in-memory report with the 1.3 serializer, so the original string
+            // reflects the fields as they currently stand.
+            xmlBalanza = FiscalDocumentSerializer.SerializeBriefAccounting_1_3(_document, _controlTag.timeZone);
+
+            return GetOriginalString(xmlBalanza);
+        }
+
+        /// <summary>
+        /// No fiscal stamp exists for this document type, so an empty string is always returned.
+        /// </summary>
+        public string GetOriginalStringTimbreFiscal(string xml)
+        {
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Always null, for the same reason.
+        /// </summary>
+        public TimbreFiscalDigital GetTimbreFiscal()
+        {
+            return null;
+        }
+        #endregion
+    }
+}

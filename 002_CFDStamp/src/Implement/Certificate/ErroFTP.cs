@@ -1,0 +1,28 @@
+using CFDStamp.Utilities;
+using CFDStamp.WSDLCertificate;
+using Domain.Helper.SSB;
+using DSLCommon;
+using SaciBus;
+using SaciLog.SaciLog;
+using SecurityManager;
+using SettingsDB;
+using System.Data.SqlClient;
+using System.Net.NetworkInformation;
+using System.Security.Cryptography.X509Certificates;
+using System.Web.Services.Protocols;
+
+namespace CFDStamp.Implement.Certificate
+{
+    /// <summary>
+    /// Outcome codes for a file download. NotError is the zero value, so a default-initialised
+    /// field reads as success.
+    /// </summary>
+    public enum ErroFTP
+    {
+        NotError,
+        NotNetworkAvailable,
+        NotFTPAvailable,
+        FileNotFound,
+        Unknown
+    }
+}
