@@ -1,4 +1,4 @@
-using SQLValidate.Utils;
+using UtilsCryptography;
 using System;
 using System.Data;
 using System.Data.SqlClient;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace SQLValidate.Utils
+namespace UtilsCryptography
 {
     static public class CryptoProvider
     {
