@@ -160,6 +160,9 @@ namespace CambiaEstado
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
             Globales.gCancelado = true;
+            // Mono's Application.Exit, called by the summary window's thread, closes this window from
+            // that thread, and this window's own message loop then hangs: close it on its own thread.
+            if (InvokeRequired) { e.Cancel = true; BeginInvoke(new MethodInvoker(Close)); }
         }
 
         private System.ComponentModel.IContainer components = null;
