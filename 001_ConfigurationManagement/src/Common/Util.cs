@@ -23,7 +23,7 @@ namespace ConfigurationManagement.Common
             string result = string.Empty;
 
             string toDecypt_decoded = DecodeValue(toDecypt);
-            string cryptoField = getAppSettingValueFromProject(configFolder, "saci.exe", "DBPassword_crypto");
+            string cryptoField = getAppSettingValueFromProject(configFolder, "Saci.exe", "DBPassword_crypto");
             if ((((!string.IsNullOrEmpty(cryptoField))) 
                 && (((cryptoField.ToLower().Equals("true") || cryptoField.ToLower().Contains("true"))))))
             {
@@ -115,17 +115,17 @@ namespace ConfigurationManagement.Common
         {
             try
             {
-                string flagEncrypt = getAppSettingValueFromProject(configFolder, "saci.exe", fieldCrypto);
+                string flagEncrypt = getAppSettingValueFromProject(configFolder, "Saci.exe", fieldCrypto);
                 if ((((flagEncrypt.ToLower().Equals("false"))|| flagEncrypt.Equals("") || flagEncrypt.Any(x => Char.IsWhiteSpace(x)) || flagEncrypt != "")))
                 {
                     bool done;
-                    string strToEncrypt = getAppSettingValueFromProject(configFolder, "saci.exe", fieldEncrypt);
+                    string strToEncrypt = getAppSettingValueFromProject(configFolder, "Saci.exe", fieldEncrypt);
                     // If the value can already be decrypted, it is treated as encrypted: only the
                     // flag is set, so the value is never encrypted twice.
                     tryDecrypt(strToEncrypt, out done);
                     if (done)
                     {
-                        setAppSettingValue(configFolder, "saci.exe", fieldCrypto, "true");
+                        setAppSettingValue(configFolder, "Saci.exe", fieldCrypto, "true");
                         LoggerMessage.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, "El valor ya esta encriptado..", "Util");
                         return;
                     }
@@ -133,9 +133,9 @@ namespace ConfigurationManagement.Common
                     string dataEncrypted = tryEncrypt(strToEncrypt, out done);                    
                     // The flag is set only after the encrypted value is saved and encryption
                     // succeeded. Otherwise the flag would claim encryption for plain text.
-                    if (setAppSettingValue(configFolder, "saci.exe", fieldEncrypt, dataEncrypted) && done)
+                    if (setAppSettingValue(configFolder, "Saci.exe", fieldEncrypt, dataEncrypted) && done)
                     {
-                        setAppSettingValue(configFolder, "saci.exe", fieldCrypto, "true");
+                        setAppSettingValue(configFolder, "Saci.exe", fieldCrypto, "true");
                     }
                 }
 
