@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Reflection;
 
@@ -7,11 +8,12 @@ namespace ConfigurationManagement.Common
     {
         /// <summary>
         /// Carpeta del ensamblado ConfigurationManagement: ahí están la plantilla, el archivo de
-        /// configuración, el ini y la bitácora
+        /// configuración, el ini y la bitácora (CodeBase: la carpeta de instalación aunque el
+        /// ensamblado se cargue de una copia)
         /// </summary>
         public static string GetPathConfiguration()
         {
-            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            return Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
         }
     }
 }
