@@ -1,0 +1,2 @@
+create table ListaEmpresas (Id int, Nombre nvarchar(100))
+insert into ListaEmpresas values (1, 'Empresa Demo')
