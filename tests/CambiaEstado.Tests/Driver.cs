@@ -34,9 +34,13 @@ namespace CambiaEstado.Tests
                 while (true)
                 {
                     Thread.Sleep(100);
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
-                        if (form.IsHandleCreated && form.Visible && seen.Add(form))
-                            form.BeginInvoke(new MethodInvoker(() => Answer(form, queue.Count > 0 ? queue.Dequeue() : null)));
+                    try
+                    {
+                        foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                            if (form.IsHandleCreated && form.Visible && seen.Add(form))
+                                form.BeginInvoke(new MethodInvoker(() => Answer(form, queue.Count > 0 ? queue.Dequeue() : null)));
+                    }
+                    catch (InvalidOperationException) { } // the list changed while read: read it again
                 }
             }) { IsBackground = true }.Start();
             AppDomain.CurrentDomain.ExecuteAssembly(exe, args);

@@ -1,9 +1,12 @@
 using System;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using SqlServer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,64 +14,89 @@ using Xunit;
 namespace CambiaEstado.Tests
 {
     /// <summary>
-    /// What a run needs, in a temporary folder: the application-server stand-in on a free port with
-    /// its store, the client configuration that part 001 finds through the registry, and the
-    /// settings beside CambiaEstado.exe.
+    /// What a run needs, on free ports and in a temporary folder: the SQL Server stand-in with the
+    /// example's databases, the application-server stand-in with a copy of the example's store, the
+    /// example's client configuration beside ConfigurationManagement.dll and small batches in
+    /// UtilConfiguration.config beside the program.
     /// </summary>
     public class Stand : IDisposable
     {
         public const string Company = "3f2b6a1e-8c4d-4e0f-9a7b-2d5c1e9f0a11";
+        static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+        static readonly string Example = Path.Combine(Root, "004_CambiaEstado", "example");
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "cambiaestado-" + Guid.NewGuid().ToString("N"));
         public string Bin => AppDomain.CurrentDomain.BaseDirectory;
+        public readonly string ConnectionString;
+        readonly TdsServer sql;
         readonly Process server;
 
         public Stand()
         {
-            Directory.CreateDirectory(Path.Combine(Dir, "base", "ConfiguradorADD"));
-            Directory.CreateDirectory(Path.Combine(Dir, "data", Company, "documents"));
+            Directory.CreateDirectory(Dir);
+            sql = new TdsServer(0, "sa", "secret", "14.0.1000.169", Path.Combine(Dir, "sql"));
+            ConnectionString = "Data Source=127.0.0.1," + sql.Port + ";Initial Catalog=ctEmpresaDemo;User ID=sa;Password=secret";
+            foreach (string db in new[] { "GeneralesSQL", "ctEmpresaDemo" })
+                using (var conn = new SqlConnection(ConnectionString.Replace("ctEmpresaDemo", db)))
+                {
+                    conn.Open();
+                    new SqlCommand(File.ReadAllText(Path.Combine(Example, db + ".sql")), conn).ExecuteNonQuery();
+                }
+
             int port = FreePort();
-            File.WriteAllText(Path.Combine(Dir, "base", "ConfiguradorADD", "ConfigurationClient.config"),
-                "<configuration><SaciClientSection><add key=\"Saci\" value=\"127.0.0.1\" />" +
-                "<add key=\"SaciEndPoint\" value=\"http://127.0.0.1:" + port + "/saci/\" /></SaciClientSection>" +
-                "<AddViewerSection><add key=\"AppUser\" value=\"addviewer\" /><add key=\"AppUserPswd\" value=\"addviewer\" /></AddViewerSection></configuration>");
+            File.WriteAllText(Path.Combine(Bin, "ConfigurationClient.config"),
+                File.ReadAllText(Path.Combine(Example, "ConfigurationClient.config")).Replace(":18080/", ":" + port + "/"));
             File.WriteAllText(Path.Combine(Bin, "UtilConfiguration.config"),
                 "<configuration><pagin value=\"2\" /><SQLTimeOut value=\"30\" /><remove value=\"2\" /><insert value=\"2\" /></configuration>");
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "registry"));
-            Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Example Vendor\LORLEREL I Servidor de Aplicaciones"))
-            {
-                key.SetValue("DIRECTORIOBASE", Path.Combine(Dir, "base"));
-                key.Flush();
-            }
-            SetProvider("Lucene");
-
-            server = Start(Path.Combine(Bin, "SaciServer.exe"), "http://127.0.0.1:" + port + "/saci/ " + Path.Combine(Dir, "data"));
+            ResetStore();
+            server = Start(Path.Combine(Bin, "SaciServer.exe"), "http://127.0.0.1:" + port + "/saci/ " + Path.Combine(Dir, "store"));
             while (!server.StandardOutput.ReadLine().StartsWith("SaciServer listening")) { }
             // The first call of a fresh server is slow; CambiaEstado waits 3 s for the provider.
             new WebClient().DownloadString("http://127.0.0.1:" + port + "/saci//storageRestServices/addapi/servicios/ambiente/" + Company);
         }
 
-        public void SetProvider(string provider)
+        /// <summary>The store as the example ships it, with the company's provider.</summary>
+        public void ResetStore(string provider = "Lucene")
         {
-            File.WriteAllText(Path.Combine(Dir, "data", Company, "company.json"), "{\"guid\":\"" + Company + "\",\"provider\":\"" + provider + "\"}");
+            string store = Path.Combine(Dir, "store", Company);
+            if (Directory.Exists(store)) Directory.Delete(store, true);
+            Directory.CreateDirectory(Path.Combine(store, "documents"));
+            foreach (string file in Directory.GetFiles(Path.Combine(Example, "data", Company, "documents")))
+                File.Copy(file, Path.Combine(store, "documents", Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(store, "company.json"),
+                File.ReadAllText(Path.Combine(Example, "data", Company, "company.json")).Replace("Lucene", provider));
         }
+
+        /// <summary>Guids of the references that a stored document holds, each with its ApplicationType.</summary>
+        public string[] References(string document)
+        {
+            var terms = JArray.Parse(File.ReadAllText(Path.Combine(Dir, "store", Company, "documents", document + ".json")));
+            var value = (string)terms.FirstOrDefault(t => (string)t["Name"] == "DocumentReferences")?["Value"];
+            return value == null ? new string[0] : JArray.Parse(value).Select(r => r["Guid"] + ":" + r["ApplicationType"]).ToArray();
+        }
+
+        /// <summary>The usual arguments: this company, system 11, the option, 2020, log file name.</summary>
+        public string[] Args(string option, string log, string system = "11")
+            => new[] { Company, system, ConnectionString, "7", option, "2020-01-01", "2020-12-31", Log(log) };
+
+        public string Log(string name) => Path.Combine(Dir, name);
+
+        public string LogText(string name) => File.ReadAllText(Path.ChangeExtension(Log(name), ".txt"));
 
         /// <summary>Runs CambiaEstado under Xvfb through Driver; returns what it printed.</summary>
         public string Run(string answers, params string[] args)
         {
-            var process = Start("xvfb-run", "-a mono \"" + Path.Combine(Bin, "CambiaEstado.Tests.exe") + "\" " + answers + " " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")));
+            var process = Start("xvfb-run", "-a mono \"" + Path.Combine(Bin, "CambiaEstado.Tests.exe") + "\" " + answers + " " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
             string output = process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(120000), output);
             return output;
         }
 
-        public string Log(string name) => Path.Combine(Dir, name);
-
         static Process Start(string file, string arguments)
         {
             var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             if (file.EndsWith(".exe")) { info.FileName = "mono"; info.Arguments = "\"" + file + "\" " + arguments; }
-            info.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/HostPrograms")) + ":" + info.EnvironmentVariables["PATH"];
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs", "HostPrograms") + ":" + info.EnvironmentVariables["PATH"];
             return Process.Start(info);
         }
 
@@ -84,6 +112,7 @@ namespace CambiaEstado.Tests
         public void Dispose()
         {
             server.Kill();
+            sql.Stop();
             Directory.Delete(Dir, true);
         }
     }
