@@ -50,18 +50,21 @@ namespace CambiaEstado.Tests
             ResetStore();
             server = Start(Path.Combine(Bin, "SaciServer.exe"), "http://127.0.0.1:" + port + "/saci/ " + Path.Combine(Dir, "store"));
             while (!server.StandardOutput.ReadLine().StartsWith("SaciServer listening")) { }
-            // The first call of a fresh server is slow; CambiaEstado waits 3 s for the provider.
+            // The first call of a fresh server is slow, and CambiaEstado waits only 3 s for the provider:
+            // a first run asks for a company the store lacks (its two messages are answered).
             new WebClient().DownloadString("http://127.0.0.1:" + port + "/saci//storageRestServices/addapi/servicios/ambiente/" + Company);
+            string[] warm = Args("1", "warm.log");
+            warm[0] = Guid.Empty.ToString();
+            Run("OK,OK", warm);
         }
 
         /// <summary>The store as the example ships it, with the company's provider.</summary>
         public void ResetStore(string provider = "Lucene")
         {
             string store = Path.Combine(Dir, "store", Company);
-            if (Directory.Exists(store)) Directory.Delete(store, true);
             Directory.CreateDirectory(Path.Combine(store, "documents"));
             foreach (string file in Directory.GetFiles(Path.Combine(Example, "data", Company, "documents")))
-                File.Copy(file, Path.Combine(store, "documents", Path.GetFileName(file)));
+                File.Copy(file, Path.Combine(store, "documents", Path.GetFileName(file)), true);
             File.WriteAllText(Path.Combine(store, "company.json"),
                 File.ReadAllText(Path.Combine(Example, "data", Company, "company.json")).Replace("Lucene", provider));
         }
@@ -95,7 +98,7 @@ namespace CambiaEstado.Tests
         {
             var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             if (file.EndsWith(".exe")) { info.FileName = "mono"; info.Arguments = "\"" + file + "\" " + arguments; }
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (file == "xvfb-run") info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs", "HostPrograms") + ":" + info.EnvironmentVariables["PATH"];
             return Process.Start(info);
         }

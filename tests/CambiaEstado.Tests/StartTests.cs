@@ -33,7 +33,7 @@ namespace CambiaEstado.Tests
         public void ACompanyWithoutProviderStopsWithTheError()
         {
             string[] args = stand.Args("1", "noprovider.log");
-            args[0] = "0e0e0e0e-0000-0000-0000-000000000000";
+            args[0] = System.Guid.Empty.ToString();
             string output = stand.Run("OK,OK", args);
             Assert.Contains("FORM|Error|Hubo errores al obtener el provider de la empresa, revisar la bitacora", output);
             // The store answers 404, read as an empty reply: nothing is logged, so Main adds its own message.
