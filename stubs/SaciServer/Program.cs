@@ -17,6 +17,8 @@ namespace SaciServer
             string endPoint = args.Length > 0 ? args[0] : ConfigurationManager.AppSettings["SaciEndPoint"];
             DataFolder = args.Length > 1 ? args[1] : ConfigurationManager.AppSettings["DataFolder"];
             if (!endPoint.EndsWith("/")) endPoint += "/";
+            // Mono's WCF hosts block thread-pool threads, which the port's HTTP listener also needs.
+            ThreadPool.SetMinThreads(64, 64);
 
             // One line per service: the class, its contract and its address under <SaciEndPoint>.
             Host(typeof(SecurityService), typeof(SaciReferences.SecurityService.ISecurityService), endPoint + "sacisecurity");

@@ -20,13 +20,10 @@ namespace SaciServer
             var listener = new HttpListener();
             listener.Prefixes.Add("http://*:" + port + "/");
             listener.Start();
+            // Answered one by one on this thread: the WCF hosts keep the thread pool's threads busy.
             new Thread(() =>
             {
-                while (true)
-                {
-                    var context = listener.GetContext();
-                    ThreadPool.QueueUserWorkItem(_ => Answer(context));
-                }
+                while (true) Answer(listener.GetContext());
             }) { IsBackground = true }.Start();
         }
 

@@ -50,12 +50,8 @@ namespace CambiaEstado.Tests
             ResetStore();
             server = Start(Path.Combine(Bin, "SaciServer.exe"), "http://127.0.0.1:" + port + "/saci/ " + Path.Combine(Dir, "store"));
             while (!server.StandardOutput.ReadLine().StartsWith("SaciServer listening")) { }
-            // The first call of a fresh server is slow, and CambiaEstado waits only 3 s for the provider:
-            // a first run asks for a company the store lacks (its two messages are answered).
+            // The first call of a fresh server is slow, and CambiaEstado waits only 3 s for the provider.
             new WebClient().DownloadString("http://127.0.0.1:" + port + "/saci//storageRestServices/addapi/servicios/ambiente/" + Company);
-            string[] warm = Args("1", "warm.log");
-            warm[0] = Guid.Empty.ToString();
-            Run("OK,OK", warm);
         }
 
         /// <summary>The store as the example ships it, with the company's provider.</summary>
