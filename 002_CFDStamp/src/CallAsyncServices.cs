@@ -489,7 +489,7 @@ namespace CFDStamp
 
             try
             {
-                Cancelacion cfdiDocument = new Cancelacion(indexName, guidCertificate, guidDocument, controlTag, cancelParams);
+                Documents.Cancelacion cfdiDocument = new Documents.Cancelacion(indexName, guidCertificate, guidDocument, controlTag, cancelParams);
                 cfdiDocument.CancelDocument(cancelParams);
             }
             catch (Exception ex)

@@ -1,5 +1,4 @@
 using System;
-using SaciEntities.Etc;
 using SaciEntities.Sessions.Etc;
 
 namespace CFDStamp

@@ -1,4 +1,3 @@
-using Series.model;
 using System;
 using System.Data;
 using System.IO;
@@ -6,9 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Runtime.Serialization.Json;
-using Consecutivo.control;
 using SaciConfig;
-using Convert;
 using Validator;
 using System.Web;
 using Newtonsoft.Json;

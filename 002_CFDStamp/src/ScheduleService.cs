@@ -3,18 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.ServiceModel;
-using Consecutivo.control;
 using DSLCommon.CFDI;
 using System.Security.Cryptography.Xml;
-using Stamping.Tables;
 using Stamping.BusinessLayer;
 using Mono.Security.X509;
 using Mono.Security.Cryptography;
-using Transactions.Exceptions;
 using Mono.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
-using Xml.Crypto;
 using CFDStamp.Utilities;
 using System.Globalization;
 

@@ -2,28 +2,28 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DSLCommon;
-using DalrirenEntities.Sessions;
-using DalrirenEntities.Sessions.Etc;
-using DalrirenEntities.Indexer;
+using SaciEntities.Sessions;
+using SaciEntities.Sessions.Etc;
+using SaciEntities.Indexer;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Xml;
 using DigitalStorage;
 using Microsoft.SqlServer.Server;
-using DalrirenEntities.Security;
+using SaciEntities.Security;
 
 namespace CFDStamp
 {
     [System.ServiceModel.ServiceBehavior]
     public class StampService : IStampService
     {
-        private DalrirenReferences.SessionsServices.ISessionServices _sessionService;
+        private SaciReferences.SessionsServices.ISessionServices _sessionService;
         private const string STR_COMPANY = "company"; 
 	 	private const string STR_SESSION = "session"; 
         
         public StampService()
         {
-            _sessionService = new DalrirenReferences.SessionsServices.SessionServicesClient();
+            _sessionService = new SaciReferences.SessionsServices.SessionServicesClient();
         }
 
         private object getValueIfExistDictionary(Dictionary<string, object> parameters, string key)
@@ -62,11 +62,11 @@ namespace CFDStamp
                     guid = new Guid(guidDocument);
                 }
 
-                string strStorageType = StorageTypeList.getActualStorageName(obSession.ControlTagDalriren.GuidDSL, STR_COMPANY, false);
+                string strStorageType = StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);
 
                 if (strStorageType.Equals("Lucene"))
                 {
-                    DigitalStorage.Documents.DocumentCFD doc = new DigitalStorage.Documents.DocumentCFD(obSession.ControlTagDalriren.GuidDSL, guid, comprobante, obSession.ControlTagDalriren.timeZone);
+                    DigitalStorage.Documents.DocumentCFD doc = new DigitalStorage.Documents.DocumentCFD(obSession.ControlTagSaci.GuidDSL, guid, comprobante, obSession.ControlTagSaci.timeZone);
                     doc.SetDocumentBody();
                     Guid alreadyExistDocument = doc.IsDuplicated();
                     if (alreadyExistDocument != Guid.Empty)
@@ -80,7 +80,7 @@ namespace CFDStamp
                     {
                         if (isNewDocument)
                         {
-                            new DocumentStatusDS(guid, obSession.ControlTagDalriren.GuidDSL).SaveUpdateDocumentStatus(MetadataEstatus.Pendiente);
+                            new DocumentStatusDS(guid, obSession.ControlTagSaci.GuidDSL).SaveUpdateDocumentStatus(MetadataEstatus.Pendiente);
                         }
                     }
                 }
@@ -90,7 +90,7 @@ namespace CFDStamp
                     IDigitalStorage idigitalStorage = new DigitalStorage.DigitalStorage();
                     
                     string hashComprobante = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobante));
-                    QueryViewerRows qvr = idigitalStorage.SearchDocument(obSession.ControlTagDalriren.GuidDSL, "\"hash:" + hashComprobante + "\"");
+                    QueryViewerRows qvr = idigitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + hashComprobante + "\"");
                     foreach (string qvrSingle in qvr.rows)
                     {
                         List<StorageBaseEntities.IndexTerm> terms = Newtonsoft.Json.JsonConvert.DeserializeObject <List<StorageBaseEntities.IndexTerm>>(qvrSingle);
@@ -129,7 +129,7 @@ namespace CFDStamp
                 
                 if (strStorageType.Equals("Lucene"))
                 {
-                    DigitalStorage.Context.DocumentStatus docStatus = new DigitalStorage.DocumentStatusDS(guid, obSession.ControlTagDalriren.GuidDSL).GetDocumentStatus();
+                    DigitalStorage.Context.DocumentStatus docStatus = new DigitalStorage.DocumentStatusDS(guid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
                     if (Enum.IsDefined(typeof(MetadataEstatus), docStatus.Status))
                     {
                         metadataEstatus = (MetadataEstatus) docStatus.Status;
@@ -137,14 +137,14 @@ namespace CFDStamp
 
                     if (metadataEstatus == MetadataEstatus.NoDefinido)
                     {
-                        Metadata md = new DigitalStorage.Documents.DocumentCFD(obSession.ControlTagDalriren.GuidDSL, guid, obSession.ControlTagDalriren.timeZone).GetMetadata();
+                        Metadata md = new DigitalStorage.Documents.DocumentCFD(obSession.ControlTagSaci.GuidDSL, guid, obSession.ControlTagSaci.timeZone).GetMetadata();
                         if (md!=null)
                         {
                             metadataEstatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(md.MetadataApp));
                         }
                         if (metadataEstatus == MetadataEstatus.NoDefinido)
                         {
-                            new DocumentStatusDS(guid, obSession.ControlTagDalriren.GuidDSL).SaveUpdateDocumentStatus(MetadataEstatus.Pendiente);
+                            new DocumentStatusDS(guid, obSession.ControlTagSaci.GuidDSL).SaveUpdateDocumentStatus(MetadataEstatus.Pendiente);
                         }
                     }
                 }
@@ -165,12 +165,12 @@ namespace CFDStamp
                 }
                 if (metadataEstatus != MetadataEstatus.Pendiente)
                 {
-                    throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12026").DalrirenMessage, "12026", new Exception(DSLErrorHandler.DSLErrorConvert("12026").DalrirenMessage));
+                    throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12026").SaciMessage, "12026", new Exception(DSLErrorHandler.DSLErrorConvert("12026").SaciMessage));
                 }
 
                 CallAsyncServices callAsyncServices = new CallAsyncServices();
                 CallAsyncServices.AsyncIssueCFD caller = new CallAsyncServices.AsyncIssueCFD(callAsyncServices.IssueCFD);
-                caller.BeginInvoke(obSession.ControlTagDalriren.GuidDSL, guidCertificateGuid, guid, comprobante, obSession.ControlTagDalriren, password, null, null);
+                caller.BeginInvoke(obSession.ControlTagSaci.GuidDSL, guidCertificateGuid, guid, comprobante, obSession.ControlTagSaci, password, null, null);
 
             }
             catch (Exception ex)
@@ -186,7 +186,7 @@ namespace CFDStamp
             session.guid = guidSession;
             try
             {
-                DalrirenReferences.SessionsServices.SessionServicesClient serviceSession = new DalrirenReferences.SessionsServices.SessionServicesClient();
+                SaciReferences.SessionsServices.SessionServicesClient serviceSession = new SaciReferences.SessionsServices.SessionServicesClient();
                 session = serviceSession.GetSession(session);
                 var version = serviceSession.GetValue(session, "VersionXSD");
             }
@@ -194,7 +194,7 @@ namespace CFDStamp
             {
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write("NoCatched: " + exception.Message);
             }
-            return (new TimeDifference(session.aplication == null ? DalrirenEntities.Sessions.Type.Web : session.aplication.type)).GetCurrenPactDateTime();
+            return (new TimeDifference(session.aplication == null ? SaciEntities.Sessions.Type.Web : session.aplication.type)).GetCurrenPactDateTime();
         }
 
 
@@ -211,7 +211,7 @@ namespace CFDStamp
                 session.guid = guidSession;
                 try
                 {
-                    DalrirenReferences.SessionsServices.SessionServicesClient serviceSession = new DalrirenReferences.SessionsServices.SessionServicesClient();
+                    SaciReferences.SessionsServices.SessionServicesClient serviceSession = new SaciReferences.SessionsServices.SessionServicesClient();
                     session = serviceSession.GetSession(session);
                 }
                 catch (Exception exception) // session desconocido o ex service
@@ -222,7 +222,7 @@ namespace CFDStamp
                 MetadataType documentType = repo.GetDocumentType(guidSession, guidDocument);
                 string xmlDocument;
                 xmlDocument = repo.GetXMLDocument(guidSession, guidDocument);
-                parameters.Parameters.Add(new Parameter { Type = STR_SESSION,    Key = "indexname", Value = obSession.ControlTagDalriren.GuidDSL });
+                parameters.Parameters.Add(new Parameter { Type = STR_SESSION,    Key = "indexname", Value = obSession.ControlTagSaci.GuidDSL });
                 parameters.Parameters.Add(new Parameter { Type = STR_SESSION,    Key = "id",        Value = obSession.Guid });
                 parameters.Parameters.Add(new Parameter { Type = "document",  Key = "id",        Value = guidDocument });
                 parameters.Parameters.Add(new Parameter { Type = "document",  Key = "type",      Value = documentType.ToString() + "timbre" });
@@ -263,7 +263,7 @@ namespace CFDStamp
                     session.guid = guidSession;
                     try
                     {
-                        DalrirenReferences.SessionsServices.SessionServicesClient serviceSession = new DalrirenReferences.SessionsServices.SessionServicesClient();
+                        SaciReferences.SessionsServices.SessionServicesClient serviceSession = new SaciReferences.SessionsServices.SessionServicesClient();
                         session = serviceSession.GetSession(session);
                     }
                     catch (Exception exception) // session desconocido o ex service
@@ -272,7 +272,7 @@ namespace CFDStamp
                     }
                     MetadataType docType = repo.GetDocumentType(guidSession, guidDocument);
                     string xmlDocument = repo.GetXMLDocument(guidSession, guidDocument);
-                    parameters.Parameters.Add(new Parameter { Type = STR_SESSION, Key = "indexname", Value = obSession.ControlTagDalriren.GuidDSL });
+                    parameters.Parameters.Add(new Parameter { Type = STR_SESSION, Key = "indexname", Value = obSession.ControlTagSaci.GuidDSL });
                     parameters.Parameters.Add(new Parameter { Type = STR_SESSION, Key = "id", Value = obSession.Guid });
                     parameters.Parameters.Add(new Parameter { Type = "document", Key = "id", Value = guidDocument });
                     parameters.Parameters.Add(new Parameter { Type = "document", Key = "type", Value = docType.ToString() + "timbre" });
@@ -317,10 +317,10 @@ namespace CFDStamp
                 Guid guid = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
                 ObSession obSession = SessionLoad(guidSession, System.Reflection.MethodBase.GetCurrentMethod());
                 var documentFactory = new Implement.FiscalDocumentFactory();
-                var fiscalDocument = documentFactory.CreateDocument(obSession.ControlTagDalriren.GuidDSL, System.Guid.Empty, guid, obSession.ControlTagDalriren);
+                var fiscalDocument = documentFactory.CreateDocument(obSession.ControlTagSaci.GuidDSL, System.Guid.Empty, guid, obSession.ControlTagSaci);
 
                 string strStorageType =
-                    StorageTypeList.getActualStorageName(obSession.ControlTagDalriren.GuidDSL, STR_COMPANY, false);
+                    StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);
 
                 if (strStorageType.Equals("Lucene"))
                 {
@@ -375,7 +375,7 @@ namespace CFDStamp
                 Guid guid = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
                 ObSession obSession = SessionLoad(guidSession, System.Reflection.MethodBase.GetCurrentMethod());
                 IDigitalStorage repo = new DigitalStorage.DigitalStorage();
-                string strStorageType = StorageTypeList.getActualStorageName(obSession.ControlTagDalriren.GuidDSL, STR_COMPANY, false);
+                string strStorageType = StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);
                 string query = string.Empty;
                 string guidValidationResult = string.Empty;
                 Implement.Validation.ValidationResult complementDoc = new Implement.Validation.ValidationResult();
@@ -399,7 +399,7 @@ namespace CFDStamp
 
                 if (query != null && query != "")
                 {
-                    QueryViewerRows qvr = repo.SearchDocument(obSession.ControlTagDalriren.GuidDSL, query);
+                    QueryViewerRows qvr = repo.SearchDocument(obSession.ControlTagSaci.GuidDSL, query);
                     if (qvr.rows.Count()>0)
                     {
                         foreach (string qvrSingle in qvr.rows)
@@ -407,7 +407,7 @@ namespace CFDStamp
                             if (strStorageType == "Lucene")
                             {
                                 CFDStamp.Documents.DocumentValidationResult document =
-                                    new CFDStamp.Documents.DocumentValidationResult(obSession.ControlTagDalriren.GuidDSL,
+                                    new CFDStamp.Documents.DocumentValidationResult(obSession.ControlTagSaci.GuidDSL,
                                         qvrSingle);
                                 validationDoc.Result = (Implement.Validation.ValidationResult)document.GetDocument();
                             }
@@ -423,7 +423,7 @@ namespace CFDStamp
                                 {
                                     if (strStorageType.Equals("Lucene"))
                                     {
-                                        DSLCommon.CFD.Comprobante comprobante = (DSLCommon.CFD.Comprobante)new DigitalStorage.Documents.DocumentCFD(obSession.ControlTagDalriren.GuidDSL, guid, obSession.ControlTagDalriren.timeZone).GetDocument();
+                                        DSLCommon.CFD.Comprobante comprobante = (DSLCommon.CFD.Comprobante)new DigitalStorage.Documents.DocumentCFD(obSession.ControlTagSaci.GuidDSL, guid, obSession.ControlTagSaci.timeZone).GetDocument();
                                    
                                         validationDoc.Result.DateIssue = comprobante.fecha.ToShortDateString();
                                         validationDoc.Result.Number = comprobante.folio;
@@ -498,10 +498,10 @@ namespace CFDStamp
                 ObSession obSession = SessionLoad(guidSession, System.Reflection.MethodBase.GetCurrentMethod());
                 IDigitalStorage repo = new DigitalStorage.DigitalStorage();
 
-                if (StorageTypeList.getActualStorageName(obSession.ControlTagDalriren.GuidDSL, STR_COMPANY, false).Equals("Lucene"))
+                if (StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false).Equals("Lucene"))
                 {
                     string query = "\"guidReference:" + guidDocument + "\"";
-                    QueryViewerRows qvr = repo.SearchDocument(obSession.ControlTagDalriren.GuidDSL, query);
+                    QueryViewerRows qvr = repo.SearchDocument(obSession.ControlTagSaci.GuidDSL, query);
                     if (qvr.rows.Count() > 0)
                     {
                         hasDocument = true;
@@ -552,15 +552,15 @@ namespace CFDStamp
             {
                 Guid guidCertificateGuid = DSLCommon.Utilities.GuidHandler.GetGuid(guidCertificate);
                 ObSession obSession = SessionLoad(guidSession, System.Reflection.MethodBase.GetCurrentMethod());
-                string strStorageType = StorageTypeList.getActualStorageName(obSession.ControlTagDalriren.GuidDSL, STR_COMPANY, false);                
+                string strStorageType = StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);                
                 if (strStorageType.Equals("Lucene"))
                 {
-                    DigitalStorage.Documents.DocumentCertificate document = new DigitalStorage.Documents.DocumentCertificate(obSession.ControlTagDalriren.GuidDSL, guidCertificateGuid, obSession.ControlTagDalriren.Rfc);
+                    DigitalStorage.Documents.DocumentCertificate document = new DigitalStorage.Documents.DocumentCertificate(obSession.ControlTagSaci.GuidDSL, guidCertificateGuid, obSession.ControlTagSaci.Rfc);
                     document.LockDocument(lockDocument);
                 }
                 else
                 {
-                    new StorageBaseEntities.DocumentCertificate(obSession.ControlTagDalriren.GuidDSL, guidCertificateGuid, obSession.ControlTagDalriren.Rfc).LockDocument(lockDocument);
+                    new StorageBaseEntities.DocumentCertificate(obSession.ControlTagSaci.GuidDSL, guidCertificateGuid, obSession.ControlTagSaci.Rfc).LockDocument(lockDocument);
                 }
 
                 
@@ -611,12 +611,12 @@ namespace CFDStamp
 		{
 			string guidQueue = string.Empty;
 			
-		    DalrirenBus.Implement.Msmq.Queue obQueue = new DalrirenBus.Implement.Msmq.Queue(System.Reflection.MethodBase.GetCurrentMethod().Name);
+		    SaciBus.Implement.Msmq.Queue obQueue = new SaciBus.Implement.Msmq.Queue(System.Reflection.MethodBase.GetCurrentMethod().Name);
             try
             {
                 /* Control para proceso exclusivo */
                 ObSession session = SessionLoad(guidSession, System.Reflection.MethodBase.GetCurrentMethod());
-                DSLCommon.semaphore.ProviderLock.canProcessExclusive(session.ControlTagDalriren.GuidDSL, DSLCommon.semaphore.ProviderProcess.cfdLoad);
+                DSLCommon.semaphore.ProviderLock.canProcessExclusive(session.ControlTagSaci.GuidDSL, DSLCommon.semaphore.ProviderProcess.cfdLoad);
 
 				Dictionary<string, object> parameters = new Dictionary<string, object>();
 				parameters.Add("objectPath", objectPath);
@@ -691,7 +691,7 @@ namespace CFDStamp
             {
                 ObSession obSession = SessionLoad(guidSession, System.Reflection.MethodBase.GetCurrentMethod());
 
-                DSLCommon.semaphore.ProviderLock.canProcessExclusive(obSession.ControlTagDalriren.GuidDSL, DSLCommon.semaphore.ProviderProcess.cfdLoad);
+                DSLCommon.semaphore.ProviderLock.canProcessExclusive(obSession.ControlTagSaci.GuidDSL, DSLCommon.semaphore.ProviderProcess.cfdLoad);
 
                 var provider = new Implement.FileUploadProvider(new List<UploadDocument>() { document }, obSession);
 
@@ -752,7 +752,7 @@ namespace CFDStamp
                 if (!string.IsNullOrEmpty(sessionSerialized))
                 {
                     ObSession session = Serializer.DeserializeObject<ObSession>(sessionSerialized);
-                    strGuidDSL = session.ControlTagDalriren.GuidDSL;
+                    strGuidDSL = session.ControlTagSaci.GuidDSL;
                     var provider = new Implement.FileUploadProvider(documentsObject, session,guidQueue);
                     provider.setMetadataChargingProcess(metaData);
                     Utilities.ProgressProvider.UpdateStatus(guidQueue, Utilities.StatusQueue.Working, "Validando", 5);
@@ -833,8 +833,8 @@ namespace CFDStamp
         [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
 		public List<Implement.Validation.ValidationDocument> SetDocuments_out(string guid)
 		{
-			DalrirenBus.Implement.Msmq.Queue obQueue = new DalrirenBus.Implement.Msmq.Queue(System.Reflection.MethodBase.GetCurrentMethod().Name);
-            DalrirenBus.Result obResult = obQueue.GetResultMessage(guid);
+			SaciBus.Implement.Msmq.Queue obQueue = new SaciBus.Implement.Msmq.Queue(System.Reflection.MethodBase.GetCurrentMethod().Name);
+            SaciBus.Result obResult = obQueue.GetResultMessage(guid);
             DSLErrorHandler.WriteAppLog("Paso 2 Resultado Cola : " + guid + " Body: " + obResult.body, System.Reflection.MethodBase.GetCurrentMethod().Name);
             return new List<Implement.Validation.ValidationDocument>();
            
@@ -843,7 +843,7 @@ namespace CFDStamp
         [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public List<Implement.Validation.ValidationDocument> SetDocumentsMetadataStreaming_out(string guid)
         {
-            DalrirenBus.Implement.Msmq.Queue obQueue = new DalrirenBus.Implement.Msmq.Queue(System.Reflection.MethodBase.GetCurrentMethod().Name);
+            SaciBus.Implement.Msmq.Queue obQueue = new SaciBus.Implement.Msmq.Queue(System.Reflection.MethodBase.GetCurrentMethod().Name);
             return new List<Implement.Validation.ValidationDocument>();
         }
 
@@ -866,7 +866,7 @@ namespace CFDStamp
                     }else
                     {
                         cache.Remove(guidQueue);
-                        throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12205").DalrirenMessage, "12205");  
+                        throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12205").SaciMessage, "12205");  
                     }
                 }
 
@@ -923,7 +923,7 @@ namespace CFDStamp
 
             string guidQueue = string.Empty;
 
-            DalrirenBus.Implement.Msmq.Queue obQueue = new DalrirenBus.Implement.Msmq.Queue(System.Reflection.MethodBase.GetCurrentMethod().Name);
+            SaciBus.Implement.Msmq.Queue obQueue = new SaciBus.Implement.Msmq.Queue(System.Reflection.MethodBase.GetCurrentMethod().Name);
             try
             {
                 // writing data on local file 
@@ -1051,11 +1051,11 @@ namespace CFDStamp
                 ObSession obSession = SessionLoad(guidSession, System.Reflection.MethodBase.GetCurrentMethod());
                 DigitalStorage.DigitalStorage idigitalStorage = new DigitalStorage.DigitalStorage();
 
-                string strStorageType = StorageTypeList.getActualStorageName(obSession.ControlTagDalriren.GuidDSL, STR_COMPANY, false);
+                string strStorageType = StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);
 
                 if (strStorageType.Equals("Lucene"))
                 {
-                    DigitalStorage.Documents.DocumentCertificate document = new DigitalStorage.Documents.DocumentCertificate(obSession.ControlTagDalriren.GuidDSL, guidCertificateGuid, rfc != string.Empty ? rfc : obSession.ControlTagDalriren.Rfc);
+                    DigitalStorage.Documents.DocumentCertificate document = new DigitalStorage.Documents.DocumentCertificate(obSession.ControlTagSaci.GuidDSL, guidCertificateGuid, rfc != string.Empty ? rfc : obSession.ControlTagSaci.Rfc);
                     document.GetDocument();
 
                     if (!document.ValidateDocument(password).HasError)
@@ -1066,7 +1066,7 @@ namespace CFDStamp
                 else
                 {
                     Certificado certificate = idigitalStorage.getCertificateComplete(guidSession,guidCertificate);
-                    if (!new StorageBaseEntities.DocumentCertificate(obSession.ControlTagDalriren.GuidDSL, guidCertificateGuid, rfc != string.Empty ? rfc : obSession.ControlTagDalriren.Rfc,certificate).ValidateDocument(password).HasError)
+                    if (!new StorageBaseEntities.DocumentCertificate(obSession.ControlTagSaci.GuidDSL, guidCertificateGuid, rfc != string.Empty ? rfc : obSession.ControlTagSaci.Rfc,certificate).ValidateDocument(password).HasError)
                     {
                         flag = true;
                     }
@@ -1110,13 +1110,13 @@ namespace CFDStamp
             try
             {
                 obSession = new DSLCommon.Utilities.SessionHandler().GetSession(_sessionService.GetValueObSession(new Session { guid = guidSession }, "ObSession"));
-                string guid = DalrirenEntities.Security.GuidFeatureAttribute.Get(currentMethod.GetCustomAttributes(typeof(FeatureAttribute), true));
-                DalrirenReferences.SecurityService.SecurityServicesClient servicio = new DalrirenReferences.SecurityService.SecurityServicesClient();
+                string guid = SaciEntities.Security.GuidFeatureAttribute.Get(currentMethod.GetCustomAttributes(typeof(FeatureAttribute), true));
+                SaciReferences.SecurityService.SecurityServicesClient servicio = new SaciReferences.SecurityService.SecurityServicesClient();
                 servicio.Authorize(guidSession, new Guid(guid));
             }
             catch (Exception ex)
             {
-                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12401").DalrirenMessage + " : " + ex.Message
+                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12401").SaciMessage + " : " + ex.Message
                       , "12401", new Exception("12401 : " + ex.Message));
             }
             return obSession ;

@@ -1295,7 +1295,7 @@ namespace CFDStamp
                 file.Close();
                 File.Delete(immutablePath);
 
-                var comprobanteExtBase = Serializer.DeserializeObject<DoctoDigital_1_0>(Serializer.UTF8ByteArrayToString(ms.ToArray()));
+                var comprobanteExtBase = Serializer.DeserializeObject<DSLCommon.CFDI.DoctoDigital_1_0>(Serializer.UTF8ByteArrayToString(ms.ToArray()));
                 Guid certGuid = GuidHandler.GetGuidOrNewGuid(guidCertificate);
                 ObSession obSession = this.SessionLoad(guidSession, MethodBase.GetCurrentMethod());
                 ProviderLock.canProcessExclusive(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document);
@@ -2166,7 +2166,7 @@ namespace CFDStamp
                     }
                 }
 
-                Cancelacion documentoCancelado = new Cancelacion(OBSession.ControlTagSaci.GuidDSL, certGuid, guidProcessID, OBSession.ControlTagSaci, cancelDocumentParameters);
+                Documents.Cancelacion documentoCancelado = new Documents.Cancelacion(OBSession.ControlTagSaci.GuidDSL, certGuid, guidProcessID, OBSession.ControlTagSaci, cancelDocumentParameters);
 
                 string serviceResult = string.Empty;
                 if (String.IsNullOrWhiteSpace(serviceType))
@@ -2280,7 +2280,7 @@ namespace CFDStamp
                     Logger.Write("NoCatched: " + ex.Message);
                 }
                 Guid processID = Guid.NewGuid();
-                Cancelacion documentoCancelado = new Cancelacion(OBSession.ControlTagSaci.GuidDSL, new Guid(), processID, OBSession.ControlTagSaci, tipoSesion);
+                Documents.Cancelacion documentoCancelado = new Documents.Cancelacion(OBSession.ControlTagSaci.GuidDSL, new Guid(), processID, OBSession.ControlTagSaci, tipoSesion);
 
                 ResultadoConsultaFolio resfolioCall = documentoCancelado.SeguimientoCancelacionRetencion(rfc, Folio);
                 return resfolioCall;
@@ -2465,5 +2465,43 @@ namespace CFDStamp
             }
             return result.Serialize();
         }
+    }
+
+    /// <summary>
+    /// Define el tipo de método a realizar.
+    /// </summary>
+    public enum RestMethod
+    {
+        /// <summary>
+        /// Método Get.
+        /// <para>Se utiliza para consultar un recurso.</para>
+        /// </summary>
+        GET = 0,
+        /// <summary>
+        /// Método Put.
+        /// <para>Se utiliza para reemplazar un recurso.</para>
+        /// </summary>
+        PUT = 1,
+        /// <summary>
+        /// Método Post.
+        /// <para>Se utiliza para crear un recurso.</para>
+        /// </summary>
+        POST = 2,
+        /// <summary>
+        /// Método Delete.
+        /// <para>Se utiliza para eliminar un recurso.</para>
+        /// </summary>
+        DELETE = 3
+    }
+
+    /// <summary>
+    /// Define la versión del documento.
+    /// </summary>
+    public enum pacDocumentType
+    {
+        /// <summary>
+        /// CFDI 3.3
+        /// </summary>
+        CFDI_3_3 = 0,
     }
 }

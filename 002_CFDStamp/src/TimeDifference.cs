@@ -1,9 +1,4 @@
-using Series.model;
 using System;
-using Domain.App.Seed;
-using Domain.App.Series;
-using SaciData.Sessions;
-using Consecutivo.control;
 using SaciEntities;
 
 namespace CFDStamp

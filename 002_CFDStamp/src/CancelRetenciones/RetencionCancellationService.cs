@@ -10,13 +10,10 @@ namespace CFDStamp.CancelRetenciones {
     using CFDStamp.Implement;
     using System.Runtime.CompilerServices;
     using SecurityManager;
-    using Domain.Helper.SSB;
     using SaciBus;
     using Validator;
-    using CFDStamp.WSDLCertificate;
     using CFDStamp.Implement.Certificate;
     using System.Security.Cryptography.X509Certificates;
-    using SaciLog.SaciLog;
 
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.6.1038.0")]

@@ -1,16 +1,10 @@
 using System;
 using System.Linq;
 using DigitalStorage;
-using DigitalStorage.DBFS;
 using DigitalStorage.Documents;
 using System.Xml.Serialization;
 using DSLCommon;
-using DSLCommon.DSL.Utilities;
 using CFDStamp.Interface;
-using Stamping.Entities.Json;
-using DSLCommon.Entities.XML;
-using DSLCommon.Utilities.Fiscal.CFDI;
-using Stamping.Entities;
 using System.Security.Cryptography.X509Certificates;
 using DSLCommon.CFDI;
 using System.Xml.Schema;

@@ -207,7 +207,7 @@ namespace CFDStamp.Documents
         /// <summary>
         /// This type has no fiscal stamp, so callers always get null.
         /// </summary>
-        public TimbreFiscalDigital GetTimbreFiscal()
+        public DSLCommon.CFDI.TimbreFiscalDigital GetTimbreFiscal()
         {
             return null;
         }

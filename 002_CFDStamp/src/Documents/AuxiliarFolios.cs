@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using DigitalStorage.Documents;
-using Domain;
 using DSLCommon;
 using System.IO;
 
@@ -184,7 +183,7 @@ namespace CFDStamp.Documents
         /// <summary>
         /// This type has no fiscal stamp, so callers always get null.
         /// </summary>
-        public TimbreFiscalDigital GetTimbreFiscal()
+        public DSLCommon.CFDI.TimbreFiscalDigital GetTimbreFiscal()
         {
             return null;
         }

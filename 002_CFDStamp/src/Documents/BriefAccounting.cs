@@ -2,7 +2,7 @@ using DSLCommon;
 using DSLCommon.CFDI;
 using DSLCommon.Utilities;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
-using DalrirenEntities.Sessions.Etc;
+using SaciEntities.Sessions.Etc;
 using System;
 using CFDStamp.Interface;
 using DigitalStorage.Documents;
@@ -20,7 +20,7 @@ namespace CFDStamp.Documents
         #region Atributos
 
         protected readonly string _pathXSLT;
-        protected readonly ControlTagDalriren _controlTag;
+        protected readonly ControlTagSaci _controlTag;
         protected readonly Guid _guidCertificate;
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace CFDStamp.Documents
         #endregion
 
         #region constructor
-        public BriefAccounting(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagDalriren controlTag)
+        public BriefAccounting(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag)
             :base(indexName, guidDocument, controlTag.timeZone)
         {
             _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
@@ -39,13 +39,13 @@ namespace CFDStamp.Documents
             _guidCertificate = guidCertificate;
         }
 
-        public BriefAccounting(string indexName, Guid guidDocument, Balanza_1_1 document, ControlTagDalriren controlTag)
+        public BriefAccounting(string indexName, Guid guidDocument, Balanza_1_1 document, ControlTagSaci controlTag)
             :base(indexName, guidDocument, document, controlTag.timeZone)
         {
             _controlTag = controlTag;
         }
 
-        public BriefAccounting(string indexName, Guid guidCertificate, Guid guidDocument, Balanza_1_1 document, ControlTagDalriren controlTag)
+        public BriefAccounting(string indexName, Guid guidCertificate, Guid guidDocument, Balanza_1_1 document, ControlTagSaci controlTag)
             :base(indexName, guidDocument, document, controlTag.timeZone)
         {
             _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");

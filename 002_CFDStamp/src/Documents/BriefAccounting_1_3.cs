@@ -2,7 +2,7 @@ using DSLCommon;
 using DSLCommon.CFDI;
 using DSLCommon.Utilities;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
-using DalrirenEntities.Sessions.Etc;
+using SaciEntities.Sessions.Etc;
 using System;
 using CFDStamp.Interface;
 using DigitalStorage;
@@ -22,7 +22,7 @@ namespace CFDStamp.Documents
         #region Atributos
 
         protected readonly string _pathXSLT;
-        protected readonly ControlTagDalriren _controlTag;
+        protected readonly ControlTagSaci _controlTag;
         protected readonly Guid _guidCertificate;
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace CFDStamp.Documents
         #endregion
 
         #region constructor
-        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagDalriren controlTag)
+        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag)
             : base(indexName, guidDocument, controlTag.timeZone)
         {
             _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
@@ -43,13 +43,13 @@ namespace CFDStamp.Documents
             _guidCertificate = guidCertificate;
         }
 
-        public BriefAccounting_1_3(string indexName, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagDalriren controlTag)
+        public BriefAccounting_1_3(string indexName, Guid guidDocument, BalanzaSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
             _controlTag = controlTag;
         }
 
-        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagDalriren controlTag)
+        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, BalanzaSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
             _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");

@@ -80,7 +80,7 @@ namespace CFDStamp.Documents
         throw new DSLCommon.ExceptionDSL(valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage), "12001", new Exception(valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage)));
       }
 
-      DSLCommon.SealDataResult resSeal = (new Utilities.SealDocument(password, valCerRes.PFX)).SealData(comprobanteOriginalString);
+      SealDataResult resSeal = (new Utilities.SealDocument(password, valCerRes.PFX)).SealData(comprobanteOriginalString);
       this._document.noCertificado = resSeal.CertificateNumber;
       this._document.sello = resSeal.DigitalSeal;
       this._document.certificado = resSeal.Certificate;

@@ -10,13 +10,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
 using DigitalStorage;
 using DigitalStorage.Documents;
-using DalrirenEntities.Sessions.Etc;
-using DalrirenEntities.Sessions;
-using DalrirenReferences.SecurityServices;
-using DalrirenLog;
-using DalrirenConfig;
+using SaciEntities.Sessions.Etc;
+using SaciEntities.Sessions;
+using SaciLog;
+using SaciConfig;
 using DSLCommon;
-using DalrirenReferences.ConfigurationServices;
+using SaciReferences.ConfigurationServices;
 using CFDStamp.CancelRetenciones;
 
 using CFDStamp.Utilities;
@@ -40,7 +39,7 @@ namespace CFDStamp.Documents
         /// <summary>
         /// Objeto de informacion referente a la session de trabajo actual
         /// </summary>
-        protected readonly ControlTagDalriren _controlTag;
+        protected readonly ControlTagSaci _controlTag;
 
         /// <summary>
         /// Propiedad que guarda el Guid del certificado a utilizar.
@@ -98,7 +97,7 @@ namespace CFDStamp.Documents
         /// Session-based constructor. The URL comes from Fiscal configuration by session type, and
         /// _PACDocumentType stays unset.
         /// </summary>
-        public Cancelacion(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagDalriren controlTag, DalrirenEntities.Sessions.Type sessionType)
+        public Cancelacion(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag, SaciEntities.Sessions.Type sessionType)
             : base(indexName, guidDocument)
         {
             _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT") as string;
@@ -114,7 +113,7 @@ namespace CFDStamp.Documents
         /// <summary>
         /// Same as the session-based constructor, but it starts from an existing acuse.
         /// </summary>
-        public Cancelacion(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.Acuse document, ControlTagDalriren controlTag, DalrirenEntities.Sessions.Type sessionType)
+        public Cancelacion(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.Acuse document, ControlTagSaci controlTag, SaciEntities.Sessions.Type sessionType)
             : base(indexName, guidDocument, document)
         {
             _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT") as string;
@@ -131,7 +130,7 @@ namespace CFDStamp.Documents
         /// Used by the JSON-based operations. The provider URL and PAC document type come from the
         /// "document/type" and "service/type" parameters, not from a session type.
         /// </summary>
-        public Cancelacion(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagDalriren controlTag, DocumentParameters _paramsBase)
+        public Cancelacion(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag, DocumentParameters _paramsBase)
             : base(indexName, guidDocument)
         {
             // Enum.Parse is case-sensitive and throws for a name that is not a PACDocumentType
@@ -224,21 +223,21 @@ namespace CFDStamp.Documents
 
         /// <summary>
         /// The URL depends only on the session type. Unlisted session types use the same URL as the
-        /// DalrirenPage group.
+        /// SaciPage group.
         /// </summary>
-        private void setURLServiceCancel(DalrirenEntities.Sessions.Type type)
+        private void setURLServiceCancel(SaciEntities.Sessions.Type type)
         {
             switch (type)
             {
-                case DalrirenEntities.Sessions.Type.NominaPage:
+                case SaciEntities.Sessions.Type.NominaPage:
                     this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionCFDNominas") as string;
                     break;
-                case DalrirenEntities.Sessions.Type.DalrirenPage:
-                case DalrirenEntities.Sessions.Type.ExtractorPage:
-                case DalrirenEntities.Sessions.Type.ExtractorPageFacturas:
+                case SaciEntities.Sessions.Type.SaciPage:
+                case SaciEntities.Sessions.Type.ExtractorPage:
+                case SaciEntities.Sessions.Type.ExtractorPageFacturas:
                     this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionCFDAdminPAQ") as string;
                     break;
-                case DalrirenEntities.Sessions.Type.CancelRetencionesPage:
+                case SaciEntities.Sessions.Type.CancelRetencionesPage:
 
                     this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionRetenciones") as string;
 
@@ -362,7 +361,7 @@ namespace CFDStamp.Documents
             // Folios are required, and a request without them fails with code 12028.
             if ((cancelacion == null && cancelacion.Folios == null) || (cancelacion != null && cancelacion.Folios == null))
             {
-                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12028").DalrirenMessage, "12028", new Exception(DSLErrorHandler.DSLErrorConvert("12028").DalrirenMessage));
+                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage, "12028", new Exception(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage));
             }
 
             var cancelacionFoliosList = cancelacion.Folios.Select(w => new DSLCommon.PAC.CancelacionFolios
@@ -440,7 +439,7 @@ namespace CFDStamp.Documents
             // throwing. Any such text aborts with code 12029 before anything is sent.
             if (stringSinged.Contains("failed"))//Error in cipher suite
             {
-                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12029").DalrirenMessage, "12029", new Exception(DSLErrorHandler.DSLErrorConvert("12029").DalrirenMessage));
+                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage, "12029", new Exception(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage));
             }
 
 
@@ -555,7 +554,7 @@ namespace CFDStamp.Documents
 
             if ((cancelacion == null && cancelacion.Folios == null) || (cancelacion != null && cancelacion.Folios == null))
             {
-                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12028").DalrirenMessage, "12028", new Exception(DSLErrorHandler.DSLErrorConvert("12028").DalrirenMessage));
+                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage, "12028", new Exception(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage));
             }
 
             var cancelacionFoliosList = cancelacion.Folios.Select(w => new DSLCommon.PAC.CancelacionFolios
@@ -573,7 +572,7 @@ namespace CFDStamp.Documents
             // the provider is not called.
             if (stringSinged.Contains("failed"))//Error in cipher suite
             {
-                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12029").DalrirenMessage, "12029", new Exception(DSLErrorHandler.DSLErrorConvert("12029").DalrirenMessage));
+                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage, "12029", new Exception(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage));
             }
 
             // Built independently of fechaSign, parsed with the invariant culture. It can differ
@@ -637,7 +636,7 @@ namespace CFDStamp.Documents
             // 12030, and the acuse is not stored.
             if (!string.IsNullOrEmpty(workObject.CodEstatus))
             {
-                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12030").DalrirenMessage, "12030", new Exception(DSLErrorHandler.DSLErrorConvert("12030").DalrirenMessage));
+                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12030").SaciMessage, "12030", new Exception(DSLErrorHandler.DSLErrorConvert("12030").SaciMessage));
             }
 
             // Transforma lo resultado de tipo CancelacionCFD al esperado
@@ -689,7 +688,7 @@ namespace CFDStamp.Documents
 
             if ((cancelDocumentParams == null && folios == null) || (cancelDocumentParams != null && folios == null))
             {
-                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12028").DalrirenMessage, "12028", new Exception(DSLErrorHandler.DSLErrorConvert("12028").DalrirenMessage));
+                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage, "12028", new Exception(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage));
             }
 
             // Each "folio" parameter value is taken as the UUID. This list is what the 3.3 CFDI
@@ -798,7 +797,7 @@ namespace CFDStamp.Documents
             // the same 12029 rule.
             if (stringSinged.Contains("failed"))//Error in cipher suite
             {
-                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12029").DalrirenMessage, "12029", new Exception(DSLErrorHandler.DSLErrorConvert("12029").DalrirenMessage));
+                throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage, "12029", new Exception(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage));
             }
 
             PACParams10 cfdiParameters = new PACParams10();

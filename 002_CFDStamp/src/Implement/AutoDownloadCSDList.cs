@@ -1,4 +1,3 @@
-using Dravonex.CFDi.Domain.Interface;
 using SaciLog;
 using SaciReferences;
 using System;

@@ -1,4 +1,3 @@
-using CFDStamp.IBusiness;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 using SaciConfig;
 using System;
@@ -142,7 +141,7 @@ namespace CFDStamp.Implement {
                 // A missing listing result never triggers a download.
                 return false;
             }
-            if (EvaluationType == EvaluateDownloadBy.Nothing)
+            if (EvaluationType == EvaluateDownloadBy.None)
             {
                 return true;
             }

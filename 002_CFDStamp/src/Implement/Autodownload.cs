@@ -1,4 +1,3 @@
-using Dravonex.CFDi.Domain.Interface;
 using System.Collections.Generic;
 
 namespace CFDStamp.Implement

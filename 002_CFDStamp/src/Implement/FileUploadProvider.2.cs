@@ -5,13 +5,10 @@ using SaciReferences;
 using System.Collections.Generic;
 using CFDStamp.Implement.Validation;
 using CFDStamp.Utilities;
-using DigitalStorage.Responses;
 using SaciEntities.Sessions.Etc;
-using DigitalStorage.Seek;
 using DSLCommon;
 using StorageBaseEntities;
 using System.Web;
-using SaciReferences.CR;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 

@@ -1,4 +1,3 @@
-using PSRDD.Utils;
 using System.IO;
 
 namespace CFDStamp.Implement

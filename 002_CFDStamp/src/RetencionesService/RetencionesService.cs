@@ -9,7 +9,6 @@ namespace CFDStamp.RetencionesService {
     using System.Web.Services;
     using CFDStamp.Utilities;
     using System.Xml;
-    using CFDStamp.WSDLCertificate;
     using CFDStamp.Implement.Certificate;
     using System.Security.Cryptography.X509Certificates;
     using CFDStamp.Implement;

@@ -1,4 +1,3 @@
-using Attachments.UrlHelpers;
 using CFDStamp.Implement;
 using CFDStamp.Utilities;
 using DSLCommon;
@@ -10,15 +9,11 @@ namespace CFDStamp.Stamping2 {
     using System.Xml.Serialization;
     using System.Web.Services;
     using CFDStamp.Utilities;
-    using CFDStamp.WSDLCertificate;
     using System.IO.Compression;
     using System.Security.Cryptography.X509Certificates;
     using System.Web;
-    using Domain.Helper.SSB;
     using CFDStamp.Interface;
-    using Logging.SaciTokenUtils;
     using SaciBus;
-    using DigitalStorageLogic.Digital;
 
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.6.1038.0")]

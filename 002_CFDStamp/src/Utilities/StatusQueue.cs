@@ -1,16 +1,12 @@
 using CFDStamp.Implement;
-using DigitalStorageLogic.Digital;
 using DSLCommon;
 using DSLCommon.CFDI;
 using System.Web.Services.Protocols;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 using Microsoft.Practices.EnterpriseLibrary.Caching;
-using SettingsDB;
 using System.Xml.XPath;
 using CFDStamp.Utilities;
-using StorageBaseEntities.Entities;
-using UtilsExtensions.Extensors;
 
 namespace CFDStamp.Utilities
 {

@@ -1,11 +1,7 @@
 using CFDStamp.Utilities;
-using CFDStamp.WSDLCertificate;
-using Domain.Helper.SSB;
 using DSLCommon;
 using SaciBus;
-using SaciLog.SaciLog;
 using SecurityManager;
-using SettingsDB;
 using System.Data.SqlClient;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography.X509Certificates;

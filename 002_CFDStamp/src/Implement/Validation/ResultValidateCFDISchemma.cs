@@ -17,7 +17,9 @@ namespace CFDStamp.Implement.Validation
         [EnumMember]
         OK,
         [EnumMember]
-        NA
+        NA,
+        [EnumMember]
+        Corrupto
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Cryptography.X509Certificates;
 using CFDStamp.Implement.Certificate;
-using CFDStamp.Implement.Model;
 using DSLCommon;
 using SaciLog;
 using SaciReferences.DigitalStorageServices;

@@ -6,17 +6,11 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using SaciLog;
 using DSLCommon.CFDI;
-using DSLCommon.InterfaceCRESOpen;
 using DSLCommon.Interface;
-using DSLCommon.OpenCreSMI;
 using DSLCommon;
 using CFDStamp.Implement.Certificate;
 using Stamping.BusinessLayer;
-using CFDStamp.Implement.Model;
-using CFDStamp.Implement.Repository;
-using CFDStamp.Implement.Log;
 using SaciReferences;
-using CFDStamp.Implement.Util;
 using System.Xml.XPath;
 using SaciReferences.ConfigurationServices;
 

@@ -1,0 +1,251 @@
+// Stand-in for the application server's DSLCommon library (not part of this project):
+// the fiscal document models (CFDI, CFD, electronic accounting, digital documents, cancellation
+// and its XML signature), with the members this project uses.
+using System;
+using System.Collections.Generic;
+using System.Xml;
+using System.Xml.Serialization;
+
+namespace DSLCommon.CFDI
+{
+    public class Comprobante : Interface.IDocumentBase
+    {
+        [XmlAttribute] public string version;
+        [XmlAttribute] public string serie;
+        [XmlAttribute] public string folio;
+        [XmlAttribute] public DateTime fecha;
+        [XmlAttribute] public string sello;
+        [XmlAttribute] public string noCertificado;
+        [XmlAttribute] public string certificado;
+        public ComprobanteEmisor Emisor;
+        public ComprobanteComplemento Complemento;
+        public ComprobanteAddenda Addenda;
+    }
+
+    public class ComprobanteEmisor { [XmlAttribute] public string rfc; }
+    public class ComprobanteComplemento { [XmlAnyElement] public XmlElement[] Any; }
+    public class ComprobanteAddenda { [XmlAnyElement] public XmlElement[] Any; }
+
+    public class TimbreFiscalDigital
+    {
+        [XmlAttribute] public string version;
+        [XmlAttribute] public string UUID;
+        [XmlAttribute] public DateTime FechaTimbrado;
+        [XmlAttribute] public string selloCFD;
+        [XmlAttribute] public string noCertificadoSAT;
+        [XmlAttribute] public string selloSAT;
+    }
+
+    /// <summary>The seal of an electronic accounting document (SAT's attributes).</summary>
+    public abstract class AccountingDocument
+    {
+        [XmlAttribute] public string RFC;
+        [XmlAttribute] public string noCertificado;
+        [XmlAttribute] public string Sello;
+        [XmlAttribute] public string Certificado;
+    }
+
+    public class PolizasSACI_1_3 : AccountingDocument { }
+    public class BalanzaSACI_1_3 : AccountingDocument { }
+    public class CatalogoSACI_1_3 : AccountingDocument { }
+    public class AuxiliarCtasSACI_1_3 : AccountingDocument { }
+    public class RepAuxFolSACI_1_3 : AccountingDocument { }
+    public class Polizas_1_1 : AccountingDocument { }
+    public class Balanza_1_1 : AccountingDocument { }
+    public class Catalogo_1_1 : AccountingDocument { }
+    public class AuxiliarCtas : AccountingDocument { }
+    public class RepAuxFol : AccountingDocument { }
+
+    public class DoctoDigital_1_0
+    {
+        public DoctoDigitalEmisor Emisor;
+        [XmlAttribute] public string NumCert;
+        [XmlAttribute] public string Firma;
+        [XmlAttribute] public string Cert;
+    }
+
+    public class DoctoDigitalEmisor
+    {
+        [XmlAttribute] public string ERFC;
+        public DoctoDigitalRepresentanteLegal ERepresentanteLegal;
+    }
+
+    public class DoctoDigitalRepresentanteLegal { [XmlAttribute] public string ERFCRep; }
+
+    public class Retenciones { }
+
+    public class Acuse
+    {
+        [XmlElement("Folios")] public AcuseFolios[] Folios;
+    }
+
+    public class AcuseFolios
+    {
+        public string UUID;
+        public string EstatusUUID;
+    }
+
+    public class ResultadoCancelacion { public Acuse Acuse; }
+    public class ResultadoConsultaFolio { public Acuse Acuse; }
+
+    public class Cancelacion
+    {
+        [XmlAttribute] public string RfcEmisor;
+        [XmlAttribute] public DateTime Fecha;
+        [XmlElement("Folios")] public CancelacionFolios[] Folios;
+        public SignatureType Signature;
+    }
+
+    public class CancelacionFolios { public string UUID; }
+
+    public class SignatureType
+    {
+        public SignedInfoType SignedInfo;
+        public byte[] SignatureValue;
+        public KeyInfoType KeyInfo;
+    }
+
+    public class SignedInfoType
+    {
+        public CanonicalizationMethodType CanonicalizationMethod;
+        public SignatureMethodType SignatureMethod;
+        public ReferenceType Reference;
+    }
+
+    public class CanonicalizationMethodType { [XmlAttribute] public string Algorithm; }
+    public class SignatureMethodType { [XmlAttribute] public string Algorithm; }
+    public class DigestMethodType { [XmlAttribute] public string Algorithm; }
+    public class TransformType { [XmlAttribute] public string Algorithm; }
+
+    public class ReferenceType
+    {
+        [XmlAttribute] public string URI;
+        public TransformType[] Transforms;
+        public DigestMethodType DigestMethod;
+        public byte[] DigestValue;
+    }
+
+    public class KeyInfoType { public X509DataType X509Data; }
+
+    public class X509DataType
+    {
+        public X509IssuerSerialType X509IssuerSerial;
+        public byte[] X509Certificate;
+    }
+
+    public class X509IssuerSerialType
+    {
+        public string X509IssuerName;
+        public string X509SerialNumber;
+    }
+}
+
+namespace DSLCommon.CFDI40
+{
+    public class Cancelacion
+    {
+        [XmlAttribute] public string RfcEmisor;
+        [XmlAttribute] public DateTime Fecha;
+        [XmlElement("Folios")] public List<CancelacionFolios> Folios;
+        public SignatureType Signature;
+    }
+
+    public class CancelacionFolios { public CancelacionFolio Folio; }
+
+    public class CancelacionFolio
+    {
+        [XmlAttribute] public string UUID;
+        [XmlAttribute] public string Motivo;
+        [XmlAttribute] public string FolioSustitucion;
+    }
+
+    public class SignatureType
+    {
+        public SignedInfoType SignedInfo;
+        public byte[] SignatureValue;
+        public KeyInfoType KeyInfo;
+    }
+
+    public class SignedInfoType
+    {
+        public CanonicalizationMethodType CanonicalizationMethod;
+        public SignatureMethodType SignatureMethod;
+        public ReferenceType Reference;
+    }
+
+    public class CanonicalizationMethodType { [XmlAttribute] public string Algorithm; }
+    public class SignatureMethodType { [XmlAttribute] public string Algorithm; }
+    public class DigestMethodType { [XmlAttribute] public string Algorithm; }
+    public class TransformType { [XmlAttribute] public string Algorithm; }
+
+    public class ReferenceType
+    {
+        [XmlAttribute] public string URI;
+        public TransformType[] Transforms;
+        public DigestMethodType DigestMethod;
+        public byte[] DigestValue;
+    }
+
+    public class KeyInfoType { public X509DataType X509Data; }
+
+    public class X509DataType
+    {
+        public X509IssuerSerialType X509IssuerSerial;
+        public byte[] X509Certificate;
+    }
+
+    public class X509IssuerSerialType
+    {
+        public string X509IssuerName;
+        public string X509SerialNumber;
+    }
+}
+
+namespace DSLCommon.CFD
+{
+    public class Comprobante
+    {
+        [XmlAttribute] public string version;
+        [XmlAttribute] public string serie;
+        [XmlAttribute] public string folio;
+        [XmlAttribute] public DateTime fecha;
+        [XmlAttribute] public string sello;
+        [XmlAttribute] public string noCertificado;
+        [XmlAttribute] public string certificado;
+        public ComprobanteEmisor Emisor;
+        public ComprobanteAddenda Addenda;
+    }
+
+    public class ComprobanteEmisor { [XmlAttribute] public string rfc; }
+    public class ComprobanteAddenda { [XmlAnyElement] public XmlElement[] Any; }
+}
+
+namespace DSLCommon.PAC
+{
+    public class Cancelacion
+    {
+        [XmlAttribute] public string RfcEmisor;
+        [XmlAttribute] public DateTime Fecha;
+        [XmlElement("Folios")] public CancelacionFolios[] Folios;
+        public string SelloEmisor;
+    }
+
+    public class CancelacionFolios { public string UUID; }
+}
+
+namespace DSLCommon.PAC40
+{
+    /// <summary>A folio to cancel under CFDI 4.0 rules, sent as XML in a request parameter.</summary>
+    public class Folio
+    {
+        [XmlAttribute] public string UUID;
+        [XmlAttribute] public string Motivo;
+        [XmlAttribute] public string FolioSustitucion;
+    }
+}
+
+namespace DSLCommon.Interface
+{
+    /// <summary>A fiscal document model read from XML.</summary>
+    public interface IDocumentBase { }
+}

@@ -1,0 +1,98 @@
+// Stand-in for the application server's DSLCommon library (not part of this project):
+// certificates, accounting extras and the serializers of the fiscal documents.
+using System;
+using TimeZone = SaciEntities.Etc.TimeZone;
+
+namespace DSLCommon
+{
+    public class Certificado
+    {
+        public string LlavePrivada { get; set; }
+        public string LlavePublica { get; set; }
+        public CertificateInformation CertificateInf { get; set; }
+    }
+
+    /// <summary>A SAT public certificate: its data and whether it is a CSD (seal) or a FIEL.</summary>
+    public class CertificadoPublico
+    {
+        public string LlavePublica { get; set; }
+        public CertificateInformation CertificateInf { get; set; }
+        public CertificateSATType CertificateSATType { get; set; }
+    }
+
+    public class CertificateInformation
+    {
+        public string SerialNumber { get; set; }
+        public bool IsTestingCertificate { get; set; }
+    }
+
+    public enum CertificateSATType
+    {
+        Certificado,
+        Sello
+    }
+
+    /// <summary>A certificate check: its errors, and the PFX built from certificate and key.</summary>
+    public class ValidateCerResponse : ValidateXMLResponse
+    {
+        public byte[] PFX { get; set; }
+    }
+
+    /// <summary>A check of a public certificate against SAT: its errors, and the certificate found.</summary>
+    public class ValidatePublicCerResponse : ValidateXMLResponse
+    {
+        public string CertificadoPublico { get; set; }
+    }
+
+    public class AdditionalAccounting
+    {
+    }
+
+    public class AdditionalDoctoDigital
+    {
+        public string EmisionDate { get; set; }
+    }
+
+    public class AdditionalNominas
+    {
+    }
+
+    public class AdditionalRetenciones
+    {
+        public string ClaveDescripcion { get; set; }
+    }
+
+    /// <summary>The XML text of the fiscal documents, with their dates in the company's time zone.</summary>
+    public static class FiscalDocumentSerializer
+    {
+        public static string SerializeComprobante(CFDI.Comprobante document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeComprobante(CFD.Comprobante document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeTimbreFiscalDigital<T>(T timbre, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeDoctoDigital_1_0(CFDI.DoctoDigital_1_0 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAccounting(CFDI.Polizas_1_1 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAccounting_1_3(CFDI.PolizasSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeBriefAccounting(CFDI.Balanza_1_1 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeBriefAccounting_1_3(CFDI.BalanzaSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAccountingCatalog(CFDI.Catalogo_1_1 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAccountingCatalog_1_3(CFDI.CatalogoSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAuxiliarCtas(CFDI.AuxiliarCtas document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAuxiliarCtas_1_3(CFDI.AuxiliarCtasSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAuxiliarFolios(CFDI.RepAuxFol document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAuxiliarFolios_1_3(CFDI.RepAuxFolSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
+
+        /// <summary>The document moved from the schema of rootElement to targetNamespace.</summary>
+        public static T TransformXmlDoc<T>(T document, string rootElement, string targetNamespace) => throw new NotImplementedException();
+    }
+}
+
+namespace DSLCommon.Add
+{
+    public static class Type
+    {
+        /// <summary>The document type name the SQL store uses for a request's document type.</summary>
+        public static string getSQLDoctoType(string documentType)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
