@@ -22,13 +22,15 @@ namespace SaciServer
             Host(typeof(SecurityService), typeof(SaciReferences.SecurityService.ISecurityService), endPoint + "sacisecurity");
             Host(typeof(SessionsService), typeof(SaciReferences.SessionsServices.ISessionServices), endPoint + "sessions");
             Host(typeof(DigitalStorageService), typeof(SaciReferences.DigitalStorageServices.IDigitalStorageServices), endPoint + "digitalstorage");
+            Host(typeof(ConfigurationService), typeof(SaciReferences.ConfigurationServices.IConfiguration), endPoint + "configuration");
+            PlugIns.Host(endPoint);
             RestServices.Start(new Uri(endPoint).Port);
 
             Console.WriteLine("SaciServer listening at " + endPoint);
             Thread.Sleep(Timeout.Infinite);
         }
 
-        static void Host(Type service, Type contract, string address)
+        internal static void Host(Type service, Type contract, string address)
         {
             var host = new ServiceHost(service, new Uri(address));
             host.AddServiceEndpoint(contract, new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }, "");

@@ -50,7 +50,7 @@ namespace SaciServer
         public string GetValue(Session session, string key)
         {
             Find(session.guid).Values.TryGetValue(key, out object value);
-            return value as string;
+            return value as string ?? ConfigurationManager.AppSettings["session:" + key];
         }
 
         public ObSession GetValueObSession(Session session, string key)

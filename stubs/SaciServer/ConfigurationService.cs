@@ -1,0 +1,31 @@
+// Stand-in for the application server's configuration service (not part of this project):
+// the value of <component>/<section>/<key> is the appSettings entry of that name, e.g.
+// "Fiscal/AppSettings/URLAdminPAQ".
+using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
+using SaciReferences.ConfigurationServices;
+
+namespace SaciServer
+{
+    public class ConfigurationService : IConfiguration
+    {
+        public string GetValue(string component, string section, string key)
+        {
+            return ConfigurationManager.AppSettings[component + "/" + section + "/" + key];
+        }
+
+        public Dictionary<string, entry> GetValues(string component, string section)
+        {
+            string prefix = component + "/" + section + "/";
+            return ConfigurationManager.AppSettings.AllKeys.Where(k => k.StartsWith(prefix))
+                .ToDictionary(k => k.Substring(prefix.Length), k => new entry { valueField = ConfigurationManager.AppSettings[k] });
+        }
+
+        public entry GetEntryValue(string component, string section, string key)
+        {
+            string value = GetValue(component, section, key);
+            return value == null ? null : new entry { valueField = value };
+        }
+    }
+}

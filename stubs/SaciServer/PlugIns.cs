@@ -1,0 +1,31 @@
+// Stand-in for the application server's plug-in loading (not part of this project): each
+// assembly named in the "PlugIns" setting is loaded from the program's folder and every class of
+// it that implements a [ServiceContract] interface is hosted at <SaciEndPoint><class name>.
+// The queue workers its [SaciQueue] attributes name are found by the SaciBus stand-in.
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceModel;
+
+namespace SaciServer
+{
+    static class PlugIns
+    {
+        public static void Host(string endPoint)
+        {
+            string names = ConfigurationManager.AppSettings["PlugIns"] ?? "";
+            foreach (string name in names.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                Assembly plugIn = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name.Trim()));
+                foreach (Type service in plugIn.GetExportedTypes().Where(t => t.IsClass && !t.IsAbstract))
+                {
+                    Type contract = service.GetInterfaces().FirstOrDefault(i => i.IsDefined(typeof(ServiceContractAttribute), false));
+                    if (contract != null)
+                        Program.Host(service, contract, endPoint + service.Name);
+                }
+            }
+        }
+    }
+}
