@@ -35,7 +35,7 @@ namespace CFDStamp
         {
             string url = new ConfigurationClient().GetValue("Fiscal", "AppSettings", _urlKey);
             if (_retenciones)
-                return new RetencionesService.Britevex { Url = url }.getCurrentDateTime();
+                return new RetencionesService.RetencionesStamping { Url = url }.getCurrentDateTime();
             return new Stamping2.Britevex { Url = url }.getCurrentDateTime();
         }
     }

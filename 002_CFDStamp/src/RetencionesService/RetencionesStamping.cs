@@ -9,8 +9,8 @@ namespace CFDStamp.RetencionesService {
     /// SOAP client of the PAC's withholding (retenciones) stamping service (URL setting
     /// "URLRetenciones").
     /// </summary>
-    [WebServiceBinding(Name = "BritevexSoap", Namespace = "http://tempuri.org/")]
-    public class Britevex : SoapHttpClientProtocol {
+    [WebServiceBinding(Name = "RetencionesStampingSoap", Namespace = "http://tempuri.org/")]
+    public class RetencionesStamping : SoapHttpClientProtocol {
 
         [SoapDocumentMethod("http://tempuri.org/getCurrentDateTime", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public DateTime getCurrentDateTime() {
