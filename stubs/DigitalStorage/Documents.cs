@@ -2,6 +2,7 @@
 // of this project): the stored documents of a company index, each kind with its model.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using DSLCommon;
 using DSLCommon.CFDI;
 using TimeZone = SaciEntities.Etc.TimeZone;
@@ -26,24 +27,50 @@ namespace DigitalStorage.Documents
             _document = document;
         }
 
-        public object GetDocument() => throw new NotImplementedException();
-        public void SetDocument(T document) => throw new NotImplementedException();
-        public void SetDocumentBody() => throw new NotImplementedException();
-        public Guid IsDuplicated() => throw new NotImplementedException();
-        public Guid IsDuplicated(ref Dictionary<string, Guid> hashes) => throw new NotImplementedException();
-        public ValidateXMLResponse ValidateDocument(TimeZone timeZone) => throw new NotImplementedException();
+        protected override object Content { get => _document; set => _document = (T)value; }
+
+        protected override string TypeName => typeof(T).Name;
+
+        protected override object ContentOf(string xml) => typeof(T) == typeof(string) ? xml : (object)Serializer.DeserializeObject<T>(xml);
+
+        /// <summary>Replaces the document and stores its body.</summary>
+        public void SetDocument(T document)
+        {
+            _document = document;
+            File.WriteAllText(Store.XmlFile(_indexName, GuidDocument.ToString()), Body);
+        }
+
+        /// <summary>The document in XML, checked to be well formed, as xmlValid.</summary>
+        public ValidateXMLResponse ValidateDocument(TimeZone timeZone)
+        {
+            var response = new ValidateXMLResponse();
+            try
+            {
+                response.xmlValid = Body;
+                System.Xml.Linq.XDocument.Parse(response.xmlValid);
+            }
+            catch (Exception ex)
+            {
+                response.AddError(ex.Message);
+            }
+            return response;
+        }
     }
 
     public class DocumentCFDI : DocumentBase<Comprobante>
     {
         public DocumentCFDI(string indexName, Guid guidDocument, TimeZone timeZone) : base(indexName, guidDocument, timeZone) { }
         public DocumentCFDI(string indexName, Guid guidDocument, Comprobante document, TimeZone timeZone) : base(indexName, guidDocument, document, timeZone) { }
+
+        protected override string TypeName => "cfdi";
     }
 
     public class DocumentCFD : DocumentBase<DSLCommon.CFD.Comprobante>
     {
         public DocumentCFD(string indexName, Guid guidDocument, TimeZone timeZone) : base(indexName, guidDocument, timeZone) { }
         public DocumentCFD(string indexName, Guid guidDocument, DSLCommon.CFD.Comprobante document, TimeZone timeZone) : base(indexName, guidDocument, document, timeZone) { }
+
+        protected override string TypeName => "cfd";
     }
 
     public class DocumentAccounting : DocumentBase<Polizas_1_1>
@@ -110,6 +137,8 @@ namespace DigitalStorage.Documents
     {
         public DocumentDoctoDigital_1_0(string indexName, Guid guidDocument, TimeZone timeZone) : base(indexName, guidDocument, timeZone) { }
         public DocumentDoctoDigital_1_0(string indexName, Guid guidDocument, DoctoDigital_1_0 document, TimeZone timeZone) : base(indexName, guidDocument, document, timeZone) { }
+
+        protected override string TypeName => "DPIVA";
     }
 
     public class DocumentAcuse : DocumentBase<Acuse>
@@ -125,17 +154,37 @@ namespace DigitalStorage.Documents
 
     public class DocumentCertificate : DocumentBase<Certificado>
     {
-        public DocumentCertificate(string indexName, Guid guidDocument, string rfc) : base(indexName, guidDocument, null) { }
-        public DocumentCertificate(string indexName, Guid guidDocument, string rfc, Certificado certificate) : base(indexName, guidDocument, certificate, null) { }
+        private readonly string _rfc;
 
-        public void LockDocument(bool locked) => throw new NotImplementedException();
-        public ValidateCerResponse ValidateDocument(string password) => throw new NotImplementedException();
+        public DocumentCertificate(string indexName, Guid guidDocument, string rfc) : base(indexName, guidDocument, null)
+        {
+            _rfc = rfc;
+        }
+
+        public DocumentCertificate(string indexName, Guid guidDocument, string rfc, Certificado certificate) : base(indexName, guidDocument, certificate, null)
+        {
+            _rfc = rfc;
+        }
+
+        protected override string TypeName => "Certificado";
+
+        protected override string Body => null;
+
+        protected override object Load() => Store.ReadCertificate(_indexName, GuidDocument.ToString());
+
+        /// <summary>Records in the store whether the certificate is locked.</summary>
+        public void LockDocument(bool locked) => Store.Set(_indexName, GuidDocument.ToString(), "locked", locked.ToString());
+
+        /// <summary>Opens the key with the password and checks it against the certificate; the PFX of both.</summary>
+        public ValidateCerResponse ValidateDocument(string password) => Store.ValidateCertificate((Certificado)GetDocument(), _rfc, password);
     }
 
     public class DocumentComprobante : DocumentBase<string>
     {
         public DocumentComprobante(string indexName, Guid guidDocument) : base(indexName, guidDocument, null) { }
         public DocumentComprobante(string indexName, Guid guidDocument, string document) : base(indexName, guidDocument, document, null) { }
+
+        protected override string TypeName => null;
     }
 
     public class DocumentOther : DocumentBase<Document>

@@ -16,6 +16,7 @@ namespace SaciServer
         {
             string endPoint = args.Length > 0 ? args[0] : ConfigurationManager.AppSettings["SaciEndPoint"];
             DataFolder = args.Length > 1 ? args[1] : ConfigurationManager.AppSettings["DataFolder"];
+            DigitalStorage.Store.Folder = DataFolder;
             if (!endPoint.EndsWith("/")) endPoint += "/";
             // Mono's WCF hosts block thread-pool threads, which the port's HTTP listener also needs.
             ThreadPool.SetMinThreads(64, 64);

@@ -6,7 +6,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using SaciEntities.Sessions;
+using SaciEntities.Sessions.Etc;
 using SaciReferences.SecurityService;
+using SaciReferences.SessionsServices;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CFDStamp.Tests
 {
@@ -17,7 +21,9 @@ namespace CFDStamp.Tests
     public class Servers : IDisposable
     {
         public const int AdminPAQOffset = 60, NominasOffset = 120, RetencionesOffset = -60;
-        public readonly string EndPoint;
+        /// <summary>The companies of the example store: one of each storage kind, both of this RFC.</summary>
+        public const string Lucene = "5d0c2a6e-1b3f-4c8a-9e2d-7f6a4b3c2d11", Sql = "8a1e4f2b-6c3d-4e5f-8a9b-0c1d2e3f4a22", Rfc = "EJE010203AB4";
+        public readonly string EndPoint, Store;
         readonly List<Process> processes = new List<Process>();
 
         public Servers()
@@ -25,14 +31,22 @@ namespace CFDStamp.Tests
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             string adminPAQ = StartPac(bin, AdminPAQOffset), nominas = StartPac(bin, NominasOffset), retenciones = StartPac(bin, RetencionesOffset);
             EndPoint = "http://127.0.0.1:" + FreePort() + "/saci/";
+            Store = Path.Combine(bin, "data-" + Guid.NewGuid());
+            foreach (string file in Directory.GetFiles(Path.Combine(bin, "store"), "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(Store, file.Substring(Path.Combine(bin, "store").Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
             File.WriteAllText(Path.Combine(bin, "SaciServer.exe.config"),
                 "<configuration><appSettings>" +
-                "<add key=\"SaciEndPoint\" value=\"" + EndPoint + "\" /><add key=\"DataFolder\" value=\"data\" />" +
+                "<add key=\"SaciEndPoint\" value=\"" + EndPoint + "\" /><add key=\"DataFolder\" value=\"" + Store + "\" />" +
                 "<add key=\"user:addviewer\" value=\"addviewer\" /><add key=\"PlugIns\" value=\"CFDStamp.dll\" />" +
                 "<add key=\"Fiscal/AppSettings/URLAdminPAQ\" value=\"" + adminPAQ + "\" />" +
                 "<add key=\"Fiscal/AppSettings/URLNominas\" value=\"" + nominas + "\" />" +
                 "<add key=\"Fiscal/AppSettings/URLRetenciones\" value=\"" + retenciones + "\" />" +
                 "</appSettings><system.serviceModel><client>" +
+                "<endpoint address=\"" + EndPoint + "sacisecurity\" binding=\"basicHttpBinding\" contract=\"SecurityService.ISecurityService\" />" +
                 "<endpoint address=\"" + EndPoint + "sessions\" binding=\"basicHttpBinding\" contract=\"SessionsServices.ISessionServices\" />" +
                 "<endpoint address=\"" + EndPoint + "configuration\" binding=\"basicHttpBinding\" contract=\"ConfigurationServices.IConfiguration\" />" +
                 "</client></system.serviceModel></configuration>");
@@ -44,10 +58,22 @@ namespace CFDStamp.Tests
             return new ChannelFactory<T>(new BasicHttpBinding(), EndPoint + service).CreateChannel();
         }
 
-        /// <summary>Signs in as a client application of that type; returns the session guid.</summary>
-        public string Login(SaciEntities.Sessions.Type appType)
+        /// <summary>Signs in as a client application of that type working on the company; returns the session guid.</summary>
+        public string Login(SaciEntities.Sessions.Type appType, string company = Lucene)
         {
-            return Client<ISecurityService>("sacisecurity").Login(new Session { user = new User { name = "addviewer", password = "addviewer" }, aplication = new Aplication { type = appType } }).guid;
+            Session session = Client<ISecurityService>("sacisecurity").Login(new Session { user = new User { name = "addviewer", password = "addviewer" }, aplication = new Aplication { type = appType } });
+            Client<ISessionServices>("sessions").SetValueObSession(session, "ObSession", new ObSession
+            {
+                Guid = session.guid,
+                ControlTagSaci = new ControlTagSaci { GuidDSL = company, Rfc = Rfc, timeZone = new SaciEntities.Etc.TimeZone { offset = -6 } }
+            });
+            return session.guid;
+        }
+
+        /// <summary>The path of a document's file in the store (extension "json" for its terms, "xml" for its body).</summary>
+        public string StoreFile(string company, string guid, string extension)
+        {
+            return Path.Combine(Store, company, "documents", guid + "." + extension);
         }
 
         string StartPac(string bin, int offsetMinutes)
@@ -77,6 +103,7 @@ namespace CFDStamp.Tests
         {
             foreach (Process process in processes)
                 process.Kill();
+            Directory.Delete(Store, true);
         }
     }
 }
