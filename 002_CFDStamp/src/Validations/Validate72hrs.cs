@@ -8,9 +8,11 @@ namespace CFDStamp.Validations
     /// </summary>
     public static class Validate72hrs
     {
+        /// <summary>The server's time is this machine's plus offset minutes.</summary>
         public static bool validaFechaEmisionMenorServidorYMenor72H(DateTime fecha, SaciEntities.Sessions.Type appType, int offset)
         {
-            throw new NotImplementedException();
+            DateTime server = DateTime.Now.AddMinutes(offset);
+            return fecha <= server && fecha >= server.AddHours(-72);
         }
     }
 }
