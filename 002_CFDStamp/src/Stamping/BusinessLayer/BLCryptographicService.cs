@@ -92,13 +92,14 @@ namespace Stamping.BusinessLayer
             }
         }
 
-        /// <summary>Enveloped XML signature of the whole document (reference URI "") with the certificate's key.</summary>
+        /// <summary>Enveloped XML signature (RSA-SHA256) of the whole document (reference URI "") with the certificate's key.</summary>
         public Signature ApplySignature(X509Certificate2 certificate, string xml)
         {
             XmlDocument document = new XmlDocument { PreserveWhitespace = true };
             document.LoadXml(xml);
             SignedXml signedXml = new SignedXml(document) { SigningKey = certificate.PrivateKey };
-            Reference reference = new Reference("");
+            signedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
+            Reference reference = new Reference("") { DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256" };
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             signedXml.AddReference(reference);
             KeyInfo keyInfo = new KeyInfo();
