@@ -12,10 +12,41 @@ namespace CFDStamp.RetencionesService {
     [WebServiceBinding(Name = "RetencionesStampingSoap", Namespace = "http://tempuri.org/")]
     public class RetencionesStamping : SoapHttpClientProtocol {
 
+        [SoapDocumentMethod("http://tempuri.org/getStamp", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public getStampResult getStamp(Retenciones retenciones, ControlTag controlTag) {
+            return (getStampResult)this.Invoke("getStamp", new object[] { retenciones, controlTag })[0];
+        }
+
         [SoapDocumentMethod("http://tempuri.org/getCurrentDateTime", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public DateTime getCurrentDateTime() {
             return (DateTime)this.Invoke("getCurrentDateTime", new object[0])[0];
         }
+    }
+
+    /// <summary>
+    /// The withholding document (2.0) sent to stamp, as it is: every attribute and child element of
+    /// its Retenciones element.
+    /// </summary>
+    [System.Xml.Serialization.XmlRoot(Namespace = "http://www.sat.gob.mx/esquemas/retencionpago/2")]
+    public class Retenciones {
+        [System.Xml.Serialization.XmlAnyAttribute]
+        public System.Xml.XmlAttribute[] AnyAttr;
+        [System.Xml.Serialization.XmlAnyElement]
+        public System.Xml.XmlElement[] Any;
+    }
+
+    public class getStampResult {
+        public TimbreFiscalDigital TFD;
+    }
+
+    public class TimbreFiscalDigital {
+        public string version;
+        public string UUID;
+        public DateTime FechaTimbrado;
+        public string RfcProvCertif;
+        public string selloCFD;
+        public string noCertificadoSAT;
+        public string selloSAT;
     }
 
     public class ControlTag {

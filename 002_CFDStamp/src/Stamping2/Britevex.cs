@@ -22,7 +22,16 @@ namespace CFDStamp.Stamping2 {
         }
     }
 
+    /// <summary>
+    /// The CFDI (4.0) sent to stamp, as it is: every attribute and child element of the document's
+    /// Comprobante.
+    /// </summary>
+    [System.Xml.Serialization.XmlRoot(Namespace = "http://www.sat.gob.mx/cfd/4")]
     public class Comprobante {
+        [System.Xml.Serialization.XmlAnyAttribute]
+        public System.Xml.XmlAttribute[] AnyAttr;
+        [System.Xml.Serialization.XmlAnyElement]
+        public System.Xml.XmlElement[] Any;
     }
 
     public class ControlTag {
@@ -53,6 +62,7 @@ namespace CFDStamp.Stamping2 {
         public string version;
         public string UUID;
         public DateTime FechaTimbrado;
+        public string RfcProvCertif;
         public string selloCFD;
         public string noCertificadoSAT;
         public string selloSAT;

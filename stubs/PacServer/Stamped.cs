@@ -1,0 +1,38 @@
+// Stand-in for the PAC's record of what it stamped (not part of this project): one JSON array in
+// <DataFolder>/stamped.json, one entry per stamp, read back by whoever asks about a UUID.
+using System.Collections.Generic;
+using System.IO;
+using Newtonsoft.Json;
+
+namespace PacServer
+{
+    class Stamped
+    {
+        public static string Folder;
+
+        public string UUID;
+        public string RfcEmisor;
+        /// <summary>The document's date (Fecha, or FechaExp of a withholding).</summary>
+        public string Fecha;
+        public string FechaTimbrado;
+        /// <summary>TipoDeComprobante of a CFDI (I, E, N, ...), or "Retenciones".</summary>
+        public string Tipo;
+        /// <summary>"Vigente" when stamped.</summary>
+        public string Estado;
+
+        static string FilePath { get { return Path.Combine(Folder, "stamped.json"); } }
+
+        public static List<Stamped> All()
+        {
+            return File.Exists(FilePath) ? JsonConvert.DeserializeObject<List<Stamped>>(File.ReadAllText(FilePath)) : new List<Stamped>();
+        }
+
+        public static void Add(Stamped stamped)
+        {
+            List<Stamped> all = All();
+            all.Add(stamped);
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(FilePath, JsonConvert.SerializeObject(all, Formatting.Indented));
+        }
+    }
+}
