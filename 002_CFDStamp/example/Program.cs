@@ -31,11 +31,22 @@ namespace CFDStampExample
 
             IStampServiceDocStyle docStyle = new ChannelFactory<IStampServiceDocStyle>(binding, endPoint + "StampServiceDocStyle").CreateChannel();
             IStampService stamp = new ChannelFactory<IStampService>(binding, endPoint + "StampService").CreateChannel();
+            IRFCVerificationServices rfcServices = new ChannelFactory<IRFCVerificationServices>(binding, endPoint + "RFCVerificationServices").CreateChannel();
             switch (command)
             {
                 case "clock":
                     Console.WriteLine("GetCurrenPactDateTime            " + docStyle.GetCurrenPactDateTime(session.guid).ToString("yyyy-MM-dd HH:mm:ss"));
                     Console.WriteLine("GetCurrenPactDateTimeRetenciones " + docStyle.GetCurrenPactDateTimeRetenciones(session.guid).ToString("yyyy-MM-dd HH:mm:ss"));
+                    break;
+                case "captcha":
+                    Console.WriteLine(docStyle.GetUrlCaptcha(a[0]));
+                    break;
+                case "schema":
+                    foreach (string message in rfcServices.ValidateXmlSchema(System.IO.File.ReadAllText(a[0]), System.IO.File.ReadAllText(a[1])))
+                        Console.WriteLine(message);
+                    break;
+                case "repofile":
+                    Console.WriteLine(rfcServices.getFileContentByHttps(a[0], a[1]));
                     break;
                 default:
                     Console.WriteLine("Unknown command " + command);

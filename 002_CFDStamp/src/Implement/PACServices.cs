@@ -28,7 +28,7 @@ namespace CFDStamp.Implement
 
         public string GetURLCaptchaContent()
         {
-            throw new NotImplementedException();
+            return new restInterface { Uri = _urlRequest }.MakeRequest();
         }
     }
 
@@ -39,7 +39,7 @@ namespace CFDStamp.Implement
     {
         public string getFileContentByHttps(string name, string path)
         {
-            throw new NotImplementedException();
+            return new restInterface { Uri = path.TrimEnd('/') + "/" + name }.MakeRequest();
         }
     }
 }

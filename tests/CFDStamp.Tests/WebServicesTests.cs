@@ -1,0 +1,98 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.ServiceModel;
+using Xunit;
+
+// Every fixture writes SaciServer.exe.config beside the tests before starting it: one class at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CFDStamp.Tests
+{
+    /// <summary>
+    /// Python's http.server over 002_CFDStamp/example/web on a free port of 127.0.0.1.
+    /// </summary>
+    public class WebServer : IDisposable
+    {
+        public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
+        public readonly string Url;
+        readonly Process process;
+
+        public WebServer()
+        {
+            TcpListener listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Url = "http://127.0.0.1:" + port + "/";
+            process = Process.Start(new ProcessStartInfo("python3", "-m http.server --bind 127.0.0.1 " + port + " --directory \"" + Path.Combine(Root, "002_CFDStamp/example/web") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            for (int i = 0; ; i++)
+                try { new TcpClient("127.0.0.1", port).Close(); break; }
+                catch (SocketException) { if (i > 100) throw; System.Threading.Thread.Sleep(100); }
+        }
+
+        static string FindRoot(string folder)
+        {
+            return File.Exists(Path.Combine(folder, "Parts.slnx")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd('/')));
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+        }
+    }
+
+    /// <summary>
+    /// GetUrlCaptcha (StampServiceDocStyle) and RFCVerificationServices, hosted by the application
+    /// server stand-in and called over WCF, answer from the URL, file or XML they are given.
+    /// </summary>
+    public class WebServicesTests : IClassFixture<Servers>, IClassFixture<WebServer>
+    {
+        readonly WebServer web;
+        readonly IStampServiceDocStyle docStyle;
+        readonly IRFCVerificationServices rfcServices;
+
+        public WebServicesTests(Servers servers, WebServer web)
+        {
+            this.web = web;
+            docStyle = servers.Client<IStampServiceDocStyle>("StampServiceDocStyle");
+            rfcServices = servers.Client<IRFCVerificationServices>("RFCVerificationServices");
+        }
+
+        static string Example(string path)
+        {
+            return File.ReadAllText(Path.Combine(WebServer.Root, path));
+        }
+
+        [Fact]
+        public void GetUrlCaptcha_answers_the_content_of_the_url()
+        {
+            Assert.Equal(Example("002_CFDStamp/example/web/captcha.html"), docStyle.GetUrlCaptcha(web.Url + "captcha.html"));
+        }
+
+        [Fact]
+        public void getFileContentByHttps_answers_the_file_name_at_the_path()
+        {
+            Assert.Equal(Example("002_CFDStamp/example/web/repositorio/catalogos.txt"), rfcServices.getFileContentByHttps("catalogos.txt", web.Url + "repositorio"));
+        }
+
+        [Fact]
+        public void A_url_or_file_that_does_not_exist_is_a_fault()
+        {
+            Assert.Throws<FaultException>(() => docStyle.GetUrlCaptcha(web.Url + "nada.html"));
+            Assert.Throws<FaultException>(() => rfcServices.getFileContentByHttps("nada.txt", web.Url + "repositorio"));
+        }
+
+        [Theory]
+        [InlineData("valid.xml")]
+        [InlineData("invalid.xml", "'Num' attribute is invalid", "'Fecha' attribute is invalid")]
+        public void ValidateXmlSchema_answers_the_schema_errors_of_the_xml(string xml, params string[] errors)
+        {
+            var messages = rfcServices.ValidateXmlSchema(Example("006_ValidatorBase/example/" + xml), Example("006_ValidatorBase/example/poliza.xsd"));
+            Assert.Equal(errors.Length, messages.Count);
+            for (int i = 0; i < errors.Length; i++)
+                Assert.Contains(errors[i], messages[i]);
+        }
+    }
+}
