@@ -64,7 +64,7 @@ namespace CFDStamp.Tests
             while (!process.StandardOutput.ReadLine().StartsWith(ready)) { }
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -21,10 +21,7 @@ namespace CFDStamp.Tests
 
         public WebServer()
         {
-            TcpListener listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = Servers.FreePort();
             Url = "http://127.0.0.1:" + port + "/";
             process = Process.Start(new ProcessStartInfo("python3", "-m http.server --bind 127.0.0.1 " + port + " --directory \"" + Path.Combine(Root, "002_CFDStamp/example/web") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             for (int i = 0; ; i++)
