@@ -45,6 +45,7 @@ namespace CFDStampExample
 
             IStampServiceDocStyle docStyle = new ChannelFactory<IStampServiceDocStyle>(binding, endPoint + "StampServiceDocStyle").CreateChannel();
             IStampService stamp = new ChannelFactory<IStampService>(binding, endPoint + "StampService").CreateChannel();
+            IRFCVerificationServices rfcServices = new ChannelFactory<IRFCVerificationServices>(binding, endPoint + "RFCVerificationServices").CreateChannel();
             switch (command)
             {
                 case "clock":
@@ -69,6 +70,16 @@ namespace CFDStampExample
                     break;
                 case "updatexml":
                     Console.WriteLine("updateXML " + docStyle.updateXML(a[1], a[3], a[2], a[0], session.guid));
+                    break;
+                case "captcha":
+                    Console.WriteLine(docStyle.GetUrlCaptcha(a[0]));
+                    break;
+                case "schema":
+                    foreach (string message in rfcServices.ValidateXmlSchema(System.IO.File.ReadAllText(a[0]), System.IO.File.ReadAllText(a[1])))
+                        Console.WriteLine(message);
+                    break;
+                case "repofile":
+                    Console.WriteLine(rfcServices.getFileContentByHttps(a[0], a[1]));
                     break;
                 default:
                     Console.WriteLine("Unknown command " + command);

@@ -10,6 +10,7 @@ using SaciEntities.Sessions.Etc;
 using SaciReferences.SecurityService;
 using SaciReferences.SessionsServices;
 
+// Every fixture writes SaciServer.exe.config beside the tests before starting it: one class at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CFDStamp.Tests
@@ -29,7 +30,6 @@ namespace CFDStamp.Tests
         public Servers()
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            string adminPAQ = StartPac(bin, AdminPAQOffset), nominas = StartPac(bin, NominasOffset), retenciones = StartPac(bin, RetencionesOffset);
             EndPoint = "http://127.0.0.1:" + FreePort() + "/saci/";
             Store = Path.Combine(bin, "data-" + Guid.NewGuid());
             foreach (string file in Directory.GetFiles(Path.Combine(bin, "store"), "*", SearchOption.AllDirectories))
@@ -38,6 +38,7 @@ namespace CFDStamp.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
+            string adminPAQ = StartPac(bin, AdminPAQOffset), nominas = StartPac(bin, NominasOffset), retenciones = StartPac(bin, RetencionesOffset);
             File.WriteAllText(Path.Combine(bin, "SaciServer.exe.config"),
                 "<configuration><appSettings>" +
                 "<add key=\"SaciEndPoint\" value=\"" + EndPoint + "\" /><add key=\"DataFolder\" value=\"" + Store + "\" />" +
@@ -45,6 +46,9 @@ namespace CFDStamp.Tests
                 "<add key=\"Fiscal/AppSettings/URLAdminPAQ\" value=\"" + adminPAQ + "\" />" +
                 "<add key=\"Fiscal/AppSettings/URLNominas\" value=\"" + nominas + "\" />" +
                 "<add key=\"Fiscal/AppSettings/URLRetenciones\" value=\"" + retenciones + "\" />" +
+                "<add key=\"Fiscal/AppSettings/PathXSLT\" value=\"" + Path.Combine(bin, "xslt") + "/\" />" +
+                "<add key=\"Fiscal/AppSettings/fileNameTimbreFiscalXSLT\" value=\"cadenaoriginal_TFD_1_1.xslt\" />" +
+                "<add key=\"DigitalStorage/AppSettings/PathXSD\" value=\"" + Path.Combine(bin, "xsd") + "/\" />" +
                 "</appSettings><system.serviceModel><client>" +
                 "<endpoint address=\"" + EndPoint + "sacisecurity\" binding=\"basicHttpBinding\" contract=\"SecurityService.ISecurityService\" />" +
                 "<endpoint address=\"" + EndPoint + "sessions\" binding=\"basicHttpBinding\" contract=\"SessionsServices.ISessionServices\" />" +
@@ -79,7 +83,7 @@ namespace CFDStamp.Tests
         string StartPac(string bin, int offsetMinutes)
         {
             string endPoint = "http://127.0.0.1:" + FreePort() + "/pac/";
-            Start(Path.Combine(bin, "PacServer.exe"), endPoint + " " + offsetMinutes, "PacServer listening");
+            Start(Path.Combine(bin, "PacServer.exe"), endPoint + " " + offsetMinutes + " " + Path.Combine(Store, "pac" + offsetMinutes), "PacServer listening");
             return endPoint + "service";
         }
 
@@ -90,7 +94,7 @@ namespace CFDStamp.Tests
             while (!process.StandardOutput.ReadLine().StartsWith(ready)) { }
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
