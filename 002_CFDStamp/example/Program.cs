@@ -5,6 +5,7 @@
 // Usage: CFDStampExample.exe <SaciEndPoint> <user> <password> [<application type>] [<company guid>] [<command> <arguments>...]
 using System;
 using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Text;
@@ -18,6 +19,21 @@ namespace CFDStampExample
 {
     static class Program
     {
+        /// <summary>
+        /// The parameters of StampDocument for a new document of that type and XML, dated now, sealed
+        /// with the certificate and password of the settings "Certificate" and "Password".
+        /// </summary>
+        static string StampParameters(string session, string xml, string type)
+        {
+            string now = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-ddTHH:mm:ss");
+            xml = System.Text.RegularExpressions.Regex.Replace(xml, "(Fecha|FechaExp)=\"[^\"]*\"", "$1=\"" + now + "\"");
+            var parameters = new DSLCommon.DocumentParameters { Version = "1.0" };
+            foreach (var item in new[] { new[] { "session", "id", session }, new[] { "document", "id", "" }, new[] { "document", "type", type }, new[] { "document", "xml", xml },
+                new[] { "certificate", "id", ConfigurationManager.AppSettings["Certificate"] }, new[] { "certificate", "password", ConfigurationManager.AppSettings["Password"] } })
+                parameters.Parameters.Add(new DSLCommon.Parameter { Type = item[0], Key = item[1], Value = item[2] });
+            return DSLCommon.Serializer.SerializeObject(parameters);
+        }
+
         static void Main(string[] args)
         {
             string endPoint = args[0].TrimEnd('/') + "/";
@@ -40,7 +56,7 @@ namespace CFDStampExample
             {
                 Guid = session.guid,
                 User = args[1],
-                ControlTagSaci = new ControlTagSaci { GuidDSL = company, Rfc = ConfigurationManager.AppSettings["Rfc"], timeZone = new SaciEntities.Etc.TimeZone { offset = -6, standardName = "Central Standard Time (Mexico)" } }
+                ControlTagSaci = new ControlTagSaci { GuidDSL = company, Rfc = ConfigurationManager.AppSettings["Rfc"], timeZone = new SaciEntities.Etc.TimeZone { offset = -6, standardName = "Central Standard Time (Mexico)" }, licenciamiento = new SaciEntities.Etc.Licenciamiento() }
             });
 
             IStampServiceDocStyle docStyle = new ChannelFactory<IStampServiceDocStyle>(binding, endPoint + "StampServiceDocStyle").CreateChannel();
@@ -80,6 +96,30 @@ namespace CFDStampExample
                     break;
                 case "repofile":
                     Console.WriteLine(rfcServices.getFileContentByHttps(a[0], a[1]));
+                    break;
+                case "stamp":
+                    Console.WriteLine(docStyle.StampDocument(StampParameters(session.guid, File.ReadAllText(a[0]), a[1])));
+                    break;
+                case "timbre":
+                    var timbre = docStyle.GetTimbre(session.guid, a[0]);
+                    Console.WriteLine("GetTimbre UUID=" + timbre.UUID + " FechaTimbrado=" + timbre.FechaTimbrado.ToString("s") + " NoCertificadoSAT=" + timbre.noCertificadoSAT);
+                    Console.WriteLine("SelloSAT=" + timbre.selloSAT);
+                    Console.WriteLine("StampService.GetTimbre UUID=" + stamp.GetTimbre(session.guid, a[0]).UUID);
+                    break;
+                case "items":
+                    Console.WriteLine(docStyle.GetTimbreItems("<DocumentParameters Version=\"1.0\"><Parameter Type=\"session\" Key=\"id\" Value=\"" + session.guid + "\" /><Parameter Type=\"document\" Key=\"id\" Value=\"" + a[0] + "\" /></DocumentParameters>"));
+                    break;
+                case "original":
+                    Console.WriteLine("StampServiceDocStyle " + docStyle.GetOriginalString(session.guid, a[0], DSLCommon.MetadataType.CFDI));
+                    Console.WriteLine("StampService (session ■ company) " + stamp.GetOriginalString(session.guid + "■" + company, a[0], DSLCommon.MetadataType.CFDI));
+                    Console.WriteLine("timbre " + stamp.GetOriginalString(session.guid, a[0], DSLCommon.MetadataType.timbrefiscaldigital));
+                    break;
+                case "sello":
+                    Console.WriteLine("GetSello " + stamp.GetSello(session.guid, a[0]));
+                    break;
+                case "issuecfd":
+                    var cfd = DSLCommon.Serializer.DeserializeObject<DSLCommon.CFD.Comprobante>(File.ReadAllText(a[0]));
+                    Console.WriteLine("Issue " + stamp.Issue(session.guid, ConfigurationManager.AppSettings["Certificate"], Convert.ToBase64String(Encoding.Default.GetBytes(a.Length > 1 ? a[1] : ConfigurationManager.AppSettings["Password"])), "", cfd));
                     break;
                 default:
                     Console.WriteLine("Unknown command " + command);

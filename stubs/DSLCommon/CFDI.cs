@@ -8,32 +8,57 @@ using System.Xml.Serialization;
 
 namespace DSLCommon.CFDI
 {
+    /// <summary>
+    /// A CFDI (4.0): the attributes and elements the services read by name, every other attribute
+    /// and element kept as it came.
+    /// </summary>
+    [XmlRoot(Namespace = Namespaces.Cfd4), XmlType(Namespace = Namespaces.Cfd4)]
     public class Comprobante : Interface.IDocumentBase
     {
-        [XmlAttribute] public string version;
-        [XmlAttribute] public string serie;
-        [XmlAttribute] public string folio;
-        [XmlAttribute] public DateTime fecha;
-        [XmlAttribute] public string sello;
-        [XmlAttribute] public string noCertificado;
-        [XmlAttribute] public string certificado;
-        public ComprobanteEmisor Emisor;
-        public ComprobanteComplemento Complemento;
-        public ComprobanteAddenda Addenda;
+        [XmlAttribute("Version")] public string version;
+        [XmlAttribute("Serie")] public string serie;
+        [XmlAttribute("Folio")] public string folio;
+        [XmlAttribute("Fecha", DataType = "dateTime")] public DateTime fecha;
+        [XmlAttribute("Sello")] public string sello;
+        [XmlAttribute("NoCertificado")] public string noCertificado;
+        [XmlAttribute("Certificado")] public string certificado;
+        [XmlAnyAttribute] public XmlAttribute[] AnyAttr;
+        [XmlElement] public ComprobanteEmisor Emisor;
+        [XmlAnyElement] public XmlElement[] Any;
+        [XmlElement] public ComprobanteComplemento Complemento;
+        [XmlElement] public ComprobanteAddenda Addenda;
     }
 
-    public class ComprobanteEmisor { [XmlAttribute] public string rfc; }
+    [XmlType(Namespace = Namespaces.Cfd4)]
+    public class ComprobanteEmisor
+    {
+        [XmlAttribute("Rfc")] public string rfc;
+        [XmlAnyAttribute] public XmlAttribute[] AnyAttr;
+    }
+
+    [XmlType(Namespace = Namespaces.Cfd4)]
     public class ComprobanteComplemento { [XmlAnyElement] public XmlElement[] Any; }
+
+    [XmlType(Namespace = Namespaces.Cfd4)]
     public class ComprobanteAddenda { [XmlAnyElement] public XmlElement[] Any; }
 
+    /// <summary>The timbre fiscal digital (1.1) that the PAC adds to a stamped document.</summary>
+    [XmlRoot(Namespace = Namespaces.Tfd), XmlType(Namespace = Namespaces.Tfd)]
     public class TimbreFiscalDigital
     {
-        [XmlAttribute] public string version;
+        [XmlAttribute("Version")] public string version;
         [XmlAttribute] public string UUID;
-        [XmlAttribute] public DateTime FechaTimbrado;
-        [XmlAttribute] public string selloCFD;
-        [XmlAttribute] public string noCertificadoSAT;
-        [XmlAttribute] public string selloSAT;
+        [XmlAttribute(DataType = "dateTime")] public DateTime FechaTimbrado;
+        [XmlAttribute] public string RfcProvCertif;
+        [XmlAttribute("SelloCFD")] public string selloCFD;
+        [XmlAttribute("NoCertificadoSAT")] public string noCertificadoSAT;
+        [XmlAttribute("SelloSAT")] public string selloSAT;
+    }
+
+    public static class Namespaces
+    {
+        public const string Cfd4 = "http://www.sat.gob.mx/cfd/4", Tfd = "http://www.sat.gob.mx/TimbreFiscalDigital",
+            Retenciones = "http://www.sat.gob.mx/esquemas/retencionpago/2";
     }
 
     /// <summary>The seal of an electronic accounting document (SAT's attributes).</summary>
@@ -72,7 +97,13 @@ namespace DSLCommon.CFDI
 
     public class DoctoDigitalRepresentanteLegal { [XmlAttribute] public string ERFCRep; }
 
-    public class Retenciones { }
+    /// <summary>A withholding document (2.0), kept as it came.</summary>
+    [XmlRoot(Namespace = Namespaces.Retenciones)]
+    public class Retenciones
+    {
+        [XmlAnyAttribute] public XmlAttribute[] AnyAttr;
+        [XmlAnyElement] public XmlElement[] Any;
+    }
 
     public class Acuse
     {
@@ -203,8 +234,12 @@ namespace DSLCommon.CFDI40
 
 namespace DSLCommon.CFD
 {
+    /// <summary>A CFD (2.x), the attributes and elements the services read.</summary>
+    [XmlRoot(Namespace = Cfd2), XmlType(Namespace = Cfd2)]
     public class Comprobante
     {
+        public const string Cfd2 = "http://www.sat.gob.mx/cfd/2";
+
         [XmlAttribute] public string version;
         [XmlAttribute] public string serie;
         [XmlAttribute] public string folio;
@@ -216,7 +251,9 @@ namespace DSLCommon.CFD
         public ComprobanteAddenda Addenda;
     }
 
+    [XmlType(Namespace = Comprobante.Cfd2)]
     public class ComprobanteEmisor { [XmlAttribute] public string rfc; }
+    [XmlType(Namespace = Comprobante.Cfd2)]
     public class ComprobanteAddenda { [XmlAnyElement] public XmlElement[] Any; }
 }
 

@@ -1,6 +1,8 @@
 // Stand-in for the application server's DSLCommon library (not part of this project):
 // certificates, accounting extras and the serializers of the fiscal documents.
 using System;
+using System.Linq;
+using System.Xml.Linq;
 using TimeZone = SaciEntities.Etc.TimeZone;
 
 namespace DSLCommon
@@ -65,9 +67,29 @@ namespace DSLCommon
     /// <summary>The XML text of the fiscal documents, with their dates in the company's time zone.</summary>
     public static class FiscalDocumentSerializer
     {
-        public static string SerializeComprobante(CFDI.Comprobante document, TimeZone timeZone) => throw new NotImplementedException();
-        public static string SerializeComprobante(CFD.Comprobante document, TimeZone timeZone) => throw new NotImplementedException();
-        public static string SerializeTimbreFiscalDigital<T>(T timbre, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeComprobante(CFDI.Comprobante document, TimeZone timeZone) => Serializer.SerializeObjectAddingNamespace(document, CFDI.Namespaces.Cfd4, "cfdi");
+        public static string SerializeComprobante(CFD.Comprobante document, TimeZone timeZone) => Serializer.SerializeObject(document);
+
+        /// <summary>
+        /// The timbre fiscal digital 1.1 (tfd:TimbreFiscalDigital) of any timbre model: its members
+        /// of the timbre's attribute names, whatever their case.
+        /// </summary>
+        public static string SerializeTimbreFiscalDigital<T>(T timbre, TimeZone timeZone)
+        {
+            XNamespace tfd = CFDI.Namespaces.Tfd, xsi = "http://www.w3.org/2001/XMLSchema-instance";
+            var element = new XElement(tfd + "TimbreFiscalDigital", new XAttribute(XNamespace.Xmlns + "tfd", tfd.NamespaceName),
+                new XAttribute(XNamespace.Xmlns + "xsi", xsi.NamespaceName),
+                new XAttribute(xsi + "schemaLocation", tfd.NamespaceName + " TimbreFiscalDigitalv11.xsd"));
+            foreach (string name in new[] { "Version", "UUID", "FechaTimbrado", "RfcProvCertif", "SelloCFD", "NoCertificadoSAT", "SelloSAT" })
+            {
+                var field = typeof(T).GetFields().FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+                object value = field?.GetValue(timbre);
+                if (value != null)
+                    element.Add(new XAttribute(name, value is DateTime date ? date.ToString("yyyy-MM-ddTHH:mm:ss") : value.ToString()));
+            }
+            return element.ToString(SaveOptions.DisableFormatting);
+        }
+
         public static string SerializeDoctoDigital_1_0(CFDI.DoctoDigital_1_0 document, TimeZone timeZone) => throw new NotImplementedException();
         public static string SerializeAccounting(CFDI.Polizas_1_1 document, TimeZone timeZone) => throw new NotImplementedException();
         public static string SerializeAccounting_1_3(CFDI.PolizasSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
@@ -92,7 +114,8 @@ namespace DSLCommon.Add
         /// <summary>The document type name the SQL store uses for a request's document type.</summary>
         public static string getSQLDoctoType(string documentType)
         {
-            throw new NotImplementedException();
+            string type = (documentType ?? "").ToLowerInvariant();
+            return type.StartsWith("retencion") ? "Retenciones" : type.StartsWith("nomina") ? "Nominas" : "Comprobantes";
         }
     }
 }

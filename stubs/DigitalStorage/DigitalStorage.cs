@@ -148,7 +148,7 @@ namespace DigitalStorage
             };
         }
 
-        internal static KeyValuePair<string, string> Term(string name, string value) => new KeyValuePair<string, string>(name, value);
+        public static KeyValuePair<string, string> Term(string name, string value) => new KeyValuePair<string, string>(name, value);
     }
 
     public static class StorageTypeList
@@ -192,7 +192,7 @@ namespace DigitalStorage
     /// A document of a company index and its metadata: its index terms, and, for a document with a
     /// body, the body in XML and the terms read from it.
     /// </summary>
-    public class MetadataDocument
+    public class MetadataDocument : Interface.IDocument
     {
         protected string _indexName;
 
@@ -213,7 +213,7 @@ namespace DigitalStorage
         protected virtual string TypeName => null;
 
         /// <summary>The content in XML; null when it has none.</summary>
-        protected virtual string Body => Content == null ? null : Content as string ?? Serializer.SerializeObject(Content);
+        protected virtual string Body => GetDocument() == null ? null : Content as string ?? Serializer.SerializeObject(Content);
 
         public object GetDocument()
         {
@@ -333,6 +333,24 @@ namespace DigitalStorage
                 yield return DigitalStorage.Term("fecha", fecha.Ticks.ToString());
         }
 
+        /// <summary>The kind of the stored XML by its root element: "CFDI" (a Comprobante) or its own name.</summary>
+        public string getType()
+        {
+            string root = XElement.Parse(Body).Name.LocalName;
+            return root == "Comprobante" ? "CFDI" : root;
+        }
+
+        /// <summary>The version of the stored XML (its root's Version).</summary>
+        public string getComprobantVersion()
+            => (string)XElement.Parse(Body).Attributes().FirstOrDefault(a => a.Name.LocalName.ToLowerInvariant() == "version");
+
+        /// <summary>These attributes of the node at the XPath of the stored XML, by name.</summary>
+        public Dictionary<string, string> getNodeAttributes(string xpath, List<string> attributes)
+        {
+            var node = System.Xml.XPath.Extensions.XPathSelectElement(XDocument.Parse(Body), xpath);
+            return attributes.Where(a => node?.Attribute(a) != null).ToDictionary(a => a, a => node.Attribute(a).Value);
+        }
+
         /// <summary>Writes the value (JSON) into its application metadata slot.</summary>
         public void SetMetadataApp(MetadataAppParam param)
             => Store.Set(_indexName, Guid, AppPrefix + param.AppType.ToString(), JsonConvert.SerializeObject(param.ValueProperty));
@@ -414,7 +432,7 @@ namespace StorageBaseEntities
             _content = document;
         }
 
-        protected override string TypeName => "cfd";
+        protected override string TypeName => "CFD_Doc";
 
         protected override object ContentOf(string xml) => Serializer.DeserializeObject<DSLCommon.CFD.Comprobante>(xml);
     }

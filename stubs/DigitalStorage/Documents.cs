@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Xml;
+using System.Xml.Schema;
 using DSLCommon;
 using DSLCommon.CFDI;
 using TimeZone = SaciEntities.Etc.TimeZone;
@@ -40,14 +42,27 @@ namespace DigitalStorage.Documents
             File.WriteAllText(Store.XmlFile(_indexName, GuidDocument.ToString()), Body);
         }
 
-        /// <summary>The document in XML, checked to be well formed, as xmlValid.</summary>
+        /// <summary>
+        /// The document in XML as xmlValid, checked against the schemas of the folder of the setting
+        /// DigitalStorage/AppSettings/PathXSD (elements of other namespaces are not checked).
+        /// </summary>
         public ValidateXMLResponse ValidateDocument(TimeZone timeZone)
         {
             var response = new ValidateXMLResponse();
             try
             {
                 response.xmlValid = Body;
-                System.Xml.Linq.XDocument.Parse(response.xmlValid);
+                var settings = new XmlReaderSettings { ValidationType = ValidationType.Schema };
+                string folder = _config.GetValue("DigitalStorage", "AppSettings", "PathXSD");
+                if (!string.IsNullOrEmpty(folder))
+                    foreach (string xsd in Directory.GetFiles(folder, "*.xsd"))
+                        settings.Schemas.Add(null, xsd);
+                settings.ValidationEventHandler += (sender, e) =>
+                {
+                    if (e.Severity == XmlSeverityType.Error) response.AddError(e.Message);
+                };
+                using (XmlReader reader = XmlReader.Create(new StringReader(response.xmlValid), settings))
+                    while (reader.Read()) { }
             }
             catch (Exception ex)
             {
@@ -70,7 +85,7 @@ namespace DigitalStorage.Documents
         public DocumentCFD(string indexName, Guid guidDocument, TimeZone timeZone) : base(indexName, guidDocument, timeZone) { }
         public DocumentCFD(string indexName, Guid guidDocument, DSLCommon.CFD.Comprobante document, TimeZone timeZone) : base(indexName, guidDocument, document, timeZone) { }
 
-        protected override string TypeName => "cfd";
+        protected override string TypeName => "CFD_Doc";
     }
 
     public class DocumentAccounting : DocumentBase<Polizas_1_1>
@@ -182,7 +197,7 @@ namespace DigitalStorage.Documents
     public class DocumentComprobante : DocumentBase<string>
     {
         public DocumentComprobante(string indexName, Guid guidDocument) : base(indexName, guidDocument, null) { }
-        public DocumentComprobante(string indexName, Guid guidDocument, string document) : base(indexName, guidDocument, document, null) { }
+        public DocumentComprobante(string indexName, Guid guidDocument, string document) : base(indexName, guidDocument, string.IsNullOrEmpty(document) ? null : document, null) { }
 
         protected override string TypeName => null;
     }

@@ -69,7 +69,7 @@ namespace CFDStamp.Tests
             Client<ISessionServices>("sessions").SetValueObSession(session, "ObSession", new ObSession
             {
                 Guid = session.guid,
-                ControlTagSaci = new ControlTagSaci { GuidDSL = company, Rfc = Rfc, timeZone = new SaciEntities.Etc.TimeZone { offset = -6 } }
+                ControlTagSaci = new ControlTagSaci { GuidDSL = company, Rfc = Rfc, timeZone = new SaciEntities.Etc.TimeZone { offset = -6 }, licenciamiento = new SaciEntities.Etc.Licenciamiento() }
             });
             return session.guid;
         }

@@ -1,5 +1,6 @@
 using System;
 using CFDStamp.Interface;
+using DSLCommon;
 using SaciEntities.Sessions.Etc;
 
 namespace CFDStamp.Implement
@@ -11,7 +12,16 @@ namespace CFDStamp.Implement
     {
         public IFiscalDocument CreateDocument(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag)
         {
-            throw new NotImplementedException();
+            MetadataType type = new DigitalStorage.DigitalStorage().GetDocumentTypeWOSession(indexName, guidDocument.ToString());
+            switch (type)
+            {
+                case MetadataType.CFDI:
+                    return new Documents.CFDI(indexName, guidCertificate, guidDocument, controlTag);
+                case MetadataType.CFD_Doc:
+                    return new Documents.CFD(indexName, guidCertificate, guidDocument, controlTag);
+                default:
+                    throw new ExceptionDSL("El documento " + guidDocument + " de tipo " + type + " no es un comprobante fiscal", "12404");
+            }
         }
     }
 }
