@@ -12,7 +12,7 @@ namespace CFDStamp.Documents
   /// <summary>
   /// Descripción breve de DoctoDigital_1_0.
   /// </summary>
-  public class DoctoDigital_1_0 : DigitalStorage.Documents.DocumentDoctoDigital_1_0, Interface.IFiscalDocument
+  public class DoctoDigital_1_0 : DigitalStorage.Documents.DocumentDoctoDigital_1_0, Interface.IFiscalDocument, DoctoDigital.DoctoDigitalBase
   {
     #region Variables / Constantes de la Clase
 
@@ -31,7 +31,7 @@ namespace CFDStamp.Documents
     /// <summary>
     /// variable que almacena el identificador del certificado que se usará para sellar el documento digital.
     /// </summary>
-    protected readonly Guid _guidCertificate;
+    protected Guid _guidCertificate;
     public const string kFileNameXSLT = "DoctoDigital_1_0.xslt";
     #endregion
 
@@ -213,6 +213,76 @@ namespace CFDStamp.Documents
     public DSLCommon.CFDI.TimbreFiscalDigital GetTimbreFiscal()
     {      
       return null;
+    }
+
+    #endregion
+
+    #region DoctoDigitalBase Members
+
+    /// <summary>
+    /// Pre Emisión: validación contra el esquema, sin certificado
+    /// </summary>
+    public void PreIssue()
+    {
+      try
+      {
+        DSLCommon.ValidateXMLResponse valXMLRes = base.ValidateDocument(this._controlTag.timeZone);
+        if (valXMLRes.HasError)
+        {
+          throw new DSLCommon.ExceptionDSL(valXMLRes.GetErrorMessageFromArray(valXMLRes.ErrorMessage), "12023");
+        }
+      }
+      catch (System.Exception e)
+      {
+        Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
+          new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "DoctoDigital.PreIssue", null));
+        throw e;
+      }
+    }
+
+    /// <summary>
+    /// Emite (sella) el documento con ese certificado, guarda el documento sellado y lo deja Emitido
+    /// </summary>
+    public void Issue(Guid certificateGuid, string password)
+    {
+      this._guidCertificate = certificateGuid;
+      this.Issue(password);
+      this.SetDocumentBody();
+      this.SetMetadataAppDoctoDigital(new DSLCommon.AdditionalDoctoDigital() { EmisionDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") });
+      this.SaveStatus(DSLCommon.MetadataEstatus.Issued);
+    }
+
+    /// <summary>
+    /// Deja el documento Timbrado
+    /// </summary>
+    public void Stamp()
+    {
+      this.SaveStatus(DSLCommon.MetadataEstatus.Stamped);
+    }
+
+    /// <summary>
+    /// XML del documento
+    /// </summary>
+    public string SerializeXmlObject()
+    {
+      return DSLCommon.FiscalDocumentSerializer.SerializeDoctoDigital_1_0(this._document, this._controlTag.timeZone);
+    }
+
+    /// <summary>
+    /// Metadata and status of the document in the store of the company (Lucene or SQL), type DPIVA.
+    /// </summary>
+    private void SaveStatus(DSLCommon.MetadataEstatus status)
+    {
+      this.SetMetadata(status, DSLCommon.MetadataType.DPIVA, true);
+      if (DigitalStorage.StorageTypeList.getActualStorageName(this._indexName, STR_COMPANY, false).Equals("Lucene"))
+      {
+        DoctoDigital.DigitalStorageInterface.SaveUpdateDocumentStatus(this.GuidDocument, this._indexName, status);
+      }
+      else
+      {
+        new DigitalStorage.DigitalStorage().SaveUpdateDocumentStatus(this._indexName,
+          new StorageBaseEntities.DocumentStatus() { DocumentGuid = this.GuidDocument, Status = (int)status }, "DPIVA");
+      }
     }
 
     #endregion
