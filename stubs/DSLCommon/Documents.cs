@@ -90,7 +90,7 @@ namespace DSLCommon
             return element.ToString(SaveOptions.DisableFormatting);
         }
 
-        public static string SerializeDoctoDigital_1_0(CFDI.DoctoDigital_1_0 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeDoctoDigital_1_0(CFDI.DoctoDigital_1_0 document, TimeZone timeZone) => Serializer.SerializeObject(document);
         public static string SerializeAccounting(CFDI.Polizas_1_1 document, TimeZone timeZone) => throw new NotImplementedException();
         public static string SerializeAccounting_1_3(CFDI.PolizasSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
         public static string SerializeBriefAccounting(CFDI.Balanza_1_1 document, TimeZone timeZone) => throw new NotImplementedException();

@@ -44,7 +44,8 @@ namespace DigitalStorage.Documents
 
         /// <summary>
         /// The document in XML as xmlValid, checked against the schemas of the folder of the setting
-        /// DigitalStorage/AppSettings/PathXSD (elements of other namespaces are not checked).
+        /// DigitalStorage/AppSettings/PathXSD (elements of other namespaces are not checked; the schema of no
+        /// namespace only for a document of no namespace).
         /// </summary>
         public ValidateXMLResponse ValidateDocument(TimeZone timeZone)
         {
@@ -54,9 +55,16 @@ namespace DigitalStorage.Documents
                 response.xmlValid = Body;
                 var settings = new XmlReaderSettings { ValidationType = ValidationType.Schema };
                 string folder = _config.GetValue("DigitalStorage", "AppSettings", "PathXSD");
+                string rootNamespace = System.Xml.Linq.XElement.Parse(response.xmlValid).Name.NamespaceName;
                 if (!string.IsNullOrEmpty(folder))
                     foreach (string xsd in Directory.GetFiles(folder, "*.xsd"))
-                        settings.Schemas.Add(null, xsd);
+                    {
+                        XmlSchema schema;
+                        using (XmlReader reader = XmlReader.Create(xsd))
+                            schema = XmlSchema.Read(reader, null);
+                        if (!string.IsNullOrEmpty(schema.TargetNamespace) || rootNamespace == "")
+                            settings.Schemas.Add(schema);
+                    }
                 settings.ValidationEventHandler += (sender, e) =>
                 {
                     if (e.Severity == XmlSeverityType.Error) response.AddError(e.Message);
