@@ -121,6 +121,23 @@ namespace CFDStampExample
                     var cfd = DSLCommon.Serializer.DeserializeObject<DSLCommon.CFD.Comprobante>(File.ReadAllText(a[0]));
                     Console.WriteLine("Issue " + stamp.Issue(session.guid, ConfigurationManager.AppSettings["Certificate"], Convert.ToBase64String(Encoding.Default.GetBytes(a.Length > 1 ? a[1] : ConfigurationManager.AppSettings["Password"])), "", cfd));
                     break;
+                case "docto":
+                    string stream;
+                    using (FileStream content = File.OpenRead(a[0]))
+                        stream = docStyle.SendDoctoDigitalStream(content);
+                    Console.WriteLine("SendDoctoDigitalStream " + stream);
+                    Console.WriteLine("StampingDoctoDigital " + docStyle.StampingDoctoDigital(session.guid, ConfigurationManager.AppSettings["Rfc"], ConfigurationManager.AppSettings["Certificate"],
+                        ConfigurationManager.AppSettings["Password"], "", stream, a.Length > 1 && a[1] == "demo", DSLCommon.MetadataType.DPIVA, DSLCommon.MetadataEstatus.Queueing, "ejemplo", "", Path.GetFileName(a[0]), null));
+                    break;
+                case "doctostatus":
+                    foreach (var status in docStyle.GetDoctoDigitalStatusList(session.guid, ConfigurationManager.AppSettings["Rfc"], a.Select(g => new DoctoDigitalStatusParameters { DocumentGuid = g }).ToList()))
+                        Console.WriteLine(status.DocumentGuid + " ProcessStatus=" + status.ProcessStatus + " DocumentStatus=" + status.DocumentStatus + " AcknowledgmentStatus=" + status.AcknowledgmentStatus
+                            + " OperationNum=" + status.OperationNum + " ErrorCode=" + status.ErrorCode + " " + status.ErrorDescription);
+                    break;
+                case "doctoremove":
+                    foreach (var removed in docStyle.RemoveDocQueue(session.guid, a))
+                        Console.WriteLine("RemoveDocQueue " + removed.DocumentGuid + " Status=" + removed.Status);
+                    break;
                 default:
                     Console.WriteLine("Unknown command " + command);
                     Environment.ExitCode = 2;

@@ -1470,7 +1470,7 @@ namespace CFDStamp
                     var table = bdse.ConsultaDT(objCampos, objCampos);
                     DoctoDigitalStatusRemove ddstatuse = new DoctoDigitalStatusRemove();
                     ddstatuse.DocumentGuid = docguid;
-                    ddstatuse.Status = ((table.Columns.Count > 0) ? 0 : 1);
+                    ddstatuse.Status = ((table.Rows.Count > 0) ? 0 : 1);
                     ddstatuslist.Add(ddstatuse);
                 }
             }

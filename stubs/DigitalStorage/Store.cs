@@ -58,14 +58,14 @@ namespace DigitalStorage
 
         public static string Get(string company, string guid, string name) => Get(Read(company, guid), name);
 
-        /// <summary>Writes these terms of the document (a null value removes one), creating it when new.</summary>
+        /// <summary>Writes these terms of the document (a null value removes one), creating it when new; the status also as "appStatus".</summary>
         public static void Set(string company, string guid, params KeyValuePair<string, string>[] values)
         {
             lock (Lock)
             {
                 string file = DocumentFile(company, guid);
                 List<IndexTerm> terms = Read(company, guid) ?? new List<IndexTerm> { new IndexTerm { Name = "guid", Value = guid.ToLowerInvariant() } };
-                foreach (var value in values)
+                foreach (var value in values.Concat(values.Where(v => v.Key == "status").Select(v => new KeyValuePair<string, string>("appStatus", v.Value))))
                 {
                     terms.RemoveAll(t => string.Equals(t.Name, value.Key, StringComparison.OrdinalIgnoreCase));
                     if (value.Value != null)

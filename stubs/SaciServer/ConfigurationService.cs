@@ -12,7 +12,9 @@ namespace SaciServer
     {
         public string GetValue(string component, string section, string key)
         {
-            return ConfigurationManager.AppSettings[component + "/" + section + "/" + key];
+            string name = component + "/" + section + "/" + key;
+            // The store's folder is where the server keeps its index, unless a setting says otherwise.
+            return ConfigurationManager.AppSettings[name] ?? (name == "DigitalStorage/AppSettings/indexLocationPath" ? Program.DataFolder : null);
         }
 
         public Dictionary<string, entry> GetValues(string component, string section)

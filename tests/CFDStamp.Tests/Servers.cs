@@ -53,6 +53,7 @@ namespace CFDStamp.Tests
                 "<endpoint address=\"" + EndPoint + "sacisecurity\" binding=\"basicHttpBinding\" contract=\"SecurityService.ISecurityService\" />" +
                 "<endpoint address=\"" + EndPoint + "sessions\" binding=\"basicHttpBinding\" contract=\"SessionsServices.ISessionServices\" />" +
                 "<endpoint address=\"" + EndPoint + "configuration\" binding=\"basicHttpBinding\" contract=\"ConfigurationServices.IConfiguration\" />" +
+                "<endpoint address=\"" + EndPoint + "digitalstorage\" binding=\"basicHttpBinding\" contract=\"DigitalStorageServices.IDigitalStorageServices\" />" +
                 "</client></system.serviceModel></configuration>");
             Start(Path.Combine(bin, "SaciServer.exe"), "", "SaciServer listening");
         }
