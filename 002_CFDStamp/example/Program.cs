@@ -121,6 +121,19 @@ namespace CFDStampExample
                     var cfd = DSLCommon.Serializer.DeserializeObject<DSLCommon.CFD.Comprobante>(File.ReadAllText(a[0]));
                     Console.WriteLine("Issue " + stamp.Issue(session.guid, ConfigurationManager.AppSettings["Certificate"], Convert.ToBase64String(Encoding.Default.GetBytes(a.Length > 1 ? a[1] : ConfigurationManager.AppSettings["Password"])), "", cfd));
                     break;
+                case "upload":
+                case "uploadissued":
+                    UploadCommands.Upload(stamp, session.guid, a, command == "uploadissued");
+                    break;
+                case "uploadone":
+                    UploadCommands.UploadOne(stamp, session.guid, a[0]);
+                    break;
+                case "validate":
+                    UploadCommands.Validate(stamp, a[0], a[1]);
+                    break;
+                case "validation":
+                    UploadCommands.Validation(stamp, session.guid, a[0]);
+                    break;
                 default:
                     Console.WriteLine("Unknown command " + command);
                     Environment.ExitCode = 2;

@@ -744,7 +744,7 @@ namespace CFDStamp
                 metaData.Responsable =   (string) parameters["Responsable"];
 
                 int isIssued = 0;
-                if (estadoMetadata == "Emitido")
+                if ((MetadataEstatus)Enum.Parse(typeof(MetadataEstatus), estadoMetadata, true) == MetadataEstatus.Emitido)
                 {
                     isIssued = 1;
                 }
@@ -836,7 +836,7 @@ namespace CFDStamp
 			SaciBus.Implement.Msmq.Queue obQueue = new SaciBus.Implement.Msmq.Queue(System.Reflection.MethodBase.GetCurrentMethod().Name);
             SaciBus.Result obResult = obQueue.GetResultMessage(guid);
             DSLErrorHandler.WriteAppLog("Paso 2 Resultado Cola : " + guid + " Body: " + obResult.body, System.Reflection.MethodBase.GetCurrentMethod().Name);
-            return new List<Implement.Validation.ValidationDocument>();
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<List<Implement.Validation.ValidationDocument>>(obResult.body);
            
 		}
 

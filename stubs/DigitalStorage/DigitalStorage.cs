@@ -97,9 +97,15 @@ namespace DigitalStorage
             string company = (string)parameters["indexName"], folder = (string)parameters["directoryPath"];
             string target = Path.Combine(Store.Folder, company, "documents");
             Directory.CreateDirectory(target);
+            // The terms written in the folder are added to those the document already has (its
+            // application metadata and references are set in the store directly).
             lock (Store.Lock)
                 foreach (string file in Directory.GetFiles(folder))
-                    File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
+                    if (file.EndsWith(".json"))
+                        Store.Set(company, Path.GetFileNameWithoutExtension(file), JsonConvert.DeserializeObject<List<IndexTerm>>(File.ReadAllText(file))
+                            .Select(t => Term(t.Name, t.Value)).ToArray());
+                    else
+                        File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
             Directory.Delete(folder, true);
             return company;
         }
@@ -254,6 +260,14 @@ namespace DigitalStorage
             return System.Guid.Empty;
         }
 
+        /// <summary>Another stored document of the company whose term has that value; Guid.Empty when there is none.</summary>
+        public Guid IsDuplicatedByTerm(string field, string value)
+        {
+            if (string.IsNullOrEmpty(value)) return System.Guid.Empty;
+            var found = Store.Search(_indexName, "\"" + field + ":" + value + "\"").Select(d => Store.Get(d, "guid")).FirstOrDefault(g => !string.Equals(g, Guid, StringComparison.OrdinalIgnoreCase));
+            return found == null ? System.Guid.Empty : new Guid(found);
+        }
+
         public Metadata GetMetadata() => new Metadata
         {
             GuidDocument = Guid,
@@ -291,6 +305,7 @@ namespace DigitalStorage
             GetDocument();
             string body = Body;
             var terms = new List<KeyValuePair<string, string>> { DigitalStorage.Term("type", type ?? TypeName) };
+            terms.AddRange(ContentTerms());
             if (status != null) terms.Add(DigitalStorage.Term("status", ((int)status).ToString()));
             if (body != null)
             {
@@ -314,6 +329,9 @@ namespace DigitalStorage
                 if (body != null) File.WriteAllText(Store.XmlFile(_indexName, Guid), body);
             }
         }
+
+        /// <summary>Terms of a content without a body (a certificate's).</summary>
+        protected virtual IEnumerable<KeyValuePair<string, string>> ContentTerms() => new KeyValuePair<string, string>[0];
 
         /// <summary>The index terms of a fiscal XML: the root's attributes, issuer and receiver RFC, date, uuid.</summary>
         private static IEnumerable<KeyValuePair<string, string>> TermsOf(string body)
@@ -362,7 +380,8 @@ namespace DigitalStorage
                 string value = Store.Get(_indexName, Guid, "DocumentReferences");
                 var list = value == null ? new List<MetadataDocumentRef>() : JsonConvert.DeserializeObject<List<MetadataDocumentRef>>(value);
                 list.Add(reference);
-                Store.Set(_indexName, Guid, "DocumentReferences", JsonConvert.SerializeObject(list));
+                Store.Set(_indexName, Guid, DigitalStorage.Term("DocumentReferences", JsonConvert.SerializeObject(list)),
+                    DigitalStorage.Term("guidReference", string.Join(" ", list.Select(r => r.Guid))));
             }
         }
 
@@ -446,6 +465,8 @@ namespace StorageBaseEntities
 
         public DocumentComprobante(string indexName, Guid guidDocument, string guidSession, string content) : this(indexName, guidDocument, content) { }
 
+        protected override string TypeName => _content == null ? null : getType();
+
         /// <summary>Replaces the stored body with this XML.</summary>
         public void SetDocument(string xml)
         {
@@ -474,6 +495,10 @@ namespace StorageBaseEntities
         protected override string Body => null;
 
         protected override object Load() => global::DigitalStorage.Store.ReadCertificate(_indexName, GuidDocument.ToString());
+
+        protected override string TypeName => "Certificado";
+
+        protected override IEnumerable<KeyValuePair<string, string>> ContentTerms() => global::DigitalStorage.Store.CertificateTerms((Certificado)_content, _rfc);
 
         public void LockDocument(bool locked) => global::DigitalStorage.Store.Set(_indexName, GuidDocument.ToString(), "locked", locked.ToString());
 

@@ -187,6 +187,8 @@ namespace DigitalStorage.Documents
 
         protected override object Load() => Store.ReadCertificate(_indexName, GuidDocument.ToString());
 
+        protected override IEnumerable<KeyValuePair<string, string>> ContentTerms() => Store.CertificateTerms(_document, _rfc);
+
         /// <summary>Records in the store whether the certificate is locked.</summary>
         public void LockDocument(bool locked) => Store.Set(_indexName, GuidDocument.ToString(), "locked", locked.ToString());
 
@@ -199,7 +201,8 @@ namespace DigitalStorage.Documents
         public DocumentComprobante(string indexName, Guid guidDocument) : base(indexName, guidDocument, null) { }
         public DocumentComprobante(string indexName, Guid guidDocument, string document) : base(indexName, guidDocument, string.IsNullOrEmpty(document) ? null : document, null) { }
 
-        protected override string TypeName => null;
+        /// <summary>"CFDI" or the root's name, when the document has its XML.</summary>
+        protected override string TypeName => _document == null ? null : getType();
     }
 
     public class DocumentOther : DocumentBase<Document>

@@ -117,6 +117,20 @@ namespace DigitalStorage
             };
         }
 
+        /// <summary>The terms of a certificate document (as ReadCertificate reads them); none without a certificate.</summary>
+        public static KeyValuePair<string, string>[] CertificateTerms(Certificado certificate, string rfc)
+        {
+            if (certificate?.LlavePublica == null) return new KeyValuePair<string, string>[0];
+            var x509 = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(certificate.LlavePublica));
+            return new[]
+            {
+                new KeyValuePair<string, string>("rfc", rfc),
+                new KeyValuePair<string, string>("serial", Util.getCertNumber(x509)),
+                new KeyValuePair<string, string>("certificate", certificate.LlavePublica),
+                new KeyValuePair<string, string>("key", certificate.LlavePrivada)
+            };
+        }
+
         /// <summary>
         /// Opens the certificate's encrypted PKCS#8 key with the password and checks that it is the
         /// key of the certificate (and that the certificate is the RFC's); the PFX of both on success.

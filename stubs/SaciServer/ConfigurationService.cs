@@ -1,6 +1,6 @@
 // Stand-in for the application server's configuration service (not part of this project):
 // the value of <component>/<section>/<key> is the appSettings entry of that name, e.g.
-// "Fiscal/AppSettings/URLAdminPAQ".
+// "Fiscal/AppSettings/URLAdminPAQ"; an entry's description is the setting "description:<component>/<section>/<key>".
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
@@ -24,8 +24,8 @@ namespace SaciServer
 
         public entry GetEntryValue(string component, string section, string key)
         {
-            string value = GetValue(component, section, key);
-            return value == null ? null : new entry { valueField = value };
+            string value = GetValue(component, section, key), description = ConfigurationManager.AppSettings["description:" + component + "/" + section + "/" + key];
+            return value == null && description == null ? null : new entry { valueField = value, descriptionField = description };
         }
     }
 }

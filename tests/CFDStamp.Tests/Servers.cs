@@ -40,7 +40,7 @@ namespace CFDStamp.Tests
             }
             string adminPAQ = StartPac(bin, AdminPAQOffset), nominas = StartPac(bin, NominasOffset), retenciones = StartPac(bin, RetencionesOffset);
             File.WriteAllText(Path.Combine(bin, "SaciServer.exe.config"),
-                "<configuration><appSettings>" +
+                "<configuration><appSettings file=\"Descriptions.config\">" +
                 "<add key=\"SaciEndPoint\" value=\"" + EndPoint + "\" /><add key=\"DataFolder\" value=\"" + Store + "\" />" +
                 "<add key=\"user:addviewer\" value=\"addviewer\" /><add key=\"PlugIns\" value=\"CFDStamp.dll\" />" +
                 "<add key=\"Fiscal/AppSettings/URLAdminPAQ\" value=\"" + adminPAQ + "\" />" +

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using CFDStamp.Implement.Validation;
 using DigitalStorage.Documents;
+using Indexer.Implement.Index;
+using Newtonsoft.Json;
 
 namespace CFDStamp.Documents
 {
@@ -15,12 +20,12 @@ namespace CFDStamp.Documents
         }
 
         /// <summary>
-        /// The stored result whose index row is given.
+        /// The stored result whose index row is given (the row of a "Lucene" search: the file of
+        /// the result's terms, named by its guid).
         /// </summary>
         public DocumentValidationResult(string indexName, string row)
-            : base(indexName, Guid.Empty, null)
+            : base(indexName, new Guid(Path.GetFileNameWithoutExtension(row)), null)
         {
-            throw new NotImplementedException();
         }
 
         /// <summary>
@@ -28,7 +33,13 @@ namespace CFDStamp.Documents
         /// </summary>
         public Guid IsDuplicated(string guidDocument)
         {
-            throw new NotImplementedException();
+            string stored = new DigitalStorage.DigitalStorage().SearchDocument(_indexName, "\"guidReference:" + guidDocument + "\" \"type:ValidationResult\"").rows.FirstOrDefault();
+            if (stored == null)
+                return GuidDocument;
+            // A "Lucene" row is the file of the terms; a SQL row the terms themselves, with GuidDocument.
+            return stored.EndsWith(".json")
+                ? new Guid(Path.GetFileNameWithoutExtension(stored))
+                : new Guid(JsonConvert.DeserializeObject<List<IndexTerm>>(stored).First(t => t.Name == "GuidDocument").Value);
         }
     }
 }
