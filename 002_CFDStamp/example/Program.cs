@@ -138,6 +138,19 @@ namespace CFDStampExample
                     foreach (var removed in docStyle.RemoveDocQueue(session.guid, a))
                         Console.WriteLine("RemoveDocQueue " + removed.DocumentGuid + " Status=" + removed.Status);
                     break;
+                case "upload":
+                case "uploadissued":
+                    UploadCommands.Upload(stamp, session.guid, a, command == "uploadissued");
+                    break;
+                case "uploadone":
+                    UploadCommands.UploadOne(stamp, session.guid, a[0]);
+                    break;
+                case "validate":
+                    UploadCommands.Validate(stamp, a[0], a[1]);
+                    break;
+                case "validation":
+                    UploadCommands.Validation(stamp, session.guid, a[0]);
+                    break;
                 default:
                     Console.WriteLine("Unknown command " + command);
                     Environment.ExitCode = 2;
