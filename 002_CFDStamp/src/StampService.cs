@@ -692,15 +692,21 @@ namespace CFDStamp
                 ObSession obSession = SessionLoad(guidSession, System.Reflection.MethodBase.GetCurrentMethod());
 
                 DSLCommon.semaphore.ProviderLock.canProcessExclusive(obSession.ControlTagSaci.GuidDSL, DSLCommon.semaphore.ProviderProcess.cfdLoad);
+                try
+                {
+                    var provider = new Implement.FileUploadProvider(new List<UploadDocument>() { document }, obSession);
 
-                var provider = new Implement.FileUploadProvider(new List<UploadDocument>() { document }, obSession);
+                    provider.ValidateDocuments(false, 0);
+                    provider.setMetadataChargingProcess(metaData);
+                    provider.ProcessDocuments(0);
+                    provider.SaveDocuments();
 
-                provider.ValidateDocuments(false, 0);
-                provider.setMetadataChargingProcess(metaData);
-                provider.ProcessDocuments(0);
-                provider.SaveDocuments();
-
-                listDocument = provider.ListDocuments;
+                    listDocument = provider.ListDocuments;
+                }
+                finally
+                {
+                    DSLCommon.semaphore.ProviderLock.setExclusiveProcess(obSession.ControlTagSaci.GuidDSL, DSLCommon.semaphore.ProviderProcess.cfdLoad);
+                }
             }
             catch (Exception ex)
             {
