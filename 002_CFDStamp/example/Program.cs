@@ -3,12 +3,15 @@
 // the session, then runs one command. Without a command it asks StampServiceDocStyle for the
 // PAC's date and time (GetCurrenPactDateTime and GetCurrenPactDateTimeRetenciones).
 // Usage: CFDStampExample.exe <SaciEndPoint> <user> <password> [<application type>] [<company guid>] [<command> <arguments>...]
+// Accounting 1.3: polizas|balanza|catalogo|auxctas|auxfolios <xml> [<certificate guid> <password>].
 using System;
 using System.Configuration;
 using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using CFDStamp;
+using DSLCommon;
+using DSLCommon.CFDI;
 using SaciEntities.Sessions;
 using SaciEntities.Sessions.Etc;
 using SaciReferences.SecurityService;
@@ -81,10 +84,42 @@ namespace CFDStampExample
                 case "repofile":
                     Console.WriteLine(rfcServices.getFileContentByHttps(a[0], a[1]));
                     break;
+                case "polizas":
+                    Accounting("StampingAccounting_1_3", () => docStyle.StampingAccounting_1_3(session.guid, a.ElementAtOrDefault(1) ?? "", a.ElementAtOrDefault(2) ?? "", null, Read<PolizasSACI_1_3>(a[0]), false, new AdditionalAccounting(), MetadataEstatus.Issued));
+                    break;
+                case "balanza":
+                    Accounting("StampingBriefAccounting_1_3", () => docStyle.StampingBriefAccounting_1_3(session.guid, a.ElementAtOrDefault(1) ?? "", a.ElementAtOrDefault(2) ?? "", null, Read<BalanzaSACI_1_3>(a[0]), false, new AdditionalAccounting(), MetadataEstatus.Issued));
+                    break;
+                case "catalogo":
+                    Accounting("StampingAccountingCatalog_1_3", () => docStyle.StampingAccountingCatalog_1_3(session.guid, a.ElementAtOrDefault(1) ?? "", a.ElementAtOrDefault(2) ?? "", null, Read<CatalogoSACI_1_3>(a[0]), false, new AdditionalAccounting(), MetadataEstatus.Issued));
+                    break;
+                case "auxctas":
+                    Accounting("StampingAuxiliarCtas_1_3", () => docStyle.StampingAuxiliarCtas_1_3(session.guid, a.ElementAtOrDefault(1) ?? "", a.ElementAtOrDefault(2) ?? "", null, Read<AuxiliarCtasSACI_1_3>(a[0]), false, new AdditionalAccounting(), MetadataEstatus.Issued));
+                    break;
+                case "auxfolios":
+                    Accounting("StampingAuxiliarFolios_1_3", () => docStyle.StampingAuxiliarFolios_1_3(session.guid, a.ElementAtOrDefault(1) ?? "", a.ElementAtOrDefault(2) ?? "", null, Read<RepAuxFolSACI_1_3>(a[0]), false, new AdditionalAccounting(), MetadataEstatus.Issued));
+                    break;
                 default:
                     Console.WriteLine("Unknown command " + command);
                     Environment.ExitCode = 2;
                     break;
+            }
+        }
+
+        /// <summary>An accounting document 1.3 read from its XML file.</summary>
+        static T Read<T>(string file) => DSLCommon.Serializer.DeserializeObject<T>(System.IO.File.ReadAllText(file));
+
+        /// <summary>Prints the answer of an accounting operation (the document's guid) or its fault.</summary>
+        static void Accounting(string operation, Func<string> call)
+        {
+            try
+            {
+                Console.WriteLine(operation + " " + call());
+            }
+            catch (FaultException fault)
+            {
+                Console.WriteLine(operation + " fault: " + fault.Message);
+                Environment.ExitCode = 1;
             }
         }
     }

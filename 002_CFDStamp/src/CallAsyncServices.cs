@@ -848,7 +848,7 @@ namespace CFDStamp
                 eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
-                    , TraceEventType.Error, "IssueAccountingCatalog", null));
+                    , TraceEventType.Error, "IssueAuxiliarFolios_1_3", null));
                 String errorCode = String.Empty;
                 if (companyName.Equals("Lucene"))
                 {
@@ -916,7 +916,7 @@ namespace CFDStamp
                 eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
-                    , TraceEventType.Error, "IssueAccountingCatalog", null));
+                    , TraceEventType.Error, "IssueAuxiliarCtas_1_3", null));
                 String errorCode = String.Empty;
                 if (companyName.Equals("Lucene"))
                 {

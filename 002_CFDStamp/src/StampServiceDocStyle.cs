@@ -254,7 +254,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
-                throw new ExceptionDSL(ex.Message, ((ExceptionDSL)ex).CodeError);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
 
             return strGuidDocument;
@@ -457,7 +457,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
-                throw new ExceptionDSL(ex.Message, ((ExceptionDSL)ex).CodeError);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
 
             return strGuidDocument;
@@ -759,7 +759,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
-                throw new ExceptionDSL(ex.Message, ((ExceptionDSL)ex).CodeError);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
 
             return strGuidDocument;
@@ -984,7 +984,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
-                throw new ExceptionDSL(ex.Message, ((ExceptionDSL)ex).CodeError);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
 
             return strGuidDocument;
@@ -1208,7 +1208,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
-                throw new ExceptionDSL(ex.Message, ((ExceptionDSL)ex).CodeError);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
 
             return strGuidDocument;

@@ -36,20 +36,49 @@ namespace DSLCommon.CFDI
         [XmlAttribute] public string selloSAT;
     }
 
-    /// <summary>The seal of an electronic accounting document (SAT's attributes).</summary>
+    /// <summary>
+    /// An electronic accounting document (SAT's "Contabilidad electrónica"): the root's attributes,
+    /// its seal among them, and its elements as they are read.
+    /// </summary>
     public abstract class AccountingDocument
     {
+        [XmlAttribute] public string Version;
         [XmlAttribute] public string RFC;
+        [XmlAttribute] public string Mes;
+        [XmlAttribute] public string Anio;
         [XmlAttribute] public string noCertificado;
         [XmlAttribute] public string Sello;
         [XmlAttribute] public string Certificado;
+        [XmlAnyElement] public XmlElement[] Any;
     }
 
-    public class PolizasSACI_1_3 : AccountingDocument { }
-    public class BalanzaSACI_1_3 : AccountingDocument { }
+    /// <summary>A request's attributes (pólizas and auxiliaries): type of request, order or procedure number.</summary>
+    public abstract class AccountingRequest : AccountingDocument
+    {
+        [XmlAttribute] public string TipoSolicitud;
+        [XmlAttribute] public string NumOrden;
+        [XmlAttribute] public string NumTramite;
+    }
+
+    [XmlRoot("Polizas", Namespace = "http://www.sat.gob.mx/esquemas/ContabilidadE/1_3/PolizasPeriodo")]
+    public class PolizasSACI_1_3 : AccountingRequest { }
+
+    [XmlRoot("Balanza", Namespace = "http://www.sat.gob.mx/esquemas/ContabilidadE/1_3/BalanzaComprobacion")]
+    public class BalanzaSACI_1_3 : AccountingDocument
+    {
+        [XmlAttribute] public string TipoEnvio;
+        [XmlAttribute] public string FechaModBal;
+    }
+
+    [XmlRoot("Catalogo", Namespace = "http://www.sat.gob.mx/esquemas/ContabilidadE/1_3/CatalogoCuentas")]
     public class CatalogoSACI_1_3 : AccountingDocument { }
-    public class AuxiliarCtasSACI_1_3 : AccountingDocument { }
-    public class RepAuxFolSACI_1_3 : AccountingDocument { }
+
+    [XmlRoot("AuxiliarCtas", Namespace = "http://www.sat.gob.mx/esquemas/ContabilidadE/1_3/AuxiliarCtas")]
+    public class AuxiliarCtasSACI_1_3 : AccountingRequest { }
+
+    [XmlRoot("RepAuxFol", Namespace = "http://www.sat.gob.mx/esquemas/ContabilidadE/1_3/AuxiliarFolios")]
+    public class RepAuxFolSACI_1_3 : AccountingRequest { }
+
     public class Polizas_1_1 : AccountingDocument { }
     public class Balanza_1_1 : AccountingDocument { }
     public class Catalogo_1_1 : AccountingDocument { }

@@ -1,6 +1,8 @@
 // Stand-in for the application server's DSLCommon library (not part of this project):
 // certificates, accounting extras and the serializers of the fiscal documents.
 using System;
+using System.Text.RegularExpressions;
+using System.Xml.Serialization;
 using TimeZone = SaciEntities.Etc.TimeZone;
 
 namespace DSLCommon
@@ -70,18 +72,29 @@ namespace DSLCommon
         public static string SerializeTimbreFiscalDigital<T>(T timbre, TimeZone timeZone) => throw new NotImplementedException();
         public static string SerializeDoctoDigital_1_0(CFDI.DoctoDigital_1_0 document, TimeZone timeZone) => throw new NotImplementedException();
         public static string SerializeAccounting(CFDI.Polizas_1_1 document, TimeZone timeZone) => throw new NotImplementedException();
-        public static string SerializeAccounting_1_3(CFDI.PolizasSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAccounting_1_3(CFDI.PolizasSACI_1_3 document, TimeZone timeZone) => SerializeAccountingDocument(document, "PLZ");
         public static string SerializeBriefAccounting(CFDI.Balanza_1_1 document, TimeZone timeZone) => throw new NotImplementedException();
-        public static string SerializeBriefAccounting_1_3(CFDI.BalanzaSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeBriefAccounting_1_3(CFDI.BalanzaSACI_1_3 document, TimeZone timeZone) => SerializeAccountingDocument(document, "BCE");
         public static string SerializeAccountingCatalog(CFDI.Catalogo_1_1 document, TimeZone timeZone) => throw new NotImplementedException();
-        public static string SerializeAccountingCatalog_1_3(CFDI.CatalogoSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAccountingCatalog_1_3(CFDI.CatalogoSACI_1_3 document, TimeZone timeZone) => SerializeAccountingDocument(document, "catalogocuentas");
         public static string SerializeAuxiliarCtas(CFDI.AuxiliarCtas document, TimeZone timeZone) => throw new NotImplementedException();
-        public static string SerializeAuxiliarCtas_1_3(CFDI.AuxiliarCtasSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAuxiliarCtas_1_3(CFDI.AuxiliarCtasSACI_1_3 document, TimeZone timeZone) => SerializeAccountingDocument(document, "AuxiliarCtas");
         public static string SerializeAuxiliarFolios(CFDI.RepAuxFol document, TimeZone timeZone) => throw new NotImplementedException();
-        public static string SerializeAuxiliarFolios_1_3(CFDI.RepAuxFolSACI_1_3 document, TimeZone timeZone) => throw new NotImplementedException();
+        public static string SerializeAuxiliarFolios_1_3(CFDI.RepAuxFolSACI_1_3 document, TimeZone timeZone) => SerializeAccountingDocument(document, "RepAux");
 
         /// <summary>The document moved from the schema of rootElement to targetNamespace.</summary>
-        public static T TransformXmlDoc<T>(T document, string rootElement, string targetNamespace) => throw new NotImplementedException();
+        public static T TransformXmlDoc<T>(T document, string rootElement, string targetNamespace)
+        {
+            string xml = Regex.Replace(Serializer.SerializeObject(document), "(https?://)?" + Regex.Escape(rootElement), targetNamespace);
+            return Serializer.DeserializeObject<T>(xml);
+        }
+
+        /// <summary>An accounting document in its namespace (that of its XmlRoot), declared with the prefix SAT gives it.</summary>
+        private static string SerializeAccountingDocument<T>(T document, string prefix) where T : CFDI.AccountingDocument
+        {
+            string nameSpace = ((XmlRootAttribute)Attribute.GetCustomAttribute(typeof(T), typeof(XmlRootAttribute))).Namespace;
+            return Serializer.SerializeObjectAddingNamespace(document, nameSpace, prefix);
+        }
     }
 }
 

@@ -133,8 +133,9 @@ namespace DigitalStorage
             => Store.Set(indexName, status.DocumentGuid.ToString(), Term("status", status.Status.ToString()), Term("sqlType", sqlDocumentType),
                 Term("errorStatus", status.iError), Term("errorMessage", status.ErrorMessage));
 
+        /// <summary>The error of the document (its status Error); an error without a code only records the message.</summary>
         public void SaveUpdateDocumentStatusError(ExceptionDSL error, string indexName, string guidDocument, string sqlDocumentType)
-            => Store.Set(indexName, guidDocument, Term("sqlType", sqlDocumentType), Term("errorStatus", error.CodeError), Term("errorMessage", error.Message));
+            => Store.Set(indexName, guidDocument, Term("sqlType", sqlDocumentType), Term("errorStatus", error.CodeError), Term("errorMessage", error.Message), DocumentStatusDS.ErrorStatus(indexName, guidDocument, error));
 
         public StorageBaseEntities.DocumentStatus GetDocumentStatusError(string indexName, string guidDocument)
         {
@@ -177,8 +178,12 @@ namespace DigitalStorage
 
         public void SaveUpdateDocumentOnlyStatus(MetadataEstatus status) => Store.Set(_indexName, _guid, "status", ((int)status).ToString());
 
+        /// <summary>The error of the document (its status Error); an error without a code only records the message.</summary>
         public void SaveUpdateDocumentStatusError(ExceptionDSL error)
-            => Store.Set(_indexName, _guid, DigitalStorage.Term("errorStatus", error.CodeError), DigitalStorage.Term("errorMessage", error.Message));
+            => Store.Set(_indexName, _guid, DigitalStorage.Term("errorStatus", error.CodeError), DigitalStorage.Term("errorMessage", error.Message), ErrorStatus(_indexName, _guid, error));
+
+        internal static KeyValuePair<string, string> ErrorStatus(string indexName, string guid, ExceptionDSL error)
+            => DigitalStorage.Term("status", string.IsNullOrEmpty(error.CodeError) ? Store.Get(indexName, guid, "status") : ((int)MetadataEstatus.Error).ToString());
     }
 
     /// <summary>The stored metadata record of a document.</summary>

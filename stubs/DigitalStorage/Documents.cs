@@ -40,7 +40,7 @@ namespace DigitalStorage.Documents
             File.WriteAllText(Store.XmlFile(_indexName, GuidDocument.ToString()), Body);
         }
 
-        /// <summary>The document in XML, checked to be well formed, as xmlValid.</summary>
+        /// <summary>The document in XML, checked to be well formed and against its schema, as xmlValid.</summary>
         public ValidateXMLResponse ValidateDocument(TimeZone timeZone)
         {
             var response = new ValidateXMLResponse();
@@ -48,6 +48,7 @@ namespace DigitalStorage.Documents
             {
                 response.xmlValid = Body;
                 System.Xml.Linq.XDocument.Parse(response.xmlValid);
+                Store.ValidateSchema(response, (string)_config.GetValue("DigitalStorage", "AppSettings", "PathXSD"));
             }
             catch (Exception ex)
             {

@@ -9,6 +9,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using DSLCommon;
 using Indexer.Implement.Index;
 using Mono.Security.Cryptography;
@@ -103,6 +104,25 @@ namespace DigitalStorage
             if (range.Success)
                 return long.TryParse(stored, out long v) && v >= long.Parse(range.Groups[1].Value) && v <= long.Parse(range.Groups[2].Value);
             return Regex.Split(stored, @"[^\w-]+").Contains(value, StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Validates response.xmlValid against the schemas of the folder (the PathXSD setting) whose
+        /// targetNamespace is its root's namespace; each finding is an error. None there: no check.
+        /// </summary>
+        public static void ValidateSchema(ValidateXMLResponse response, string pathXsd)
+        {
+            string nameSpace = XDocument.Parse(response.xmlValid).Root.Name.NamespaceName;
+            var settings = new System.Xml.XmlReaderSettings { ValidationType = System.Xml.ValidationType.Schema };
+            if (!string.IsNullOrEmpty(pathXsd) && Directory.Exists(pathXsd))
+                foreach (string xsd in Directory.GetFiles(pathXsd, "*.xsd"))
+                    if ((string)XDocument.Load(xsd).Root.Attribute("targetNamespace") == nameSpace)
+                        settings.Schemas.Add(nameSpace, xsd);
+            if (settings.Schemas.Count == 0)
+                return;
+            settings.ValidationEventHandler += (sender, e) => response.AddError(e.Message);
+            using (var reader = System.Xml.XmlReader.Create(new StringReader(response.xmlValid), settings))
+                while (reader.Read()) { }
         }
 
         /// <summary>The certificate document: certificate and encrypted key (Base64) and its SAT number.</summary>

@@ -37,6 +37,7 @@ namespace SaciServer
         {
             var host = new ServiceHost(service, new Uri(address));
             host.AddServiceEndpoint(contract, new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }, "");
+            host.Description.Behaviors.Add(new FaultMessages());
             host.Open();
         }
     }
