@@ -9,6 +9,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using DSLCommon;
 using Indexer.Implement.Index;
 using Mono.Security.Cryptography;

@@ -114,11 +114,11 @@ namespace CFDStamp.Tests
         }
 
         [Fact]
-        public void A_document_the_PAC_refuses_keeps_its_error_and_stays_issued()
+        public void A_document_the_PAC_refuses_is_stored_with_its_error()
         {
             string guid = Id(Stamp(servers.Login(SaciEntities.Sessions.Type.Desktop), "factura.xml", "Factura", hours: -80));
             Assert.Equal("401", Stored(Servers.Lucene, guid, "errorStatus"));
-            Assert.Equal("2", Stored(Servers.Lucene, guid, "status"));
+            Assert.Equal(((int)MetadataEstatus.Error).ToString(), Stored(Servers.Lucene, guid, "status"));
             Assert.Null(Stored(Servers.Lucene, guid, "uuid"));
         }
 
