@@ -90,6 +90,9 @@ namespace CFDStampExample
                 case "updatexml":
                     Console.WriteLine("updateXML " + docStyle.updateXML(a[1], a[3], a[2], a[0], session.guid));
                     break;
+                case "additional":
+                    Console.WriteLine(docStyle.AdditionalServices(File.ReadAllText(a[0]), a[1]));
+                    break;
                 case "captcha":
                     Console.WriteLine(docStyle.GetUrlCaptcha(a[0]));
                     break;

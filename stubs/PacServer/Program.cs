@@ -83,6 +83,9 @@ namespace PacServer
                         new XElement(Tempuri + "noCertificadoSAT", (string)tfd.Attribute("NoCertificadoSAT")),
                         new XElement(Tempuri + "selloSAT", (string)tfd.Attribute("SelloSAT")))));
                 }
+                else if (operation.Name == Tempuri + "additionalService")
+                    body = new XElement(Tempuri + "additionalServiceResponse", new XElement(Tempuri + "additionalServiceResult", Stamped.AdditionalService(
+                        (string)operation.Element(Tempuri + "rfc"), (string)operation.Element(Tempuri + "documentType"), (string)operation.Element(Tempuri + "request"))));
                 else
                     throw new PacException("Operación no disponible: " + operation.Name.LocalName, null);
             }

@@ -123,6 +123,17 @@ namespace CFDStamp.Tests
         }
 
         [Fact]
+        public void AdditionalServices_answers_from_what_the_PAC_stamped_for_the_RFC()
+        {
+            string guid = Id(Stamp(servers.Login(SaciEntities.Sessions.Type.Desktop), "factura.xml", "Factura"));
+            string uuid = Stored(Servers.Lucene, guid, "uuid");
+            Func<string, string> parameters = rfc => "<DocumentParameters><Parameter Type=\"document\" Key=\"type\" Value=\"Factura\" />"
+                + "<Parameter Type=\"document\" Key=\"rfc\" Value=\"" + rfc + "\" /></DocumentParameters>";
+            Assert.Contains(uuid, docStyle.AdditionalServices(parameters(Servers.Rfc), "consulta"));
+            Assert.Contains("\"Timbrados\":[]", docStyle.AdditionalServices(parameters("XAXX010101000"), "consulta"));
+        }
+
+        [Fact]
         public void Issue_seals_a_legacy_CFD()
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop);

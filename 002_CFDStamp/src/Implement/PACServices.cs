@@ -8,9 +8,16 @@ namespace CFDStamp.Implement
     /// </summary>
     public class AdditionalServicesPAC
     {
+        /// <summary>
+        /// Sends the request to the PAC of the document's type (the URL setting of its stamping: payroll,
+        /// withholding or the others) for the document's RFC, and answers the PAC's reply.
+        /// </summary>
         public string AdditionalServicePAC(DocumentParameters documentParameters, string requestServiceParams)
         {
-            throw new NotImplementedException();
+            string type = documentParameters.GetParameterValue("document", "type") ?? "";
+            string setting = type.ToUpperInvariant().Contains("NOMINA") ? "URLNominas" : type.ToUpperInvariant().Contains("RETENCION") ? "URLRetenciones" : "URLAdminPAQ";
+            var client = new Stamping2.Britevex { Url = new SaciReferences.ConfigurationServices.ConfigurationClient().GetValue("Fiscal", "AppSettings", setting) };
+            return client.additionalService(documentParameters.GetParameterValue("document", "rfc"), type, requestServiceParams);
         }
     }
 

@@ -16,6 +16,11 @@ namespace CFDStamp.Stamping2 {
             return (getStampResult)this.Invoke("getStamp", new object[] { comprobante, controlTag })[0];
         }
 
+        [SoapDocumentMethod("http://tempuri.org/additionalService", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public string additionalService(string rfc, string documentType, string request) {
+            return (string)this.Invoke("additionalService", new object[] { rfc, documentType, request })[0];
+        }
+
         [SoapDocumentMethod("http://tempuri.org/getCurrentDateTime", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public DateTime getCurrentDateTime() {
             return (DateTime)this.Invoke("getCurrentDateTime", new object[0])[0];
