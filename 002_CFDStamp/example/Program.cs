@@ -34,6 +34,29 @@ namespace CFDStampExample
             return DSLCommon.Serializer.SerializeObject(parameters);
         }
 
+        /// <summary>
+        /// The parameters of CancelStampingDocument for the stamped document (its UUID read with
+        /// GetTimbreItems): a cancellation (CFDI 4.0 folio, reason 02) with the settings' certificate,
+        /// or, with a service type, the request that service reads in document/xml.
+        /// </summary>
+        static string CancelParameters(string session, IStampServiceDocStyle docStyle, string guid, string serviceType, string type)
+        {
+            string uuid = System.Text.RegularExpressions.Regex.Match(docStyle.GetTimbreItems("<DocumentParameters Version=\"1.0\"><Parameter Type=\"session\" Key=\"id\" Value=\"" + session
+                + "\" /><Parameter Type=\"document\" Key=\"id\" Value=\"" + guid + "\" /></DocumentParameters>"), "Key=\"UUID\" Value=\"([^\"]+)\"").Groups[1].Value;
+            string rfc = ConfigurationManager.AppSettings["Rfc"];
+            string xml = serviceType == "CFDI_3_3_CANCELACION_CONSULTA_CFDI" ? "<Consulta><re>" + rfc + "</re><id>" + uuid + "</id></Consulta>"
+                : serviceType == "CFDI_3_3_CANCELACION_OBTENER_PETICIONES_PENDIENTES" ? "<ObtenerPeticionesPendientes RfcReceptor=\"" + rfc + "\" />"
+                : serviceType == "CFDI_3_3_CANCELACION_PROCESAR_RESPUESTA" ? "<SolicitudAceptacionRechazo RfcReceptor=\"" + rfc + "\"><Folios><UUID>" + uuid + "</UUID><Respuesta>Aceptacion</Respuesta></Folios></SolicitudAceptacionRechazo>"
+                : serviceType == "CFDI_3_3_CANCELACION_CFDI_RELACIONADO" ? "<PeticionConsultaRelacionados RfcEmisor=\"" + rfc + "\" Uuid=\"" + uuid + "\" />" : "";
+            var parameters = new DSLCommon.DocumentParameters { Version = "1.0" };
+            foreach (var item in new[] { new[] { "session", "id", session }, new[] { "document", "type", type }, new[] { "service", "type", serviceType },
+                new[] { "document", "rfc", rfc }, new[] { "document", "xml", xml }, new[] { "certificate", "id", ConfigurationManager.AppSettings["Certificate"] },
+                new[] { "certificate", "rfc", rfc }, new[] { "certificate", "password", ConfigurationManager.AppSettings["Password"] },
+                new[] { "folio", "UUID", DSLCommon.Serializer.SerializeObject(new DSLCommon.PAC40.Folio { UUID = uuid, Motivo = "02" }) }, new[] { "licensing", "token", "" } })
+                parameters.Parameters.Add(new DSLCommon.Parameter { Type = item[0], Key = item[1], Value = item[2] });
+            return DSLCommon.Serializer.SerializeObject(parameters);
+        }
+
         static void Main(string[] args)
         {
             string endPoint = args[0].TrimEnd('/') + "/";
@@ -120,6 +143,14 @@ namespace CFDStampExample
                 case "issuecfd":
                     var cfd = DSLCommon.Serializer.DeserializeObject<DSLCommon.CFD.Comprobante>(File.ReadAllText(a[0]));
                     Console.WriteLine("Issue " + stamp.Issue(session.guid, ConfigurationManager.AppSettings["Certificate"], Convert.ToBase64String(Encoding.Default.GetBytes(a.Length > 1 ? a[1] : ConfigurationManager.AppSettings["Password"])), "", cfd));
+                    break;
+                case "cancel":
+                    Console.WriteLine(docStyle.CancelStampingDocument(CancelParameters(session.guid, docStyle, a[0], a.Length > 1 ? a[1] : "",
+                        appType == SaciEntities.Sessions.Type.CancelRetencionesPage ? "Retencion33" : "Factura")));
+                    break;
+                case "seguimiento":
+                    var acuse = docStyle.SeguimientoCancelacionRetencion(a[0], a[1], session.guid).Acuse;
+                    Console.WriteLine("SeguimientoCancelacionRetencion " + (acuse == null ? "sin acuse" : string.Join(", ", acuse.Folios.Select(f => f.UUID + " " + f.EstatusUUID))));
                     break;
                 default:
                     Console.WriteLine("Unknown command " + command);

@@ -99,6 +99,8 @@ namespace CFDStamp
 
                 resp = (HttpWebResponse)request.GetResponse();
                 resultJSON = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                // Closing gives the connection back: open responses hold the host's few connections.
+                resp.Close();
             }
             catch (Exception ex)
             {

@@ -105,8 +105,16 @@ namespace DSLCommon.CFDI
         [XmlAnyElement] public XmlElement[] Any;
     }
 
+    public static class CancelacionNamespaces
+    {
+        public const string Cancelacion = "http://cancelacfd.sat.gob.mx", XmlDsig = "http://www.w3.org/2000/09/xmldsig#";
+    }
+
+    /// <summary>The acknowledgement of a cancellation (SAT's Acuse): per folio its UUID and status code.</summary>
     public class Acuse
     {
+        [XmlAttribute] public string Fecha;
+        [XmlAttribute] public string RfcEmisor;
         [XmlElement("Folios")] public AcuseFolios[] Folios;
     }
 
@@ -119,16 +127,20 @@ namespace DSLCommon.CFDI
     public class ResultadoCancelacion { public Acuse Acuse; }
     public class ResultadoConsultaFolio { public Acuse Acuse; }
 
+    /// <summary>A cancellation request (SAT's, namespace http://cancelacfd.sat.gob.mx) with its XML signature.</summary>
+    [XmlRoot(Namespace = CancelacionNamespaces.Cancelacion), XmlType(Namespace = CancelacionNamespaces.Cancelacion)]
     public class Cancelacion
     {
         [XmlAttribute] public string RfcEmisor;
         [XmlAttribute] public DateTime Fecha;
         [XmlElement("Folios")] public CancelacionFolios[] Folios;
-        public SignatureType Signature;
+        [XmlElement(Namespace = CancelacionNamespaces.XmlDsig)] public SignatureType Signature;
     }
 
+    [XmlType(Namespace = CancelacionNamespaces.Cancelacion)]
     public class CancelacionFolios { public string UUID; }
 
+    [XmlType(Namespace = CancelacionNamespaces.XmlDsig)]
     public class SignatureType
     {
         public SignedInfoType SignedInfo;
@@ -136,6 +148,7 @@ namespace DSLCommon.CFDI
         public KeyInfoType KeyInfo;
     }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class SignedInfoType
     {
         public CanonicalizationMethodType CanonicalizationMethod;
@@ -143,27 +156,31 @@ namespace DSLCommon.CFDI
         public ReferenceType Reference;
     }
 
-    public class CanonicalizationMethodType { [XmlAttribute] public string Algorithm; }
-    public class SignatureMethodType { [XmlAttribute] public string Algorithm; }
-    public class DigestMethodType { [XmlAttribute] public string Algorithm; }
-    public class TransformType { [XmlAttribute] public string Algorithm; }
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)] public class CanonicalizationMethodType { [XmlAttribute] public string Algorithm; }
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)] public class SignatureMethodType { [XmlAttribute] public string Algorithm; }
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)] public class DigestMethodType { [XmlAttribute] public string Algorithm; }
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)] public class TransformType { [XmlAttribute] public string Algorithm; }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class ReferenceType
     {
         [XmlAttribute] public string URI;
-        public TransformType[] Transforms;
+        [XmlArrayItem("Transform")] public TransformType[] Transforms;
         public DigestMethodType DigestMethod;
         public byte[] DigestValue;
     }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class KeyInfoType { public X509DataType X509Data; }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class X509DataType
     {
         public X509IssuerSerialType X509IssuerSerial;
         public byte[] X509Certificate;
     }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class X509IssuerSerialType
     {
         public string X509IssuerName;
@@ -173,16 +190,20 @@ namespace DSLCommon.CFDI
 
 namespace DSLCommon.CFDI40
 {
+    /// <summary>A cancellation request under CFDI 4.0 rules (folio, reason, substitute) with its XML signature.</summary>
+    [XmlRoot(Namespace = CFDI.CancelacionNamespaces.Cancelacion), XmlType(Namespace = CFDI.CancelacionNamespaces.Cancelacion)]
     public class Cancelacion
     {
         [XmlAttribute] public string RfcEmisor;
         [XmlAttribute] public DateTime Fecha;
         [XmlElement("Folios")] public List<CancelacionFolios> Folios;
-        public SignatureType Signature;
+        [XmlElement(Namespace = CFDI.CancelacionNamespaces.XmlDsig)] public SignatureType Signature;
     }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.Cancelacion)]
     public class CancelacionFolios { public CancelacionFolio Folio; }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.Cancelacion)]
     public class CancelacionFolio
     {
         [XmlAttribute] public string UUID;
@@ -190,6 +211,7 @@ namespace DSLCommon.CFDI40
         [XmlAttribute] public string FolioSustitucion;
     }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class SignatureType
     {
         public SignedInfoType SignedInfo;
@@ -197,6 +219,7 @@ namespace DSLCommon.CFDI40
         public KeyInfoType KeyInfo;
     }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class SignedInfoType
     {
         public CanonicalizationMethodType CanonicalizationMethod;
@@ -204,27 +227,31 @@ namespace DSLCommon.CFDI40
         public ReferenceType Reference;
     }
 
-    public class CanonicalizationMethodType { [XmlAttribute] public string Algorithm; }
-    public class SignatureMethodType { [XmlAttribute] public string Algorithm; }
-    public class DigestMethodType { [XmlAttribute] public string Algorithm; }
-    public class TransformType { [XmlAttribute] public string Algorithm; }
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)] public class CanonicalizationMethodType { [XmlAttribute] public string Algorithm; }
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)] public class SignatureMethodType { [XmlAttribute] public string Algorithm; }
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)] public class DigestMethodType { [XmlAttribute] public string Algorithm; }
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)] public class TransformType { [XmlAttribute] public string Algorithm; }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class ReferenceType
     {
         [XmlAttribute] public string URI;
-        public TransformType[] Transforms;
+        [XmlArrayItem("Transform")] public TransformType[] Transforms;
         public DigestMethodType DigestMethod;
         public byte[] DigestValue;
     }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class KeyInfoType { public X509DataType X509Data; }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class X509DataType
     {
         public X509IssuerSerialType X509IssuerSerial;
         public byte[] X509Certificate;
     }
 
+    [XmlType(Namespace = CFDI.CancelacionNamespaces.XmlDsig)]
     public class X509IssuerSerialType
     {
         public string X509IssuerName;

@@ -62,19 +62,13 @@ namespace DSLCommon
         USR_RESPONSIBLE = 9
     }
 
+    /// <summary>
+    /// The client's document kinds and the PAC's kinds; a client kind that the PAC knows under its
+    /// own name is that member (an invoice is a CFDI 4.0 invoice, a withholding a Retenciones 2.0,
+    /// an electronic bill a CFDI 4.0).
+    /// </summary>
     public enum PACDocumentType
     {
-        Factura,
-        Nota,
-        NotaCargo,
-        CartaPorte,
-        Retencion33,
-        ReciboHonorarios33,
-        ReciboHonorarios33Retenciones,
-        TransportistaIndependiente,
-        Recepcion,
-        FiscalBill,
-        ElectronicBill,
         CFDI_3_3_FACTURA,
         CFDI_3_3_NOMINA,
         CFDI_3_3_PAGOS,
@@ -84,6 +78,17 @@ namespace DSLCommon
         CFDI_4_0_PAGOS,
         CFDI_RETENCIONES_1_0,
         CFDI_RETENCIONES_2_0,
-        CFDI_RETENCIONES_2_0_o_4_0
+        CFDI_RETENCIONES_2_0_o_4_0,
+        Factura = CFDI_4_0_FACTURA,
+        Nota = 100,
+        NotaCargo,
+        CartaPorte,
+        Retencion33 = CFDI_RETENCIONES_2_0,
+        ReciboHonorarios33 = 103,
+        ReciboHonorarios33Retenciones = CFDI_RETENCIONES_2_0_o_4_0,
+        TransportistaIndependiente = 104,
+        Recepcion,
+        FiscalBill,
+        ElectronicBill = CFDI_4_0
     }
 }

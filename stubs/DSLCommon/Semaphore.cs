@@ -8,11 +8,12 @@ namespace DSLCommon.semaphore
     public enum ProviderProcess
     {
         Document = 0,
-        STAMP = Document,
         CancelDocument = 1,
         ACUSE_CANCELACION = CancelDocument,
         UpdateXML = 2,
-        cfdLoad = 3
+        cfdLoad = 3,
+        /// <summary>The mark of the workers that stamp or cancel a document, apart from the service's (Document) that starts them.</summary>
+        STAMP = 4
     }
 
     /// <summary>

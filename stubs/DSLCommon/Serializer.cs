@@ -25,12 +25,12 @@ namespace DSLCommon
             return Serialize(new XmlSerializer(typeof(T)), value, null);
         }
 
-        /// <summary>Serializes with the namespace as default namespace, declared under the prefix.</summary>
+        /// <summary>Serializes with the namespace as default namespace and the root's, declared under the prefix.</summary>
         public static string SerializeObjectAddingNamespace<T>(T value, string nameSpace, string prefix)
         {
             XmlSerializerNamespaces namespaces = new XmlSerializerNamespaces();
             namespaces.Add(prefix, nameSpace);
-            return Serialize(new XmlSerializer(typeof(T), nameSpace), value, namespaces);
+            return Serialize(new XmlSerializer(typeof(T), null, new Type[0], new XmlRootAttribute { Namespace = nameSpace }, nameSpace), value, namespaces);
         }
 
         public static T DeserializeObject<T>(string xml)

@@ -315,7 +315,7 @@ namespace DigitalStorage
             }
         }
 
-        /// <summary>The index terms of a fiscal XML: the root's attributes, issuer and receiver RFC, date, uuid.</summary>
+        /// <summary>The index terms of a fiscal XML: the root's attributes, issuer and receiver RFC, date, uuid (and UUIDRetenciones of a withholding).</summary>
         private static IEnumerable<KeyValuePair<string, string>> TermsOf(string body)
         {
             XElement root;
@@ -328,6 +328,8 @@ namespace DigitalStorage
             yield return DigitalStorage.Term("emisor rfc", rfc(element("Emisor")) ?? (string)root.Attribute("RFC"));
             yield return DigitalStorage.Term("receptor rfc", rfc(element("Receptor")));
             yield return DigitalStorage.Term("uuid", (string)element("TimbreFiscalDigital")?.Attribute("UUID"));
+            if (root.Name.LocalName == "Retenciones")
+                yield return DigitalStorage.Term("UUIDRetenciones", (string)element("TimbreFiscalDigital")?.Attribute("UUID"));
             string date = (string)root.Attributes().FirstOrDefault(a => a.Name.LocalName.ToLowerInvariant() == "fecha");
             if (DateTime.TryParse(date, out DateTime fecha))
                 yield return DigitalStorage.Term("fecha", fecha.Ticks.ToString());

@@ -1,5 +1,5 @@
-// Stand-in for the PAC's SOAP services (stamping and withholding, not part of this project):
-// answers getCurrentDateTime with its own clock and getStamp (a CFDI "comprobante" or a withholding
+// Stand-in for the PAC's SOAP services (stamping and withholding, not part of this project) and its
+// cancellation services (JSON and SOAP, see Cancellation): answers getCurrentDateTime with its own clock and getStamp (a CFDI "comprobante" or a withholding
 // "retenciones"): it checks the document's seal against the certificate inside it and its date against
 // its clock, and answers a timbre fiscal digital sealed with its own certificate, or a SOAP fault
 // "<code> - <message>". Each stamp is recorded in <DataFolder>/stamped.json (see Stamped).
@@ -59,9 +59,15 @@ namespace PacServer
 
         static void Answer(HttpListenerContext context, double offset)
         {
-            XElement operation;
+            string request;
             using (StreamReader reader = new StreamReader(context.Request.InputStream))
-                operation = XDocument.Parse(reader.ReadToEnd()).Root.Element(Soap + "Body").Elements().First();
+                request = reader.ReadToEnd();
+            if (request.TrimStart().StartsWith("{"))
+            {
+                Write(context, "application/json; charset=utf-8", Cancellation.Json(request, DateTime.Now.AddMinutes(offset)));
+                return;
+            }
+            XElement operation = XDocument.Parse(request).Root.Element(Soap + "Body").Elements().First();
 
             XElement body;
             try
@@ -83,7 +89,7 @@ namespace PacServer
                         new XElement(Tempuri + "noCertificadoSAT", (string)tfd.Attribute("NoCertificadoSAT")),
                         new XElement(Tempuri + "selloSAT", (string)tfd.Attribute("SelloSAT")))));
                 }
-                else
+                else if ((body = Cancellation.Soap(operation, DateTime.Now.AddMinutes(offset))) == null)
                     throw new PacException("Operación no disponible: " + operation.Name.LocalName, null);
             }
             catch (PacException ex)
@@ -96,8 +102,13 @@ namespace PacServer
             }
 
             XDocument response = new XDocument(new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", body)));
-            byte[] bytes = new UTF8Encoding(false).GetBytes(response.ToString(SaveOptions.DisableFormatting));
-            context.Response.ContentType = "text/xml; charset=utf-8";
+            Write(context, "text/xml; charset=utf-8", response.ToString(SaveOptions.DisableFormatting));
+        }
+
+        static void Write(HttpListenerContext context, string contentType, string text)
+        {
+            byte[] bytes = new UTF8Encoding(false).GetBytes(text);
+            context.Response.ContentType = contentType;
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
@@ -158,7 +169,10 @@ namespace PacServer
                 Fecha = fecha,
                 FechaTimbrado = (string)tfd.Attribute("FechaTimbrado"),
                 Tipo = retenciones ? "Retenciones" : (string)document.Attribute("TipoDeComprobante"),
-                Estado = "Vigente"
+                Estado = "Vigente",
+                RfcReceptor = document.Descendants().Where(e => e.Name.LocalName == "Receptor" || e.Name.LocalName == "Nacional")
+                    .Select(e => (string)e.Attribute(retenciones ? "RfcR" : "Rfc")).LastOrDefault(r => r != null),
+                Relacionados = document.Descendants().Where(e => e.Name.LocalName == "CfdiRelacionado").Select(e => (string)e.Attribute("UUID")).ToList()
             });
             return tfd;
         }

@@ -1,5 +1,5 @@
 // Stand-in for the PAC's record of what it stamped (not part of this project): one JSON array in
-// <DataFolder>/stamped.json, one entry per stamp, read back by whoever asks about a UUID.
+// <DataFolder>/stamped.json, one entry per stamp, read back and updated by the cancellation services.
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
@@ -17,8 +17,19 @@ namespace PacServer
         public string FechaTimbrado;
         /// <summary>TipoDeComprobante of a CFDI (I, E, N, ...), or "Retenciones".</summary>
         public string Tipo;
-        /// <summary>"Vigente" when stamped.</summary>
+        /// <summary>"Vigente" when stamped, "Cancelado" once cancelled.</summary>
         public string Estado;
+        /// <summary>The receiver's RFC.</summary>
+        public string RfcReceptor;
+        /// <summary>The UUIDs of the documents this one relates to (CfdiRelacionados).</summary>
+        public List<string> Relacionados;
+        /// <summary>
+        /// Where its cancellation stands: empty, "En proceso" (waiting for the receiver), "Cancelado
+        /// sin aceptación", "Cancelado con aceptación" or "Solicitud rechazada".
+        /// </summary>
+        public string EstatusCancelacion;
+        /// <summary>When its cancellation was asked for.</summary>
+        public string FechaCancelacion;
 
         static string FilePath { get { return Path.Combine(Folder, "stamped.json"); } }
 
@@ -31,6 +42,11 @@ namespace PacServer
         {
             List<Stamped> all = All();
             all.Add(stamped);
+            Save(all);
+        }
+
+        public static void Save(List<Stamped> all)
+        {
             Directory.CreateDirectory(Folder);
             File.WriteAllText(FilePath, JsonConvert.SerializeObject(all, Formatting.Indented));
         }

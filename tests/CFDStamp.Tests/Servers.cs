@@ -49,11 +49,22 @@ namespace CFDStamp.Tests
                 "<add key=\"Fiscal/AppSettings/PathXSLT\" value=\"" + Path.Combine(bin, "xslt") + "/\" />" +
                 "<add key=\"Fiscal/AppSettings/fileNameTimbreFiscalXSLT\" value=\"cadenaoriginal_TFD_1_1.xslt\" />" +
                 "<add key=\"DigitalStorage/AppSettings/PathXSD\" value=\"" + Path.Combine(bin, "xsd") + "/\" />" +
+                "<add key=\"DigitalStorage/AppSettings/indexLocationPath\" value=\"" + Store + "\" />" +
+                "<add key=\"Fiscal/AppSettings/URLCancelacionCFDAdminPAQ\" value=\"" + adminPAQ + "\" />" +
+                "<add key=\"Fiscal/AppSettings/URLCancelacionCFDNominas\" value=\"" + nominas + "\" />" +
+                "<add key=\"Fiscal/AppSettings/URLCancelacionRetenciones\" value=\"" + retenciones + "\" />" +
+                "<add key=\"Fiscal/AppSettings/RetencionNameSpaceCancel\" value=\"http://www.sat.gob.mx/esquemas/retencionpago/1\" />" +
                 "</appSettings><system.serviceModel><client>" +
                 "<endpoint address=\"" + EndPoint + "sacisecurity\" binding=\"basicHttpBinding\" contract=\"SecurityService.ISecurityService\" />" +
                 "<endpoint address=\"" + EndPoint + "sessions\" binding=\"basicHttpBinding\" contract=\"SessionsServices.ISessionServices\" />" +
                 "<endpoint address=\"" + EndPoint + "configuration\" binding=\"basicHttpBinding\" contract=\"ConfigurationServices.IConfiguration\" />" +
                 "</client></system.serviceModel></configuration>");
+            // The cancellation services of each kind at the PAC that stamped it (PACServices.config beside CFDStamp.dll).
+            File.WriteAllText(Path.Combine(bin, "PACServices.config"), "<PACServices>" +
+                "<CancelacionFactura33 value=\"" + adminPAQ + "\" /><CancelacionFactura40 value=\"" + adminPAQ + "\" />" +
+                "<CancelacionPago value=\"" + adminPAQ + "\" /><CancelacionPago40 value=\"" + adminPAQ + "\" /><Cancela_3 value=\"" + adminPAQ + "\" />" +
+                "<CancelacionNomina33 value=\"" + nominas + "\" /><CancelacionNomina40 value=\"" + nominas + "\" />" +
+                "<CancelacionRetencion33 value=\"" + retenciones + "\" /><CancelacionRetencion20 value=\"" + retenciones + "\" /></PACServices>");
             Start(Path.Combine(bin, "SaciServer.exe"), "", "SaciServer listening");
         }
 

@@ -50,9 +50,21 @@ namespace CFDStamp.CancelRetenciones {
     }
 
     public class ResultadoConsultaFolio {
+        public Acuse Acuse;
     }
 
     public class Acuse {
+        [System.Xml.Serialization.XmlAttribute]
+        public string Fecha;
+        [System.Xml.Serialization.XmlAttribute]
+        public string RfcEmisor;
+        [System.Xml.Serialization.XmlElement("Folios")]
+        public AcuseFolios[] Folios;
+    }
+
+    public class AcuseFolios {
+        public string UUID;
+        public string EstatusUUID;
     }
 
     public class ControlTag {

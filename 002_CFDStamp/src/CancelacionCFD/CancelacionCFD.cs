@@ -18,10 +18,32 @@ namespace CFDStamp.CancelacionCFD {
     }
 
     public class Cancelacion {
+        [System.Xml.Serialization.XmlAttribute]
+        public string RfcEmisor;
+        [System.Xml.Serialization.XmlAttribute]
+        public DateTime Fecha;
+        [System.Xml.Serialization.XmlElement("Folios")]
+        public CancelacionFolios[] Folios;
+        public string SelloEmisor;
+    }
+
+    public class CancelacionFolios {
+        public string UUID;
     }
 
     public class Acuse {
+        [System.Xml.Serialization.XmlAttribute]
+        public string Fecha;
+        [System.Xml.Serialization.XmlAttribute]
+        public string RfcEmisor;
+        [System.Xml.Serialization.XmlElement("Folios")]
+        public AcuseFolios[] Folios;
         public string CodEstatus;
+    }
+
+    public class AcuseFolios {
+        public string UUID;
+        public string EstatusUUID;
     }
 
     public class ControlTag {
