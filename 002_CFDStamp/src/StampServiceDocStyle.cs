@@ -2283,6 +2283,7 @@ namespace CFDStamp
                 Documents.Cancelacion documentoCancelado = new Documents.Cancelacion(OBSession.ControlTagSaci.GuidDSL, new Guid(), processID, OBSession.ControlTagSaci, tipoSesion);
 
                 ResultadoConsultaFolio resfolioCall = documentoCancelado.SeguimientoCancelacionRetencion(rfc, Folio);
+                ProviderSemaphore.setValueProcess(OBSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, certGuid.ToString(), typeStorage, null);
                 return resfolioCall;
             }
             catch (Exception ex)

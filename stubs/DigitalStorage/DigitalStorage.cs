@@ -338,7 +338,7 @@ namespace DigitalStorage
         /// <summary>Terms of a content without a body (a certificate's).</summary>
         protected virtual IEnumerable<KeyValuePair<string, string>> ContentTerms() => new KeyValuePair<string, string>[0];
 
-        /// <summary>The index terms of a fiscal XML: the root's attributes, issuer and receiver RFC, date, uuid.</summary>
+                /// <summary>The index terms of a fiscal XML: the root's attributes, issuer and receiver RFC, date, uuid (and UUIDRetenciones of a withholding).</summary>
         private static IEnumerable<KeyValuePair<string, string>> TermsOf(string body)
         {
             XElement root;
@@ -351,6 +351,8 @@ namespace DigitalStorage
             yield return DigitalStorage.Term("emisor rfc", rfc(element("Emisor")) ?? (string)root.Attribute("RFC"));
             yield return DigitalStorage.Term("receptor rfc", rfc(element("Receptor")));
             yield return DigitalStorage.Term("uuid", (string)element("TimbreFiscalDigital")?.Attribute("UUID"));
+            if (root.Name.LocalName == "Retenciones")
+                yield return DigitalStorage.Term("UUIDRetenciones", (string)element("TimbreFiscalDigital")?.Attribute("UUID"));
             string date = (string)root.Attributes().FirstOrDefault(a => a.Name.LocalName.ToLowerInvariant() == "fecha");
             if (DateTime.TryParse(date, out DateTime fecha))
                 yield return DigitalStorage.Term("fecha", fecha.Ticks.ToString());
