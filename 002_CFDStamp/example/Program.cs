@@ -37,6 +37,18 @@ namespace CFDStampExample
                     Console.WriteLine("GetCurrenPactDateTime            " + docStyle.GetCurrenPactDateTime(session.guid).ToString("yyyy-MM-dd HH:mm:ss"));
                     Console.WriteLine("GetCurrenPactDateTimeRetenciones " + docStyle.GetCurrenPactDateTimeRetenciones(session.guid).ToString("yyyy-MM-dd HH:mm:ss"));
                     break;
+                case "liststatus":
+                    CFDStamp.Implement.InformationList listStatus = stamp.getStatusMetadataInfo(a[0]);
+                    Console.WriteLine(listStatus == null ? "Unknown list " + a[0] : string.Join(Environment.NewLine,
+                        "IndexName           " + listStatus.IndexName, "StatusIndex         " + listStatus.StatusIndex,
+                        "PorcentAutoDownload " + listStatus.PorcentAutoDownload, "TotalRows           " + listStatus.TotalRows,
+                        "SizeFile            " + listStatus.SizeFile, "TimeStamp           " + listStatus.TimeStamp.ToString("yyyy-MM-dd HH:mm:ss"),
+                        "DateLasRecord       " + listStatus.DateLasRecord.ToString("yyyy-MM-dd HH:mm:ss"), "InfomationUpdate    " + listStatus.InfomationUpdate));
+                    break;
+                case "download":
+                    stamp.startDownloadList(a[0]);
+                    Console.WriteLine("startDownloadList " + a[0]);
+                    break;
                 default:
                     Console.WriteLine("Unknown command " + command);
                     Environment.ExitCode = 2;

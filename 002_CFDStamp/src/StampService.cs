@@ -15,6 +15,7 @@ using SaciEntities.Security;
 namespace CFDStamp
 {
     [System.ServiceModel.ServiceBehavior]
+    [Implement.WatcherFile]
     public class StampService : IStampService
     {
         private SaciReferences.SessionsServices.ISessionServices _sessionService;

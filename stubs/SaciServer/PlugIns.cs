@@ -1,6 +1,8 @@
 // Stand-in for the application server's plug-in loading (not part of this project): each
 // assembly named in the "PlugIns" setting is loaded from the program's folder and every class of
 // it that implements a [ServiceContract] interface is hosted at <SaciEndPoint><class name>.
+// Loading a plug-in reads the attributes of its classes, which builds them (the plug-in's
+// [WatcherFile] starts its file watchers and downloaders so).
 // The queue workers its [SaciQueue] attributes name are found by the SaciBus stand-in.
 using System;
 using System.Configuration;
@@ -21,6 +23,7 @@ namespace SaciServer
                 Assembly plugIn = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name.Trim()));
                 foreach (Type service in plugIn.GetExportedTypes().Where(t => t.IsClass && !t.IsAbstract))
                 {
+                    service.GetCustomAttributes(false);
                     Type contract = service.GetInterfaces().FirstOrDefault(i => i.IsDefined(typeof(ServiceContractAttribute), false));
                     if (contract != null)
                         Program.Host(service, contract, endPoint + service.Name);
