@@ -5,6 +5,7 @@
 // [WatcherFile] starts its file watchers and downloaders so).
 // The queue workers its [SaciQueue] attributes name are found by the SaciBus stand-in.
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -21,6 +22,11 @@ namespace SaciServer
             foreach (string name in names.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 Assembly plugIn = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name.Trim()));
+                // Mono's WCF client looks contracts up in a cache of the loaded assemblies that it fills
+                // without a lock; with the plug-in's references loaded and the cache filled here, the
+                // threads its attributes start can create their clients at once.
+                LoadReferences(plugIn);
+                new SaciReferences.ConfigurationServices.ConfigurationClient();
                 foreach (Type service in plugIn.GetExportedTypes().Where(t => t.IsClass && !t.IsAbstract))
                 {
                     service.GetCustomAttributes(false);
@@ -28,6 +34,18 @@ namespace SaciServer
                     if (contract != null)
                         Program.Host(service, contract, endPoint + service.Name);
                 }
+            }
+        }
+
+        static void LoadReferences(Assembly assembly, HashSet<string> seen = null)
+        {
+            seen = seen ?? new HashSet<string>();
+            foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
+            {
+                if (!seen.Add(reference.Name))
+                    continue;
+                try { LoadReferences(Assembly.Load(reference), seen); }
+                catch (IOException) { }
             }
         }
     }
