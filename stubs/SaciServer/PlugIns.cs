@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
+using System.ServiceModel.Configuration;
 
 namespace SaciServer
 {
@@ -18,6 +19,11 @@ namespace SaciServer
     {
         public static void Host(string endPoint)
         {
+            // The plug-ins reach the server's own services through the <client> endpoints of its
+            // settings, written for <SaciEndPoint>; they follow the address the server runs at.
+            string configured = (ConfigurationManager.AppSettings["SaciEndPoint"] ?? endPoint).TrimEnd('/') + "/";
+            foreach (ChannelEndpointElement client in ((ClientSection)ConfigurationManager.GetSection("system.serviceModel/client")).Endpoints)
+                client.Address = new Uri(client.Address.ToString().Replace(configured, endPoint));
             string names = ConfigurationManager.AppSettings["PlugIns"] ?? "";
             foreach (string name in names.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
