@@ -203,6 +203,18 @@ namespace CFDStampExample
                     var acuse = docStyle.SeguimientoCancelacionRetencion(a[0], a[1], session.guid).Acuse;
                     Console.WriteLine("SeguimientoCancelacionRetencion " + (acuse == null ? "sin acuse" : string.Join(", ", acuse.Folios.Select(f => f.UUID + " " + f.EstatusUUID))));
                     break;
+                case "liststatus":
+                    CFDStamp.Implement.InformationList listStatus = stamp.getStatusMetadataInfo(a[0]);
+                    Console.WriteLine(listStatus == null ? "Unknown list " + a[0] : string.Join(Environment.NewLine,
+                        "IndexName           " + listStatus.IndexName, "StatusIndex         " + listStatus.StatusIndex,
+                        "PorcentAutoDownload " + listStatus.PorcentAutoDownload, "TotalRows           " + listStatus.TotalRows,
+                        "SizeFile            " + listStatus.SizeFile, "TimeStamp           " + listStatus.TimeStamp.ToString("yyyy-MM-dd HH:mm:ss"),
+                        "DateLasRecord       " + listStatus.DateLasRecord.ToString("yyyy-MM-dd HH:mm:ss"), "InfomationUpdate    " + listStatus.InfomationUpdate));
+                    break;
+                case "download":
+                    stamp.startDownloadList(a[0]);
+                    Console.WriteLine("startDownloadList " + a[0]);
+                    break;
                 default:
                     Console.WriteLine("Unknown command " + command);
                     Environment.ExitCode = 2;

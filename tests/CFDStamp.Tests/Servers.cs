@@ -18,6 +18,8 @@ namespace CFDStamp.Tests
     /// <summary>
     /// The application-server stand-in hosting the CFDStamp plug-in on a free port, with its own
     /// settings beside it, and three PAC stand-ins whose clocks run apart, one per URL setting.
+    /// The SAT lists come from an FTP server (pyftpdlib) serving 002_CFDStamp/example/sat and land
+    /// in a folder of their own, SatFolder.
     /// </summary>
     public class Servers : IDisposable
     {
@@ -25,12 +27,20 @@ namespace CFDStamp.Tests
         /// <summary>The companies of the example store: one of each storage kind, both of this RFC.</summary>
         public const string Lucene = "5d0c2a6e-1b3f-4c8a-9e2d-7f6a4b3c2d11", Sql = "8a1e4f2b-6c3d-4e5f-8a9b-0c1d2e3f4a22", Rfc = "EJE010203AB4";
         public readonly string EndPoint, Store;
+        public const string FtpPassword = "satpass";
+        public readonly string SatFolder, FtpFolder;
+        readonly int ftpPort = FreePort();
+        Process ftp;
         readonly List<Process> processes = new List<Process>();
 
         public Servers()
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             EndPoint = "http://127.0.0.1:" + FreePort() + "/saci/";
+            FtpFolder = Path.GetFullPath(Path.Combine(bin, "../../../../../002_CFDStamp/example/sat"));
+            StartFtp(FtpPassword);
+            SatFolder = Path.Combine(bin, "sat" + ftpPort);
+            Directory.CreateDirectory(SatFolder);
             Store = Path.Combine(bin, "data-" + Guid.NewGuid());
             foreach (string file in Directory.GetFiles(Path.Combine(bin, "store"), "*", SearchOption.AllDirectories))
             {
@@ -53,6 +63,11 @@ namespace CFDStamp.Tests
                 "<add key=\"Fiscal/AppSettings/URLCancelacionCFDNominas\" value=\"" + nominas + "\" />" +
                 "<add key=\"Fiscal/AppSettings/URLCancelacionRetenciones\" value=\"" + retenciones + "\" />" +
                 "<add key=\"Fiscal/AppSettings/RetencionNameSpaceCancel\" value=\"http://www.sat.gob.mx/esquemas/retencionpago/1\" />" +
+                "<add key=\"Fiscal/AppSettings/FTPListSAT\" value=\"ftp://127.0.0.1:" + ftpPort + "/\" />" +
+                "<add key=\"Fiscal/AppSettings/FtpSATUserName\" value=\"sat\" /><add key=\"Fiscal/AppSettings/FtpSATPassword\" value=\"" + FtpPassword + "\" />" +
+                "<add key=\"Fiscal/AppSettings/FullPathCSDUpload\" value=\"" + Path.Combine(SatFolder, "CSD.txt") + "\" />" +
+                "<add key=\"Fiscal/AppSettings/FullPathFoliosCFDUpload\" value=\"" + Path.Combine(SatFolder, "FoliosCFD.txt") + "\" />" +
+                "<add key=\"Fiscal/AppSettings/AutoDownloadCSDLists\" value=\"true\" />" +
                 "</appSettings><system.serviceModel><client>" +
                 "<endpoint address=\"" + EndPoint + "sacisecurity\" binding=\"basicHttpBinding\" contract=\"SecurityService.ISecurityService\" />" +
                 "<endpoint address=\"" + EndPoint + "sessions\" binding=\"basicHttpBinding\" contract=\"SessionsServices.ISessionServices\" />" +
@@ -96,6 +111,17 @@ namespace CFDStamp.Tests
             string endPoint = "http://127.0.0.1:" + FreePort() + "/pac/";
             Start(Path.Combine(bin, "PacServer.exe"), endPoint + " " + offsetMinutes + " " + Path.Combine(Store, "pac" + offsetMinutes), "PacServer listening");
             return endPoint + "service";
+        }
+
+        /// <summary>(Re)starts the FTP server on its port, user "sat" with that password.</summary>
+        public void StartFtp(string password)
+        {
+            if (ftp != null) { ftp.Kill(); ftp.WaitForExit(); processes.Remove(ftp); }
+            ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p " + ftpPort + " -u sat -P " + password + " -d \"" + FtpFolder + "\"") { UseShellExecute = false, RedirectStandardError = true });
+            processes.Add(ftp);
+            while (!ftp.StandardError.ReadLine().Contains("starting FTP server")) { }
+            StreamReader log = ftp.StandardError;
+            new System.Threading.Thread(() => log.ReadToEnd()) { IsBackground = true }.Start();
         }
 
         void Start(string exe, string arguments, string ready)
