@@ -123,6 +123,10 @@ namespace CFDStampExample
                     foreach (string message in rfcServices.ValidateXmlSchema(System.IO.File.ReadAllText(a[0]), System.IO.File.ReadAllText(a[1])))
                         Console.WriteLine(message);
                     break;
+                case "rfc":
+                    foreach (CFDStamp.DoctoDigital.RFCVerificationResult result in rfcServices.VerificateRFC(a.Skip(1).ToArray(), (int)Enum.Parse(typeof(CFDStamp.DoctoDigital.VerificationType), a[0])))
+                        Console.WriteLine(result.RFC + " " + result.Status);
+                    break;
                 case "repofile":
                     Console.WriteLine(rfcServices.getFileContentByHttps(a[0], a[1]));
                     break;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.ServiceModel;
 using Xunit;
@@ -46,12 +47,14 @@ namespace CFDStamp.Tests
         readonly WebServer web;
         readonly IStampServiceDocStyle docStyle;
         readonly IRFCVerificationServices rfcServices;
+        readonly IStampService stamp;
 
         public WebServicesTests(Servers servers, WebServer web)
         {
             this.web = web;
             docStyle = servers.Client<IStampServiceDocStyle>("StampServiceDocStyle");
             rfcServices = servers.Client<IRFCVerificationServices>("RFCVerificationServices");
+            stamp = servers.Client<IStampService>("StampService");
         }
 
         static string Example(string path)
@@ -76,6 +79,16 @@ namespace CFDStamp.Tests
         {
             Assert.Throws<FaultException>(() => docStyle.GetUrlCaptcha(web.Url + "nada.html"));
             Assert.Throws<FaultException>(() => rfcServices.getFileContentByHttps("nada.txt", web.Url + "repositorio"));
+        }
+
+        [Fact]
+        public void VerificateRFC_answers_from_the_CSD_list_once_it_is_loaded()
+        {
+            stamp.startDownloadList("CSD");
+            System.Collections.Generic.List<DoctoDigital.RFCVerificationResult> results = null;
+            for (int i = 0; i < 150 && (results == null || results[0].Status != DoctoDigital.RFCStatus.Registrado); i++, System.Threading.Thread.Sleep(200))
+                results = rfcServices.VerificateRFC(new[] { "EJE010203AB4", "XAXX010101000" }, (int)DoctoDigital.VerificationType.RFCNomina);
+            Assert.Equal(new[] { DoctoDigital.RFCStatus.Registrado, DoctoDigital.RFCStatus.NoRegistrado }, results.Select(r => r.Status).ToArray());
         }
 
         [Theory]

@@ -18,9 +18,18 @@ namespace CFDStamp.DoctoDigital
 
     public class RFCVerification
     {
+        /// <summary>
+        /// Each RFC is Registrado when SAT's CSD list, as UpdateCSDList last loaded it, has it.
+        /// </summary>
         public List<RFCVerificationResult> VerificateRFC(string[] rfcs, int verificationType)
         {
-            throw new NotImplementedException();
+            switch ((VerificationType)verificationType)
+            {
+                case VerificationType.RFCNomina:
+                    return rfcs.Select(rfc => new RFCVerificationResult { RFC = rfc, Status = Implement.UpdateCSDList.Records.Any(record => record.Length > 3 && record[3] == rfc) ? RFCStatus.Registrado : RFCStatus.NoRegistrado }).ToList();
+                default:
+                    throw new NotSupportedException("Tipo de verificación no soportado: " + verificationType);
+            }
         }
     }
 
