@@ -57,6 +57,30 @@ namespace CFDStamp.Tests
         }
 
         [Fact]
+        public void A_streamed_load_with_its_charging_data_is_stored()
+        {
+            var load = new UploadDocumentMetadataStreaming
+            {
+                guidSession = servers.Login(SaciEntities.Sessions.Type.Desktop),
+                metadataStatus = DSLCommon.MetadataEstatus.Generado,
+                notValidate = true,
+                uploadDocuments = new List<UploadDocumentMetadata> { new UploadDocumentMetadata {
+                    FileName = "factura.xml", Document = System.IO.File.ReadAllBytes(File("factura.xml")), MetaData = new MetadataChargingProcess { Referencia = "carga-7" } } }
+            };
+            var content = new MemoryStream();
+            new BinaryFormatter().Serialize(content, load);
+            content.Position = 0;
+            string queue = stamp.SetDocumentsMetadataStreaming(content);
+            QueueProgress progress = null;
+            for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 60 && (progress == null || progress.Status == StatusQueue.Working); Thread.Sleep(100))
+                progress = stamp.GetProgressSetDocuments(load.guidSession, queue);
+            Assert.Equal(StatusQueue.Finished, progress.Status);
+            string uuid = Regex.Match(System.IO.File.ReadAllText(File("factura.xml")), "UUID=\"([^\"]+)\"").Groups[1].Value;
+            Assert.Contains(Directory.GetFiles(Path.Combine(servers.Store, Servers.Lucene, "documents"), "*.json").Select(System.IO.File.ReadAllText),
+                terms => terms.Contains(uuid) && terms.Contains("carga-7"));
+        }
+
+        [Fact]
         public void The_stored_validation_of_a_loaded_document_is_read_back()
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop, Servers.Sql);
