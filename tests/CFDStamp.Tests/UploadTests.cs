@@ -61,11 +61,11 @@ namespace CFDStamp.Tests
         {
             var load = new UploadDocumentMetadataStreaming
             {
-                guidSession = servers.Login(SaciEntities.Sessions.Type.Desktop),
+                guidSession = servers.Login(SaciEntities.Sessions.Type.Desktop, Servers.Sql),
                 metadataStatus = DSLCommon.MetadataEstatus.Generado,
                 notValidate = true,
                 uploadDocuments = new List<UploadDocumentMetadata> { new UploadDocumentMetadata {
-                    FileName = "factura.xml", Document = System.IO.File.ReadAllBytes(File("factura.xml")), MetaData = new MetadataChargingProcess { Referencia = "carga-7" } } }
+                    FileName = "retenciones.xml", Document = System.IO.File.ReadAllBytes(File("retenciones.xml")), MetaData = new MetadataChargingProcess { Referencia = "carga-7" } } }
             };
             var content = new MemoryStream();
             new BinaryFormatter().Serialize(content, load);
@@ -75,8 +75,8 @@ namespace CFDStamp.Tests
             for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 60 && (progress == null || progress.Status == StatusQueue.Working); Thread.Sleep(100))
                 progress = stamp.GetProgressSetDocuments(load.guidSession, queue);
             Assert.Equal(StatusQueue.Finished, progress.Status);
-            string uuid = Regex.Match(System.IO.File.ReadAllText(File("factura.xml")), "UUID=\"([^\"]+)\"").Groups[1].Value;
-            Assert.Contains(Directory.GetFiles(Path.Combine(servers.Store, Servers.Lucene, "documents"), "*.json").Select(System.IO.File.ReadAllText),
+            string uuid = Regex.Match(System.IO.File.ReadAllText(File("retenciones.xml")), "UUID=\"([^\"]+)\"").Groups[1].Value;
+            Assert.Contains(Directory.GetFiles(Path.Combine(servers.Store, Servers.Sql, "documents"), "*.json").Select(System.IO.File.ReadAllText),
                 terms => terms.Contains(uuid) && terms.Contains("carga-7"));
         }
 
