@@ -141,7 +141,7 @@ namespace DigitalStorage
 
         /// <summary>The error of the document (its status Error); an error without a code only records the message.</summary>
         public void SaveUpdateDocumentStatusError(ExceptionDSL error, string indexName, string guidDocument, string sqlDocumentType)
-            => Store.Set(indexName, guidDocument, Term("sqlType", sqlDocumentType), Term("errorStatus", error.CodeError), Term("errorMessage", error.Message), DocumentStatusDS.ErrorStatus(indexName, guidDocument, error));
+            => Store.Set(indexName, guidDocument, DocumentStatusDS.ErrorTerms(error).Concat(new[] { Term("sqlType", sqlDocumentType) }).ToArray());
 
         public StorageBaseEntities.DocumentStatus GetDocumentStatusError(string indexName, string guidDocument)
         {
@@ -185,11 +185,14 @@ namespace DigitalStorage
         public void SaveUpdateDocumentOnlyStatus(MetadataEstatus status) => Store.Set(_indexName, _guid, "status", ((int)status).ToString());
 
         /// <summary>The error of the document (its status Error); an error without a code only records the message.</summary>
-        public void SaveUpdateDocumentStatusError(ExceptionDSL error)
-            => Store.Set(_indexName, _guid, DigitalStorage.Term("errorStatus", error.CodeError), DigitalStorage.Term("errorMessage", error.Message), ErrorStatus(_indexName, _guid, error));
+        public void SaveUpdateDocumentStatusError(ExceptionDSL error) => Store.Set(_indexName, _guid, ErrorTerms(error));
 
-        internal static KeyValuePair<string, string> ErrorStatus(string indexName, string guid, ExceptionDSL error)
-            => DigitalStorage.Term("status", string.IsNullOrEmpty(error.CodeError) ? Store.Get(indexName, guid, "status") : ((int)MetadataEstatus.Error).ToString());
+        /// <summary>The error's code and message, and status Error unless the code is empty.</summary>
+        internal static KeyValuePair<string, string>[] ErrorTerms(ExceptionDSL error)
+        {
+            var terms = new[] { DigitalStorage.Term("errorStatus", error.CodeError), DigitalStorage.Term("errorMessage", error.Message) };
+            return string.IsNullOrEmpty(error.CodeError) ? terms : terms.Concat(new[] { DigitalStorage.Term("status", ((int)MetadataEstatus.Error).ToString()) }).ToArray();
+        }
     }
 
     /// <summary>The stored metadata record of a document.</summary>
@@ -251,8 +254,7 @@ namespace DigitalStorage
         public Guid IsDuplicated()
         {
             SetDocumentBody();
-            var found = Store.Search(_indexName, "\"hash:" + _hash + "\"").Select(d => Store.Get(d, "guid")).FirstOrDefault(g => !string.Equals(g, Guid, StringComparison.OrdinalIgnoreCase));
-            return found == null ? System.Guid.Empty : new Guid(found);
+            return IsDuplicatedByTerm("hash", _hash);
         }
 
         /// <summary>As IsDuplicated, also against the hashes of the documents of the same load.</summary>
@@ -314,7 +316,7 @@ namespace DigitalStorage
             if (status != null) terms.Add(DigitalStorage.Term("status", ((int)status).ToString()));
             if (body != null)
             {
-                SetDocumentBody();
+                _hash = _hash ?? Util.GetHashCodeFromString(body);
                 terms.Add(DigitalStorage.Term("hash", Store.Get(_indexName, Guid, "hash") ?? _hash));
                 terms.AddRange(TermsOf(body));
             }
@@ -338,7 +340,7 @@ namespace DigitalStorage
         /// <summary>Terms of a content without a body (a certificate's).</summary>
         protected virtual IEnumerable<KeyValuePair<string, string>> ContentTerms() => new KeyValuePair<string, string>[0];
 
-                /// <summary>The index terms of a fiscal XML: the root's attributes, issuer and receiver RFC, date, uuid (and UUIDRetenciones of a withholding).</summary>
+        /// <summary>The index terms of a fiscal XML: the root's attributes, issuer and receiver RFC, date, uuid (and UUIDRetenciones of a withholding).</summary>
         private static IEnumerable<KeyValuePair<string, string>> TermsOf(string body)
         {
             XElement root;

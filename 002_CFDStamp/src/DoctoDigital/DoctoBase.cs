@@ -168,8 +168,10 @@ namespace CFDStamp.DoctoDigital
 
         public string GetOriginalStringComprobante()
         {
-            if (_isRetenciones || XElement.Parse(Xml).Name.LocalName == "Retenciones")
-                return ComprobanteXML.GetCadenaOriginal(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"), Xml, (string)XElement.Parse(Xml).Attribute("Version"), MetadataType.RETENCIONES);
+            string xml = Xml;
+            XElement root = XElement.Parse(xml);
+            if (_isRetenciones || root.Name.LocalName == "Retenciones")
+                return ComprobanteXML.GetCadenaOriginal(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"), xml, (string)root.Attribute("Version"), MetadataType.RETENCIONES);
             return LoadCFDI(Guid.Empty).GetOriginalStringComprobante();
         }
 
