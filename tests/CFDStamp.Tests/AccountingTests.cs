@@ -22,7 +22,6 @@ namespace CFDStamp.Tests
     /// </summary>
     public class AccountingTests : IClassFixture<Servers>
     {
-        internal const string Certificate = "c5d00000-0000-0000-0000-000000000001", Password = "12345678a";
         readonly Servers servers;
 
         /// <summary>Per kind (the name of its example file and command): its model and the XSLT of its original string.</summary>
@@ -38,7 +37,6 @@ namespace CFDStamp.Tests
         public AccountingTests(Servers servers)
         {
             this.servers = servers;
-            DigitalStorage.Store.Folder = servers.Store;
         }
 
         static string ExampleXml(string kind)
@@ -67,11 +65,11 @@ namespace CFDStamp.Tests
             var additional = new AdditionalAccounting();
             switch (kind)
             {
-                case "polizas": return docStyle.StampingAccounting_1_3(session, Certificate, Password, null, (PolizasSACI_1_3)document, false, additional, MetadataEstatus.Issued);
-                case "balanza": return docStyle.StampingBriefAccounting_1_3(session, Certificate, Password, null, (BalanzaSACI_1_3)document, false, additional, MetadataEstatus.Issued);
-                case "catalogo": return docStyle.StampingAccountingCatalog_1_3(session, Certificate, Password, null, (CatalogoSACI_1_3)document, false, additional, MetadataEstatus.Issued);
-                case "auxctas": return docStyle.StampingAuxiliarCtas_1_3(session, Certificate, Password, null, (AuxiliarCtasSACI_1_3)document, false, additional, MetadataEstatus.Issued);
-                default: return docStyle.StampingAuxiliarFolios_1_3(session, Certificate, Password, null, (RepAuxFolSACI_1_3)document, false, additional, MetadataEstatus.Issued);
+                case "polizas": return docStyle.StampingAccounting_1_3(session, Servers.Certificate, Servers.Password, null, (PolizasSACI_1_3)document, false, additional, MetadataEstatus.Issued);
+                case "balanza": return docStyle.StampingBriefAccounting_1_3(session, Servers.Certificate, Servers.Password, null, (BalanzaSACI_1_3)document, false, additional, MetadataEstatus.Issued);
+                case "catalogo": return docStyle.StampingAccountingCatalog_1_3(session, Servers.Certificate, Servers.Password, null, (CatalogoSACI_1_3)document, false, additional, MetadataEstatus.Issued);
+                case "auxctas": return docStyle.StampingAuxiliarCtas_1_3(session, Servers.Certificate, Servers.Password, null, (AuxiliarCtasSACI_1_3)document, false, additional, MetadataEstatus.Issued);
+                default: return docStyle.StampingAuxiliarFolios_1_3(session, Servers.Certificate, Servers.Password, null, (RepAuxFolSACI_1_3)document, false, additional, MetadataEstatus.Issued);
             }
         }
 
@@ -81,7 +79,7 @@ namespace CFDStamp.Tests
             BehindTheCheck.For(servers).PreIssueAndIssue(kind, company, guid.ToString(), xml, password);
         }
 
-        string Term(string company, Guid guid, string name) => DigitalStorage.Store.Get(company, guid.ToString(), name);
+        string Term(string company, Guid guid, string name) => servers.Term(company, guid.ToString(), name);
 
         string Status(string company, Guid guid) => Term(company, guid, "status");
 
@@ -133,16 +131,16 @@ namespace CFDStamp.Tests
         public void Behind_the_check_the_document_is_sealed_and_stored_and_a_changed_one_gets_another_seal(string kind, string company)
         {
             Guid first = Guid.NewGuid(), changed = Guid.NewGuid();
-            PreIssueAndIssue(kind, company, first, ExampleXml(kind), Password);
+            PreIssueAndIssue(kind, company, first, ExampleXml(kind), Servers.Password);
             Assert.Equal(((int)MetadataEstatus.PreProcesado).ToString(), Status(company, first));
             Assert.Null(Term(company, first, "errorStatus"));
 
-            PreIssueAndIssue(kind, company, changed, Changed(kind, "Mes", "04"), Password);
+            PreIssueAndIssue(kind, company, changed, Changed(kind, "Mes", "04"), Servers.Password);
             Assert.NotEqual(VerifiedSeal(kind, company, first), VerifiedSeal(kind, company, changed));
         }
 
         [Theory]
-        [InlineData("13", Password, "12023")]
+        [InlineData("13", Servers.Password, "12023")]
         [InlineData("03", "wrong", "12001")]
         public void An_invalid_document_or_a_wrong_password_is_an_error_and_nothing_is_sealed(string month, string password, string code)
         {
@@ -159,7 +157,7 @@ namespace CFDStamp.Tests
         {
             Guid guid = Guid.NewGuid();
             string xml = Changed("balanza", "TipoEnvio", "C");
-            PreIssueAndIssue("balanza", Servers.Lucene, guid, xml, Password);
+            PreIssueAndIssue("balanza", Servers.Lucene, guid, xml, Servers.Password);
             string sealedXml = File.ReadAllText(servers.StoreFile(Servers.Lucene, guid.ToString(), "xml"));
             int count = Directory.GetFiles(Path.Combine(servers.Store, Servers.Lucene, "documents")).Length;
 
@@ -209,7 +207,7 @@ namespace CFDStamp.Tests
             var call = new CallAsyncServices(SaciEntities.Sessions.Type.Desktop);
             var controlTag = new ControlTagSaci { GuidDSL = company, Rfc = Servers.Rfc, timeZone = new SaciEntities.Etc.TimeZone { offset = -6 } };
             var additional = new AdditionalAccounting();
-            Guid guid = new Guid(guidDocument), certificate = new Guid(AccountingTests.Certificate);
+            Guid guid = new Guid(guidDocument), certificate = new Guid(Servers.Certificate);
             switch (kind)
             {
                 case "polizas":

@@ -1,10 +1,8 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
-using System.Threading;
 using DSLCommon;
 using Xunit;
 
@@ -17,7 +15,6 @@ namespace CFDStamp.Tests
     /// </summary>
     public class CancelTests : IClassFixture<Servers>
     {
-        const string Certificate = "c5d00000-0000-0000-0000-000000000001", Password = "12345678a";
         readonly Servers servers;
         readonly IStampServiceDocStyle docStyle;
 
@@ -27,61 +24,22 @@ namespace CFDStamp.Tests
             docStyle = servers.Client<IStampServiceDocStyle>("StampServiceDocStyle");
         }
 
-        static string Parameters(params string[][] items)
-        {
-            var parameters = new DocumentParameters { Version = "1.0" };
-            foreach (var item in items)
-                parameters.Parameters.Add(new Parameter { Type = item[0], Key = item[1], Value = item[2] });
-            return Serializer.SerializeObject(parameters);
-        }
-
-        /// <summary>Stamps an example document (as StampTests does) and answers its UUID once the queue has stamped it.</summary>
-        string Stamp(string session, string company, string file, string type)
-        {
-            string xml = Regex.Replace(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "documents", file)),
-                "(Fecha|FechaExp)=\"[^\"]*\"", "$1=\"" + DateTime.Now.AddHours(-2).ToString("yyyy-MM-ddTHH:mm:ss") + "\"");
-            string guid = Id(docStyle.StampDocument(Parameters(new[] { "session", "id", session }, new[] { "document", "id", "" }, new[] { "document", "type", type },
-                new[] { "document", "xml", xml }, new[] { "certificate", "id", Certificate }, new[] { "certificate", "password", Password })));
-            return Wait(company, guid, "uuid");
-        }
+        /// <summary>Stamps an example document and answers its UUID once the queue has stamped it.</summary>
+        string Stamp(string session, string company, string file, string type) => servers.Wait(company, Servers.Id(servers.Stamp(session, file, type)), "uuid");
 
         /// <summary>CancelStampingDocument of the UUID (folio of CFDI 4.0 rules, reason 02) with the document type and, if any, the service type.</summary>
-        string Cancel(string session, string uuid, string type, string password = Password, string serviceType = "", string xml = "")
+        string Cancel(string session, string uuid, string type, string password = Servers.Password, string serviceType = "", string xml = "")
         {
             string folio = Serializer.SerializeObject(new DSLCommon.PAC40.Folio { UUID = uuid, Motivo = "02" });
-            return docStyle.CancelStampingDocument(Parameters(new[] { "session", "id", session }, new[] { "document", "type", type }, new[] { "service", "type", serviceType },
-                new[] { "document", "rfc", Servers.Rfc }, new[] { "document", "xml", xml }, new[] { "certificate", "id", Certificate }, new[] { "certificate", "rfc", Servers.Rfc },
+            return docStyle.CancelStampingDocument(Servers.Parameters(new[] { "session", "id", session }, new[] { "document", "type", type }, new[] { "service", "type", serviceType },
+                new[] { "document", "rfc", Servers.Rfc }, new[] { "document", "xml", xml }, new[] { "certificate", "id", Servers.Certificate }, new[] { "certificate", "rfc", Servers.Rfc },
                 new[] { "certificate", "password", password }, new[] { "folio", "UUID", folio }, new[] { "licensing", "token", "token" }));
         }
 
-        static string Id(string answer) => Regex.Match(answer, "Key=\"id\" Value=\"([^\"]+)\"").Groups[1].Value;
-
         static string Xml(string answer) => WebUtility.HtmlDecode(Regex.Match(answer, "Key=\"xml\" Value=\"([^\"]*)\"").Groups[1].Value);
-
-        /// <summary>A term of the stored document, once it is there (or its error is).</summary>
-        string Wait(string company, string guid, string term, string value = null)
-        {
-            string file = servers.StoreFile(company, guid, "json");
-            for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 30; Thread.Sleep(200))
-            {
-                string found = Term(company, guid, term);
-                if (found != null && (value == null || found == value) || Term(company, guid, "errorStatus") != null)
-                    break;
-            }
-            return Term(company, guid, term);
-        }
-
-        string Term(string company, string guid, string term)
-        {
-            string file = servers.StoreFile(company, guid, "json");
-            var match = Regex.Match(File.Exists(file) ? File.ReadAllText(file) : "", "\"Name\": \"" + Regex.Escape(term) + "\",\\s*\"Value\": \"((?:[^\"\\\\]|\\\\.)*)\"");
-            return match.Success ? Regex.Unescape(match.Groups[1].Value) : null;
-        }
 
         string DocumentOf(string company, string uuid) => Directory.GetFiles(Path.Combine(servers.Store, company, "documents"), "*.json")
             .First(f => File.ReadAllText(f).Contains(uuid)).Split('/').Last().Replace(".json", "");
-
-        string PacRecord(int offset) => File.ReadAllText(Path.Combine(servers.Store, "pac" + offset, "stamped.json"));
 
         [Theory]
         [InlineData(Servers.Lucene)]
@@ -90,13 +48,13 @@ namespace CFDStamp.Tests
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop, company);
             string uuid = Stamp(session, company, "factura.xml", "Factura"), invoice = DocumentOf(company, uuid);
-            string acuse = Id(Cancel(session, uuid, "Factura"));
+            string acuse = Servers.Id(Cancel(session, uuid, "Factura"));
 
-            Assert.Equal("4", Wait(company, acuse, "status", "4"));
+            Assert.Equal("4", servers.Wait(company, acuse, "status", "4"));
             Assert.Contains("<EstatusUUID>201</EstatusUUID>", File.ReadAllText(servers.StoreFile(company, acuse, "xml")));
-            Assert.Contains(acuse, Term(company, invoice, "DocumentReferences"));
-            Assert.Equal(company == Servers.Lucene ? "\"Cancelado\"" : "4", Term(company, invoice, company == Servers.Lucene ? "MetadataApp.DocumentoSat" : "status"));
-            Assert.Matches("\"UUID\": \"" + uuid + "\"[^}]*\"Estado\": \"Cancelado\"", PacRecord(Servers.AdminPAQOffset));
+            Assert.Contains(acuse, servers.Term(company, invoice, "DocumentReferences"));
+            Assert.Equal(company == Servers.Lucene ? "\"Cancelado\"" : "4", servers.Term(company, invoice, company == Servers.Lucene ? "MetadataApp.DocumentoSat" : "status"));
+            Assert.Matches("\"UUID\": \"" + uuid + "\"[^}]*\"Estado\": \"Cancelado\"", servers.PacRecord(Servers.AdminPAQOffset));
         }
 
         [Fact]
@@ -108,7 +66,7 @@ namespace CFDStamp.Tests
             Assert.Contains("<a:Estado>Vigente</a:Estado>", state);
             Assert.Contains("Cancelable sin aceptación", state);
 
-            Assert.Equal("4", Wait(Servers.Lucene, Id(Cancel(session, uuid, "Factura")), "status", "4"));
+            Assert.Equal("4", servers.Wait(Servers.Lucene, Servers.Id(Cancel(session, uuid, "Factura")), "status", "4"));
             Assert.Contains("<a:Estado>Cancelado</a:Estado>", Xml(Cancel(session, uuid, "Factura", serviceType: "CFDI_3_3_CANCELACION_CONSULTA_CFDI", xml: query)));
         }
 
@@ -117,8 +75,8 @@ namespace CFDStamp.Tests
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop, Servers.Sql);
             string uuid = Stamp(session, Servers.Sql, "retenciones.xml", "Retencion33"), withholding = DocumentOf(Servers.Sql, uuid);
-            Assert.Equal("4", Wait(Servers.Sql, Id(Cancel(session, uuid, "Retencion33")), "status", "4"));
-            Assert.Equal("4", Term(Servers.Sql, withholding, "status"));
+            Assert.Equal("4", servers.Wait(Servers.Sql, Servers.Id(Cancel(session, uuid, "Retencion33")), "status", "4"));
+            Assert.Equal("4", servers.Term(Servers.Sql, withholding, "status"));
 
             string follower = servers.Login(SaciEntities.Sessions.Type.CancelRetencionesPage, Servers.Sql);
             var followed = docStyle.SeguimientoCancelacionRetencion(Servers.Rfc, uuid, follower);
@@ -132,12 +90,12 @@ namespace CFDStamp.Tests
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop);
             string unknown = Guid.NewGuid().ToString().ToUpperInvariant();
-            string acuse = Id(Cancel(session, unknown, "Factura"));
-            Assert.Equal("4", Wait(Servers.Lucene, acuse, "status", "4"));
+            string acuse = Servers.Id(Cancel(session, unknown, "Factura"));
+            Assert.Equal("4", servers.Wait(Servers.Lucene, acuse, "status", "4"));
             Assert.Contains("<EstatusUUID>205</EstatusUUID>", File.ReadAllText(servers.StoreFile(Servers.Lucene, acuse, "xml")));
 
             string uuid = Stamp(session, Servers.Lucene, "factura.xml", "Factura");
-            Assert.Equal("4", Wait(Servers.Lucene, Id(Cancel(session, uuid, "Factura")), "status", "4"));
+            Assert.Equal("4", servers.Wait(Servers.Lucene, Servers.Id(Cancel(session, uuid, "Factura")), "status", "4"));
             // The direct branch (an electronic bill) answers the acknowledgement itself.
             Assert.Contains("<EstatusUUID>202</EstatusUUID>", Xml(Cancel(session, uuid, "ElectronicBill")));
         }
@@ -147,9 +105,9 @@ namespace CFDStamp.Tests
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop);
             string uuid = Stamp(session, Servers.Lucene, "factura.xml", "Factura");
-            string acuse = Id(Cancel(session, uuid, "Factura", "wrong"));
-            Assert.Equal("12001", Wait(Servers.Lucene, acuse, "errorStatus"));
-            Assert.Contains("\"Estado\": \"Vigente\"", PacRecord(Servers.AdminPAQOffset).Substring(PacRecord(Servers.AdminPAQOffset).IndexOf(uuid)));
+            string acuse = Servers.Id(Cancel(session, uuid, "Factura", "wrong"));
+            Assert.Equal("12001", servers.Wait(Servers.Lucene, acuse, "errorStatus"));
+            Assert.Contains("\"Estado\": \"Vigente\"", servers.PacRecord(Servers.AdminPAQOffset).Substring(servers.PacRecord(Servers.AdminPAQOffset).IndexOf(uuid)));
         }
 
         [Theory]

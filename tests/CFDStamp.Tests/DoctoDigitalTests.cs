@@ -15,7 +15,6 @@ namespace CFDStamp.Tests
     /// </summary>
     public class DoctoDigitalTests : IClassFixture<Servers>
     {
-        const string Certificate = "c5d00000-0000-0000-0000-000000000001", Password = "12345678a";
         readonly Servers servers;
         readonly IStampServiceDocStyle docStyle;
 
@@ -25,11 +24,11 @@ namespace CFDStamp.Tests
             docStyle = servers.Client<IStampServiceDocStyle>("StampServiceDocStyle");
         }
 
-        string Send(string session, string password = Password, bool demo = false, string stream = null)
+        string Send(string session, string password = Servers.Password, bool demo = false, string stream = null)
         {
             string content = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "documents", "DoctoDigital_DPIVA.xml"));
             stream = stream ?? docStyle.SendDoctoDigitalStream(new MemoryStream(Encoding.UTF8.GetBytes(content)));
-            return docStyle.StampingDoctoDigital(session, Servers.Rfc, Certificate, password, "", stream, demo, MetadataType.DPIVA, MetadataEstatus.Queueing, "prueba", "", "DoctoDigital_DPIVA.xml", null);
+            return docStyle.StampingDoctoDigital(session, Servers.Rfc, Servers.Certificate, password, "", stream, demo, MetadataType.DPIVA, MetadataEstatus.Queueing, "prueba", "", "DoctoDigital_DPIVA.xml", null);
         }
 
         /// <summary>The queue rows' hashes of the document (all rows without one).</summary>
@@ -47,8 +46,7 @@ namespace CFDStamp.Tests
             }
         }
 
-        string Term(string guid, string name) => DigitalStorage.Store.Get(
-            Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.List<Indexer.Implement.Index.IndexTerm>>(File.ReadAllText(servers.StoreFile(Servers.Lucene, guid, "json"))), name);
+        string Term(string guid, string name) => servers.Term(Servers.Lucene, guid, name);
 
         [Fact]
         public void A_digital_document_is_sealed_queued_reported_and_removed()

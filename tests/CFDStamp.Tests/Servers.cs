@@ -5,6 +5,11 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Text.RegularExpressions;
+using System.Threading;
+using DSLCommon;
+using Indexer.Implement.Index;
+using Newtonsoft.Json;
 using SaciEntities.Sessions;
 using SaciEntities.Sessions.Etc;
 using SaciReferences.SecurityService;
@@ -26,6 +31,8 @@ namespace CFDStamp.Tests
         public const int AdminPAQOffset = 60, NominasOffset = 120, RetencionesOffset = -60;
         /// <summary>The companies of the example store: one of each storage kind, both of this RFC.</summary>
         public const string Lucene = "5d0c2a6e-1b3f-4c8a-9e2d-7f6a4b3c2d11", Sql = "8a1e4f2b-6c3d-4e5f-8a9b-0c1d2e3f4a22", Rfc = "EJE010203AB4";
+        /// <summary>The companies' certificate in the example store and its password.</summary>
+        public const string Certificate = "c5d00000-0000-0000-0000-000000000001", Password = "12345678a";
         public readonly string EndPoint, Store;
         public const string FtpPassword = "satpass";
         public readonly string SatFolder, FtpFolder;
@@ -105,6 +112,56 @@ namespace CFDStamp.Tests
         {
             return Path.Combine(Store, company, "documents", guid + "." + extension);
         }
+
+        /// <summary>A term of a stored document; null when the document (or, while it is written, its file) or the term is not there.</summary>
+        public string Term(string company, string guid, string name)
+        {
+            string file = StoreFile(company, guid, "json");
+            try
+            {
+                return File.Exists(file) ? DigitalStorage.Store.Get(JsonConvert.DeserializeObject<List<IndexTerm>>(File.ReadAllText(file)), name) : null;
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>The term once the stored document has it (with that value), or has an error, or after 30 s.</summary>
+        public string Wait(string company, string guid, string name, string value = null)
+        {
+            for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 30; Thread.Sleep(200))
+            {
+                string found = Term(company, guid, name);
+                if (found != null && (value == null || found == value) || Term(company, guid, "errorStatus") != null)
+                    break;
+            }
+            return Term(company, guid, name);
+        }
+
+        /// <summary>The PAC stand-in's record of what it stamped (the PAC of that clock offset).</summary>
+        public string PacRecord(int offset) => File.ReadAllText(Path.Combine(Store, "pac" + offset, "stamped.json"));
+
+        /// <summary>DocumentParameters of these type/key/value items, as XML.</summary>
+        public static string Parameters(params string[][] items)
+        {
+            var parameters = new DocumentParameters { Version = "1.0" };
+            foreach (var item in items)
+                parameters.Parameters.Add(new Parameter { Type = item[0], Key = item[1], Value = item[2] });
+            return Serializer.SerializeObject(parameters);
+        }
+
+        /// <summary>StampDocument of an example document dated hours before now (every PAC's clock is within one hour).</summary>
+        public string Stamp(string session, string file, string type, string password = Password, double hours = -2, string id = "")
+        {
+            string xml = Regex.Replace(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "documents", file)),
+                "(Fecha|FechaExp)=\"[^\"]*\"", "$1=\"" + DateTime.Now.AddHours(hours).ToString("yyyy-MM-ddTHH:mm:ss") + "\"");
+            return Client<IStampServiceDocStyle>("StampServiceDocStyle").StampDocument(Parameters(new[] { "session", "id", session }, new[] { "document", "id", id },
+                new[] { "document", "type", type }, new[] { "document", "xml", xml }, new[] { "certificate", "id", Certificate }, new[] { "certificate", "password", password }));
+        }
+
+        /// <summary>The document id of a DocumentResult.</summary>
+        public static string Id(string answer) => Regex.Match(answer, "Key=\"id\" Value=\"([^\"]+)\"").Groups[1].Value;
 
         string StartPac(string bin, int offsetMinutes)
         {

@@ -13,7 +13,6 @@ namespace CFDStamp.Tests
     /// </summary>
     public class StoreTests : IClassFixture<Servers>
     {
-        const string Certificate = "c5d00000-0000-0000-0000-000000000001", Password = "12345678a";
         readonly Servers servers;
         readonly IStampServiceDocStyle docStyle;
         readonly IStampService stamp;
@@ -33,19 +32,19 @@ namespace CFDStamp.Tests
         public void The_certificate_password_opens_the_key_of_the_certificate(string company)
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop, company);
-            Assert.True(docStyle.ValidateCertificatePassword(session, Certificate, Password, ""));
-            Assert.True(stamp.ValidateCertificatePassword(session, Certificate, Base64(Password), Servers.Rfc));
-            Assert.False(docStyle.ValidateCertificatePassword(session, Certificate, "wrong", ""));
-            Assert.False(stamp.ValidateCertificatePassword(session, Certificate, Base64(Password), "EKU9003173C9"));
-            Assert.False(docStyle.ValidateCertificatePassword(session, Guid.NewGuid().ToString(), Password, ""));
+            Assert.True(docStyle.ValidateCertificatePassword(session, Servers.Certificate, Servers.Password, ""));
+            Assert.True(stamp.ValidateCertificatePassword(session, Servers.Certificate, Base64(Servers.Password), Servers.Rfc));
+            Assert.False(docStyle.ValidateCertificatePassword(session, Servers.Certificate, "wrong", ""));
+            Assert.False(stamp.ValidateCertificatePassword(session, Servers.Certificate, Base64(Servers.Password), "EKU9003173C9"));
+            Assert.False(docStyle.ValidateCertificatePassword(session, Guid.NewGuid().ToString(), Servers.Password, ""));
         }
 
         [Fact]
         public void Locking_a_certificate_is_recorded_in_the_store()
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop);
-            stamp.LockCertificate(session, Certificate, true);
-            Assert.Contains("\"locked\"", File.ReadAllText(servers.StoreFile(Servers.Lucene, Certificate, "json")));
+            stamp.LockCertificate(session, Servers.Certificate, true);
+            Assert.Contains("\"locked\"", File.ReadAllText(servers.StoreFile(Servers.Lucene, Servers.Certificate, "json")));
         }
 
         [Theory]
