@@ -125,10 +125,10 @@ namespace DigitalStorage
             var x509 = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(certificate.LlavePublica));
             return new[]
             {
-                new KeyValuePair<string, string>("rfc", rfc),
-                new KeyValuePair<string, string>("serial", Util.getCertNumber(x509)),
-                new KeyValuePair<string, string>("certificate", certificate.LlavePublica),
-                new KeyValuePair<string, string>("key", certificate.LlavePrivada)
+                DigitalStorage.Term("rfc", rfc),
+                DigitalStorage.Term("serial", Util.getCertNumber(x509)),
+                DigitalStorage.Term("certificate", certificate.LlavePublica),
+                DigitalStorage.Term("key", certificate.LlavePrivada)
             };
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -54,7 +55,7 @@ namespace CFDStamp.Tests
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop, company);
             var unique = stamp.GetDocFieldsUniqueInPeriod(session, new[] { "receptor rfc" }, Servers.Rfc, "2024-03-01", "2024-03-31");
-            Assert.Equal(new[] { "EKU9003173C9", "XAXX010101000" }, unique.ConvertAll(f => f.Value).ToArray().OrderBy());
+            Assert.Equal(new[] { "EKU9003173C9", "XAXX010101000" }, unique.Select(f => f.Value).OrderBy(v => v, StringComparer.Ordinal));
             Assert.Equal(new List<string> { "A", "A", "B" }, stamp.GetDocFieldsInPeriod(session, "serie", Servers.Rfc, "2024-01-01", "2024-12-31", 0, 10));
             Assert.Empty(stamp.GetDocFieldsInPeriod(session, "serie", "XAXX010101000", "2024-01-01", "2024-12-31", 0, 10));
             Assert.Equal(new List<string> { "6f0e1c3a-0000-4000-8000-000000000003" },
@@ -71,15 +72,6 @@ namespace CFDStamp.Tests
             Assert.True(docStyle.updateXML("//*[local-name()='Receptor']", "CLIENTE DOS", "Nombre", document, session));
             Assert.Contains("Nombre=\"CLIENTE DOS\"", File.ReadAllText(servers.StoreFile(company, document, "xml")));
             Assert.False(docStyle.updateXML("//*[local-name()='NoExiste']", "x", "y", document, session));
-        }
-    }
-
-    static class Sorting
-    {
-        public static string[] OrderBy(this string[] values)
-        {
-            Array.Sort(values, StringComparer.Ordinal);
-            return values;
         }
     }
 }
