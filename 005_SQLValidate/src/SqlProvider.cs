@@ -83,7 +83,7 @@ namespace SQLValidate
 
             if (instanceName != string.Empty) {
                 existeSQLConConvenio = "1";
-                instanceName = instanceName.Split('\\')[1];
+                instanceName = instanceName.Split('\\').ElementAtOrDefault(1) ?? string.Empty;
             }
 
             File.WriteAllText(Program.Globals.rutaApp + "InstanceConfiguration.tmp", instanceName + "|" + existeSQLConConvenio);            
@@ -178,7 +178,7 @@ namespace SQLValidate
             {
                 completePath = (string)Microsoft.Win32.Registry.GetValue(hklmW_admin, REGISTRY_BASE_DIRECTORY, null);
             }
-            completePath = Path.Combine(completePath, path, config);
+            completePath = completePath == null ? null : Path.Combine(completePath, path, config);
 
             return completePath;
         }
@@ -201,13 +201,13 @@ namespace SQLValidate
             }
             
             string value = string.Empty;
-            var elemento = XDocument.Load(targetConfigPath).Descendants(section).FirstOrDefault();
+            var elemento = File.Exists(targetConfigPath) ? XDocument.Load(targetConfigPath).Descendants(section).FirstOrDefault() : null;
             if (elemento != null)
             {
                 var subElement = elemento.Descendants("add").FirstOrDefault(e => e.Attribute("key")?.Value == valueToGet);
                 if (subElement != null)
                 {
-                    value = subElement.Attribute("value")?.Value;
+                    value = subElement.Attribute("value")?.Value ?? string.Empty;
                 }
             }
 

@@ -43,6 +43,22 @@ public class SQLValidateTests : IDisposable
         Assert.Equal(new[] { version + "|" + accepted, "ADD|1" }, Run(dir, "127.0.0.1," + server.Port, "sa", "secret"));
     }
 
+    [Theory]
+    [InlineData("<add key=\"DBServerName\" value=\"127.0.0.1\"/>", "|1")]
+    [InlineData("<add key=\"DBServerName\"/>", "|")]
+    public void DefaultInstanceOrNoServerNameWritesNoInstance(string entry, string instance)
+    {
+        File.WriteAllText(dir + "Servidor de Aplicaciones/Saci.exe.config", "<configuration><appSettings>" + entry + "</appSettings></configuration>");
+        Assert.Equal(instance, Run(dir, "127.0.0.1," + server.Port, "sa", "secret")[1]);
+    }
+
+    [Fact]
+    public void NoBaseDirectoryWritesNoInstance()
+    {
+        Registry.LocalMachine.OpenSubKey(@"SOFTWARE\QuataNia, SA CV\LORLEREL I Servidor de Aplicaciones", true).DeleteValue("DIRECTORIOBASE");
+        Assert.Equal(new[] { "14.0.1000.169|1", "|" }, Run(dir, "127.0.0.1," + server.Port, "sa", "secret"));
+    }
+
     [Fact]
     public void WrongPasswordWritesNoVersion()
     {
