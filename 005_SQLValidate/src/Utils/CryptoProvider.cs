@@ -111,7 +111,9 @@ namespace UtilsCryptography
             byte[] plainTextBytes = new byte[cipherTextBytes.Length];
 
             // Start decrypting.    
-            int decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+            int decryptedByteCount = 0, readByteCount;
+            while ((readByteCount = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                decryptedByteCount += readByteCount;
 
             // Close both streams.    
             memoryStream.Close();
