@@ -135,6 +135,31 @@ public class ConfigurationClientTests
     }
 
     [Fact]
+    public void UpdateKeepsTheTemplatesShowOnForAddedAndReplacedEntries()
+    {
+        string template = Path.Combine(Dir, "ConfigurationTemplate.xml"), text = File.ReadAllText(template);
+        try
+        {
+            File.WriteAllText(template, text.Replace("name=\"SsciPort\"", "show_on=\"Servidor\" name=\"SsciPort\"").Replace("name=\"AppUser\"", "show_on=\"Local\" name=\"AppUser\""));
+            IConfigurationManagement config = new Config();
+            config.SetValue(C, "ManagementConfiguration", "version", "0.9.0.0");
+            config.Write(C);
+            XDocument file = XDocument.Load(ConfigFile);
+            file.Descendants("add").Single(e => (string)e.Attribute("key") == "SsciPort").Remove();
+            file.Save(ConfigFile);
+
+            config = new Config();
+
+            Assert.Equal("Servidor", Entry(config, "SaciClient", "SsciPort").KeyObject[0].show_on);
+            Assert.Equal("Local", Entry(config, "AddViewer", "AppUser").KeyObject[0].show_on);
+        }
+        finally
+        {
+            File.WriteAllText(template, text);
+        }
+    }
+
+    [Fact]
     public void ServerSettingsAreImportedOnceWhenTheyAppearAndAnEncryptedIniPasswordIsMarked()
     {
         IConfigurationManagement config = new Config();

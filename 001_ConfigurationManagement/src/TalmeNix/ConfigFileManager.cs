@@ -264,7 +264,7 @@ namespace ConfigurationManagement.TalmeNix
             section.KeyObject = new SectionKeyObject[1];
             section.KeyObject[0] = new SectionKeyObject();
             // New entries keep null template fields as null. The refresh path writes null as ""
-            // instead. show_on is not copied in either branch.
+            // instead.
             if (newData)
             {
                 section.KeyObject[0].key = key.name;
@@ -275,6 +275,7 @@ namespace ConfigurationManagement.TalmeNix
                 section.KeyObject[0].options = key.options;
                 section.KeyObject[0].mask = key.mask;
                 section.KeyObject[0].tooltip = key.tooltip;
+                section.KeyObject[0].show_on = key.show_on;
             }
             else
             {
@@ -286,6 +287,7 @@ namespace ConfigurationManagement.TalmeNix
                 section.KeyObject[0].options = key.options == null ?  "" : key.options;
                 section.KeyObject[0].mask = key.mask == null ? "" : key.mask;
                 section.KeyObject[0].tooltip = key.tooltip == null ? "" : key.tooltip;
+                section.KeyObject[0].show_on = key.show_on == null ? "" : key.show_on;
             }
             xml.Serialize(writer, section);
             return writer.ToString();
