@@ -352,7 +352,8 @@ namespace ConfigurationManagement.TalmeNix
                 // Only InvalidOperationException, which XmlSerializer raises for malformed
                 // content, is logged. A missing template file throws FileNotFoundException without
                 // a log entry.
-                configTemplate = (template)xml.Deserialize(new StreamReader(Path.Combine(ASSEMBLY_PATH, TEMPLATE_FILENAME)));
+                using (StreamReader reader = new StreamReader(Path.Combine(ASSEMBLY_PATH, TEMPLATE_FILENAME)))
+                    configTemplate = (template)xml.Deserialize(reader);
             }
             catch (InvalidOperationException e)
             {
@@ -658,10 +659,10 @@ namespace ConfigurationManagement.TalmeNix
         {
             string currentFileVersion = configurator.GetValueToString(CONFIGURATION_FILE_WE, "ManagementConfiguration", "version");
             string assemblyVersion    = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            // This is a plain string comparison, not a Version comparison. The template merge only
-            // runs when the stored text sorts before the running assembly's version text. When
+            // The template merge only runs when the stored version is older than the running
+            // assembly's; a stored text that is no version (e.g. empty) is compared as text. When
             // they are equal, only the database reads below run.
-            if (currentFileVersion.CompareTo(assemblyVersion) < 0)
+            if (Version.TryParse(currentFileVersion, out Version fileVersion) ? fileVersion < new Version(assemblyVersion) : currentFileVersion.CompareTo(assemblyVersion) < 0)
             {
                 UpdateAll();
                 UpdatePostConfiguration();

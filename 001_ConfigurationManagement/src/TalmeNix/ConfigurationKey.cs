@@ -111,7 +111,7 @@ namespace ConfigurationManagement.TalmeNix
         {
             string valueAssembly = "";
             // The map is filled on the first lookup and then reused for the life of the process.
-            if (sectionAssembly.Count == 0) loadSectionsAssembly();
+            lock (sectionAssembly) if (sectionAssembly.Count == 0) loadSectionsAssembly();
             // An unknown, differently cased or empty section name falls through and returns an
             // empty string, not null.
             if (sectionAssembly.ContainsKey(sectionName))
@@ -135,7 +135,7 @@ namespace ConfigurationManagement.TalmeNix
             string valueSectionConfig = "";
             // Any name other than "AppSettings" returns an empty string, including the other
             // section names listed above.
-            if (sectionNameConfig.Count == 0) loadSectionsConfig();
+            lock (sectionNameConfig) if (sectionNameConfig.Count == 0) loadSectionsConfig();
             if (sectionNameConfig.ContainsKey(sectionName))
             {
                 valueSectionConfig = sectionNameConfig.Where(w => w.Key == sectionName).FirstOrDefault().Value;
