@@ -145,6 +145,7 @@ namespace SQLValidate
                 {
                     _server = getValueFromConfigFile(AddViewerSection, "AddSQLServer") + "\\" +
                               getValueFromConfigFile(AddViewerSection, "AddSQLInstance");
+                    _server = _server.TrimEnd('\\');
                     _user = getValueFromConfigFile(AddViewerSection, "AddSQLUser");
                     _password = CryptoProvider.Decrypt(getValueFromConfigFile(AddViewerSection, "AddSQLUserPswd"));
 
