@@ -92,17 +92,22 @@ namespace CambiaEstado
         public void fAvanzaBarra(Int32 aAvance)
         {
             // Updates are skipped once cancelled because the window is closing, and Invoke on a
-            // disposed form throws ObjectDisposedException.
+            // closed form throws InvalidOperationException (or ObjectDisposedException). The window
+            // can also close between the check and the Invoke, so that exception is caught then.
             if (!Globales.gCancelado)
             {
-                // Invoke blocks the worker until the UI thread has applied the change.
-                Invoke(new MethodInvoker(() =>
+                try
                 {
-                    // The value must lie between Minimum and Maximum or ProgressBar throws
-                    // ArgumentOutOfRangeException, so fEstabeceTamano must set the size first.
-                    pBarAvance.Value = aAvance;
-                    pBarAvance.Refresh();
-                }));
+                    // Invoke blocks the worker until the UI thread has applied the change.
+                    Invoke(new MethodInvoker(() =>
+                    {
+                        // The value must lie between Minimum and Maximum or ProgressBar throws
+                        // ArgumentOutOfRangeException, so fEstabeceTamano must set the size first.
+                        pBarAvance.Value = aAvance;
+                        pBarAvance.Refresh();
+                    }));
+                }
+                catch (InvalidOperationException) when (Globales.gCancelado) { }
             }
         }
 
@@ -110,10 +115,14 @@ namespace CambiaEstado
         {
             if (!Globales.gCancelado)
             {
-                Invoke(new MethodInvoker(() =>
+                try
                 {
-                    lblNombreProceso.Refresh();
-                }));
+                    Invoke(new MethodInvoker(() =>
+                    {
+                        lblNombreProceso.Refresh();
+                    }));
+                }
+                catch (InvalidOperationException) when (Globales.gCancelado) { }
             }
         }
 
@@ -121,10 +130,14 @@ namespace CambiaEstado
         {
             if (!Globales.gCancelado)
             {
-                Invoke(new MethodInvoker(() =>
+                try
                 {
-                    pBarAvance.Maximum = aTamano;
-                }));
+                    Invoke(new MethodInvoker(() =>
+                    {
+                        pBarAvance.Maximum = aTamano;
+                    }));
+                }
+                catch (InvalidOperationException) when (Globales.gCancelado) { }
             }
         }
 
@@ -132,12 +145,16 @@ namespace CambiaEstado
         {
             if (!Globales.gCancelado)
             {
-                Invoke(new MethodInvoker(() =>
+                try
                 {
-                    lblNombreProceso.Text = aNombreProceso;
-                    lblNombreProceso.Visible = true;
-                    lblNombreProceso.Refresh();
-                }));
+                    Invoke(new MethodInvoker(() =>
+                    {
+                        lblNombreProceso.Text = aNombreProceso;
+                        lblNombreProceso.Visible = true;
+                        lblNombreProceso.Refresh();
+                    }));
+                }
+                catch (InvalidOperationException) when (Globales.gCancelado) { }
             }
         }
 
@@ -145,12 +162,16 @@ namespace CambiaEstado
         {
             if (!Globales.gCancelado)
             {
-                Invoke(new MethodInvoker(() =>
+                try
                 {
-                    lblAvanceProceso.Text = aNombreProceso;
-                    lblAvanceProceso.Visible = true;
-                    lblAvanceProceso.Refresh();
-                }));
+                    Invoke(new MethodInvoker(() =>
+                    {
+                        lblAvanceProceso.Text = aNombreProceso;
+                        lblAvanceProceso.Visible = true;
+                        lblAvanceProceso.Refresh();
+                    }));
+                }
+                catch (InvalidOperationException) when (Globales.gCancelado) { }
             }
         }
 
