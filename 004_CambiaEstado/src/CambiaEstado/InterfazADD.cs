@@ -288,9 +288,9 @@ namespace CambiaEstado
                             // and then incrementing it restarts the count at 1 for the next batch.
                             if (i == Globales.gRemove)
                             {
-                                // The counter adds the batch size before empty GUIDs are filtered
-                                // out, so empty entries are counted as deleted.
-                                Globales.gTotalBorrados = Globales.gTotalBorrados + compaGuidInList.Count;
+                                // The counter adds only the non-empty GUIDs of the batch, the ones
+                                // that ValidateReferencesList keeps.
+                                Globales.gTotalBorrados = Globales.gTotalBorrados + compaGuidInList.Count(x => x != "");
                                 Globales.frmPrincipal.fCambiaNomAvance("Documentos encontrados: " + Globales.gTotalBorrados.ToString());
                                 compaGuidInList = ValidateReferencesList(compaGuidInList);
                                 if (compaGuidInList.Count > 0)
@@ -309,7 +309,7 @@ namespace CambiaEstado
                         // still waiting since the last full batch.
                         if (i > 1 && !Globales.gCancelado)
                         {
-                            Globales.gTotalBorrados = Globales.gTotalBorrados + compaGuidInList.Count;
+                            Globales.gTotalBorrados = Globales.gTotalBorrados + compaGuidInList.Count(x => x != "");
                             Globales.frmPrincipal.fCambiaNomAvance("Documentos encontrados: " + Globales.gTotalBorrados.ToString());
                             compaGuidInList = ValidateReferencesList(compaGuidInList);
                             if (compaGuidInList.Count > 0)
@@ -320,8 +320,6 @@ namespace CambiaEstado
                             }
                             i = 1;
                         }
-                        // Lowers the total by one after counting.
-                        Globales.gTotalBorrados--;
 
                     }
                     catch (Exception error)
@@ -511,16 +509,18 @@ namespace CambiaEstado
         {
             ManejoSQL.EjecutaQueryResturnRes("TRUNCATE TABLE ToolLog", connectionString);
             // A TOP 1 check decides whether there is anything to fix before the log insert and the
-            // update run. The date window in the WHERE clause is fixed in the query and does not
-            // use gFechaIni or gFechaFin.
+            // update run. The date window in the WHERE clause is the requested range, from the
+            // start day at 00:00:00 to the end day at 23:59:59.
+            string fechaDesde = DateTime.Parse(Globales.gFechaIni).ToString("yyyy-MM-dd");
+            string fechaHasta = DateTime.Parse(Globales.gFechaFin).ToString("yyyy-MM-dd");
             DataTable result = ManejoSQL.EjecutaQueryResturnRes(
                 @"SET DATEFORMAT YMD; 
                 SELECT TOP 1 D.GuidDocument FROM [Documento] D 
                 INNER JOIN [" + table + @"] C ON D.GuidDocument = C.GuidDocument 
-                WHERE D.TIMESTAMP BETWEEN '2019-01-01 00:00:00'AND '2020-12-31 23:59:59' AND (MetadataEstatusApp IS NULL OR MetadataEstatusApp = '') AND (ValidationStatus IS NULL OR ValidationStatus = '') AND (C.UUID IS NOT NULL)", 
+                WHERE D.TIMESTAMP BETWEEN '" + fechaDesde + @" 00:00:00'AND '" + fechaHasta + @" 23:59:59' AND (MetadataEstatusApp IS NULL OR MetadataEstatusApp = '') AND (ValidationStatus IS NULL OR ValidationStatus = '') AND (C.UUID IS NOT NULL)", 
                 connectionString);
             string logId = Guid.NewGuid().ToString();
-            if (result.Rows.Count > 0)
+            if (result != null && result.Rows.Count > 0)
             {
                 // The matching rows are logged before the update because the update clears the
                 // blank-status condition. Logging afterwards would find nothing.
@@ -531,7 +531,7 @@ namespace CambiaEstado
                     'Arregla registros cuyo valor del Estatus es vacío','"+DateTime.Now.ToString()+@"', ISNULL(CONVERT(VARCHAR(36),D.GuidDocument),'') + ' - ' + ISNULL(CONVERT(VARCHAR(36),C.UUID),'')  ,1,'"+DateTime.Now.ToString()+@"'
                     FROM [Documento] D 
                     INNER JOIN [" + table + @"] C ON D.GuidDocument = C.GuidDocument 
-                    WHERE D.TIMESTAMP BETWEEN '2019-01-01 00:00:00' AND '2020-12-31 23:59:59' AND (MetadataEstatusApp IS NULL OR MetadataEstatusApp ='') AND (ValidationStatus IS NULL OR ValidationStatus = '') AND (C.UUID IS NOT NULL)",
+                    WHERE D.TIMESTAMP BETWEEN '" + fechaDesde + @" 00:00:00' AND '" + fechaHasta + @" 23:59:59' AND (MetadataEstatusApp IS NULL OR MetadataEstatusApp ='') AND (ValidationStatus IS NULL OR ValidationStatus = '') AND (C.UUID IS NOT NULL)",
                     connectionString);
                 
                 // Sets ValidationStatus to 'OK' and MetadataEstatusApp to 'Timbrado' only on rows
@@ -541,7 +541,7 @@ namespace CambiaEstado
                      @"SET DATEFORMAT YMD;
                     UPDATE [Documento] SET ValidationStatus = 'OK' ,MetadataEstatusApp = 'Timbrado' FROM [Documento] D INNER JOIN [" + table + @"] C 
                     ON D.GuidDocument = C.GuidDocument
-                    WHERE D.TIMESTAMP BETWEEN '2019-01-01 00:00:00' AND '2020-12-31 23:59:59' AND (D.MetadataEstatusApp IS NULL OR D.MetadataEstatusApp ='') AND (D.ValidationStatus IS NULL OR D.ValidationStatus = '') AND C.UUID IS NOT NULL",
+                    WHERE D.TIMESTAMP BETWEEN '" + fechaDesde + @" 00:00:00' AND '" + fechaHasta + @" 23:59:59' AND (D.MetadataEstatusApp IS NULL OR D.MetadataEstatusApp ='') AND (D.ValidationStatus IS NULL OR D.ValidationStatus = '') AND C.UUID IS NOT NULL",
                     connectionString);
 
                 DataTable processLogResult = ManejoSQL.EjecutaQueryResturnRes("SELECT DetalleOperacion FROM ToolLog WHERE GuidProcess = '" + logId + "'"
