@@ -186,14 +186,20 @@ namespace CambiaEstado
                         cmd.Parameters.AddRange(parameters.ToArray());
                         cmd.CommandTimeout = Globales.gSQLTimeout;
 
-                        using (var da = new SqlDataAdapter(cmd))
+                        try
                         {
-                            da.Fill(resultTable);
+                            using (var da = new SqlDataAdapter(cmd))
+                            {
+                                da.Fill(resultTable);
+                            }
                         }
-                        // Clearing the parameters frees the caller's IDataParameter objects. A
-                        // SqlParameter can belong to only one command's collection, so this lets
-                        // them be added to another command.
-                        cmd.Parameters.Clear();
+                        finally
+                        {
+                            // Clearing the parameters frees the caller's IDataParameter objects. A
+                            // SqlParameter can belong to only one command's collection, so this lets
+                            // them be added to another command.
+                            cmd.Parameters.Clear();
+                        }
                         
                     }
                 }

@@ -18,8 +18,8 @@ namespace CambiaEstado
 
 		public static void fProcesa()
 		{
-			// A failed session only sets gError here. The next step assigns gError from
-			// AbreConexion, so processing goes on either way.
+			// A failed session sets gError here, so the database is not opened and nothing is
+			// processed; the summary shows the error.
 			if (!InterfazADD.CreaSesion())
             {
                 Globales.gError = "Error en inicio de sesión en SACI";
@@ -33,10 +33,13 @@ namespace CambiaEstado
 			Globales.frmPrincipal.fCambiaNomProc("Estableciendo conexión con la Base de datos.");
 			Globales.gAvance ++;
 			Globales.frmPrincipal.fAvanzaBarra(Globales.gAvance);
-            Globales.gError = ManejoSQL.AbreConexion();
-            // The detailed error was already written to the log by AbreConexion; the user sees
-            // only the short message.
-            if (Globales.gError != "") Globales.gError = "Error en apertura de BD";
+            if (Globales.gError == "")
+            {
+                Globales.gError = ManejoSQL.AbreConexion();
+                // The detailed error was already written to the log by AbreConexion; the user sees
+                // only the short message.
+                if (Globales.gError != "") Globales.gError = "Error en apertura de BD";
+            }
             if (Globales.gError == "")
             {
                 //--------------------
