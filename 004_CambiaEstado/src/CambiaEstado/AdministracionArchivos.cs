@@ -92,13 +92,15 @@ namespace CambiaEstado
             {
                 // Appends in UTF-8. Each '|' in the content starts a new line, so "a|b" writes two
                 // lines and a literal '|' cannot be logged.
-                StreamWriter vArchivo = new StreamWriter(aRuta, true, System.Text.Encoding.UTF8);
-                string[] lineas = aContenido.Split('|');
-                foreach (string s in lineas)
+                using (StreamWriter vArchivo = new StreamWriter(aRuta, true, System.Text.Encoding.UTF8))
                 {
-                    vArchivo.WriteLine(s);
+                    string[] lineas = aContenido.Split('|');
+                    foreach (string s in lineas)
+                    {
+                        vArchivo.WriteLine(s);
+                    }
+                    vArchivo.Close();
                 }
-                vArchivo.Close();
                 return "";
             }
             catch (Exception e)
@@ -135,14 +137,14 @@ namespace CambiaEstado
         /// <summary>
         /// writes a value in the given node of the record counters file
         /// </summary>
-        public static void EscribeValorRegistros(string aNodo, string aValor, string aRutaArchivo)
+        public static string EscribeValorRegistros(string aNodo, string aValor, string aRutaArchivo)
         {
             // The whole file is loaded and rewritten on every call. A missing node makes Element
             // return null and throws.
             XDocument vXml = new XDocument();
             vXml = XDocument.Load(aRutaArchivo);
             vXml.Element("Registros").Element(aNodo).Value = aValor;
-            EscribirContenido(aRutaArchivo, vXml.ToString());
+            return EscribirContenido(aRutaArchivo, vXml.ToString());
         }
 
         public static string LimpiaBitacora(string aRuta)

@@ -51,8 +51,11 @@ namespace ReconstruyeAsociacion
                 this.SetParams(parameters);
 
                 this.resp = (HttpWebResponse)this.request.GetResponse();
-                var sr = new StreamReader(this.resp.GetResponseStream());
-                return sr.ReadToEnd();
+                // Closing the reader closes the response stream, which releases the connection.
+                using (var sr = new StreamReader(this.resp.GetResponseStream()))
+                {
+                    return sr.ReadToEnd();
+                }
             }
             catch
             {
@@ -76,9 +79,10 @@ namespace ReconstruyeAsociacion
             this.SetParams(parameters);
 
             this.resp = (HttpWebResponse)this.request.GetResponse();
-            var sr = new StreamReader(this.resp.GetResponseStream());
-
-            resultado = sr.ReadToEnd();
+            using (var sr = new StreamReader(this.resp.GetResponseStream()))
+            {
+                resultado = sr.ReadToEnd();
+            }
             return this.GenerateStreamFromString(resultado);
         }
 
@@ -99,8 +103,8 @@ namespace ReconstruyeAsociacion
         /// <summary>
         /// Each parameter is serialized on its own and the results are joined with no separator.
         /// For example, two objects produce "{...}{...}". With no parameters, ContentLength is 0
-        /// and no request stream is opened. An exception here is ignored and the request is sent as
-        /// configured so far.
+        /// and no request stream is opened. An exception here reaches the caller, so no request is
+        /// sent with a missing or partial body.
         /// </summary>
         private void SetParams(params object[] parameters)
         {
@@ -137,6 +141,7 @@ namespace ReconstruyeAsociacion
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
