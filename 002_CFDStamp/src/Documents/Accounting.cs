@@ -114,14 +114,15 @@ namespace CFDStamp.Documents
                 if (responseCert.HasError)
                     throw new ExceptionDSL(responseCert.GetErrorMessageFromArray(responseCert.ErrorMessage), "12001");
                 
+                // Both temporary file names share one fresh GUID so that concurrent issues do
+                // not collide. The paths are relative to the process working directory.
+                Guid v = Guid.NewGuid();
+                String pathKey = v.ToString() + ".key";
+                String pathXml = v.ToString() + ".xml";
+
                 try
                 {
 
-                    // Both temporary file names share one fresh GUID so that concurrent issues do
-                    // not collide. The paths are relative to the process working directory.
-                    Guid v = Guid.NewGuid();
-                    String pathKey = v.ToString() + ".key";
-                    String pathXml = v.ToString() + ".xml";
                     String signature = "";
 
                     Certificado cert = (Certificado)serieDoc.GetDocument();
@@ -144,15 +145,17 @@ namespace CFDStamp.Documents
                     this._document.Sello = signature;
                     this._document.Certificado = cert.LlavePublica;
 
-                    File.Delete(pathKey);
-                    File.Delete(pathXml);
-
                 }
                 catch (Exception ex)
                 {
                     String.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Accounting.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    File.Delete(pathKey);
+                    File.Delete(pathXml);
                 }
 
                 // Validates again because the document now carries Sello, noCertificado and

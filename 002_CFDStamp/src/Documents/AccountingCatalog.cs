@@ -115,14 +115,15 @@ namespace CFDStamp.Documents
                 if (responseCert.HasError)
                     throw new ExceptionDSL(responseCert.GetErrorMessageFromArray(responseCert.ErrorMessage), "12001");
 
+                // One GUID names both temporary files, keeping parallel calls apart. The files
+                // land in the working directory.
+                Guid v = Guid.NewGuid();
+                String pathKey = v.ToString() + ".key";
+                String pathXml = v.ToString() + ".xml";
+
                 try
                 {
 
-                    // One GUID names both temporary files, keeping parallel calls apart. The files
-                    // land in the working directory.
-                    Guid v = Guid.NewGuid();
-                    String pathKey = v.ToString() + ".key";
-                    String pathXml = v.ToString() + ".xml";
                     String signature = "";
 
                     Certificado cert = (Certificado)serieDoc.GetDocument();
@@ -145,15 +146,17 @@ namespace CFDStamp.Documents
                     this._document.Sello = signature;
                     this._document.Certificado = cert.LlavePublica;
 
-                    File.Delete(pathKey);
-                    File.Delete(pathXml);
-
                 }
                 catch (Exception ex)
                 {
                     String.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AccountingCatalog.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    File.Delete(pathKey);
+                    File.Delete(pathXml);
                 }
 
                 // Revalidates once the seal fields are filled, since they are part of the schema

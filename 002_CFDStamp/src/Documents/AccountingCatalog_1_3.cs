@@ -137,14 +137,15 @@ namespace CFDStamp.Documents
                 if (responseCert.HasError)
                     throw new ExceptionDSL(responseCert.GetErrorMessageFromArray(responseCert.ErrorMessage), "12001");
 
+                // A single fresh GUID names both temporary files in the working directory, so
+                // concurrent calls do not clash.
+                Guid v = Guid.NewGuid();
+                String pathKey = v.ToString() + ".key";
+                String pathXml = v.ToString() + ".xml";
+
                 try
                 {
 
-                    // A single fresh GUID names both temporary files in the working directory, so
-                    // concurrent calls do not clash.
-                    Guid v = Guid.NewGuid();
-                    String pathKey = v.ToString() + ".key";
-                    String pathXml = v.ToString() + ".xml";
                     String signature = "";
 
                     // The base64 private key is decoded and written to a file because signing
@@ -165,15 +166,17 @@ namespace CFDStamp.Documents
                     this._document.Sello = signature;
                     this._document.Certificado = cert.LlavePublica;
 
-                    File.Delete(pathKey);
-                    File.Delete(pathXml);
-
                 }
                 catch (Exception ex)
                 {
                     String.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AccountingCatalog.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    File.Delete(pathKey);
+                    File.Delete(pathXml);
                 }
 
                 // Revalidates with the seal fields present, since the schema covers them as well.

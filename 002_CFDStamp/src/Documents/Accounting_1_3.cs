@@ -135,14 +135,15 @@ namespace CFDStamp.Documents
                 if (responseCert.HasError)
                     throw new ExceptionDSL(responseCert.GetErrorMessageFromArray(responseCert.ErrorMessage), "12001");
 
+                // One GUID names both temporary files so that parallel issues never share a
+                // path. The paths are relative to the working directory.
+                Guid v = Guid.NewGuid();
+                String pathKey = v.ToString() + ".key";
+                String pathXml = v.ToString() + ".xml";
+
                 try
                 {
 
-                    // One GUID names both temporary files so that parallel issues never share a
-                    // path. The paths are relative to the working directory.
-                    Guid v = Guid.NewGuid();
-                    String pathKey = v.ToString() + ".key";
-                    String pathXml = v.ToString() + ".xml";
                     String signature = "";
 
                     // The private key is stored as base64. It is decoded and written to a file
@@ -163,15 +164,17 @@ namespace CFDStamp.Documents
                     this._document.Sello = signature;
                     this._document.Certificado = cert.LlavePublica;
 
-                    File.Delete(pathKey);
-                    File.Delete(pathXml);
-
                 }
                 catch (Exception ex)
                 {
                     String.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Accounting.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    File.Delete(pathKey);
+                    File.Delete(pathXml);
                 }
 
                 // Revalidates now that Sello, noCertificado and Certificado are filled, since the

@@ -102,14 +102,14 @@ namespace CFDStamp.Documents
                     throw new ExceptionDSL(validateCertificado.GetErrorMessageFromArray(validateCertificado.ErrorMessage), "12001");
                 }
 
+                // Both temporary files share one fresh GUID, so concurrent Issue calls get
+                // different names and each key file stays paired with its own XML.
+                Guid tmpGuid = System.Guid.NewGuid();
+                string fileNameKEYPFX = tmpGuid.ToString() + ".key";
+                string fileNameXML = tmpGuid.ToString() + ".xml";
+
                 try
                 {
-                    // Both temporary files share one fresh GUID, so concurrent Issue calls get
-                    // different names and each key file stays paired with its own XML.
-                    Guid tmpGuid = System.Guid.NewGuid();
-                    string fileNameKEYPFX = tmpGuid.ToString() + ".key";
-                    string fileNameXML = tmpGuid.ToString() + ".xml";
-
                     string sello = "";
                     Certificado tmpCertificate = ((DSLCommon.Certificado)certificateQuery.GetDocument());
                     // The stored private key is Base64. Text that is not valid Base64 throws here,
@@ -130,16 +130,18 @@ namespace CFDStamp.Documents
                     _document.Sello = sello;
                     _document.Certificado = tmpCertificate.LlavePublica;
 
-                    // The key and XML files are removed only after the signature has been taken
-                    // from them.
-                    File.Delete(fileNameKEYPFX);
-                    File.Delete(fileNameXML);
                 }
                 catch (System.Exception ex)
                 {
                     string.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarCtas.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    // The key and XML files are removed whether or not signing succeeded.
+                    File.Delete(fileNameKEYPFX);
+                    File.Delete(fileNameXML);
                 }
 
                 // This validation runs on the signed document, so seal and certificate fields are

@@ -124,13 +124,13 @@ namespace CFDStamp.Documents
                     throw new ExceptionDSL(validateCertificado.GetErrorMessageFromArray(validateCertificado.ErrorMessage), "12001");
                 }
 
+                // One GUID names both temporary files, so parallel calls do not collide.
+                Guid tmpGuid = System.Guid.NewGuid();
+                string fileNameKEYPFX = tmpGuid.ToString() + ".key";
+                string fileNameXML = tmpGuid.ToString() + ".xml";
+
                 try
                 {
-                    // One GUID names both temporary files, so parallel calls do not collide.
-                    Guid tmpGuid = System.Guid.NewGuid();
-                    string fileNameKEYPFX = tmpGuid.ToString() + ".key";
-                    string fileNameXML = tmpGuid.ToString() + ".xml";
-
                     string sello = "";
                     // LlavePrivada is Base64. Text that is not valid Base64 throws here, and the
                     // inner catch logs it and rethrows.
@@ -150,15 +150,18 @@ namespace CFDStamp.Documents
                     _document.Sello = sello;
                     _document.Certificado = tmpCertificate.LlavePublica;
 
-                    // The temporary files are deleted only after signing succeeds.
-                    File.Delete(fileNameKEYPFX);
-                    File.Delete(fileNameXML);
                 }
                 catch (System.Exception ex)
                 {
                     string.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarCtas.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    // The temporary files are deleted whether or not signing succeeds.
+                    File.Delete(fileNameKEYPFX);
+                    File.Delete(fileNameXML);
                 }
 
                 // The second validation checks the document now that it carries its seal and

@@ -97,14 +97,14 @@ namespace CFDStamp.Documents
                     throw new ExceptionDSL(validateCertificado.GetErrorMessageFromArray(validateCertificado.ErrorMessage), "12001");
                 }
 
+                // A single GUID names the key and XML files, so concurrent calls keep separate
+                // files.
+                Guid tmpGuid = System.Guid.NewGuid();
+                string fileNameKEYPFX = tmpGuid.ToString() + ".key";
+                string fileNameXML = tmpGuid.ToString() + ".xml";
+
                 try
                 {
-                    // A single GUID names the key and XML files, so concurrent calls keep separate
-                    // files.
-                    Guid tmpGuid = System.Guid.NewGuid();
-                    string fileNameKEYPFX = tmpGuid.ToString() + ".key";
-                    string fileNameXML = tmpGuid.ToString() + ".xml";
-
                     string sello = "";
                     Certificado tmpCertificate = ((DSLCommon.Certificado)certificateQuery.GetDocument());
                     // LlavePrivada must be valid Base64. Otherwise this throws, and the inner
@@ -126,15 +126,18 @@ namespace CFDStamp.Documents
                     _document.Sello = sello;
                     _document.Certificado = tmpCertificate.LlavePublica;
 
-                    // The temporary files are removed after a successful signature.
-                    File.Delete(fileNameKEYPFX);
-                    File.Delete(fileNameXML);
                 }
                 catch (System.Exception ex)
                 {
                     string.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarFolios.PreIssue", null));
                     throw ex;
+                }
+                finally
+                {
+                    // The temporary files are removed whether or not the signature succeeded.
+                    File.Delete(fileNameKEYPFX);
+                    File.Delete(fileNameXML);
                 }
 
                 // The signed document is validated again, now including the seal fields.

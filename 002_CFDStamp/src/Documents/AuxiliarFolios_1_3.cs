@@ -119,13 +119,14 @@ namespace CFDStamp.Documents
                     throw new ExceptionDSL(validateCertificado.GetErrorMessageFromArray(validateCertificado.ErrorMessage), "12001");
                 }
 
+                // Both temporary file names share one new GUID, so parallel calls cannot
+                // collide.
+                Guid tmpGuid = System.Guid.NewGuid();
+                string fileNameKEYPFX = tmpGuid.ToString() + ".key";
+                string fileNameXML = tmpGuid.ToString() + ".xml";
+
                 try
                 {
-                    // Both temporary file names share one new GUID, so parallel calls cannot
-                    // collide.
-                    Guid tmpGuid = System.Guid.NewGuid();
-                    string fileNameKEYPFX = tmpGuid.ToString() + ".key";
-                    string fileNameXML = tmpGuid.ToString() + ".xml";
                     string sello = "";
                     // The private key is stored as Base64. Invalid text throws here, and the inner
                     // catch logs it and rethrows.
@@ -145,15 +146,18 @@ namespace CFDStamp.Documents
                     _document.Sello = sello;
                     _document.Certificado = tmpCertificate.LlavePublica;
 
-                    // The temporary files are deleted only once signing has succeeded.
-                    File.Delete(fileNameKEYPFX);
-                    File.Delete(fileNameXML);
                 }
                 catch (System.Exception ex)
                 {
                     string.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarFolios.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    // The temporary files are deleted whether or not signing has succeeded.
+                    File.Delete(fileNameKEYPFX);
+                    File.Delete(fileNameXML);
                 }
 
                 // The document is validated again now that it carries its seal and certificate.

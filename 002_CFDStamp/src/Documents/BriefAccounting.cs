@@ -113,14 +113,15 @@ namespace CFDStamp.Documents
                 if (response3.HasError)
                     throw new ExceptionDSL(response3.GetErrorMessageFromArray(response3.ErrorMessage), "12001");
 
+                // A fresh GUID names the temporary files, so two reports signed at the same
+                // moment never share a file. A relative name resolves against the process
+                // working directory.
+                Guid guid = Guid.NewGuid();
+                string strLocation = (guid.ToString() + ".key");
+                string strSourceFilename = (guid.ToString()) + ".xml";
+
                 try
                 {
-                    // A fresh GUID names the temporary files, so two reports signed at the same
-                    // moment never share a file. A relative name resolves against the process
-                    // working directory.
-                    Guid guid = Guid.NewGuid();
-                    string strLocation = (guid.ToString() + ".key");
-                    string strSourceFilename = (guid.ToString()) + ".xml";
                     string valor = "";
                     Certificado cer = (Certificado)docCer.GetDocument();
                     // The private key is stored as Base64. It is decoded and written to a file
@@ -138,10 +139,6 @@ namespace CFDStamp.Documents
                     _document.noCertificado = cer.CertificateInf.SerialNumber;
                     _document.Sello = valor;
                     _document.Certificado = cer.LlavePublica;
-                    // The temporary files are deleted here only after signing and field assignment
-                    // have both succeeded.
-                    System.IO.File.Delete(strLocation);
-                    System.IO.File.Delete(strSourceFilename);
                 }
                 catch (Exception ex)
                 {
@@ -158,6 +155,12 @@ namespace CFDStamp.Documents
                     logEntry.Title = "BriefAccounting.Issue";
                     Logger.Write(logEntry);
                     throw ex;
+                }
+                finally
+                {
+                    // The temporary files are deleted whether or not signing succeeded.
+                    System.IO.File.Delete(strLocation);
+                    System.IO.File.Delete(strSourceFilename);
                 }
 
                 // Validates again so the newly written seal and certificate fields are also

@@ -135,13 +135,14 @@ namespace CFDStamp.Documents
                 if (response3.HasError)
                     throw new ExceptionDSL(response3.GetErrorMessageFromArray(response3.ErrorMessage), "12001");
 
+                // The GUID-based names keep concurrent issues from overwriting each other's
+                // key or XML file in the working directory.
+                Guid guid = Guid.NewGuid();
+                string strLocation = (guid.ToString() + ".key");
+                string strSourceFilename = (guid.ToString()) + ".xml";
+
                 try
                 {
-                    // The GUID-based names keep concurrent issues from overwriting each other's
-                    // key or XML file in the working directory.
-                    Guid guid = Guid.NewGuid();
-                    string strLocation = (guid.ToString() + ".key");
-                    string strSourceFilename = (guid.ToString()) + ".xml";
                     string valor = "";
 
                     // The stored key is Base64. It is written to disk because the signing service
@@ -159,9 +160,6 @@ namespace CFDStamp.Documents
                     _document.noCertificado = cer.CertificateInf.SerialNumber;
                     _document.Sello = valor;
                     _document.Certificado = cer.LlavePublica;
-                    // Reached only when signing and assignment have succeeded.
-                    System.IO.File.Delete(strLocation);
-                    System.IO.File.Delete(strSourceFilename);
                 }
                 catch (Exception ex)
                 {
@@ -178,6 +176,12 @@ namespace CFDStamp.Documents
                     logEntry.Title = "BriefAccounting.Issue";
                     Logger.Write(logEntry);
                     throw ex;
+                }
+                finally
+                {
+                    // Runs whether or not signing and assignment succeeded.
+                    System.IO.File.Delete(strLocation);
+                    System.IO.File.Delete(strSourceFilename);
                 }
 
                 // Revalidation covers the seal, certificate number and public certificate just

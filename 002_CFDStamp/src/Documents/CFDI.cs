@@ -157,12 +157,13 @@ namespace CFDStamp.Documents
           valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage), "12001");
       }
       
+      ///Strings a emplear 
+      Guid tmp_guid = System.Guid.NewGuid();
+      string tmp_key_name = tmp_guid.ToString() + ".key";
+      string tmp_xml_name = tmp_guid.ToString() + ".xml";
+
       try
       {
-        ///Strings a emplear 
-        Guid tmp_guid = System.Guid.NewGuid();
-        string tmp_key_name = tmp_guid.ToString() + ".key";
-        string tmp_xml_name = tmp_guid.ToString() + ".xml";
         string tmp_seal = "";
 
         //Guardamos el atributo Key del certificado en un archivo temporal
@@ -182,16 +183,18 @@ namespace CFDStamp.Documents
         this._document.noCertificado = existingCertificate.CertificateInf.SerialNumber;
         this._document.sello = tmp_seal;
         this._document.certificado = existingCertificate.LlavePublica;
-
-        //Borramos los archivos temporales utilizados.
-        System.IO.File.Delete(tmp_key_name);
-        System.IO.File.Delete(tmp_xml_name);
       }
       catch (System.Exception e)
       {
         Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
           new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "CFDI.Issue", null));
         throw e;
+      }
+      finally
+      {
+        //Borramos los archivos temporales utilizados.
+        System.IO.File.Delete(tmp_key_name);
+        System.IO.File.Delete(tmp_xml_name);
       }
 
       if(addenda.Any != null) this._document.Addenda = addenda;

@@ -123,13 +123,14 @@ namespace CFDStamp.Documents
             valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage), "12001");
         }
 
+        //Strings a emplear 
+        Guid tmp_guid = System.Guid.NewGuid();
+
+        string tmp_key_name = tmp_guid + ".key";
+        string tmp_xml_name = tmp_guid + ".xml";
+
         try
         {
-          //Strings a emplear 
-          Guid tmp_guid = System.Guid.NewGuid();
-
-          string tmp_key_name = tmp_guid + ".key";
-          string tmp_xml_name = tmp_guid + ".xml";
           string tmp_seal = "";
 
           //Guardamos el atributo Key del certificado en un archivo temporal
@@ -149,16 +150,18 @@ namespace CFDStamp.Documents
           this._document.NumCert = existingCertificate.CertificateInf.SerialNumber;
           this._document.Firma = tmp_seal;
           this._document.Cert = existingCertificate.LlavePublica;
-
-          //Borramos los archivos temporales utilizados.
-          System.IO.File.Delete(tmp_key_name);
-          System.IO.File.Delete(tmp_xml_name);
         }
         catch (System.Exception e)
         {
           Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
             new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "DoctoDigital.Issue", null));
           throw e;
+        }
+        finally
+        {
+          //Borramos los archivos temporales utilizados.
+          System.IO.File.Delete(tmp_key_name);
+          System.IO.File.Delete(tmp_xml_name);
         }
         DSLCommon.ValidateXMLResponse valResQuest = base.ValidateDocument(this._controlTag.timeZone);
         if (valResQuest.HasError)
