@@ -50,6 +50,7 @@ namespace CFDStamp.Documents
         string indexName, Guid guidDocument, DSLCommon.CFDI.DoctoDigital_1_0 document, ControlTagSaci controlTag)
       : base(indexName, guidDocument, document, controlTag.timeZone)
     {
+      this._pathXSLT = this._config.GetValue("Fiscal", "AppSettings", "PathXSLT");
       this._controlTag = controlTag;
     }
 
