@@ -97,6 +97,7 @@ namespace CFDStamp
                 string strError = DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 strError += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry("12024 | " + strError, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "generaCadenaOriginal", null));
+                throw new DSLCommon.ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12024").SaciMessage, "12024", ex);
             }
             return cad;
         }
