@@ -65,33 +65,38 @@ namespace CFDStamp.Documents
         this._document.Addenda = null;
       }
 
-      DSLCommon.ValidateXMLResponse valXMLRes = base.ValidateDocument(this._controlTag.timeZone);
-      if (valXMLRes.HasError)
+      try
       {
-        throw new DSLCommon.ExceptionDSL(valXMLRes.GetErrorMessageFromArray(valXMLRes.ErrorMessage), "12023", new Exception(valXMLRes.GetErrorMessageFromArray(valXMLRes.ErrorMessage)));
+        DSLCommon.ValidateXMLResponse valXMLRes = base.ValidateDocument(this._controlTag.timeZone);
+        if (valXMLRes.HasError)
+        {
+          throw new DSLCommon.ExceptionDSL(valXMLRes.GetErrorMessageFromArray(valXMLRes.ErrorMessage), "12023", new Exception(valXMLRes.GetErrorMessageFromArray(valXMLRes.ErrorMessage)));
+        }
+
+        string xml = valXMLRes.xmlValid;
+        string comprobanteOriginalString = this.GetOriginalString(xml.Trim().Replace("\uFEFF", ""));
+
+        DSLCommon.ValidateCerResponse valCerRes = (new DocumentCertificate(this._indexName, this._guidCertificate, this._document.Emisor.rfc)).ValidateDocument(password);
+        if (valCerRes.HasError)
+        {
+          throw new DSLCommon.ExceptionDSL(valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage), "12001", new Exception(valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage)));
+        }
+
+        SealDataResult resSeal = (new Utilities.SealDocument(password, valCerRes.PFX)).SealData(comprobanteOriginalString);
+        this._document.noCertificado = resSeal.CertificateNumber;
+        this._document.sello = resSeal.DigitalSeal;
+        this._document.certificado = resSeal.Certificate;
+
+        DSLCommon.ValidateXMLResponse valResQuest = base.ValidateDocument(this._controlTag.timeZone);
+        if (valResQuest.HasError)
+        {
+          throw new DSLCommon.ExceptionDSL(valResQuest.GetErrorMessageFromArray(valResQuest.ErrorMessage), "12023", new Exception(valResQuest.GetErrorMessageFromArray(valResQuest.ErrorMessage)));
+        }
       }
-
-      string xml = valXMLRes.xmlValid;
-      string comprobanteOriginalString = this.GetOriginalString(xml.Trim().Replace("\uFEFF", ""));
-
-      DSLCommon.ValidateCerResponse valCerRes = (new DocumentCertificate(this._indexName, this._guidCertificate, this._document.Emisor.rfc)).ValidateDocument(password);
-      if (valCerRes.HasError)
+      finally
       {
-        throw new DSLCommon.ExceptionDSL(valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage), "12001", new Exception(valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage)));
+        if (addenda.Any != null) this._document.Addenda = addenda;
       }
-
-      SealDataResult resSeal = (new Utilities.SealDocument(password, valCerRes.PFX)).SealData(comprobanteOriginalString);
-      this._document.noCertificado = resSeal.CertificateNumber;
-      this._document.sello = resSeal.DigitalSeal;
-      this._document.certificado = resSeal.Certificate;
-
-      DSLCommon.ValidateXMLResponse valResQuest = base.ValidateDocument(this._controlTag.timeZone);
-      if (valResQuest.HasError)
-      {
-        throw new DSLCommon.ExceptionDSL(valResQuest.GetErrorMessageFromArray(valResQuest.ErrorMessage), "12023", new Exception(valResQuest.GetErrorMessageFromArray(valResQuest.ErrorMessage)));
-      }
-
-      if (addenda.Any != null) this._document.Addenda = addenda;
     }
 
     /// <summary>

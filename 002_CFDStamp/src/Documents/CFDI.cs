@@ -135,69 +135,74 @@ namespace CFDStamp.Documents
         this._document.Addenda = null;
       }
 
-      DSLCommon.ValidateXMLResponse valXMLRes = base.ValidateDocument(this._controlTag.timeZone);
-      if (valXMLRes.HasError)
-      {
-        throw new DSLCommon.ExceptionDSL(valXMLRes.GetErrorMessageFromArray(valXMLRes.ErrorMessage), "12023");
-      }
-
-      string xml = valXMLRes.xmlValid;
-      string comprobanteOriginalString = this.GetOriginalString(
-        xml.Trim().Replace("\uFEFF", ""));
-
-      DigitalStorage.Documents.DocumentCertificate certificate = 
-        new DigitalStorage.Documents.DocumentCertificate(this._indexName, this._guidCertificate, this._document.Emisor.rfc);
-
-      DSLCommon.Certificado existingCertificate = (DSLCommon.Certificado)certificate.GetDocument();
-
-      DSLCommon.ValidateCerResponse valCerRes = certificate.ValidateDocument(password);
-      if (valCerRes.HasError)
-      {
-        throw new DSLCommon.ExceptionDSL(
-          valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage), "12001");
-      }
-      
-      ///Strings a emplear 
-      Guid tmp_guid = System.Guid.NewGuid();
-      string tmp_key_name = tmp_guid.ToString() + ".key";
-      string tmp_xml_name = tmp_guid.ToString() + ".xml";
-
       try
       {
-        string tmp_seal = "";
+        DSLCommon.ValidateXMLResponse valXMLRes = base.ValidateDocument(this._controlTag.timeZone);
+        if (valXMLRes.HasError)
+        {
+          throw new DSLCommon.ExceptionDSL(valXMLRes.GetErrorMessageFromArray(valXMLRes.ErrorMessage), "12023");
+        }
 
-        //Guardamos el atributo Key del certificado en un archivo temporal
-        byte[] key_bin = System.Convert.FromBase64String(existingCertificate.LlavePrivada);
-        DSLCommon.MakeCert.WriteCertificate(tmp_key_name, key_bin);
+        string xml = valXMLRes.xmlValid;
+        string comprobanteOriginalString = this.GetOriginalString(
+          xml.Trim().Replace("\uFEFF", ""));
 
-        //Guardamos el XML del comprobante en un archivo temporal
-        DSLCommon.Utilities.FileUtils xmlFile;
-        xmlFile = new DSLCommon.Utilities.FileUtils("", tmp_xml_name);
-        xmlFile.Write(xml);
+        DigitalStorage.Documents.DocumentCertificate certificate = 
+          new DigitalStorage.Documents.DocumentCertificate(this._indexName, this._guidCertificate, this._document.Emisor.rfc);
+
+        DSLCommon.Certificado existingCertificate = (DSLCommon.Certificado)certificate.GetDocument();
+
+        DSLCommon.ValidateCerResponse valCerRes = certificate.ValidateDocument(password);
+        if (valCerRes.HasError)
+        {
+          throw new DSLCommon.ExceptionDSL(
+            valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage), "12001");
+        }
+      
+        ///Strings a emplear 
+        Guid tmp_guid = System.Guid.NewGuid();
+        string tmp_key_name = tmp_guid.ToString() + ".key";
+        string tmp_xml_name = tmp_guid.ToString() + ".xml";
+
+        try
+        {
+          string tmp_seal = "";
+
+          //Guardamos el atributo Key del certificado en un archivo temporal
+          byte[] key_bin = System.Convert.FromBase64String(existingCertificate.LlavePrivada);
+          DSLCommon.MakeCert.WriteCertificate(tmp_key_name, key_bin);
+
+          //Guardamos el XML del comprobante en un archivo temporal
+          DSLCommon.Utilities.FileUtils xmlFile;
+          xmlFile = new DSLCommon.Utilities.FileUtils("", tmp_xml_name);
+          xmlFile.Write(xml);
 
 
-        //Obtenemos el sello del documento
-        tmp_seal = MakeSignaturePKI(comprobanteOriginalString, tmp_key_name, password);
+          //Obtenemos el sello del documento
+          tmp_seal = MakeSignaturePKI(comprobanteOriginalString, tmp_key_name, password);
 
-        //Escribimos en el documento
-        this._document.noCertificado = existingCertificate.CertificateInf.SerialNumber;
-        this._document.sello = tmp_seal;
-        this._document.certificado = existingCertificate.LlavePublica;
-      }
-      catch (System.Exception e)
-      {
-        Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
-          new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "CFDI.Issue", null));
-        throw e;
+          //Escribimos en el documento
+          this._document.noCertificado = existingCertificate.CertificateInf.SerialNumber;
+          this._document.sello = tmp_seal;
+          this._document.certificado = existingCertificate.LlavePublica;
+        }
+        catch (System.Exception e)
+        {
+          Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
+            new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "CFDI.Issue", null));
+          throw e;
+        }
+        finally
+        {
+          //Borramos los archivos temporales utilizados.
+          System.IO.File.Delete(tmp_key_name);
+          System.IO.File.Delete(tmp_xml_name);
+        }
       }
       finally
       {
-        //Borramos los archivos temporales utilizados.
-        System.IO.File.Delete(tmp_key_name);
-        System.IO.File.Delete(tmp_xml_name);
+        if(addenda.Any != null) this._document.Addenda = addenda;
       }
-
-      if(addenda.Any != null) this._document.Addenda = addenda;
     }
 
     public void Stamping()
@@ -209,102 +214,107 @@ namespace CFDStamp.Documents
         this._document.Addenda = null;
       }
 
-      DSLCommon.ValidateXMLResponse valXMLRes = base.ValidateDocument(this._controlTag.timeZone);
-      if (valXMLRes.HasError)
-      {
-        throw new DSLCommon.ExceptionDSL(valXMLRes.GetErrorMessageFromArray(valXMLRes.ErrorMessage), "12023");
-      }
-
-      Stamping2.Comprobante nuevo = DSLCommon.Serializer.DeserializeObject<Stamping2.Comprobante>(DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Comprobante>(this._document));
-
-      Stamping2.ControlTag ct = new GetStampedControlTag().getStampedControlTag(this._controlTag);
-
-      Stamping2.getStampResult result = new Stamping2.getStampResult();
-
-      if(!_isDemo)
-      {
-        Stamping2.Britevex WSStamping = new Stamping2.Britevex();
-
-        WSStamping.Url = this.URLStamping2;
-        if(this._proxy != null)
-        {
-          WSStamping.Proxy = new WebProxy(this._proxy.Server, this._proxy.Port);
-          WSStamping.Proxy.Credentials = new NetworkCredential(this._proxy.User, this._proxy.Password);
-        }
-
-        try
-        {
-          //Ejecutamos el método de retimbrado
-          result = WSStamping.getStamp(nuevo, ct);
-        }
-        catch (Exception ex)
-        {
-          try
-          {
-            if (ex is SoapException)
-            {
-              SoapException soapException = ex as SoapException;
-
-              if (soapException.Detail != null)
-              {
-                
-                Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
-                  new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(soapException.Detail.InnerText, 
-                  "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Detail Pac", null));
-              }
-
-            }
-          }
-          catch (Exception ex2)
-          {
-            Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write("NoCatched: " + ex2.Message);
-          }
-
-          if (ex.Message.ToString().Contains("-"))
-          {
-            string[] msg = ex.Message.ToString().Split('-');
-            string code = msg[0].Trim();
-
-            throw new DSLCommon.ExceptionDSL(msg[1].Trim(), DSLErrorConvert(code).Code, ex.InnerException);
-          }
-          else
-          {
-            throw new DSLCommon.ExceptionDSL(ex.Message, "1100", ex.InnerException);
-          }
-        }
-      }
-      else
-      {
-        result.TFD = new Stamping2.TimbreFiscalDigital();
-        result.TFD.selloCFD = "DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DE";
-        result.TFD.FechaTimbrado = DateTime.Parse("1978-05-05");
-        result.TFD.selloSAT = "DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DE";
-        result.TFD.UUID = "00000000-0000-0000-0000-000000000000";
-        result.TFD.version = "1.0";
-        result.TFD.noCertificadoSAT = "00000000000000000000";
-      }
-      
       try
       {
-      //Decodifica la respuesta.
-        this.AddTimbreCFDI(result.TFD);
-
-        DSLCommon.ValidateXMLResponse vRes = base.ValidateDocument(this._controlTag.timeZone);
-
-        if(addenda.Any != null) this._document.Addenda = addenda;
-
-        if (vRes.HasError)
+        DSLCommon.ValidateXMLResponse valXMLRes = base.ValidateDocument(this._controlTag.timeZone);
+        if (valXMLRes.HasError)
         {
-          throw new DSLCommon.ExceptionDSL(vRes.GetErrorMessageFromArray(vRes.ErrorMessage), "12023");
+          throw new DSLCommon.ExceptionDSL(valXMLRes.GetErrorMessageFromArray(valXMLRes.ErrorMessage), "12023");
+        }
+
+        Stamping2.Comprobante nuevo = DSLCommon.Serializer.DeserializeObject<Stamping2.Comprobante>(DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Comprobante>(this._document));
+
+        Stamping2.ControlTag ct = new GetStampedControlTag().getStampedControlTag(this._controlTag);
+
+        Stamping2.getStampResult result = new Stamping2.getStampResult();
+
+        if(!_isDemo)
+        {
+          Stamping2.Britevex WSStamping = new Stamping2.Britevex();
+
+          WSStamping.Url = this.URLStamping2;
+          if(this._proxy != null)
+          {
+            WSStamping.Proxy = new WebProxy(this._proxy.Server, this._proxy.Port);
+            WSStamping.Proxy.Credentials = new NetworkCredential(this._proxy.User, this._proxy.Password);
+          }
+
+          try
+          {
+            //Ejecutamos el método de retimbrado
+            result = WSStamping.getStamp(nuevo, ct);
+          }
+          catch (Exception ex)
+          {
+            try
+            {
+              if (ex is SoapException)
+              {
+                SoapException soapException = ex as SoapException;
+
+                if (soapException.Detail != null)
+                {
+                
+                  Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
+                    new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(soapException.Detail.InnerText, 
+                    "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Detail Pac", null));
+                }
+
+              }
+            }
+            catch (Exception ex2)
+            {
+              Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write("NoCatched: " + ex2.Message);
+            }
+
+            if (ex.Message.ToString().Contains("-"))
+            {
+              string[] msg = ex.Message.ToString().Split('-');
+              string code = msg[0].Trim();
+
+              throw new DSLCommon.ExceptionDSL(msg[1].Trim(), DSLErrorConvert(code).Code, ex.InnerException);
+            }
+            else
+            {
+              throw new DSLCommon.ExceptionDSL(ex.Message, "1100", ex.InnerException);
+            }
+          }
+        }
+        else
+        {
+          result.TFD = new Stamping2.TimbreFiscalDigital();
+          result.TFD.selloCFD = "DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DE";
+          result.TFD.FechaTimbrado = DateTime.Parse("1978-05-05");
+          result.TFD.selloSAT = "DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DEMO-demo-DE";
+          result.TFD.UUID = "00000000-0000-0000-0000-000000000000";
+          result.TFD.version = "1.0";
+          result.TFD.noCertificadoSAT = "00000000000000000000";
+        }
+      
+        try
+        {
+        //Decodifica la respuesta.
+          this.AddTimbreCFDI(result.TFD);
+
+          DSLCommon.ValidateXMLResponse vRes = base.ValidateDocument(this._controlTag.timeZone);
+
+          if (vRes.HasError)
+          {
+            throw new DSLCommon.ExceptionDSL(vRes.GetErrorMessageFromArray(vRes.ErrorMessage), "12023");
+          }
+        }
+        catch(Exception ex)
+        {
+          Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
+                  new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace,
+                  "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Stamping", null));
+
+          throw new DSLCommon.ExceptionDSL(ex.Message, "12498");
         }
       }
-      catch(Exception ex)
+      finally
       {
-        Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
-                new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace,
-                "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Stamping", null));
-
-        throw new DSLCommon.ExceptionDSL(ex.Message, "12498");
+        if(addenda.Any != null) this._document.Addenda = addenda;
       }
     }
 
