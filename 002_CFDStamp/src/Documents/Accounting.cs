@@ -48,6 +48,7 @@ namespace CFDStamp.Documents
         public Accounting(String indexName, System.Guid guidDocument, Polizas_1_1 document,ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
+            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 

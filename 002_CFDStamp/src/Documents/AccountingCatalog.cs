@@ -49,6 +49,7 @@ namespace CFDStamp.Documents
         public AccountingCatalog(String indexName, System.Guid guidDocument, Catalogo_1_1 document,ControlTagSaci controlTag)
             : base(indexName, guidDocument,document, controlTag.timeZone)
         {
+            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 

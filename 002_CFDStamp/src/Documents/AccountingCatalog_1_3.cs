@@ -53,6 +53,7 @@ namespace CFDStamp.Documents
         public AccountingCatalog_1_3(String indexName, System.Guid guidDocument, CatalogoSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument,document, controlTag.timeZone)
         {
+            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 

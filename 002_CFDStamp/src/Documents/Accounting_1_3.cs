@@ -43,12 +43,12 @@ namespace CFDStamp.Documents
         }
 
         /// <summary>
-        /// Leaves _pathXSLT and _guidCertificate at their defaults. Only PreIssue works without
-        /// them.
+        /// Leaves _guidCertificate at its default, so Issue needs the constructor that takes it.
         /// </summary>
         public Accounting_1_3(String indexName, System.Guid guidDocument, PolizasSACI_1_3 document,ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
+            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 

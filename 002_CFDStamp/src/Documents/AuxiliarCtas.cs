@@ -36,6 +36,7 @@ namespace CFDStamp.Documents
         public AuxiliarCtas(string indexName, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtas document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
+            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
         public AuxiliarCtas(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtas document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :

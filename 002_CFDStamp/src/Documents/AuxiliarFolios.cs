@@ -35,6 +35,7 @@ namespace CFDStamp.Documents
         public AuxiliarFolios(string indexName, Guid guidDocument, DSLCommon.CFDI.RepAuxFol document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
+            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
         public AuxiliarFolios(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.RepAuxFol document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :

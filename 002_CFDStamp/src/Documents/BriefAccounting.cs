@@ -42,6 +42,7 @@ namespace CFDStamp.Documents
         public BriefAccounting(string indexName, Guid guidDocument, Balanza_1_1 document, ControlTagSaci controlTag)
             :base(indexName, guidDocument, document, controlTag.timeZone)
         {
+            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 

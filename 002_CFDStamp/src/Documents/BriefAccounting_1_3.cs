@@ -46,6 +46,7 @@ namespace CFDStamp.Documents
         public BriefAccounting_1_3(string indexName, Guid guidDocument, BalanzaSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
+            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 
