@@ -197,7 +197,7 @@ namespace CFDStamp
            return new System.Text.UTF8Encoding().GetString(characters);
         }
         /// <summary>
-        /// Adds the configured signature template as the last child of the document's first node;
+        /// Adds the configured signature template as the last child of the document's root element;
         /// empty input or no attributes returns the input unchanged.
         /// </summary>
         internal string SetSignatureCancelServicesNodeToXML(string XMLDoc, System.Collections.Generic.Dictionary<string, string> XMLAttributes)
@@ -240,10 +240,9 @@ namespace CFDStamp
                 // The values are substituted as raw text into markup, so any XML-special
                 // characters in them become part of the parsed fragment.
                 xmlFragment.InnerXml = sealTemplate;
-                // FirstChild is the first node of the document; if the input starts with an XML
-                // declaration or a comment, that node receives the fragment instead of the root
-                // element.
-                xmlDoc.FirstChild.AppendChild(xmlFragment);
+                // The root element receives the fragment, also when the input starts with an XML
+                // declaration or a comment.
+                xmlDoc.DocumentElement.AppendChild(xmlFragment);
                 FinalXML = xmlDoc.OuterXml;
                 xmlFragment = null;
             }

@@ -113,12 +113,23 @@ namespace CFDStamp.Tests
         [Theory]
         [InlineData("CFDI_3_3_CANCELACION_OBTENER_PETICIONES_PENDIENTES", "<ObtenerPeticionesPendientes RfcReceptor=\"XAXX010101000\" />", "CodEstatus=\"1101\"")]
         [InlineData("CFDI_3_3_CANCELACION_PROCESAR_RESPUESTA", "<SolicitudAceptacionRechazo RfcReceptor=\"" + Servers.Rfc + "\"><Folios><UUID>@</UUID><Respuesta>Aceptacion</Respuesta></Folios></SolicitudAceptacionRechazo>", "<EstatusUUID>1001</EstatusUUID>")]
+        [InlineData("CFDI_3_3_CANCELACION_PROCESAR_RESPUESTA", "<?xml version=\"1.0\" encoding=\"utf-8\"?><SolicitudAceptacionRechazo RfcReceptor=\"" + Servers.Rfc + "\"><Folios><UUID>@</UUID><Respuesta>Aceptacion</Respuesta></Folios></SolicitudAceptacionRechazo>", "<EstatusUUID>1001</EstatusUUID>")]
         [InlineData("CFDI_3_3_CANCELACION_CFDI_RELACIONADO", "<PeticionConsultaRelacionados RfcEmisor=\"" + Servers.Rfc + "\" Uuid=\"@\" />", "Clave: 2001")]
         public void Each_service_type_is_answered_from_the_PAC_record(string serviceType, string request, string expected)
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop);
             string uuid = Stamp(session, Servers.Lucene, "factura.xml", "Factura");
             Assert.Contains(expected, Xml(Cancel(session, uuid, "Factura", serviceType: serviceType, xml: request.Replace("@", uuid))));
+        }
+
+        [Fact]
+        public void An_accepted_request_on_the_SQL_company_is_referenced_on_the_invoice()
+        {
+            string session = servers.Login(SaciEntities.Sessions.Type.Desktop, Servers.Sql);
+            string uuid = Stamp(session, Servers.Sql, "factura.xml", "Factura"), invoice = DocumentOf(Servers.Sql, uuid);
+            Cancel(session, uuid, "Factura", serviceType: "CFDI_3_3_CANCELACION_PROCESAR_RESPUESTA",
+                xml: "<SolicitudAceptacionRechazo RfcReceptor=\"" + Servers.Rfc + "\"><Folios><UUID>" + uuid + "</UUID><Respuesta>Aceptacion</Respuesta></Folios></SolicitudAceptacionRechazo>");
+            Assert.Contains("Acuse Aceptacion-Rechazo", servers.Term(Servers.Sql, invoice, "DocumentReferences"));
         }
     }
 }

@@ -516,7 +516,10 @@ namespace CFDStamp.Documents
                 ValidateDocument();
                 ProcessCancelReferences();
                 SetMetadata(MetadataEstatus.Cancelado, true);
-                new DocumentStatusDS(GuidDocument, _indexName).SaveUpdateDocumentStatus(MetadataEstatus.Cancelado);
+                if (StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false).Equals("Lucene"))
+                    new DocumentStatusDS(GuidDocument, _indexName).SaveUpdateDocumentStatus(MetadataEstatus.Cancelado);
+                else
+                    new DigitalStorage.DigitalStorage().SaveUpdateDocumentStatus(_indexName, new StorageBaseEntities.DocumentStatus { DocumentGuid = GuidDocument, Status = (int)MetadataEstatus.Cancelado }, "Acuse");
             }
             else ProcessPrecancelDocs(_canceRetencion.Folios);
 
@@ -1375,10 +1378,10 @@ namespace CFDStamp.Documents
 
             if (!string.IsNullOrWhiteSpace(resultado))
             {
-                var type = cancelDocumentParams.GetParameterValue("document", "type");
-                // Only the 3.3 type names search related documents by uuid. Every other type
-                // searches by UUIDRetenciones.
-                if (type.Equals("Factura33") || type.Equals("Pago33") || type.Equals("Nomina33"))
+                var type = (DSLCommon.PACDocumentType)Enum.Parse(typeof(DSLCommon.PACDocumentType), cancelDocumentParams.GetParameterValue("document", "type"));
+                // Every CFDI type searches related documents by uuid. The retention types search
+                // by UUIDRetenciones.
+                if (type != DSLCommon.PACDocumentType.CFDI_RETENCIONES_1_0 && type != DSLCommon.PACDocumentType.CFDI_RETENCIONES_2_0 && type != DSLCommon.PACDocumentType.CFDI_RETENCIONES_2_0_o_4_0)
                     procesAceptarRechazarFolio(resultado, StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false), "CFDI");
                 else
                     procesAceptarRechazarFolio(resultado, StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false), "");
@@ -1621,11 +1624,12 @@ namespace CFDStamp.Documents
             }
             else
             {
-                // guidDocumento is declared outside the folio loop, so a folio with no
-                // GuidDocument match keeps the value found for an earlier folio.
+                // guidDocumento is cleared for each folio, so a folio with no GuidDocument match
+                // updates no document.
                 Guid guidDocumento = Guid.Empty;
                 foreach (DSLCommon.CFDI.AcuseFolios item in this._document.Folios)
                 {
+                    guidDocumento = Guid.Empty;
                     DigitalStorage.DigitalStorage ds = new DigitalStorage.DigitalStorage();
                     var doctos = ds.SearchDocument(_controlTag.GuidDSL,
                         "\"uuid:" + item.UUID + "\"");
@@ -1663,7 +1667,7 @@ namespace CFDStamp.Documents
 
 
                         //Si se cancela correctamente, se puede cambiar el estado si no dejar en vigente
-                        if (item.EstatusUUID == "201" || item.EstatusUUID == "202" || item.EstatusUUID == "1201" || item.EstatusUUID == "1202")
+                        if (guidDocumento != Guid.Empty && (item.EstatusUUID == "201" || item.EstatusUUID == "202" || item.EstatusUUID == "1201" || item.EstatusUUID == "1202"))
                         {
                             MetadataAppParam _metadataAppParam = new MetadataAppParam();
                             _metadataAppParam.AppType = MetadataAppType.DocumentoSat;
@@ -1789,7 +1793,7 @@ namespace CFDStamp.Documents
                 Guid guidDocumento = Guid.Empty;
                 foreach (DSLCommon.CFDI.AcuseFolios item in Folios)
                 {
-
+                    guidDocumento = Guid.Empty;
                     DigitalStorage.DigitalStorage ds = new DigitalStorage.DigitalStorage();
                     string strCmp = string.Empty;
 
@@ -1991,7 +1995,7 @@ namespace CFDStamp.Documents
                 Guid guidDocumento = Guid.Empty;
                 foreach (DSLCommon.CFDI.AcuseFolios item in Folios)
                 {
-
+                    guidDocumento = Guid.Empty;
                     DigitalStorage.DigitalStorage ds = new DigitalStorage.DigitalStorage();
                     string strCmp = string.Empty;
                     // Case-sensitive: only "Cfdi" searches by uuid. Any other value, including
@@ -2039,7 +2043,7 @@ namespace CFDStamp.Documents
 
 
                         //Si se cancela correctamente, se puede cambiar el estado si no dejar en vigente
-                        if (item.EstatusUUID == "201" || item.EstatusUUID == "202" || item.EstatusUUID == "1201" || item.EstatusUUID == "1202")
+                        if (guidDocumento != Guid.Empty && (item.EstatusUUID == "201" || item.EstatusUUID == "202" || item.EstatusUUID == "1201" || item.EstatusUUID == "1202"))
                         {
                             StorageBaseEntities.DocumentStatus _status = new StorageBaseEntities.DocumentStatus();
                             _status.DocumentGuid = guidDocumento;
