@@ -27,6 +27,7 @@ namespace CFDStamp
                      
                     SqlCeEngine en = new SqlCeEngine(SqlCeBD);
                     en.CreateDatabase();
+                    en.Dispose();
 
                     conn = new SqlCeConnection(SqlCeBD);
                     conn.Open();
@@ -164,14 +165,14 @@ namespace CFDStamp
         /// </summary>
         public List<TblBase> QueryList(string Query, TblBase t, List<string> Muestra)
         {            
-            SqlCeDataReader datos = QueryDR(Query);
+            using SqlCeDataReader datos = QueryDR(Query);
             List<TblBase> resultado = new List<TblBase>();
 
             // Mientras que el resultado sea del tipo de la clase contemplada se addiciona los datos a la lista de resultados
             if (t.GetType() == typeof(TblQueue))
             {
-                // The reader is not closed after the loop, so it remains open on the shared
-                // connection.
+                // The reader is disposed when the method returns, so it does not stay open on the
+                // shared connection.
                 while (datos.Read())
                 {
                     TblQueue fila = new TblQueue();

@@ -46,6 +46,7 @@ namespace CFDStamp
                     // The database folder comes from the remote configuration service, so
                     // constructing a session needs that service reachable.
                     string BdPth = (string)lc.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+                    lc.Close();
                     BDNombre = NombreBD(obj);
                     
                     if (!Directory.Exists(BdPth))
@@ -271,11 +272,13 @@ namespace CFDStamp
             {
                 string QueryD = "delete from tbl where filtro";
 
-                // SerializeTbl(Filtro) runs before the null check, so a null filter throws here
-                // rather than reaching the delete-all branch.
-                string f = SerializeTbl(Filtro);
-                XmlDocument xDF = new XmlDocument();
-                xDF.LoadXml(f);  ///Se cargan los campos con los quales tenemos que filtrar
+                // A null filter is not serialized; it reaches the delete-all branch below.
+                if (Filtro != null)
+                {
+                    string f = SerializeTbl(Filtro);
+                    XmlDocument xDF = new XmlDocument();
+                    xDF.LoadXml(f);  ///Se cargan los campos con los quales tenemos que filtrar
+                }
                 
 
                 QueryD = QueryD.Replace("tbl", "ds_" + TblNombre);

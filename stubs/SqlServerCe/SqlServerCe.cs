@@ -12,7 +12,7 @@ using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
 {
-    public class SqlCeEngine
+    public class SqlCeEngine : IDisposable
     {
         private readonly string connectionString;
 
@@ -25,6 +25,8 @@ namespace System.Data.SqlServerCe
         {
             SqliteConnection.CreateFile(new SqliteConnectionStringBuilder(connectionString).DataSource);
         }
+
+        public void Dispose() { }
     }
 
     public class SqlCeConnection : IDisposable
