@@ -41,12 +41,16 @@ namespace CFDStamp.Implement
             lInformationConnection.fullPath = lInformationConnection.path + ((IAutoDownloadFile)this).getNameFile();
             lInformationConnection.userName = lCFG.GetValue("Fiscal", "AppSettings", "FtpSATUserName");
             lInformationConnection.password = lCFG.GetValue("Fiscal", "AppSettings", "FtpSATPassword");
+            lCFG.Close();
             return lInformationConnection;
         }
 
         string IAutoDownloadFile.getPathToSave()
         {
-            return new SaciReferences.ConfigurationServices.ConfigurationClient().GetValue("Fiscal", "AppSettings", "FullPathCSDUpload");
+            SaciReferences.ConfigurationServices.ConfigurationClient lCFG = new SaciReferences.ConfigurationServices.ConfigurationClient();
+            string lPath = lCFG.GetValue("Fiscal", "AppSettings", "FullPathCSDUpload");
+            lCFG.Close();
+            return lPath;
         }
 
         /// <summary>
@@ -138,6 +142,7 @@ namespace CFDStamp.Implement
             try
             {
                 string lUseAutoDownload = lCFG.GetValue("Fiscal", "AppSettings", "AutoDownloadCSDLists");
+                lCFG.Close();
                 // A missing or non-boolean setting makes bool.Parse throw, and the method then
                 // treats automatic download as off.
                 return bool.Parse(lUseAutoDownload);

@@ -211,9 +211,9 @@ namespace CFDStamp.Implement {
                 while((bytesRead = responseStream.Read(buffer, 0, bufferSize))> 0) {
                     nTotalBytesDownloaded += bytesRead;
                     writeStream.Write(buffer, 0, bytesRead);
-                    // A size of 0 or less from the listing gives no usable denominator, so a fixed
-                    // 10 is shown instead.
-                    if (infoFileToDownload.SizeFile > 0)
+                    // No listing result, or a size of 0 or less from it, gives no usable
+                    // denominator, so a fixed 10 is shown instead.
+                    if (infoFileToDownload != null && infoFileToDownload.SizeFile > 0)
                     {
                         // Percentage of bytes received, e.g. 1024 of 4096 bytes gives 25.
                         newValue = Convert.ToInt64((nTotalBytesDownloaded * 1.0) / infoFileToDownload.SizeFile * 100);
