@@ -127,7 +127,7 @@ namespace CFDStamp.Implement.Validation
         }
 
         /// <summary>
-        /// Rejects control characters other than tab, LF and CR, and any char of 0xFD or above.
+        /// Rejects control characters other than tab, LF and CR, and any char of 0xFFFD or above.
         /// This includes U+FFFD, which replaces undecodable bytes. On failure, indexInvalid is the
         /// char index; otherwise it stays -1.
         /// </summary>
@@ -139,7 +139,7 @@ namespace CFDStamp.Implement.Validation
             for (int i = 0; i < inString.Length; ++i)
             {
                 char c = inString[i];
-                if (c >= 0xFD
+                if (c >= 0xFFFD
                 || c <= 31
                    )
                 {
