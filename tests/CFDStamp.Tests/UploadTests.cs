@@ -117,12 +117,20 @@ namespace CFDStamp.Tests
         [InlineData("factura_alterada.xml", "", "XAXX010101000", "2.8")]
         [InlineData("factura.xml", "", "AAA010101AAA", "5.1")]
         [InlineData("factura.xml", "<(\\w+:)?Complemento>.*</(\\w+:)?Complemento>", "XAXX010101000", "4.1")]
+        [InlineData("factura.xml", "<(\\w+:)?Emisor [^>]*/>", "XAXX010101000", "1.2")]
         public void A_broken_CFDI_is_not_valid_and_tells_the_check(string file, string remove, string rfc, string code)
         {
             string xml = Regex.Replace(System.IO.File.ReadAllText(File(file)), remove == "" ? "(?!)" : remove, "", RegexOptions.Singleline);
             ValidationResult result = stamp.ValidateReceptionComprobante(Base64(xml), rfc);
             Assert.False(result.IsValid);
             Assert.Equal(new[] { code }, result.ValidationItemResult.Where(i => i.validationResult == TypeValidationResult.Error).Select(i => i.codeValidation));
+        }
+
+        [Fact]
+        public void A_UTF8_CFDI_with_a_currency_sign_and_typographic_quotes_is_valid()
+        {
+            string xml = System.IO.File.ReadAllText(File("factura.xml")).Replace("?>", "?><!-- Total en € “neto” -->");
+            Assert.True(stamp.ValidateReceptionComprobante(Base64(xml), "XAXX010101000").IsValid);
         }
 
         [Fact]

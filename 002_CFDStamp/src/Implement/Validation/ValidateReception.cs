@@ -308,6 +308,7 @@ namespace CFDStamp.Implement.Validation
                     descriptionValidation = string.Format("{0} Excepción ({1})", ValidationRecepConfig.getDescriptionKey("1.2"), ex.Message),
                     validationResult = TypeValidationResult.Error
                 });
+                comprobante = null;
             }
 
             return comprobante;
