@@ -27,14 +27,14 @@ namespace CFDStamp.Implement.Validation
             String digestValue = "SHA1";
 
             // The seal digest depends on the version and the issue date. Before 2010 version 2.x
-            // uses MD5, otherwise 2.0 uses SHA256 and other 2.x versions keep SHA1. Versions 3.3
-            // and 4.0 use SHA256, and all others use SHA1.
+            // uses MD5, otherwise a 2.0 withholding uses SHA256 and other 2.x documents keep SHA1.
+            // Versions 3.3 and 4.0 use SHA256, and all others use SHA1.
             if (comprobante.Version.StartsWith("2"))
             {
                 if (comprobante.FechaComprobante < DateTime.Parse("2010-01-01T00:00:00.0000000Z"))
                 {
                     digestValue = "MD5";
-                }else if(comprobante.Version == "2.0")
+                }else if(comprobante.Version == "2.0" && comprobante.documentType == MetadataType.CFDIRetenciones)
                 {
                     digestValue = "SHA256";
                 }
