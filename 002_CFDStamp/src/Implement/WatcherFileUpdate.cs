@@ -66,8 +66,8 @@ namespace CFDStamp.Implement
                 {
                     int lSleepTimeLoop = 1000;
                     // Polls once a second with no limit, so a file that stays locked blocks this
-                    // callback indefinitely.
-                    while (isFileInUse)
+                    // callback indefinitely; a file deleted or renamed meanwhile ends the wait.
+                    while (isFileInUse && File.Exists(e.FullPath))
                     {
 
                         isFileInUse = IsFileInUse(file);
@@ -98,9 +98,9 @@ namespace CFDStamp.Implement
 
             try
             {
-                // An exclusive ReadWrite open fails with an IOException while another handle is
-                // open.
-                stream = file.Open(FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                // An exclusive open fails with an IOException while another handle is open; it
+                // only reads, so a read-only file can be tested too.
+                stream = file.Open(FileMode.Open, FileAccess.Read, FileShare.None);
             }
             catch (IOException) // The file is inaccessible because its in use
             {
