@@ -255,10 +255,10 @@ namespace CFDStamp.Implement.Validation
             string prefix;
             
             lComprobanteList = this.docFixed.GetElementsByTagName(elementName, "*");
-            // Throws if no element has that name, because indexing an empty list returns null and
-            // the Prefix read follows.
+            // Indexing an empty list returns null, so with no element of that name nothing is
+            // fixed.
             xe = (XmlElement)lComprobanteList[0];
-            prefix = xe.Prefix;
+            prefix = xe?.Prefix;
             if (xe != null && xe.NamespaceURI == "")
             {
                 // Produces "xmlns" or "xmlns:prefix", matching the element's existing prefix.
