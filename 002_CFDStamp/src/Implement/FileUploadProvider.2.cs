@@ -146,21 +146,20 @@ namespace CFDStamp.Implement
         public void SetValuesProcessInformationGenericStorage(ValidationDocument validationDoc)
         {
             List<string> modifiedValues = new List<string>();
-            // Only the empty string is excluded here; a null field passes the != "" test and is
-            // reported as updated.
-            if ((_metaDataChargingProcess != null) && (_metaDataChargingProcess.Referencia != ""))
+            // A null or empty field is not reported as updated.
+            if ((_metaDataChargingProcess != null) && !string.IsNullOrEmpty(_metaDataChargingProcess.Referencia))
             {
                 modifiedValues.Add("Referencia");
             }
-            if ((_metaDataChargingProcess != null) && (_metaDataChargingProcess.Observaciones != ""))
+            if ((_metaDataChargingProcess != null) && !string.IsNullOrEmpty(_metaDataChargingProcess.Observaciones))
             {
                 modifiedValues.Add("Observaciones");
             }
-            if ((_metaDataChargingProcess != null) && (_metaDataChargingProcess.Responsable != ""))
+            if ((_metaDataChargingProcess != null) && !string.IsNullOrEmpty(_metaDataChargingProcess.Responsable))
             {
                 modifiedValues.Add("Responsable");
             }
-            if ((_metaDataChargingProcess != null) && (_metaDataChargingProcess.Proceso != ""))
+            if ((_metaDataChargingProcess != null) && !string.IsNullOrEmpty(_metaDataChargingProcess.Proceso))
             {
                 modifiedValues.Add("Proceso");
             }
@@ -189,9 +188,8 @@ namespace CFDStamp.Implement
             // A missing metadata entry, a null value and an empty value are all treated as unset.
             if (appReference == null || appReference.Value == null || appReference.Value == "")
             {
-                // A null batch field passes the != "" check, so a null can be written and
-                // reported.
-                if (_metaDataChargingProcess != null && _metaDataChargingProcess.Referencia != "")
+                // A null or empty batch field is neither written nor reported.
+                if (_metaDataChargingProcess != null && !string.IsNullOrEmpty(_metaDataChargingProcess.Referencia))
                 {
                     ModifyMetadataProcessInformation(_metaDataChargingProcess.Referencia, DSLCommon.MetadataAppType.REFERENCE, doc);
                     modifiedValues.Add("Referencia");
@@ -199,7 +197,7 @@ namespace CFDStamp.Implement
             }
             if (appNotes == null || appNotes.Value == null || appNotes.Value == "")
             {
-                if (_metaDataChargingProcess != null && _metaDataChargingProcess.Observaciones != "")
+                if (_metaDataChargingProcess != null && !string.IsNullOrEmpty(_metaDataChargingProcess.Observaciones))
                 {
                     ModifyMetadataProcessInformation(_metaDataChargingProcess.Observaciones, DSLCommon.MetadataAppType.NOTES, doc);
                     modifiedValues.Add("Observaciones");
@@ -207,7 +205,7 @@ namespace CFDStamp.Implement
             }
             if (appUserResposible == null || appUserResposible.Value == null || appUserResposible.Value == "")
             {
-                if (_metaDataChargingProcess != null && _metaDataChargingProcess.Responsable != "")
+                if (_metaDataChargingProcess != null && !string.IsNullOrEmpty(_metaDataChargingProcess.Responsable))
                 {
                     ModifyMetadataProcessInformation(_metaDataChargingProcess.Responsable, DSLCommon.MetadataAppType.USR_RESPONSIBLE, doc);
                     modifiedValues.Add("Responsable");
@@ -216,7 +214,7 @@ namespace CFDStamp.Implement
 
             if (appProcess == null || appProcess.Value == null || appProcess.Value == "")
             {
-                if (_metaDataChargingProcess != null && _metaDataChargingProcess.Proceso != "")
+                if (_metaDataChargingProcess != null && !string.IsNullOrEmpty(_metaDataChargingProcess.Proceso))
                 {
                     ModifyMetadataProcessInformation(_metaDataChargingProcess.Proceso, DSLCommon.MetadataAppType.PROCESS, doc);
                     modifiedValues.Add("Proceso");
