@@ -228,8 +228,8 @@ namespace CFDStamp.Implement
                                     else
                                     {
                                         // The first document carrying a UUID owns it for the rest
-                                        // of the batch, even if it is later rejected by the
-                                        // storage lookup.
+                                        // of the batch, unless storage already holds it or the
+                                        // document fails to store.
                                         documentsUUID.Add(reporteUUID, new Guid(validationDocument.GuidDocument));
                                     }
                                 }
@@ -239,6 +239,8 @@ namespace CFDStamp.Implement
                                 if (guidDuplicatedReporte == Guid.Empty)
                                 {
                                     guidDuplicatedReporte = documentReporte.IsDuplicatedByTerm("uuid", reporteUUID);
+                                    if (guidDuplicatedReporte != Guid.Empty && documentsUUID.ContainsKey(reporteUUID))
+                                        documentsUUID[reporteUUID] = guidDuplicatedReporte;
                                 }
 
                                 if (guidDuplicatedReporte != Guid.Empty)
@@ -384,6 +386,8 @@ namespace CFDStamp.Implement
                                 if (guidDuplicatedRetenc == Guid.Empty)
                                 {
                                     guidDuplicatedRetenc = documentRetenc.IsDuplicatedByTerm("uuid", retUUID);
+                                    if (guidDuplicatedRetenc != Guid.Empty && documentsUUID.ContainsKey(retUUID))
+                                        documentsUUID[retUUID] = guidDuplicatedRetenc;
                                 }
 
                                 if (guidDuplicatedRetenc != Guid.Empty)
@@ -484,6 +488,9 @@ namespace CFDStamp.Implement
                     }).ToArray();
                     // The error is logged, and the loop still reaches the progress update below.
                     DSLErrorHandler.WriteError(e, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                    // A UUID this document claimed goes back to the batch, for a later copy to store.
+                    foreach (string uuid in documentsUUID.Where(d => d.Value.ToString() == validationDocument.GuidDocument).Select(d => d.Key).ToList())
+                        documentsUUID.Remove(uuid);
                 }
 
                 //Procesado y Percent
