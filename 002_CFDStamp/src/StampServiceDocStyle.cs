@@ -149,6 +149,8 @@ namespace CFDStamp
 
                 ProviderSemaphore.canProcessProviderException(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage);
 
+                try
+                {
                 documentStatus = MetadataEstatus.Provisional;
 
                 if ((typeStorage.Equals("Lucene")))
@@ -237,7 +239,11 @@ namespace CFDStamp
                     }
                 }
 
-                ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
+                }
+                finally
+                {
+                    ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
+                }
 
                 if (!(documentStatus == MetadataEstatus.Issued && finalStatus == MetadataEstatus.Stamped))
                 {
@@ -355,6 +361,8 @@ namespace CFDStamp
 
                 ProviderSemaphore.canProcessProviderException(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage);
 
+                try
+                {
                 documentStatus = MetadataEstatus.Provisional;
 
                 if ((typeStorage.Equals("Lucene")))
@@ -437,10 +445,18 @@ namespace CFDStamp
                                 documentStatus = (MetadataEstatus)statusDocument.Status;
                             }
                         }               
+                        else
+                        {
+                            documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString());
+                        }
                     }
                 }
 
-                ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
+                }
+                finally
+                {
+                    ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
+                }
 
                 if (!(documentStatus == MetadataEstatus.Issued && finalStatus == MetadataEstatus.Stamped))
                 {
@@ -866,6 +882,8 @@ namespace CFDStamp
 
                 ProviderSemaphore.canProcessProviderException(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage);
 
+                try
+                {
                 documentStatus = MetadataEstatus.Provisional;
 
                 if (typeStorage.Equals("Lucene"))
@@ -967,7 +985,11 @@ namespace CFDStamp
                     }
                 }
 
-                ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
+                }
+                finally
+                {
+                    ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
+                }
 
                 if (!(documentStatus == MetadataEstatus.Issued && finalStatus == MetadataEstatus.Stamped))
                 {
@@ -1091,6 +1113,8 @@ namespace CFDStamp
 
                 ProviderSemaphore.canProcessProviderException(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage);
 
+                try
+                {
                 documentStatus = MetadataEstatus.Provisional;
 
                 if (typeStorage.Equals("Lucene"))
@@ -1190,7 +1214,11 @@ namespace CFDStamp
                     }
                 }
 
-                ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
+                }
+                finally
+                {
+                    ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
+                }
 
                 if (!(documentStatus == MetadataEstatus.Issued && finalStatus == MetadataEstatus.Stamped))
                 {
@@ -1247,6 +1275,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 Logger.Write("NoCatched: " + ex.Message);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
             finally
             {
@@ -1337,6 +1366,8 @@ namespace CFDStamp
                 ProviderSemaphore.canProcessProviderException(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), doctoDigital);
 
                 MetadataEstatus documentStatus = MetadataEstatus.Provisional;
+                try
+                {
                 DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
 
                 if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
@@ -1384,7 +1415,11 @@ namespace CFDStamp
                     }
                 }
 
-                ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), doctoDigital, null);
+                }
+                finally
+                {
+                    ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), doctoDigital, null);
+                }
 
                 if (documentStatus != MetadataEstatus.Issued)
                 {
@@ -1401,6 +1436,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
 
             return strGuidDocument;
@@ -1430,7 +1466,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
-                throw new ExceptionDSL(ex.Message, ((ExceptionDSL)ex).CodeError);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
         }
 
@@ -1477,7 +1513,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
-                throw new ExceptionDSL(ex.Message, ((ExceptionDSL)ex).CodeError);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
             
             return ddstatuslist;
@@ -1784,6 +1820,8 @@ namespace CFDStamp
             }
             
             MetadataEstatus documentStatus = MetadataEstatus.Initialized;
+            try
+            {
             if (typeStorage.Equals("Lucene"))
             {
                 DocumentStatus statusDocument = new DocumentStatusDS(documentGuid, OBSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
@@ -1831,7 +1869,11 @@ namespace CFDStamp
                 new CallAsyncServices(apptype).IssueDocument(parameters, ref result);
             }
 
-            ProviderSemaphore.setValueProcess(OBSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
+            }
+            finally
+            {
+                ProviderSemaphore.setValueProcess(OBSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
+            }
 
             if (typeStorage.Equals("Lucene"))
             {
@@ -2004,7 +2046,7 @@ namespace CFDStamp
 
                 if (typeStorage != "Lucene") { doctoDigital.PreIssue(); }
                 
-                documentStatus = MetadataEstatus.Initialized;
+                if (documentStatus == MetadataEstatus.Provisional) { documentStatus = MetadataEstatus.Initialized; }
 
                 if (documentStatus == MetadataEstatus.Initialized)
                 {
@@ -2078,6 +2120,7 @@ namespace CFDStamp
                         }
                         catch
                         {
+                            throw;
                         }
                     }
                 }
@@ -2093,7 +2136,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
-                throw new ExceptionDSL(ex.Message, ((ExceptionDSL)ex).CodeError);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
             finally
             {
@@ -2237,7 +2280,7 @@ namespace CFDStamp
                 if (OBSession != null)
                 { ProviderSemaphore.setValueProcess(OBSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, guidProcessID.ToString(), typeStorage, null); }
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
-                throw new ExceptionDSL(ex.Message, ((ExceptionDSL)ex).CodeError);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
 
             ProviderSemaphore.setValueProcess(OBSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, guidProcessID.ToString(), typeStorage, null);
@@ -2261,6 +2304,8 @@ namespace CFDStamp
 
                 ProviderSemaphore.canProcessProviderException(OBSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, certGuid.ToString(), typeStorage);
 
+                try
+                {
                 if (OBSession.ControlTagSaci != null)
                 {
                     OBSession.ControlTagSaci.licenciamiento.CompanyCode = null;
@@ -2283,13 +2328,17 @@ namespace CFDStamp
                 Documents.Cancelacion documentoCancelado = new Documents.Cancelacion(OBSession.ControlTagSaci.GuidDSL, new Guid(), processID, OBSession.ControlTagSaci, tipoSesion);
 
                 ResultadoConsultaFolio resfolioCall = documentoCancelado.SeguimientoCancelacionRetencion(rfc, Folio);
-                ProviderSemaphore.setValueProcess(OBSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, certGuid.ToString(), typeStorage, null);
                 return resfolioCall;
+                }
+                finally
+                {
+                    ProviderSemaphore.setValueProcess(OBSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, certGuid.ToString(), typeStorage, null);
+                }
             }
             catch (Exception ex)
             {
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
-                throw new ExceptionDSL(ex.Message, ((ExceptionDSL)ex).CodeError);
+                throw new ExceptionDSL(ex.Message, (ex as ExceptionDSL)?.CodeError);
             }
         }
         public string StampDocument_worker(Dictionary<string, object> parameters)

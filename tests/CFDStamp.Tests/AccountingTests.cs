@@ -57,19 +57,19 @@ namespace CFDStamp.Tests
             return (AccountingDocument)Serializer.DeserializeObject(xml ?? ExampleXml(kind), Kinds[kind].Model);
         }
 
-        /// <summary>The operation of StampServiceDocStyle for the kind, called over WCF on a new document.</summary>
-        string StampOverWcf(string kind, AccountingDocument document)
+        /// <summary>The operation of StampServiceDocStyle for the kind, called over WCF on a new document (or on that one).</summary>
+        string StampOverWcf(string kind, AccountingDocument document, string guid = null)
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop);
             IStampServiceDocStyle docStyle = servers.Client<IStampServiceDocStyle>("StampServiceDocStyle");
             var additional = new AdditionalAccounting();
             switch (kind)
             {
-                case "polizas": return docStyle.StampingAccounting_1_3(session, Servers.Certificate, Servers.Password, null, (PolizasSACI_1_3)document, false, additional, MetadataEstatus.Issued);
-                case "balanza": return docStyle.StampingBriefAccounting_1_3(session, Servers.Certificate, Servers.Password, null, (BalanzaSACI_1_3)document, false, additional, MetadataEstatus.Issued);
-                case "catalogo": return docStyle.StampingAccountingCatalog_1_3(session, Servers.Certificate, Servers.Password, null, (CatalogoSACI_1_3)document, false, additional, MetadataEstatus.Issued);
-                case "auxctas": return docStyle.StampingAuxiliarCtas_1_3(session, Servers.Certificate, Servers.Password, null, (AuxiliarCtasSACI_1_3)document, false, additional, MetadataEstatus.Issued);
-                default: return docStyle.StampingAuxiliarFolios_1_3(session, Servers.Certificate, Servers.Password, null, (RepAuxFolSACI_1_3)document, false, additional, MetadataEstatus.Issued);
+                case "polizas": return docStyle.StampingAccounting_1_3(session, Servers.Certificate, Servers.Password, guid, (PolizasSACI_1_3)document, false, additional, MetadataEstatus.Issued);
+                case "balanza": return docStyle.StampingBriefAccounting_1_3(session, Servers.Certificate, Servers.Password, guid, (BalanzaSACI_1_3)document, false, additional, MetadataEstatus.Issued);
+                case "catalogo": return docStyle.StampingAccountingCatalog_1_3(session, Servers.Certificate, Servers.Password, guid, (CatalogoSACI_1_3)document, false, additional, MetadataEstatus.Issued);
+                case "auxctas": return docStyle.StampingAuxiliarCtas_1_3(session, Servers.Certificate, Servers.Password, guid, (AuxiliarCtasSACI_1_3)document, false, additional, MetadataEstatus.Issued);
+                default: return docStyle.StampingAuxiliarFolios_1_3(session, Servers.Certificate, Servers.Password, guid, (RepAuxFolSACI_1_3)document, false, additional, MetadataEstatus.Issued);
             }
         }
 
@@ -115,6 +115,19 @@ namespace CFDStamp.Tests
             string file = Assert.Single(Directory.GetFiles(documents).Except(before));
             Assert.EndsWith(".json", file);
             Assert.Equal(((int)MetadataEstatus.Provisional).ToString(), Term(Servers.Lucene, new Guid(Path.GetFileNameWithoutExtension(file)), "status"));
+        }
+
+        [Theory]
+        [InlineData("balanza")]
+        [InlineData("catalogo")]
+        [InlineData("auxctas")]
+        [InlineData("auxfolios")]
+        public void A_stored_document_sent_again_after_the_licence_refusal_is_refused_the_same_way(string kind)
+        {
+            Guid guid = Guid.NewGuid();
+            PreIssueAndIssue(kind, Servers.Lucene, guid, ExampleXml(kind), Servers.Password);
+            for (int i = 0; i < 2; i++)
+                Assert.Contains("Token", Assert.Throws<FaultException>(() => StampOverWcf(kind, Example(kind), guid.ToString())).Message);
         }
 
         [Theory]

@@ -24,11 +24,11 @@ namespace CFDStamp.Tests
             docStyle = servers.Client<IStampServiceDocStyle>("StampServiceDocStyle");
         }
 
-        string Send(string session, string password = Servers.Password, bool demo = false, string stream = null)
+        string Send(string session, string password = Servers.Password, bool demo = false, string stream = null, string guid = "", string[][] extraData = null, string file = "DoctoDigital_DPIVA.xml")
         {
-            string content = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "documents", "DoctoDigital_DPIVA.xml"));
+            string content = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "documents", file));
             stream = stream ?? docStyle.SendDoctoDigitalStream(new MemoryStream(Encoding.UTF8.GetBytes(content)));
-            return docStyle.StampingDoctoDigital(session, Servers.Rfc, Servers.Certificate, password, "", stream, demo, MetadataType.DPIVA, MetadataEstatus.Queueing, "prueba", "", "DoctoDigital_DPIVA.xml", null);
+            return docStyle.StampingDoctoDigital(session, Servers.Rfc, Servers.Certificate, password, guid, stream, demo, MetadataType.DPIVA, MetadataEstatus.Queueing, "prueba", "", "DoctoDigital_DPIVA.xml", extraData);
         }
 
         /// <summary>The queue rows' hashes of the document (all rows without one).</summary>
@@ -82,8 +82,36 @@ namespace CFDStamp.Tests
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop);
             int queued = Queued().Length;
             Assert.Throws<System.ServiceModel.FaultException>(() => Send(session, "wrong"));
-            Assert.Throws<System.ServiceModel.FaultException>(() => Send(session, stream: Guid.NewGuid().ToString()));
+            string unknown = Guid.NewGuid().ToString();
+            Assert.Contains(unknown, Assert.Throws<System.ServiceModel.FaultException>(() => Send(session, stream: unknown)).Message);
             Assert.Equal(queued, Queued().Length);
+        }
+
+        [Fact]
+        public void A_priority_the_queue_cannot_keep_is_a_fault_and_queues_nothing()
+        {
+            int queued = Queued().Length;
+            Assert.Throws<System.ServiceModel.FaultException>(() => Send(servers.Login(SaciEntities.Sessions.Type.Desktop), extraData: new[] { new[] { "Priority", "alta" } }));
+            Assert.Equal(queued, Queued().Length);
+        }
+
+        [Fact]
+        public void An_issued_document_sent_again_is_not_sealed_again()
+        {
+            string session = servers.Login(SaciEntities.Sessions.Type.Desktop);
+            // Two documents of a content of their own: the first, sent again, is found as the second.
+            string file = "DoctoDigital_DPIVA_representante.xml", first = Send(session, file: file), second = Send(session, file: file);
+            Assert.Equal(second, Send(session, "wrong", guid: first, file: file));
+            Assert.Equal("2", Term(second, "status"));
+        }
+
+        [Fact]
+        public void StampingDoctoDigital_1_0_answers_a_failure_as_a_fault()
+        {
+            string session = servers.Login(SaciEntities.Sessions.Type.Desktop);
+            string unknown = Guid.NewGuid().ToString();
+            Assert.Contains(unknown, Assert.Throws<System.ServiceModel.FaultException>(() => docStyle.StampingDoctoDigital_1_0(session, Servers.Certificate, Servers.Password, "", unknown,
+                false, new AdditionalAccounting(), MetadataType.DPIVA, MetadataEstatus.Issued)).Message);
         }
     }
 }
