@@ -283,6 +283,7 @@ namespace CFDStamp
                 {
 
                     string[] guidAux = guidSession.Split('■');
+                    SessionLoad(guidAux[0], System.Reflection.MethodBase.GetCurrentMethod());
                     MetadataType docType = repo.GetDocumentTypeWOSession(guidAux[1], guidDocument);
                     string xmlDocument = repo.GetXMLString(guidAux[1], guidDocument);
                     parameters.Parameters.Add(new Parameter { Type = STR_SESSION, Key = "indexname", Value = guidAux[1] });
@@ -937,6 +938,8 @@ namespace CFDStamp
                 var file = Path.GetTempFileName();
                 var outputFilePath = Path.Combine(Environment.CurrentDirectory, file);
                 var outputStream = File.Open(outputFilePath, FileMode.Create, FileAccess.Write);
+                try
+                {
                 byte[] buffer = new byte[4096];
                 int chunk = 0;
                 while ((chunk = stream.Read(buffer, 0, 4096)) > 0)
@@ -957,6 +960,12 @@ namespace CFDStamp
                 guidQueue = obQueue.Send(parameters).ToString();
                 Utilities.ProgressProvider.GetInitializedQueProgress(guidQueue);
                 Utilities.ProgressProvider.UpdateStatus(guidQueue, Utilities.StatusQueue.Working, "Inicia Proceso de Carga", 0);
+                }
+                finally
+                {
+                    outputStream.Close();
+                    File.Delete(outputFilePath);
+                }
             }
             catch (Exception ex)
             {

@@ -44,7 +44,8 @@ namespace CFDStamp.Tests
 
             string original = docStyle.GetOriginalString(session, guid, MetadataType.CFDI);
             Assert.StartsWith("||4.0|A|1|", original);
-            Assert.Equal(original, stamp.GetOriginalString("x■" + Servers.Lucene, guid, MetadataType.CFDI));
+            Assert.Equal(original, stamp.GetOriginalString(session + "■" + Servers.Lucene, guid, MetadataType.CFDI));
+            Assert.True(string.IsNullOrEmpty(stamp.GetOriginalString("x■" + Servers.Lucene, guid, MetadataType.CFDI)));
             Assert.StartsWith("||1.1|" + uuid + "|", stamp.GetOriginalString(session, guid, MetadataType.timbrefiscaldigital));
 
             string sello = stamp.GetSello(session, guid);

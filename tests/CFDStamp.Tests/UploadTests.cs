@@ -81,6 +81,16 @@ namespace CFDStamp.Tests
         }
 
         [Fact]
+        public void A_document_stored_at_once_with_its_charging_data_leaves_the_company_free_for_the_next_load()
+        {
+            string session = servers.Login(SaciEntities.Sessions.Type.Desktop, Servers.Sql);
+            var document = new UploadDocument { FileName = "nomina.xml", Document = System.IO.File.ReadAllBytes(File("nomina.xml")) };
+            Assert.Single(stamp.SetDocument_XML_SetMetadataChargingProcess(session, document, new MetadataChargingProcess { Referencia = "carga-8" }));
+            LoadIssued(session, out QueueProgress progress, "factura.xml");
+            Assert.Equal(StatusQueue.Finished, progress.Status);
+        }
+
+        [Fact]
         public void The_stored_validation_of_a_loaded_document_is_read_back()
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop, Servers.Sql);
