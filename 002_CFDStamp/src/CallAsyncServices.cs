@@ -970,11 +970,9 @@ namespace CFDStamp
                 // for example 2000-01-31T13:05:09, with no time zone offset.
                 additionalValues.EmisionDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
+                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
                 Documents.DoctoDigital_1_0 doctoDigital = new Documents.DoctoDigital_1_0(indexName, guidCertificate, guidDocument, document, controlTag);
                 doctoDigital.Issue(password);
-                // The storage name is read only after Issue. If Issue throws, companyName is still
-                // empty and the error goes to the SQL storage under "DPIVA".
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
                 if (companyName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.PreProcesado);
@@ -1191,12 +1189,12 @@ namespace CFDStamp
             catch (Exception ex)
             {
                 // In this catch the semaphore is set before the error is recorded, which is the
-                // reverse of the first catch. Execution then continues to the final call below.
+                // reverse of the first catch. As there, the early return keeps the message.
                 DSLCommon.semaphore.ProviderSemaphore.setValueProcess(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), companyName, ex.Message);
                 tryExceptionStamp(guidDocument, ex, "12498", indexName, stampDocumentParameters.GetParameterValue("document", "type"));
+                return;
             }
-            // This reset also runs after the second catch has set the semaphore to an error
-            // message, so the last value written for the document is null in that case too.
+            // This reset runs only when the stamp and its status were both saved.
             DSLCommon.semaphore.ProviderSemaphore.setValueProcess(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), companyName, null);
         }
 
