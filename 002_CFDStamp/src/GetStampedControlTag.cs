@@ -43,9 +43,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                // Unlike the other builders, this passes the raw code as the message rather than
-                // the converted message text.
-                throw new DSLCommon.ExceptionDSL("12010", "12010", ex);
+                throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12010").SaciMessage, "12010", ex);
             }
             return _result;
         }
