@@ -84,9 +84,9 @@ namespace CFDStamp.Tests
         public void A_document_stored_at_once_with_its_charging_data_leaves_the_company_free_for_the_next_load()
         {
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop, Servers.Sql);
-            var document = new UploadDocument { FileName = "nomina.xml", Document = System.IO.File.ReadAllBytes(File("nomina.xml")) };
+            var document = new UploadDocument { FileName = "factura_alterada.xml", Document = System.IO.File.ReadAllBytes(File("factura_alterada.xml")) };
             Assert.Single(stamp.SetDocument_XML_SetMetadataChargingProcess(session, document, new MetadataChargingProcess { Referencia = "carga-8" }));
-            LoadIssued(session, out QueueProgress progress, "factura.xml");
+            LoadIssued(session, out QueueProgress progress, "nomina.xml");
             Assert.Equal(StatusQueue.Finished, progress.Status);
         }
 
