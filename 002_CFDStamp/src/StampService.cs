@@ -940,26 +940,26 @@ namespace CFDStamp
                 var outputStream = File.Open(outputFilePath, FileMode.Create, FileAccess.Write);
                 try
                 {
-                byte[] buffer = new byte[4096];
-                int chunk = 0;
-                while ((chunk = stream.Read(buffer, 0, 4096)) > 0)
-                {
-                    Console.Write(".");
-                    outputStream.Write(buffer, 0, chunk);
-                }
-                outputStream.Close();
-                stream.Close();
+                    byte[] buffer = new byte[4096];
+                    int chunk = 0;
+                    while ((chunk = stream.Read(buffer, 0, 4096)) > 0)
+                    {
+                        Console.Write(".");
+                        outputStream.Write(buffer, 0, chunk);
+                    }
+                    outputStream.Close();
+                    stream.Close();
 
-                UploadDocumentMetadataStreaming documentsObject = new DSLCommon.Utilities.FileUtils("", outputFilePath).ReadBinaryFile<UploadDocumentMetadataStreaming>();
+                    UploadDocumentMetadataStreaming documentsObject = new DSLCommon.Utilities.FileUtils("", outputFilePath).ReadBinaryFile<UploadDocumentMetadataStreaming>();
 
-                Dictionary<string, object> parameters = new Dictionary<string, object>();
+                    Dictionary<string, object> parameters = new Dictionary<string, object>();
 
-                string serializedDocumentStreaming = Serializer.SerializeObject(documentsObject);
-                parameters.Add("uploadDoc", serializedDocumentStreaming);
+                    string serializedDocumentStreaming = Serializer.SerializeObject(documentsObject);
+                    parameters.Add("uploadDoc", serializedDocumentStreaming);
 
-                guidQueue = obQueue.Send(parameters).ToString();
-                Utilities.ProgressProvider.GetInitializedQueProgress(guidQueue);
-                Utilities.ProgressProvider.UpdateStatus(guidQueue, Utilities.StatusQueue.Working, "Inicia Proceso de Carga", 0);
+                    guidQueue = obQueue.Send(parameters).ToString();
+                    Utilities.ProgressProvider.GetInitializedQueProgress(guidQueue);
+                    Utilities.ProgressProvider.UpdateStatus(guidQueue, Utilities.StatusQueue.Working, "Inicia Proceso de Carga", 0);
                 }
                 finally
                 {

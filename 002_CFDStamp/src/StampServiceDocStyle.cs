@@ -151,56 +151,9 @@ namespace CFDStamp
 
                 try
                 {
-                documentStatus = MetadataEstatus.Provisional;
+                    documentStatus = MetadataEstatus.Provisional;
 
-                if ((typeStorage.Equals("Lucene")))
-                {
-                    DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
-
-                    if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
-                    {
-                        documentStatus = (MetadataEstatus)statusDocument.Status;
-                    }
-                }
-
-                if (!isDocumentNew)
-                {
-                    if (documentStatus == MetadataEstatus.Provisional)
-                    {
-                        if (typeStorage.Equals("Lucene"))
-                        {
-                            var metadataDocument = new DigitalStorage.Documents.DocumentAuxiliarFolios_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, obSession.ControlTagSaci.timeZone).GetMetadata();
-
-                            if (metadataDocument != null)
-                            {
-                                documentStatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(metadataDocument.MetadataApp));
-                            }
-                        }
-                    }
-                }
-
-                SessionType sessionType = SessionType.Web;
-                try
-                {
-                    Session sessionGuidInstance = new Session() { guid = guidSession };
-                    ISessionServices sessionService = new SessionServicesClient();
-                    sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
-                    sessionType = sessionGuidInstance.aplication.type;
-                    //token
-                    SaciTokenManagment.Instance.ValidarToken(sessionType, sessionService.GetValue(sessionGuidInstance, "SEC_LIC_TOKEN"));
-                }
-                catch (Exception ex)
-                {
-                    if (ex.Message.Contains("Token"))
-                        { throw ex; }
-                }
-
-                if (documentStatus == MetadataEstatus.Provisional)
-                {
-                    CallAsyncServices call = new CallAsyncServices(sessionType);
-                    call.PreIssueAuxiliarFolios_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, comprobanteExtBase, obSession.ControlTagSaci, additionalAccounting);
-
-                    if (typeStorage.Equals("Lucene"))
+                    if ((typeStorage.Equals("Lucene")))
                     {
                         DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
 
@@ -209,19 +162,43 @@ namespace CFDStamp
                             documentStatus = (MetadataEstatus)statusDocument.Status;
                         }
                     }
-                    else
-                    {
-                        documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString());
-                    }
-                }
 
-                if (documentStatus == MetadataEstatus.Initialized)
-                {
-                    if (finalStatus == MetadataEstatus.Issued || finalStatus == MetadataEstatus.Stamped)
+                    if (!isDocumentNew)
+                    {
+                        if (documentStatus == MetadataEstatus.Provisional)
+                        {
+                            if (typeStorage.Equals("Lucene"))
+                            {
+                                var metadataDocument = new DigitalStorage.Documents.DocumentAuxiliarFolios_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, obSession.ControlTagSaci.timeZone).GetMetadata();
+
+                                if (metadataDocument != null)
+                                {
+                                    documentStatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(metadataDocument.MetadataApp));
+                                }
+                            }
+                        }
+                    }
+
+                    SessionType sessionType = SessionType.Web;
+                    try
+                    {
+                        Session sessionGuidInstance = new Session() { guid = guidSession };
+                        ISessionServices sessionService = new SessionServicesClient();
+                        sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
+                        sessionType = sessionGuidInstance.aplication.type;
+                        //token
+                        SaciTokenManagment.Instance.ValidarToken(sessionType, sessionService.GetValue(sessionGuidInstance, "SEC_LIC_TOKEN"));
+                    }
+                    catch (Exception ex)
+                    {
+                        if (ex.Message.Contains("Token"))
+                            { throw ex; }
+                    }
+
+                    if (documentStatus == MetadataEstatus.Provisional)
                     {
                         CallAsyncServices call = new CallAsyncServices(sessionType);
-                        call.IssueAuxiliarFolios_1_3(obSession.ControlTagSaci.GuidDSL, certGuid, documentGuid, comprobanteExtBase,
-                            obSession.ControlTagSaci, password, isDemo, additionalAccounting);
+                        call.PreIssueAuxiliarFolios_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, comprobanteExtBase, obSession.ControlTagSaci, additionalAccounting);
 
                         if (typeStorage.Equals("Lucene"))
                         {
@@ -237,7 +214,30 @@ namespace CFDStamp
                             documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString());
                         }
                     }
-                }
+
+                    if (documentStatus == MetadataEstatus.Initialized)
+                    {
+                        if (finalStatus == MetadataEstatus.Issued || finalStatus == MetadataEstatus.Stamped)
+                        {
+                            CallAsyncServices call = new CallAsyncServices(sessionType);
+                            call.IssueAuxiliarFolios_1_3(obSession.ControlTagSaci.GuidDSL, certGuid, documentGuid, comprobanteExtBase,
+                                obSession.ControlTagSaci, password, isDemo, additionalAccounting);
+
+                            if (typeStorage.Equals("Lucene"))
+                            {
+                                DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
+
+                                if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
+                                {
+                                    documentStatus = (MetadataEstatus)statusDocument.Status;
+                                }
+                            }
+                            else
+                            {
+                                documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString());
+                            }
+                        }
+                    }
 
                 }
                 finally
@@ -363,57 +363,9 @@ namespace CFDStamp
 
                 try
                 {
-                documentStatus = MetadataEstatus.Provisional;
+                    documentStatus = MetadataEstatus.Provisional;
 
-                if ((typeStorage.Equals("Lucene")))
-                {
-                    DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
-
-                    if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
-                    {
-                        documentStatus = (MetadataEstatus)statusDocument.Status;
-                    }
-                }
-                else
-                    { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
-
-                if (!isDocumentNew)
-                {
-                    if (documentStatus == MetadataEstatus.Provisional)
-                    {
-                        if (typeStorage.Equals("Lucene"))
-                        {
-                            var metadataDocument = new DigitalStorage.Documents.DocumentAuxiliarCtas_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, obSession.ControlTagSaci.timeZone).GetMetadata();
-
-                            if (metadataDocument != null)
-                            {
-                                documentStatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(metadataDocument.MetadataApp));
-                            }
-                        }
-                    }
-                }
-
-                SessionType sessionType = SessionType.Web;
-                try
-                {
-                    Session sessionGuidInstance = new Session() { guid = guidSession };
-                    ISessionServices sessionService = new SessionServicesClient();
-                    sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
-                    sessionType = sessionGuidInstance.aplication.type;
-                    //token
-                    SaciTokenManagment.Instance.ValidarToken(sessionType, sessionService.GetValue(sessionGuidInstance, "SEC_LIC_TOKEN"));
-                }
-                catch (Exception ex)
-                {
-                    if (ex.Message.Contains("Token")) throw ex;
-                }
-
-                if (documentStatus == MetadataEstatus.Provisional)
-                {
-                    CallAsyncServices call = new CallAsyncServices(sessionType);
-                    call.PreIssueAuxiliarCtas_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, comprobanteExtBase, obSession.ControlTagSaci, additionalAccounting);
-
-                    if (typeStorage.Equals("Lucene"))
+                    if ((typeStorage.Equals("Lucene")))
                     {
                         DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
 
@@ -423,18 +375,43 @@ namespace CFDStamp
                         }
                     }
                     else
-                    {
-                        documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString());
-                    }
-                }
+                        { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
 
-                if (documentStatus == MetadataEstatus.Initialized)
-                {
-                    if (finalStatus == MetadataEstatus.Issued || finalStatus == MetadataEstatus.Stamped)
+                    if (!isDocumentNew)
+                    {
+                        if (documentStatus == MetadataEstatus.Provisional)
+                        {
+                            if (typeStorage.Equals("Lucene"))
+                            {
+                                var metadataDocument = new DigitalStorage.Documents.DocumentAuxiliarCtas_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, obSession.ControlTagSaci.timeZone).GetMetadata();
+
+                                if (metadataDocument != null)
+                                {
+                                    documentStatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(metadataDocument.MetadataApp));
+                                }
+                            }
+                        }
+                    }
+
+                    SessionType sessionType = SessionType.Web;
+                    try
+                    {
+                        Session sessionGuidInstance = new Session() { guid = guidSession };
+                        ISessionServices sessionService = new SessionServicesClient();
+                        sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
+                        sessionType = sessionGuidInstance.aplication.type;
+                        //token
+                        SaciTokenManagment.Instance.ValidarToken(sessionType, sessionService.GetValue(sessionGuidInstance, "SEC_LIC_TOKEN"));
+                    }
+                    catch (Exception ex)
+                    {
+                        if (ex.Message.Contains("Token")) throw ex;
+                    }
+
+                    if (documentStatus == MetadataEstatus.Provisional)
                     {
                         CallAsyncServices call = new CallAsyncServices(sessionType);
-                        call.IssueAuxiliarCtas_1_3(obSession.ControlTagSaci.GuidDSL, certGuid, documentGuid, comprobanteExtBase,
-                            obSession.ControlTagSaci, password, isDemo, additionalAccounting);
+                        call.PreIssueAuxiliarCtas_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, comprobanteExtBase, obSession.ControlTagSaci, additionalAccounting);
 
                         if (typeStorage.Equals("Lucene"))
                         {
@@ -444,13 +421,36 @@ namespace CFDStamp
                             {
                                 documentStatus = (MetadataEstatus)statusDocument.Status;
                             }
-                        }               
+                        }
                         else
                         {
                             documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString());
                         }
                     }
-                }
+
+                    if (documentStatus == MetadataEstatus.Initialized)
+                    {
+                        if (finalStatus == MetadataEstatus.Issued || finalStatus == MetadataEstatus.Stamped)
+                        {
+                            CallAsyncServices call = new CallAsyncServices(sessionType);
+                            call.IssueAuxiliarCtas_1_3(obSession.ControlTagSaci.GuidDSL, certGuid, documentGuid, comprobanteExtBase,
+                                obSession.ControlTagSaci, password, isDemo, additionalAccounting);
+
+                            if (typeStorage.Equals("Lucene"))
+                            {
+                                DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
+
+                                if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
+                                {
+                                    documentStatus = (MetadataEstatus)statusDocument.Status;
+                                }
+                            }               
+                            else
+                            {
+                                documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString());
+                            }
+                        }
+                    }
 
                 }
                 finally
@@ -884,69 +884,7 @@ namespace CFDStamp
 
                 try
                 {
-                documentStatus = MetadataEstatus.Provisional;
-
-                if (typeStorage.Equals("Lucene"))
-                {
-                    DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
-
-                    if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
-                    {
-                        documentStatus = (MetadataEstatus)statusDocument.Status;
-                    }
-                }
-                else
-                { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
-
-                if (!isDocumentNew)
-                {
-                    if (documentStatus == MetadataEstatus.Provisional)
-                    {
-                        if (typeStorage.Equals("Lucene"))
-                        {
-                            var metadataDocument = new DigitalStorage.Documents.DocumentBriefAccounting(obSession.ControlTagSaci.GuidDSL, documentGuid, obSession.ControlTagSaci.timeZone).GetMetadata();
-
-                            if (metadataDocument != null)
-                            {
-                                documentStatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(metadataDocument.MetadataApp));
-                            }
-                        }
-                        else
-                        { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
-
-                        if (documentStatus == MetadataEstatus.Provisional)
-                        {
-                            if (typeStorage.Equals("Lucene"))
-                            {
-                                new DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).SaveUpdateDocumentStatus(MetadataEstatus.Initialized);
-                            }
-                            else
-                            {
-                                new DigitalStorage.DigitalStorage().SetMetadataApp(guidSession, guidDocument, MetadataAppType.DocumentMetadata, MetadataEstatus.Initialized.ToString());
-                            }
-                        }
-                    }
-                }
-
-                SessionType sessionType = SessionType.Web;
-                try
-                {
-                    Session sessionGuidInstance = new Session() { guid = guidSession };
-                    ISessionServices sessionService = new SessionServicesClient();
-                    sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
-                    sessionType = sessionGuidInstance.aplication.type;
-                    //token
-                    SaciTokenManagment.Instance.ValidarToken(sessionType, sessionService.GetValue(sessionGuidInstance, "SEC_LIC_TOKEN"));
-                }
-                catch (Exception ex)
-                {
-                    if (ex.Message.Contains("Token")) throw ex;
-                }
-
-                if (documentStatus == MetadataEstatus.Provisional)
-                {
-                    new CallAsyncServices(sessionType).PreIssueBriefAccounting_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, comprobanteExtBase, obSession.ControlTagSaci,
-                        additionalAccounting);
+                    documentStatus = MetadataEstatus.Provisional;
 
                     if (typeStorage.Equals("Lucene"))
                     {
@@ -959,15 +897,56 @@ namespace CFDStamp
                     }
                     else
                     { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
-                }
 
-                if (documentStatus == MetadataEstatus.Initialized)
-                {
-                    if (finalStatus == MetadataEstatus.Issued || finalStatus == MetadataEstatus.Stamped)
+                    if (!isDocumentNew)
                     {
-                        CallAsyncServices call = new CallAsyncServices(sessionType);
-                        call.IssueBriefAccounting_1_3(obSession.ControlTagSaci.GuidDSL, certGuid, documentGuid, comprobanteExtBase,
-                            obSession.ControlTagSaci, password, isDemo, additionalAccounting);
+                        if (documentStatus == MetadataEstatus.Provisional)
+                        {
+                            if (typeStorage.Equals("Lucene"))
+                            {
+                                var metadataDocument = new DigitalStorage.Documents.DocumentBriefAccounting(obSession.ControlTagSaci.GuidDSL, documentGuid, obSession.ControlTagSaci.timeZone).GetMetadata();
+
+                                if (metadataDocument != null)
+                                {
+                                    documentStatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(metadataDocument.MetadataApp));
+                                }
+                            }
+                            else
+                            { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
+
+                            if (documentStatus == MetadataEstatus.Provisional)
+                            {
+                                if (typeStorage.Equals("Lucene"))
+                                {
+                                    new DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).SaveUpdateDocumentStatus(MetadataEstatus.Initialized);
+                                }
+                                else
+                                {
+                                    new DigitalStorage.DigitalStorage().SetMetadataApp(guidSession, guidDocument, MetadataAppType.DocumentMetadata, MetadataEstatus.Initialized.ToString());
+                                }
+                            }
+                        }
+                    }
+
+                    SessionType sessionType = SessionType.Web;
+                    try
+                    {
+                        Session sessionGuidInstance = new Session() { guid = guidSession };
+                        ISessionServices sessionService = new SessionServicesClient();
+                        sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
+                        sessionType = sessionGuidInstance.aplication.type;
+                        //token
+                        SaciTokenManagment.Instance.ValidarToken(sessionType, sessionService.GetValue(sessionGuidInstance, "SEC_LIC_TOKEN"));
+                    }
+                    catch (Exception ex)
+                    {
+                        if (ex.Message.Contains("Token")) throw ex;
+                    }
+
+                    if (documentStatus == MetadataEstatus.Provisional)
+                    {
+                        new CallAsyncServices(sessionType).PreIssueBriefAccounting_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, comprobanteExtBase, obSession.ControlTagSaci,
+                            additionalAccounting);
 
                         if (typeStorage.Equals("Lucene"))
                         {
@@ -979,11 +958,32 @@ namespace CFDStamp
                             }
                         }
                         else
+                        { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
+                    }
+
+                    if (documentStatus == MetadataEstatus.Initialized)
+                    {
+                        if (finalStatus == MetadataEstatus.Issued || finalStatus == MetadataEstatus.Stamped)
                         {
-                            documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString());
+                            CallAsyncServices call = new CallAsyncServices(sessionType);
+                            call.IssueBriefAccounting_1_3(obSession.ControlTagSaci.GuidDSL, certGuid, documentGuid, comprobanteExtBase,
+                                obSession.ControlTagSaci, password, isDemo, additionalAccounting);
+
+                            if (typeStorage.Equals("Lucene"))
+                            {
+                                DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
+
+                                if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
+                                {
+                                    documentStatus = (MetadataEstatus)statusDocument.Status;
+                                }
+                            }
+                            else
+                            {
+                                documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString());
+                            }
                         }
                     }
-                }
 
                 }
                 finally
@@ -1115,69 +1115,7 @@ namespace CFDStamp
 
                 try
                 {
-                documentStatus = MetadataEstatus.Provisional;
-
-                if (typeStorage.Equals("Lucene"))
-                {
-                    DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
-
-                    if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
-                    {
-                        documentStatus = (MetadataEstatus)statusDocument.Status;
-                    }
-                }
-                else
-                { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
-
-                if (!isDocumentNew)
-                {
-                    if (documentStatus == MetadataEstatus.Provisional)
-                    {
-                        if (typeStorage.Equals("Lucene"))
-                        {
-                            var metadataDocument = new DigitalStorage.Documents.DocumentAccountingCatalog_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, obSession.ControlTagSaci.timeZone).GetMetadata();
-
-                            if (metadataDocument != null)
-                            {
-                                documentStatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(metadataDocument.MetadataApp));
-                            }
-                            else
-                            { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
-                        }
-
-                        if (documentStatus == MetadataEstatus.Provisional)
-                        {
-                            if (typeStorage.Equals("Lucene"))
-                            {
-                                new DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).SaveUpdateDocumentStatus(MetadataEstatus.Initialized);
-                            }
-                            else
-                            {
-                                new DigitalStorage.DigitalStorage().SetMetadataApp(guidSession, guidDocument, MetadataAppType.DocumentMetadata, MetadataEstatus.Initialized.ToString());
-                            }
-                        }
-                    }
-                }
-
-                SessionType sessionType = SessionType.Web;
-                try
-                {
-                    Session sessionGuidInstance = new Session() { guid = guidSession };
-                    ISessionServices sessionService = new SessionServicesClient();
-                    sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
-                    sessionType = sessionGuidInstance.aplication.type;
-                    //token
-                    SaciTokenManagment.Instance.ValidarToken(sessionType, sessionService.GetValue(sessionGuidInstance, "SEC_LIC_TOKEN"));
-                }
-                catch (Exception ex)
-                {
-                    if (ex.Message.Contains("Token")) throw ex;
-                }
-
-                if (documentStatus == MetadataEstatus.Provisional)
-                {
-                    CallAsyncServices call = new CallAsyncServices(sessionType);
-                    call.PreIssueAccountingCatalog_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, comprobanteExtBase, obSession.ControlTagSaci, additionalAccounting);
+                    documentStatus = MetadataEstatus.Provisional;
 
                     if (typeStorage.Equals("Lucene"))
                     {
@@ -1190,15 +1128,56 @@ namespace CFDStamp
                     }
                     else
                     { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
-                }
 
-                if (documentStatus == MetadataEstatus.Initialized)
-                {
-                    if (finalStatus == MetadataEstatus.Issued || finalStatus == MetadataEstatus.Stamped)
+                    if (!isDocumentNew)
+                    {
+                        if (documentStatus == MetadataEstatus.Provisional)
+                        {
+                            if (typeStorage.Equals("Lucene"))
+                            {
+                                var metadataDocument = new DigitalStorage.Documents.DocumentAccountingCatalog_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, obSession.ControlTagSaci.timeZone).GetMetadata();
+
+                                if (metadataDocument != null)
+                                {
+                                    documentStatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(metadataDocument.MetadataApp));
+                                }
+                                else
+                                { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
+                            }
+
+                            if (documentStatus == MetadataEstatus.Provisional)
+                            {
+                                if (typeStorage.Equals("Lucene"))
+                                {
+                                    new DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).SaveUpdateDocumentStatus(MetadataEstatus.Initialized);
+                                }
+                                else
+                                {
+                                    new DigitalStorage.DigitalStorage().SetMetadataApp(guidSession, guidDocument, MetadataAppType.DocumentMetadata, MetadataEstatus.Initialized.ToString());
+                                }
+                            }
+                        }
+                    }
+
+                    SessionType sessionType = SessionType.Web;
+                    try
+                    {
+                        Session sessionGuidInstance = new Session() { guid = guidSession };
+                        ISessionServices sessionService = new SessionServicesClient();
+                        sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
+                        sessionType = sessionGuidInstance.aplication.type;
+                        //token
+                        SaciTokenManagment.Instance.ValidarToken(sessionType, sessionService.GetValue(sessionGuidInstance, "SEC_LIC_TOKEN"));
+                    }
+                    catch (Exception ex)
+                    {
+                        if (ex.Message.Contains("Token")) throw ex;
+                    }
+
+                    if (documentStatus == MetadataEstatus.Provisional)
                     {
                         CallAsyncServices call = new CallAsyncServices(sessionType);
-                        call.IssueAccountingCatalog_1_3(obSession.ControlTagSaci.GuidDSL, certGuid, documentGuid, comprobanteExtBase, obSession.ControlTagSaci,
-                            password, isDemo, additionalAccounting);
+                        call.PreIssueAccountingCatalog_1_3(obSession.ControlTagSaci.GuidDSL, documentGuid, comprobanteExtBase, obSession.ControlTagSaci, additionalAccounting);
 
                         if (typeStorage.Equals("Lucene"))
                         {
@@ -1212,7 +1191,28 @@ namespace CFDStamp
                         else
                         { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
                     }
-                }
+
+                    if (documentStatus == MetadataEstatus.Initialized)
+                    {
+                        if (finalStatus == MetadataEstatus.Issued || finalStatus == MetadataEstatus.Stamped)
+                        {
+                            CallAsyncServices call = new CallAsyncServices(sessionType);
+                            call.IssueAccountingCatalog_1_3(obSession.ControlTagSaci.GuidDSL, certGuid, documentGuid, comprobanteExtBase, obSession.ControlTagSaci,
+                                password, isDemo, additionalAccounting);
+
+                            if (typeStorage.Equals("Lucene"))
+                            {
+                                DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
+
+                                if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
+                                {
+                                    documentStatus = (MetadataEstatus)statusDocument.Status;
+                                }
+                            }
+                            else
+                            { documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(guidSession, documentGuid.ToString()); }
+                        }
+                    }
 
                 }
                 finally
@@ -1368,52 +1368,52 @@ namespace CFDStamp
                 MetadataEstatus documentStatus = MetadataEstatus.Provisional;
                 try
                 {
-                DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
+                    DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
 
-                if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
-                {
-                    documentStatus = (MetadataEstatus)statusDocument.Status;
-                }
-
-                if (documentStatus == MetadataEstatus.Provisional)
-                {
-                    var metadataDocument = new DigitalStorage.Documents.DocumentDoctoDigital_1_0(obSession.ControlTagSaci.GuidDSL, documentGuid, obSession.ControlTagSaci.timeZone).GetMetadata();
-
-                    if (metadataDocument != null)
-                    {
-                        documentStatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(metadataDocument.MetadataApp));
-                    }
-
-                    if (documentStatus == MetadataEstatus.Provisional)
-                    {
-                        new DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).SaveUpdateDocumentStatus(MetadataEstatus.Initialized);
-                    }
-                }
-
-                SessionType sessionType = SessionType.Web;
-                try
-                {
-                    Session sessionGuidInstance = new Session() { guid = guidSession };
-                    ISessionServices sessionService = new SessionServicesClient();
-                    sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
-                    sessionType = sessionGuidInstance.aplication.type;
-                }
-                catch (Exception ex)
-                {
-                    Logger.Write("NoCatched: " + ex.Message);
-                }
-
-                if (documentStatus == MetadataEstatus.Initialized)
-                {
-                    new CallAsyncServices(sessionType).IssueDoctoDigital_1_0(obSession.ControlTagSaci.GuidDSL, certGuid, documentGuid,
-                        comprobanteExtBase, obSession.ControlTagSaci, password, isDemo, additionalAccounting);
-
-                    statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
                     if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
                     {
                         documentStatus = (MetadataEstatus)statusDocument.Status;
                     }
-                }
+
+                    if (documentStatus == MetadataEstatus.Provisional)
+                    {
+                        var metadataDocument = new DigitalStorage.Documents.DocumentDoctoDigital_1_0(obSession.ControlTagSaci.GuidDSL, documentGuid, obSession.ControlTagSaci.timeZone).GetMetadata();
+
+                        if (metadataDocument != null)
+                        {
+                            documentStatus = Serializer.DeserializeObject<MetadataEstatus>(Serializer.SerializeObject(metadataDocument.MetadataApp));
+                        }
+
+                        if (documentStatus == MetadataEstatus.Provisional)
+                        {
+                            new DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).SaveUpdateDocumentStatus(MetadataEstatus.Initialized);
+                        }
+                    }
+
+                    SessionType sessionType = SessionType.Web;
+                    try
+                    {
+                        Session sessionGuidInstance = new Session() { guid = guidSession };
+                        ISessionServices sessionService = new SessionServicesClient();
+                        sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
+                        sessionType = sessionGuidInstance.aplication.type;
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Write("NoCatched: " + ex.Message);
+                    }
+
+                    if (documentStatus == MetadataEstatus.Initialized)
+                    {
+                        new CallAsyncServices(sessionType).IssueDoctoDigital_1_0(obSession.ControlTagSaci.GuidDSL, certGuid, documentGuid,
+                            comprobanteExtBase, obSession.ControlTagSaci, password, isDemo, additionalAccounting);
+
+                        statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
+                        if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
+                        {
+                            documentStatus = (MetadataEstatus)statusDocument.Status;
+                        }
+                    }
 
                 }
                 finally
@@ -1822,52 +1822,52 @@ namespace CFDStamp
             MetadataEstatus documentStatus = MetadataEstatus.Initialized;
             try
             {
-            if (typeStorage.Equals("Lucene"))
-            {
-                DocumentStatus statusDocument = new DocumentStatusDS(documentGuid, OBSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
-
-                if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
-                {
-                    documentStatus = (MetadataEstatus)statusDocument.Status;
-                }
-            }
-            else
-            {
-                documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(sessionGuid, documentGuid.ToString());
-            }
-
-            result.AddResult("document", "id", documentGuid.ToString());
-
-            if (documentStatus == MetadataEstatus.Issued && !Convert.ToBoolean(parameters.GetParameterValue("document", "reprocesa")))
-            {
                 if (typeStorage.Equals("Lucene"))
                 {
-                    new DocumentStatusDS(documentGuid, OBSession.ControlTagSaci.GuidDSL).SaveUpdateDocumentStatusError(new ExceptionDSL("", ""));
+                    DocumentStatus statusDocument = new DocumentStatusDS(documentGuid, OBSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
+
+                    if (Enum.IsDefined(typeof(MetadataEstatus), statusDocument.Status))
+                    {
+                        documentStatus = (MetadataEstatus)statusDocument.Status;
+                    }
                 }
                 else
                 {
-                    StorageBaseEntities.DocumentStatus objDocument = new StorageBaseEntities.DocumentStatus();
-
-                    objDocument.DocumentGuid = documentGuid;
-                    objDocument.Status = (int)documentStatus;
-
-                    new DigitalStorage.DigitalStorage().SaveUpdateDocumentStatus(OBSession.ControlTagSaci.GuidDSL, objDocument, DSLCommon.Add.Type.getSQLDoctoType(parameters.GetParameterValue("document", "type")));
+                    documentStatus = (new DigitalStorage.DigitalStorage()).GetDocumentStatus(sessionGuid, documentGuid.ToString());
                 }
-            }
 
-            string doctype = parameters.GetParameterValue("document", "type");
-            
-            if (!typeStorage.Equals("Lucene"))
-            {
-                if (doctype.Equals("Nomina33", StringComparison.InvariantCultureIgnoreCase) || doctype.Equals("Retencion33", StringComparison.InvariantCultureIgnoreCase))
+                result.AddResult("document", "id", documentGuid.ToString());
+
+                if (documentStatus == MetadataEstatus.Issued && !Convert.ToBoolean(parameters.GetParameterValue("document", "reprocesa")))
                 {
-                    parameters = this.AddMetadataAPP(parameters, OBSession.ControlTagSaci.GuidDSL, documentGuid.ToString());
+                    if (typeStorage.Equals("Lucene"))
+                    {
+                        new DocumentStatusDS(documentGuid, OBSession.ControlTagSaci.GuidDSL).SaveUpdateDocumentStatusError(new ExceptionDSL("", ""));
+                    }
+                    else
+                    {
+                        StorageBaseEntities.DocumentStatus objDocument = new StorageBaseEntities.DocumentStatus();
+
+                        objDocument.DocumentGuid = documentGuid;
+                        objDocument.Status = (int)documentStatus;
+
+                        new DigitalStorage.DigitalStorage().SaveUpdateDocumentStatus(OBSession.ControlTagSaci.GuidDSL, objDocument, DSLCommon.Add.Type.getSQLDoctoType(parameters.GetParameterValue("document", "type")));
+                    }
                 }
-            }
-            if (documentStatus == MetadataEstatus.Initialized || documentStatus == MetadataEstatus.Provisional || Convert.ToBoolean(parameters.GetParameterValue("document", "reprocesa")))
-            {
-                new CallAsyncServices(apptype).IssueDocument(parameters, ref result);
-            }
+
+                string doctype = parameters.GetParameterValue("document", "type");
+            
+                if (!typeStorage.Equals("Lucene"))
+                {
+                    if (doctype.Equals("Nomina33", StringComparison.InvariantCultureIgnoreCase) || doctype.Equals("Retencion33", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        parameters = this.AddMetadataAPP(parameters, OBSession.ControlTagSaci.GuidDSL, documentGuid.ToString());
+                    }
+                }
+                if (documentStatus == MetadataEstatus.Initialized || documentStatus == MetadataEstatus.Provisional || Convert.ToBoolean(parameters.GetParameterValue("document", "reprocesa")))
+                {
+                    new CallAsyncServices(apptype).IssueDocument(parameters, ref result);
+                }
 
             }
             finally
@@ -2306,29 +2306,29 @@ namespace CFDStamp
 
                 try
                 {
-                if (OBSession.ControlTagSaci != null)
-                {
-                    OBSession.ControlTagSaci.licenciamiento.CompanyCode = null;
-                    OBSession.ControlTagSaci.licenciamiento.serviceId = 0;
-                }
+                    if (OBSession.ControlTagSaci != null)
+                    {
+                        OBSession.ControlTagSaci.licenciamiento.CompanyCode = null;
+                        OBSession.ControlTagSaci.licenciamiento.serviceId = 0;
+                    }
 
-                SessionType tipoSesion = SessionType.Desktop;
-                try
-                {
-                    Session sessionGuidInstance = new Session() { guid = OBSession.Guid };
-                    ISessionServices sessionService = new SessionServicesClient();
-                    sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
-                    tipoSesion = sessionGuidInstance.aplication.type;
-                }
-                catch (Exception ex)
-                {
-                    Logger.Write("NoCatched: " + ex.Message);
-                }
-                Guid processID = Guid.NewGuid();
-                Documents.Cancelacion documentoCancelado = new Documents.Cancelacion(OBSession.ControlTagSaci.GuidDSL, new Guid(), processID, OBSession.ControlTagSaci, tipoSesion);
+                    SessionType tipoSesion = SessionType.Desktop;
+                    try
+                    {
+                        Session sessionGuidInstance = new Session() { guid = OBSession.Guid };
+                        ISessionServices sessionService = new SessionServicesClient();
+                        sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
+                        tipoSesion = sessionGuidInstance.aplication.type;
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Write("NoCatched: " + ex.Message);
+                    }
+                    Guid processID = Guid.NewGuid();
+                    Documents.Cancelacion documentoCancelado = new Documents.Cancelacion(OBSession.ControlTagSaci.GuidDSL, new Guid(), processID, OBSession.ControlTagSaci, tipoSesion);
 
-                ResultadoConsultaFolio resfolioCall = documentoCancelado.SeguimientoCancelacionRetencion(rfc, Folio);
-                return resfolioCall;
+                    ResultadoConsultaFolio resfolioCall = documentoCancelado.SeguimientoCancelacionRetencion(rfc, Folio);
+                    return resfolioCall;
                 }
                 finally
                 {
