@@ -159,12 +159,16 @@ namespace CFDStamp.Implement
             lInformationConnection.fullPath = lInformationConnection.path + getNameFile();
             lInformationConnection.userName = lCFG.GetValue("Fiscal", "AppSettings", "FtpSATUserName");
             lInformationConnection.password = lCFG.GetValue("Fiscal", "AppSettings", "FtpSATPassword");
+            lCFG.Close();
             return lInformationConnection;
         }
 
         public string getPathToSave()
         {
-            return new SaciReferences.ConfigurationServices.ConfigurationClient().GetValue("Fiscal", "AppSettings", "FullPathFoliosCFDUpload");
+            SaciReferences.ConfigurationServices.ConfigurationClient lCFG = new SaciReferences.ConfigurationServices.ConfigurationClient();
+            string lPath = lCFG.GetValue("Fiscal", "AppSettings", "FullPathFoliosCFDUpload");
+            lCFG.Close();
+            return lPath;
         }
 
         /// <summary>
@@ -235,7 +239,9 @@ namespace CFDStamp.Implement
             SaciReferences.ConfigurationServices.ConfigurationClient lCFG = new SaciReferences.ConfigurationServices.ConfigurationClient();
             try
             {
-                return bool.Parse(lCFG.GetValue("Fiscal", "AppSettings", "AutoDownloadCSDLists"));
+                string lUseAutoDownload = lCFG.GetValue("Fiscal", "AppSettings", "AutoDownloadCSDLists");
+                lCFG.Close();
+                return bool.Parse(lUseAutoDownload);
             }
             catch (Exception ex)
             {
