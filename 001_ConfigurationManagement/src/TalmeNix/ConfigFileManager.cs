@@ -93,7 +93,7 @@ namespace ConfigurationManagement.TalmeNix
         private static string     CONFIGURATION_ELEMENT = "configuration";
                                   
         /// <summary>            
-        /// Ruta del ensambblado que realiza la ejecución
+        /// Ruta del ensamblado que realiza la ejecución
         /// </summary>           
         private static string     ASSEMBLY_PATH                              = "";
                                   
@@ -243,9 +243,8 @@ namespace ConfigurationManagement.TalmeNix
             // exist, which is why CreateConfigurationFile saves an empty root first.
             config.Sections.Add(sectionName, newSection);
             // The type string must be assembly-qualified so the configuration system can load the
-            // section class later. Insert(1, " ") turns ",ConfigurationManagement" into ",
-            // ConfigurationManagement", so a class named A.B gives "A.B, ConfigurationManagement".
-            config.Sections.Get(sectionName).SectionInformation.Type = newSection.GetType().FullName + ",ConfigurationManagement".Insert(1, " ");
+            // section class later: a class named A.B gives "A.B, ConfigurationManagement".
+            config.Sections.Get(sectionName).SectionInformation.Type = newSection.GetType().FullName + ", ConfigurationManagement";
             config.Save();
             LogFileManager.WriteIntoLogFile(Path.Combine(ASSEMBLY_PATH, LOG_FILE_NAME), "Se creó la sección " + sectionName);
         }
@@ -620,7 +619,7 @@ namespace ConfigurationManagement.TalmeNix
             if (File.Exists(SACI_CONFIG_FILE_FOLDER + "\\" + SACI_EXE_CONFIG_FILE_FOLDER + "\\" + SACI_EXE_CONFIG_FILE_NAME + ".config"))
             {
                 // This is guarded by the same one-shot flag as the database ini import.
-                // AddViewerPostConfiguration sets it to "true" first, and line 574 clears it after
+                // AddViewerPostConfiguration sets it to "true" first, and it is cleared below after
                 // a successful read.
                 if (configurator.GetValueToString(CONFIGURATION_FILE_WE, "AddViewer", "ReadConfiguration").Equals("true"))
                 {
@@ -678,9 +677,9 @@ namespace ConfigurationManagement.TalmeNix
             Dictionary<string, SectionKeyObject> dict                           = null;
             List<string>            sections        = configurator.GetAllSectionFromFile(Path.Combine(ASSEMBLY_PATH, CONFIGURATION_FILE));
             LoadConfigTemplate();
-// IniConfig may be null here, and that case is checked before each lookup.
-Dictionary<string, string>          IniConfig       = LoadValuesFromIni();
-foreach (KeyValuePair<string, Dictionary<string, templateSectionEntry>> entry in templateValues)
+            // IniConfig may be null here, and that case is checked before each lookup.
+            Dictionary<string, string>          IniConfig       = LoadValuesFromIni();
+            foreach (KeyValuePair<string, Dictionary<string, templateSectionEntry>> entry in templateValues)
             {
                 if (sections.Contains(entry.Key))
                 {
@@ -697,7 +696,7 @@ foreach (KeyValuePair<string, Dictionary<string, templateSectionEntry>> entry in
                             if (IniConfig != null && IniConfig.ContainsKey(entryValue.Key))
                             {
                                 // An empty ini value does not overwrite the template default. The
-                                // same rule applies at line 186.
+                                // same rule applies in CreateConfigurationFile.
                                 if (!IniConfig.Where(w => w.Key == entryValue.Key).First().Value.Equals(""))
                                 {
                                     entryValue.Value.value = IniConfig.Where(w => w.Key == entryValue.Key).First().Value;
