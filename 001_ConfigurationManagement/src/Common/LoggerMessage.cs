@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using ConfigurationManagement.TalmeNix;
-using ConfigurationManagement.Common;
 
 namespace ConfigurationManagement.Common
 {
@@ -44,9 +43,8 @@ namespace ConfigurationManagement.Common
             {
                 LogFileManager.WriteIntoLogFile(PATHLOG, log);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string sError = e.Message;
                 return;
             }
         }

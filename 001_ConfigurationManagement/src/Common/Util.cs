@@ -18,39 +18,37 @@ namespace ConfigurationManagement.Common
         /// and then encrypts the stored field. A null flag (key missing or file unreadable) returns
         /// the decoded value and writes nothing.
         /// </summary>
-        public static string decryptSaciPDBValue(string configFolder, string toDecypt)
+        public static string decryptSaciPDBValue(string configFolder, string toDecrypt)
         {
             string result = string.Empty;
 
-            string toDecypt_decoded = DecodeValue(toDecypt);
+            string toDecrypt_decoded = DecodeValue(toDecrypt);
             string cryptoField = getAppSettingValueFromProject(configFolder, "Saci.exe", "DBPassword_crypto");
-            if ((((!string.IsNullOrEmpty(cryptoField))) 
-                && (((cryptoField.ToLower().Equals("true") || cryptoField.ToLower().Contains("true"))))))
+            if (!string.IsNullOrEmpty(cryptoField) && cryptoField.ToLower().Contains("true"))
             {
                 bool done;
                 // If decryption fails, the decoded input is returned as it is, and the failure is
                 // logged.
-                result = tryDecrypt(toDecypt_decoded, out done);
+                result = tryDecrypt(toDecrypt_decoded, out done);
                 if (!done)
                 {
                     LoggerMessage.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Error al realizar el desencriptado del campo: DBPassword", "Util");              
                 }
                     
             }
-            else if ((((!string.IsNullOrEmpty(cryptoField))) 
-                && (((cryptoField.ToLower().Equals("false") || cryptoField.ToLower().Contains("false"))))))
+            else if (!string.IsNullOrEmpty(cryptoField) && cryptoField.ToLower().Contains("false"))
             {
-                result = toDecypt_decoded;
+                result = toDecrypt_decoded;
                 encryptItem(configFolder, "DBPassword", "DBPassword_crypto");
             }
-            else if (cryptoField != null && (cryptoField.Equals("") || ((cryptoField != null) && (cryptoField.Any(x => Char.IsWhiteSpace(x)) || cryptoField != "")))) 
+            else if (cryptoField != null)
             {
-                result = toDecypt_decoded;
+                result = toDecrypt_decoded;
                 encryptItem(configFolder, "DBPassword", "DBPassword_crypto");
             }
             else
             {
-                result = toDecypt_decoded;
+                result = toDecrypt_decoded;
             }
 
             return result;
@@ -116,7 +114,7 @@ namespace ConfigurationManagement.Common
             try
             {
                 string flagEncrypt = getAppSettingValueFromProject(configFolder, "Saci.exe", fieldCrypto);
-                if ((((flagEncrypt.ToLower().Equals("false"))|| flagEncrypt.Equals("") || flagEncrypt.Any(x => Char.IsWhiteSpace(x)) || flagEncrypt != "")))
+                if (flagEncrypt.ToLower().Equals("false") || flagEncrypt.Equals("") || flagEncrypt.Any(x => Char.IsWhiteSpace(x)) || flagEncrypt != "")
                 {
                     bool done;
                     string strToEncrypt = getAppSettingValueFromProject(configFolder, "Saci.exe", fieldEncrypt);

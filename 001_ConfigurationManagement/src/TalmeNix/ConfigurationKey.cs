@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 
 namespace ConfigurationManagement.TalmeNix
 {
@@ -116,7 +115,7 @@ namespace ConfigurationManagement.TalmeNix
             // empty string, not null.
             if (sectionAssembly.ContainsKey(sectionName))
             {
-                valueAssembly = sectionAssembly.Where(w => w.Key == sectionName).FirstOrDefault().Value;
+                valueAssembly = sectionAssembly[sectionName];
             }            
             return valueAssembly;
         }
@@ -138,7 +137,7 @@ namespace ConfigurationManagement.TalmeNix
             lock (sectionNameConfig) if (sectionNameConfig.Count == 0) loadSectionsConfig();
             if (sectionNameConfig.ContainsKey(sectionName))
             {
-                valueSectionConfig = sectionNameConfig.Where(w => w.Key == sectionName).FirstOrDefault().Value;
+                valueSectionConfig = sectionNameConfig[sectionName];
             }
             return valueSectionConfig;
         }
