@@ -83,9 +83,9 @@ namespace IPManager
                 // A part containing "-" is only taken as a range when it splits into exactly two
                 // parseable addresses; otherwise it is dropped without being added as a single
                 // address.
-                if (trimmedPart.Trim().Contains("-"))
+                if (trimmedPart.Contains("-"))
                 {
-                    var ipRange = trimmedPart.Trim().Split(new string[] { "-" }, StringSplitOptions.RemoveEmptyEntries);
+                    var ipRange = trimmedPart.Split(new string[] { "-" }, StringSplitOptions.RemoveEmptyEntries);
 
                     if (ipRange.Length == 2 && IPAddress.TryParse(ipRange[0], out IPAddress startIp) && IPAddress.TryParse(ipRange[1], out IPAddress endIp))
                     {
@@ -157,15 +157,15 @@ namespace IPManager
                 xmlDoc = XDocument.Load(reader);
             }
 
-            XElement configIpsSection = xmlDoc.Descendants(section).FirstOrDefault();
-            if (configIpsSection != null)
+            XElement sectionElement = xmlDoc.Descendants(section).FirstOrDefault();
+            if (sectionElement != null)
             {
                 // Only the first "add" element whose key matches is used; later duplicates are
                 // ignored.
-                XElement rangeIpElement = configIpsSection.Descendants("add").FirstOrDefault(e => e.Attribute("key")?.Value == valueToGet);
-                if (rangeIpElement != null)
+                XElement entryElement = sectionElement.Descendants("add").FirstOrDefault(e => e.Attribute("key")?.Value == valueToGet);
+                if (entryElement != null)
                 {
-                    outputValue = rangeIpElement.Attribute("value")?.Value;
+                    outputValue = entryElement.Attribute("value")?.Value;
                 }
             }
             return outputValue;
@@ -174,8 +174,7 @@ namespace IPManager
         private static string getConfigFilePath()
         {
 
-            string path = string.Empty;
-            path = (string)Registry.GetValue(IPManagement.hklm_admin,
+            string path = (string)Registry.GetValue(IPManagement.hklm_admin,
                                     IPManagement.REGISTRY_BASE_DIRECTORY,
                                    null);
             // The native registry path is tried first, then the Wow6432Node path; if neither holds
@@ -192,8 +191,7 @@ namespace IPManager
 
         private static string getSaciIp()
         {
-            string saciIp = getValueFromConfigFile(SACI_CLIENT_SECTION,IP_FROM_SACI);
-            return saciIp;
+            return getValueFromConfigFile(SACI_CLIENT_SECTION,IP_FROM_SACI);
         }
         #endregion "Métodos"
 
