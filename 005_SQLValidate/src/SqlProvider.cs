@@ -11,7 +11,7 @@ namespace SQLValidate
     public class sqlProvider
     {
 
-        #region Constans
+        #region Constants
         private const string CONFIGURATION_FILE = "ConfigurationClient.config";
         private const string SACI_FILE = "Saci.exe.config";
         private const string CONFIGURATION_DIRECTORY_NAME = "ConfiguradorADD";
@@ -76,10 +76,9 @@ namespace SQLValidate
 
         public void getInstanceName()
         {
-            string instanceName = string.Empty;
             string existeSQLConConvenio = string.Empty;
 
-            instanceName = getValueFromConfigFile(SettingsSection, "DBServerName", true);
+            string instanceName = getValueFromConfigFile(SettingsSection, "DBServerName", true);
 
             if (instanceName != string.Empty) {
                 existeSQLConConvenio = "1";
@@ -106,8 +105,7 @@ namespace SQLValidate
                     return strMensaje;
                 }
                 
-                SqlCommand cmd;
-                cmd = new SqlCommand(versionMotorDB, _conn);
+                SqlCommand cmd = new SqlCommand(versionMotorDB, _conn);
                 cmd.CommandType = CommandType.Text;
                 cmd.CommandTimeout = 0;
                 strMensaje = (string)cmd.ExecuteScalar();
@@ -172,9 +170,7 @@ namespace SQLValidate
         /// <returns>La ruta completa del archivo de configuración</returns>
         private string getConfigPath(string config, string path)
         {
-            string completePath = string.Empty;
-
-            completePath = (string)Microsoft.Win32.Registry.GetValue(hklm_admin, REGISTRY_BASE_DIRECTORY, null);
+            string completePath = (string)Microsoft.Win32.Registry.GetValue(hklm_admin, REGISTRY_BASE_DIRECTORY, null);
             if (completePath == null)
             {
                 completePath = (string)Microsoft.Win32.Registry.GetValue(hklmW_admin, REGISTRY_BASE_DIRECTORY, null);
