@@ -1,4 +1,4 @@
- using System.Xml;
+using System.Xml;
 using DSLCommon;
 using System.Xml.Schema;
 namespace Validator.Base
