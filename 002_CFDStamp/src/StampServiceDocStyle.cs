@@ -1261,8 +1261,8 @@ namespace CFDStamp
                 }
 
                 var fileName = fileGuid.ToString() + ".txt";
-                string connectionString = Path.Combine(Environment.CurrentDirectory, "StrTmp", fileName);
-                file = File.Open(connectionString, FileMode.Create, FileAccess.Write);
+                string filePath = Path.Combine(Environment.CurrentDirectory, "StrTmp", fileName);
+                file = File.Open(filePath, FileMode.Create, FileAccess.Write);
 
                 byte[] buffer = new byte[4096];
                 int bytesRead = 0;
@@ -1313,22 +1313,22 @@ namespace CFDStamp
             Guid documentGuidByDuplicated = new Guid();
             string strGuidDocument = string.Empty;
             bool isDocumentNew = false;
-            string doctoDigital = string.Empty;
+            string typeStorage = string.Empty;
             try
             {
                 var fileName = Guid.Parse(guidFileStream).ToString() + ".txt";
-                var immutablePath = Path.Combine(Environment.CurrentDirectory, "StrTmp", fileName);
-                FileStream file = File.Open(immutablePath, FileMode.Open);
+                var streamFilePath = Path.Combine(Environment.CurrentDirectory, "StrTmp", fileName);
+                FileStream file = File.Open(streamFilePath, FileMode.Open);
                 MemoryStream ms = new MemoryStream();
                 file.CopyTo(ms);
                 file.Close();
-                File.Delete(immutablePath);
+                File.Delete(streamFilePath);
 
                 var comprobanteExtBase = Serializer.DeserializeObject<DSLCommon.CFDI.DoctoDigital_1_0>(Serializer.UTF8ByteArrayToString(ms.ToArray()));
                 Guid certGuid = GuidHandler.GetGuidOrNewGuid(guidCertificate);
                 ObSession obSession = this.SessionLoad(guidSession, MethodBase.GetCurrentMethod());
                 ProviderLock.canProcessExclusive(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document);
-                doctoDigital = DigitalStorage.StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);
+                typeStorage = DigitalStorage.StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);
 
                 // Verifica si es actualización
                 if (string.IsNullOrEmpty(guidDocument))
@@ -1363,7 +1363,7 @@ namespace CFDStamp
 
                 strGuidDocument = documentGuid.ToString();
 
-                ProviderSemaphore.canProcessProviderException(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), doctoDigital);
+                ProviderSemaphore.canProcessProviderException(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage);
 
                 MetadataEstatus documentStatus = MetadataEstatus.Provisional;
                 try
@@ -1418,7 +1418,7 @@ namespace CFDStamp
                 }
                 finally
                 {
-                    ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), doctoDigital, null);
+                    ProviderSemaphore.setValueProcess(obSession.ControlTagSaci.GuidDSL, ProviderProcess.Document, documentGuid.ToString(), typeStorage, null);
                 }
 
                 if (documentStatus != MetadataEstatus.Issued)
@@ -1912,16 +1912,16 @@ namespace CFDStamp
             string typeStorage = string.Empty;
             try
             {
-                var documentContentStream = fileStreamGuid;
+                var documentContent = fileStreamGuid;
 
-                Guid fileStreamGuidNewtype;
+                Guid parsedFileStreamGuid;
 
-                if (Guid.TryParse(fileStreamGuid, out fileStreamGuidNewtype))
+                if (Guid.TryParse(fileStreamGuid, out parsedFileStreamGuid))
                 {
                     var streamFileName = fileStreamGuid + ".txt";
-                    var immutablePath = Path.Combine(Environment.CurrentDirectory, "StrTmp", streamFileName);
-                    documentContentStream = File.ReadAllText(immutablePath);
-                    File.Delete(immutablePath);
+                    var streamFilePath = Path.Combine(Environment.CurrentDirectory, "StrTmp", streamFileName);
+                    documentContent = File.ReadAllText(streamFilePath);
+                    File.Delete(streamFilePath);
                 }
 
                 Guid certGuid = GuidHandler.GetGuidOrNewGuid(certificateGuid);
@@ -1962,7 +1962,7 @@ namespace CFDStamp
                 else
                 {
                     IDigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
-                    var strDoc = Util.GetHashCodeFromString(documentContentStream);
+                    var strDoc = Util.GetHashCodeFromString(documentContent);
                     var y = digitalStorage.SearchDocument(OBSession.ControlTagSaci.GuidDSL, "\"hash:" + strDoc + "\"");
                     foreach (string x in y.rows)
                     {
@@ -2042,7 +2042,7 @@ namespace CFDStamp
                 }
                 
                 DoctoDigitalBase doctoDigital = DoctoDigitalFactory.CreateDoctoDigital(new Guid(OBSession.ControlTagSaci.GuidDSL), documentType,
-                    guidDocument, documentContentStream, sessionType, rfc);
+                    guidDocument, documentContent, sessionType, rfc);
 
                 if (typeStorage != "Lucene") { doctoDigital.PreIssue(); }
                 
