@@ -118,11 +118,11 @@ namespace CFDStamp
                 else
                 {
                     IDigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
-                    var strDoc = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobanteExtBase));
-                    var y = digitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + strDoc + "\"");
-                    foreach (string x in y.rows)
+                    var documentHash = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobanteExtBase));
+                    var searchResult = digitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + documentHash + "\"");
+                    foreach (string row in searchResult.rows)
                     {
-                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(x);
+                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(row);
                         if (datos != null)
                         {
                             foreach (StorageBaseEntities.IndexTerm indexTerm in datos)
@@ -330,11 +330,11 @@ namespace CFDStamp
                 else
                 {
                     IDigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
-                    var strDoc = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobanteExtBase));
-                    var y = digitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + strDoc + "\"");
-                    foreach (string x in y.rows)
+                    var documentHash = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobanteExtBase));
+                    var searchResult = digitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + documentHash + "\"");
+                    foreach (string row in searchResult.rows)
                     {
-                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(x);
+                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(row);
                         if (datos != null)
                         {
                             foreach (StorageBaseEntities.IndexTerm indexTerm in datos)
@@ -636,11 +636,11 @@ namespace CFDStamp
                 else
                 {
                     IDigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
-                    var strDoc = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobanteExtBase));
-                    var y = digitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + strDoc + "\"");
-                    foreach (string x in y.rows)
+                    var documentHash = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobanteExtBase));
+                    var searchResult = digitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + documentHash + "\"");
+                    foreach (string row in searchResult.rows)
                     {
-                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(x);
+                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(row);
                         if (datos != null)
                         {
                             foreach (StorageBaseEntities.IndexTerm indexTerm in datos)
@@ -851,11 +851,11 @@ namespace CFDStamp
                 else
                 {
                     IDigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
-                    var strDoc = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobanteExtBase));
-                    var y = digitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + strDoc + "\"");
-                    foreach (string x in y.rows)
+                    var documentHash = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobanteExtBase));
+                    var searchResult = digitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + documentHash + "\"");
+                    foreach (string row in searchResult.rows)
                     {
-                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(x);
+                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(row);
                         if (datos != null)
                         {
                             foreach (StorageBaseEntities.IndexTerm indexTerm in datos)
@@ -1078,11 +1078,11 @@ namespace CFDStamp
                 else
                 {
                     IDigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
-                    var strDoc = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobanteExtBase));
-                    var y = digitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + strDoc + "\"");
-                    foreach (string x in y.rows)
+                    var documentHash = Util.GetHashCodeFromString(Serializer.SerializeObject(comprobanteExtBase));
+                    var searchResult = digitalStorage.SearchDocument(obSession.ControlTagSaci.GuidDSL, "\"hash:" + documentHash + "\"");
+                    foreach (string row in searchResult.rows)
                     {
-                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(x);
+                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(row);
                         if (datos != null)
                         {
                             foreach (StorageBaseEntities.IndexTerm indexTerm in datos)
@@ -1962,11 +1962,11 @@ namespace CFDStamp
                 else
                 {
                     IDigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
-                    var strDoc = Util.GetHashCodeFromString(documentContent);
-                    var y = digitalStorage.SearchDocument(OBSession.ControlTagSaci.GuidDSL, "\"hash:" + strDoc + "\"");
-                    foreach (string x in y.rows)
+                    var documentHash = Util.GetHashCodeFromString(documentContent);
+                    var searchResult = digitalStorage.SearchDocument(OBSession.ControlTagSaci.GuidDSL, "\"hash:" + documentHash + "\"");
+                    foreach (string row in searchResult.rows)
                     {
-                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(x);
+                        List<StorageBaseEntities.IndexTerm> datos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(row);
                         if (datos != null)
                         {
                             foreach (StorageBaseEntities.IndexTerm indexTerm in datos)
