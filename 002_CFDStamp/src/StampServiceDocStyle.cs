@@ -1483,20 +1483,20 @@ namespace CFDStamp
             TblQueue objCampos = new TblQueue();
             try
             {
-                string aplication = "";
+                string applicationType = "";
                 try
                 {
                     Session sessionGuidInstance = new Session() { guid = sessionGuid };
                     ISessionServices sessionService = new SessionServicesClient();
                     sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
-                    aplication = sessionGuidInstance.aplication.type.ToString();
+                    applicationType = sessionGuidInstance.aplication.type.ToString();
                 }
                 catch (Exception ex)
                 {
                     Logger.Write("NoCatched: " + ex.Message);
                 }
                 SessionLoad(sessionGuid, MethodBase.GetCurrentMethod());
-                var bdse = new BDSession(objCampos, ((aplication == SessionType.WebClient.ToString()) ? SessionType.Web.ToString() : aplication.ToString()));
+                var bdse = new BDSession(objCampos, applicationType == SessionType.WebClient.ToString() ? SessionType.Web.ToString() : applicationType);
 
                 foreach (string docguid in guidsDoctos)
                 {
@@ -1504,10 +1504,10 @@ namespace CFDStamp
                     bdse.EliminaRegistro(objCampos);
 
                     var table = bdse.ConsultaDT(objCampos, objCampos);
-                    DoctoDigitalStatusRemove ddstatuse = new DoctoDigitalStatusRemove();
-                    ddstatuse.DocumentGuid = docguid;
-                    ddstatuse.Status = ((table.Rows.Count > 0) ? 0 : 1);
-                    ddstatuslist.Add(ddstatuse);
+                    DoctoDigitalStatusRemove removeStatus = new DoctoDigitalStatusRemove();
+                    removeStatus.DocumentGuid = docguid;
+                    removeStatus.Status = ((table.Rows.Count > 0) ? 0 : 1);
+                    ddstatuslist.Add(removeStatus);
                 }
             }
             catch (Exception ex)
@@ -1532,7 +1532,7 @@ namespace CFDStamp
             DoctoDigitalStatusResult result = null;
             
             string documentHash = string.Empty;
-            int errorFlag = 0;
+            int queueRowFound = 0;
             string qryAppStatus = "";
             int documentAppStatus = 0;
             
@@ -1550,9 +1550,9 @@ namespace CFDStamp
             string errorDescription = "No se encontró el documento solicitado";
             string errorType = "";
             string[] errorMessage = null;
-            Session sessionInstanceGuid = new Session() { guid = sessionGuid };            
+            Session session = new Session() { guid = sessionGuid };            
             ISessionServices sessionService = new SessionServicesClient();
-            sessionInstanceGuid = sessionService.GetSession(sessionInstanceGuid);
+            session = sessionService.GetSession(session);
 
             try
             {                
@@ -1569,23 +1569,23 @@ namespace CFDStamp
                 result.ErrorType = "";
                 ObSession OBSession = this.SessionLoad(sessionGuid , MethodBase.GetCurrentMethod());
 
-                string aplication = "";
+                string applicationType = "";
                 try
                 {
                     Session sessionGuidInstance = new Session() { guid = sessionGuid };                    
                     sessionGuidInstance = sessionService.GetSession(sessionGuidInstance);
-                    aplication = sessionGuidInstance.aplication.type.ToString();
+                    applicationType = sessionGuidInstance.aplication.type.ToString();
                 }
                 catch (Exception ex)
                 {
                     Logger.Write("NoCatched: " + ex.Message);
                 }
-                var bdse = new BDSession(objCampos, ((aplication == SessionType.WebClient.ToString()) ? SessionType.Web.ToString() : aplication.ToString()));
+                var bdse = new BDSession(objCampos, applicationType == SessionType.WebClient.ToString() ? SessionType.Web.ToString() : applicationType);
                 
                 //Se obtiene estado del PSRDD
-                TblQueue objCampos2 = new TblQueue();
-                objCampos2.IdDocAPP.Valor = strDoctoDigitalGuid;
-                resultQueryList = bdse.ConsultaList(new TblQueue(), objCampos2);
+                TblQueue queueFilter = new TblQueue();
+                queueFilter.IdDocAPP.Valor = strDoctoDigitalGuid;
+                resultQueryList = bdse.ConsultaList(new TblQueue(), queueFilter);
                 //Fin. Se obtiene estado del PSRDD
                 if (resultQueryList.Count > 0)
                 {
@@ -1594,29 +1594,29 @@ namespace CFDStamp
                     result.OperationNum = ((TblQueue)resultQueryList[0]).NoOperacion.Valor;
                     result.ErrorCode = ((TblQueue)resultQueryList[0]).CodError.Valor;
                     result.ErrorDescription = ((TblQueue)resultQueryList[0]).DescError.Valor;
-                    errorFlag = 1;
+                    queueRowFound = 1;
 
                     if (result.ProcessStatus == Convert.ToInt32("5"))
                     {
                         result.ProcessStatus = Convert.ToInt32("0");
-                        TblQueue NocObjCam = new TblQueue();
-                        NocObjCam.BandProceso.Valor = "0";
-                        NocObjCam.Estado.Valor = "0";
-                        TblQueue activaObjDoc = new TblQueue();
-                        activaObjDoc.IdDocAPP.Valor = strDoctoDigitalGuid;
-                        bdse.ActualizaRegistro(NocObjCam, activaObjDoc);
+                        TblQueue resetValues = new TblQueue();
+                        resetValues.BandProceso.Valor = "0";
+                        resetValues.Estado.Valor = "0";
+                        TblQueue resetFilter = new TblQueue();
+                        resetFilter.IdDocAPP.Valor = strDoctoDigitalGuid;
+                        bdse.ActualizaRegistro(resetValues, resetFilter);
                     }
 
                     if (OBSession.ControlTagSaci.licenciamiento.Serial != ((TblQueue)resultQueryList[0]).NumSerie.Valor)
                     {
-                        TblQueue camb = new TblQueue();
-                        TblQueue cambcond = new TblQueue();
-                        cambcond.IdDocAPP.Valor = strDoctoDigitalGuid;
-                        camb.NumSerie.Valor = OBSession.ControlTagSaci.licenciamiento.Serial;
-                        camb.ActCodigo.Valor = OBSession.ControlTagSaci.licenciamiento.CodigoActivacion;
-                        camb.SitCodigo.Valor = OBSession.ControlTagSaci.licenciamiento.CodigoSitio;
-                        camb.VerCodigo.Valor = sessionService.GetValue(sessionInstanceGuid, "Verificador");
-                        bdse.ActualizaRegistro(camb, cambcond);
+                        TblQueue licenseValues = new TblQueue();
+                        TblQueue licenseFilter = new TblQueue();
+                        licenseFilter.IdDocAPP.Valor = strDoctoDigitalGuid;
+                        licenseValues.NumSerie.Valor = OBSession.ControlTagSaci.licenciamiento.Serial;
+                        licenseValues.ActCodigo.Valor = OBSession.ControlTagSaci.licenciamiento.CodigoActivacion;
+                        licenseValues.SitCodigo.Valor = OBSession.ControlTagSaci.licenciamiento.CodigoSitio;
+                        licenseValues.VerCodigo.Valor = sessionService.GetValue(session, "Verificador");
+                        bdse.ActualizaRegistro(licenseValues, licenseFilter);
                     }
                 }
 
@@ -1645,11 +1645,11 @@ namespace CFDStamp
                         result.AcknowledgmentStatus = (int)SaciEntities.Indexer.StatusAck.Cancel; 
                         result.ProcessStatus = Convert.ToInt32("101");
                     }
-                    if (documentAppStatus == 2 && errorFlag == 0)
+                    if (documentAppStatus == 2 && queueRowFound == 0)
                     {
                         serialNumber = OBSession.ControlTagSaci.licenciamiento.Serial;
-                        apptype = (int)sessionInstanceGuid.aplication.type;
-                        licenciaToken = sessionService.GetValue(sessionInstanceGuid, "Verificador");
+                        apptype = (int)session.aplication.type;
+                        licenciaToken = sessionService.GetValue(session, "Verificador");
                         documentTypeDefault = (int)Enum.Parse(typeof(MetadataType), "DPIVA", true);
                         TblQueue objAgrega = new TblQueue();
                         objAgrega.IdEmpresa.Valor = OBSession.ControlTagSaci.GuidDSL;
@@ -1659,7 +1659,7 @@ namespace CFDStamp
                         objAgrega.APPComentario.Valor = "";
                         objAgrega.LlaveAPP.Valor = "";
                         objAgrega.FechaPeticion.Valor = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"); 
-                        objAgrega.BandProceso.Valor = errorFlag + "";
+                        objAgrega.BandProceso.Valor = queueRowFound + "";
                         objAgrega.HashDocto.Valor = documentHash;
                         objAgrega.TipoDoctoPSRDD.Valor = "1";
                         objAgrega.RFC.Valor = rfcSession;
@@ -1688,7 +1688,7 @@ namespace CFDStamp
                 }
                 else
                 {
-                    if (errorFlag == 0)
+                    if (queueRowFound == 0)
                     {
                         result.ProcessStatus = Convert.ToInt32("5");
 
