@@ -1716,13 +1716,13 @@ namespace CFDStamp
             return result;
         }
 
-        private DocumentParameters AddMetadataAPP(DocumentParameters baseParams, string _indexName, string _guidDoc)
+        private DocumentParameters AddMetadataAPP(DocumentParameters baseParams, string indexName, string guidDoc)
         {
             DocumentParameters dp = baseParams;
-            IDigitalStorage ds = new DigitalStorage.DigitalStorage();
+            IDigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
             if (!baseParams.GetParameterItems("metadata").Any())
             {
-                SaciEntities.Indexer.QueryViewerRows documentSearched = ds.SearchDocument(_indexName, "\"guid:" + _guidDoc + "\"");
+                SaciEntities.Indexer.QueryViewerRows documentSearched = digitalStorage.SearchDocument(indexName, "\"guid:" + guidDoc + "\"");
                 if (documentSearched.rows.Count() > 0)
                 {
                     List<StorageBaseEntities.IndexTerm> documentInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(documentSearched.rows[0]);
@@ -1777,8 +1777,8 @@ namespace CFDStamp
             Guid documentGuid;
             if (parameters.GetParameterItem("document", "id") != null)
             {                
-                var _id = parameters.GetParameterValue("document", "id");
-                documentGuid = _id == "" ? Guid.NewGuid() : new Guid(_id);
+                var documentId = parameters.GetParameterValue("document", "id");
+                documentGuid = documentId == "" ? Guid.NewGuid() : new Guid(documentId);
                 parameters.GetParameterItem("document", "id").Value = documentGuid.ToString();
             }
             else
@@ -2347,7 +2347,7 @@ namespace CFDStamp
             string indexName = stampDocumentParameters.GetParameterValue(STR_SESSION, "indexname");
             Guid documentGuid = new Guid(stampDocumentParameters.GetParameterValue("document", "id"));
             var appType = stampDocumentParameters.GetParameterValue(STR_SESSION, "apptype");
-            var atype = (SessionType)Enum.Parse(typeof(SessionType), appType);
+            var sessionType = (SessionType)Enum.Parse(typeof(SessionType), appType);
             MetadataEstatus documentStatus = MetadataEstatus.Initialized;
             if (DigitalStorage.StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false).Equals("Lucene"))
             {
@@ -2364,7 +2364,7 @@ namespace CFDStamp
             }
             if (documentStatus == MetadataEstatus.Issued)
             {
-                new CallAsyncServices(atype).StampDocument(stampDocumentParameters);
+                new CallAsyncServices(sessionType).StampDocument(stampDocumentParameters);
             }
             return "";
         }
@@ -2384,27 +2384,27 @@ namespace CFDStamp
 
         private static string CallQueueStampDocument(DocumentParameters stampDocumentParameters, ObSession obSession, Session session, ref DocumentResult result)
         {            
-            var typeStamp = stampDocumentParameters.GetParameterValue("document", "type");
-            string idStamp = "";
+            var documentType = stampDocumentParameters.GetParameterValue("document", "type");
+            string queueName = "";
             var documentGuid = new Guid(stampDocumentParameters.GetParameterValue("document", "id"));
             var indexName = stampDocumentParameters.GetParameterValue(STR_SESSION, "indexname");
             string typeStorage = string.Empty;
             typeStorage = DigitalStorage.StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);
 
-            if (typeStamp.ToLower() == "retencion33")
+            if (documentType.ToLower() == "retencion33")
             {
-                idStamp = "StampDocument_Retenciones";
+                queueName = "StampDocument_Retenciones";
             }
-            else if (typeStamp.ToLower() == "nomina33")
+            else if (documentType.ToLower() == "nomina33")
             {
-                idStamp = "StampDocument_Nominas";
+                queueName = "StampDocument_Nominas";
             }
-            else { idStamp = "StampDocument_Comercial"; }
+            else { queueName = "StampDocument_Comercial"; }
 
             String idCola = String.Empty;
             try
             {
-                SaciBus.Implement.Msmq.Queue objGestionMensajes = new SaciBus.Implement.Msmq.Queue(idStamp);
+                SaciBus.Implement.Msmq.Queue objGestionMensajes = new SaciBus.Implement.Msmq.Queue(queueName);
                 string parametrosxml = Serializer.SerializeObject(stampDocumentParameters);
                 Dictionary<string, object> dicc = new Dictionary<string, object>();
                 dicc.Add("StampDocumentParameters", parametrosxml);
@@ -2438,14 +2438,14 @@ namespace CFDStamp
                         String errorCode = DSLErrorHandler.DSLErrorConvert(((ExceptionDSL)e).CodeError).AdminPAQCode;
 
                         new DigitalStorage.DigitalStorage().SaveUpdateDocumentStatusError(new ExceptionDSL(((ExceptionDSL)e).Message, ((ExceptionDSL)e).CodeError),
-                            indexName, documentGuid.ToString(), DSLCommon.Add.Type.getSQLDoctoType(typeStamp));
+                            indexName, documentGuid.ToString(), DSLCommon.Add.Type.getSQLDoctoType(documentType));
                         result.AddResult("validation", "error", e.Message);
                     }
                     else
                     {
                         String errorCode = DSLErrorHandler.DSLErrorConvert("12499").AdminPAQCode;
                         new DigitalStorage.DigitalStorage().SaveUpdateDocumentStatusError(new ExceptionDSL(e.Message, "12499"),
-                            indexName, documentGuid.ToString(), DSLCommon.Add.Type.getSQLDoctoType(typeStamp));
+                            indexName, documentGuid.ToString(), DSLCommon.Add.Type.getSQLDoctoType(documentType));
                         result.AddResult("validation", "error", e.Message);
                     }
                 }
@@ -2460,9 +2460,9 @@ namespace CFDStamp
         {
             ObSession OBSession = this.SessionLoad(guidSession, MethodBase.GetCurrentMethod());
             ProviderLock.canProcessExclusive(OBSession.ControlTagSaci.GuidDSL, ProviderProcess.UpdateXML, docguid);
-            Utilities.updateXML cx = new Utilities.updateXML(xpath, attributeValue, attributeName, new Guid(docguid), OBSession);
+            Utilities.updateXML xmlUpdater = new Utilities.updateXML(xpath, attributeValue, attributeName, new Guid(docguid), OBSession);
             ProviderLock.setAsyncProcess(OBSession.ControlTagSaci.GuidDSL, ProviderProcess.UpdateXML, docguid);
-            return cx.addAttribute();
+            return xmlUpdater.addAttribute();
         }
 
         [Feature("638C5613-EA72-4C86-9EBB-1B55B9500DA6")]
@@ -2484,34 +2484,34 @@ namespace CFDStamp
         public string GetTimbreItems(string xmlParams)
         {
             var parameters = new DocumentParameters(xmlParams);
-            DocumentConfigItems DCI = new DocumentConfigItems();
+            DocumentConfigItems configItems = new DocumentConfigItems();
             var result = new DocumentResult();
             ObSession OBSession = this.SessionLoad(parameters.GetParameterValue(STR_SESSION, "id"), MethodBase.GetCurrentMethod());
-            dynamic ComprobantExtBase;
+            dynamic comprobanteExtBase;
 
             if (DigitalStorage.StorageTypeList.getActualStorageName(OBSession.ControlTagSaci.GuidDSL, STR_COMPANY, false).Equals("Lucene"))
             {
-                ComprobantExtBase = new DigitalStorage.Documents.DocumentComprobante(OBSession.ControlTagSaci.GuidDSL, 
+                comprobanteExtBase = new DigitalStorage.Documents.DocumentComprobante(OBSession.ControlTagSaci.GuidDSL, 
                     new Guid(parameters.GetParameterValue("document", "id")), "");
             }
             else
             {
-                ComprobantExtBase = new StorageBaseEntities.DocumentComprobante(OBSession.ControlTagSaci.GuidDSL,
+                comprobanteExtBase = new StorageBaseEntities.DocumentComprobante(OBSession.ControlTagSaci.GuidDSL,
                     new Guid(parameters.GetParameterValue("document", "id")), parameters.GetParameterValue(STR_SESSION, "id"), "");
             }
-            DCI.LoadConfigItems("StampDocument.config" , ComprobantExtBase.getType().ToString() + "timbre");
-            string comprobantVersion = ComprobantExtBase.getComprobantVersion();
+            configItems.LoadConfigItems("StampDocument.config" , comprobanteExtBase.getType().ToString() + "timbre");
+            string comprobantVersion = comprobanteExtBase.getComprobantVersion();
 
             List<string> attributes = new List<string>();
-            foreach (DocumentConfigItem itemConfig in DCI.GetConfigItems("timbre" + comprobantVersion))
+            foreach (DocumentConfigItem itemConfig in configItems.GetConfigItems("timbre" + comprobantVersion))
             {
                 attributes.Add(itemConfig.Value);
             }
 
-            var timbreNode = ComprobantExtBase.getNodeAttributes(DCI.GetConfigItemValue("path", "nodetimbre" + comprobantVersion), attributes);
-            foreach (var x in timbreNode)
+            var timbreNode = comprobanteExtBase.getNodeAttributes(configItems.GetConfigItemValue("path", "nodetimbre" + comprobantVersion), attributes);
+            foreach (var attribute in timbreNode)
             {
-                result.AddResult("timbre", x.Key, x.Value); 
+                result.AddResult("timbre", attribute.Key, attribute.Value); 
             }
             return result.Serialize();
         }
