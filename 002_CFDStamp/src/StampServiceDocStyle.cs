@@ -153,7 +153,7 @@ namespace CFDStamp
                 {
                     documentStatus = MetadataEstatus.Provisional;
 
-                    if ((typeStorage.Equals("Lucene")))
+                    if (typeStorage.Equals("Lucene"))
                     {
                         DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
 
@@ -365,7 +365,7 @@ namespace CFDStamp
                 {
                     documentStatus = MetadataEstatus.Provisional;
 
-                    if ((typeStorage.Equals("Lucene")))
+                    if (typeStorage.Equals("Lucene"))
                     {
                         DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
 
@@ -667,7 +667,7 @@ namespace CFDStamp
 
                 documentStatus = MetadataEstatus.Provisional;
 
-                if ((typeStorage.Equals("Lucene")))
+                if (typeStorage.Equals("Lucene"))
                 {
                     DocumentStatus statusDocument = new DigitalStorage.DocumentStatusDS(documentGuid, obSession.ControlTagSaci.GuidDSL).GetDocumentStatus();
 
@@ -1506,7 +1506,7 @@ namespace CFDStamp
                     var table = bdse.ConsultaDT(objCampos, objCampos);
                     DoctoDigitalStatusRemove removeStatus = new DoctoDigitalStatusRemove();
                     removeStatus.DocumentGuid = docguid;
-                    removeStatus.Status = ((table.Rows.Count > 0) ? 0 : 1);
+                    removeStatus.Status = table.Rows.Count > 0 ? 0 : 1;
                     ddstatuslist.Add(removeStatus);
                 }
             }
@@ -2233,7 +2233,7 @@ namespace CFDStamp
                         case PACDocumentType.FiscalBill:
                         case PACDocumentType.ElectronicBill:
                             serviceResult = documentoCancelado.CancelDocument(cancelDocumentParameters);
-                            if (!string.IsNullOrEmpty(serviceResult) && serviceResult != String.Empty)
+                            if (!string.IsNullOrEmpty(serviceResult))
                             { result.AddResult("document", "xml", serviceResult); }
                             break;
                     }
@@ -2417,7 +2417,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, TraceEventType.Error, "QueueDocument", null));
                 if (typeStorage.Equals("Lucene"))
                 {
-                    if ((e is ExceptionDSL))
+                    if (e is ExceptionDSL)
                     {
                         String errorCode = DSLErrorHandler.DSLErrorConvert(((ExceptionDSL)e).CodeError).AdminPAQCode;
 
@@ -2433,7 +2433,7 @@ namespace CFDStamp
                 }
                 else
                 {
-                    if ((e is ExceptionDSL))
+                    if (e is ExceptionDSL)
                     {
                         String errorCode = DSLErrorHandler.DSLErrorConvert(((ExceptionDSL)e).CodeError).AdminPAQCode;
 
