@@ -1536,8 +1536,6 @@ namespace CFDStamp
             string qryAppStatus = "";
             int documentAppStatus = 0;
             
-            string rfcSession = rfc;
-            
             TblQueue objCampos = new TblQueue();
             List<TblBase> resultQueryList = null;
             
@@ -1662,7 +1660,7 @@ namespace CFDStamp
                         objAgrega.BandProceso.Valor = queueRowFound + "";
                         objAgrega.HashDocto.Valor = documentHash;
                         objAgrega.TipoDoctoPSRDD.Valor = "1";
-                        objAgrega.RFC.Valor = rfcSession;
+                        objAgrega.RFC.Valor = rfc;
                         objAgrega.CodError.Valor = "";
                         objAgrega.DescError.Valor = "";
                         objAgrega.TipoError.Valor = "";
@@ -1718,7 +1716,6 @@ namespace CFDStamp
 
         private DocumentParameters AddMetadataAPP(DocumentParameters baseParams, string indexName, string guidDoc)
         {
-            DocumentParameters dp = baseParams;
             IDigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
             if (!baseParams.GetParameterItems("metadata").Any())
             {
@@ -1726,25 +1723,25 @@ namespace CFDStamp
                 if (documentSearched.rows.Count() > 0)
                 {
                     List<StorageBaseEntities.IndexTerm> documentInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(documentSearched.rows[0]);
-                    string documentType = dp.GetParameterValue("document", "type");
+                    string documentType = baseParams.GetParameterValue("document", "type");
 
                     if (documentType.Equals("Nomina33", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        dp.Parameters.Add(new Parameter() { Type = "metadata", Key = "metadatatype", Value = "AdditionalNominas" });
-                        dp.Parameters.Add(new Parameter() { Type = "metadata", Key = "StartPeriodDate", Value = string.Format("{0:s}", DateTime.Parse(documentInfo.First(i => i.Name == "StartPeriodDate").Value)) });
-                        dp.Parameters.Add(new Parameter() { Type = "metadata", Key = "EndPeriodDate", Value = string.Format("{0:s}", DateTime.Parse(documentInfo.First(i => i.Name == "EndPeriodDate").Value)) });
-                        dp.Parameters.Add(new Parameter() { Type = "metadata", Key = "Year", Value = documentInfo.First(i => i.Name == "Year").Value });
-                        dp.Parameters.Add(new Parameter() { Type = "metadata", Key = "SalaryType", Value = documentInfo.First(i => i.Name == "SalaryType").Value });
-                        dp.Parameters.Add(new Parameter() { Type = "metadata", Key = "TotalPayroll", Value = documentInfo.First(i => i.Name == "TotalPayRoll").Value });
-                        dp.Parameters.Add(new Parameter() { Type = "metadata", Key = "Period", Value = documentInfo.First(i => i.Name == "Period").Value });
+                        baseParams.Parameters.Add(new Parameter() { Type = "metadata", Key = "metadatatype", Value = "AdditionalNominas" });
+                        baseParams.Parameters.Add(new Parameter() { Type = "metadata", Key = "StartPeriodDate", Value = string.Format("{0:s}", DateTime.Parse(documentInfo.First(i => i.Name == "StartPeriodDate").Value)) });
+                        baseParams.Parameters.Add(new Parameter() { Type = "metadata", Key = "EndPeriodDate", Value = string.Format("{0:s}", DateTime.Parse(documentInfo.First(i => i.Name == "EndPeriodDate").Value)) });
+                        baseParams.Parameters.Add(new Parameter() { Type = "metadata", Key = "Year", Value = documentInfo.First(i => i.Name == "Year").Value });
+                        baseParams.Parameters.Add(new Parameter() { Type = "metadata", Key = "SalaryType", Value = documentInfo.First(i => i.Name == "SalaryType").Value });
+                        baseParams.Parameters.Add(new Parameter() { Type = "metadata", Key = "TotalPayroll", Value = documentInfo.First(i => i.Name == "TotalPayRoll").Value });
+                        baseParams.Parameters.Add(new Parameter() { Type = "metadata", Key = "Period", Value = documentInfo.First(i => i.Name == "Period").Value });
                     }else if (documentType.Equals("Retencion33", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        dp.Parameters.Add(new Parameter() { Type = "metadata", Key = "metadatatype", Value = "AdditionalRetenciones" });
-                        dp.Parameters.Add(new Parameter() { Type = "metadata", Key = "ClaveDescripcion", Value = documentInfo.First(i => i.Name == "ClaveDescripcion").Value });
+                        baseParams.Parameters.Add(new Parameter() { Type = "metadata", Key = "metadatatype", Value = "AdditionalRetenciones" });
+                        baseParams.Parameters.Add(new Parameter() { Type = "metadata", Key = "ClaveDescripcion", Value = documentInfo.First(i => i.Name == "ClaveDescripcion").Value });
                     }
                 }
             }
-            return dp;
+            return baseParams;
         }
 
         /// <summary>
@@ -2112,16 +2109,9 @@ namespace CFDStamp
                                 if ((extraDataItem != null) && (extraDataItem.Length == 2) && (extraDataItem[0].ToLower().Equals(ExtraParams.Priority.ToString().ToLower()))) { objCampos.Prioridad.Valor = extraDataItem[1]; }
                             }
                         }
-                        try
-                        {
-                            SessionType tipoSesion = (sessionType == SessionType.WebClient) ? SessionType.Web : sessionType;
-                            BDSession bdse = new BDSession(objCampos, tipoSesion.ToString());
-                            bdse.InsertaRegistro(objCampos);
-                        }
-                        catch
-                        {
-                            throw;
-                        }
+                        SessionType tipoSesion = (sessionType == SessionType.WebClient) ? SessionType.Web : sessionType;
+                        BDSession bdse = new BDSession(objCampos, tipoSesion.ToString());
+                        bdse.InsertaRegistro(objCampos);
                     }
                 }
                 else
@@ -2163,8 +2153,7 @@ namespace CFDStamp
             string typeStorage = string.Empty;
             try
             {
-                var x = cancelDocumentParameters.GetParameterValue("document", "type");
-                PACDocumentType pacDocumentType = (PACDocumentType)Enum.Parse(typeof(PACDocumentType), x);
+                PACDocumentType pacDocumentType = (PACDocumentType)Enum.Parse(typeof(PACDocumentType), cancelDocumentParameters.GetParameterValue("document", "type"));
                 string serviceType = cancelDocumentParameters.GetParameterValue("service", "type");
 
                 new DigitalStorage.DigitalStorage();
@@ -2225,9 +2214,7 @@ namespace CFDStamp
                         case PACDocumentType.ReciboHonorarios33Retenciones:
                         case PACDocumentType.TransportistaIndependiente:
                             CallAsyncServices.AsyncCancelCFDIDocument ccall = new CallAsyncServices(tipoSesion).CancelCFDIDocument;
-                            AsyncCallback callb = null;
-                            Object ctx = null;
-                            ccall.BeginInvoke(OBSession.ControlTagSaci.GuidDSL, certGuid, guidProcessID, OBSession.ControlTagSaci, cancelDocumentParameters, callb, ctx);
+                            ccall.BeginInvoke(OBSession.ControlTagSaci.GuidDSL, certGuid, guidProcessID, OBSession.ControlTagSaci, cancelDocumentParameters, null, null);
                             break;
                         case PACDocumentType.Recepcion:
                         case PACDocumentType.FiscalBill:
@@ -2327,8 +2314,7 @@ namespace CFDStamp
                     Guid processID = Guid.NewGuid();
                     Documents.Cancelacion documentoCancelado = new Documents.Cancelacion(OBSession.ControlTagSaci.GuidDSL, new Guid(), processID, OBSession.ControlTagSaci, tipoSesion);
 
-                    ResultadoConsultaFolio resfolioCall = documentoCancelado.SeguimientoCancelacionRetencion(rfc, Folio);
-                    return resfolioCall;
+                    return documentoCancelado.SeguimientoCancelacionRetencion(rfc, Folio);
                 }
                 finally
                 {
@@ -2388,8 +2374,7 @@ namespace CFDStamp
             string queueName = "";
             var documentGuid = new Guid(stampDocumentParameters.GetParameterValue("document", "id"));
             var indexName = stampDocumentParameters.GetParameterValue(STR_SESSION, "indexname");
-            string typeStorage = string.Empty;
-            typeStorage = DigitalStorage.StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);
+            string typeStorage = DigitalStorage.StorageTypeList.getActualStorageName(obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);
 
             if (documentType.ToLower() == "retencion33")
             {
