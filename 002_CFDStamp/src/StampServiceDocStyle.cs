@@ -1556,8 +1556,8 @@ namespace CFDStamp
             {                
                 result = new DoctoDigitalStatusResult();
                 result.DocumentGuid = strDoctoDigitalGuid;
-                result.ProcessStatus = Convert.ToInt32("0");
-                result.DocumentStatus = Convert.ToInt32("0");
+                result.ProcessStatus = 0;
+                result.DocumentStatus = 0;
                 result.AcknowledgmentStatus = (int)SaciEntities.Indexer.StatusAck.Pending;
                 result.OperationNum = "";
                 result.PdfAcknowledgmentGuid = "";
@@ -1594,9 +1594,9 @@ namespace CFDStamp
                     result.ErrorDescription = ((TblQueue)resultQueryList[0]).DescError.Valor;
                     queueRowFound = 1;
 
-                    if (result.ProcessStatus == Convert.ToInt32("5"))
+                    if (result.ProcessStatus == 5)
                     {
-                        result.ProcessStatus = Convert.ToInt32("0");
+                        result.ProcessStatus = 0;
                         TblQueue resetValues = new TblQueue();
                         resetValues.BandProceso.Valor = "0";
                         resetValues.Estado.Valor = "0";
@@ -1633,22 +1633,22 @@ namespace CFDStamp
                     documentAppStatus = (int)Enum.Parse(typeof(GetDocumentStatusResponseGetDocumentStatusResult), qryAppStatus, true);
 
                     result.DocumentStatus = documentAppStatus;
-                    if (result.DocumentStatus == Convert.ToInt32(MetadataEstatus.Cancelled))
+                    if (result.DocumentStatus == (int)MetadataEstatus.Cancelled)
                     {                        
                         result.AcknowledgmentStatus = (int)SaciEntities.Indexer.StatusAck.Error;
-                        result.ProcessStatus = Convert.ToInt32("101");
+                        result.ProcessStatus = 101;
                     }
-                    if (result.DocumentStatus == Convert.ToInt32(MetadataEstatus.Queueing))
+                    if (result.DocumentStatus == (int)MetadataEstatus.Queueing)
                     {
                         result.AcknowledgmentStatus = (int)SaciEntities.Indexer.StatusAck.Cancel; 
-                        result.ProcessStatus = Convert.ToInt32("101");
+                        result.ProcessStatus = 101;
                     }
                     if (documentAppStatus == 2 && queueRowFound == 0)
                     {
                         serialNumber = OBSession.ControlTagSaci.licenciamiento.Serial;
                         apptype = (int)session.aplication.type;
                         licenciaToken = sessionService.GetValue(session, "Verificador");
-                        documentTypeDefault = (int)Enum.Parse(typeof(MetadataType), "DPIVA", true);
+                        documentTypeDefault = (int)MetadataType.DPIVA;
                         TblQueue objAgrega = new TblQueue();
                         objAgrega.IdEmpresa.Valor = OBSession.ControlTagSaci.GuidDSL;
                         objAgrega.IdDocAPP.Valor = strDoctoDigitalGuid;
@@ -1680,7 +1680,7 @@ namespace CFDStamp
                         }
                         objAgrega.FileName.Valor = parameters.FileName;                        
                         bdse.InsertaRegistro(objAgrega);
-                        result.ProcessStatus = Convert.ToInt32("0");
+                        result.ProcessStatus = 0;
                         result.OperationNum = "";
                     }
                 }
@@ -1688,7 +1688,7 @@ namespace CFDStamp
                 {
                     if (queueRowFound == 0)
                     {
-                        result.ProcessStatus = Convert.ToInt32("5");
+                        result.ProcessStatus = 5;
 
                         result.ErrorCode = errorCode;
                         result.ErrorDescription = errorDescription;
@@ -1698,7 +1698,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                result.ProcessStatus = Convert.ToInt32("4");
+                result.ProcessStatus = 4;
                 errorMessage = ex.Message.Split(new char[] { '-' });
                 if (errorMessage.Length == 1)
                 {                                            
