@@ -1643,7 +1643,7 @@ namespace CFDStamp
                         result.AcknowledgmentStatus = (int)SaciEntities.Indexer.StatusAck.Cancel; 
                         result.ProcessStatus = 101;
                     }
-                    if (documentAppStatus == 2 && queueRowFound == 0)
+                    if (documentAppStatus == (int)GetDocumentStatusResponseGetDocumentStatusResult.Issued && queueRowFound == 0)
                     {
                         serialNumber = OBSession.ControlTagSaci.licenciamiento.Serial;
                         apptype = (int)session.aplication.type;
