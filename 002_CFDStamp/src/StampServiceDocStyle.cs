@@ -1898,7 +1898,7 @@ namespace CFDStamp
 
         [Feature("638C5613-EA72-4C86-9EBB-1B55B9500DA6")]
         public string StampingDoctoDigital(string sessionGuid, string rfc, string certificateGuid, string password, string documentGuid, string fileStreamGuid,
-          bool isDemo, MetadataType documentType, MetadataEstatus finalStatus, string appComment, string appKey, string fileName, string[][] extraData)
+            bool isDemo, MetadataType documentType, MetadataEstatus finalStatus, string appComment, string appKey, string fileName, string[][] extraData)
         {
             Guid guidDocument = new Guid();
             Guid documentGuidByDuplicated = Guid.Empty;
