@@ -56,7 +56,7 @@ namespace CFDStamp
         /// <summary>
         /// Realiza el timbrado de documentos de tipo Auxiliar de Folios
         /// </summary>
-        /// <param name="guidSession">Url de sesión de cliente SACI</param>
+        /// <param name="guidSession">Guid de sesión de cliente SACI</param>
         /// <param name="guidCertificate">Guid del documento que contiene los datos del certificado</param>
         /// <param name="password">Password que contiene el certificado</param>
         /// <param name="comprobanteSACI">Datos del recibo de tipo Auxiliar de Folios </param>
@@ -269,7 +269,7 @@ namespace CFDStamp
         /// <summary>
         /// Realiza el timbrado de documentos de tipo Auxiliar de Cuentas
         /// </summary>
-        /// <param name="guidSession">Url de sesión de cliente SACI</param>
+        /// <param name="guidSession">Guid de sesión de cliente SACI</param>
         /// <param name="guidCertificate">Guid del documento que contiene los datos del certificado</param>
         /// <param name="password">Password que contiene el certificado</param>
         /// <param name="comprobanteSACI">Datos del recibo de tipo Auxiliar de Cuentas </param>
@@ -487,7 +487,7 @@ namespace CFDStamp
         /// <summary>
         /// Obtiene la hora del servidor
         /// </summary>
-        /// <param name="guidSession">Url de sesión de cliente SACI</param>
+        /// <param name="guidSession">Guid de sesión de cliente SACI</param>
         /// <returns>Regresa la fecha y hora actual</returns>
         public DateTime GetCurrenPactDateTime(string guidSession)
         {
@@ -511,7 +511,7 @@ namespace CFDStamp
         /// <summary>
         /// Obtiene el Timbre Fiscal del lado del PAC
         /// </summary>
-        /// <param name="guidSession">Url de sesión de cliente SACI</param>
+        /// <param name="guidSession">Guid de sesión de cliente SACI</param>
         /// <param name="guidDocument">Guid identificador del documento</param>
         /// <returns></returns>
         public TimbreFiscalDigital GetTimbre(string guidSession, string guidDocument)
@@ -538,22 +538,22 @@ namespace CFDStamp
         /// <summary>
         /// Valida la clave del certificado
         /// </summary>
-        /// <param name="guidSession">Url de sesión de cliente SACI</param>
+        /// <param name="guidSession">Guid de sesión de cliente SACI</param>
         /// <param name="guidCertificate">Certificado guid</param>
         /// <param name="password">Password del certificado</param>
         /// <param name="rfc">RFC del contribuyente</param>
-        /// <returns>Regresa true del la clave del certificado es válido, de lo contrario, false.</returns>
+        /// <returns>Regresa true si la clave del certificado es válida, de lo contrario, false.</returns>
         public bool ValidateCertificatePassword(string guidSession, string guidCertificate, string password, string rfc)
         {
             return new StampService().ValidateCertificatePasswordBase(guidSession, guidCertificate, password, rfc);
         }
 
         /// <summary>
-        /// Carga una seccion
+        /// Carga la sesión y autoriza el método invocado
         /// </summary>
-        /// <param name="guidSession">URL de sesion</param>
+        /// <param name="guidSession">Guid de la sesión</param>
         /// <param name="currentMethod">Metodo invocado</param>
-        /// <returns>La seccion cargada</returns>
+        /// <returns>La sesión cargada</returns>
         private ObSession SessionLoad(string guidSession, MethodBase currentMethod)
         {
             ObSession objSession = new ObSession();
@@ -575,7 +575,7 @@ namespace CFDStamp
         /// <summary>
         /// Realiza el timbrado de documentos de tipo Contabilidad
         /// </summary>
-        /// <param name="guidSession">Url de sesión de cliente SACI</param>
+        /// <param name="guidSession">Guid de sesión de cliente SACI</param>
         /// <param name="guidCertificate">Guid del documento que contiene los datos del certificado</param>
         /// <param name="password">Password que contiene el certificado</param>
         /// <param name="comprobanteSACI">Datos del recibo de tipo Contabilidad</param>
@@ -784,7 +784,7 @@ namespace CFDStamp
         /// <summary>
         /// Realiza el timbrado de documentos de tipo Balanza de Comprobación
         /// </summary>
-        /// <param name="guidSession">Url de sesión de cliente SACI</param>
+        /// <param name="guidSession">Guid de sesión de cliente SACI</param>
         /// <param name="guidCertificate">Guid del documento que contiene los datos del certificado</param>
         /// <param name="password">Password que contiene el certificado</param>
         /// <param name="comprobanteSACI">Datos del recibo de tipo Balanza de Comprobación</param>
@@ -1015,7 +1015,7 @@ namespace CFDStamp
         /// <summary>
         /// Realiza el timbrado de documentos de tipo Catalogo
         /// </summary>
-        /// <param name="guidSession">Url de sesión de cliente SACI</param>
+        /// <param name="guidSession">Guid de sesión de cliente SACI</param>
         /// <param name="guidCertificate">Guid del documento que contiene los datos del certificado</param>
         /// <param name="password">Password que contiene el certificado</param>
         /// <param name="comprobanteSACI">Datos del recibo de tipo Catalogo</param>
@@ -1246,7 +1246,7 @@ namespace CFDStamp
         /// Envía la la información de un documento digital de tipo stream
         /// </summary>
         /// <param name="stream">documento stream</param>
-        /// <returns>identificador único numérico del archivo</returns>
+        /// <returns>Guid del archivo temporal</returns>
         public string SendDoctoDigitalStream(Stream stream)
         {
             FileStream file = null;
@@ -1296,7 +1296,7 @@ namespace CFDStamp
         /// <summary>
         /// Realiza el timbrado de Documentos Digitales de tipo Stream o Archivo
         /// </summary>
-        /// <param name="guidSession">Url de sesión de cliente SACI</param>
+        /// <param name="guidSession">Guid de sesión de cliente SACI</param>
         /// <param name="guidCertificate">Guid del documento que contiene los datos del certificado</param>
         /// <param name="password">Password que contiene el certificado</param>
         /// <param name="guidDocument">Guid del DoctoDigital existente</param>
