@@ -90,7 +90,7 @@ namespace CFDStamp
         TimbreFiscalDigital GetTimbre(string guidSession, string guidDocument);
 
         /// <summary>
-        /// Takes no arguments and returns nothing; it still needs execute permission.
+        /// Relates the calling session to the worker that sends queued digital documents to the PSRDD.
         /// </summary>
         [OperationContract]
         [AuthorizePermissions(new string[] { "execute" })]
@@ -109,8 +109,7 @@ namespace CFDStamp
         string StampingDoctoDigital(string sessionGuid, string rfc, string certificateGuid, string password, string documentGuid, string fileStreamGuid, bool isDemo, MetadataType documentType, MetadataEstatus finalStatus, string appComment, string appKey, string fileName, string[][] extraData);
 
         /// <summary>
-        /// Needs delete permission, unlike the other queue operations, and returns one result per
-        /// document GUID given.
+        /// Removes the given digital documents from the PSRDD queue; returns one result per document GUID given.
         /// </summary>
         [OperationContract]
         [AuthorizePermissions(new string[] { "delete" })]
@@ -139,8 +138,7 @@ namespace CFDStamp
         ValidationDocument[] SetDocument_XML_SetMetadataChargingProcess(string guidSession, UploadDocument document, MetadataChargingProcess metaData);
 
         /// <summary>
-        /// The only method needing update permission; it changes a stored document through an XPath
-        /// and an attribute name and value.
+        /// Sets an attribute (name and value) on the node of a stored document selected by an XPath.
         /// </summary>
         [OperationContract]
         [AuthorizePermissions(new string[] { "update" })]
