@@ -118,15 +118,15 @@ namespace CFDStamp
         {
             // Starts empty so the catch block can call Equals even when the storage lookup itself
             // failed. In that case the SQL branch is taken.
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
                 Accounting_1_3 accountingDocument = new Accounting_1_3(indexName, guidCertificate, guidDocument, document, controlTag);
                 accountingDocument.Issue(password);
                 // "Lucene" selects the index-based storage and any other name selects the SQL
                 // storage. The string must match the storage name exactly, including case.
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     // In the index storage the status is saved first and the metadata after it. In
                     // the SQL storage the metadata is saved first and the status row last.
@@ -162,7 +162,7 @@ namespace CFDStamp
                 // Errors are written to the same storage that was chosen on the success path. An
                 // ExceptionDSL keeps its code, and any other exception is saved as 12499. Nothing
                 // is rethrown.
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -205,13 +205,13 @@ namespace CFDStamp
         public void IssueBriefAccounting_1_3(String indexName, Guid guidCertificate, Guid guidDocument, BalanzaSACI_1_3 document
             , ControlTagSaci controlTag, String password, bool isDemo, AdditionalAccounting additionalAccounting)
         {
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
                 BriefAccounting_1_3 accountingDocument = new BriefAccounting_1_3(indexName, guidCertificate, guidDocument, document, controlTag);
                 accountingDocument.Issue(password);
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.PreProcesado);
                     accountingDocument.SetMetadata(MetadataEstatus.PreProcesado, true);
@@ -239,7 +239,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueBriefAccounting", null));
                 String errorCode = String.Empty;
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -281,13 +281,13 @@ namespace CFDStamp
         public void IssueAccountingCatalog_1_3(String indexName, Guid guidCertificate, Guid guidDocument, CatalogoSACI_1_3 document
             , ControlTagSaci controlTag, String password, bool isDemo, AdditionalAccounting additionalAccounting)
         {
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
                 AccountingCatalog_1_3 accountingDocument = new AccountingCatalog_1_3(indexName, guidCertificate, guidDocument, document, controlTag);
                 accountingDocument.Issue(password);
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.PreProcesado);
                     accountingDocument.SetMetadata(MetadataEstatus.PreProcesado, true);
@@ -315,7 +315,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueAccountingCatalog_1_3", null));
                 String errorCode = String.Empty;
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -357,14 +357,14 @@ namespace CFDStamp
         {
             // Pre-processing records the document as Capturado, while the Issue methods record
             // PreProcesado.
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
 
                 AuxiliarCtas_1_3 auxctasDocument = new AuxiliarCtas_1_3(indexName, guidDocument, document, controlTag);
                 auxctasDocument.PreIssue();
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.Capturado);
                     auxctasDocument.SetMetadata(MetadataEstatus.Capturado, true);
@@ -392,7 +392,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "PreIssueAuxiliarCtas", null));
                 String errorCode = String.Empty;
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -426,7 +426,7 @@ namespace CFDStamp
         /// codeNoExceptionDSL is used only when the exception is not an ExceptionDSL. documentType
         /// is passed to getSQLDoctoType, so it must be a type name that method accepts.
         /// </summary>
-        private static void tryExceptionStamp(Guid guidDocument, Exception ex, string codeNoExceptionDSL, String indexName
+        private static void RecordStampError(Guid guidDocument, Exception ex, string codeNoExceptionDSL, String indexName
             , string documentType = "")
         {
             String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
@@ -436,9 +436,9 @@ namespace CFDStamp
 
             // The storage name is looked up again here rather than passed in. If this lookup
             // throws, the exception escapes from inside the caller's catch block.
-            String companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+            String storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
 
-            if (companyName.Equals("Lucene"))
+            if (storageName.Equals("Lucene"))
             {
                 if (ex is ExceptionDSL)
                 {
@@ -481,11 +481,11 @@ namespace CFDStamp
         {
             //Primero proceso de cancelación
             DSLCommon.semaphore.ProviderLock.canProcessExclusive(indexName, DSLCommon.semaphore.ProviderProcess.ACUSE_CANCELACION);
-            String companyName = String.Empty;
-            companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+            String storageName = String.Empty;
+            storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
             // The cancellation shares the STAMP semaphore slot for the document, so it is checked
             // against the same per-document state that StampDocument uses.
-            DSLCommon.semaphore.ProviderSemaphore.canProcessProviderException(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), companyName);
+            DSLCommon.semaphore.ProviderSemaphore.canProcessProviderException(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), storageName);
 
             try
             {
@@ -503,7 +503,7 @@ namespace CFDStamp
                 if (ex is ExceptionDSL)
                 {
                     errorCode = DSLErrorHandler.DSLErrorConvert(((ExceptionDSL)ex).CodeError).AdminPAQCode;
-                    if (companyName.Equals("Lucene"))
+                    if (storageName.Equals("Lucene"))
                     {
                         new DigitalStorage.DocumentStatusDS(guidDocument, indexName).
                             SaveUpdateDocumentStatusError(new DSLCommon.ExceptionDSL(((ExceptionDSL)ex).Message, ((ExceptionDSL)ex).CodeError));
@@ -519,7 +519,7 @@ namespace CFDStamp
                 else
                 {
                     errorCode = DSLErrorHandler.DSLErrorConvert("12499").AdminPAQCode;
-                    if (companyName.Equals("Lucene"))
+                    if (storageName.Equals("Lucene"))
                     {
                         new DigitalStorage.DocumentStatusDS(guidDocument, indexName).
                             SaveUpdateDocumentStatusError(new DSLCommon.ExceptionDSL(ex.Message, "12499"));
@@ -535,10 +535,10 @@ namespace CFDStamp
             // Runs whether the cancellation succeeded or failed, because the catch above does not
             // rethrow. The semaphore is always cleared to null here, and no error message is kept
             // in it.
-            DSLCommon.semaphore.ProviderSemaphore.setValueProcess(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), companyName, null);
+            DSLCommon.semaphore.ProviderSemaphore.setValueProcess(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), storageName, null);
         }
 
-        #region acumulagens
+        #region Contabilidad electrónica 1.3
         /// <summary>
         /// Pre-processes a journal without a certificate or password, and leaves it in Capturado
         /// status in either storage.
@@ -546,13 +546,13 @@ namespace CFDStamp
         public void PreIssueAccounting_1_3(String indexName, Guid guidDocument, PolizasSACI_1_3 document
             , ControlTagSaci controlTag, AdditionalAccounting additionalAccounting)
         {
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
                 Accounting_1_3 accountingDocument = new Accounting_1_3(indexName, guidDocument, document, controlTag);
                 accountingDocument.PreIssue();
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.Capturado);
                     accountingDocument.SetMetadata(MetadataEstatus.Capturado, true);
@@ -579,7 +579,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "PreIssueAccounting", null));
                 String errorCode = String.Empty;
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -614,13 +614,13 @@ namespace CFDStamp
         public void PreIssueBriefAccounting_1_3(String indexName, Guid guidDocument, BalanzaSACI_1_3 document
             , ControlTagSaci controlTag, AdditionalAccounting additionalAccounting)
         {
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
                 BriefAccounting_1_3 accountingDocument = new BriefAccounting_1_3(indexName, guidDocument, document, controlTag);
                 accountingDocument.PreIssue();
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.Capturado);
                     accountingDocument.SetMetadata(MetadataEstatus.Capturado, true);
@@ -646,7 +646,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "PreIssueBriefAccounting", null));
                 String errorCode = String.Empty;
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -681,13 +681,13 @@ namespace CFDStamp
         public void PreIssueAccountingCatalog_1_3(String indexName, Guid guidDocument, CatalogoSACI_1_3 document
             , ControlTagSaci controlTag, AdditionalAccounting additionalAccounting)
         {
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
                 AccountingCatalog_1_3 accountingDocument = new AccountingCatalog_1_3(indexName, guidDocument, document, controlTag);
                 accountingDocument.PreIssue();
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.Capturado);
                     accountingDocument.SetMetadata(MetadataEstatus.Capturado, true);
@@ -713,7 +713,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "PreIssueAccountingCatalog_1_3", null));
                 String errorCode = String.Empty;
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -748,22 +748,22 @@ namespace CFDStamp
         public void PreIssueAuxiliarFolios_1_3(String indexName, Guid guidDocument, RepAuxFolSACI_1_3 document
             , ControlTagSaci controlTag, AdditionalAccounting additionalAccounting)
         {
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
-                AuxiliarFolios_1_3 auxctasDocument = new AuxiliarFolios_1_3(indexName, guidDocument, document, controlTag);
-                auxctasDocument.PreIssue();
-                if (companyName.Equals("Lucene"))
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                AuxiliarFolios_1_3 auxFoliosDocument = new AuxiliarFolios_1_3(indexName, guidDocument, document, controlTag);
+                auxFoliosDocument.PreIssue();
+                if (storageName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.Capturado);
-                    auxctasDocument.SetMetadata(MetadataEstatus.Capturado, true);
-                    auxctasDocument.SetMetadataAppAccounting(additionalAccounting);
+                    auxFoliosDocument.SetMetadata(MetadataEstatus.Capturado, true);
+                    auxFoliosDocument.SetMetadataAppAccounting(additionalAccounting);
                 }
                 else
                 {
-                    auxctasDocument.SetMetadata(MetadataEstatus.Capturado, true);
-                    auxctasDocument.SetMetadataAppAccounting(additionalAccounting);
+                    auxFoliosDocument.SetMetadata(MetadataEstatus.Capturado, true);
+                    auxFoliosDocument.SetMetadataAppAccounting(additionalAccounting);
                     DigitalStorage.DigitalStorage ds = new DigitalStorage.DigitalStorage();
                     ds.SetMetadataAppWOSession(indexName, guidDocument.ToString(), DSLCommon.MetadataAppType.CONTABILIDAD, MetadataEstatus.Capturado.ToString());
                     DocumentStatus documentStatus = new DocumentStatus();
@@ -782,7 +782,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "PreIssueAuxiliarFolios", null));
                 String errorCode = String.Empty;
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -818,22 +818,22 @@ namespace CFDStamp
         public void IssueAuxiliarFolios_1_3(String indexName, Guid guidCertificate, Guid guidDocument, RepAuxFolSACI_1_3 document
             , ControlTagSaci controlTag, String password, bool isDemo, AdditionalAccounting additionalAccounting)
         {
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
-                AuxiliarFolios_1_3 auxctasDocument = new AuxiliarFolios_1_3(indexName, guidCertificate, guidDocument, document, controlTag);
-                auxctasDocument.Issue(password);
-                if (companyName.Equals("Lucene"))
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                AuxiliarFolios_1_3 auxFoliosDocument = new AuxiliarFolios_1_3(indexName, guidCertificate, guidDocument, document, controlTag);
+                auxFoliosDocument.Issue(password);
+                if (storageName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.PreProcesado);
-                    auxctasDocument.SetMetadata(MetadataEstatus.PreProcesado, true);
-                    auxctasDocument.SetMetadataAppAccounting(additionalAccounting);
+                    auxFoliosDocument.SetMetadata(MetadataEstatus.PreProcesado, true);
+                    auxFoliosDocument.SetMetadataAppAccounting(additionalAccounting);
                 }
                 else
                 {
-                    auxctasDocument.SetMetadata(MetadataEstatus.PreProcesado, true);
-                    auxctasDocument.SetMetadataAppAccounting(additionalAccounting);
+                    auxFoliosDocument.SetMetadata(MetadataEstatus.PreProcesado, true);
+                    auxFoliosDocument.SetMetadataAppAccounting(additionalAccounting);
                     DigitalStorage.DigitalStorage ds = new DigitalStorage.DigitalStorage();
                     ds.SetMetadataAppWOSession(indexName, guidDocument.ToString(), DSLCommon.MetadataAppType.CONTABILIDAD, MetadataEstatus.PreProcesado.ToString());
                     DocumentStatus documentStatus = new DocumentStatus();
@@ -850,7 +850,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueAuxiliarFolios_1_3", null));
                 String errorCode = String.Empty;
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -885,14 +885,14 @@ namespace CFDStamp
         public void IssueAuxiliarCtas_1_3(String indexName, Guid guidCertificate, Guid guidDocument, AuxiliarCtasSACI_1_3 document
             , ControlTagSaci controlTag, String password, bool isDemo, AdditionalAccounting additionalAccounting)
         {
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
 
                 AuxiliarCtas_1_3 auxctasDocument = new AuxiliarCtas_1_3(indexName, guidCertificate, guidDocument, document, controlTag);
                 auxctasDocument.Issue(password);
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.PreProcesado);
                     auxctasDocument.SetMetadata(MetadataEstatus.PreProcesado, true);
@@ -918,7 +918,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueAuxiliarCtas_1_3", null));
                 String errorCode = String.Empty;
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -962,7 +962,7 @@ namespace CFDStamp
         public void IssueDoctoDigital_1_0(String indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.DoctoDigital_1_0
             document, ControlTagSaci controlTag, String password, bool isDemo, AdditionalAccounting additionalAccounting)
         {
-            String companyName = String.Empty;
+            String storageName = String.Empty;
             try
             {
                 AdditionalDoctoDigital additionalValues = new AdditionalDoctoDigital();
@@ -970,10 +970,10 @@ namespace CFDStamp
                 // for example 2000-01-31T13:05:09, with no time zone offset.
                 additionalValues.EmisionDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
-                companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+                storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
                 Documents.DoctoDigital_1_0 doctoDigital = new Documents.DoctoDigital_1_0(indexName, guidCertificate, guidDocument, document, controlTag);
                 doctoDigital.Issue(password);
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     new DocumentStatusDS(guidDocument, indexName).SaveUpdateDocumentStatus(MetadataEstatus.PreProcesado);
                     doctoDigital.SetMetadata(MetadataEstatus.PreProcesado, MetadataType.DPIVA, true);
@@ -997,7 +997,7 @@ namespace CFDStamp
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueDoctoDigital_1_0", null));
                 String errorCode = String.Empty;
-                if (companyName.Equals("Lucene"))
+                if (storageName.Equals("Lucene"))
                 {
                     if (ex is ExceptionDSL)
                     {
@@ -1132,12 +1132,12 @@ namespace CFDStamp
             // document.
             Guid guidDocument = new Guid(stampDocumentParameters.GetParameterValue("document", "id"));
 
-            String companyName = String.Empty;
-            companyName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+            String storageName = String.Empty;
+            storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
             // The storage name is read once, before stamping. Both the status writes and the
             // semaphore calls below use this same value, so a document is never split across the
             // two storages within one call.
-            DSLCommon.semaphore.ProviderSemaphore.canProcessProviderException(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), companyName);
+            DSLCommon.semaphore.ProviderSemaphore.canProcessProviderException(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), storageName);
             DoctoBase doc = null;
             try
             {
@@ -1153,8 +1153,8 @@ namespace CFDStamp
                 // The error is recorded against the document before the semaphore is set. The
                 // early return skips the final reset, so the semaphore keeps the exception message
                 // for this document.
-                tryExceptionStamp(guidDocument, ex, "12498", indexName, stampDocumentParameters.GetParameterValue("document", "type"));
-                DSLCommon.semaphore.ProviderSemaphore.setValueProcess(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), companyName, ex.Message);
+                RecordStampError(guidDocument, ex, "12498", indexName, stampDocumentParameters.GetParameterValue("document", "type"));
+                DSLCommon.semaphore.ProviderSemaphore.setValueProcess(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), storageName, ex.Message);
                 return;
             }
             // This block runs only after a successful stamp. It is kept separate from the stamp
@@ -1166,7 +1166,7 @@ namespace CFDStamp
                 // reaches this line, so in practice the check always passes.
                 if (doc != null)
                 {
-                    if (companyName.Equals("Lucene"))
+                    if (storageName.Equals("Lucene"))
                     {
                         // In the index storage only the status field is updated. This keeps
                         // whatever other document data the pre-processing step saved.
@@ -1190,12 +1190,12 @@ namespace CFDStamp
             {
                 // In this catch the semaphore is set before the error is recorded, which is the
                 // reverse of the first catch. As there, the early return keeps the message.
-                DSLCommon.semaphore.ProviderSemaphore.setValueProcess(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), companyName, ex.Message);
-                tryExceptionStamp(guidDocument, ex, "12498", indexName, stampDocumentParameters.GetParameterValue("document", "type"));
+                DSLCommon.semaphore.ProviderSemaphore.setValueProcess(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), storageName, ex.Message);
+                RecordStampError(guidDocument, ex, "12498", indexName, stampDocumentParameters.GetParameterValue("document", "type"));
                 return;
             }
             // This reset runs only when the stamp and its status were both saved.
-            DSLCommon.semaphore.ProviderSemaphore.setValueProcess(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), companyName, null);
+            DSLCommon.semaphore.ProviderSemaphore.setValueProcess(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), storageName, null);
         }
 
         #region "Delegates"
