@@ -1060,7 +1060,7 @@ namespace CFDStamp
         [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public bool ValidateCertificatePasswordBase(string guidSession, string guidCertificate, string password, string rfc)
         {
-            bool flag = false;
+            bool isValid = false;
             try
             {
                 Guid guidCertificateGuid = DSLCommon.Utilities.GuidHandler.GetGuid(guidCertificate);
@@ -1076,7 +1076,7 @@ namespace CFDStamp
 
                     if (!document.ValidateDocument(password).HasError)
                     {
-                        flag = true;
+                        isValid = true;
                     }
                 }
                 else
@@ -1084,7 +1084,7 @@ namespace CFDStamp
                     Certificado certificate = idigitalStorage.getCertificateComplete(guidSession,guidCertificate);
                     if (!new StorageBaseEntities.DocumentCertificate(obSession.ControlTagSaci.GuidDSL, guidCertificateGuid, rfc != string.Empty ? rfc : obSession.ControlTagSaci.Rfc,certificate).ValidateDocument(password).HasError)
                     {
-                        flag = true;
+                        isValid = true;
                     }
                 }
 
@@ -1093,7 +1093,7 @@ namespace CFDStamp
             {
                 DSLErrorHandler.HandleError(ex, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
-            return flag;
+            return isValid;
         }
 
         /// <summary>
