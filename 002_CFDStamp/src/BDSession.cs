@@ -168,16 +168,16 @@ namespace CFDStamp
         /// <summary>
         /// Metodo para consultas usando List
         /// </summary>
-        /// <param name="Camposmuetra">Campos que se muestran, que se mostraran como columnas en el Select</param>
+        /// <param name="camposMuestra">Campos que se muestran, que se mostraran como columnas en el Select</param>
         /// <param name="Filtro">Campos y valores que se utlizaran en el filtro del where</param> 
         /// <returns>Resultado de la busqueda en un List</returns>
-        public List<TblBase> ConsultaList(TblBase Camposmuetra, TblBase Filtro)
+        public List<TblBase> ConsultaList(TblBase camposMuestra, TblBase Filtro)
         {            
             try
             {               
-                // The same Camposmuetra object decides both the select list and the column order
+                // The same camposMuestra object decides both the select list and the column order
                 // mapping in QueryList, keeping them in step.
-                return Conexion.QueryList(QueryConsulta(Camposmuetra, Filtro), Camposmuetra, CamposMuestra(Camposmuetra));
+                return Conexion.QueryList(QueryConsulta(camposMuestra, Filtro), camposMuestra, CamposMuestra(camposMuestra));
 
             }
             catch (Exception eConsultaLst) { throw(eConsultaLst); }
@@ -186,14 +186,14 @@ namespace CFDStamp
         /// <summary>
         /// Metodo para consultas usando DataTable
         /// </summary>
-        /// <param name="Camposmuetra">Campos que se muestran, que se mostraran como columnas en el Select</param>
+        /// <param name="camposMuestra">Campos que se muestran, que se mostraran como columnas en el Select</param>
         /// <param name="Filtro">Campos y valores que se utlizaran en el filtro del where</param>
         /// <returns>Resultado de la busqueda en un DataTable</returns>
-        public DataTable ConsultaDT(TblBase Camposmuetra, TblBase Filtro)
+        public DataTable ConsultaDT(TblBase camposMuestra, TblBase Filtro)
         {
             try
             {                
-                return Conexion.QueryDT(QueryConsulta(Camposmuetra, Filtro));
+                return Conexion.QueryDT(QueryConsulta(camposMuestra, Filtro));
 
             }
             catch (Exception eConsultaDT) { throw (eConsultaDT); }
@@ -343,10 +343,10 @@ namespace CFDStamp
                 // INSERT and the default select list.
                 XmlSerializer xs = new XmlSerializer(obj.GetType());
                 TextWriter xw = null;
-                UTF8Encoding xE = new UTF8Encoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 MemoryStream cs = new MemoryStream();
 
-                xw = new StreamWriter(cs, xE);
+                xw = new StreamWriter(cs, encoding);
                 xs.Serialize(xw, obj);
 
                 int ln = (int)cs.Length;
@@ -357,7 +357,7 @@ namespace CFDStamp
 
                 // Bytes from the stream include the UTF-8 BOM the StreamWriter writes; Trim
                 // removes it so LoadXml accepts the text.
-                return xE.GetString(bCS).Trim();
+                return encoding.GetString(bCS).Trim();
                 
             }catch(Exception exSerial){ throw exSerial; }                               
         }
@@ -462,7 +462,7 @@ namespace CFDStamp
         /// </summary>
         /// <param name="obj">Campos a mostrar en el select</param>
         /// <returns>Query con los campos a mostrar</returns>                   
-        private string MuetraQuery(TblBase obj) {
+        private string MuestraQuery(TblBase obj) {
             try
             {
                 string ms = SerializeTbl(obj);
@@ -523,26 +523,26 @@ namespace CFDStamp
         /// <summary>
         /// Metodo para generar la query para actualizar un registro
         /// </summary>
-        /// <param name="CmpsAtualizar">Valores a actualizar</param>
+        /// <param name="camposActualizar">Valores a actualizar</param>
         /// <param name="Filtro">Campo y valor que son utilizados en el filtro</param>
         /// <returns>Query que hara la sentencia de actualizacion</returns>        
-        private string QueryUpdate(TblBase CmpsAtualizar, TblBase Filtro) {
+        private string QueryUpdate(TblBase camposActualizar, TblBase Filtro) {
             try
             {
                 string QueryUpdate = "Update " + TblNombre + "set campos where filtro";
 
-                if (CmpsAtualizar == null && Filtro == null)
+                if (camposActualizar == null && Filtro == null)
                 {
                     QueryUpdate = "";
                 }
                 else
                 {
-                    if (CmpsAtualizar == null)
+                    if (camposActualizar == null)
                         QueryUpdate = "";
                     else
                         QueryUpdate = QueryUpdate.Replace("where filtro", "");
 
-                    QueryUpdate = QueryUpdate = QueryUpdate.Replace("campos", CamposActualiza(CmpsAtualizar));
+                    QueryUpdate = QueryUpdate = QueryUpdate.Replace("campos", CamposActualiza(camposActualizar));
 
                     if (FiltroQuery(Filtro) != "")
                     {
@@ -627,11 +627,11 @@ namespace CFDStamp
                     else if (Filtro == null)
                         QueryC = QueryC.Replace("where filtro", ""); 
 
-                    // MuetraQuery is evaluated twice, serializing the display object each time.
-                    if (Desplegar == null || MuetraQuery(Desplegar) == "")
+                    // MuestraQuery is evaluated twice, serializing the display object each time.
+                    if (Desplegar == null || MuestraQuery(Desplegar) == "")
                         QueryC = QueryC = QueryC.Replace("desplegar", "*");
                     else
-                        QueryC = QueryC = QueryC.Replace("desplegar", MuetraQuery(Desplegar) + ", Prioridad ");
+                        QueryC = QueryC = QueryC.Replace("desplegar", MuestraQuery(Desplegar) + ", Prioridad ");
 
                     if (Filtro != null && FiltroQuery(Filtro) != "")
                         QueryC = QueryC.Replace("filtro", FiltroQuery(Filtro));
