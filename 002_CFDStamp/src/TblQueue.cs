@@ -17,12 +17,12 @@ namespace CFDStamp
         public int OrderBy { get; set; }                                              
 
         // Constructos de la definicion del campo
-        public DefCampo(string tipo, int tamnio, bool allownul, bool primarykey, int orderBy = 0)
+        public DefCampo(string tipo, int tamanio, bool allowNull, bool primaryKey, int orderBy = 0)
         {            
             Tipo = tipo;
-            Tamanio = tamnio;
-            AllowNull = allownul;
-            PrimaryKey = primarykey;  
+            Tamanio = tamanio;
+            AllowNull = allowNull;
+            PrimaryKey = primaryKey;  
             OrderBy = orderBy;
             
         }
