@@ -89,11 +89,11 @@ namespace CFDStamp
                 Fecha = DateTime.Parse(string.Format("{0:s}", Fecha), System.Globalization.CultureInfo.InvariantCulture)
             };
             cancel.Folios = new List<DSLCommon.CFDI40.CancelacionFolios>();
-            foreach(var j in listaFolios)
+            foreach(var folio in listaFolios)
             {
                 // A blank substitution folio becomes null so the serializer omits it instead of
                 // writing an empty value.
-                cancel.Folios.Add(new DSLCommon.CFDI40.CancelacionFolios { Folio = new DSLCommon.CFDI40.CancelacionFolio { UUID = j.UUID, Motivo = j.Motivo, FolioSustitucion = string.IsNullOrWhiteSpace(j.FolioSustitucion) ? null : j.FolioSustitucion } });
+                cancel.Folios.Add(new DSLCommon.CFDI40.CancelacionFolios { Folio = new DSLCommon.CFDI40.CancelacionFolio { UUID = folio.UUID, Motivo = folio.Motivo, FolioSustitucion = string.IsNullOrWhiteSpace(folio.FolioSustitucion) ? null : folio.FolioSustitucion } });
             }
             string cadenaOriginal = string.Empty;
             cadenaOriginal = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI40.Cancelacion>(cancel);
@@ -275,10 +275,10 @@ namespace CFDStamp
             cadenaOriginal = DSLCommon.Util.removeInvalidCharacters(cadenaOriginal);
             // Only the exact text xmlns="<oldNameSpace>" is removed, e.g. xmlns="urn:a" when
             // oldNameSpace is "urn:a"; a prefixed declaration of the same URI remains.
-            string oldPathNS = string.Format("xmlns=\"{0}\"", oldNameSpace);
-            if (!string.IsNullOrWhiteSpace(cadenaOriginal) && cadenaOriginal.Contains(oldPathNS))
+            string oldXmlnsDeclaration = string.Format("xmlns=\"{0}\"", oldNameSpace);
+            if (!string.IsNullOrWhiteSpace(cadenaOriginal) && cadenaOriginal.Contains(oldXmlnsDeclaration))
             {
-                cadenaOriginal = cadenaOriginal.Replace(oldPathNS, "");
+                cadenaOriginal = cadenaOriginal.Replace(oldXmlnsDeclaration, "");
             }
 
             X509Certificate2 x509 = new X509Certificate2(bytesPFX, password, X509KeyStorageFlags.MachineKeySet);
@@ -330,17 +330,17 @@ namespace CFDStamp
                 Fecha = DateTime.Parse(string.Format("{0:s}", Fecha), System.Globalization.CultureInfo.InvariantCulture)
             };
             cancel.Folios = new List<DSLCommon.CFDI40.CancelacionFolios>();
-            foreach (var j in listaFolios)
+            foreach (var folio in listaFolios)
             {
-                cancel.Folios.Add(new DSLCommon.CFDI40.CancelacionFolios { Folio = new DSLCommon.CFDI40.CancelacionFolio { UUID = j.UUID, Motivo = j.Motivo, FolioSustitucion = j.FolioSustitucion } });
+                cancel.Folios.Add(new DSLCommon.CFDI40.CancelacionFolios { Folio = new DSLCommon.CFDI40.CancelacionFolio { UUID = folio.UUID, Motivo = folio.Motivo, FolioSustitucion = folio.FolioSustitucion } });
             }
             string cadenaOriginal = string.Empty;
             cadenaOriginal = DSLCommon.Serializer.SerializeObjectAddingNamespace(cancel, NameSpace, "");
             cadenaOriginal = DSLCommon.Util.removeInvalidCharacters(cadenaOriginal);
-            string oldPathNS = string.Format("xmlns=\"{0}\"", oldNameSpace);
-            if (!string.IsNullOrWhiteSpace(cadenaOriginal) && cadenaOriginal.Contains(oldPathNS))
+            string oldXmlnsDeclaration = string.Format("xmlns=\"{0}\"", oldNameSpace);
+            if (!string.IsNullOrWhiteSpace(cadenaOriginal) && cadenaOriginal.Contains(oldXmlnsDeclaration))
             {
-                cadenaOriginal = cadenaOriginal.Replace(oldPathNS, "");
+                cadenaOriginal = cadenaOriginal.Replace(oldXmlnsDeclaration, "");
             }
                 X509Certificate2 x509 = new X509Certificate2(bytesPFX, password, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.MachineKeySet);
             BLCryptographicService blCryptoGraphicService = new BLCryptographicService();
