@@ -53,54 +53,54 @@ namespace CFDStamp
         /// copied from it.
         /// </summary>
         public CancelacionCFD.ControlTag getStampedControlTagCancelacion(ControlTagSaci ct) {
-            CFDStamp.CancelacionCFD.ControlTag _ct = new CancelacionCFD.ControlTag();
-            _ct.licenciamiento = new CancelacionCFD.Licenciamiento();
-            _ct.timeZone = new CancelacionCFD.TimeZone();
+            CFDStamp.CancelacionCFD.ControlTag controlTag = new CancelacionCFD.ControlTag();
+            controlTag.licenciamiento = new CancelacionCFD.Licenciamiento();
+            controlTag.timeZone = new CancelacionCFD.TimeZone();
             try
             {
-                _ct.licenciamiento.CodigoActivacion = ct.licenciamiento.CodigoActivacion;
-                _ct.licenciamiento.CodigoSitio = ct.licenciamiento.CodigoSitio;
-                _ct.licenciamiento.CompanyCode = ct.licenciamiento.CompanyCode;
-                _ct.licenciamiento.Serial = ct.licenciamiento.Serial;
-                _ct.licenciamiento.serviceId = ct.licenciamiento.serviceId;
-                _ct.licenciamiento.VersionTag = ct.licenciamiento.VersionTag;
-                _ct.timeZone.offset = ct.timeZone.offset;
-                _ct.timeZone.standardName = ct.timeZone.standardName;
-                _ct.version = ct.version;
+                controlTag.licenciamiento.CodigoActivacion = ct.licenciamiento.CodigoActivacion;
+                controlTag.licenciamiento.CodigoSitio = ct.licenciamiento.CodigoSitio;
+                controlTag.licenciamiento.CompanyCode = ct.licenciamiento.CompanyCode;
+                controlTag.licenciamiento.Serial = ct.licenciamiento.Serial;
+                controlTag.licenciamiento.serviceId = ct.licenciamiento.serviceId;
+                controlTag.licenciamiento.VersionTag = ct.licenciamiento.VersionTag;
+                controlTag.timeZone.offset = ct.timeZone.offset;
+                controlTag.timeZone.standardName = ct.timeZone.standardName;
+                controlTag.version = ct.version;
             }
             catch (Exception ex)
             {
                 throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12010").SaciMessage, 
                     "12010", ex);
             }
-            return _ct;
+            return controlTag;
         }
 
         public CancelRetenciones.ControlTag getStampedControlTagCancelacionRetencion(ControlTagSaci ct)
         {
-            CFDStamp.CancelRetenciones.ControlTag _ct = new CancelRetenciones.ControlTag();
-            _ct.licenciamiento = new CancelRetenciones.Licenciamiento();
-            _ct.timeZone = new CancelRetenciones.TimeZone();
+            CFDStamp.CancelRetenciones.ControlTag controlTag = new CancelRetenciones.ControlTag();
+            controlTag.licenciamiento = new CancelRetenciones.Licenciamiento();
+            controlTag.timeZone = new CancelRetenciones.TimeZone();
             try
             {
-                _ct.licenciamiento.CodigoActivacion = ct.licenciamiento.CodigoActivacion;
-                _ct.licenciamiento.CodigoSitio = ct.licenciamiento.CodigoSitio;
-                _ct.licenciamiento.CompanyCode = ct.licenciamiento.CompanyCode;
-                _ct.licenciamiento.Serial = ct.licenciamiento.Serial;
-                _ct.licenciamiento.serviceId = ct.licenciamiento.serviceId;
-                _ct.licenciamiento.VersionTag = ct.licenciamiento.VersionTag;
+                controlTag.licenciamiento.CodigoActivacion = ct.licenciamiento.CodigoActivacion;
+                controlTag.licenciamiento.CodigoSitio = ct.licenciamiento.CodigoSitio;
+                controlTag.licenciamiento.CompanyCode = ct.licenciamiento.CompanyCode;
+                controlTag.licenciamiento.Serial = ct.licenciamiento.Serial;
+                controlTag.licenciamiento.serviceId = ct.licenciamiento.serviceId;
+                controlTag.licenciamiento.VersionTag = ct.licenciamiento.VersionTag;
                 // Uses the server's zone, not the caller's. TotalHours is rounded to the nearest
                 // hour, so a +5:30 offset becomes 6 (Convert.ToInt32 rounds half to even).
-                _ct.timeZone.offset = Convert.ToInt32(TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalHours);
-                _ct.timeZone.standardName = TimeZone.CurrentTimeZone.StandardName;
-                _ct.version = ct.version;
+                controlTag.timeZone.offset = Convert.ToInt32(TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalHours);
+                controlTag.timeZone.standardName = TimeZone.CurrentTimeZone.StandardName;
+                controlTag.version = ct.version;
             }
             catch (Exception ex)
             {
                 throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12010").SaciMessage,
                     "12010", ex);
             }
-            return _ct;
+            return controlTag;
         }
         /// <summary>
         /// Fresh header per call; offset comes from the server clock and the name comes from the
@@ -108,29 +108,29 @@ namespace CFDStamp
         /// </summary>
         public RetencionesService.ControlTag getStampedControlTagRetenciones(ControlTagSaci ct)
         {
-            CFDStamp.RetencionesService.ControlTag _ct = new RetencionesService.ControlTag();
-            _ct.licenciamiento = new RetencionesService.Licenciamiento();
-            _ct.timeZone = new RetencionesService.TimeZone();
+            CFDStamp.RetencionesService.ControlTag controlTag = new RetencionesService.ControlTag();
+            controlTag.licenciamiento = new RetencionesService.Licenciamiento();
+            controlTag.timeZone = new RetencionesService.TimeZone();
             try
             {
-                _ct.licenciamiento.CodigoActivacion = ct.licenciamiento.CodigoActivacion;
-                _ct.licenciamiento.CodigoSitio = ct.licenciamiento.CodigoSitio;
-                _ct.licenciamiento.CompanyCode = ct.licenciamiento.CompanyCode;
-                _ct.licenciamiento.Serial = ct.licenciamiento.Serial;
-                _ct.licenciamiento.serviceId = ct.licenciamiento.serviceId;
-                _ct.licenciamiento.VersionTag = ct.licenciamiento.VersionTag;
+                controlTag.licenciamiento.CodigoActivacion = ct.licenciamiento.CodigoActivacion;
+                controlTag.licenciamiento.CodigoSitio = ct.licenciamiento.CodigoSitio;
+                controlTag.licenciamiento.CompanyCode = ct.licenciamiento.CompanyCode;
+                controlTag.licenciamiento.Serial = ct.licenciamiento.Serial;
+                controlTag.licenciamiento.serviceId = ct.licenciamiento.serviceId;
+                controlTag.licenciamiento.VersionTag = ct.licenciamiento.VersionTag;
                 // Hours truncates, so a -3:30 offset sends -3, unlike the rounding used for
                 // withholding cancellations.
-                _ct.timeZone.offset = DateTimeOffset.Now.Offset.Hours;
-                _ct.timeZone.standardName = ct.timeZone!=null ? ct.timeZone.standardName : null;
-                _ct.version = ct.version;
+                controlTag.timeZone.offset = DateTimeOffset.Now.Offset.Hours;
+                controlTag.timeZone.standardName = ct.timeZone!=null ? ct.timeZone.standardName : null;
+                controlTag.version = ct.version;
             }
             catch (Exception ex)
             {
                 throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12010").SaciMessage,
                     "12010", ex);
             }
-            return _ct;
+            return controlTag;
         }
     }
 }
