@@ -19,21 +19,21 @@ namespace CFDStamp
         [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public List<DoctoDigital.RFCVerificationResult> VerificateRFC(string[] pRFCVerificate, Int32 pVerificationType)
         {
-            CFDStamp.DoctoDigital.RFCVerification _client = new DoctoDigital.RFCVerification();
-            return _client.VerificateRFC(pRFCVerificate, pVerificationType);
+            CFDStamp.DoctoDigital.RFCVerification client = new DoctoDigital.RFCVerification();
+            return client.VerificateRFC(pRFCVerificate, pVerificationType);
         }
 
         [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public List<string> ValidateXmlSchema(string XmlToValidate, string XsdToValidate) {
-            DoctoDigital.ValidateXMLAgainstXSD _client = new DoctoDigital.ValidateXMLAgainstXSD();
-            return _client.validateXMLXSD(XmlToValidate, XsdToValidate);
+            DoctoDigital.ValidateXMLAgainstXSD client = new DoctoDigital.ValidateXMLAgainstXSD();
+            return client.validateXMLXSD(XmlToValidate, XsdToValidate);
         }
 
         [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public string getFileContentByHttps(string name, string path)
         {
-            CFDStamp.Implement.GetRepositoryInformation _client = new Implement.GetRepositoryInformation();
-            return _client.getFileContentByHttps(name, path);
+            CFDStamp.Implement.GetRepositoryInformation client = new Implement.GetRepositoryInformation();
+            return client.getFileContentByHttps(name, path);
         }
        
         #endregion
