@@ -14,7 +14,7 @@ namespace CFDStamp
 {
     /// <summary>
     /// Thin wrapper over HttpWebRequest with two separate flows: the uri constructors prepare
-    /// "request" for ConsumeServiceJason, while the parameterless one fills
+    /// "request" for ConsumeServiceJson, while the parameterless one fills
     /// Uri/Method/ContentType/PostData for MakeRequest, which builds its own request.
     /// </summary>
     public  class restInterface
@@ -66,7 +66,7 @@ namespace CFDStamp
         /// Serializes each parameter to JSON and sends them concatenated as one body; the response
         /// text is kept for stringResult and DeserializeJson.
         /// </summary>
-        public void ConsumeServiceJason(params object[] parameters)
+        public void ConsumeServiceJson(params object[] parameters)
         {
             try
             {
@@ -178,7 +178,7 @@ namespace CFDStamp
             return serialized.ToString();
         }
         /// <summary>
-        /// Parses the text kept by the last ConsumeServiceJason call; before any call it is the
+        /// Parses the text kept by the last ConsumeServiceJson call; before any call it is the
         /// empty string.
         /// </summary>
         public T   DeserializeJson<T>()

@@ -842,9 +842,9 @@ namespace CFDStamp.Documents
                 // the SOAP calls.
                 consumeService.request.Timeout = 120000;
                 consumeService.request.ContentType = "application/json";
-                // The request must be configured before ConsumeServiceJason sends it, and the
+                // The request must be configured before ConsumeServiceJson sends it, and the
                 // response is read only after that call.
-                consumeService.ConsumeServiceJason(cfdiParameters);
+                consumeService.ConsumeServiceJson(cfdiParameters);
 
                 PACResponce10 _PACResponce = consumeService.DeserializeJson<PACResponce10>();
 
@@ -1020,7 +1020,7 @@ namespace CFDStamp.Documents
                 consumeService.request.Method = "POST";
                 consumeService.request.Timeout = 120000;
                 consumeService.request.ContentType = "application/json";
-                consumeService.ConsumeServiceJason(cfdiParameters);
+                consumeService.ConsumeServiceJson(cfdiParameters);
 
                 PACResponce10 _PACResponce = consumeService.DeserializeJson<PACResponce10>();
 
@@ -1204,7 +1204,7 @@ namespace CFDStamp.Documents
                 consumeService.request.Method = "POST";
                 consumeService.request.Timeout = 120000;
                 consumeService.request.ContentType = "application/json";
-                consumeService.ConsumeServiceJason(cfdiParameters);
+                consumeService.ConsumeServiceJson(cfdiParameters);
 
                 PACResponce10 _PACResponce = consumeService.DeserializeJson<PACResponce10>();
 
@@ -1334,7 +1334,7 @@ namespace CFDStamp.Documents
                 consumeService.request.Method = "POST";
                 consumeService.request.Timeout = 120000;
                 consumeService.request.ContentType = "application/json";
-                consumeService.ConsumeServiceJason(cfdiParameters);
+                consumeService.ConsumeServiceJson(cfdiParameters);
 
                 PACResponce10 _PACResponce = consumeService.DeserializeJson<PACResponce10>();
 
@@ -1470,7 +1470,7 @@ namespace CFDStamp.Documents
                 consumeService.request.Method = "POST";
                 consumeService.request.Timeout = 120000;
                 consumeService.request.ContentType = "application/json";
-                consumeService.ConsumeServiceJason(cfdiParameters);
+                consumeService.ConsumeServiceJson(cfdiParameters);
 
                 PACResponce10 _PACResponce = consumeService.DeserializeJson<PACResponce10>();//2.0
 
