@@ -189,7 +189,7 @@ namespace CFDStamp
             {
                 SaciReferences.SessionsServices.SessionServicesClient serviceSession = new SaciReferences.SessionsServices.SessionServicesClient();
                 session = serviceSession.GetSession(session);
-                var version = serviceSession.GetValue(session, "VersionXSD");
+                serviceSession.GetValue(session, "VersionXSD");
             }
             catch (Exception exception) // session desconocido o ex service
             {
@@ -738,8 +738,7 @@ namespace CFDStamp
                     Utilities.ProgressProvider.GetInitializedQueProgress(guidQueue);
                 }
                 Utilities.ProgressProvider.UpdateStatus(guidQueue, Utilities.StatusQueue.Working, "Inicia Proceso de Carga", 0);
-                List<UploadDocument> documentsObject = new List<UploadDocument>();
-                documentsObject = new DSLCommon.Utilities.FileUtils("", (string) parameters["objectPath"]).ReadBinaryFile<List<UploadDocument>>();
+                List<UploadDocument> documentsObject = new DSLCommon.Utilities.FileUtils("", (string) parameters["objectPath"]).ReadBinaryFile<List<UploadDocument>>();
                 string sessionSerialized = (string) parameters["obSession"];
                 string estadoMetadata = (string) parameters["metadataStatus"];
                 bool notValidate = (bool) parameters["notValidate"];
@@ -894,7 +893,7 @@ namespace CFDStamp
             DateTime to = DateTime.Parse(toDate);
             string rfcQuery = string.Format("\"emisor rfc:{0}\"", rfc);
             string fechaQuery = string.Format("\"fecha:[{0} TO {1}]\"", from.Ticks, to.Ticks);
-            string typeQuery = string.Format("\"type:cfdi\"");
+            string typeQuery = "\"type:cfdi\"";
             string query = string.Format("{0} {1} {2}", rfcQuery, fechaQuery, typeQuery);
             return repo.GetDocFieldsUniqueInPeriod(guidSession, fieldList, query);
         }
@@ -907,7 +906,7 @@ namespace CFDStamp
             DateTime to = DateTime.Parse(toDate);
             string rfcQuery = string.Format("\"emisor rfc:{0}\"", rfc);
             string fechaQuery = string.Format("\"fecha:[{0} TO {1}]\"", from.Ticks, to.Ticks);
-            string typeQuery = string.Format("\"type:cfdi\"");
+            string typeQuery = "\"type:cfdi\"";
             string query = string.Format("{0} {1} {2}", rfcQuery, fechaQuery, typeQuery);
             return repo.GetDocFieldsInPeriod(guidSession, fieldName, query, fromDoc, toDoc);
         }
@@ -993,8 +992,7 @@ namespace CFDStamp
 
                 UploadDocumentMetadataStreaming uploadDocumentMetadataStreaming = Serializer.DeserializeObject<UploadDocumentMetadataStreaming>((string)getValueIfExistDictionary(parameters, "uploadDoc")) ;
              
-                List<UploadDocumentMetadata> documentsObject = new List<UploadDocumentMetadata>();                
-                documentsObject = uploadDocumentMetadataStreaming.uploadDocuments;
+                List<UploadDocumentMetadata> documentsObject = uploadDocumentMetadataStreaming.uploadDocuments;
                 
                 
                 if (!string.IsNullOrEmpty(uploadDocumentMetadataStreaming.guidSession))
