@@ -69,10 +69,9 @@ namespace CFDStamp
             catch (Exception ex)
             {
 
-                String eBase = ex.Message + " | ";
                 // The logged text is the detailed message from DSLErrorHandler followed by " || "
                 // and the stack trace.
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueCFD", null));
@@ -153,8 +152,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueAccounting", null));
@@ -233,8 +231,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueBriefAccounting", null));
@@ -309,8 +306,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueAccountingCatalog_1_3", null));
@@ -386,8 +382,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "PreIssueAuxiliarCtas", null));
@@ -461,7 +456,7 @@ namespace CFDStamp
                     // GetDocumentStatusError returns a record for this GUID.
                     StorageBaseEntities.DocumentStatus dsError = ds.GetDocumentStatusError(indexName, guidDocument.ToString());
                     StorageBaseEntities.DocumentStatus dsErrorSave = new StorageBaseEntities.DocumentStatus();
-                    dsErrorSave.DocumentGuid = new Guid(guidDocument.ToString());
+                    dsErrorSave.DocumentGuid = guidDocument;
                     dsErrorSave.Status = dsError.Status;
                     dsErrorSave.iError = codeNoExceptionDSL;
                     // The stored message is the full detail text with the stack trace appended,
@@ -481,8 +476,7 @@ namespace CFDStamp
         {
             //Primero proceso de cancelación
             DSLCommon.semaphore.ProviderLock.canProcessExclusive(indexName, DSLCommon.semaphore.ProviderProcess.ACUSE_CANCELACION);
-            String storageName = String.Empty;
-            storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+            String storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
             // The cancellation shares the STAMP semaphore slot for the document, so it is checked
             // against the same per-document state that StampDocument uses.
             DSLCommon.semaphore.ProviderSemaphore.canProcessProviderException(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), storageName);
@@ -494,8 +488,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "CancelCFDI", null));
@@ -573,8 +566,7 @@ namespace CFDStamp
             }
             catch(Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "PreIssueAccounting", null));
@@ -640,8 +632,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "PreIssueBriefAccounting", null));
@@ -707,8 +698,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "PreIssueAccountingCatalog_1_3", null));
@@ -776,8 +766,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "PreIssueAuxiliarFolios", null));
@@ -844,8 +833,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueAuxiliarFolios_1_3", null));
@@ -912,8 +900,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueAuxiliarCtas_1_3", null));
@@ -991,8 +978,7 @@ namespace CFDStamp
             }
             catch (Exception ex)
             {
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueDoctoDigital_1_0", null));
@@ -1039,8 +1025,7 @@ namespace CFDStamp
 
             try
             {
-                DoctoBase doctoB = null;
-                doctoB = new DoctoBase(stampDocumentParameters);
+                DoctoBase doctoB = new DoctoBase(stampDocumentParameters);
                 doctoB.Issue();
 
                 // The storage name is looked up here and looked up again in the catch block. If
@@ -1071,8 +1056,7 @@ namespace CFDStamp
             catch (Exception ex)
             {
 
-                String eBase = ex.Message + " | ";
-                eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
+                String eBase = DSLErrorHandler.GetDetailErrorMessageExeption(ex);
                 eBase += " || " + ex.StackTrace;
                 Logger.Write(new LogEntry(eBase, "ExceptionHandling", 1, 1
                     , TraceEventType.Error, "IssueCFDI", null));
@@ -1132,8 +1116,7 @@ namespace CFDStamp
             // document.
             Guid guidDocument = new Guid(stampDocumentParameters.GetParameterValue("document", "id"));
 
-            String storageName = String.Empty;
-            storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
+            String storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
             // The storage name is read once, before stamping. Both the status writes and the
             // semaphore calls below use this same value, so a document is never split across the
             // two storages within one call.
