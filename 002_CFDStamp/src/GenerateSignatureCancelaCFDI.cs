@@ -32,10 +32,9 @@ namespace CFDStamp
 
             List<DSLCommon.CFDI.CancelacionFolios> cfolios = listaFolios.Select(w => new DSLCommon.CFDI.CancelacionFolios { UUID = w.UUID }).ToList();
             cancel.Folios = cfolios.ToArray();
-            string cadenaOriginal = string.Empty;
             // The signature is computed over this serialization, taken before Signature is
             // assigned, so changes to the object after this point are not covered by it.
-            cadenaOriginal = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Cancelacion>(cancel);
+            string cadenaOriginal = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Cancelacion>(cancel);
             cadenaOriginal = DSLCommon.Util.removeInvalidCharacters(cadenaOriginal);
             // MachineKeySet stores the imported private key in the machine store, which lets it
             // load without a loaded user profile, e.g. under a service account.
@@ -61,10 +60,6 @@ namespace CFDStamp
             cancel.Signature.SignedInfo.Reference.Transforms = transforms.ToArray();
             cancel.Signature.SignedInfo.Reference.DigestMethod = new DigestMethodType();
             cancel.Signature.SignedInfo.Reference.DigestMethod.Algorithm = signLocalReference.DigestMethod;
-            cancel.Signature.SignedInfo.Reference.DigestValue = signLocalReference.DigestValue;
-            cancel.Signature.SignatureValue = signLocal.SignatureValue;
-            cancel.Signature.KeyInfo = new KeyInfoType();
-            cancel.Signature.KeyInfo.X509Data = new X509DataType();
             cancel.Signature.SignedInfo.Reference.DigestValue = signLocalReference.DigestValue;
             cancel.Signature.SignatureValue = signLocal.SignatureValue;
             cancel.Signature.KeyInfo = new KeyInfoType();
@@ -95,8 +90,7 @@ namespace CFDStamp
                 // writing an empty value.
                 cancel.Folios.Add(new DSLCommon.CFDI40.CancelacionFolios { Folio = new DSLCommon.CFDI40.CancelacionFolio { UUID = folio.UUID, Motivo = folio.Motivo, FolioSustitucion = string.IsNullOrWhiteSpace(folio.FolioSustitucion) ? null : folio.FolioSustitucion } });
             }
-            string cadenaOriginal = string.Empty;
-            cadenaOriginal = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI40.Cancelacion>(cancel);
+            string cadenaOriginal = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI40.Cancelacion>(cancel);
             cadenaOriginal = DSLCommon.Util.removeInvalidCharacters(cadenaOriginal);
             // Unlike the other methods this uses Exportable without MachineKeySet, so the key goes
             // to the user key store.
@@ -119,10 +113,6 @@ namespace CFDStamp
             cancel.Signature.SignedInfo.Reference.Transforms = transforms.ToArray();
             cancel.Signature.SignedInfo.Reference.DigestMethod = new DSLCommon.CFDI40.DigestMethodType();
             cancel.Signature.SignedInfo.Reference.DigestMethod.Algorithm = signLocalReference.DigestMethod;
-            cancel.Signature.SignedInfo.Reference.DigestValue = signLocalReference.DigestValue;
-            cancel.Signature.SignatureValue = signLocal.SignatureValue;
-            cancel.Signature.KeyInfo = new DSLCommon.CFDI40.KeyInfoType();
-            cancel.Signature.KeyInfo.X509Data = new DSLCommon.CFDI40.X509DataType();
             cancel.Signature.SignedInfo.Reference.DigestValue = signLocalReference.DigestValue;
             cancel.Signature.SignatureValue = signLocal.SignatureValue;
             cancel.Signature.KeyInfo = new DSLCommon.CFDI40.KeyInfoType();
@@ -270,8 +260,7 @@ namespace CFDStamp
 
             List<DSLCommon.CFDI.CancelacionFolios> cfolios = listaFolios.Select(w => new DSLCommon.CFDI.CancelacionFolios { UUID = w.UUID }).ToList();
             cancel.Folios = cfolios.ToArray();
-            string cadenaOriginal = string.Empty;
-            cadenaOriginal = DSLCommon.Serializer.SerializeObjectAddingNamespace<DSLCommon.CFDI.Cancelacion>(cancel, NameSpace, "");
+            string cadenaOriginal = DSLCommon.Serializer.SerializeObjectAddingNamespace<DSLCommon.CFDI.Cancelacion>(cancel, NameSpace, "");
             cadenaOriginal = DSLCommon.Util.removeInvalidCharacters(cadenaOriginal);
             // Only the exact text xmlns="<oldNameSpace>" is removed, e.g. xmlns="urn:a" when
             // oldNameSpace is "urn:a"; a prefixed declaration of the same URI remains.
@@ -308,10 +297,6 @@ namespace CFDStamp
             cancel.Signature.SignatureValue = signLocal.SignatureValue;
             cancel.Signature.KeyInfo = new KeyInfoType();
             cancel.Signature.KeyInfo.X509Data = new X509DataType();
-            cancel.Signature.SignedInfo.Reference.DigestValue = signLocalReference.DigestValue;
-            cancel.Signature.SignatureValue = signLocal.SignatureValue;
-            cancel.Signature.KeyInfo = new KeyInfoType();
-            cancel.Signature.KeyInfo.X509Data = new X509DataType();
             cancel.Signature.KeyInfo.X509Data.X509IssuerSerial = new X509IssuerSerialType();
             cancel.Signature.KeyInfo.X509Data.X509IssuerSerial.X509IssuerName = x509.Issuer;
             cancel.Signature.KeyInfo.X509Data.X509IssuerSerial.X509SerialNumber = x509.GetSerialNumberString();
@@ -334,8 +319,7 @@ namespace CFDStamp
             {
                 cancel.Folios.Add(new DSLCommon.CFDI40.CancelacionFolios { Folio = new DSLCommon.CFDI40.CancelacionFolio { UUID = folio.UUID, Motivo = folio.Motivo, FolioSustitucion = folio.FolioSustitucion } });
             }
-            string cadenaOriginal = string.Empty;
-            cadenaOriginal = DSLCommon.Serializer.SerializeObjectAddingNamespace(cancel, NameSpace, "");
+            string cadenaOriginal = DSLCommon.Serializer.SerializeObjectAddingNamespace(cancel, NameSpace, "");
             cadenaOriginal = DSLCommon.Util.removeInvalidCharacters(cadenaOriginal);
             string oldXmlnsDeclaration = string.Format("xmlns=\"{0}\"", oldNameSpace);
             if (!string.IsNullOrWhiteSpace(cadenaOriginal) && cadenaOriginal.Contains(oldXmlnsDeclaration))
@@ -361,8 +345,6 @@ namespace CFDStamp
             cancel.Signature.SignedInfo.Reference.Transforms = transforms.ToArray();
             cancel.Signature.SignedInfo.Reference.DigestMethod = new DSLCommon.CFDI40.DigestMethodType();
             cancel.Signature.SignedInfo.Reference.DigestMethod.Algorithm = signLocalReference.DigestMethod;
-            cancel.Signature.SignedInfo.Reference.DigestValue = signLocalReference.DigestValue;
-            cancel.Signature.SignatureValue = signLocal.SignatureValue;
             cancel.Signature.SignedInfo.Reference.DigestValue = signLocalReference.DigestValue;
             cancel.Signature.SignatureValue = signLocal.SignatureValue;
             cancel.Signature.KeyInfo = new DSLCommon.CFDI40.KeyInfoType();
