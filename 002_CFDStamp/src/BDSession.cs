@@ -58,7 +58,7 @@ namespace CFDStamp
                     BD = Path.Combine(BdPth, BDNombre + aplicativo + ".sdf");
                 // QueryTable also sets TblNombre, which every other statement builder depends on,
                 // so it must run before any other query method.
-                Conexion = new BDConexion(BD, QueryTable(obj)); ;
+                Conexion = new BDConexion(BD, QueryTable(obj));
             }
             catch (Exception eInicializaBD)
             {
@@ -134,7 +134,7 @@ namespace CFDStamp
                         else
                         {
                             //Se ingresara un valor dummy para las columnas no nullables que no tienen un valor ingresado
-                            if ((xE.GetElementsByTagName(BD_AllowNull)[0].InnerText.ToUpper().Equals("FALSE")))
+                            if (xE.GetElementsByTagName(BD_AllowNull)[0].InnerText.ToUpper().Equals("FALSE"))
                             {
                                 cmps += xE.Name + ",";
                                 if (xE.GetElementsByTagName(BD_Tipo)[0].InnerText.ToUpper().Equals("NVARCHAR"))
@@ -380,7 +380,7 @@ namespace CFDStamp
 
                 string campos = "";
 
-                XmlElement xE = (XmlElement)doc.DocumentElement;
+                XmlElement xE = doc.DocumentElement;
                 TblNombre = xE.Name;
                 
                 QueryC = QueryC.Replace("tbl", "ds_" + TblNombre);
@@ -419,7 +419,7 @@ namespace CFDStamp
                 
                 string Filtro = "";
 
-                XmlElement xE = (XmlElement)doc.DocumentElement;
+                XmlElement xE = doc.DocumentElement;
                 foreach (XmlElement xE2 in xE)
                 {
                     //Si el texto del valor no es vacio
@@ -472,7 +472,7 @@ namespace CFDStamp
 
                 string Muestra = "";
 
-                XmlElement xE = (XmlElement)doc.DocumentElement;
+                XmlElement xE = doc.DocumentElement;
                 foreach (XmlElement xE2 in xE)
                 {
                     // A field is selected only when its Tipo is "S" in any case, so a caller marks
@@ -503,7 +503,7 @@ namespace CFDStamp
 
                 string campos = "";
 
-                XmlElement xE = (XmlElement)doc.DocumentElement;
+                XmlElement xE = doc.DocumentElement;
                 QueryC = QueryC.Replace("tbl", "ds_" + TblNombre);
 
                 foreach (XmlElement xE2 in xE)
@@ -542,7 +542,7 @@ namespace CFDStamp
                     else
                         QueryUpdate = QueryUpdate.Replace("where filtro", "");
 
-                    QueryUpdate = QueryUpdate = QueryUpdate.Replace("campos", CamposActualiza(camposActualizar));
+                    QueryUpdate = QueryUpdate.Replace("campos", CamposActualiza(camposActualizar));
 
                     if (FiltroQuery(Filtro) != "")
                     {
@@ -576,7 +576,7 @@ namespace CFDStamp
                 doc.LoadXml(ms);
                 
 
-                XmlElement xE = (XmlElement)doc.DocumentElement;
+                XmlElement xE = doc.DocumentElement;
                 int cel = 0;
                 
                 foreach (XmlElement xE2 in xE)
@@ -629,9 +629,9 @@ namespace CFDStamp
 
                     // MuestraQuery is evaluated twice, serializing the display object each time.
                     if (Desplegar == null || MuestraQuery(Desplegar) == "")
-                        QueryC = QueryC = QueryC.Replace("desplegar", "*");
+                        QueryC = QueryC.Replace("desplegar", "*");
                     else
-                        QueryC = QueryC = QueryC.Replace("desplegar", MuestraQuery(Desplegar) + ", Prioridad ");
+                        QueryC = QueryC.Replace("desplegar", MuestraQuery(Desplegar) + ", Prioridad ");
 
                     if (Filtro != null && FiltroQuery(Filtro) != "")
                         QueryC = QueryC.Replace("filtro", FiltroQuery(Filtro));
