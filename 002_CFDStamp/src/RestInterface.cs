@@ -70,7 +70,6 @@ namespace CFDStamp
         {
             try
             {
-                Int32 i = 0;
                 string postdata;
                 System.Text.StringBuilder serialized = new System.Text.StringBuilder();
                 // With no parameters the body is empty and ContentLength is set to 0 below, so the
@@ -94,7 +93,7 @@ namespace CFDStamp
                     stream.Close();
                 }
                 else
-                    request.ContentLength = i;
+                    request.ContentLength = 0;
 
 
                 resp = (HttpWebResponse)request.GetResponse();
