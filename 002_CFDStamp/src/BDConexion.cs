@@ -46,8 +46,6 @@ namespace CFDStamp
             }
             catch (Exception eBaseDatos)
             {
-                // Rethrowing with "throw x" resets the stack trace to this line; the same pattern
-                // repeats in every catch below.
                 throw(eBaseDatos);
             }
         }
@@ -165,14 +163,14 @@ namespace CFDStamp
         /// </summary>
         public List<TblBase> QueryList(string Query, TblBase t, List<string> Muestra)
         {            
+            // The reader is disposed when the method returns, so it does not stay open on the
+            // shared connection.
             using SqlCeDataReader datos = QueryDR(Query);
             List<TblBase> resultado = new List<TblBase>();
 
             // Mientras que el resultado sea del tipo de la clase contemplada se addiciona los datos a la lista de resultados
             if (t.GetType() == typeof(TblQueue))
             {
-                // The reader is disposed when the method returns, so it does not stay open on the
-                // shared connection.
                 while (datos.Read())
                 {
                     TblQueue fila = new TblQueue();
@@ -210,8 +208,8 @@ namespace CFDStamp
                             case "IdEmpresa": fila.IdEmpresa.Valor = (datos.GetValue(i) ?? string.Empty).ToString(); break;
                             case "Prioridad": fila.Prioridad.Valor = (datos.GetValue(i) ?? string.Empty).ToString(); break;
 
-                            // Columns not named here, such as the extra Prioridad appended by
-                            // QueryConsulta, are ignored.
+                            // Names that are not TblQueue columns are ignored. The Prioridad column appended by
+                            // QueryConsulta lies past Muestra.Count and is never read.
                             default: break;
                         }
                     }
