@@ -212,7 +212,7 @@ namespace CFDStamp
 
                 string v = SerializeTbl(Valores);
                 XmlDocument xDV = new XmlDocument();
-                xDV.LoadXml(v);  ///Se cargan los campos con los quales tenemos que filtrar
+                xDV.LoadXml(v);  //Se cargan los campos con los quales tenemos que filtrar
                 XmlElement xmlEt = xDV.DocumentElement;
 
                 QueryU = QueryU.Replace("tbl", "ds_" + TblNombre);
@@ -245,7 +245,6 @@ namespace CFDStamp
                 {
                     QueryU = QueryU.Replace("valores", valoresU.Substring(0, valoresU.Length - 1));
                             
-                    // FiltroQuery is computed twice, serializing the filter each time.
                     if (Filtro != null && FiltroQuery(Filtro) != "")
                     {
                         QueryU = QueryU.Replace("filtro", FiltroQuery(Filtro));
@@ -277,7 +276,7 @@ namespace CFDStamp
                 {
                     string f = SerializeTbl(Filtro);
                     XmlDocument xDF = new XmlDocument();
-                    xDF.LoadXml(f);  ///Se cargan los campos con los quales tenemos que filtrar
+                    xDF.LoadXml(f);  //Se cargan los campos con los quales tenemos que filtrar
                 }
                 
 
@@ -627,7 +626,6 @@ namespace CFDStamp
                     else if (Filtro == null)
                         QueryC = QueryC.Replace("where filtro", ""); 
 
-                    // MuestraQuery is evaluated twice, serializing the display object each time.
                     if (Desplegar == null || MuestraQuery(Desplegar) == "")
                         QueryC = QueryC.Replace("desplegar", "*");
                     else
