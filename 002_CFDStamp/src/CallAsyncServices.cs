@@ -1106,7 +1106,7 @@ namespace CFDStamp
         /// semaphore is checked before the try block, so if that check throws, the exception
         /// reaches the caller and no error status or semaphore value is written for the document.
         /// Every path that gets past the check writes a semaphore value for the document before it
-        /// leaves.
+        /// leaves, unless recording the error itself throws.
         /// </summary>
         public void StampDocument(DSLCommon.DocumentParameters stampDocumentParameters)
         {
@@ -1117,16 +1117,14 @@ namespace CFDStamp
             Guid guidDocument = new Guid(stampDocumentParameters.GetParameterValue("document", "id"));
 
             String storageName = StorageTypeList.getActualStorageName(indexName, STR_COMPANY, false);
-            // The storage name is read once, before stamping. Both the status writes and the
-            // semaphore calls below use this same value, so a document is never split across the
-            // two storages within one call.
+            // The storage name is read before stamping; the success path and the semaphore calls use this value,
+            // while an error is recorded by RecordStampError, which looks the name up again.
             DSLCommon.semaphore.ProviderSemaphore.canProcessProviderException(indexName, DSLCommon.semaphore.ProviderProcess.STAMP, guidDocument.ToString(), storageName);
             DoctoBase doc = null;
             try
             {
-                // The exclusive lock is taken inside the try block. If it throws, the failure is
-                // recorded through the same path as a failed stamp, with code 12498, rather than
-                // escaping to the caller.
+                // The exclusive lock is taken inside the try block, so a refusal is recorded like a failed
+                // stamp rather than escaping to the caller.
                 DSLCommon.semaphore.ProviderLock.canProcessExclusive(indexName, DSLCommon.semaphore.ProviderProcess.STAMP);
                 doc = new DoctoBase(stampDocumentParameters);
                 doc.Stamp();
@@ -1145,8 +1143,6 @@ namespace CFDStamp
             // recorder and the semaphore.
             try
             {
-                // doc can only be null here if the first block returned early. That path never
-                // reaches this line, so in practice the check always passes.
                 if (doc != null)
                 {
                     if (storageName.Equals("Lucene"))
