@@ -12,10 +12,6 @@ namespace CFDStamp
     {
         #region Implementation IRFCVerificationServices
 
-        /// <summary>
-        /// All three operations are gated by the same feature id, so enabling it exposes them
-        /// together.
-        /// </summary>
         [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public List<DoctoDigital.RFCVerificationResult> VerificateRFC(string[] pRFCVerificate, Int32 pVerificationType)
         {
