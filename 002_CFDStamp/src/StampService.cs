@@ -426,7 +426,7 @@ namespace CFDStamp
                                     if (strStorageType.Equals("Lucene"))
                                     {
                                         DSLCommon.CFD.Comprobante comprobante = (DSLCommon.CFD.Comprobante)new DigitalStorage.Documents.DocumentCFD(obSession.ControlTagSaci.GuidDSL, guid, obSession.ControlTagSaci.timeZone).GetDocument();
-                                   
+
                                         validationDoc.Result.DateIssue = comprobante.fecha.ToShortDateString();
                                         validationDoc.Result.Number = comprobante.folio;
                                         validationDoc.Result.Serial = comprobante.serie;
@@ -435,13 +435,13 @@ namespace CFDStamp
                                     }
                                     else
                                     {
-                                    DSLCommon.CFD.Comprobante comprobante = repo.GetComprobanteCFD(guidSession, guidDocument);
+                                        DSLCommon.CFD.Comprobante comprobante = repo.GetComprobanteCFD(guidSession, guidDocument);
 
-                                    validationDoc.Result.DateIssue = comprobante.fecha.ToShortDateString();
-                                    validationDoc.Result.Number = comprobante.folio;
-                                    validationDoc.Result.Serial = comprobante.serie;
-                                    validationDoc.Result.RFCIssuer = comprobante.Emisor != null ? comprobante.Emisor.rfc : "";
-                                    validationDoc.Result.RFCIssuer = validationDoc.Result.RFCIssuer.ToUpper();
+                                        validationDoc.Result.DateIssue = comprobante.fecha.ToShortDateString();
+                                        validationDoc.Result.Number = comprobante.folio;
+                                        validationDoc.Result.Serial = comprobante.serie;
+                                        validationDoc.Result.RFCIssuer = comprobante.Emisor != null ? comprobante.Emisor.rfc : "";
+                                        validationDoc.Result.RFCIssuer = validationDoc.Result.RFCIssuer.ToUpper();
                                     }
                                     break;
                                 }
