@@ -94,7 +94,7 @@ namespace CFDStamp
         {            
             try
             {
-                 string QuerysI = "insert into tbl (cmps) values (valores)";
+                string QuerysI = "insert into tbl (cmps) values (valores)";
                 string cmps ="";
                 string valores="";         
 
