@@ -15,14 +15,15 @@ using CFDStamp.Utilities;
 using System.Globalization;
 
 namespace CFDStamp
-{    internal  class GenerateSignatureCancelaCFDI
+{
+    internal class GenerateSignatureCancelaCFDI
     {
         /// <summary>
         /// Builds a signed cancellation for the given UUIDs: the unsigned object is serialized,
         /// signed with the PFX certificate, and the signature parts are copied back into the
         /// object.
         /// </summary>
-        internal  DSLCommon.CFDI.Cancelacion GenerarSignature(string RFC, DateTime Fecha, List<DSLCommon.PAC.CancelacionFolios> listaFolios, byte[] bytesPFX, string password)
+        internal DSLCommon.CFDI.Cancelacion GenerarSignature(string RFC, DateTime Fecha, List<DSLCommon.PAC.CancelacionFolios> listaFolios, byte[] bytesPFX, string password)
         {
             DSLCommon.CFDI.Cancelacion cancel = new DSLCommon.CFDI.Cancelacion
             {
@@ -217,13 +218,13 @@ namespace CFDStamp
                 // Loading first makes malformed input fail before the template is filled.
                 xmlDoc.LoadXml(XMLDoc);
                 digest = XMLAttributes["Digest"];
-                 sealTemplate = sealTemplate.Replace("@@Digest@@", digest);
+                sealTemplate = sealTemplate.Replace("@@Digest@@", digest);
                 signature = XMLAttributes["Signature"];
                 sealTemplate = sealTemplate.Replace("@@Signature@@", signature);
                 issuer = XMLAttributes["Issuer"];
                 sealTemplate = sealTemplate.Replace("@@Issuer@@", issuer);
                 serial = XMLAttributes["Serial"];
-                   sealTemplate = sealTemplate.Replace("@@Serial@@", serial);
+                sealTemplate = sealTemplate.Replace("@@Serial@@", serial);
                 certificate = XMLAttributes["Certificate"];
                 sealTemplate = sealTemplate.Replace("@@Certificate@@", certificate);
                 XmlDocumentFragment xmlFragment = xmlDoc.CreateDocumentFragment();
@@ -326,7 +327,7 @@ namespace CFDStamp
             {
                 cadenaOriginal = cadenaOriginal.Replace(oldXmlnsDeclaration, "");
             }
-                X509Certificate2 x509 = new X509Certificate2(bytesPFX, password, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.MachineKeySet);
+            X509Certificate2 x509 = new X509Certificate2(bytesPFX, password, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.MachineKeySet);
             BLCryptographicService blCryptoGraphicService = new BLCryptographicService();
             Signature signLocal = blCryptoGraphicService.ApplySignature(x509, cadenaOriginal);
             cancel.Signature = new DSLCommon.CFDI40.SignatureType();
