@@ -17,7 +17,7 @@ namespace CFDStamp
     /// "request" for ConsumeServiceJson, while the parameterless one fills
     /// Uri/Method/ContentType/PostData for MakeRequest, which builds its own request.
     /// </summary>
-    public  class restInterface
+    public class restInterface
     {
         public HttpWebRequest request;
         private HttpWebResponse resp;
@@ -180,7 +180,7 @@ namespace CFDStamp
         /// Parses the text kept by the last ConsumeServiceJson call; before any call it is the
         /// empty string.
         /// </summary>
-        public T   DeserializeJson<T>()
+        public T DeserializeJson<T>()
         {
             return JsonConvert.DeserializeObject<T>(resultJSON);
         }
