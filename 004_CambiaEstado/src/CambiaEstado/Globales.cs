@@ -33,7 +33,7 @@ namespace CambiaEstado
         public static string gFechaFin = "";
         public static string gEmpresa = "";
         public static string gNombreEmpresa = "";
-        public static string gRFCEpresa = "";
+        public static string gRFCEmpresa = "";
 
         public static int gTotalBorrados = 0;
         public static int gTotalInsertados = 0;

@@ -185,7 +185,7 @@ namespace CambiaEstado
             List<IDataParameter> parameters = new List<IDataParameter> {
                 new SqlParameter("@GuidDSLEmpresa", Globales.gGuidDSLEmpresa),
                 new SqlParameter("@Empresa", Globales.gNombreEmpresa),
-                new SqlParameter("@RFC", Globales.gRFCEpresa),
+                new SqlParameter("@RFC", Globales.gRFCEmpresa),
                 new SqlParameter("@FechaInicio", fechaDesde.ToString("yyyyMMdd")),
                 new SqlParameter("@FechaFin", fechaHasta.ToString("yyyyMMdd"))
             };
@@ -229,7 +229,7 @@ namespace CambiaEstado
             List<IDataParameter> parameters = new List<IDataParameter> {
                 new SqlParameter("@GuidDSLEmpresa", Globales.gGuidDSLEmpresa),
                 new SqlParameter("@Empresa", Globales.gNombreEmpresa),
-                new SqlParameter("@RFC", Globales.gRFCEpresa),
+                new SqlParameter("@RFC", Globales.gRFCEmpresa),
                 new SqlParameter("@FechaInicio", fechaDesde.ToString("yyyyMMdd")),
                 new SqlParameter("@FechaFin", fechaHasta.ToString("yyyyMMdd"))
             };
@@ -527,7 +527,7 @@ namespace CambiaEstado
                 ManejoSQL.EjecutaQueryResturnRes( 
                     @"SET DATEFORMAT YMD; 
                     INSERT INTO ToolLog (GuidProcess,NombreEmpresa,RFC,RangoFechas,Operacion,FechaEjecucion,DetalleOperacion,TotalReferencias,FechaFinEjecucion)
-                    SELECT '"+logId+"', '"+(Globales.gNombreEmpresa ?? "").Replace("'", "''")+"','"+(Globales.gRFCEpresa ?? "").Replace("'", "''")+"','"+(Globales.gFechaIni ?? "").Replace("'", "''")+"-"+(Globales.gFechaFin ?? "").Replace("'", "''")+@"',
+                    SELECT '"+logId+"', '"+(Globales.gNombreEmpresa ?? "").Replace("'", "''")+"','"+(Globales.gRFCEmpresa ?? "").Replace("'", "''")+"','"+(Globales.gFechaIni ?? "").Replace("'", "''")+"-"+(Globales.gFechaFin ?? "").Replace("'", "''")+@"',
                     'Arregla registros cuyo valor del Estatus es vacío','"+DateTime.Now.ToString()+@"', ISNULL(CONVERT(VARCHAR(36),D.GuidDocument),'') + ' - ' + ISNULL(CONVERT(VARCHAR(36),C.UUID),'')  ,1,'"+DateTime.Now.ToString()+@"'
                     FROM [Documento] D 
                     INNER JOIN [" + table + @"] C ON D.GuidDocument = C.GuidDocument 

@@ -122,7 +122,7 @@ namespace CambiaEstado
         {
             Globales.gError = ManejoSQL.EjecutaQuery("select RFC from parametros");
             ManejoSQL.vSQLDataReader.Read();
-            Globales.gRFCEpresa = ManejoSQL.vSQLDataReader.GetString(0);
+            Globales.gRFCEmpresa = ManejoSQL.vSQLDataReader.GetString(0);
 
             Globales.gError = ManejoSQL.EjecutaQuery("select G.Nombre from Parametros P inner join GeneralesSQL..ListaEmpresas G on P.IdEmpresa = G.Id");
             ManejoSQL.vSQLDataReader.Read();
@@ -134,7 +134,7 @@ namespace CambiaEstado
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n");
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n");
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nEmpresa: " + Globales.gNombreEmpresa);
-            AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nRFC: " + Globales.gRFCEpresa);
+            AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nRFC: " + Globales.gRFCEmpresa);
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nRango de fechas: " + Globales.gFechaIni + " al " + Globales.gFechaFin);
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nElimina referencias del ADD inexistentes en el sistema\r\n");
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nFecha y hora de ejecución: " + DateTime.Now.ToString() + "\r\n");
@@ -169,7 +169,7 @@ namespace CambiaEstado
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n");
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n");
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nEmpresa: " + Globales.gNombreEmpresa);
-            AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nRFC: " + Globales.gRFCEpresa);
+            AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nRFC: " + Globales.gRFCEmpresa);
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nRango de fechas: " + Globales.gFechaIni + " al " + Globales.gFechaFin);
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nAgrega referencias al ADD inexistentes en el mismo y que si estan en el sistema\r\n");
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nFecha y hora de ejecución: " + DateTime.Now.ToString() + "\r\n");
@@ -203,7 +203,7 @@ namespace CambiaEstado
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n");
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n");
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nEmpresa: " + Globales.gNombreEmpresa);
-            AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nRFC: " + Globales.gRFCEpresa);
+            AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nRFC: " + Globales.gRFCEmpresa);
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nCorrección del Estatus y Validez a los comprobantes cuyo valor del Estatus es vacío\r\n");
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nFecha y hora de ejecución: " + DateTime.Now.ToString() + "\r\n");
             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "         Guid de Documento           -             UUID de Documento\r\n");

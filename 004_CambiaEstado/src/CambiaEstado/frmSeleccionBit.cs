@@ -28,7 +28,7 @@ namespace CambiaEstado
             {
                 string mensaje = string.Empty;
                 mensaje = "Proceso terminado ";
-                mensaje += "\r\nRFC: " + Globales.gRFCEpresa;
+                mensaje += "\r\nRFC: " + Globales.gRFCEmpresa;
                 mensaje += "\r\nReconstrucción en rango de fechas: " + Globales.gFechaIni + " al " + Globales.gFechaFin;
                 mensaje += "\r\nTotal de registros con asociación reconstruida: " + Globales.gTotalInsertados.ToString();
                 mensaje += "\r\nTotal de registros con asociación eliminada: " + Globales.gTotalBorrados.ToString();
