@@ -245,7 +245,7 @@ namespace CambiaEstado
             {
                 // Single quotes are doubled so the guid stays inside the SQL literal. Needs
                 // saciConStr, and reuses gDBServer, so getConnectionString must run first.
-                DataTable dt = ManejoSQL.EjecutaQueryResturnRes("SELECT DB_OthersMetadata from DatabaseDirectory where GuidCompany = '" + Globales.gGuidDSLEmpresa.Replace("'", "''") + "'", Globales.saciConStr);
+                DataTable dt = ManejoSQL.EjecutaQueryReturnRes("SELECT DB_OthersMetadata from DatabaseDirectory where GuidCompany = '" + Globales.gGuidDSLEmpresa.Replace("'", "''") + "'", Globales.saciConStr);
                 if (dt.Rows.Count > 0)
                 {
                     // The database name is taken from the first column of the first row.
@@ -271,7 +271,7 @@ namespace CambiaEstado
             {
                 // Same lookup as getOMConnectionString, but it reads the documents metadata
                 // column.
-                DataTable dt = ManejoSQL.EjecutaQueryResturnRes("SELECT DB_DocumentsMetadata from DatabaseDirectory where GuidCompany = '" + Globales.gGuidDSLEmpresa.Replace("'", "''") + "'", Globales.saciConStr);
+                DataTable dt = ManejoSQL.EjecutaQueryReturnRes("SELECT DB_DocumentsMetadata from DatabaseDirectory where GuidCompany = '" + Globales.gGuidDSLEmpresa.Replace("'", "''") + "'", Globales.saciConStr);
                 if (dt.Rows.Count > 0)
                 {
                     String OMDBName = dt.Rows[0].ItemArray[0].ToString();

@@ -171,7 +171,7 @@ namespace CambiaEstado
             // ToolLog is emptied before and after the stored procedure because the rows for this
             // run are read back by the process GUID the procedure returns. Rows left from a killed
             // run would otherwise build up in the table.
-            ManejoSQL.EjecutaQueryResturnRes("TRUNCATE TABLE ToolLog", Globales.OMConStr);
+            ManejoSQL.EjecutaQueryReturnRes("TRUNCATE TABLE ToolLog", Globales.OMConStr);
             // The accounting links are loaded into TempAsocTool, which is the input
             // spFixAddReferences works on. If the load fails and sets gError, the procedure never
             // runs.
@@ -195,13 +195,13 @@ namespace CambiaEstado
                 String processGuid = processResult.Rows[0].ItemArray[0].ToString();
                 // The first column of the first result row is taken as the process GUID. The
                 // number of log rows under that GUID becomes the inserted count.
-                DataTable processLogResult = ManejoSQL.EjecutaQueryResturnRes("SELECT DetalleOperacion FROM ToolLog WHERE GuidProcess = '" + processGuid.Replace("'", "''") + "'"
+                DataTable processLogResult = ManejoSQL.EjecutaQueryReturnRes("SELECT DetalleOperacion FROM ToolLog WHERE GuidProcess = '" + processGuid.Replace("'", "''") + "'"
                      , Globales.OMConStr);
                 Globales.gTotalInsertados = processLogResult.Rows.Count;
                 List<string> detailOperations = processLogResult.AsEnumerable().Select(x => x.Field<string>("DetalleOperacion")).ToList();
                 AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, String.Join("|", detailOperations) );
             }
-            ManejoSQL.EjecutaQueryResturnRes("TRUNCATE TABLE ToolLog", Globales.OMConStr);
+            ManejoSQL.EjecutaQueryReturnRes("TRUNCATE TABLE ToolLog", Globales.OMConStr);
         }
 
         internal void ElimaRelacionSQL()
@@ -211,11 +211,11 @@ namespace CambiaEstado
                 Globales.gError = "Ocurrio un error al obtener la conexion al ADD, consulte la bitacora para mas información";
                 return;
             }
-            ManejoSQL.EjecutaQueryResturnRes("TRUNCATE TABLE ToolLog", Globales.OMConStr);
+            ManejoSQL.EjecutaQueryReturnRes("TRUNCATE TABLE ToolLog", Globales.OMConStr);
             // Reads every distinct GuidRef from AsocCFDIs on the accounting connection and copies
             // it into TempAsocToolAccountingPol on the OM connection. spFixDelReferences can then
             // compare against it across the two databases.
-            DataTable guidTable = ManejoSQL.EjecutaQueryResturnRes("SELECT DISTINCT GuidRef FROM AsocCFDIs WITH(NOLOCK) ", ManejoSQL.vConnectionString);
+            DataTable guidTable = ManejoSQL.EjecutaQueryReturnRes("SELECT DISTINCT GuidRef FROM AsocCFDIs WITH(NOLOCK) ", ManejoSQL.vConnectionString);
 
             if (Globales.gError != "")
                 return;
@@ -237,7 +237,7 @@ namespace CambiaEstado
             if (processResult.Rows.Count > 0 && Globales.gError == "")
             {
                 String processGuid = processResult.Rows[0].ItemArray[0].ToString();
-                DataTable processLogResult = ManejoSQL.EjecutaQueryResturnRes("SELECT DetalleOperacion FROM ToolLog WHERE GuidProcess = '" + processGuid.Replace("'", "''") + "'"
+                DataTable processLogResult = ManejoSQL.EjecutaQueryReturnRes("SELECT DetalleOperacion FROM ToolLog WHERE GuidProcess = '" + processGuid.Replace("'", "''") + "'"
                      , Globales.OMConStr);
                 // The deleted count is the number of ToolLog rows the procedure wrote for this
                 // process GUID.
@@ -245,7 +245,7 @@ namespace CambiaEstado
                 List<string> detailOperations = processLogResult.AsEnumerable().Select(x => x.Field<string>("DetalleOperacion")).ToList();
                 AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, String.Join("|", detailOperations) );
             }
-            ManejoSQL.EjecutaQueryResturnRes("TRUNCATE TABLE ToolLog", Globales.OMConStr);
+            ManejoSQL.EjecutaQueryReturnRes("TRUNCATE TABLE ToolLog", Globales.OMConStr);
         }
         /// <summary>
         /// Works on the GUIDs collected by BuscaRefsADD, so that method must run first on the same
@@ -507,13 +507,13 @@ namespace CambiaEstado
 
         private void atomicFixValidateStatus(string connectionString, string table)
         {
-            ManejoSQL.EjecutaQueryResturnRes("TRUNCATE TABLE ToolLog", connectionString);
+            ManejoSQL.EjecutaQueryReturnRes("TRUNCATE TABLE ToolLog", connectionString);
             // A TOP 1 check decides whether there is anything to fix before the log insert and the
             // update run. The date window in the WHERE clause is the requested range, from the
             // start day at 00:00:00 to the end day at 23:59:59.
             string fechaDesde = DateTime.Parse(Globales.gFechaIni).ToString("yyyy-MM-dd");
             string fechaHasta = DateTime.Parse(Globales.gFechaFin).ToString("yyyy-MM-dd");
-            DataTable result = ManejoSQL.EjecutaQueryResturnRes(
+            DataTable result = ManejoSQL.EjecutaQueryReturnRes(
                 @"SET DATEFORMAT YMD; 
                 SELECT TOP 1 D.GuidDocument FROM [Documento] D 
                 INNER JOIN [" + table + @"] C ON D.GuidDocument = C.GuidDocument 
@@ -524,7 +524,7 @@ namespace CambiaEstado
             {
                 // The matching rows are logged before the update because the update clears the
                 // blank-status condition. Logging afterwards would find nothing.
-                ManejoSQL.EjecutaQueryResturnRes( 
+                ManejoSQL.EjecutaQueryReturnRes( 
                     @"SET DATEFORMAT YMD; 
                     INSERT INTO ToolLog (GuidProcess,NombreEmpresa,RFC,RangoFechas,Operacion,FechaEjecucion,DetalleOperacion,TotalReferencias,FechaFinEjecucion)
                     SELECT '"+logId+"', '"+(Globales.gNombreEmpresa ?? "").Replace("'", "''")+"','"+(Globales.gRFCEmpresa ?? "").Replace("'", "''")+"','"+(Globales.gFechaIni ?? "").Replace("'", "''")+"-"+(Globales.gFechaFin ?? "").Replace("'", "''")+@"',
@@ -537,21 +537,21 @@ namespace CambiaEstado
                 // Sets ValidationStatus to 'OK' and MetadataEstatusApp to 'Timbrado' only on rows
                 // where both are blank and the joined UUID is not null. This is the same filter
                 // the log insert used, so the log lists exactly the rows changed.
-                ManejoSQL.EjecutaQueryResturnRes(
+                ManejoSQL.EjecutaQueryReturnRes(
                      @"SET DATEFORMAT YMD;
                     UPDATE [Documento] SET ValidationStatus = 'OK' ,MetadataEstatusApp = 'Timbrado' FROM [Documento] D INNER JOIN [" + table + @"] C 
                     ON D.GuidDocument = C.GuidDocument
                     WHERE D.TIMESTAMP BETWEEN '" + fechaDesde + @" 00:00:00' AND '" + fechaHasta + @" 23:59:59' AND (D.MetadataEstatusApp IS NULL OR D.MetadataEstatusApp ='') AND (D.ValidationStatus IS NULL OR D.ValidationStatus = '') AND C.UUID IS NOT NULL",
                     connectionString);
 
-                DataTable processLogResult = ManejoSQL.EjecutaQueryResturnRes("SELECT DetalleOperacion FROM ToolLog WHERE GuidProcess = '" + logId + "'"
+                DataTable processLogResult = ManejoSQL.EjecutaQueryReturnRes("SELECT DetalleOperacion FROM ToolLog WHERE GuidProcess = '" + logId + "'"
                      , connectionString);
                 Globales.gTotalValidationFixed += processLogResult.Rows.Count;
 
                 List<string> detailOperations = processLogResult.AsEnumerable().Select(x => x.Field<string>("DetalleOperacion")).ToList();
                 AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, String.Join("|", detailOperations));
             }
-            ManejoSQL.EjecutaQueryResturnRes("TRUNCATE TABLE ToolLog", connectionString ); //Truncate log not deleted records because user kill the process. so old row is keep unseable        
+            ManejoSQL.EjecutaQueryReturnRes("TRUNCATE TABLE ToolLog", connectionString ); //Truncate log not deleted records because user kill the process. so old row is keep unseable        
         }
 
     }

@@ -90,7 +90,7 @@ namespace CambiaEstado
         /// Uses its own connection, separate from the shared one. On failure it returns null and
         /// sets gError, so callers must check for null before using the table.
         /// </summary>
-        public static DataTable EjecutaQueryResturnRes(string Query, string connectionString)
+        public static DataTable EjecutaQueryReturnRes(string Query, string connectionString)
 		{
             try
             {

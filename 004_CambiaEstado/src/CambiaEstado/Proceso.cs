@@ -353,10 +353,10 @@ namespace CambiaEstado
                   + "CH.Fecha between '" + FechaFin.ToString("yyyyMMdd") + "' and '" + FechaIni.ToString("yyyyMMdd") + "'";
 
             // With Lucene, the rows stay in the shared reader for AddReferences. Otherwise they go
-            // into dtContaAsocs, and a failure there is reported by EjecutaQueryResturnRes through
+            // into dtContaAsocs, and a failure there is reported by EjecutaQueryReturnRes through
             // gError and a null table.
             if (Globales.provider.Trim().ToUpper() == "LUCENE") Globales.gError = ManejoSQL.EjecutaQuery(Query);
-            else dtContaAsocs = ManejoSQL.EjecutaQueryResturnRes(Query, ManejoSQL.vConnectionString);
+            else dtContaAsocs = ManejoSQL.EjecutaQueryReturnRes(Query, ManejoSQL.vConnectionString);
 
             if (Globales.gError != "")
             {
