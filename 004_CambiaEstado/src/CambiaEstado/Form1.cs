@@ -102,7 +102,7 @@ namespace CambiaEstado
                     Invoke(new MethodInvoker(() =>
                     {
                         // The value must lie between Minimum and Maximum or ProgressBar throws
-                        // ArgumentOutOfRangeException, so fEstabeceTamano must set the size first.
+                        // ArgumentOutOfRangeException, so fEstableceTamano must set the size first.
                         pBarAvance.Value = aAvance;
                         pBarAvance.Refresh();
                     }));
@@ -126,7 +126,7 @@ namespace CambiaEstado
             }
         }
 
-        public void fEstabeceTamano(Int32 aTamano)
+        public void fEstableceTamano(Int32 aTamano)
         {
             if (!Globales.gCancelado)
             {

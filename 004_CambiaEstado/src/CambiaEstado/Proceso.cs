@@ -79,7 +79,7 @@ namespace CambiaEstado
             // "1", the repair runs after the selected link option.
             if (Globales.processValidStatus == "2")
             {
-                Globales.frmPrincipal.fEstabeceTamano(2);
+                Globales.frmPrincipal.fEstableceTamano(2);
                 agregaValidezStatus(IntADD);
                 return;
             }
@@ -87,17 +87,17 @@ namespace CambiaEstado
             switch (Globales.gOpcion)
             {
                 case "1":
-                    Globales.frmPrincipal.fEstabeceTamano(2);
+                    Globales.frmPrincipal.fEstableceTamano(2);
                     AgregaRelacion(IntADD);
                     break;
                 case "2":
-                    Globales.frmPrincipal.fEstabeceTamano(2);
+                    Globales.frmPrincipal.fEstableceTamano(2);
                     EliminaRelacion(IntADD);
                     break;
                 case "3":
                     // Option 3 deletes links and then adds them again; each pass advances the bar
                     // twice, so it is sized for 4 steps.
-                    Globales.frmPrincipal.fEstabeceTamano(4);
+                    Globales.frmPrincipal.fEstableceTamano(4);
                     EliminaRelacion(IntADD);
                     AgregaRelacion(IntADD);
                     break;
@@ -108,7 +108,7 @@ namespace CambiaEstado
 
             if (Globales.processValidStatus == "1")
             {
-                Globales.frmPrincipal.fEstabeceTamano(6);
+                Globales.frmPrincipal.fEstableceTamano(6);
                 agregaValidezStatus(IntADD);
             }
             
