@@ -83,7 +83,7 @@ public class CambiaEstadoQueryTests : IDisposable
     }
 
     [Fact]
-    public void ElimaRelacionListsTheGuidsWithoutAssociation()
+    public void EliminaRelacionListsTheGuidsWithoutAssociation()
     {
         string query = "DECLARE @ResADD TABLE(GUIDDoto nvarchar(36)) ";
         foreach (string guid in "p-in,x-1,P-IN,x-1,".Split(','))

@@ -204,7 +204,7 @@ namespace CambiaEstado
             ManejoSQL.EjecutaQueryReturnRes("TRUNCATE TABLE ToolLog", Globales.OMConStr);
         }
 
-        internal void ElimaRelacionSQL()
+        internal void EliminaRelacionSQL()
         {
             if ( !Globales.getConnectionString() || !Globales.getOMConnectionString())
             {
@@ -252,7 +252,7 @@ namespace CambiaEstado
         /// instance. Only GUIDs with no matching GuidRef in AsocCFDIs have their references removed
         /// from the repository.
         /// </summary>
-        public string ElimaRelacion()
+        public string EliminaRelacion()
         {
             if (StrGUIDsRefs != null)
             {

@@ -148,11 +148,11 @@ namespace CambiaEstado
                 Globales.gAvance ++;
 				Globales.frmPrincipal.fAvanzaBarra(Globales.gAvance);
                 Globales.frmPrincipal.fCambiaNomProc("Elimina Relacion en el ADD");
-                if (Globales.provider.Trim().ToUpper() == "LUCENE") Globales.gError = IntADD.ElimaRelacion();
+                if (Globales.provider.Trim().ToUpper() == "LUCENE") Globales.gError = IntADD.EliminaRelacion();
                 else
                 {
-                    IntADD.ElimaRelacionSQL();
-                    // With the SQL provider, ElimaRelacionSQL reports through gError instead of a
+                    IntADD.EliminaRelacionSQL();
+                    // With the SQL provider, EliminaRelacionSQL reports through gError instead of a
                     // return value. On error it returns before the totals are logged.
                     if (Globales.gError != "") return;
                 }
