@@ -244,11 +244,8 @@ namespace CambiaEstado
             //--------------------
             Globales.frmPrincipal.fCambiaNomAvance("Ejecutando consulta");
 
-			// The variable names are crossed: FechaFin holds gFechaIni and FechaIni holds
-			// gFechaFin. Each BETWEEN lists FechaFin first, so the range runs from gFechaIni to
-			// gFechaFin.
-			DateTime FechaFin = DateTime.Parse(Globales.gFechaIni);
-			DateTime FechaIni = DateTime.Parse(Globales.gFechaFin);
+			DateTime FechaIni = DateTime.Parse(Globales.gFechaIni);
+			DateTime FechaFin = DateTime.Parse(Globales.gFechaFin);
             
 			// Sets year-month-day order so the yyyyMMdd literals below read the same whatever the
 			// server's language setting.
@@ -272,7 +269,7 @@ namespace CambiaEstado
             Query += "inner join AsocCFDIs AC WITH(NOLOCK) on P.Guid = AC.GuidRef ";
 			Query += "where " 
                   + "AC.Reconstruir = 1 and "
-                  + "P.Fecha between '" + FechaFin.ToString("yyyyMMdd") + "' and '" + FechaIni.ToString("yyyyMMdd") + "'";
+                  + "P.Fecha between '" + FechaIni.ToString("yyyyMMdd") + "' and '" + FechaFin.ToString("yyyyMMdd") + "'";
             // No space is added after the closing quote of the date literal, so the query relies
             // on SQL Server accepting "'...'union all".
             Query += "union all ";
@@ -293,7 +290,7 @@ namespace CambiaEstado
             Query += "inner join AsocCFDIs AC WITH(NOLOCK) on CH.Guid = AC.GuidRef ";
 			Query += "where " 
                   + "AC.Reconstruir = 1 and "
-                  + "CH.Fecha between '" + FechaFin.ToString("yyyyMMdd") + "' and '" + FechaIni.ToString("yyyyMMdd") + "'";
+                  + "CH.Fecha between '" + FechaIni.ToString("yyyyMMdd") + "' and '" + FechaFin.ToString("yyyyMMdd") + "'";
             Query += "union all ";
             Query += "select ";
             Query += "AC.GuidRef, ";
@@ -312,7 +309,7 @@ namespace CambiaEstado
             Query += "inner join AsocCFDIs AC WITH(NOLOCK) on CH.Guid = AC.GuidRef ";
 			Query += "where " 
                   + "AC.Reconstruir = 1 and "
-                  + "CH.Fecha between '" + FechaFin.ToString("yyyyMMdd") + "' and '" + FechaIni.ToString("yyyyMMdd") + "'";
+                  + "CH.Fecha between '" + FechaIni.ToString("yyyyMMdd") + "' and '" + FechaFin.ToString("yyyyMMdd") + "'";
             Query += "union all ";
             Query += "select ";
             Query += "AC.GuidRef, ";
@@ -331,7 +328,7 @@ namespace CambiaEstado
             Query += "inner join AsocCFDIs AC WITH(NOLOCK) on CH.Guid = AC.GuidRef ";
 			Query += "where " 
                   + "AC.Reconstruir = 1 and "
-                  + "CH.Fecha between '" + FechaFin.ToString("yyyyMMdd") + "' and '" + FechaIni.ToString("yyyyMMdd") + "'";
+                  + "CH.Fecha between '" + FechaIni.ToString("yyyyMMdd") + "' and '" + FechaFin.ToString("yyyyMMdd") + "'";
             Query += "union all ";
             Query += "select ";
             Query += "AC.GuidRef, ";
@@ -350,7 +347,7 @@ namespace CambiaEstado
             Query += "inner join AsocCFDIs AC WITH(NOLOCK) on CH.Guid = AC.GuidRef ";
 			Query += "where " 
                   + "AC.Reconstruir = 1 and "
-                  + "CH.Fecha between '" + FechaFin.ToString("yyyyMMdd") + "' and '" + FechaIni.ToString("yyyyMMdd") + "'";
+                  + "CH.Fecha between '" + FechaIni.ToString("yyyyMMdd") + "' and '" + FechaFin.ToString("yyyyMMdd") + "'";
 
             // With Lucene, the rows stay in the shared reader for AddReferences. Otherwise they go
             // into dtContaAsocs, and a failure there is reported by EjecutaQueryReturnRes through
