@@ -83,18 +83,18 @@ namespace CambiaEstado
                 // Everything after the last dot is replaced with .txt. For example,
                 // "C:\logs\run.log" becomes "C:\logs\run.txt". A path with no dot just gets ".txt"
                 // appended.
-                string[] bitacora = gRutaBitacora.Split('.');
-                for (int i = 0; i < bitacora.Count() - 1; i++)
+                string[] partesRuta = gRutaBitacora.Split('.');
+                for (int i = 0; i < partesRuta.Count() - 1; i++)
                 {
                     if (i == 0)
-                        gRutaBitacora = bitacora[i];
+                        gRutaBitacora = partesRuta[i];
                     else
-                        gRutaBitacora = gRutaBitacora + "." + bitacora[i];
+                        gRutaBitacora = gRutaBitacora + "." + partesRuta[i];
                 }
                 gRutaBitacora = gRutaBitacora + ".txt";
 
-                bitacora = ManejoSQL.vConnectionString.Split(';');
-                foreach (string item in bitacora)
+                string[] partesConexion = ManejoSQL.vConnectionString.Split(';');
+                foreach (string item in partesConexion)
                 {
                     // The match is case-insensitive, and the value is the text after the last '='.
                     // For example, "Initial Catalog=DB1" gives "DB1".
@@ -161,8 +161,8 @@ namespace CambiaEstado
                 String url = gEndPoint + "/storageRestServices/addapi/servicios/ambiente/" + gGuidDSLEmpresa;
                 // The 3000 ms timeout is in milliseconds. A timeout yields an empty string from
                 // getRestString.
-                GeneralRest objeto = new GeneralRest(url) { request = { Timeout = 3000, Method = "GET", ContentType = "application/json", ContentLength = 0 } };
-                resultado = objeto.getRestString();
+                GeneralRest rest = new GeneralRest(url) { request = { Timeout = 3000, Method = "GET", ContentType = "application/json", ContentLength = 0 } };
+                resultado = rest.getRestString();
                 ResultStorageType r = Newtonsoft.Json.JsonConvert.DeserializeObject<ResultStorageType>(resultado);
                 provider = r != null ? r.provider : "";
                 return !string.IsNullOrWhiteSpace(provider);
@@ -274,8 +274,8 @@ namespace CambiaEstado
                 DataTable dt = ManejoSQL.EjecutaQueryReturnRes("SELECT DB_DocumentsMetadata from DatabaseDirectory where GuidCompany = '" + Globales.gGuidDSLEmpresa.Replace("'", "''") + "'", Globales.saciConStr);
                 if (dt.Rows.Count > 0)
                 {
-                    String OMDBName = dt.Rows[0].ItemArray[0].ToString();
-                    DMConStr = "Data Source=" + gDBServer + ";Initial Catalog=" + OMDBName + ";Persist Security Info=False;User ID=" + gDBUser + ";Password=" + gDBPass + ";";
+                    String DMDBName = dt.Rows[0].ItemArray[0].ToString();
+                    DMConStr = "Data Source=" + gDBServer + ";Initial Catalog=" + DMDBName + ";Persist Security Info=False;User ID=" + gDBUser + ";Password=" + gDBPass + ";";
                     return true;
                 }
                 return false;
