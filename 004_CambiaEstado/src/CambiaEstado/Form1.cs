@@ -18,11 +18,11 @@ namespace CambiaEstado
         public System.Windows.Forms.Button btnCancela;
 
         /// <summary>
-        /// width and heigth become the client size.
+        /// width and height become the client size.
         /// </summary>
-        public Form1(Int32 width, Int32 heigth)
+        public Form1(Int32 width, Int32 height)
         {
-            this.InitializeComponent(width, heigth);
+            this.InitializeComponent(width, height);
             this.Text = Globales.gNombreUtileria;
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
             // Controls are created after InitializeComponent so that this.Width already reflects
@@ -39,8 +39,8 @@ namespace CambiaEstado
             this.Show();
             // A new Thread is foreground by default, so the process keeps running until
             // Proceso.fProcesa returns, even after this window closes.
-            Thread vt = new Thread(Proceso.fProcesa);
-            vt.Start();
+            Thread hiloProceso = new Thread(Proceso.fProcesa);
+            hiloProceso.Start();
         }
 
         private void CreaVentana()
@@ -158,7 +158,7 @@ namespace CambiaEstado
             }
         }
 
-        public void fCambiaNomAvance(string aNombreProceso)
+        public void fCambiaNomAvance(string aTextoAvance)
         {
             if (!Globales.gCancelado)
             {
@@ -166,7 +166,7 @@ namespace CambiaEstado
                 {
                     Invoke(new MethodInvoker(() =>
                     {
-                        lblAvanceProceso.Text = aNombreProceso;
+                        lblAvanceProceso.Text = aTextoAvance;
                         lblAvanceProceso.Visible = true;
                         lblAvanceProceso.Refresh();
                     }));
