@@ -121,7 +121,7 @@ namespace CambiaEstado
         /// Destructive: the table is truncated before the copy and is not restored if the copy
         /// fails. A copy error only sets gError to the exception message.
         /// </summary>
-        public static void fillTableInDB(string tableName, string connectionString, DataTable tableWithValues, int ColumnMappings)
+        public static void fillTableInDB(string tableName, string connectionString, DataTable tableWithValues, int columnCount)
         {
             try
             {
@@ -133,10 +133,10 @@ namespace CambiaEstado
 
                     using (var sqlBlkCopy = new SqlBulkCopy(conn))
                     {
-                        // Columns are mapped by position 0..ColumnMappings-1. The DataTable's
+                        // Columns are mapped by position 0..columnCount-1. The DataTable's
                         // column order must therefore match the destination table's, and
-                        // ColumnMappings must not exceed either column count.
-                        for (var i = 0; i < ColumnMappings; i++)
+                        // columnCount must not exceed either column count.
+                        for (var i = 0; i < columnCount; i++)
                         {
                             sqlBlkCopy.ColumnMappings.Add(i, i);
                         }
