@@ -490,7 +490,7 @@ namespace CambiaEstado
 
         }
 
-        public void fixValidezEstatusRegistries()
+        public void fixValidezEstatusRegistros()
         {
             if(!Globales.getConnectionString() || !Globales.getDMConnectionString() || !Globales.getOMConnectionString())
             {
@@ -501,11 +501,11 @@ namespace CambiaEstado
             Globales.gTotalValidationFixed = 0;
             // Comprobante is fixed through the DM connection and Retenciones through the OM
             // connection. Each one uses the ToolLog table of its own database.
-            atomicFixValidateStatus(Globales.DMConStr, "Comprobante");
-            atomicFixValidateStatus(Globales.OMConStr, "Retenciones");            
+            fixValidateStatusInTable(Globales.DMConStr, "Comprobante");
+            fixValidateStatusInTable(Globales.OMConStr, "Retenciones");            
         }
 
-        private void atomicFixValidateStatus(string connectionString, string table)
+        private void fixValidateStatusInTable(string connectionString, string table)
         {
             ManejoSQL.EjecutaQueryReturnRes("TRUNCATE TABLE ToolLog", connectionString);
             // A TOP 1 check decides whether there is anything to fix before the log insert and the

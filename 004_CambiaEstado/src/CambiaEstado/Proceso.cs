@@ -215,7 +215,7 @@ namespace CambiaEstado
                 Globales.frmPrincipal.fCambiaNomProc("Arregla registros cuyo valor del Estatus es vacío");
                 // The repair only runs for SQL indexes. Any other provider only gets a log note
                 // and leaves the progress bar where it is.
-                if (Globales.provider.Trim().ToUpper() == "SQL") IntADD.fixValidezEstatusRegistries();
+                if (Globales.provider.Trim().ToUpper() == "SQL") IntADD.fixValidezEstatusRegistros();
                 else
                 {
                     AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nEste proceso es exclusivo para índices en SQL" + Globales.gError);
