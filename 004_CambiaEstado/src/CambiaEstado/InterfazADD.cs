@@ -19,7 +19,7 @@ namespace CambiaEstado
 {
     class InterfazADD
     {
-        string[] Borra;
+        string[] loteGuidsPorBorrar;
         string StrGUIDsRefs;
         public static SaciEntities.Sessions.Session gSession;
         SaciReferences.DigitalStorageServices.DigitalStorageClient DigitalStorage;
@@ -108,15 +108,15 @@ namespace CambiaEstado
                         Globales.frmPrincipal.fCambiaNomAvance("Documentos encontrados: " + Encontrados.ToString());
                         foreach (var Row in rowsADD.rows)
                         {
-                            var rowIndex = JsonConvert.DeserializeObject<List<IndexTerm>>(Row).Where(x => x.Name.ToLower() == "documentreferences").FirstOrDefault();
-                            if (rowIndex != null)
+                            var documentReferencesTerm = JsonConvert.DeserializeObject<List<IndexTerm>>(Row).Where(x => x.Name.ToLower() == "documentreferences").FirstOrDefault();
+                            if (documentReferencesTerm != null)
                             {
-                                var RefsToListGDS = JsonConvert.DeserializeObject<List<SaciReferences.DigitalStorageDocStyleService.MetadataDocumentRef>>(rowIndex.Value);
+                                var referencias = JsonConvert.DeserializeObject<List<SaciReferences.DigitalStorageDocStyleService.MetadataDocumentRef>>(documentReferencesTerm.Value);
                                 // Only references whose ApplicationType text is "Contabilidad" are
                                 // kept. Each row's list ends with its own trailing comma, so a row
                                 // without matches still adds a lone ",". The result can therefore
                                 // hold empty entries between commas.
-                                StrGUIDsRefs += string.Join(",", RefsToListGDS.Where(z => z.ApplicationType.ToString() == "Contabilidad").Select(x => x.Guid).ToList()) + ",";
+                                StrGUIDsRefs += string.Join(",", referencias.Where(z => z.ApplicationType.ToString() == "Contabilidad").Select(x => x.Guid).ToList()) + ",";
                             }
                         }
                         // The next window starts where the last one ended. Changing only one of
@@ -256,24 +256,24 @@ namespace CambiaEstado
         {
             if (StrGUIDsRefs != null)
             {
-                string compaGuidInQuery = string.Empty;
-                compaGuidInQuery = "DECLARE @ResADD TABLE(GUIDDoto nvarchar(36)) ";
+                string queryGuidsSinAsociacion = string.Empty;
+                queryGuidsSinAsociacion = "DECLARE @ResADD TABLE(GUIDDoto nvarchar(36)) ";
                 foreach (string GuidDoc in StrGUIDsRefs.Split(','))
                 {
                     // Each GUID is put into a table variable with quotes doubled. Empty entries
                     // left over from the split are inserted too and are filtered out later by
                     // ValidateReferencesList.
-                    compaGuidInQuery += " INSERT INTO @ResADD VALUES ('" + GuidDoc.Replace("'", "''") + "') ";
+                    queryGuidsSinAsociacion += " INSERT INTO @ResADD VALUES ('" + GuidDoc.Replace("'", "''") + "') ";
                 }
                 // The collation is case- and accent-sensitive, so a GUID that differs only in
                 // letter case counts as not linked and will be removed.
-                compaGuidInQuery += "select DISTINCT * from  @ResADD where GUIDDoto COLLATE Modern_Spanish_CS_AS not in (select distinct GuidRef from AsocCFDIs)";
-                Globales.gError = ManejoSQL.EjecutaQuery(compaGuidInQuery);
+                queryGuidsSinAsociacion += "select DISTINCT * from  @ResADD where GUIDDoto COLLATE Modern_Spanish_CS_AS not in (select distinct GuidRef from AsocCFDIs)";
+                Globales.gError = ManejoSQL.EjecutaQuery(queryGuidsSinAsociacion);
                 if (Globales.gError == "")
                 {
                     try
                     {
-                        List<string> compaGuidInList = new List<string>();
+                        List<string> guidsPorBorrar = new List<string>();
                         // The first Read is done before the do-while, so the loop body assumes
                         // there is at least one row. If the result is empty, GetString fails and
                         // the catch block logs the error.
@@ -282,7 +282,7 @@ namespace CambiaEstado
                         AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\nReferencias a borradas:");
                         do
                         {
-                            compaGuidInList.Add(ManejoSQL.vSQLDataReader.GetString(0));
+                            guidsPorBorrar.Add(ManejoSQL.vSQLDataReader.GetString(0));
                             AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n" + ManejoSQL.vSQLDataReader.GetString(0));
                             // Removals are sent in batches of gRemove GUIDs. Setting i to 0 here
                             // and then incrementing it restarts the count at 1 for the next batch.
@@ -290,14 +290,14 @@ namespace CambiaEstado
                             {
                                 // The counter adds only the non-empty GUIDs of the batch, the ones
                                 // that ValidateReferencesList keeps.
-                                Globales.gTotalBorrados = Globales.gTotalBorrados + compaGuidInList.Count(x => x != "");
+                                Globales.gTotalBorrados = Globales.gTotalBorrados + guidsPorBorrar.Count(x => x != "");
                                 Globales.frmPrincipal.fCambiaNomAvance("Documentos encontrados: " + Globales.gTotalBorrados.ToString());
-                                compaGuidInList = ValidateReferencesList(compaGuidInList);
-                                if (compaGuidInList.Count > 0)
+                                guidsPorBorrar = ValidateReferencesList(guidsPorBorrar);
+                                if (guidsPorBorrar.Count > 0)
                                 {
-                                    Borra = compaGuidInList.ToArray();
-                                    compaGuidInList.Clear();
-                                    DigitalStorage.RemoveAllReferencesByGuid(gSession.guid, Borra);
+                                    loteGuidsPorBorrar = guidsPorBorrar.ToArray();
+                                    guidsPorBorrar.Clear();
+                                    DigitalStorage.RemoveAllReferencesByGuid(gSession.guid, loteGuidsPorBorrar);
                                 }
                                 i = 0;
                             }
@@ -309,14 +309,14 @@ namespace CambiaEstado
                         // still waiting since the last full batch.
                         if (i > 1 && !Globales.gCancelado)
                         {
-                            Globales.gTotalBorrados = Globales.gTotalBorrados + compaGuidInList.Count(x => x != "");
+                            Globales.gTotalBorrados = Globales.gTotalBorrados + guidsPorBorrar.Count(x => x != "");
                             Globales.frmPrincipal.fCambiaNomAvance("Documentos encontrados: " + Globales.gTotalBorrados.ToString());
-                            compaGuidInList = ValidateReferencesList(compaGuidInList);
-                            if (compaGuidInList.Count > 0)
+                            guidsPorBorrar = ValidateReferencesList(guidsPorBorrar);
+                            if (guidsPorBorrar.Count > 0)
                             {
-                                Borra = compaGuidInList.ToArray();
-                                compaGuidInList.Clear();
-                                DigitalStorage.RemoveAllReferencesByGuid(gSession.guid, Borra);
+                                loteGuidsPorBorrar = guidsPorBorrar.ToArray();
+                                guidsPorBorrar.Clear();
+                                DigitalStorage.RemoveAllReferencesByGuid(gSession.guid, loteGuidsPorBorrar);
                             }
                             i = 1;
                         }
@@ -435,10 +435,10 @@ namespace CambiaEstado
                                     AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n" + ManejoSQL.vSQLDataReader.GetString(3) + ",\tejercicio: " + ((ManejoSQL.vSQLDataReader.GetValue(5) == null) ? "" : ManejoSQL.vSQLDataReader.GetValue(5).ToString()) + ",\tperiodo: " + ((ManejoSQL.vSQLDataReader.GetValue(6) == null) ? "" : ManejoSQL.vSQLDataReader.GetValue(6).ToString()) + ",\tnúmero: " + ((ManejoSQL.vSQLDataReader.GetValue(7) == null) ? "" : ManejoSQL.vSQLDataReader.GetValue(7).ToString()) + ",\tguid: " + ManejoSQL.vSQLDataReader.GetString(0));
                                 }
                                 //Guid del documento obtenido de la búsqueda realizada en el ADD
-                                var rowIndex = JsonConvert.DeserializeObject<List<IndexTerm>>(rowsADD.rows.First()).Where(x => x.Name.ToLower() == "guid" || x.Name.ToLower() == "guiddocument").FirstOrDefault();
-                                if (rowIndex != null)
+                                var guidTerm = JsonConvert.DeserializeObject<List<IndexTerm>>(rowsADD.rows.First()).Where(x => x.Name.ToLower() == "guid" || x.Name.ToLower() == "guiddocument").FirstOrDefault();
+                                if (guidTerm != null)
                                 {
-                                    Refs.Guid = rowIndex.Value;
+                                    Refs.Guid = guidTerm.Value;
                                     Refs.Reference = DocumentREF;
                                     DocumentREFs.Add(Refs);
                                 }
