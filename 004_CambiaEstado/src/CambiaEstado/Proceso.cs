@@ -51,11 +51,11 @@ namespace CambiaEstado
                 // Both systems run the same processing; only the log heading differs.
                 switch (Globales.gIdSistema)
                 {
-                    case "11":
+                    case Globales.kSisContabilidad:
                         AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "BriteVex Contabilidad");
                         fProcesaContabilidad();
                         break;
-                    case "201":
+                    case Globales.kSisBancos:
                         AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "BriteVex Bancos");
                         fProcesaContabilidad();
                         break;
