@@ -159,7 +159,7 @@ namespace CambiaEstado
                 gEndPoint = oConfig.GetValueToString("ConfigurationClient", "SaciClient", "SaciEndPoint");
                 SaciIP = oConfig.GetValueToString("ConfigurationClient", "SaciClient", "Saci");
                 String url = gEndPoint + "/storageRestServices/addapi/servicios/ambiente/" + gGuidDSLEmpresa;
-                // The 3000 ms timeout is in milliseconds. A timeout yields an empty string from
+                // The timeout is 3000 ms. A timeout yields an empty string from
                 // getRestString.
                 GeneralRest rest = new GeneralRest(url) { request = { Timeout = 3000, Method = "GET", ContentType = "application/json", ContentLength = 0 } };
                 resultado = rest.getRestString();

@@ -135,7 +135,7 @@ namespace CambiaEstado
                     // matches stay in the string and become empty GUIDs when it is split later.
                     if (StrGUIDsRefs != null && StrGUIDsRefs != "")
                     {
-                        //Elimina penultima ,
+                        //Elimina la última ,
                         try
                         {
                             StrGUIDsRefs = StrGUIDsRefs.Substring(0, StrGUIDsRefs.Length - 1);
@@ -415,13 +415,13 @@ namespace CambiaEstado
                                 // A type of "2" builds a comment from columns 4, 9, 8 and 7 and is
                                 // tagged Contability. Any other value uses columns 3, 5, 6 and 7
                                 // and is tagged Accounting.
-                                if (ManejoSQL.vSQLDataReader.GetString(2) == "2")//Si es poliza
+                                if (ManejoSQL.vSQLDataReader.GetString(2) == "2")//Si es documento bancario (cheque, depósito, egreso o ingreso)
                                 {
                                     DocumentREF.Comment = ManejoSQL.vSQLDataReader.GetString(4) + ", tipo: " + ManejoSQL.vSQLDataReader.GetString(9) + ", cuenta: " + ManejoSQL.vSQLDataReader.GetString(8) + ", folio: " + ManejoSQL.vSQLDataReader.GetValue(7).ToString() + ", empresa: " + Globales.gEmpresa + ", guid: " + ManejoSQL.vSQLDataReader.GetString(0);
                                     DocumentREF.ApplicationType = SaciReferences.DigitalStorageServices.MetadataDocumentRefApplicationType.Contability;
                                     AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n" + ManejoSQL.vSQLDataReader.GetString(4) + ",\ttipo: " + ManejoSQL.vSQLDataReader.GetString(9) + ",\tcuenta: " + ManejoSQL.vSQLDataReader.GetString(8) + ",\tfolio: " + ManejoSQL.vSQLDataReader.GetValue(7).ToString() + ",\tguid: " + ManejoSQL.vSQLDataReader.GetString(0));
                                 }
-                                else //Si es factura
+                                else //Si es póliza
                                 {
                                     DocumentREF.Comment = ManejoSQL.vSQLDataReader.GetString(3) + ", ejercicio: ";
                                     // The reader returns DBNull, not null, for empty columns, so
@@ -551,7 +551,7 @@ namespace CambiaEstado
                 List<string> detailOperations = processLogResult.AsEnumerable().Select(x => x.Field<string>("DetalleOperacion")).ToList();
                 AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, String.Join("|", detailOperations));
             }
-            ManejoSQL.EjecutaQueryReturnRes("TRUNCATE TABLE ToolLog", connectionString ); //Truncate log not deleted records because user kill the process. so old row is keep unseable        
+            ManejoSQL.EjecutaQueryReturnRes("TRUNCATE TABLE ToolLog", connectionString); // Empties ToolLog so rows of a killed run do not build up
         }
 
     }

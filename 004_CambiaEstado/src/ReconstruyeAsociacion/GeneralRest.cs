@@ -26,7 +26,7 @@ namespace ReconstruyeAsociacion
         }
 
         /// <summary>
-        /// Inicialize Rest services
+        /// Initializes the Rest service request
         /// </summary>
         /// <param name="uri">Rest services url</param>
         public GeneralRest(string uri)
