@@ -50,7 +50,6 @@ namespace CambiaEstado
                 //Se agregan credenciales del usuario
                 session.user.name = ConfigClient.GetValueToString("ConfigurationClient", "AddViewer", "AppUser");
                 session.user.password = ConfigClient.GetValueToString("ConfigurationClient", "AddViewer", "AppUserPswd");
-                string Pswduser = ConfigClient.GetValueToString("ConfigurationClient", "AddViewer", "AppUserPswd");
 
                 //Se indica el tipo de aplicación
                 session.aplication.type = SaciEntities.Sessions.Type.ADDViewer;
@@ -92,7 +91,6 @@ namespace CambiaEstado
                 // a range that covers that whole day.
                 strADDSTR = "\"fecha:[" + DateTime.Parse(Globales.gFechaIni.Replace("/", "-")).Ticks.ToString() + " TO " + DateTime.Parse(Globales.gFechaFin.Replace("/", "-")).AddHours(23).AddMinutes(59).AddSeconds(59.9).Ticks.ToString() + "]\"";
                 SaciReferences.DigitalStorageServices.Paging Pag = new SaciReferences.DigitalStorageServices.Paging();
-                string strGUIDsRefs = string.Empty;
                 Pag.beginRange = 0;
                 Pag.endRange = Globales.gPagin;
                 var rowsADD = DigitalStorage.SearchDocumentMultipleValues(Globales.gGuidDSLEmpresa, strADDSTR, "", false, Pag, SaciReferences.DigitalStorageServices.SortFieldType.fecha, true);
@@ -401,7 +399,6 @@ namespace CambiaEstado
                         //Se verifica que no encuentre guid
                         if (rowsADD == null || rowsADD.rows.Count() == 0)
                         {
-                            rowsADD = null;
                             //Busca registro en el ADD por GUID de la nueva factura
                             StrADDSTR = "\"uuid:" + ManejoSQL.vSQLDataReader.GetString(1) + "\"";
                             SaciReferences.DigitalStorageServices.MetadataDocumentRef DocumentREF = new SaciReferences.DigitalStorageServices.MetadataDocumentRef();
@@ -424,15 +421,13 @@ namespace CambiaEstado
                                 else //Si es póliza
                                 {
                                     DocumentREF.Comment = ManejoSQL.vSQLDataReader.GetString(3) + ", ejercicio: ";
-                                    // The reader returns DBNull, not null, for empty columns, so
-                                    // ToString gives "" in that case as well.
-                                    DocumentREF.Comment += ((ManejoSQL.vSQLDataReader.GetValue(5) == null) ? "" : ManejoSQL.vSQLDataReader.GetValue(5).ToString()) + ", periodo: ";
-                                    DocumentREF.Comment += ((ManejoSQL.vSQLDataReader.GetValue(6) == null) ? "" : ManejoSQL.vSQLDataReader.GetValue(6).ToString()) + ", número: ";
-                                    DocumentREF.Comment += ((ManejoSQL.vSQLDataReader.GetValue(7) == null) ? "" : ManejoSQL.vSQLDataReader.GetValue(7).ToString()) + ", empresa: ";
+                                    DocumentREF.Comment += ManejoSQL.vSQLDataReader.GetValue(5).ToString() + ", periodo: ";
+                                    DocumentREF.Comment += ManejoSQL.vSQLDataReader.GetValue(6).ToString() + ", número: ";
+                                    DocumentREF.Comment += ManejoSQL.vSQLDataReader.GetValue(7).ToString() + ", empresa: ";
                                     DocumentREF.Comment += Globales.gEmpresa + ", guid: ";
                                     DocumentREF.Comment += ManejoSQL.vSQLDataReader.GetString(0);
                                     DocumentREF.ApplicationType = SaciReferences.DigitalStorageServices.MetadataDocumentRefApplicationType.Accounting;
-                                    AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n" + ManejoSQL.vSQLDataReader.GetString(3) + ",\tejercicio: " + ((ManejoSQL.vSQLDataReader.GetValue(5) == null) ? "" : ManejoSQL.vSQLDataReader.GetValue(5).ToString()) + ",\tperiodo: " + ((ManejoSQL.vSQLDataReader.GetValue(6) == null) ? "" : ManejoSQL.vSQLDataReader.GetValue(6).ToString()) + ",\tnúmero: " + ((ManejoSQL.vSQLDataReader.GetValue(7) == null) ? "" : ManejoSQL.vSQLDataReader.GetValue(7).ToString()) + ",\tguid: " + ManejoSQL.vSQLDataReader.GetString(0));
+                                    AdministracionArchivos.EscribirBitácora(Globales.gRutaBitacora, "\r\n" + ManejoSQL.vSQLDataReader.GetString(3) + ",\tejercicio: " + ManejoSQL.vSQLDataReader.GetValue(5).ToString() + ",\tperiodo: " + ManejoSQL.vSQLDataReader.GetValue(6).ToString() + ",\tnúmero: " + ManejoSQL.vSQLDataReader.GetValue(7).ToString() + ",\tguid: " + ManejoSQL.vSQLDataReader.GetString(0));
                                 }
                                 //Guid del documento obtenido de la búsqueda realizada en el ADD
                                 var guidTerm = JsonConvert.DeserializeObject<List<IndexTerm>>(rowsADD.rows.First()).Where(x => x.Name.ToLower() == "guid" || x.Name.ToLower() == "guiddocument").FirstOrDefault();
