@@ -57,8 +57,7 @@ namespace CambiaEstado
                 //Se obtiene sesión
                 session = proxySecurityServices.Login(session);
 
-                SaciEntities.Sessions.Etc.ObSession obSession;
-                obSession = new SaciEntities.Sessions.Etc.ObSession();
+                SaciEntities.Sessions.Etc.ObSession obSession = new SaciEntities.Sessions.Etc.ObSession();
                 obSession.ControlTagSaci = new SaciEntities.Sessions.Etc.ControlTagSaci();
                 obSession.ControlTagSaci.GuidDSL = Globales.gGuidDSLEmpresa;
                 obSession.Guid = session.guid;
@@ -83,13 +82,12 @@ namespace CambiaEstado
         {
             try
             {
-                string strADDSTR = "";
                 int Encontrados = 0;
                 // Builds the range as a query on the "fecha" field in ticks, from the start day at
                 // 00:00 to the end day at 23:59:59.9. Both dates may use "/" or "-" because the
                 // slashes are swapped for dashes first. Example: start and end of 2020/01/15 give
                 // a range that covers that whole day.
-                strADDSTR = "\"fecha:[" + DateTime.Parse(Globales.gFechaIni.Replace("/", "-")).Ticks.ToString() + " TO " + DateTime.Parse(Globales.gFechaFin.Replace("/", "-")).AddHours(23).AddMinutes(59).AddSeconds(59.9).Ticks.ToString() + "]\"";
+                string strADDSTR = "\"fecha:[" + DateTime.Parse(Globales.gFechaIni.Replace("/", "-")).Ticks.ToString() + " TO " + DateTime.Parse(Globales.gFechaFin.Replace("/", "-")).AddHours(23).AddMinutes(59).AddSeconds(59.9).Ticks.ToString() + "]\"";
                 SaciReferences.DigitalStorageServices.Paging Pag = new SaciReferences.DigitalStorageServices.Paging();
                 Pag.beginRange = 0;
                 Pag.endRange = Globales.gPagin;
@@ -254,8 +252,7 @@ namespace CambiaEstado
         {
             if (StrGUIDsRefs != null)
             {
-                string queryGuidsSinAsociacion = string.Empty;
-                queryGuidsSinAsociacion = "DECLARE @ResADD TABLE(GUIDDoto nvarchar(36)) ";
+                string queryGuidsSinAsociacion = "DECLARE @ResADD TABLE(GUIDDoto nvarchar(36)) ";
                 foreach (string GuidDoc in StrGUIDsRefs.Split(','))
                 {
                     // Each GUID is put into a table variable with quotes doubled. Empty entries

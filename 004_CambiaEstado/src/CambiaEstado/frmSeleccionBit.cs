@@ -26,8 +26,7 @@ namespace CambiaEstado
             }
             else
             {
-                string mensaje = string.Empty;
-                mensaje = "Proceso terminado ";
+                string mensaje = "Proceso terminado ";
                 mensaje += "\r\nRFC: " + Globales.gRFCEmpresa;
                 mensaje += "\r\nReconstrucción en rango de fechas: " + Globales.gFechaIni + " al " + Globales.gFechaFin;
                 mensaje += "\r\nTotal de registros con asociación reconstruida: " + Globales.gTotalInsertados.ToString();
