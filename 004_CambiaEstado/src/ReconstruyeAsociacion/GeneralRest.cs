@@ -108,40 +108,32 @@ namespace ReconstruyeAsociacion
         /// </summary>
         private void SetParams(params object[] parameters)
         {
-            try
+            var resultList = new StringBuilder();
+
+            if (parameters != null && parameters.Count() != 0)
             {
-                var dataSize = 0;
-                var resultList = new StringBuilder();
-
-                if (parameters != null && parameters.Count() != 0)
+                foreach (var parameter in parameters)
                 {
-                    foreach (var parameter in parameters)
-                    {
-                        resultList.Append(this.SerializeObject(parameter));
-                    }
-                }
-
-                var postData = resultList.ToString();
-
-                if (!string.IsNullOrEmpty(postData))
-                {
-                    var byteArray = Encoding.UTF8.GetBytes(postData);
-
-                    // ContentLength counts UTF-8 bytes, not characters. For example, "año" is 3
-                    // characters but 4 bytes.
-                    request.ContentLength = byteArray.Length;
-                    Stream dataStream = request.GetRequestStream();
-                    dataStream.Write(byteArray, 0, byteArray.Length);
-                    dataStream.Close();
-                }
-                else
-                {
-                    request.ContentLength = dataSize;
+                    resultList.Append(this.SerializeObject(parameter));
                 }
             }
-            catch (Exception)
+
+            var postData = resultList.ToString();
+
+            if (!string.IsNullOrEmpty(postData))
             {
-                throw;
+                var byteArray = Encoding.UTF8.GetBytes(postData);
+
+                // ContentLength counts UTF-8 bytes, not characters. For example, "año" is 3
+                // characters but 4 bytes.
+                request.ContentLength = byteArray.Length;
+                Stream dataStream = request.GetRequestStream();
+                dataStream.Write(byteArray, 0, byteArray.Length);
+                dataStream.Close();
+            }
+            else
+            {
+                request.ContentLength = 0;
             }
         }
 
@@ -153,7 +145,6 @@ namespace ReconstruyeAsociacion
         /// <returns>Returns a JSON serialized string</returns>
         private string SerializeObject<T>(T obj)
         {
-            var result = new StringBuilder();
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 // The contract comes from the runtime type, not from T, so a derived object is
@@ -162,9 +153,8 @@ namespace ReconstruyeAsociacion
                 serializer.WriteObject(memoryStream, obj);
                 // GetBuffer returns the whole internal buffer, which can be longer than the data
                 // written. Only Length bytes are decoded.
-                result.Append(Encoding.UTF8.GetString(memoryStream.GetBuffer(), 0, Convert.ToInt32(memoryStream.Length)));
+                return Encoding.UTF8.GetString(memoryStream.GetBuffer(), 0, Convert.ToInt32(memoryStream.Length));
             }
-            return result.ToString();
         }
     }
 }
