@@ -154,7 +154,6 @@ namespace CambiaEstado
                         }
                         finally
                         {
-                            tableWithValues = null;
                             conn.Close();
                         }
                     }
