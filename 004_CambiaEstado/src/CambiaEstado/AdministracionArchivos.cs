@@ -141,8 +141,7 @@ namespace CambiaEstado
         {
             // The whole file is loaded and rewritten on every call. A missing node makes Element
             // return null and throws.
-            XDocument vXml = new XDocument();
-            vXml = XDocument.Load(aRutaArchivo);
+            XDocument vXml = XDocument.Load(aRutaArchivo);
             vXml.Element("Registros").Element(aNodo).Value = aValor;
             return EscribirContenido(aRutaArchivo, vXml.ToString());
         }
