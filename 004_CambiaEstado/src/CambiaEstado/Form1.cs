@@ -198,11 +198,7 @@ namespace CambiaEstado
         }
 
         #region Windows Form Designer generated code
-        /// <summary>
-        /// The defaults apply only when no arguments are passed. The constructor always passes its
-        /// own values.
-        /// </summary>
-        private void InitializeComponent(Int32 width = 489, Int32 height = 81)
+        private void InitializeComponent(Int32 width, Int32 height)
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Form1));
             this.SuspendLayout();
