@@ -25,7 +25,7 @@ namespace CFDStamp.Documents
         /// <summary>
         /// XSLT para la cadena original
         /// </summary>
-        public const String kFileNameXSLT1_1 = "PolizasPeriodo_1_2.xslt";
+        public const String kFileNameXSLT1_2 = "PolizasPeriodo_1_2.xslt";
 
         protected readonly String _pathXSLT;
         protected readonly ControlTagSaci _controlTag;
@@ -200,7 +200,7 @@ namespace CFDStamp.Documents
         {
             String xsltPath = string.Empty ;
             // Example: a folder of "C:\xslt" gives "C:\xslt\PolizasPeriodo_1_2.xslt".
-            xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_1);
+            xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_2);
 
             return ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
         }

@@ -15,11 +15,7 @@ namespace CFDStamp.Documents
         protected readonly string _pathXSLT;
         protected readonly SaciEntities.Sessions.Etc.ControlTagSaci _controlTag;
         protected readonly Guid _guidCertificate;
-        /// <summary>
-        /// Despite the constant's name, this version builds its original string from the
-        /// AuxiliarCtas_1_2 stylesheet.
-        /// </summary>
-        public const string kFileNameXSLT1_1 = "AuxiliarCtas_1_2.xslt";
+        public const string kFileNameXSLT1_2 = "AuxiliarCtas_1_2.xslt";
         private const String STR_COMPANY = "company";
         private const String STR_SESSION = "session";
 
@@ -185,7 +181,7 @@ namespace CFDStamp.Documents
         {
             string _originalString = string.Empty;
             // The path is PathXSLT joined with the 1_2 stylesheet name.
-            return ComprobanteXML.generaCadenaOriginal(Path.Combine(_pathXSLT, kFileNameXSLT1_1), xml);
+            return ComprobanteXML.generaCadenaOriginal(Path.Combine(_pathXSLT, kFileNameXSLT1_2), xml);
         }
 
         /// <summary>

@@ -14,11 +14,7 @@ namespace CFDStamp.Documents
         protected readonly string _pathXSLT;
         protected readonly SaciEntities.Sessions.Etc.ControlTagSaci _controlTag;
         protected readonly Guid _guidCertificate;
-        /// <summary>
-        /// Despite the constant's name, the original string comes from the AuxiliarFolios_1_2
-        /// stylesheet.
-        /// </summary>
-        public const string kFileNameXSLT1_1 = "AuxiliarFolios_1_2.xslt";
+        public const string kFileNameXSLT1_2 = "AuxiliarFolios_1_2.xslt";
         private const String STR_COMPANY = "company";
         private const String STR_SESSION = "session";
 
@@ -180,7 +176,7 @@ namespace CFDStamp.Documents
         {
             string _originalString = string.Empty;
             // The path is PathXSLT joined with the 1_2 stylesheet name.
-            return ComprobanteXML.generaCadenaOriginal(Path.Combine(_pathXSLT, kFileNameXSLT1_1), xml);
+            return ComprobanteXML.generaCadenaOriginal(Path.Combine(_pathXSLT, kFileNameXSLT1_2), xml);
         }
 
         /// <summary>

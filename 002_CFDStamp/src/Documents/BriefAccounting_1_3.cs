@@ -25,10 +25,7 @@ namespace CFDStamp.Documents
         protected readonly ControlTagSaci _controlTag;
         protected readonly Guid _guidCertificate;
 
-        /// <summary>
-        /// The name keeps the 1_1 suffix, but this class uses the 1_2 stylesheet.
-        /// </summary>
-        public const String kFileNameXSLT1_1 = "BalanzaComprobacion_1_2.xslt";
+        public const String kFileNameXSLT1_2 = "BalanzaComprobacion_1_2.xslt";
 
         private const string STR_COMPANY = "company";
         private const string STR_SESSION = "session";
@@ -215,7 +212,7 @@ namespace CFDStamp.Documents
             string originalStrValue = string.Empty;
 
             // For example, PathXSLT "C:\xslt" gives "C:\xslt\BalanzaComprobacion_1_2.xslt".
-            string xsltDirectory = System.IO.Path.Combine(_pathXSLT, kFileNameXSLT1_1);
+            string xsltDirectory = System.IO.Path.Combine(_pathXSLT, kFileNameXSLT1_2);
 
             originalStrValue = ComprobanteXML.generaCadenaOriginal(xsltDirectory, xml);
 
