@@ -103,42 +103,42 @@ namespace CFDStamp.Documents
                 string xmlBase = response.xmlValid;
                 // Trimming and removing the byte order mark U+FEFF keep stray leading characters
                 // out of the XSLT input, since any change to the original string changes the seal.
-                String originalSt = this.GetOriginalString(xmlBase.Trim().Replace("\uFEFF", ""));
+                String originalString = this.GetOriginalString(xmlBase.Trim().Replace("\uFEFF", ""));
 
-                DocumentCertificate serieDoc = new DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC);
-                serieDoc.GetDocument();
+                DocumentCertificate certificateDocument = new DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC);
+                certificateDocument.GetDocument();
 
                 // The certificate must match the password before any key is used. A mismatch
                 // raises code "12001".
-                ValidateCerResponse responseCert = serieDoc.ValidateDocument(password);
+                ValidateCerResponse responseCert = certificateDocument.ValidateDocument(password);
 
                 if (responseCert.HasError)
                     throw new ExceptionDSL(responseCert.GetErrorMessageFromArray(responseCert.ErrorMessage), "12001");
                 
                 // Both temporary file names share one fresh GUID so that concurrent issues do
                 // not collide. The paths are relative to the process working directory.
-                Guid v = Guid.NewGuid();
-                String pathKey = v.ToString() + ".key";
-                String pathXml = v.ToString() + ".xml";
+                Guid tempGuid = Guid.NewGuid();
+                String pathKey = tempGuid.ToString() + ".key";
+                String pathXml = tempGuid.ToString() + ".xml";
 
                 try
                 {
 
                     String signature = "";
 
-                    Certificado cert = (Certificado)serieDoc.GetDocument();
+                    Certificado cert = (Certificado)certificateDocument.GetDocument();
 
                     // LlavePrivada is stored as base64. The decoded bytes go to disk because
                     // MakeSignaturePKI takes a key file path and the password.
-                    byte[] keyCert = Convert.FromBase64String(cert.LlavePrivada);
+                    byte[] privateKey = Convert.FromBase64String(cert.LlavePrivada);
 
-                    MakeCert.WriteCertificate(pathKey, keyCert);
+                    MakeCert.WriteCertificate(pathKey, privateKey);
 
                     DSLCommon.Utilities.FileUtils file = new DSLCommon.Utilities.FileUtils("", pathXml);
                     file.Write(xmlBase);
 
                     // The seal signs the original string, not the XML itself.
-                    signature = BLCryptographicService.MakeSignaturePKI(originalSt, pathKey, password);
+                    signature = BLCryptographicService.MakeSignaturePKI(originalString, pathKey, password);
 
                     // The certificate number, seal and public certificate are stored together, so
                     // all three come from the same Certificado.

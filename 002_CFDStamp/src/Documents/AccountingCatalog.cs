@@ -104,42 +104,42 @@ namespace CFDStamp.Documents
                 string xmlBase = response.xmlValid;
                 // Stripping whitespace and U+FEFF keeps the original string, and therefore the
                 // seal, from depending on leading characters.
-                String originalSt = this.GetOriginalString(xmlBase.Trim().Replace("\uFEFF", ""));
+                String originalString = this.GetOriginalString(xmlBase.Trim().Replace("\uFEFF", ""));
 
-                DocumentCertificate serieDoc = new DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC);
-                serieDoc.GetDocument();
+                DocumentCertificate certificateDocument = new DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC);
+                certificateDocument.GetDocument();
 
                 // A wrong password or an invalid certificate stops issuing with code "12001"
                 // before any key is written.
-                ValidateCerResponse responseCert = serieDoc.ValidateDocument(password);
+                ValidateCerResponse responseCert = certificateDocument.ValidateDocument(password);
 
                 if (responseCert.HasError)
                     throw new ExceptionDSL(responseCert.GetErrorMessageFromArray(responseCert.ErrorMessage), "12001");
 
                 // One GUID names both temporary files, keeping parallel calls apart. The files
                 // land in the working directory.
-                Guid v = Guid.NewGuid();
-                String pathKey = v.ToString() + ".key";
-                String pathXml = v.ToString() + ".xml";
+                Guid tempGuid = Guid.NewGuid();
+                String pathKey = tempGuid.ToString() + ".key";
+                String pathXml = tempGuid.ToString() + ".xml";
 
                 try
                 {
 
                     String signature = "";
 
-                    Certificado cert = (Certificado)serieDoc.GetDocument();
+                    Certificado cert = (Certificado)certificateDocument.GetDocument();
 
                     // The private key is kept as base64. It is decoded to bytes and written to a
                     // file for the signing routine.
-                    byte[] keyCert = Convert.FromBase64String(cert.LlavePrivada);
+                    byte[] privateKey = Convert.FromBase64String(cert.LlavePrivada);
 
-                    MakeCert.WriteCertificate(pathKey, keyCert);
+                    MakeCert.WriteCertificate(pathKey, privateKey);
 
                     DSLCommon.Utilities.FileUtils file = new DSLCommon.Utilities.FileUtils("", pathXml);
                     file.Write(xmlBase);
 
                     // Signs the original string with the key file and the password.
-                    signature = BLCryptographicService.MakeSignaturePKI(originalSt, pathKey, password);
+                    signature = BLCryptographicService.MakeSignaturePKI(originalString, pathKey, password);
 
                     // Serial number, seal and public certificate all come from the same
                     // Certificado, keeping them consistent.

@@ -107,7 +107,7 @@ namespace CFDStamp.Documents
                 string xmlBase = response.xmlValid;
                 // Trimming and removing U+FEFF keep leading characters out of the transform, so
                 // the seal depends only on document content.
-                String originalSt = this.GetOriginalString(xmlBase.Trim().Replace("\uFEFF", ""));
+                String originalString = this.GetOriginalString(xmlBase.Trim().Replace("\uFEFF", ""));
 
 
                 // Placeholders, replaced in whichever storage branch runs below.
@@ -119,9 +119,9 @@ namespace CFDStamp.Documents
                 // session.
                 if(StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false).Equals("Lucene"))
                 {
-                    DocumentCertificate serieDoc = new DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC);
-                    cert = (Certificado)serieDoc.GetDocument();
-                    responseCert = serieDoc.ValidateDocument(password);
+                    DocumentCertificate certificateDocument = new DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC);
+                    cert = (Certificado)certificateDocument.GetDocument();
+                    responseCert = certificateDocument.ValidateDocument(password);
 
                 }
                 else
@@ -129,8 +129,8 @@ namespace CFDStamp.Documents
                     // Here the certificate is fetched first and handed to the validator. In the
                     // Lucene branch the validator loads the certificate itself.
                     cert = (new DigitalStorage.DigitalStorage()).getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), this._document.RFC);
-                    StorageBaseEntities.DocumentCertificate serieDoc = new StorageBaseEntities.DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC, cert);
-                    responseCert = serieDoc.ValidateDocument(password);
+                    StorageBaseEntities.DocumentCertificate certificateDocument = new StorageBaseEntities.DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC, cert);
+                    responseCert = certificateDocument.ValidateDocument(password);
                 }
 
                 // Either branch must pass the password check, otherwise issuing stops with code
@@ -140,9 +140,9 @@ namespace CFDStamp.Documents
 
                 // A single fresh GUID names both temporary files in the working directory, so
                 // concurrent calls do not clash.
-                Guid v = Guid.NewGuid();
-                String pathKey = v.ToString() + ".key";
-                String pathXml = v.ToString() + ".xml";
+                Guid tempGuid = Guid.NewGuid();
+                String pathKey = tempGuid.ToString() + ".key";
+                String pathXml = tempGuid.ToString() + ".xml";
 
                 try
                 {
@@ -151,15 +151,15 @@ namespace CFDStamp.Documents
 
                     // The base64 private key is decoded and written to a file because signing
                     // takes a key path.
-                    byte[] keyCert = Convert.FromBase64String(cert.LlavePrivada);
+                    byte[] privateKey = Convert.FromBase64String(cert.LlavePrivada);
 
-                    MakeCert.WriteCertificate(pathKey, keyCert);
+                    MakeCert.WriteCertificate(pathKey, privateKey);
 
                     DSLCommon.Utilities.FileUtils file = new DSLCommon.Utilities.FileUtils("", pathXml);
                     file.Write(xmlBase);
 
                     // The seal is computed over the original string, not over the XML.
-                    signature = BLCryptographicService.MakeSignaturePKI(originalSt, pathKey, password);
+                    signature = BLCryptographicService.MakeSignaturePKI(originalString, pathKey, password);
 
                     // The three seal fields are taken from the same certificate that was validated
                     // above.

@@ -103,7 +103,7 @@ namespace CFDStamp.Documents
                 string xmlBase = response.xmlValid;
                 // Trimming and removing U+FEFF keep the transform input free of leading characters
                 // that would change the seal.
-                String originalSt = this.GetOriginalString(xmlBase.Trim().Replace("\uFEFF", ""));
+                String originalString = this.GetOriginalString(xmlBase.Trim().Replace("\uFEFF", ""));
 
                 /**
                  * Validaciones de certificado
@@ -116,9 +116,9 @@ namespace CFDStamp.Documents
                 // which fetches the complete certificate without a session.
                 if (StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false).Equals("Lucene"))
                 {
-                    DocumentCertificate serieDoc = new DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC);
-                    cert = (Certificado)serieDoc.GetDocument();
-                    responseCert = serieDoc.ValidateDocument(password);
+                    DocumentCertificate certificateDocument = new DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC);
+                    cert = (Certificado)certificateDocument.GetDocument();
+                    responseCert = certificateDocument.ValidateDocument(password);
 
                 }
                 else
@@ -126,8 +126,8 @@ namespace CFDStamp.Documents
                     // The certificate is fetched first and passed into the validator. The Lucene
                     // branch instead lets the validator load it.
                     cert = (new DigitalStorage.DigitalStorage()).getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), this._document.RFC);
-                    StorageBaseEntities.DocumentCertificate serieDoc = new StorageBaseEntities.DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC, cert);
-                    responseCert = serieDoc.ValidateDocument(password);
+                    StorageBaseEntities.DocumentCertificate certificateDocument = new StorageBaseEntities.DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC, cert);
+                    responseCert = certificateDocument.ValidateDocument(password);
                 }
 
                 // A failed password or certificate check in either branch stops issuing with code
@@ -137,9 +137,9 @@ namespace CFDStamp.Documents
 
                 // One GUID names both temporary files so that parallel issues never share a
                 // path. The paths are relative to the working directory.
-                Guid v = Guid.NewGuid();
-                String pathKey = v.ToString() + ".key";
-                String pathXml = v.ToString() + ".xml";
+                Guid tempGuid = Guid.NewGuid();
+                String pathKey = tempGuid.ToString() + ".key";
+                String pathXml = tempGuid.ToString() + ".xml";
 
                 try
                 {
@@ -148,15 +148,15 @@ namespace CFDStamp.Documents
 
                     // The private key is stored as base64. It is decoded and written to a file
                     // because MakeSignaturePKI reads it from a path.
-                    byte[] keyCert = Convert.FromBase64String(cert.LlavePrivada);
+                    byte[] privateKey = Convert.FromBase64String(cert.LlavePrivada);
 
-                    MakeCert.WriteCertificate(pathKey, keyCert);
+                    MakeCert.WriteCertificate(pathKey, privateKey);
 
                     DSLCommon.Utilities.FileUtils file = new DSLCommon.Utilities.FileUtils("", pathXml);
                     file.Write(xmlBase);
 
                     // Signs the original string with the key file and the password.
-                    signature = BLCryptographicService.MakeSignaturePKI(originalSt, pathKey, password);
+                    signature = BLCryptographicService.MakeSignaturePKI(originalString, pathKey, password);
 
                     // Number, seal and public certificate all come from the same validated
                     // certificate.
