@@ -73,16 +73,16 @@ namespace CFDStamp.Documents
             {
                 string message = ex.Message + " | ";
                 // log this exception
-                LogEntry _logEntry;
+                LogEntry logEntry;
 
-                _logEntry = new LogEntry();
-                _logEntry.Message = DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace;
-                _logEntry.Categories.Add("ExceptionHandling");
-                _logEntry.EventId = 1;
-                _logEntry.Priority = 1;
-                _logEntry.Severity = System.Diagnostics.TraceEventType.Error;
-                _logEntry.Title = "BriefAccounting.PreIssue";
-                Logger.Write(_logEntry);
+                logEntry = new LogEntry();
+                logEntry.Message = DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace;
+                logEntry.Categories.Add("ExceptionHandling");
+                logEntry.EventId = 1;
+                logEntry.Priority = 1;
+                logEntry.Severity = System.Diagnostics.TraceEventType.Error;
+                logEntry.Title = "BriefAccounting.PreIssue";
+                Logger.Write(logEntry);
                 throw ex;
             }
         }
@@ -104,42 +104,42 @@ namespace CFDStamp.Documents
                 // Leading whitespace and every U+FEFF byte-order mark are removed, so the
                 // stylesheet receives bare XML.
                 string cadenaOriginalStr = this.GetOriginalString(xmlValid.Trim().Replace("\ufeff", string.Empty));
-                DocumentCertificate docCer = new DocumentCertificate(_indexName, _guidCertificate, _document.RFC);
-                docCer.GetDocument();
+                DocumentCertificate certificateDocument = new DocumentCertificate(_indexName, _guidCertificate, _document.RFC);
+                certificateDocument.GetDocument();
                 // The password is checked against the stored certificate before the private key
                 // ever reaches disk. Code 12001 separates certificate failures from schema
                 // failures (12023).
-                ValidateCerResponse response3 = docCer.ValidateDocument(password);
+                ValidateCerResponse certificateResponse = certificateDocument.ValidateDocument(password);
 
-                if (response3.HasError)
-                    throw new ExceptionDSL(response3.GetErrorMessageFromArray(response3.ErrorMessage), "12001");
+                if (certificateResponse.HasError)
+                    throw new ExceptionDSL(certificateResponse.GetErrorMessageFromArray(certificateResponse.ErrorMessage), "12001");
 
                 // A fresh GUID names the temporary files, so two reports signed at the same
                 // moment never share a file. A relative name resolves against the process
                 // working directory.
                 Guid guid = Guid.NewGuid();
-                string strLocation = (guid.ToString() + ".key");
-                string strSourceFilename = (guid.ToString()) + ".xml";
+                string keyPath = (guid.ToString() + ".key");
+                string xmlPath = (guid.ToString()) + ".xml";
 
                 try
                 {
-                    string valor = "";
-                    Certificado cer = (Certificado)docCer.GetDocument();
+                    string seal = "";
+                    Certificado certificate = (Certificado)certificateDocument.GetDocument();
                     // The private key is stored as Base64. It is decoded and written to a file
                     // because MakeSignaturePKI takes a key path rather than bytes.
-                    byte[] key = Convert.FromBase64String(cer.LlavePrivada);
+                    byte[] key = Convert.FromBase64String(certificate.LlavePrivada);
 
-                    MakeCert.WriteCertificate(strLocation, key);
-                    FileUtils utils = new FileUtils("", strSourceFilename);
+                    MakeCert.WriteCertificate(keyPath, key);
+                    FileUtils utils = new FileUtils("", xmlPath);
                     utils.Write(xmlValid);
 
-                    valor = BLCryptographicService.MakeSignaturePKI(cadenaOriginalStr, strLocation, password);
+                    seal = BLCryptographicService.MakeSignaturePKI(cadenaOriginalStr, keyPath, password);
 
                     // These three fields are set only after signing returns, so a failed signature
                     // leaves the report without them.
-                    _document.noCertificado = cer.CertificateInf.SerialNumber;
-                    _document.Sello = valor;
-                    _document.Certificado = cer.LlavePublica;
+                    _document.noCertificado = certificate.CertificateInf.SerialNumber;
+                    _document.Sello = seal;
+                    _document.Certificado = certificate.LlavePublica;
                 }
                 catch (Exception ex)
                 {
@@ -160,8 +160,8 @@ namespace CFDStamp.Documents
                 finally
                 {
                     // The temporary files are deleted whether or not signing succeeded.
-                    System.IO.File.Delete(strLocation);
-                    System.IO.File.Delete(strSourceFilename);
+                    System.IO.File.Delete(keyPath);
+                    System.IO.File.Delete(xmlPath);
                 }
 
                 // Validates again so the newly written seal and certificate fields are also
@@ -194,9 +194,9 @@ namespace CFDStamp.Documents
             string originalStrValue = string.Empty;
 
             // For example, PathXSLT "C:\xslt" gives "C:\xslt\BalanzaComprobacion_1_1.xslt".
-            string xsltDirectory = System.IO.Path.Combine(_pathXSLT, kFileNameXSLT1_1);
+            string xsltPath = System.IO.Path.Combine(_pathXSLT, kFileNameXSLT1_1);
 
-            originalStrValue = ComprobanteXML.generaCadenaOriginal(xsltDirectory, xml);
+            originalStrValue = ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
 
             return originalStrValue;
         }

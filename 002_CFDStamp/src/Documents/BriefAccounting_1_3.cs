@@ -74,16 +74,16 @@ namespace CFDStamp.Documents
             {
                 string message = ex.Message + " | ";
                 // log this exception
-                LogEntry _logEntry;
+                LogEntry logEntry;
 
-                _logEntry = new LogEntry();
-                _logEntry.Message = DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace;
-                _logEntry.Categories.Add("ExceptionHandling");
-                _logEntry.EventId = 1;
-                _logEntry.Priority = 1;
-                _logEntry.Severity = System.Diagnostics.TraceEventType.Error;
-                _logEntry.Title = "BriefAccounting.PreIssue";
-                Logger.Write(_logEntry);
+                logEntry = new LogEntry();
+                logEntry.Message = DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace;
+                logEntry.Categories.Add("ExceptionHandling");
+                logEntry.EventId = 1;
+                logEntry.Priority = 1;
+                logEntry.Severity = System.Diagnostics.TraceEventType.Error;
+                logEntry.Title = "BriefAccounting.PreIssue";
+                Logger.Write(logEntry);
                 throw ex;
             }
         }
@@ -107,57 +107,57 @@ namespace CFDStamp.Documents
                 string cadenaOriginalStr = this.GetOriginalString(xmlValid.Trim().Replace("\ufeff", string.Empty));
 
                 // Both are placeholders, replaced in whichever storage branch runs below.
-                ValidateCerResponse response3 = new ValidateCerResponse();
-                Certificado cer = new Certificado();
+                ValidateCerResponse certificateResponse = new ValidateCerResponse();
+                Certificado certificate = new Certificado();
 
                 // The comparison with "Lucene" is exact and case-sensitive. Every other storage
                 // name falls through to the session-free lookup.
                 if (StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false).Equals("Lucene"))
                 {
-                    DigitalStorage.Documents.DocumentCertificate docCer = new DigitalStorage.Documents.DocumentCertificate(_indexName, _guidCertificate, _document.RFC);
-                    cer = (Certificado)docCer.GetDocument();
-                    response3 = docCer.ValidateDocument(password);
+                    DigitalStorage.Documents.DocumentCertificate certificateDocument = new DigitalStorage.Documents.DocumentCertificate(_indexName, _guidCertificate, _document.RFC);
+                    certificate = (Certificado)certificateDocument.GetDocument();
+                    certificateResponse = certificateDocument.ValidateDocument(password);
                 }
                 else
                 {
                     DigitalStorage.DigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
-                    cer = (Certificado)digitalStorage.getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), _document.RFC);
+                    certificate = (Certificado)digitalStorage.getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), _document.RFC);
                     // Wraps the certificate already loaded above, so the password check reuses it
                     // without another fetch.
-                    StorageBaseEntities.DocumentCertificate storageDocument = new StorageBaseEntities.DocumentCertificate(_indexName, _guidCertificate, _document.RFC, cer);
-                    response3 = storageDocument.ValidateDocument(password);
+                    StorageBaseEntities.DocumentCertificate storageDocument = new StorageBaseEntities.DocumentCertificate(_indexName, _guidCertificate, _document.RFC, certificate);
+                    certificateResponse = storageDocument.ValidateDocument(password);
                 }
 
                 // Code 12001 marks a certificate or password failure, raised before any key file
                 // is written.
-                if (response3.HasError)
-                    throw new ExceptionDSL(response3.GetErrorMessageFromArray(response3.ErrorMessage), "12001");
+                if (certificateResponse.HasError)
+                    throw new ExceptionDSL(certificateResponse.GetErrorMessageFromArray(certificateResponse.ErrorMessage), "12001");
 
                 // The GUID-based names keep concurrent issues from overwriting each other's
                 // key or XML file in the working directory.
                 Guid guid = Guid.NewGuid();
-                string strLocation = (guid.ToString() + ".key");
-                string strSourceFilename = (guid.ToString()) + ".xml";
+                string keyPath = (guid.ToString() + ".key");
+                string xmlPath = (guid.ToString()) + ".xml";
 
                 try
                 {
-                    string valor = "";
+                    string seal = "";
 
                     // The stored key is Base64. It is written to disk because the signing service
                     // reads the key from a file path.
-                    byte[] key = Convert.FromBase64String(cer.LlavePrivada);
+                    byte[] key = Convert.FromBase64String(certificate.LlavePrivada);
 
-                    MakeCert.WriteCertificate(strLocation, key);
-                    FileUtils utils = new FileUtils("", strSourceFilename);
+                    MakeCert.WriteCertificate(keyPath, key);
+                    FileUtils utils = new FileUtils("", xmlPath);
                     utils.Write(xmlValid);
 
-                    valor = BLCryptographicService.MakeSignaturePKI(cadenaOriginalStr, strLocation, password);
+                    seal = BLCryptographicService.MakeSignaturePKI(cadenaOriginalStr, keyPath, password);
 
                     // Assigned only after MakeSignaturePKI returns, so a signing failure leaves
                     // these fields as they were.
-                    _document.noCertificado = cer.CertificateInf.SerialNumber;
-                    _document.Sello = valor;
-                    _document.Certificado = cer.LlavePublica;
+                    _document.noCertificado = certificate.CertificateInf.SerialNumber;
+                    _document.Sello = seal;
+                    _document.Certificado = certificate.LlavePublica;
                 }
                 catch (Exception ex)
                 {
@@ -178,8 +178,8 @@ namespace CFDStamp.Documents
                 finally
                 {
                     // Runs whether or not signing and assignment succeeded.
-                    System.IO.File.Delete(strLocation);
-                    System.IO.File.Delete(strSourceFilename);
+                    System.IO.File.Delete(keyPath);
+                    System.IO.File.Delete(xmlPath);
                 }
 
                 // Revalidation covers the seal, certificate number and public certificate just
@@ -212,9 +212,9 @@ namespace CFDStamp.Documents
             string originalStrValue = string.Empty;
 
             // For example, PathXSLT "C:\xslt" gives "C:\xslt\BalanzaComprobacion_1_2.xslt".
-            string xsltDirectory = System.IO.Path.Combine(_pathXSLT, kFileNameXSLT1_2);
+            string xsltPath = System.IO.Path.Combine(_pathXSLT, kFileNameXSLT1_2);
 
-            originalStrValue = ComprobanteXML.generaCadenaOriginal(xsltDirectory, xml);
+            originalStrValue = ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
 
             return originalStrValue;
         }
