@@ -106,7 +106,7 @@ namespace CFDStamp.Documents
                 // Both temporary files share one fresh GUID, so concurrent Issue calls get
                 // different names and each key file stays paired with its own XML.
                 Guid tmpGuid = System.Guid.NewGuid();
-                string fileNameKEYPFX = tmpGuid.ToString() + ".key";
+                string fileNameKey = tmpGuid.ToString() + ".key";
                 string fileNameXML = tmpGuid.ToString() + ".xml";
 
                 try
@@ -116,15 +116,15 @@ namespace CFDStamp.Documents
                     // The stored private key is Base64. Text that is not valid Base64 throws here,
                     // and the inner catch logs the error and rethrows it.
                     byte[] privateKey = System.Convert.FromBase64String(tmpCertificate.LlavePrivada);
-                    DSLCommon.MakeCert.WriteCertificate(fileNameKEYPFX, privateKey);
+                    DSLCommon.MakeCert.WriteCertificate(fileNameKey, privateKey);
 
                     // I/O: Esta operacion se hace con el fin de almacenar el CFDI en un directorio temporalmente (todo el proceso es I/O)
-                    DSLCommon.Utilities.FileUtils objWriteFileXML = new DSLCommon.Utilities.FileUtils("", fileNameXML);
-                    objWriteFileXML.Write(docXML);
+                    DSLCommon.Utilities.FileUtils xmlFile = new DSLCommon.Utilities.FileUtils("", fileNameXML);
+                    xmlFile.Write(docXML);
 
                     // The signing call reads the key from the file written above and opens it with
                     // the same password that passed validation.
-                    sello = Stamping.BusinessLayer.BLCryptographicService.MakeSignaturePKI(cadenaOriginal, fileNameKEYPFX, password);
+                    sello = Stamping.BusinessLayer.BLCryptographicService.MakeSignaturePKI(cadenaOriginal, fileNameKey, password);
                     // Serial number, seal and public certificate come from the same certificate
                     // record, so the three stay consistent with each other.
                     _document.noCertificado = tmpCertificate.CertificateInf.SerialNumber;
@@ -141,7 +141,7 @@ namespace CFDStamp.Documents
                 finally
                 {
                     // The key and XML files are removed whether or not signing succeeded.
-                    File.Delete(fileNameKEYPFX);
+                    File.Delete(fileNameKey);
                     File.Delete(fileNameXML);
                 }
 

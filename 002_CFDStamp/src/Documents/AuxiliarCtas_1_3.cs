@@ -107,12 +107,12 @@ namespace CFDStamp.Documents
                 }
                 else
                 {
-                    DigitalStorage.DigitalStorage ds = new DigitalStorage.DigitalStorage();
+                    DigitalStorage.DigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
                     // The certificate is looked up by id and by the document's RFC, the same keys
                     // the Lucene branch uses.
-                    tmpCertificate = ds.getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), _document.RFC);
-                    StorageBaseEntities.DocumentCertificate dc = new StorageBaseEntities.DocumentCertificate(_indexName, _guidCertificate, _document.RFC, tmpCertificate);
-                    validateCertificado = dc.ValidateDocument(password);
+                    tmpCertificate = digitalStorage.getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), _document.RFC);
+                    StorageBaseEntities.DocumentCertificate certificateDocument = new StorageBaseEntities.DocumentCertificate(_indexName, _guidCertificate, _document.RFC, tmpCertificate);
+                    validateCertificado = certificateDocument.ValidateDocument(password);
                 }
 
                 if (validateCertificado.HasError)
@@ -123,7 +123,7 @@ namespace CFDStamp.Documents
 
                 // One GUID names both temporary files, so parallel calls do not collide.
                 Guid tmpGuid = System.Guid.NewGuid();
-                string fileNameKEYPFX = tmpGuid.ToString() + ".key";
+                string fileNameKey = tmpGuid.ToString() + ".key";
                 string fileNameXML = tmpGuid.ToString() + ".xml";
 
                 try
@@ -132,15 +132,15 @@ namespace CFDStamp.Documents
                     // LlavePrivada is Base64. Text that is not valid Base64 throws here, and the
                     // inner catch logs it and rethrows.
                     byte[] privateKey = System.Convert.FromBase64String(tmpCertificate.LlavePrivada);
-                    DSLCommon.MakeCert.WriteCertificate(fileNameKEYPFX, privateKey);
+                    DSLCommon.MakeCert.WriteCertificate(fileNameKey, privateKey);
 
                     // I/O: Esta operacion se hace con el fin de almacenar el CFDI en un directorio temporalmente (todo el proceso es I/O)
-                    DSLCommon.Utilities.FileUtils objWriteFileXML = new DSLCommon.Utilities.FileUtils("", fileNameXML);
-                    objWriteFileXML.Write(docXML);
+                    DSLCommon.Utilities.FileUtils xmlFile = new DSLCommon.Utilities.FileUtils("", fileNameXML);
+                    xmlFile.Write(docXML);
 
                     // The key file is opened with the password that just passed certificate
                     // validation.
-                    sello = Stamping.BusinessLayer.BLCryptographicService.MakeSignaturePKI(cadenaOriginal, fileNameKEYPFX, password);
+                    sello = Stamping.BusinessLayer.BLCryptographicService.MakeSignaturePKI(cadenaOriginal, fileNameKey, password);
                     // The serial number, seal and public certificate all come from the certificate
                     // that produced the signature.
                     _document.noCertificado = tmpCertificate.CertificateInf.SerialNumber;
@@ -157,7 +157,7 @@ namespace CFDStamp.Documents
                 finally
                 {
                     // The temporary files are deleted whether or not signing succeeds.
-                    File.Delete(fileNameKEYPFX);
+                    File.Delete(fileNameKey);
                     File.Delete(fileNameXML);
                 }
 

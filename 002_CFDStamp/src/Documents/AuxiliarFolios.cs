@@ -101,7 +101,7 @@ namespace CFDStamp.Documents
                 // A single GUID names the key and XML files, so concurrent calls keep separate
                 // files.
                 Guid tmpGuid = System.Guid.NewGuid();
-                string fileNameKEYPFX = tmpGuid.ToString() + ".key";
+                string fileNameKey = tmpGuid.ToString() + ".key";
                 string fileNameXML = tmpGuid.ToString() + ".xml";
 
                 try
@@ -111,15 +111,15 @@ namespace CFDStamp.Documents
                     // LlavePrivada must be valid Base64. Otherwise this throws, and the inner
                     // catch logs it and rethrows.
                     byte[] privateKey = System.Convert.FromBase64String(tmpCertificate.LlavePrivada);
-                    DSLCommon.MakeCert.WriteCertificate(fileNameKEYPFX, privateKey);
+                    DSLCommon.MakeCert.WriteCertificate(fileNameKey, privateKey);
 
                     // I/O: Esta operacion se hace con el fin de almacenar el CFDI en un directorio temporalmente (todo el proceso es I/O)
-                    DSLCommon.Utilities.FileUtils objWriteFileXML = new DSLCommon.Utilities.FileUtils("", fileNameXML);
-                    objWriteFileXML.Write(docXML);
+                    DSLCommon.Utilities.FileUtils xmlFile = new DSLCommon.Utilities.FileUtils("", fileNameXML);
+                    xmlFile.Write(docXML);
 
                     // The signature covers the original string, using the key file and the
                     // validated password.
-                    sello = Stamping.BusinessLayer.BLCryptographicService.MakeSignaturePKI(cadenaOriginal, fileNameKEYPFX, password);
+                    sello = Stamping.BusinessLayer.BLCryptographicService.MakeSignaturePKI(cadenaOriginal, fileNameKey, password);
 
                     // Serial number, seal and public certificate are taken from one certificate
                     // record.
@@ -137,7 +137,7 @@ namespace CFDStamp.Documents
                 finally
                 {
                     // The temporary files are removed whether or not the signature succeeded.
-                    File.Delete(fileNameKEYPFX);
+                    File.Delete(fileNameKey);
                     File.Delete(fileNameXML);
                 }
 

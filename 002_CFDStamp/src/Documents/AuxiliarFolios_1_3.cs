@@ -103,11 +103,11 @@ namespace CFDStamp.Documents
                 }
                 else
                 {
-                    DigitalStorage.DigitalStorage ds = new DigitalStorage.DigitalStorage();
+                    DigitalStorage.DigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
                     // The lookup uses the certificate id as text together with the document's RFC.
-                    tmpCertificate = ds.getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), _document.RFC);
-                    StorageBaseEntities.DocumentCertificate dc = new StorageBaseEntities.DocumentCertificate(_indexName, _guidCertificate, _document.RFC, tmpCertificate);
-                    validateCertificado = dc.ValidateDocument(password);
+                    tmpCertificate = digitalStorage.getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), _document.RFC);
+                    StorageBaseEntities.DocumentCertificate certificateDocument = new StorageBaseEntities.DocumentCertificate(_indexName, _guidCertificate, _document.RFC, tmpCertificate);
+                    validateCertificado = certificateDocument.ValidateDocument(password);
                 }
 
                 if (validateCertificado.HasError)
@@ -119,7 +119,7 @@ namespace CFDStamp.Documents
                 // Both temporary file names share one new GUID, so parallel calls cannot
                 // collide.
                 Guid tmpGuid = System.Guid.NewGuid();
-                string fileNameKEYPFX = tmpGuid.ToString() + ".key";
+                string fileNameKey = tmpGuid.ToString() + ".key";
                 string fileNameXML = tmpGuid.ToString() + ".xml";
 
                 try
@@ -128,14 +128,14 @@ namespace CFDStamp.Documents
                     // The private key is stored as Base64. Invalid text throws here, and the inner
                     // catch logs it and rethrows.
                     byte[] privateKey = System.Convert.FromBase64String(tmpCertificate.LlavePrivada);
-                    DSLCommon.MakeCert.WriteCertificate(fileNameKEYPFX, privateKey);
+                    DSLCommon.MakeCert.WriteCertificate(fileNameKey, privateKey);
 
                     // I/O: Esta operacion se hace con el fin de almacenar el CFDI en un directorio temporalmente (todo el proceso es I/O)
-                    DSLCommon.Utilities.FileUtils objWriteFileXML = new DSLCommon.Utilities.FileUtils("", fileNameXML);
-                    objWriteFileXML.Write(docXML);
+                    DSLCommon.Utilities.FileUtils xmlFile = new DSLCommon.Utilities.FileUtils("", fileNameXML);
+                    xmlFile.Write(docXML);
 
                     // The key file is opened with the password that passed validation.
-                    sello = Stamping.BusinessLayer.BLCryptographicService.MakeSignaturePKI(cadenaOriginal, fileNameKEYPFX, password);
+                    sello = Stamping.BusinessLayer.BLCryptographicService.MakeSignaturePKI(cadenaOriginal, fileNameKey, password);
 
                     // The serial number, seal and public certificate all come from the signing
                     // certificate.
@@ -153,7 +153,7 @@ namespace CFDStamp.Documents
                 finally
                 {
                     // The temporary files are deleted whether or not signing has succeeded.
-                    File.Delete(fileNameKEYPFX);
+                    File.Delete(fileNameKey);
                     File.Delete(fileNameXML);
                 }
 
