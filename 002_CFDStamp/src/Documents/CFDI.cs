@@ -222,27 +222,27 @@ namespace CFDStamp.Documents
           throw new DSLCommon.ExceptionDSL(valXMLRes.GetErrorMessageFromArray(valXMLRes.ErrorMessage), "12023");
         }
 
-        Stamping2.Comprobante nuevo = DSLCommon.Serializer.DeserializeObject<Stamping2.Comprobante>(DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Comprobante>(this._document));
+        Stamping2.Comprobante comprobante = DSLCommon.Serializer.DeserializeObject<Stamping2.Comprobante>(DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Comprobante>(this._document));
 
-        Stamping2.ControlTag ct = new GetStampedControlTag().getStampedControlTag(this._controlTag);
+        Stamping2.ControlTag stampControlTag = new GetStampedControlTag().getStampedControlTag(this._controlTag);
 
         Stamping2.getStampResult result = new Stamping2.getStampResult();
 
         if(!_isDemo)
         {
-          Stamping2.Britevex WSStamping = new Stamping2.Britevex();
+          Stamping2.Britevex stampingClient = new Stamping2.Britevex();
 
-          WSStamping.Url = this.URLStamping2;
+          stampingClient.Url = this.URLStamping2;
           if(this._proxy != null)
           {
-            WSStamping.Proxy = new WebProxy(this._proxy.Server, this._proxy.Port);
-            WSStamping.Proxy.Credentials = new NetworkCredential(this._proxy.User, this._proxy.Password);
+            stampingClient.Proxy = new WebProxy(this._proxy.Server, this._proxy.Port);
+            stampingClient.Proxy.Credentials = new NetworkCredential(this._proxy.User, this._proxy.Password);
           }
 
           try
           {
             //Ejecutamos el método de retimbrado
-            result = WSStamping.getStamp(nuevo, ct);
+            result = stampingClient.getStamp(comprobante, stampControlTag);
           }
           catch (Exception ex)
           {
@@ -400,9 +400,9 @@ namespace CFDStamp.Documents
     /// <returns>Xmlelement correspondiente al timbre fiscal</returns>
     public XmlElement GetXMLTimbreFiscal(DSLCommon.CFDI.TimbreFiscalDigital timbrado)
     {
-      XmlDocument element = new XmlDocument();
-      element.LoadXml(DSLCommon.FiscalDocumentSerializer.SerializeTimbreFiscalDigital(timbrado, this._controlTag.timeZone));
-      return element.DocumentElement;
+      XmlDocument document = new XmlDocument();
+      document.LoadXml(DSLCommon.FiscalDocumentSerializer.SerializeTimbreFiscalDigital(timbrado, this._controlTag.timeZone));
+      return document.DocumentElement;
     }
     
     /// <summary>
