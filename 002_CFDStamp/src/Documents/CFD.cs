@@ -87,10 +87,10 @@ namespace CFDStamp.Documents
         this._document.sello = resSeal.DigitalSeal;
         this._document.certificado = resSeal.Certificate;
 
-        DSLCommon.ValidateXMLResponse valResQuest = base.ValidateDocument(this._controlTag.timeZone);
-        if (valResQuest.HasError)
+        DSLCommon.ValidateXMLResponse valXMLResSealed = base.ValidateDocument(this._controlTag.timeZone);
+        if (valXMLResSealed.HasError)
         {
-          throw new DSLCommon.ExceptionDSL(valResQuest.GetErrorMessageFromArray(valResQuest.ErrorMessage), "12023", new Exception(valResQuest.GetErrorMessageFromArray(valResQuest.ErrorMessage)));
+          throw new DSLCommon.ExceptionDSL(valXMLResSealed.GetErrorMessageFromArray(valXMLResSealed.ErrorMessage), "12023", new Exception(valXMLResSealed.GetErrorMessageFromArray(valXMLResSealed.ErrorMessage)));
         }
       }
       finally

@@ -164,10 +164,10 @@ namespace CFDStamp.Documents
           System.IO.File.Delete(tmp_key_name);
           System.IO.File.Delete(tmp_xml_name);
         }
-        DSLCommon.ValidateXMLResponse valResQuest = base.ValidateDocument(this._controlTag.timeZone);
-        if (valResQuest.HasError)
+        DSLCommon.ValidateXMLResponse valXMLResSealed = base.ValidateDocument(this._controlTag.timeZone);
+        if (valXMLResSealed.HasError)
         {
-          throw new DSLCommon.ExceptionDSL(valResQuest.GetErrorMessageFromArray(valResQuest.ErrorMessage), "12023");
+          throw new DSLCommon.ExceptionDSL(valXMLResSealed.GetErrorMessageFromArray(valXMLResSealed.ErrorMessage), "12023");
         }
       }
       catch (System.Exception e)
