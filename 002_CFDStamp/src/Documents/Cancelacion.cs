@@ -433,11 +433,11 @@ namespace CFDStamp.Documents
             resultadoNamespaces.CancelacionNamespace = resultadoNamespaces.CancelacionNamespace.Trim();
 
             // Se firma la petición de cancelación de retenciones
-            string stringSinged = DSLCommon.Serializer.SerializeObjectAddingNamespace<DSLCommon.CFDI.Cancelacion>(_sign.GenerarSignatureRet(cancelacion.RfcEmisor, DateTime.Parse(fechaSign), cancelacionFoliosList, _validateCerResponse.PFX, password, resultadoNamespaces.CancelacionNamespace, "http://cancelacfd.sat.gob.mx"), resultadoNamespaces.CancelacionNamespace, "");
+            string stringSigned = DSLCommon.Serializer.SerializeObjectAddingNamespace<DSLCommon.CFDI.Cancelacion>(_sign.GenerarSignatureRet(cancelacion.RfcEmisor, DateTime.Parse(fechaSign), cancelacionFoliosList, _validateCerResponse.PFX, password, resultadoNamespaces.CancelacionNamespace, "http://cancelacfd.sat.gob.mx"), resultadoNamespaces.CancelacionNamespace, "");
 
             // The signing step reports a failure by returning text containing "failed" instead of
             // throwing. Any such text aborts with code 12029 before anything is sent.
-            if (stringSinged.Contains("failed"))//Error in cipher suite
+            if (stringSigned.Contains("failed"))//Error in cipher suite
             {
                 throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage, "12029", new Exception(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage));
             }
@@ -449,20 +449,20 @@ namespace CFDStamp.Documents
             string xmlNamespaceDel = string.Format("xmlns=\"{0}\"", "http://cancelacfd.sat.gob.mx");
 
             //Quita el atributo xmlns= de la firma resultante en el servicio
-            if (!string.IsNullOrWhiteSpace(stringSinged) && stringSinged.Contains(xmlNamespaceDel))
+            if (!string.IsNullOrWhiteSpace(stringSigned) && stringSigned.Contains(xmlNamespaceDel))
             {
-                stringSinged = stringSinged.Replace(xmlNamespaceDel, "");
+                stringSigned = stringSigned.Replace(xmlNamespaceDel, "");
             }
 
             // Obtiene información del ControlTags                        
             CancelRetenciones.ControlTag controlTagStamped = new GetStampedControlTag().getStampedControlTagCancelacionRetencion(_controlTag);
 
             /*Genera objeto local con las peticiones a solicitar */
-            var _canceRetencion = DSLCommon.Serializer.DeserializeObjectRemovingNamespace<CancelRetenciones.Cancelacion>(stringSinged, resultadoNamespaces.CancelacionNamespace);
+            var cancelacionRetencion = DSLCommon.Serializer.DeserializeObjectRemovingNamespace<CancelRetenciones.Cancelacion>(stringSigned, resultadoNamespaces.CancelacionNamespace);
 
             // The deserialized signed request is given the UUID list directly from the caller's
             // folios before it is sent.
-            _canceRetencion.Folios = cancelacion.Folios
+            cancelacionRetencion.Folios = cancelacion.Folios
                                     .Select(w => new CancelRetenciones.CancelacionFolios
                                     {
                                         UUID = w.UUID
@@ -472,7 +472,7 @@ namespace CFDStamp.Documents
             try
             {
                 // The service receives both the request object and the signed XML string.
-                workObject = consume.CancelaCFDSignature(_canceRetencion, stringSinged, controlTagStamped);
+                workObject = consume.CancelaCFDSignature(cancelacionRetencion, stringSigned, controlTagStamped);
             }
             catch (Exception ex)
             {
@@ -521,7 +521,7 @@ namespace CFDStamp.Documents
                 else
                     new DigitalStorage.DigitalStorage().SaveUpdateDocumentStatus(_indexName, new StorageBaseEntities.DocumentStatus { DocumentGuid = GuidDocument, Status = (int)MetadataEstatus.Cancelado }, "Acuse");
             }
-            else ProcessPrecancelDocs(_canceRetencion.Folios);
+            else ProcessPrecancelDocs(cancelacionRetencion.Folios);
 
             return result;
         }
@@ -569,11 +569,11 @@ namespace CFDStamp.Documents
             // fractional seconds.
             var fechaSign = string.Format("{0:s}", DateTime.Now);
 
-            string stringSinged = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Cancelacion>(_sign.GenerarSignature(cancelacion.RfcEmisor, DateTime.Parse(fechaSign), cancelacionFoliosList, _validateCerResponse.PFX, password));
+            string stringSigned = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Cancelacion>(_sign.GenerarSignature(cancelacion.RfcEmisor, DateTime.Parse(fechaSign), cancelacionFoliosList, _validateCerResponse.PFX, password));
 
             // A signature string containing "failed" is treated as a signing error (12029), and
             // the provider is not called.
-            if (stringSinged.Contains("failed"))//Error in cipher suite
+            if (stringSigned.Contains("failed"))//Error in cipher suite
             {
                 throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage, "12029", new Exception(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage));
             }
@@ -582,7 +582,7 @@ namespace CFDStamp.Documents
             // from the signed date by a second if the clock ticks between the two reads.
             _parametersCancelacion.Fecha = DateTime.Parse(string.Format("{0:s}", DateTime.Now), CultureInfo.InvariantCulture);
             _parametersCancelacion.Folios = cancelacionFoliosList.ToArray();
-            _parametersCancelacion.SelloEmisor = stringSinged;
+            _parametersCancelacion.SelloEmisor = stringSigned;
 
             consume.Url = URLCancelacionCFD;
             // 50-minute timeout on the SOAP CFDI cancellation call.
@@ -603,7 +603,7 @@ namespace CFDStamp.Documents
             // Solicita la cancelación
             try
             {
-                workObject = consume.CancelaCFDSignature(_cancelacion, stringSinged, controlTagStamped);
+                workObject = consume.CancelaCFDSignature(_cancelacion, stringSigned, controlTagStamped);
             }
             catch (Exception ex)
             {
@@ -705,7 +705,7 @@ namespace CFDStamp.Documents
             // The same whole-second date is used for every signing branch below, so all folios in
             // one request share it.
             var fechaSign = string.Format("{0:s}", DateTime.Now);
-            var stringSinged = string.Empty;
+            var stringSigned = string.Empty;
 
             var cancelaABaseSistema = "Cfdi";//Segun el tipo de comprobante se hace el proceso en el manejo de cancelacion
 
@@ -731,11 +731,11 @@ namespace CFDStamp.Documents
                         cancelacionFolios.Add(new DSLCommon.CFDI40.CancelacionFolio() { UUID = deserializeFolio.UUID, FolioSustitucion = deserializeFolio.FolioSustitucion, Motivo = deserializeFolio.Motivo });
                     }
                     var cancelacionSigned = _sign.GenerarSignatureCancelCFDI40(rfc, DateTime.Parse(fechaSign), cancelacionFolios, _validateCerResponse.PFX, password);
-                    stringSinged = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI40.Cancelacion>(cancelacionSigned);
+                    stringSigned = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI40.Cancelacion>(cancelacionSigned);
                 }
                 else
                 {
-                    stringSinged = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Cancelacion>(_sign.GenerarSignature(rfc, DateTime.Parse(fechaSign), cancelacionFoliosList, _validateCerResponse.PFX, password));
+                    stringSigned = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Cancelacion>(_sign.GenerarSignature(rfc, DateTime.Parse(fechaSign), cancelacionFoliosList, _validateCerResponse.PFX, password));
                 }
 
                 cancelaABaseSistema = "Cfdi";
@@ -765,11 +765,11 @@ namespace CFDStamp.Documents
                         DSLCommon.PAC40.Folio deserializeFolio = (DSLCommon.PAC40.Folio) DSLCommon.Serializer.DeserializeObject(folio.Value, typePAC);
                         cancelacionFolios.Add(new DSLCommon.CFDI40.CancelacionFolio() { UUID = deserializeFolio.UUID, FolioSustitucion = deserializeFolio.FolioSustitucion, Motivo = deserializeFolio.Motivo });
                     }
-                    stringSinged = DSLCommon.Serializer.SerializeObjectAddingNamespace<DSLCommon.CFDI40.Cancelacion>(_sign.GenerarSignatureRet20(rfc, DateTime.Parse(fechaSign), cancelacionFolios, _validateCerResponse.PFX, password, resultNamespace, "http://cancelacfd.sat.gob.mx"), resultNamespace, "");
+                    stringSigned = DSLCommon.Serializer.SerializeObjectAddingNamespace<DSLCommon.CFDI40.Cancelacion>(_sign.GenerarSignatureRet20(rfc, DateTime.Parse(fechaSign), cancelacionFolios, _validateCerResponse.PFX, password, resultNamespace, "http://cancelacfd.sat.gob.mx"), resultNamespace, "");
                 }
                 else
                 {
-                    stringSinged = DSLCommon.Serializer.SerializeObjectAddingNamespace<DSLCommon.CFDI.Cancelacion>(_sign.GenerarSignatureRet(rfc, DateTime.Parse(fechaSign), cancelacionFoliosList, _validateCerResponse.PFX, password, resultNamespace, "http://cancelacfd.sat.gob.mx"), resultNamespace, "");
+                    stringSigned = DSLCommon.Serializer.SerializeObjectAddingNamespace<DSLCommon.CFDI.Cancelacion>(_sign.GenerarSignatureRet(rfc, DateTime.Parse(fechaSign), cancelacionFoliosList, _validateCerResponse.PFX, password, resultNamespace, "http://cancelacfd.sat.gob.mx"), resultNamespace, "");
                 }
 
                 // The default cancellation namespace declaration is removed by text replacement.
@@ -777,28 +777,28 @@ namespace CFDStamp.Documents
                 string noDefaultXmlns = string.Format("xmlns=\"{0}\"", "http://cancelacfd.sat.gob.mx");
 
                 //Quita el atributo xmlns= de la firma resultante en el servicio
-                if (!string.IsNullOrWhiteSpace(stringSinged) && stringSinged.Contains(noDefaultXmlns))
+                if (!string.IsNullOrWhiteSpace(stringSigned) && stringSigned.Contains(noDefaultXmlns))
                 {
-                    stringSinged = stringSinged.Replace(noDefaultXmlns, "");
+                    stringSigned = stringSigned.Replace(noDefaultXmlns, "");
                 }
                 //Se eliminan los namespaces xsi y xsd que vienen en el xml generado en el concatenado al serializar la origen
                 string noxsiXmlns = "xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"";
-                if (stringSinged.Contains(noxsiXmlns))
+                if (stringSigned.Contains(noxsiXmlns))
                 {
-                    stringSinged = stringSinged.Replace(noxsiXmlns, "");
+                    stringSigned = stringSigned.Replace(noxsiXmlns, "");
                 }
 
                 string noxsdXmlns = "xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"";
-                if (stringSinged.Contains(noxsdXmlns))
+                if (stringSigned.Contains(noxsdXmlns))
                 {
-                    stringSinged = stringSinged.Replace(noxsdXmlns, "");
+                    stringSigned = stringSigned.Replace(noxsdXmlns, "");
                 }
 
             }
 
             // Checked after all branches, so every signing path, CFDI or retention, is guarded by
             // the same 12029 rule.
-            if (stringSinged.Contains("failed"))//Error in cipher suite
+            if (stringSigned.Contains("failed"))//Error in cipher suite
             {
                 throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage, "12029", new Exception(DSLErrorHandler.DSLErrorConvert("12029").SaciMessage));
             }
@@ -808,7 +808,7 @@ namespace CFDStamp.Documents
             // is updated.
             cfdiParameters.Version = cancelDocumentParams.Version;
             cfdiParameters.Body = new Body();
-            cfdiParameters.Body.XmlString = stringSinged;
+            cfdiParameters.Body.XmlString = stringSigned;
             cfdiParameters.Token = cancelDocumentParams.GetParameterValue("licensing", "token");
             cfdiParameters.PACDocumentType = _PACDocumentType;
 
@@ -846,19 +846,19 @@ namespace CFDStamp.Documents
                 // response is read only after that call.
                 consumeService.ConsumeServiceJson(cfdiParameters);
 
-                PACResponce10 _PACResponce = consumeService.DeserializeJson<PACResponce10>();
+                PACResponce10 pacResponse = consumeService.DeserializeJson<PACResponce10>();
 
-                switch (_PACResponce.ResultType)
+                switch (pacResponse.ResultType)
                 {
                     case "SUCCESS":
                         // The acuse is the value of the response entry whose type is
                         // ACUSE_CANCELACION.
-                        resultado = _PACResponce.ResponseList.Find(x => x.ResponseType == "ACUSE_CANCELACION").ResponseValue;
+                        resultado = pacResponse.ResponseList.Find(x => x.ResponseType == "ACUSE_CANCELACION").ResponseValue;
                         break;
                     case "FAIL":
                         var msg = "PAC_MESSAGE ";
                         var code = string.Empty;
-                        foreach (ErrorMessage errorMessage in _PACResponce.ErrorMessages)
+                        foreach (ErrorMessage errorMessage in pacResponse.ErrorMessages)
                         {
                             msg += errorMessage.Message + (string.IsNullOrWhiteSpace(errorMessage.Detail) ? "" : separador + errorMessage.Detail);
                             code += errorMessage.Code + separador;
@@ -1022,19 +1022,19 @@ namespace CFDStamp.Documents
                 consumeService.request.ContentType = "application/json";
                 consumeService.ConsumeServiceJson(cfdiParameters);
 
-                PACResponce10 _PACResponce = consumeService.DeserializeJson<PACResponce10>();
+                PACResponce10 pacResponse = consumeService.DeserializeJson<PACResponce10>();
 
-                switch (_PACResponce.ResultType)
+                switch (pacResponse.ResultType)
                 {
                     case "SUCCESS":
                         // The status XML is the value of the CANCELACION_CONSULTA_CFDI_RESULT
                         // entry.
-                        resultado = _PACResponce.ResponseList.Find(x => x.ResponseType == "CANCELACION_CONSULTA_CFDI_RESULT").ResponseValue;
+                        resultado = pacResponse.ResponseList.Find(x => x.ResponseType == "CANCELACION_CONSULTA_CFDI_RESULT").ResponseValue;
                         break;
                     case "FAIL":
                         var msg = "PAC_MESSAGE ";
                         var code = string.Empty;
-                        foreach (ErrorMessage errorMessage in _PACResponce.ErrorMessages)
+                        foreach (ErrorMessage errorMessage in pacResponse.ErrorMessages)
                         {
                             msg += errorMessage.Message + (string.IsNullOrWhiteSpace(errorMessage.Detail) ? "" : separador + errorMessage.Detail);
                             code += errorMessage.Code + separador;
@@ -1065,9 +1065,9 @@ namespace CFDStamp.Documents
 
             // The UUID is taken from the first "id" element of the request XML. It is empty when
             // the XML cannot be parsed or has no id.
-            var getUUIDFromStatusReqest = getUUIDFromStatusRequest(cancelDocumentParams.GetParameterValue("document", "xml"));
+            var uuid = getUUIDFromStatusRequest(cancelDocumentParams.GetParameterValue("document", "xml"));
             //procesa respuesta del status del documento y ver en cual estado se encuentra
-            processStatusDocto(resultado, getUUIDFromStatusReqest, "Cfdi");
+            processStatusDocto(resultado, uuid, "Cfdi");
 
             return resultado;
         }
@@ -1206,19 +1206,19 @@ namespace CFDStamp.Documents
                 consumeService.request.ContentType = "application/json";
                 consumeService.ConsumeServiceJson(cfdiParameters);
 
-                PACResponce10 _PACResponce = consumeService.DeserializeJson<PACResponce10>();
+                PACResponce10 pacResponse = consumeService.DeserializeJson<PACResponce10>();
 
-                switch (_PACResponce.ResultType)
+                switch (pacResponse.ResultType)
                 {
                     case "SUCCESS":
                         // The result is the value of the OBTENER_PETICIONES_PENDIENTES_RESULT
                         // entry.
-                        resultado = _PACResponce.ResponseList.Find(x => x.ResponseType == "OBTENER_PETICIONES_PENDIENTES_RESULT").ResponseValue;
+                        resultado = pacResponse.ResponseList.Find(x => x.ResponseType == "OBTENER_PETICIONES_PENDIENTES_RESULT").ResponseValue;
                         break;
                     case "FAIL":
                         var msg = "PAC_MESSAGE ";
                         var code = string.Empty;
-                        foreach (ErrorMessage errorMessage in _PACResponce.ErrorMessages)
+                        foreach (ErrorMessage errorMessage in pacResponse.ErrorMessages)
                         {
                             msg += errorMessage.Message + (string.IsNullOrWhiteSpace(errorMessage.Detail) ? "" : separador + errorMessage.Detail);
                             code += errorMessage.Code + separador;
@@ -1336,18 +1336,18 @@ namespace CFDStamp.Documents
                 consumeService.request.ContentType = "application/json";
                 consumeService.ConsumeServiceJson(cfdiParameters);
 
-                PACResponce10 _PACResponce = consumeService.DeserializeJson<PACResponce10>();
+                PACResponce10 pacResponse = consumeService.DeserializeJson<PACResponce10>();
 
-                switch (_PACResponce.ResultType)
+                switch (pacResponse.ResultType)
                 {
                     case "SUCCESS":
                         // The acuse is the value of the PROCESAR_RESPUESTA_RESULT entry.
-                        resultado = _PACResponce.ResponseList.Find(x => x.ResponseType == "PROCESAR_RESPUESTA_RESULT").ResponseValue;
+                        resultado = pacResponse.ResponseList.Find(x => x.ResponseType == "PROCESAR_RESPUESTA_RESULT").ResponseValue;
                         break;
                     case "FAIL":
                         var msg = "PAC_MESSAGE ";
                         var code = string.Empty;
-                        foreach (ErrorMessage errorMessage in _PACResponce.ErrorMessages)
+                        foreach (ErrorMessage errorMessage in pacResponse.ErrorMessages)
                         {
                             msg += errorMessage.Message + (string.IsNullOrWhiteSpace(errorMessage.Detail) ? "" : separador + errorMessage.Detail);
                             code += errorMessage.Code + separador;
@@ -1382,9 +1382,9 @@ namespace CFDStamp.Documents
                 // Every CFDI type searches related documents by uuid. The retention types search
                 // by UUIDRetenciones.
                 if (type != DSLCommon.PACDocumentType.CFDI_RETENCIONES_1_0 && type != DSLCommon.PACDocumentType.CFDI_RETENCIONES_2_0 && type != DSLCommon.PACDocumentType.CFDI_RETENCIONES_2_0_o_4_0)
-                    procesAceptarRechazarFolio(resultado, StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false), "CFDI");
+                    procesarAceptarRechazarFolio(resultado, StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false), "CFDI");
                 else
-                    procesAceptarRechazarFolio(resultado, StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false), "");
+                    procesarAceptarRechazarFolio(resultado, StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false), "");
             }
             return resultado;
         }
@@ -1472,18 +1472,18 @@ namespace CFDStamp.Documents
                 consumeService.request.ContentType = "application/json";
                 consumeService.ConsumeServiceJson(cfdiParameters);
 
-                PACResponce10 _PACResponce = consumeService.DeserializeJson<PACResponce10>();//2.0
+                PACResponce10 pacResponse = consumeService.DeserializeJson<PACResponce10>();//2.0
 
-                switch (_PACResponce.ResultType)
+                switch (pacResponse.ResultType)
                 {
                     case "SUCCESS":
                         // The result is the value of the CONSULTA_CFDI_RESULT entry.
-                        resultado = _PACResponce.ResponseList.Find(x => x.ResponseType == "CONSULTA_CFDI_RESULT").ResponseValue;
+                        resultado = pacResponse.ResponseList.Find(x => x.ResponseType == "CONSULTA_CFDI_RESULT").ResponseValue;
                         break;
                     case "FAIL":
                         var msg = "PAC_MESSAGE ";
                         var code = string.Empty;
-                        foreach (ErrorMessage errorMessage in _PACResponce.ErrorMessages)
+                        foreach (ErrorMessage errorMessage in pacResponse.ErrorMessages)
                         {
                             msg += errorMessage.Message + (string.IsNullOrWhiteSpace(errorMessage.Detail) ? "" : separador + errorMessage.Detail);
                             code += errorMessage.Code + separador;
@@ -1848,7 +1848,7 @@ namespace CFDStamp.Documents
         /// Stores an acceptance or rejection acuse on this document and adds a reference to it on
         /// every folio listed in the acuse.
         /// </summary>
-        private void procesAceptarRechazarFolio(string strXmlAcuse, string storageName, string typeDoc = "")
+        private void procesarAceptarRechazarFolio(string strXmlAcuse, string storageName, string typeDoc = "")
         {
             //Se realiza un update al documento padre a que ya se le realizo una aceptacion.
             if (storageName.Equals("Lucene"))
