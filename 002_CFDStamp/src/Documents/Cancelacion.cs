@@ -130,13 +130,13 @@ namespace CFDStamp.Documents
         /// Used by the JSON-based operations. The provider URL and PAC document type come from the
         /// "document/type" and "service/type" parameters, not from a session type.
         /// </summary>
-        public Cancelacion(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag, DocumentParameters _paramsBase)
+        public Cancelacion(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag, DocumentParameters parameters)
             : base(indexName, guidDocument)
         {
             // Enum.Parse is case-sensitive and throws for a name that is not a PACDocumentType
             // member.
-            DSLCommon.PACDocumentType documentType = (DSLCommon.PACDocumentType)Enum.Parse(typeof(DSLCommon.PACDocumentType), _paramsBase.GetParameterValue("document", "type"));
-            var serviceType = _paramsBase.GetParameterValue("service", "type");
+            DSLCommon.PACDocumentType documentType = (DSLCommon.PACDocumentType)Enum.Parse(typeof(DSLCommon.PACDocumentType), parameters.GetParameterValue("document", "type"));
+            var serviceType = parameters.GetParameterValue("service", "type");
             _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT") as string;
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
@@ -154,48 +154,48 @@ namespace CFDStamp.Documents
         /// </summary>
         public void setURLServiceCancel(DSLCommon.PACDocumentType type, string serviceType)
         {
-            PACServicesURIS global = new PACServicesURIS();
+            PACServicesURIS pacServices = new PACServicesURIS();
 
             switch (type)
             {
                 case DSLCommon.PACDocumentType.CFDI_3_3_NOMINA:
-                    this.URLCancelacionCFD = global.getURL("CancelacionNomina33");
+                    this.URLCancelacionCFD = pacServices.getURL("CancelacionNomina33");
                     this._PACDocumentType = "CFDI_3_3_CANCELACION";
                     break;
                 case DSLCommon.PACDocumentType.CFDI_3_3_FACTURA:
-                    this.URLCancelacionCFD = global.getURL("CancelacionFactura33");
+                    this.URLCancelacionCFD = pacServices.getURL("CancelacionFactura33");
                     this._PACDocumentType = "CFDI_3_3_CANCELACION";
                     break;
                 case DSLCommon.PACDocumentType.CFDI_3_3_PAGOS:
-                    this.URLCancelacionCFD = global.getURL("CancelacionPago");
+                    this.URLCancelacionCFD = pacServices.getURL("CancelacionPago");
                     this._PACDocumentType = "CFDI_3_3_CANCELACION";
                     break;
                 case DSLCommon.PACDocumentType.CFDI_RETENCIONES_1_0:
-                    this.URLCancelacionCFD = global.getURL("CancelacionRetencion33");
+                    this.URLCancelacionCFD = pacServices.getURL("CancelacionRetencion33");
                     this._PACDocumentType = "CFDI_RETENCIONES_1_0_CANCELACION";
                     break;
                 case DSLCommon.PACDocumentType.CFDI_4_0_NOMINA:
-                    this.URLCancelacionCFD = global.getURL("CancelacionNomina40");
+                    this.URLCancelacionCFD = pacServices.getURL("CancelacionNomina40");
                     this._PACDocumentType = "CFDI_CANCELACION";
                     break;
                     case DSLCommon.PACDocumentType.CFDI_4_0_FACTURA:
-                    this.URLCancelacionCFD = global.getURL("CancelacionFactura40");
+                    this.URLCancelacionCFD = pacServices.getURL("CancelacionFactura40");
                     this._PACDocumentType = "CFDI_CANCELACION";
                     break;
                 case DSLCommon.PACDocumentType.CFDI_4_0_PAGOS:
-                    this.URLCancelacionCFD = global.getURL("CancelacionPago40");
+                    this.URLCancelacionCFD = pacServices.getURL("CancelacionPago40");
                     this._PACDocumentType = "CFDI_CANCELACION";
                     break;
                 case DSLCommon.PACDocumentType.CFDI_RETENCIONES_2_0:
-                    this.URLCancelacionCFD = global.getURL("CancelacionRetencion20");
+                    this.URLCancelacionCFD = pacServices.getURL("CancelacionRetencion20");
                     this._PACDocumentType = "CFDI_RETENCIONES_CANCELACION";
                     break;
                 case DSLCommon.PACDocumentType.CFDI_4_0:
-                    this.URLCancelacionCFD = global.getURL("Cancela_3");
+                    this.URLCancelacionCFD = pacServices.getURL("Cancela_3");
                     this._PACDocumentType = "CFDI_CANCELACION";
                     break;
                 case DSLCommon.PACDocumentType.CFDI_RETENCIONES_2_0_o_4_0:
-                    this.URLCancelacionCFD = global.getURL("Cancela_3");
+                    this.URLCancelacionCFD = pacServices.getURL("Cancela_3");
                     this._PACDocumentType = "CFDI_RETENCIONES_CANCELACION";
                     break;
             }
@@ -328,7 +328,7 @@ namespace CFDStamp.Documents
         /// <returns>Retorna lo recibido del CFDI</returns>
         public DSLCommon.CFDI.ResultadoCancelacion CancelaRetenciones(string password, DSLCommon.CFDI.Cancelacion cancelacion)
         {
-            CancelRetenciones.ResultadoCancelacion workObject = new CancelRetenciones.ResultadoCancelacion();
+            CancelRetenciones.ResultadoCancelacion resultadoCancelacion = new CancelRetenciones.ResultadoCancelacion();
             
             CancelRetenciones.CancelacionCFD consume = new CancelRetenciones.CancelacionCFD();
 
@@ -472,7 +472,7 @@ namespace CFDStamp.Documents
             try
             {
                 // The service receives both the request object and the signed XML string.
-                workObject = consume.CancelaCFDSignature(cancelacionRetencion, stringSigned, controlTagStamped);
+                resultadoCancelacion = consume.CancelaCFDSignature(cancelacionRetencion, stringSigned, controlTagStamped);
             }
             catch (Exception ex)
             {
@@ -507,10 +507,10 @@ namespace CFDStamp.Documents
 
 
             // Transforma lo resultado de tipo CancelacionCFD al esperado
-            DSLCommon.CFDI.ResultadoCancelacion result = DSLCommon.Serializer.DeserializeObject<DSLCommon.CFDI.ResultadoCancelacion>(DSLCommon.Serializer.SerializeObject<CancelRetenciones.ResultadoCancelacion>(workObject));
+            DSLCommon.CFDI.ResultadoCancelacion result = DSLCommon.Serializer.DeserializeObject<DSLCommon.CFDI.ResultadoCancelacion>(DSLCommon.Serializer.SerializeObject<CancelRetenciones.ResultadoCancelacion>(resultadoCancelacion));
 
             // Procesa el resultado
-            if (workObject.Acuse != null)
+            if (resultadoCancelacion.Acuse != null)
             {
                 SetDocument(result.Acuse);
                 ValidateDocument();
@@ -539,7 +539,7 @@ namespace CFDStamp.Documents
         {
             DSLCommon.PAC.Cancelacion _parametersCancelacion = new DSLCommon.PAC.Cancelacion();
             /*Genera objeto local con las peticiones a solictar */
-            CancelacionCFD.Acuse workObject = new CancelacionCFD.Acuse();
+            CancelacionCFD.Acuse acuse = new CancelacionCFD.Acuse();
 
             CancelacionCFD.CancelacionCFD consume = new CancelacionCFD.CancelacionCFD();
 
@@ -603,7 +603,7 @@ namespace CFDStamp.Documents
             // Solicita la cancelación
             try
             {
-                workObject = consume.CancelaCFDSignature(_cancelacion, stringSigned, controlTagStamped);
+                acuse = consume.CancelaCFDSignature(_cancelacion, stringSigned, controlTagStamped);
             }
             catch (Exception ex)
             {
@@ -637,13 +637,13 @@ namespace CFDStamp.Documents
 
             // A non-empty CodEstatus in the acuse is treated as a rejected cancellation with code
             // 12030, and the acuse is not stored.
-            if (!string.IsNullOrEmpty(workObject.CodEstatus))
+            if (!string.IsNullOrEmpty(acuse.CodEstatus))
             {
                 throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12030").SaciMessage, "12030", new Exception(DSLErrorHandler.DSLErrorConvert("12030").SaciMessage));
             }
 
             // Transforma lo resultado de tipo CancelacionCFD al esperado
-            DSLCommon.CFDI.Acuse result = DSLCommon.Serializer.DeserializeObject<DSLCommon.CFDI.Acuse>(DSLCommon.Serializer.SerializeObject<CancelacionCFD.Acuse>(workObject));
+            DSLCommon.CFDI.Acuse result = DSLCommon.Serializer.DeserializeObject<DSLCommon.CFDI.Acuse>(DSLCommon.Serializer.SerializeObject<CancelacionCFD.Acuse>(acuse));
             // Procesa el resultado
             SetDocument(result);            
         }
@@ -895,8 +895,8 @@ namespace CFDStamp.Documents
             {
                 if (StorageTypeList.getActualStorageName(_indexName, STR_COMPANY, false).Equals("Lucene"))
                 {
-                    DigitalStorage.Documents.DocumentComprobante _document = new DigitalStorage.Documents.DocumentComprobante(this._indexName, base.GuidDocument, resultado);
-                    _document.SetDocument(resultado);
+                    DigitalStorage.Documents.DocumentComprobante acuseDocument = new DigitalStorage.Documents.DocumentComprobante(this._indexName, base.GuidDocument, resultado);
+                    acuseDocument.SetDocument(resultado);
                     XmlDocument _xml = new XmlDocument();
                     _xml.XmlResolver = null;
                     _xml.LoadXml(resultado);
@@ -904,17 +904,17 @@ namespace CFDStamp.Documents
                     // entry.
                     XmlNodeList _foliosNodes = _xml.DocumentElement.GetElementsByTagName("Folios");
                     DSLCommon.CFDI.AcuseFolios[] _folios = new DSLCommon.CFDI.AcuseFolios[_foliosNodes.Count];
-                    int _iii = 0;
+                    int folioIndex = 0;
                     foreach (XmlNode folioNode in _foliosNodes)
                     {
                         XmlNodeList _folioNodes = folioNode.ChildNodes;
-                        _folios[_iii] = new DSLCommon.CFDI.AcuseFolios();
+                        _folios[folioIndex] = new DSLCommon.CFDI.AcuseFolios();
                         // Relies on child order: the first child of Folios is read as the UUID and
                         // the second as EstatusUUID. A reordered acuse would swap them, and fewer
                         // than two children throws.
-                        _folios[_iii].UUID = _folioNodes[0].InnerText;
-                        _folios[_iii].EstatusUUID = _folioNodes[1].InnerText;
-                        _iii++;
+                        _folios[folioIndex].UUID = _folioNodes[0].InnerText;
+                        _folios[folioIndex].EstatusUUID = _folioNodes[1].InnerText;
+                        folioIndex++;
                     }
 
                     // For version "2.0" only a reference to the acuse is recorded on each folio.
@@ -925,7 +925,7 @@ namespace CFDStamp.Documents
                     else
                         ProcessCancelReferences(_folios, cancelaABaseSistema);
 
-                    _document.SetMetadata(MetadataEstatus.Cancelado, true);
+                    acuseDocument.SetMetadata(MetadataEstatus.Cancelado, true);
                     // Saves the Cancelado status for this acuse document after the related folios
                     // have been processed.
                     new DigitalStorage.DocumentStatusDS(this.GuidDocument, _indexName).SaveUpdateDocumentStatus(MetadataEstatus.Cancelado);
@@ -934,29 +934,29 @@ namespace CFDStamp.Documents
                 }
                 else
                 {
-                    StorageBaseEntities.DocumentComprobante _document = new StorageBaseEntities.DocumentComprobante(this._indexName, base.GuidDocument, resultado);
-                    _document.SetDocument(resultado);
+                    StorageBaseEntities.DocumentComprobante acuseDocument = new StorageBaseEntities.DocumentComprobante(this._indexName, base.GuidDocument, resultado);
+                    acuseDocument.SetDocument(resultado);
                     XmlDocument _xml = new XmlDocument();
                     _xml.XmlResolver = null;
                     _xml.LoadXml(resultado);
                     XmlNodeList _foliosNodes = _xml.DocumentElement.GetElementsByTagName("Folios");
                     DSLCommon.CFDI.AcuseFolios[] _folios = new DSLCommon.CFDI.AcuseFolios[_foliosNodes.Count];
-                    int _iii = 0;
+                    int folioIndex = 0;
                     foreach (XmlNode folioNode in _foliosNodes)
                     {
                         XmlNodeList _folioNodes = folioNode.ChildNodes;
-                        _folios[_iii] = new DSLCommon.CFDI.AcuseFolios();
+                        _folios[folioIndex] = new DSLCommon.CFDI.AcuseFolios();
                         // Same positional read as in the Lucene branch: the first child is the
                         // UUID and the second is the status.
-                        _folios[_iii].UUID = _folioNodes[0].InnerText;
-                        _folios[_iii].EstatusUUID = _folioNodes[1].InnerText;
-                        _iii++;
+                        _folios[folioIndex].UUID = _folioNodes[0].InnerText;
+                        _folios[folioIndex].EstatusUUID = _folioNodes[1].InnerText;
+                        folioIndex++;
                     }
 
 
                     // Here the metadata is set before the related folios are processed, the
                     // reverse of the Lucene branch.
-                    _document.SetMetadata(MetadataEstatus.Cancelado, true);
+                    acuseDocument.SetMetadata(MetadataEstatus.Cancelado, true);
                     // Version "2.0" skips the per-folio status change and adds references only.
                     if (cancelDocumentParams.Version.Equals("2.0"))
                         ProcessCancelReferencesSinEstado(_folios, cancelaABaseSistema);
