@@ -81,7 +81,6 @@ namespace CFDStamp.Documents
             }
             catch (Exception ex)
             {
-                String.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AccountingCatalog.PreIssue", null));
                 throw ex;
             }
@@ -150,7 +149,6 @@ namespace CFDStamp.Documents
                 }
                 catch (Exception ex)
                 {
-                    String.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AccountingCatalog.Issue", null));
                     throw ex;
                 }
@@ -169,7 +167,6 @@ namespace CFDStamp.Documents
             }
 			catch (Exception ex)
 			{
-                String.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AccountingCatalog.Issue", null));
 				throw ex;
 			}            

@@ -84,7 +84,6 @@ namespace CFDStamp.Documents
             }
             catch (Exception ex)
             {
-                String.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AccountingCatalog.PreIssue", null));
                 throw ex;
             }
@@ -170,7 +169,6 @@ namespace CFDStamp.Documents
                 }
                 catch (Exception ex)
                 {
-                    String.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AccountingCatalog.Issue", null));
                     throw ex;
                 }
@@ -188,7 +186,6 @@ namespace CFDStamp.Documents
             }
             catch (Exception ex)
             {
-                String.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AccountingCatalog.Issue", null));
                 throw ex;
             }

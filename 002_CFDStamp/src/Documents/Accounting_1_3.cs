@@ -80,7 +80,6 @@ namespace CFDStamp.Documents
             }
             catch (Exception ex)
             {
-                String.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Accounting.PreIssue", null));
                 throw ex;
             }
@@ -167,7 +166,6 @@ namespace CFDStamp.Documents
                 }
                 catch (Exception ex)
                 {
-                    String.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Accounting.Issue", null));
                     throw ex;
                 }
@@ -186,7 +184,6 @@ namespace CFDStamp.Documents
             }
 			catch (Exception ex)
 			{
-                String.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Accounting.Issue", null));
 				throw ex;
 			}            

@@ -64,7 +64,6 @@ namespace CFDStamp.Documents
             }
             catch (System.Exception ex)
             {
-                string.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarCtas.PreIssue", null));
                 throw ex;
             }
@@ -134,7 +133,6 @@ namespace CFDStamp.Documents
                 }
                 catch (System.Exception ex)
                 {
-                    string.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarCtas.Issue", null));
                     throw ex;
                 }
@@ -155,7 +153,6 @@ namespace CFDStamp.Documents
             }
             catch (System.Exception ex)
             {
-                string.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarCtas.Issue", null));
                 throw ex;
             }

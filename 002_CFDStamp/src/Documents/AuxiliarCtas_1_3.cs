@@ -64,7 +64,6 @@ namespace CFDStamp.Documents
             }
             catch (System.Exception ex)
             {
-                string.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarCtas.PreIssue", null));
                 throw ex;
             }
@@ -150,7 +149,6 @@ namespace CFDStamp.Documents
                 }
                 catch (System.Exception ex)
                 {
-                    string.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarCtas.Issue", null));
                     throw ex;
                 }
@@ -171,7 +169,6 @@ namespace CFDStamp.Documents
             }
             catch (System.Exception ex)
             {
-                string.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarCtas.Issue", null));
                 throw ex;
             }

@@ -62,7 +62,6 @@ namespace CFDStamp.Documents
             }
             catch (System.Exception ex)
             {
-                string.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarFolios.PreIssue", null));
                 throw ex;
             }
@@ -130,7 +129,6 @@ namespace CFDStamp.Documents
                 }
                 catch (System.Exception ex)
                 {
-                    string.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarFolios.PreIssue", null));
                     throw ex;
                 }
@@ -150,7 +148,6 @@ namespace CFDStamp.Documents
             }
             catch (System.Exception ex)
             {
-                string.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarFolios.PreIssue", null));
                 throw ex;
             }

@@ -63,7 +63,6 @@ namespace CFDStamp.Documents
             }
             catch (System.Exception ex)
             {
-                string.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarFolios.PreIssue", null));
                 throw ex;
             }
@@ -146,7 +145,6 @@ namespace CFDStamp.Documents
                 }
                 catch (System.Exception ex)
                 {
-                    string.Concat(ex.Message, " | ");
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarFolios.Issue", null));
                     throw ex;
                 }
@@ -166,7 +164,6 @@ namespace CFDStamp.Documents
             }
             catch (System.Exception ex)
             {
-                string.Concat(ex.Message, " | ");
                 Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "AuxiliarFolios.Issue", null));
                 throw ex;
             }

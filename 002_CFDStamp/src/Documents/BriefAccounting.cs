@@ -71,7 +71,6 @@ namespace CFDStamp.Documents
             }
             catch (Exception ex)
             {
-                string message = ex.Message + " | ";
                 // log this exception
                 LogEntry logEntry;
 
@@ -143,7 +142,6 @@ namespace CFDStamp.Documents
                 }
                 catch (Exception ex)
                 {
-                    string message = ex.Message + " | ";
                     // log this exception
                     LogEntry logEntry;
 
@@ -173,7 +171,6 @@ namespace CFDStamp.Documents
             }
             catch (Exception ex)
             {
-                string message = ex.Message + " | ";
                 // log this exception
                 LogEntry logEntry;
 

@@ -72,7 +72,6 @@ namespace CFDStamp.Documents
             }
             catch (Exception ex)
             {
-                string message = ex.Message + " | ";
                 // log this exception
                 LogEntry logEntry;
 
@@ -161,7 +160,6 @@ namespace CFDStamp.Documents
                 }
                 catch (Exception ex)
                 {
-                    string message = ex.Message + " | ";
                     // log this exception
                     LogEntry logEntry;
 
@@ -191,7 +189,6 @@ namespace CFDStamp.Documents
             }
             catch (Exception ex)
             {
-                string message = ex.Message + " | ";
                 // log this exception
                 LogEntry logEntry;
 
