@@ -45,7 +45,7 @@ namespace CFDStamp
                 var lc = new SaciReferences.ConfigurationServices.ConfigurationClient();                
                     // The database folder comes from the remote configuration service, so
                     // constructing a session needs that service reachable.
-                    string BdPth = (string)lc.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+                    string BdPth = lc.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
                     lc.Close();
                     BDNombre = NombreBD(obj);
                     

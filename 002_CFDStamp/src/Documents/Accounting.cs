@@ -36,7 +36,7 @@ namespace CFDStamp.Documents
         public Accounting(String indexName, System.Guid guidCertificate, System.Guid guidDocument,ControlTagSaci controlTag)
             : base(indexName, guidDocument,controlTag.timeZone)
 		{
-            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }
@@ -48,7 +48,7 @@ namespace CFDStamp.Documents
         public Accounting(String indexName, System.Guid guidDocument, Polizas_1_1 document,ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
-            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 
@@ -58,7 +58,7 @@ namespace CFDStamp.Documents
         public Accounting(String indexName, System.Guid guidCertificate, System.Guid guidDocument, Polizas_1_1 document,ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }

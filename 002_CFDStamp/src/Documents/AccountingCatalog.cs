@@ -38,7 +38,7 @@ namespace CFDStamp.Documents
 		public AccountingCatalog(String indexName, System.Guid guidCertificate, System.Guid guidDocument,ControlTagSaci controlTag)
             : base(indexName, guidDocument,controlTag.timeZone)
 		{
-            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
 		}
@@ -49,7 +49,7 @@ namespace CFDStamp.Documents
         public AccountingCatalog(String indexName, System.Guid guidDocument, Catalogo_1_1 document,ControlTagSaci controlTag)
             : base(indexName, guidDocument,document, controlTag.timeZone)
         {
-            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 
@@ -59,7 +59,7 @@ namespace CFDStamp.Documents
         public AccountingCatalog(String indexName, System.Guid guidCertificate, System.Guid guidDocument, Catalogo_1_1 document,ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
-            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }

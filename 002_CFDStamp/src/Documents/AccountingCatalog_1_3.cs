@@ -42,7 +42,7 @@ namespace CFDStamp.Documents
         public AccountingCatalog_1_3(String indexName, System.Guid guidCertificate, System.Guid guidDocument, ControlTagSaci controlTag)
             : base(indexName, guidDocument, controlTag.timeZone)
         {
-            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }
@@ -53,7 +53,7 @@ namespace CFDStamp.Documents
         public AccountingCatalog_1_3(String indexName, System.Guid guidDocument, CatalogoSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument,document, controlTag.timeZone)
         {
-            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 
@@ -63,7 +63,7 @@ namespace CFDStamp.Documents
         public AccountingCatalog_1_3(String indexName, System.Guid guidCertificate, System.Guid guidDocument, CatalogoSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (String)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }

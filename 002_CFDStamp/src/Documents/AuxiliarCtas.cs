@@ -24,7 +24,7 @@ namespace CFDStamp.Documents
         public AuxiliarCtas(string indexName, Guid guidCertificate, Guid guidDocument, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }
@@ -36,13 +36,13 @@ namespace CFDStamp.Documents
         public AuxiliarCtas(string indexName, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtas document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
         public AuxiliarCtas(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtas document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }

@@ -26,7 +26,7 @@ namespace CFDStamp.Documents
         public AuxiliarCtas_1_3(string indexName, Guid guidCertificate, Guid guidDocument, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }
@@ -38,13 +38,13 @@ namespace CFDStamp.Documents
         public AuxiliarCtas_1_3(string indexName, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtasSACI_1_3 document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
         public AuxiliarCtas_1_3(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtasSACI_1_3 document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }

@@ -23,7 +23,7 @@ namespace CFDStamp.Documents
         public AuxiliarFolios(string indexName, Guid guidCertificate, Guid guidDocument, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }
@@ -35,13 +35,13 @@ namespace CFDStamp.Documents
         public AuxiliarFolios(string indexName, Guid guidDocument, DSLCommon.CFDI.RepAuxFol document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
         public AuxiliarFolios(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.RepAuxFol document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }

@@ -25,7 +25,7 @@ namespace CFDStamp.Documents
         public AuxiliarFolios_1_3(string indexName, Guid guidCertificate, Guid guidDocument, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }
@@ -37,13 +37,13 @@ namespace CFDStamp.Documents
         public AuxiliarFolios_1_3(string indexName, Guid guidDocument, DSLCommon.CFDI.RepAuxFolSACI_1_3 document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
         public AuxiliarFolios_1_3(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.RepAuxFolSACI_1_3 document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }

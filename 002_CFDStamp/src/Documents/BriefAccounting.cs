@@ -34,7 +34,7 @@ namespace CFDStamp.Documents
         public BriefAccounting(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag)
             :base(indexName, guidDocument, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }
@@ -42,14 +42,14 @@ namespace CFDStamp.Documents
         public BriefAccounting(string indexName, Guid guidDocument, Balanza_1_1 document, ControlTagSaci controlTag)
             :base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 
         public BriefAccounting(string indexName, Guid guidCertificate, Guid guidDocument, Balanza_1_1 document, ControlTagSaci controlTag)
             :base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }

@@ -35,7 +35,7 @@ namespace CFDStamp.Documents
         public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag)
             : base(indexName, guidDocument, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }
@@ -43,14 +43,14 @@ namespace CFDStamp.Documents
         public BriefAccounting_1_3(string indexName, Guid guidDocument, BalanzaSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 
         public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, BalanzaSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
-            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
         }

@@ -100,14 +100,14 @@ namespace CFDStamp.Documents
         public Cancelacion(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag, SaciEntities.Sessions.Type sessionType)
             : base(indexName, guidDocument)
         {
-            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT") as string;
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
 
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
             _proxy = ProxyConfiguration.GetProxyConfiguration();
             setURLServiceCancel(sessionType);
             _sign = new GenerateSignatureCancelaCFDI();
-            _indexPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath") as string;
+            _indexPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
         }
 
         /// <summary>
@@ -116,13 +116,13 @@ namespace CFDStamp.Documents
         public Cancelacion(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.Acuse document, ControlTagSaci controlTag, SaciEntities.Sessions.Type sessionType)
             : base(indexName, guidDocument, document)
         {
-            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT") as string;
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
 
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
             _proxy = ProxyConfiguration.GetProxyConfiguration();
             _sign = new GenerateSignatureCancelaCFDI();
-            _indexPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath") as string;
+            _indexPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             setURLServiceCancel(sessionType);
         }
 
@@ -137,12 +137,12 @@ namespace CFDStamp.Documents
             // member.
             DSLCommon.PACDocumentType documentType = (DSLCommon.PACDocumentType)Enum.Parse(typeof(DSLCommon.PACDocumentType), parameters.GetParameterValue("document", "type"));
             var serviceType = parameters.GetParameterValue("service", "type");
-            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT") as string;
+            _pathXSLT = _config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
             _guidCertificate = guidCertificate;
             _proxy = ProxyConfiguration.GetProxyConfiguration();
             _sign = new GenerateSignatureCancelaCFDI();
-            _indexPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath") as string;
+            _indexPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             setURLServiceCancel(documentType, serviceType);
         }
         #endregion CONSTRUCTORS
@@ -230,20 +230,20 @@ namespace CFDStamp.Documents
             switch (type)
             {
                 case SaciEntities.Sessions.Type.NominaPage:
-                    this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionCFDNominas") as string;
+                    this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionCFDNominas");
                     break;
                 case SaciEntities.Sessions.Type.SaciPage:
                 case SaciEntities.Sessions.Type.ExtractorPage:
                 case SaciEntities.Sessions.Type.ExtractorPageFacturas:
-                    this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionCFDAdminPAQ") as string;
+                    this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionCFDAdminPAQ");
                     break;
                 case SaciEntities.Sessions.Type.CancelRetencionesPage:
 
-                    this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionRetenciones") as string;
+                    this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionRetenciones");
 
                     break;
                 default:
-                    this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionCFDAdminPAQ") as string;
+                    this.URLCancelacionCFD = _config.GetValue("Fiscal", "AppSettings", "URLCancelacionCFDAdminPAQ");
                     break;
             }
         }
@@ -748,7 +748,7 @@ namespace CFDStamp.Documents
 
                 // The retention namespace comes from configuration here, whereas
                 // CancelaRetenciones asks the service for it.
-                string resultNamespace = confCliente.GetValue("Fiscal", "AppSettings", "RetencionNameSpaceCancel") as string;
+                string resultNamespace = confCliente.GetValue("Fiscal", "AppSettings", "RetencionNameSpaceCancel");
 
                 // Se firma la petición de cancelación de retenciones
                 if (_PACDocumentType == "CFDI_RETENCIONES_CANCELACION")
