@@ -127,7 +127,7 @@ namespace CFDStamp.Documents
                 {
                     // Here the certificate is fetched first and handed to the validator. In the
                     // Lucene branch the validator loads the certificate itself.
-                    cert = (new DigitalStorage.DigitalStorage()).getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), this._document.RFC);
+                    cert = new DigitalStorage.DigitalStorage().getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), this._document.RFC);
                     StorageBaseEntities.DocumentCertificate certificateDocument = new StorageBaseEntities.DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC, cert);
                     responseCert = certificateDocument.ValidateDocument(password);
                 }

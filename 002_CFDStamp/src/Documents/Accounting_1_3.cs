@@ -124,7 +124,7 @@ namespace CFDStamp.Documents
                 {
                     // The certificate is fetched first and passed into the validator. The Lucene
                     // branch instead lets the validator load it.
-                    cert = (new DigitalStorage.DigitalStorage()).getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), this._document.RFC);
+                    cert = new DigitalStorage.DigitalStorage().getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), this._document.RFC);
                     StorageBaseEntities.DocumentCertificate certificateDocument = new StorageBaseEntities.DocumentCertificate(this._indexName, _guidCertificate, this._document.RFC, cert);
                     responseCert = certificateDocument.ValidateDocument(password);
                 }

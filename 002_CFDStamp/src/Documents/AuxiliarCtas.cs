@@ -111,7 +111,7 @@ namespace CFDStamp.Documents
                 try
                 {
                     string sello = "";
-                    Certificado tmpCertificate = ((DSLCommon.Certificado)certificateQuery.GetDocument());
+                    Certificado tmpCertificate = (DSLCommon.Certificado)certificateQuery.GetDocument();
                     // The stored private key is Base64. Text that is not valid Base64 throws here,
                     // and the inner catch logs the error and rethrows it.
                     byte[] privateKey = System.Convert.FromBase64String(tmpCertificate.LlavePrivada);

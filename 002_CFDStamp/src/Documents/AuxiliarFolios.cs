@@ -106,7 +106,7 @@ namespace CFDStamp.Documents
                 try
                 {
                     string sello = "";
-                    Certificado tmpCertificate = ((DSLCommon.Certificado)certificateQuery.GetDocument());
+                    Certificado tmpCertificate = (DSLCommon.Certificado)certificateQuery.GetDocument();
                     // LlavePrivada must be valid Base64. Otherwise this throws, and the inner
                     // catch logs it and rethrows.
                     byte[] privateKey = System.Convert.FromBase64String(tmpCertificate.LlavePrivada);

@@ -97,7 +97,7 @@ namespace CFDStamp.Documents
                 if (DigitalStorage.StorageTypeList.getActualStorageName(_indexName, STR_COMPANY).Equals("Lucene"))
                 {
                     DigitalStorage.Documents.DocumentCertificate certificateQuery = new DigitalStorage.Documents.DocumentCertificate(_indexName, _guidCertificate, _document.RFC);
-                    tmpCertificate = ((DSLCommon.Certificado)certificateQuery.GetDocument());
+                    tmpCertificate = (DSLCommon.Certificado)certificateQuery.GetDocument();
                     validateCertificado = certificateQuery.ValidateDocument(password);
                 }
                 else

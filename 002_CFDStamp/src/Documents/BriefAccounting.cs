@@ -117,8 +117,8 @@ namespace CFDStamp.Documents
                 // moment never share a file. A relative name resolves against the process
                 // working directory.
                 Guid guid = Guid.NewGuid();
-                string keyPath = (guid.ToString() + ".key");
-                string xmlPath = (guid.ToString()) + ".xml";
+                string keyPath = guid.ToString() + ".key";
+                string xmlPath = guid.ToString() + ".xml";
 
                 try
                 {

@@ -120,7 +120,7 @@ namespace CFDStamp.Documents
                 else
                 {
                     DigitalStorage.DigitalStorage digitalStorage = new DigitalStorage.DigitalStorage();
-                    certificate = (Certificado)digitalStorage.getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), _document.RFC);
+                    certificate = digitalStorage.getCertificateCompleteWOSession(_indexName, _guidCertificate.ToString(), _document.RFC);
                     // Wraps the certificate already loaded above, so the password check reuses it
                     // without another fetch.
                     StorageBaseEntities.DocumentCertificate storageDocument = new StorageBaseEntities.DocumentCertificate(_indexName, _guidCertificate, _document.RFC, certificate);
@@ -135,8 +135,8 @@ namespace CFDStamp.Documents
                 // The GUID-based names keep concurrent issues from overwriting each other's
                 // key or XML file in the working directory.
                 Guid guid = Guid.NewGuid();
-                string keyPath = (guid.ToString() + ".key");
-                string xmlPath = (guid.ToString()) + ".xml";
+                string keyPath = guid.ToString() + ".key";
+                string xmlPath = guid.ToString() + ".xml";
 
                 try
                 {

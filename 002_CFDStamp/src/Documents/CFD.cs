@@ -76,13 +76,13 @@ namespace CFDStamp.Documents
         string xml = valXMLRes.xmlValid;
         string comprobanteOriginalString = this.GetOriginalString(xml.Trim().Replace("\uFEFF", ""));
 
-        DSLCommon.ValidateCerResponse valCerRes = (new DocumentCertificate(this._indexName, this._guidCertificate, this._document.Emisor.rfc)).ValidateDocument(password);
+        DSLCommon.ValidateCerResponse valCerRes = new DocumentCertificate(this._indexName, this._guidCertificate, this._document.Emisor.rfc).ValidateDocument(password);
         if (valCerRes.HasError)
         {
           throw new DSLCommon.ExceptionDSL(valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage), "12001", new Exception(valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage)));
         }
 
-        SealDataResult resSeal = (new Utilities.SealDocument(password, valCerRes.PFX)).SealData(comprobanteOriginalString);
+        SealDataResult resSeal = new Utilities.SealDocument(password, valCerRes.PFX).SealData(comprobanteOriginalString);
         this._document.noCertificado = resSeal.CertificateNumber;
         this._document.sello = resSeal.DigitalSeal;
         this._document.certificado = resSeal.Certificate;
