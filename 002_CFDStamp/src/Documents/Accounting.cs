@@ -177,9 +177,8 @@ namespace CFDStamp.Documents
         /// <param name="xml">XML del documento</param>
         protected String GetOriginalString(String xml)
         {
-            String xsltPath = String.Empty;
             // Example: a folder of "C:\xslt" gives "C:\xslt\PolizasPeriodo_1_1.xslt".
-            xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_1);
+            String xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_1);
 
             return ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
         }
@@ -190,9 +189,7 @@ namespace CFDStamp.Documents
         /// </summary>
         public String GetOriginalStringComprobante()
         {
-            String xml = String.Empty;
-            xml = FiscalDocumentSerializer.SerializeAccounting(_document, _controlTag.timeZone);
-            return GetOriginalString(xml);
+            return GetOriginalString(FiscalDocumentSerializer.SerializeAccounting(_document, _controlTag.timeZone));
         }
         
         /// <summary>

@@ -178,9 +178,8 @@ namespace CFDStamp.Documents
         /// <param name="xml">XML del documento</param>
         public String GetOriginalString(String xml)
         {
-            String xsltPath = String.Empty;
             // Example: a folder of "C:\xslt" gives "C:\xslt\CatalogoCuentas_1_1.xslt".
-            xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_1);
+            String xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_1);
 
             return ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
         }
@@ -191,9 +190,7 @@ namespace CFDStamp.Documents
         /// </summary>
         public String GetOriginalStringComprobante()
         {
-            String xml = string.Empty;
-            xml = FiscalDocumentSerializer.SerializeAccountingCatalog(_document, _controlTag.timeZone);
-            return GetOriginalString(xml);
+            return GetOriginalString(FiscalDocumentSerializer.SerializeAccountingCatalog(_document, _controlTag.timeZone));
         }
         
         /// <summary>

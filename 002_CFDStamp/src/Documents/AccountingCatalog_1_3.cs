@@ -197,9 +197,8 @@ namespace CFDStamp.Documents
         /// <param name="xml">XML del documento</param>
         public String GetOriginalString(String xml)
         {
-            String xsltPath = string.Empty;
             // Example: a folder of "C:\xslt" gives "C:\xslt\CatalogoCuentas_1_2.xslt".
-            xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_2);
+            String xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_2);
 
             return ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
         }
@@ -209,9 +208,7 @@ namespace CFDStamp.Documents
         /// </summary>
         public String GetOriginalStringComprobante()
         {
-            String xml = string.Empty;
-            xml = FiscalDocumentSerializer.SerializeAccountingCatalog_1_3(_document, _controlTag.timeZone);
-            return GetOriginalString(xml);
+            return GetOriginalString(FiscalDocumentSerializer.SerializeAccountingCatalog_1_3(_document, _controlTag.timeZone));
         }
 
         /// <summary>

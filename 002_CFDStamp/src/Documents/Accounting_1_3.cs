@@ -195,9 +195,8 @@ namespace CFDStamp.Documents
         /// <param name="xml">XML del documento</param>
         protected String GetOriginalString(String xml)
         {
-            String xsltPath = string.Empty ;
             // Example: a folder of "C:\xslt" gives "C:\xslt\PolizasPeriodo_1_2.xslt".
-            xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_2);
+            String xsltPath = Path.Combine(_pathXSLT, kFileNameXSLT1_2);
 
             return ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
         }
@@ -207,9 +206,7 @@ namespace CFDStamp.Documents
         /// </summary>
         public String GetOriginalStringComprobante()
         {
-            String xml = string.Empty;
-            xml = FiscalDocumentSerializer.SerializeAccounting_1_3(_document, _controlTag.timeZone);
-            return GetOriginalString(xml);
+            return GetOriginalString(FiscalDocumentSerializer.SerializeAccounting_1_3(_document, _controlTag.timeZone));
         }
         
         /// <summary>

@@ -176,7 +176,6 @@ namespace CFDStamp.Documents
 
         public string GetOriginalString(string xml)
         {
-            string _originalString = string.Empty;
             // The path is PathXSLT joined with the 1_2 stylesheet name.
             return ComprobanteXML.generaCadenaOriginal(Path.Combine(_pathXSLT, kFileNameXSLT1_2), xml);
         }
@@ -187,10 +186,7 @@ namespace CFDStamp.Documents
         /// </summary>
         public string GetOriginalStringComprobante()
         {
-            string _previousDocXML = string.Empty;
-            _previousDocXML = FiscalDocumentSerializer.SerializeAuxiliarCtas_1_3(_document, _controlTag.timeZone);
-
-            return GetOriginalString(_previousDocXML);
+            return GetOriginalString(FiscalDocumentSerializer.SerializeAuxiliarCtas_1_3(_document, _controlTag.timeZone));
         }
 
         /// <summary>

@@ -158,7 +158,6 @@ namespace CFDStamp.Documents
         /// </summary>
         public string GetOriginalString(string xml)
         {
-            string _originalString = string.Empty;
             return ComprobanteXML.generaCadenaOriginal(Path.Combine(_pathXSLT, kFileNameXSLT1_1), xml);
         }
 
@@ -167,10 +166,7 @@ namespace CFDStamp.Documents
         /// </summary>
         public string GetOriginalStringComprobante()
         {
-            string _previousDocXML = string.Empty;
-            _previousDocXML = FiscalDocumentSerializer.SerializeAuxiliarFolios(_document, _controlTag.timeZone);
-
-            return GetOriginalString(_previousDocXML);
+            return GetOriginalString(FiscalDocumentSerializer.SerializeAuxiliarFolios(_document, _controlTag.timeZone));
         }
 
         /// <summary>

@@ -171,7 +171,6 @@ namespace CFDStamp.Documents
 
         public string GetOriginalString(string xml)
         {
-            string _originalString = string.Empty;
             // The path is PathXSLT joined with the 1_2 stylesheet name.
             return ComprobanteXML.generaCadenaOriginal(Path.Combine(_pathXSLT, kFileNameXSLT1_2), xml);
         }
@@ -182,10 +181,7 @@ namespace CFDStamp.Documents
         /// </summary>
         public string GetOriginalStringComprobante()
         {
-            string _previousDocXML = string.Empty;
-            _previousDocXML = FiscalDocumentSerializer.SerializeAuxiliarFolios_1_3(_document, _controlTag.timeZone);
-
-            return GetOriginalString(_previousDocXML);
+            return GetOriginalString(FiscalDocumentSerializer.SerializeAuxiliarFolios_1_3(_document, _controlTag.timeZone));
         }
 
         /// <summary>

@@ -188,22 +188,14 @@ namespace CFDStamp.Documents
 
         public string GetOriginalString(string xml)
         {
-            string originalStrValue = string.Empty;
-
             // For example, PathXSLT "C:\xslt" gives "C:\xslt\BalanzaComprobacion_1_1.xslt".
             string xsltPath = System.IO.Path.Combine(_pathXSLT, kFileNameXSLT1_1);
 
-            originalStrValue = ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
-
-            return originalStrValue;
+            return ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
         }
         public string GetOriginalStringComprobante()
         {
-            string xmlBalanza = string.Empty;
-
-            xmlBalanza = FiscalDocumentSerializer.SerializeBriefAccounting(_document, _controlTag.timeZone);
-
-            return GetOriginalString(xmlBalanza);
+            return GetOriginalString(FiscalDocumentSerializer.SerializeBriefAccounting(_document, _controlTag.timeZone));
         }
         /// <summary>
         /// This document type carries no fiscal stamp, so an empty string is always returned.

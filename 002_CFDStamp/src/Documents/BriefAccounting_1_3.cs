@@ -206,25 +206,17 @@ namespace CFDStamp.Documents
 
         public string GetOriginalString(string xml)
         {
-            string originalStrValue = string.Empty;
-
             // For example, PathXSLT "C:\xslt" gives "C:\xslt\BalanzaComprobacion_1_2.xslt".
             string xsltPath = System.IO.Path.Combine(_pathXSLT, kFileNameXSLT1_2);
 
-            originalStrValue = ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
-
-            return originalStrValue;
+            return ComprobanteXML.generaCadenaOriginal(xsltPath, xml);
         }
 
         public string GetOriginalStringComprobante()
         {
-            string xmlBalanza = string.Empty;
-
             // Serializes the in-memory report with the 1.3 serializer, so the original string
             // reflects the fields as they currently stand.
-            xmlBalanza = FiscalDocumentSerializer.SerializeBriefAccounting_1_3(_document, _controlTag.timeZone);
-
-            return GetOriginalString(xmlBalanza);
+            return GetOriginalString(FiscalDocumentSerializer.SerializeBriefAccounting_1_3(_document, _controlTag.timeZone));
         }
 
         /// <summary>

@@ -334,9 +334,7 @@ namespace CFDStamp.Documents
     /// <returns>String</returns>
     public string GetOriginalStringComprobante()
     {
-      string xml = string.Empty;
-      xml = DSLCommon.FiscalDocumentSerializer.SerializeComprobante(this._document, this._controlTag.timeZone);
-      return this.GetOriginalString(xml);
+      return this.GetOriginalString(DSLCommon.FiscalDocumentSerializer.SerializeComprobante(this._document, this._controlTag.timeZone));
     }
 
     /// <summary>

@@ -195,10 +195,7 @@ namespace CFDStamp.Documents
     /// <returns>String</returns>
     public string GetOriginalStringComprobante()
     {
-      string xml = string.Empty;
-
-      xml = DSLCommon.FiscalDocumentSerializer.SerializeDoctoDigital_1_0(this._document, this._controlTag.timeZone);
-      return this.GetOriginalString(xml);
+      return this.GetOriginalString(DSLCommon.FiscalDocumentSerializer.SerializeDoctoDigital_1_0(this._document, this._controlTag.timeZone));
     }
 
     /// <summary>
