@@ -267,9 +267,9 @@ namespace CFDStamp.Documents
               Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write("NoCatched: " + ex2.Message);
             }
 
-            if (ex.Message.ToString().Contains("-"))
+            if (ex.Message.Contains("-"))
             {
-              string[] msg = ex.Message.ToString().Split('-');
+              string[] msg = ex.Message.Split('-');
               string code = msg[0].Trim();
 
               throw new DSLCommon.ExceptionDSL(msg[1].Trim(), DSLErrorConvert(code).Code, ex.InnerException);

@@ -359,7 +359,7 @@ namespace CFDStamp.Documents
             }
 
             // Folios are required, and a request without them fails with code 12028.
-            if ((cancelacion == null && cancelacion.Folios == null) || (cancelacion != null && cancelacion.Folios == null))
+            if (cancelacion.Folios == null)
             {
                 throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage, "12028", new Exception(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage));
             }
@@ -403,9 +403,9 @@ namespace CFDStamp.Documents
                 // is mapped through DSLErrorConvert, and the part after it becomes the message.
                 // For example, "301 - XML mal formado" gives code "301" and message "XML mal
                 // formado". Any text after a second hyphen is not carried over.
-                if (ex.Message.ToString().Contains("-"))
+                if (ex.Message.Contains("-"))
                 {
-                    string[] splitted = ex.Message.ToString().Split('-');
+                    string[] splitted = ex.Message.Split('-');
                     string _errorCode = splitted[0].Trim();
 
                     throw new ExceptionDSL(splitted[1].Trim(), DSLErrorHandler.DSLErrorConvert(_errorCode).Code, ex.InnerException);
@@ -494,9 +494,9 @@ namespace CFDStamp.Documents
 
                 // Same "code - text" convention as for the namespace call. Messages without a
                 // hyphen fall through to the generic code 1100.
-                if (ex.Message.ToString().Contains("-"))
+                if (ex.Message.Contains("-"))
                 {
-                    string[] splitted = ex.Message.ToString().Split('-');
+                    string[] splitted = ex.Message.Split('-');
                     string _errorCode = splitted[0].Trim();
 
                     throw new ExceptionDSL(splitted[1].Trim(), DSLErrorHandler.DSLErrorConvert(_errorCode).Code, ex.InnerException);
@@ -555,7 +555,7 @@ namespace CFDStamp.Documents
                     new Exception(_validateCerResponse.GetErrorMessageFromArray(_validateCerResponse.ErrorMessage)));
             }
 
-            if ((cancelacion == null && cancelacion.Folios == null) || (cancelacion != null && cancelacion.Folios == null))
+            if (cancelacion.Folios == null)
             {
                 throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage, "12028", new Exception(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage));
             }
@@ -624,9 +624,9 @@ namespace CFDStamp.Documents
                 }
                 // Hyphenated fault messages are split into a mapped code and a text. All others
                 // are reported under code 1100.
-                if (ex.Message.ToString().Contains("-"))
+                if (ex.Message.Contains("-"))
                 {
-                    string[] splitted = ex.Message.ToString().Split('-');
+                    string[] splitted = ex.Message.Split('-');
                     string _errorCode = splitted[0].Trim();
 
                     throw new ExceptionDSL(splitted[1].Trim(), DSLErrorHandler.DSLErrorConvert(_errorCode).Code, ex.InnerException);
@@ -689,7 +689,7 @@ namespace CFDStamp.Documents
                     new Exception(_validateCerResponse.GetErrorMessageFromArray(_validateCerResponse.ErrorMessage)));
             }
 
-            if ((cancelDocumentParams == null && folios == null) || (cancelDocumentParams != null && folios == null))
+            if (folios == null)
             {
                 throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage, "12028", new Exception(DSLErrorHandler.DSLErrorConvert("12028").SaciMessage));
             }
@@ -1537,7 +1537,7 @@ namespace CFDStamp.Documents
                         metaDocument.GetMetadata();
                         MetadataAppParam _metadataAppParam = new MetadataAppParam();
                         _metadataAppParam.AppType = MetadataAppType.DocumentoSat;
-                        _metadataAppParam.ValueProperty = (object)MetadataEstatus.Vigente.ToString();
+                        _metadataAppParam.ValueProperty = MetadataEstatus.Vigente.ToString();
                         metaDocument.SetMetadataApp(_metadataAppParam);
                         metaDocument.SetMetadata();
                     }
@@ -1615,7 +1615,7 @@ namespace CFDStamp.Documents
                         {
                             MetadataAppParam _metadataAppParam = new MetadataAppParam();
                             _metadataAppParam.AppType = MetadataAppType.DocumentoSat;
-                            _metadataAppParam.ValueProperty = (object)MetadataEstatus.Cancelado.ToString();
+                            _metadataAppParam.ValueProperty = MetadataEstatus.Cancelado.ToString();
                             metaDocument.SetMetadataApp(_metadataAppParam);
                         }
                         metaDocument.SetMetadata();
@@ -1671,7 +1671,7 @@ namespace CFDStamp.Documents
                         {
                             MetadataAppParam _metadataAppParam = new MetadataAppParam();
                             _metadataAppParam.AppType = MetadataAppType.DocumentoSat;
-                            _metadataAppParam.ValueProperty = (object)MetadataEstatus.Cancelado.ToString();
+                            _metadataAppParam.ValueProperty = MetadataEstatus.Cancelado.ToString();
                             ds.SetMetadataAppWOSession(_controlTag.GuidDSL, guidDocumento.ToString(),
                             MetadataAppType.DocumentoSat, MetadataEstatus.Cancelado.ToString());
                         }
@@ -1699,7 +1699,7 @@ namespace CFDStamp.Documents
                     metaDocument.GetMetadata();
                     MetadataAppParam _metadataAppParam = new MetadataAppParam();
                     _metadataAppParam.AppType = MetadataAppType.DocumentoSat;
-                    _metadataAppParam.ValueProperty = (object)MetadataEstatus.Cancelado.ToString();
+                    _metadataAppParam.ValueProperty = MetadataEstatus.Cancelado.ToString();
                     metaDocument.SetMetadataApp(_metadataAppParam);
                     metaDocument.SetMetadata();
                 }
@@ -1983,7 +1983,7 @@ namespace CFDStamp.Documents
                         {
                             MetadataAppParam _metadataAppParam = new MetadataAppParam();
                             _metadataAppParam.AppType = MetadataAppType.DocumentoSat;
-                            _metadataAppParam.ValueProperty = (object)MetadataEstatus.Cancelado.ToString();
+                            _metadataAppParam.ValueProperty = MetadataEstatus.Cancelado.ToString();
                             metaDocument.SetMetadataApp(_metadataAppParam);
                         }
                         metaDocument.SetMetadata();
