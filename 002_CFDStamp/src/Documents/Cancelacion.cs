@@ -258,8 +258,6 @@ namespace CFDStamp.Documents
         /// <param name="Folio">Folio</param>
         public DSLCommon.CFDI.ResultadoConsultaFolio SeguimientoCancelacionRetencion(string rfc, string Folio)
         {
-            CancelRetenciones.ResultadoConsultaFolio workObject = new CancelRetenciones.ResultadoConsultaFolio();
-
             CancelRetenciones.SeguimientoCancelacion Folios = new CancelRetenciones.SeguimientoCancelacion();
 
             CancelRetenciones.CancelacionCFD consume = new CancelRetenciones.CancelacionCFD();
@@ -287,11 +285,9 @@ namespace CFDStamp.Documents
 
             CancelRetenciones.ResultadoConsultaFolio getFolio = consume.ConsultaFolioCancelacion(rfc, Folios);
 
-            DSLCommon.CFDI.ResultadoConsultaFolio result = new DSLCommon.CFDI.ResultadoConsultaFolio();
-
             // Converts between the service proxy type and the shared type by serializing one and
             // deserializing into the other, so both must share element names.
-            result = DSLCommon.Serializer.DeserializeObject<DSLCommon.CFDI.ResultadoConsultaFolio>(DSLCommon.Serializer.SerializeObject<CancelRetenciones.ResultadoConsultaFolio>(getFolio));
+            DSLCommon.CFDI.ResultadoConsultaFolio result = DSLCommon.Serializer.DeserializeObject<DSLCommon.CFDI.ResultadoConsultaFolio>(DSLCommon.Serializer.SerializeObject<CancelRetenciones.ResultadoConsultaFolio>(getFolio));
 
             // The local document is updated only when the query returned an acuse. Otherwise the
             // deserialized result is returned unchanged.
@@ -674,8 +670,7 @@ namespace CFDStamp.Documents
             else
             {
                 DigitalStorage.DigitalStorage _digitalStorage = new DigitalStorage.DigitalStorage();
-                Certificado _cer = new Certificado();
-                _cer = _digitalStorage.getCertificateCompleteWOSession(_indexName, this._guidCertificate.ToString(), rfc);
+                Certificado _cer = _digitalStorage.getCertificateCompleteWOSession(_indexName, this._guidCertificate.ToString(), rfc);
 
                 StorageBaseEntities.DocumentCertificate _certificate = new StorageBaseEntities.DocumentCertificate(_indexName, this._guidCertificate, rfc, _cer);
                 _certificate.GetDocument();
@@ -737,8 +732,6 @@ namespace CFDStamp.Documents
                 {
                     stringSigned = DSLCommon.Serializer.SerializeObject<DSLCommon.CFDI.Cancelacion>(_sign.GenerarSignature(rfc, DateTime.Parse(fechaSign), cancelacionFoliosList, _validateCerResponse.PFX, password));
                 }
-
-                cancelaABaseSistema = "Cfdi";
 
             }
             else
@@ -1097,11 +1090,6 @@ namespace CFDStamp.Documents
                 LoggerMessage<Cancelacion>.loggerError(MethodBase.GetCurrentMethod().Name, ex.Message, this);
 
             }
-            finally
-            {
-                if (_xml != null)
-                    _xml = null;
-            }
 
             return _result;
         }
@@ -1153,11 +1141,6 @@ namespace CFDStamp.Documents
                 LoggerMessage<Cancelacion>.loggerError(MethodBase.GetCurrentMethod().Name, ex.Message, this);
                 throw ex;
 
-            }
-            finally
-            {
-                if (_xml != null)
-                    _xml = null;
             }
         }
 
@@ -1272,8 +1255,7 @@ namespace CFDStamp.Documents
             else
             {
                 DigitalStorage.DigitalStorage _digitalStorage = new DigitalStorage.DigitalStorage();
-                Certificado _cer = new Certificado();
-                _cer = _digitalStorage.getCertificateCompleteWOSession(_indexName, this._guidCertificate.ToString(), rfc);
+                Certificado _cer = _digitalStorage.getCertificateCompleteWOSession(_indexName, this._guidCertificate.ToString(), rfc);
 
                 StorageBaseEntities.DocumentCertificate _certificate = new StorageBaseEntities.DocumentCertificate(_indexName, this._guidCertificate, rfc, _cer);
                 _certificate.GetDocument();
@@ -1410,8 +1392,7 @@ namespace CFDStamp.Documents
             else
             {
                 DigitalStorage.DigitalStorage _digitalStorage = new DigitalStorage.DigitalStorage();
-                Certificado _cer = new Certificado();
-                _cer = _digitalStorage.getCertificateCompleteWOSession(_indexName, this._guidCertificate.ToString(), rfc);
+                Certificado _cer = _digitalStorage.getCertificateCompleteWOSession(_indexName, this._guidCertificate.ToString(), rfc);
 
                 StorageBaseEntities.DocumentCertificate _certificate = new StorageBaseEntities.DocumentCertificate(_indexName, this._guidCertificate, rfc, _cer);
                 _certificate.GetDocument();
@@ -1669,9 +1650,6 @@ namespace CFDStamp.Documents
                         //Si se cancela correctamente, se puede cambiar el estado si no dejar en vigente
                         if (guidDocumento != Guid.Empty && (item.EstatusUUID == "201" || item.EstatusUUID == "202" || item.EstatusUUID == "1201" || item.EstatusUUID == "1202"))
                         {
-                            MetadataAppParam _metadataAppParam = new MetadataAppParam();
-                            _metadataAppParam.AppType = MetadataAppType.DocumentoSat;
-                            _metadataAppParam.ValueProperty = MetadataEstatus.Cancelado.ToString();
                             ds.SetMetadataAppWOSession(_controlTag.GuidDSL, guidDocumento.ToString(),
                             MetadataAppType.DocumentoSat, MetadataEstatus.Cancelado.ToString());
                         }
@@ -2075,8 +2053,7 @@ namespace CFDStamp.Documents
             else
             {
                 DigitalStorage.DigitalStorage _digitalStorage = new DigitalStorage.DigitalStorage();
-                Certificado _cer = new Certificado();
-                _cer = _digitalStorage.getCertificateCompleteWOSession(_indexName, this._guidCertificate.ToString(), rfc);
+                Certificado _cer = _digitalStorage.getCertificateCompleteWOSession(_indexName, this._guidCertificate.ToString(), rfc);
 
                 StorageBaseEntities.DocumentCertificate _certificate = new StorageBaseEntities.DocumentCertificate(_indexName, this._guidCertificate, rfc, _cer);
                 _certificate.GetDocument();
