@@ -957,14 +957,12 @@ namespace CFDStamp.Documents
                         ProcessCancelReferences(_folios, cancelaABaseSistema);
 
                     DigitalStorage.DigitalStorage _digitalStorage = new DigitalStorage.DigitalStorage();
-                    {
-                        StorageBaseEntities.DocumentStatus _status = new StorageBaseEntities.DocumentStatus();
-                        _status.DocumentGuid = base.GuidDocument;
-                        _status.Status = (int)MetadataEstatus.Cancelado;
-                        // The status is saved under type "Acuse" for the acuse itself, separate
-                        // from the related documents' types.
-                        _digitalStorage.SaveUpdateDocumentStatus(_indexName, _status, "Acuse");
-                    };
+                    StorageBaseEntities.DocumentStatus _status = new StorageBaseEntities.DocumentStatus();
+                    _status.DocumentGuid = base.GuidDocument;
+                    _status.Status = (int)MetadataEstatus.Cancelado;
+                    // The status is saved under type "Acuse" for the acuse itself, separate
+                    // from the related documents' types.
+                    _digitalStorage.SaveUpdateDocumentStatus(_indexName, _status, "Acuse");
 
                 }
             }
@@ -1685,51 +1683,49 @@ namespace CFDStamp.Documents
             else
             {
                 Guid guidDocumento = Guid.Empty;
+                DigitalStorage.DigitalStorage ds = new DigitalStorage.DigitalStorage();
+
+                string strCmp = string.Empty;
+
+                // The comparison is case-insensitive, so "Cfdi" and "CFDI" both select the
+                // uuid field.
+                if (docType.ToUpper().Equals("CFDI"))
                 {
-                    DigitalStorage.DigitalStorage ds = new DigitalStorage.DigitalStorage();
+                    strCmp = "\"uuid:";
+                }
+                else
+                    strCmp = "\"UUIDRetenciones:";
 
-                    string strCmp = string.Empty;
+                var doctos = ds.SearchDocument(_controlTag.GuidDSL,
+                    strCmp + UUIDDoc + "\"");
 
-                    // The comparison is case-insensitive, so "Cfdi" and "CFDI" both select the
-                    // uuid field.
-                    if (docType.ToUpper().Equals("CFDI"))
+                if (doctos.rows.Count() > 0)
+                {
+
+                    foreach (string _row in doctos.rows)
                     {
-                        strCmp = "\"uuid:";
-                    }
-                    else
-                        strCmp = "\"UUIDRetenciones:";
-
-                    var doctos = ds.SearchDocument(_controlTag.GuidDSL,
-                        strCmp + UUIDDoc + "\"");
-
-                    if (doctos.rows.Count() > 0)
-                    {
-
-                        foreach (string _row in doctos.rows)
+                        List<StorageBaseEntities.IndexTerm> _indexData = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(_row);
+                        if (_indexData != null)
                         {
-                            List<StorageBaseEntities.IndexTerm> _indexData = Newtonsoft.Json.JsonConvert.DeserializeObject<List<StorageBaseEntities.IndexTerm>>(_row);
-                            if (_indexData != null)
+                            foreach (StorageBaseEntities.IndexTerm item2 in _indexData)
                             {
-                                foreach (StorageBaseEntities.IndexTerm item2 in _indexData)
+                                if (item2.Name == "GuidDocument")
                                 {
-                                    if (item2.Name == "GuidDocument")
-                                    {
-                                        guidDocumento = new Guid(item2.Value);
-                                        break;
-                                    }
+                                    guidDocumento = new Guid(item2.Value);
+                                    break;
                                 }
                             }
                         }
-                        if (guidDocumento != Guid.Empty)
-                        {
+                    }
+                    if (guidDocumento != Guid.Empty)
+                    {
 
-                            StorageBaseEntities.DocumentStatus _status = new StorageBaseEntities.DocumentStatus();
-                            _status.DocumentGuid = guidDocumento;
-                            _status.Status = (int)MetadataEstatus.Cancelado;
-                            // docType is passed as the status type, so the caller's value must
-                            // match the type names used by storage.
-                            ds.SaveUpdateDocumentStatus(_controlTag.GuidDSL, _status, docType);
-                        }
+                        StorageBaseEntities.DocumentStatus _status = new StorageBaseEntities.DocumentStatus();
+                        _status.DocumentGuid = guidDocumento;
+                        _status.Status = (int)MetadataEstatus.Cancelado;
+                        // docType is passed as the status type, so the caller's value must
+                        // match the type names used by storage.
+                        ds.SaveUpdateDocumentStatus(_controlTag.GuidDSL, _status, docType);
                     }
                 }
             }
