@@ -42,8 +42,8 @@ namespace CFDStamp.Documents
         }
 
         /// <summary>
-        /// Sets neither _pathXSLT nor _guidCertificate, so both keep their defaults. PreIssue needs
-        /// neither of them.
+        /// Reads the XSLT folder but leaves _guidCertificate at its default, so Issue needs the
+        /// constructor that takes it.
         /// </summary>
         public Accounting(String indexName, System.Guid guidDocument, Polizas_1_1 document,ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)

@@ -44,7 +44,8 @@ namespace CFDStamp.Documents
 		}
 
         /// <summary>
-        /// Leaves _pathXSLT and _guidCertificate at their defaults. PreIssue needs neither of them.
+        /// Reads the XSLT folder but leaves _guidCertificate at its default, so Issue needs the
+        /// constructor that takes it.
         /// </summary>
         public AccountingCatalog(String indexName, System.Guid guidDocument, Catalogo_1_1 document,ControlTagSaci controlTag)
             : base(indexName, guidDocument,document, controlTag.timeZone)

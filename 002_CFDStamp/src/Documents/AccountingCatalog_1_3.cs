@@ -48,7 +48,8 @@ namespace CFDStamp.Documents
         }
 
         /// <summary>
-        /// Leaves _pathXSLT and _guidCertificate at their defaults, which suits PreIssue.
+        /// Reads the XSLT folder but leaves _guidCertificate at its default, so Issue needs the
+        /// constructor that takes it.
         /// </summary>
         public AccountingCatalog_1_3(String indexName, System.Guid guidDocument, CatalogoSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument,document, controlTag.timeZone)

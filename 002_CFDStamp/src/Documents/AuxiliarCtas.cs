@@ -30,8 +30,8 @@ namespace CFDStamp.Documents
         }
 
         /// <summary>
-        /// This overload takes no certificate id and does not read PathXSLT, so it sets only the
-        /// control tag.
+        /// Reads the XSLT folder but leaves _guidCertificate at its default, so Issue needs the
+        /// constructor that takes it.
         /// </summary>
         public AuxiliarCtas(string indexName, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtas document, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
