@@ -54,8 +54,8 @@ namespace CFDStamp.DoctoDigital
         private const string DemoOperationNumber = "00000000-0000-0000-0000-000000000000";
 
         /// <summary>
-        /// The demo stand-in for the PSRDD's acknowledgement: the document gets the all-zero
-        /// operation number as its SAT-side record instead of being queued.
+        /// In demo mode, instead of the PSRDD's acknowledgement, the document gets the all-zero
+        /// operation number as its SAT-side record and is not queued.
         /// </summary>
         public static void StampDemoDocument(Guid companyGuid, Guid documentGuid, DoctoDigitalBase document)
         {
