@@ -49,7 +49,7 @@ namespace CFDStamp.Documents
     protected readonly string URLStamping2;
 
     /// <summary>
-    /// Variable para obtener el nombre del archivo del XSLT del timbre fiscal digilta
+    /// Variable para obtener el nombre del archivo del XSLT del timbre fiscal digital
     /// </summary>
     protected readonly string _fileNameTimbreFiscalXSLT;
 
@@ -159,7 +159,7 @@ namespace CFDStamp.Documents
             valCerRes.GetErrorMessageFromArray(valCerRes.ErrorMessage), "12001");
         }
       
-        ///Strings a emplear 
+        //Strings a emplear
         Guid tmp_guid = System.Guid.NewGuid();
         string tmp_key_name = tmp_guid.ToString() + ".key";
         string tmp_xml_name = tmp_guid.ToString() + ".xml";

@@ -317,7 +317,7 @@ namespace CFDStamp.Documents
         }
 
         /// <summary>
-        /// Método que cancela un los folios que son enviados en el objeto Cancelacion
+        /// Método que cancela los folios que son enviados en el objeto Cancelacion
         /// </summary>
         /// <param name="password">Contraseña del certificado con el que se procesará la operacion</param>
         /// <param name="cancelacion">Objeto de entrada que define los folios a ser cancelados</param>
@@ -746,7 +746,6 @@ namespace CFDStamp.Documents
                 // Se firma la petición de cancelación de retenciones
                 if (_PACDocumentType == "CFDI_RETENCIONES_CANCELACION")
                 {
-                    //lista para convertir de PAC.Cancelacion a PAC40.Cancelacion
                     var typePAC = typeof(DSLCommon.PAC40.Folio);
                     //lista para convertir de PAC.Cancelacion a PAC40.Cancelacion
                     List<DSLCommon.CFDI40.CancelacionFolio> cancelacionFolios = new List<DSLCommon.CFDI40.CancelacionFolio>();
@@ -971,7 +970,7 @@ namespace CFDStamp.Documents
         }
 
         /// <summary>
-        /// Metodo paraa revisar el estado del CFDI cancelado
+        /// Metodo para revisar el estado del CFDI cancelado
         /// </summary>
         public string EstadoComprobante(DSLCommon.DocumentParameters cancelDocumentParams)
         {
@@ -1370,7 +1369,7 @@ namespace CFDStamp.Documents
         }
 
         /// <summary>
-        /// Método que soclicita al PAC los documentos relacionados
+        /// Método que solicita al PAC los documentos relacionados
         /// </summary>
         public string Relacionados(DSLCommon.DocumentParameters cancelDocumentParams)
         {

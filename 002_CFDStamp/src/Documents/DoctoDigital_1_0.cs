@@ -70,7 +70,7 @@ namespace CFDStamp.Documents
     #region IFiscalDocument Members
 
     /// <summary>
-    /// Emite el CFDI (No Hace Timbrado con PAC)
+    /// Emite (sella) el documento digital (sin timbrado con PAC)
     /// </summary>
     /// <param name="password">Contraseña de llave privada (Cifrada Internamente)</param>
     public void Issue(string password)
@@ -201,7 +201,7 @@ namespace CFDStamp.Documents
     /// <summary>
     /// Regresa la cadena original del timbre fiscal
     /// </summary>
-    /// <param name="xml">String del XML del CFD timbrador</param>
+    /// <param name="xml">String del XML del documento timbrado</param>
     /// <returns>string</returns>
     public string GetOriginalStringTimbreFiscal(string xml)
     {
