@@ -293,7 +293,7 @@ namespace CFDStamp.Documents
       
         try
         {
-        //Decodifica la respuesta.
+          //Decodifica la respuesta.
           this.AddTimbreCFDI(result.TFD);
 
           DSLCommon.ValidateXMLResponse vRes = base.ValidateDocument(this._controlTag.timeZone);

@@ -178,7 +178,7 @@ namespace CFDStamp.Documents
                     this.URLCancelacionCFD = pacServices.getURL("CancelacionNomina40");
                     this._PACDocumentType = "CFDI_CANCELACION";
                     break;
-                    case DSLCommon.PACDocumentType.CFDI_4_0_FACTURA:
+                case DSLCommon.PACDocumentType.CFDI_4_0_FACTURA:
                     this.URLCancelacionCFD = pacServices.getURL("CancelacionFactura40");
                     this._PACDocumentType = "CFDI_CANCELACION";
                     break;

@@ -172,7 +172,7 @@ namespace CFDStamp.Documents
       }
       catch (System.Exception e)
       {
-                Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
+        Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(
           new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLCommon.DSLErrorHandler.GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "DoctoDigital.Issue", null));
         throw e;
       }
@@ -185,7 +185,7 @@ namespace CFDStamp.Documents
     /// <returns>String</returns>
     public string GetOriginalString(string xml)
     {
-      return   ComprobanteXML.generaCadenaOriginal( Path.Combine( _pathXSLT, kFileNameXSLT)   ,  xml)   ;
+      return ComprobanteXML.generaCadenaOriginal(Path.Combine(_pathXSLT, kFileNameXSLT), xml);
     }
 
 
