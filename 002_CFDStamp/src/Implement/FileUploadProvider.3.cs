@@ -158,7 +158,7 @@ namespace CFDStamp.Implement
                             document = lucene ? (dynamic)new global::DigitalStorage.Documents.DocumentOther(guidDSL, guid, other) : new StorageBaseEntities.DocumentOther(guidDSL, guid, other);
                             break;
                         default:
-                            string content = ValidationShema.getXMLStringByBytes(validationDocument.Document);
+                            string content = ValidationSchema.getXMLStringByBytes(validationDocument.Document);
                             document = lucene ? (dynamic)new global::DigitalStorage.Documents.DocumentComprobante(guidDSL, guid, content) : new StorageBaseEntities.DocumentComprobante(guidDSL, guid, content);
                             break;
                     }

@@ -63,7 +63,7 @@ namespace CFDStamp.Implement
                     // Any failure from here on, in parsing, deserializing or storage, is caught
                     // below. The document is then marked invalid with code 99 and the loop goes
                     // on.
-                    string content = ValidationShema.getXMLStringByBytes(validationDocument.Document);
+                    string content = ValidationSchema.getXMLStringByBytes(validationDocument.Document);
 
                     // A null XmlResolver stops LoadXml from resolving external DTDs or entities
                     // named in uploaded files.
@@ -76,7 +76,7 @@ namespace CFDStamp.Implement
                             validationDocument.DocumentType = validationDocument.Result.documentType;
 
                             //Corrige los campos enum que no están bien nombrados en el xml para poder deserializarlos
-                            documentXML = ValidationShema.fixCFDEnums(documentXML);
+                            documentXML = ValidationSchema.fixCFDEnums(documentXML);
                             Comprobante comprobante = Serializer.DeserializeObject<Comprobante>(documentXML.OuterXml);
                             
                             // dynamic lets one variable hold either DocumentCFD type, since the
@@ -169,7 +169,7 @@ namespace CFDStamp.Implement
                             break;
                         case MetadataType.Reporte:
                             //Corrige los campos enum que no están bien nombrados en el xml para poder deserializarlos
-                            documentXML = ValidationShema.fixCFDEnums(documentXML);
+                            documentXML = ValidationSchema.fixCFDEnums(documentXML);
                             // A separate parse of the unmodified content, so the UUID below is
                             // read from the text as uploaded, not from the enum-fixed documentXML.
                             XmlDocument doc = new XmlDocument { XmlResolver = null };

@@ -16,7 +16,7 @@ namespace CFDStamp.Implement.Validation
         /// Appends check 1.3 (schema) and check 1.4 (version against issue date) to resultadoTemp,
         /// and returns the schema validator so the caller can read its messages.
         /// </summary>
-        public static ValidationShema ValidateFormatAndStructure(List<ValidationItemResult> resultadoTemp, byte[] byteComprobant, ComprobanteBasicInfo comprobanteBasicInfo)
+        public static ValidationSchema ValidateFormatAndStructure(List<ValidationItemResult> resultadoTemp, byte[] byteComprobant, ComprobanteBasicInfo comprobanteBasicInfo)
         {
             ConfigurationClient ser = new ConfigurationClient();
             // The entries are copied into a new dictionary so they can be looked up by key. The
@@ -28,7 +28,7 @@ namespace CFDStamp.Implement.Validation
                 diccCast.Add(w.Key, w.Value);
             });
 
-            ValidationShema lValidationSchemaCFD = new ValidationShema(byteComprobant, comprobanteBasicInfo.Version, comprobanteBasicInfo.documentType.ToString());
+            ValidationSchema lValidationSchemaCFD = new ValidationSchema(byteComprobant, comprobanteBasicInfo.Version, comprobanteBasicInfo.documentType.ToString());
             if (lValidationSchemaCFD.isErrorWarning)
             {
                 //Si viene de portal del SAT y la validacion esta configurada para no incluir esos 

@@ -34,7 +34,7 @@ namespace CFDStamp.Implement.Validation
             // A malformed Base64 input throws here, before any check is recorded, so the caller
             // gets an exception rather than a failed result.
             byte[] XmlComprobanteBase64Bytes = Convert.FromBase64String(XmlComprobanteBase64);
-            string xmlStringCFDI = ValidationShema.getXMLStringByBytes(XmlComprobanteBase64Bytes);
+            string xmlStringCFDI = ValidationSchema.getXMLStringByBytes(XmlComprobanteBase64Bytes);
 
             IDocumentBase comprobanteX = null;
 
@@ -65,7 +65,7 @@ namespace CFDStamp.Implement.Validation
                 }
 
 
-                ValidationShema shemaResultSat = ValidFormatAndStructure.ValidateFormatAndStructure(resultadoTemp, XmlComprobanteBase64Bytes, comprobante);
+                ValidationSchema shemaResultSat = ValidFormatAndStructure.ValidateFormatAndStructure(resultadoTemp, XmlComprobanteBase64Bytes, comprobante);
 
                 ValidSignetAndCertificate.ValidateSignetAndCertificate(resultadoTemp, xmlStringCFDI, comprobante);
 

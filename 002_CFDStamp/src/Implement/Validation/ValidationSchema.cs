@@ -8,7 +8,7 @@ namespace CFDStamp.Implement.Validation
     /// Loads the invoice as UTF-8, adds a missing namespace to the Comprobante element, then
     /// validates against the XSDs. All findings go into messageResult.
     /// </summary>
-    public class ValidationShema
+    public class ValidationSchema
     {
         /// <summary>
         /// Stays null when no message was ever recorded.
@@ -20,7 +20,7 @@ namespace CFDStamp.Implement.Validation
         private string version;
         private string docType = "";
 
-        public ValidationShema(byte[] byteComprobant, string versionComprobante, string dType)
+        public ValidationSchema(byte[] byteComprobant, string versionComprobante, string dType)
         {
             stream = new System.IO.MemoryStream(byteComprobant);
             version = versionComprobante;
