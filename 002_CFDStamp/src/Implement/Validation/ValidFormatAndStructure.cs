@@ -16,7 +16,7 @@ namespace CFDStamp.Implement.Validation
         /// Appends check 1.3 (schema) and check 1.4 (version against issue date) to resultadoTemp,
         /// and returns the schema validator so the caller can read its messages.
         /// </summary>
-        public static ValidationSchema ValidateFormatAndStructure(List<ValidationItemResult> resultadoTemp, byte[] byteComprobant, ComprobanteBasicInfo comprobanteBasicInfo)
+        public static ValidationSchema ValidateFormatAndStructure(List<ValidationItemResult> resultadoTemp, byte[] byteComprobante, ComprobanteBasicInfo comprobanteBasicInfo)
         {
             ConfigurationClient ser = new ConfigurationClient();
             // The entries are copied into a new dictionary so they can be looked up by key. The
@@ -28,7 +28,7 @@ namespace CFDStamp.Implement.Validation
                 diccCast.Add(w.Key, w.Value);
             });
 
-            ValidationSchema lValidationSchemaCFD = new ValidationSchema(byteComprobant, comprobanteBasicInfo.Version, comprobanteBasicInfo.documentType.ToString());
+            ValidationSchema lValidationSchemaCFD = new ValidationSchema(byteComprobante, comprobanteBasicInfo.Version, comprobanteBasicInfo.documentType.ToString());
             if (lValidationSchemaCFD.isErrorWarning)
             {
                 //Si viene de portal del SAT y la validacion esta configurada para no incluir esos 
@@ -82,11 +82,11 @@ namespace CFDStamp.Implement.Validation
         /// Adds check 1.1. A UTF-8 byte-order mark passes at once. Without one, the text is decoded
         /// and scanned for disallowed characters.
         /// </summary>
-        public static void ValidateUTF8Encode(List<ValidationItemResult> resultadoTemp, byte[] byteComprobant)
+        public static void ValidateUTF8Encode(List<ValidationItemResult> resultadoTemp, byte[] byteComprobante)
         {
-            // Throws if byteComprobant is null.
-            Encoding lDetectBOMBytes = DetectBOMBytes(byteComprobant);
-            System.IO.MemoryStream lstreamReader = new System.IO.MemoryStream(byteComprobant);
+            // Throws if byteComprobante is null.
+            Encoding lDetectBOMBytes = DetectBOMBytes(byteComprobante);
+            System.IO.MemoryStream lstreamReader = new System.IO.MemoryStream(byteComprobante);
             lstreamReader.Seek(0, System.IO.SeekOrigin.Begin);
             var lXMLstreamReader = new System.IO.StreamReader(lstreamReader);
             string lString = lXMLstreamReader.ReadToEnd();

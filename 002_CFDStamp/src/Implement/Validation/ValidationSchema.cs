@@ -20,16 +20,16 @@ namespace CFDStamp.Implement.Validation
         private string version;
         private string docType = "";
 
-        public ValidationSchema(byte[] byteComprobant, string versionComprobante, string dType)
+        public ValidationSchema(byte[] byteComprobante, string versionComprobante, string documentType)
         {
-            stream = new System.IO.MemoryStream(byteComprobant);
+            stream = new System.IO.MemoryStream(byteComprobante);
             version = versionComprobante;
-            docType = dType;
+            docType = documentType;
             //Se agrega el namespace correspondiente al xml que lo requiera, ya que si el namespace es obligatorio pero se omite, no es valido con el XSD
             docFixed.LoadXml(getXMLstring());
             // The namespace must be added before validation, or a Comprobante with no namespace
             // matches no schema.
-            validateNemespacesAndFix();
+            validateNamespacesAndFix();
             this.ValidateSchemaXSD();
         }
 
@@ -186,7 +186,7 @@ namespace CFDStamp.Implement.Validation
         /// For the given version, adds the expected namespace when Comprobante has none, and
         /// records that as an error so that 1.3 still fails.
         /// </summary>
-        public bool validateNemespacesAndFix()
+        public bool validateNamespacesAndFix()
         {
             bool isFix = false;
 
@@ -270,9 +270,9 @@ namespace CFDStamp.Implement.Validation
             return false;
         }
 
-        public static String getXMLStringByBytes(byte[] byteComprobant)
+        public static String getXMLStringByBytes(byte[] byteComprobante)
         {
-            System.IO.MemoryStream stream = new System.IO.MemoryStream(byteComprobant);
+            System.IO.MemoryStream stream = new System.IO.MemoryStream(byteComprobante);
             stream.Seek(0, System.IO.SeekOrigin.Begin);
             return new System.IO.StreamReader(stream, System.Text.Encoding.UTF8).ReadToEnd();
         }
