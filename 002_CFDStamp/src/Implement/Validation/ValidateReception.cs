@@ -65,7 +65,7 @@ namespace CFDStamp.Implement.Validation
                 }
 
 
-                ValidationSchema shemaResultSat = ValidFormatAndStructure.ValidateFormatAndStructure(resultadoTemp, XmlComprobanteBase64Bytes, comprobante);
+                ValidationSchema schemaValidation = ValidFormatAndStructure.ValidateFormatAndStructure(resultadoTemp, XmlComprobanteBase64Bytes, comprobante);
 
                 ValidSignetAndCertificate.ValidateSignetAndCertificate(resultadoTemp, xmlStringCFDI, comprobante);
 
@@ -77,7 +77,7 @@ namespace CFDStamp.Implement.Validation
                         // directly against the XML text.
                         if (comprobante.Version != "3.3" && comprobante.Version != "4.0")
                         {
-                            comprobanteX = Serializer.DeserializeObject<Comprobante>(shemaResultSat.getXMLFixed());
+                            comprobanteX = Serializer.DeserializeObject<Comprobante>(schemaValidation.getXMLFixed());
                             ValidateTFD.validateTFD(resultadoTemp, (Comprobante)comprobanteX);
                         }
                         else
