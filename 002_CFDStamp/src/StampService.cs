@@ -539,7 +539,7 @@ namespace CFDStamp
 
         public void startDownloadList(string NameList)
         {
-            System.Threading.Thread downloadThread = new System.Threading.Thread(new System.Threading.ThreadStart(Implement.Autodownload.autoDownloadProc[NameList].DownloadAndSafe));
+            System.Threading.Thread downloadThread = new System.Threading.Thread(new System.Threading.ThreadStart(Implement.Autodownload.autoDownloadProc[NameList].DownloadAndSave));
             downloadThread.Start();
         }
 

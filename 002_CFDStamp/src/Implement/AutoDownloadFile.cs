@@ -44,7 +44,7 @@ namespace CFDStamp.Implement {
                 {
                     // Automatic cycles pass true so the remote file is compared with the saved
                     // copy before downloading.
-                    this.DownloadAndSafe(true);
+                    this.DownloadAndSave(true);
                 }
                 waitNextCycle();
             }
@@ -54,11 +54,11 @@ namespace CFDStamp.Implement {
         /// Manual download: skips the date and size comparison but still needs the remote listing
         /// and the in-process flag.
         /// </summary>
-        public void DownloadAndSafe() {
-            DownloadAndSafe(false);
+        public void DownloadAndSave() {
+            DownloadAndSave(false);
         }
 
-        public void DownloadAndSafe(bool evaluation) {
+        public void DownloadAndSave(bool evaluation) {
             // Nothing runs while isUpdateProgress() reports true; the call simply returns.
             if (!autoDownloadFile.isUpdateProgress())
             {
@@ -229,7 +229,7 @@ namespace CFDStamp.Implement {
                 return datosDescargado;
             }
             catch (Exception e) {
-                // Reports the error here, then rethrows; DownloadAndSafe catches it and reports
+                // Reports the error here, then rethrows; DownloadAndSave catches it and reports
                 // the same message again.
                 SetExceptionDownload(e.Message);
                 throw e;
