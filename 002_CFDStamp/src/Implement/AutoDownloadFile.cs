@@ -184,17 +184,17 @@ namespace CFDStamp.Implement {
             }
         }
 
-        private byte[] downloadByFTP(InformationConnection filePathToDownload) {
+        private byte[] downloadByFTP(InformationConnection connectionInfo) {
             FtpWebRequest request;
             Stream responseStream = null;
             FtpWebResponse response = null;
             MemoryStream writeStream = null;
             try
             {               
-                request = (FtpWebRequest)WebRequest.Create(filePathToDownload.fullPath);
+                request = (FtpWebRequest)WebRequest.Create(connectionInfo.fullPath);
                 request.Method = WebRequestMethods.Ftp.DownloadFile;
                 this.SetProxyInformation(request);
-                request.Credentials = new NetworkCredential(filePathToDownload.userName, filePathToDownload.password);
+                request.Credentials = new NetworkCredential(connectionInfo.userName, connectionInfo.password);
                 // 600000 ms is a 10 minute timeout for the request.
                 request.Timeout = 600000;
                 response = (FtpWebResponse)request.GetResponse();
@@ -261,12 +261,12 @@ namespace CFDStamp.Implement {
                 FtpWebResponse response = null;
                 try
                 {
-                    InformationConnection fullPath = autoDownloadFile.getInformationConnection();
+                    InformationConnection connectionInfo = autoDownloadFile.getInformationConnection();
                     // The listing uses path, while the download uses fullPath.
-                    FtpWebRequest request = (FtpWebRequest)WebRequest.Create(fullPath.path);
+                    FtpWebRequest request = (FtpWebRequest)WebRequest.Create(connectionInfo.path);
                     request.Method = WebRequestMethods.Ftp.ListDirectoryDetails;
                     this.SetProxyInformation(request);
-                    request.Credentials = new NetworkCredential(fullPath.userName, fullPath.password);
+                    request.Credentials = new NetworkCredential(connectionInfo.userName, connectionInfo.password);
                     request.Timeout = 600000;                    
                     response = (FtpWebResponse)request.GetResponse();
                     responseStream = response.GetResponseStream();
@@ -275,8 +275,7 @@ namespace CFDStamp.Implement {
 
                     // Parsing the listing into date and size is left to the IAutoDownloadFile
                     // implementation.
-                    FileInfoDownloadValidate information = autoDownloadFile.getFileInfoDownloadValidate(responseStreamReader);
-                    return information;
+                    return autoDownloadFile.getFileInfoDownloadValidate(responseStreamReader);
                 }
                 finally
                 {
