@@ -787,7 +787,7 @@ namespace CFDStamp
                     }
                     else
                     {
-                        provider.ProcessDocuments2();
+                        provider.ProcessDocumentsWithoutValidation();
                     }
                     Utilities.ProgressProvider.UpdateStatus(guidQueue, Utilities.StatusQueue.Working, "Indexando",70);
                     provider.SaveDocuments();

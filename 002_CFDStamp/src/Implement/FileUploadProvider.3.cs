@@ -130,7 +130,7 @@ namespace CFDStamp.Implement
         /// Stores the documents of a load that was not validated: each one that reads, by its type,
         /// with its status, charging-process data and file name, but no validation report.
         /// </summary>
-        public void ProcessDocuments2()
+        public void ProcessDocumentsWithoutValidation()
         {
             Dictionary<string, Guid> documentsHash = new Dictionary<string, Guid>();
             Directory.CreateDirectory(_tempFolder);
@@ -196,7 +196,7 @@ namespace CFDStamp.Implement
 
         /// <summary>
         /// Stores a load of documents that bring their own charging-process data: the documents of
-        /// the same data together, as ProcessDocuments (or ProcessDocuments2 when not validated)
+        /// the same data together, as ProcessDocuments (or ProcessDocumentsWithoutValidation when not validated)
         /// stores a load.
         /// </summary>
         public void ProcessDocumentsMetadata()
@@ -210,7 +210,7 @@ namespace CFDStamp.Implement
                 _listDocuments.AddRange(group.Select(d => d.document));
                 setMetadataChargingProcess(group.First().metaData);
                 if (_notValidate)
-                    ProcessDocuments2();
+                    ProcessDocumentsWithoutValidation();
                 else
                     ProcessDocuments(metadataStatus == MetadataEstatus.Emitido ? 1 : 0);
             }
