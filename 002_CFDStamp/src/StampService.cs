@@ -640,7 +640,7 @@ namespace CFDStamp
                     parameters.Add("Responsable", "");
                 }
 				guidQueue = obQueue.Send(parameters).ToString();
-                Utilities.ProgressProvider.GetInitializedQueProgress(guidQueue);
+                Utilities.ProgressProvider.GetInitializedQueueProgress(guidQueue);
                 Utilities.ProgressProvider.UpdateStatus(guidQueue, Utilities.StatusQueue.Working, "Inicia Proceso de Carga", 0);
             }
             catch (Exception ex)
@@ -735,7 +735,7 @@ namespace CFDStamp
             {    //Si no existe se está llamando por le API anterior por lo que tenemos que inicializarlo. (Por el momento solo uploadDocuments soporta el estado).
                 if (Utilities.ProgressProvider.GetValue(guidQueue) == null)
                 {
-                    Utilities.ProgressProvider.GetInitializedQueProgress(guidQueue);
+                    Utilities.ProgressProvider.GetInitializedQueueProgress(guidQueue);
                 }
                 Utilities.ProgressProvider.UpdateStatus(guidQueue, Utilities.StatusQueue.Working, "Inicia Proceso de Carga", 0);
                 List<UploadDocument> documentsObject = new DSLCommon.Utilities.FileUtils("", (string) parameters["objectPath"]).ReadBinaryFile<List<UploadDocument>>();
@@ -957,7 +957,7 @@ namespace CFDStamp
                     parameters.Add("uploadDoc", serializedDocumentStreaming);
 
                     guidQueue = obQueue.Send(parameters).ToString();
-                    Utilities.ProgressProvider.GetInitializedQueProgress(guidQueue);
+                    Utilities.ProgressProvider.GetInitializedQueueProgress(guidQueue);
                     Utilities.ProgressProvider.UpdateStatus(guidQueue, Utilities.StatusQueue.Working, "Inicia Proceso de Carga", 0);
                 }
                 finally
@@ -986,7 +986,7 @@ namespace CFDStamp
 			{    //Si no existe se está llamando por le API anterior por lo que tenemos que inicializarlo. (Por el momento solo uploadDocuments soporta el estado).
 			    if (Utilities.ProgressProvider.GetValue(guidQueue) == null)
 			    {
-			        Utilities.ProgressProvider.GetInitializedQueProgress(guidQueue);
+			        Utilities.ProgressProvider.GetInitializedQueueProgress(guidQueue);
 			    }
                 Utilities.ProgressProvider.UpdateStatus(guidQueue, Utilities.StatusQueue.Working, "Inicia Proceso de Carga", 0);
 

@@ -2394,7 +2394,7 @@ namespace CFDStamp
                 Dictionary<string, object> dicc = new Dictionary<string, object>();
                 dicc.Add("StampDocumentParameters", parametrosxml);
                 idCola = objGestionMensajes.Send(dicc).ToString();
-                ProgressProvider.GetInitializedQueProgress(idCola);
+                ProgressProvider.GetInitializedQueueProgress(idCola);
                 ProgressProvider.UpdateStatus(idCola, StatusQueue.Working, "Inicia Timbrado de documento", 0);
             }
             catch (Exception e)

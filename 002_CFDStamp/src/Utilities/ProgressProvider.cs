@@ -71,7 +71,7 @@ namespace CFDStamp.Utilities
             return value;
         }
 
-        public static QueueProgress GetInitializedQueProgress(string key)
+        public static QueueProgress GetInitializedQueueProgress(string key)
         {
             return new QueueProgress
             {
