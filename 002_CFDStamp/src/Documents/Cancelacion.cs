@@ -1282,7 +1282,7 @@ namespace CFDStamp.Documents
             cfdiParameters.Body = new Body();
             // The signer's output gets its xsd and xsi namespace declarations removed on the
             // SolicitudAceptacionRechazo element before it is sent.
-            cfdiParameters.Body.XmlString = xmlManager.RemoveNameSapacesByName(_sign.getXMLCancelServicesSigned(dataSign, _validateCerResponse.PFX), "SolicitudAceptacionRechazo", removeXsdNs);
+            cfdiParameters.Body.XmlString = xmlManager.RemoveNamespacesByName(_sign.getXMLCancelServicesSigned(dataSign, _validateCerResponse.PFX), "SolicitudAceptacionRechazo", removeXsdNs);
             cfdiParameters.Token = cancelDocumentParams.GetParameterValue("licensing", "token");
             cfdiParameters.PACDocumentType = _PACDocumentType;
 
@@ -1417,7 +1417,7 @@ namespace CFDStamp.Documents
             cfdiParameters.Body = new Body();
             // Same signing and clean-up as in AceptacionRechazo, applied to the
             // PeticionConsultaRelacionados element.
-            cfdiParameters.Body.XmlString = xmlManager.RemoveNameSapacesByName(_sign.getXMLCancelServicesSigned(dataSign, _validateCerResponse.PFX), "PeticionConsultaRelacionados", removeXsdNs);
+            cfdiParameters.Body.XmlString = xmlManager.RemoveNamespacesByName(_sign.getXMLCancelServicesSigned(dataSign, _validateCerResponse.PFX), "PeticionConsultaRelacionados", removeXsdNs);
             cfdiParameters.Token = cancelDocumentParams.GetParameterValue("licensing", "token");
             cfdiParameters.PACDocumentType = _PACDocumentType;//2.0
 

@@ -12,14 +12,14 @@ namespace CFDStamp.Utilities
         /// any failure, including a missing or duplicated element, the input comes back unchanged
         /// and the error is logged.
         /// </summary>
-        public string RemoveNameSapacesByName(string document, string nodeName, string[] nameSapaces)
+        public string RemoveNamespacesByName(string document, string nodeName, string[] namespacePrefixes)
         {
-            string documentWIthoutNameSpace = document;
+            string documentWithoutNamespaces = document;
             try
             {
                 var xDoc = XDocument.Parse(document);
                 var searchNode = xDoc.Descendants().SingleOrDefault(p => p.Name.LocalName == nodeName);
-                foreach (var nameSpace in nameSapaces)
+                foreach (var nameSpace in namespacePrefixes)
                 {
                     searchNode.Attributes().Where(x => x.IsNamespaceDeclaration && x.Name.LocalName.Equals(nameSpace)).Remove();
                 }
@@ -27,23 +27,23 @@ namespace CFDStamp.Utilities
                 // text.
                 if (xDoc.Declaration != null && !string.IsNullOrWhiteSpace(xDoc.Declaration.ToString()))
                 {
-                    documentWIthoutNameSpace = xDoc.Declaration.ToString() + xDoc.ToString();
+                    documentWithoutNamespaces = xDoc.Declaration.ToString() + xDoc.ToString();
                 }
                 else
                 {
-                    documentWIthoutNameSpace = xDoc.ToString();
+                    documentWithoutNamespaces = xDoc.ToString();
                 }
             }
             catch (Exception ex)
             {
-                manageExeption(ex);
+                manageException(ex);
             }
-            return documentWIthoutNameSpace;
+            return documentWithoutNamespaces;
         }
 
-        private void manageExeption(Exception ex)
+        private void manageException(Exception ex)
         {
-          Logger.Write(ex.Message);  
+            Logger.Write(ex.Message);
         }
 
     }
