@@ -11,7 +11,7 @@ namespace CFDStamp.Implement.Validation
     public class XMLNodesInformation
     {
         public System.Xml.XmlNodeList elemList = null;
-        public string lRootTagName = "";
+        public string RootTagName = "";
     }
 
     /// <summary>

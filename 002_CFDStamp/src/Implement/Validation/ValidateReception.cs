@@ -98,7 +98,7 @@ namespace CFDStamp.Implement.Validation
                 {
                     if(!String.IsNullOrEmpty(RFC))
                     {
-                        if(!isValidRFCReceptor(comprobante.RFCEmisor, RFC.Trim()))
+                        if(!isSameRFC(comprobante.RFCEmisor, RFC.Trim()))
                         {
                             //No corresponde el RFC ingresado con el del Emisor.
                             resultadoTemp.Add(new ValidationItemResult { codeValidation = "6.1", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("6.1")), validationResult = TypeValidationResult.Error });
@@ -113,14 +113,14 @@ namespace CFDStamp.Implement.Validation
                 {
                     if (!String.IsNullOrEmpty(RFC))
                     {
-                        if (!isValidRFCReceptor(comprobante.RFCReceptor, RFC.Trim()))
+                        if (!isSameRFC(comprobante.RFCReceptor, RFC.Trim()))
                         {
                             //No corresponde el RFC ingresado con el del Receptor.
                             resultadoTemp.Add(new ValidationItemResult { codeValidation = "5.1", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("5.1")), validationResult = TypeValidationResult.Error });
                             // When the RFC is not the receiver's but matches the issuer's, check
                             // 5.2 is added so the caller can tell the user the document was issued
                             // by them and belongs in the issued-documents upload.
-                            if (isValidRFCReceptor(comprobante.RFCEmisor, RFC.Trim()))
+                            if (isSameRFC(comprobante.RFCEmisor, RFC.Trim()))
                             {
                                 resultadoTemp.Add(new ValidationItemResult { codeValidation = "5.2", descriptionValidation = string.Format("El documento que se desea cargar es un documento emitido, Utilice: 'Cargar docs. emitidos' para esta operación."), validationResult = TypeValidationResult.Error });
                             }
@@ -153,7 +153,7 @@ namespace CFDStamp.Implement.Validation
             return validationResult;
         }
         //Se crea esta Función debido a incosistencias de espacios en el RFC.
-        private static bool isValidRFCReceptor(string rfc1, string rfc2)
+        private static bool isSameRFC(string rfc1, string rfc2)
         {
             if (rfc1 == null || rfc2 == null)
                 return false;
@@ -161,7 +161,7 @@ namespace CFDStamp.Implement.Validation
             // on either side never matches.
             return (rfc1.Trim().ToLower().CompareTo(rfc2.Trim().ToLower()) == 0);
         }
-        private static string tryGetStrValueDictionary(XmlAttributeCollection Dictionary, string Key)
+        private static string getAttributeValue(XmlAttributeCollection attributes, string name)
         {
             try
             {
@@ -169,7 +169,7 @@ namespace CFDStamp.Implement.Validation
                 // "Version". A missing attribute makes SingleOrDefault return null, and reading
                 // .Value then throws and is logged, so the method returns null. Duplicate names
                 // also end up as null.
-                return (from XmlAttribute a in Dictionary.Cast<XmlAttribute>() where string.Compare(a.Name, Key, true) == 0 select a).SingleOrDefault().Value;
+                return (from XmlAttribute a in attributes.Cast<XmlAttribute>() where string.Compare(a.Name, name, true) == 0 select a).SingleOrDefault().Value;
             }
             catch (Exception e)
             {
@@ -194,13 +194,13 @@ namespace CFDStamp.Implement.Validation
                 if (xmlNodes.elemList != null && xmlNodes.elemList.Count > 0)
                 {
                     comprobante = new ComprobanteBasicInfo();
-                    String Cert, NoCert, RFCEmite, RFCReceptor;
+                    String certAttribute, noCertAttribute, rfcEmisorAttribute, rfcReceptorAttribute;
 
-                    switch (xmlNodes.lRootTagName)
+                    switch (xmlNodes.RootTagName)
                     {
                         case "Comprobante":
 
-                            comprobante.Version = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "version");
+                            comprobante.Version = getAttributeValue(xmlNodes.elemList[0].Attributes, "version");
 
                             // If the version attribute is missing, Version is null and this call
                             // throws. The outer catch then records 1.2 as an error and no document
@@ -215,19 +215,19 @@ namespace CFDStamp.Implement.Validation
                             }
 
 
-                            comprobante.Certificado = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "certificado");
-                            comprobante.NoCertificado = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "noCertificado");
-                            comprobante.Sello = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "sello");
+                            comprobante.Certificado = getAttributeValue(xmlNodes.elemList[0].Attributes, "certificado");
+                            comprobante.NoCertificado = getAttributeValue(xmlNodes.elemList[0].Attributes, "noCertificado");
+                            comprobante.Sello = getAttributeValue(xmlNodes.elemList[0].Attributes, "sello");
                             // DateTime.Parse throws on a missing or malformed date, which is also
                             // reported as error 1.2.
-                            comprobante.FechaComprobante = DateTime.Parse(tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "fecha"));
-                            comprobante.Serie = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "serie");
-                            comprobante.Folio = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "folio");
+                            comprobante.FechaComprobante = DateTime.Parse(getAttributeValue(xmlNodes.elemList[0].Attributes, "fecha"));
+                            comprobante.Serie = getAttributeValue(xmlNodes.elemList[0].Attributes, "serie");
+                            comprobante.Folio = getAttributeValue(xmlNodes.elemList[0].Attributes, "folio");
 
                             if (comprobante.documentType == MetadataType.CFDI_Version_2_2_or_Previous)
                             {
-                                comprobante.NoAprobacion = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "noAprobacion");
-                                comprobante.AnoAprobacion = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "anoAprobacion");
+                                comprobante.NoAprobacion = getAttributeValue(xmlNodes.elemList[0].Attributes, "noAprobacion");
+                                comprobante.AnoAprobacion = getAttributeValue(xmlNodes.elemList[0].Attributes, "anoAprobacion");
                             }
 
                             // The first Emisor element found anywhere in the document is used,
@@ -235,12 +235,12 @@ namespace CFDStamp.Implement.Validation
                             // recognition fails with error 1.2.
                             xmlNodes.elemList = xmlDocument.GetElementsByTagName("Emisor", "*");
 
-                            comprobante.RFCEmisor = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "rfc");
+                            comprobante.RFCEmisor = getAttributeValue(xmlNodes.elemList[0].Attributes, "rfc");
                             if (comprobante.RFCEmisor != null)
                                 comprobante.RFCEmisor = comprobante.RFCEmisor.Trim();
 
                             xmlNodes.elemList = xmlDocument.GetElementsByTagName("Receptor", "*");
-                            comprobante.RFCReceptor = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "rfc");
+                            comprobante.RFCReceptor = getAttributeValue(xmlNodes.elemList[0].Attributes, "rfc");
                             if (comprobante.RFCReceptor != null)
                                 comprobante.RFCReceptor = comprobante.RFCReceptor.Trim();
 
@@ -260,23 +260,23 @@ namespace CFDStamp.Implement.Validation
                             comprobante = new ComprobanteBasicInfo();
                             comprobante.documentType = MetadataType.CFDIRetenciones;
 
-                            comprobante.Version = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "Version");
+                            comprobante.Version = getAttributeValue(xmlNodes.elemList[0].Attributes, "Version");
 
                             // Withholding version 1.0 uses different attribute names from later
                             // versions. Any version other than exactly "1.0" gets the newer names.
-                            Cert = comprobante.Version == "1.0" ? "Cert" : "Certificado";
-                            NoCert = comprobante.Version == "1.0" ? "NumCert" : "NoCertificado";
-                            RFCEmite = comprobante.Version == "1.0" ? "RFCEmisor" : "RfcE";
-                            RFCReceptor = comprobante.Version == "1.0" ? "RFCRecep" : "RfcR";
+                            certAttribute = comprobante.Version == "1.0" ? "Cert" : "Certificado";
+                            noCertAttribute = comprobante.Version == "1.0" ? "NumCert" : "NoCertificado";
+                            rfcEmisorAttribute = comprobante.Version == "1.0" ? "RFCEmisor" : "RfcE";
+                            rfcReceptorAttribute = comprobante.Version == "1.0" ? "RFCRecep" : "RfcR";
 
-                            comprobante.Certificado = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, Cert);
-                            comprobante.NoCertificado = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, NoCert);
-                            comprobante.Sello = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "Sello");
-                            comprobante.FechaComprobante = DateTime.Parse(tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "FechaExp"));
-                            comprobante.Folio = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, "FolioInt");
+                            comprobante.Certificado = getAttributeValue(xmlNodes.elemList[0].Attributes, certAttribute);
+                            comprobante.NoCertificado = getAttributeValue(xmlNodes.elemList[0].Attributes, noCertAttribute);
+                            comprobante.Sello = getAttributeValue(xmlNodes.elemList[0].Attributes, "Sello");
+                            comprobante.FechaComprobante = DateTime.Parse(getAttributeValue(xmlNodes.elemList[0].Attributes, "FechaExp"));
+                            comprobante.Folio = getAttributeValue(xmlNodes.elemList[0].Attributes, "FolioInt");
 
                             xmlNodes.elemList = xmlDocument.GetElementsByTagName("Emisor", "*");
-                            comprobante.RFCEmisor = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, RFCEmite);
+                            comprobante.RFCEmisor = getAttributeValue(xmlNodes.elemList[0].Attributes, rfcEmisorAttribute);
                             if (comprobante.RFCEmisor != null)
                                 comprobante.RFCEmisor = comprobante.RFCEmisor.Trim();
 
@@ -285,7 +285,7 @@ namespace CFDStamp.Implement.Validation
                             xmlNodes.elemList = xmlDocument.GetElementsByTagName("Nacional", "*");
                             if (xmlNodes.elemList.Count > 0)
                             {
-                                comprobante.RFCReceptor = tryGetStrValueDictionary(xmlNodes.elemList[0].Attributes, RFCReceptor);
+                                comprobante.RFCReceptor = getAttributeValue(xmlNodes.elemList[0].Attributes, rfcReceptorAttribute);
                                 if (comprobante.RFCReceptor != null)
                                     comprobante.RFCReceptor = comprobante.RFCReceptor.Trim();
                             }
@@ -317,9 +317,9 @@ namespace CFDStamp.Implement.Validation
         private static XMLNodesInformation FillXMLNodeInformation(XmlDocument aXmlDocument)
         {
             XMLNodesInformation oXmlNodesInformation = new XMLNodesInformation();
-            List<string> oInvType = new List<string> { "Comprobante", "Retenciones" };
+            List<string> rootTagNames = new List<string> { "Comprobante", "Retenciones" };
 
-            foreach (string item in oInvType)
+            foreach (string item in rootTagNames)
             {
                 // The match is by substring, so a prefixed root such as "cfdi:Comprobante" is
                 // still recognised. Comprobante is tried before Retenciones.
@@ -330,7 +330,7 @@ namespace CFDStamp.Implement.Validation
 
                     if (oXmlNodesInformation.elemList.Count > 0)
                     {
-                        oXmlNodesInformation.lRootTagName = item;
+                        oXmlNodesInformation.RootTagName = item;
                         return oXmlNodesInformation;
                     }
 
