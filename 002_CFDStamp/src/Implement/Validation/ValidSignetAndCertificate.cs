@@ -23,8 +23,8 @@ namespace CFDStamp.Implement.Validation
         public static void ValidateSignetAndCertificate(List<ValidationItemResult> resultadoTemp, String xmlStringCFDI, ComprobanteBasicInfo comprobante)
         {
             X509Certificate2 certificado = null;
-            Boolean isNoCer_NocerCer = true;
-            String digestValue = "SHA1";
+            Boolean embeddedCertificateMatches = true;
+            String digestAlgorithm = "SHA1";
 
             // The seal digest depends on the version and the issue date. Before 2010 version 2.x
             // uses MD5, otherwise a 2.0 withholding uses SHA256 and other 2.x documents keep SHA1.
@@ -33,15 +33,15 @@ namespace CFDStamp.Implement.Validation
             {
                 if (comprobante.FechaComprobante < DateTime.Parse("2010-01-01T00:00:00.0000000Z"))
                 {
-                    digestValue = "MD5";
+                    digestAlgorithm = "MD5";
                 }else if(comprobante.Version == "2.0" && comprobante.documentType == MetadataType.CFDIRetenciones)
                 {
-                    digestValue = "SHA256";
+                    digestAlgorithm = "SHA256";
                 }
             }
             else if(comprobante.Version == "3.3" || comprobante.Version == "4.0")
             {
-                digestValue = "SHA256";
+                digestAlgorithm = "SHA256";
             }
 
             if (!String.IsNullOrEmpty(comprobante.Certificado))
@@ -55,7 +55,7 @@ namespace CFDStamp.Implement.Validation
                     if (DSLCommon.Util.getCertNumber(certificado) != comprobante.NoCertificado)
                     {
                         resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.1", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.1")), validationResult = TypeValidationResult.Error });
-                        isNoCer_NocerCer = false;
+                        embeddedCertificateMatches = false;
                     }
                     else
                     {
@@ -65,13 +65,13 @@ namespace CFDStamp.Implement.Validation
                 }
                 catch
                 {
-                    isNoCer_NocerCer = false;
+                    embeddedCertificateMatches = false;
                     resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.2", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.2")), validationResult = TypeValidationResult.Error });
                 }
             }
             else
             {
-                isNoCer_NocerCer = false;
+                embeddedCertificateMatches = false;
                 // A missing certificate is reported only for 3.x documents. For other versions no
                 // 2.1 or 2.2 entry is added, and the SAT lookup in the seal check is relied on.
                 if (comprobante.Version.StartsWith("3"))
@@ -82,12 +82,12 @@ namespace CFDStamp.Implement.Validation
             }
 
             DSLCommon.CertificadoPublico cerCFDDescargado = null;
-            ValidateSignet(resultadoTemp, xmlStringCFDI, comprobante, ref certificado, ref cerCFDDescargado, isNoCer_NocerCer, digestValue);
+            ValidateSignet(resultadoTemp, xmlStringCFDI, comprobante, ref certificado, ref cerCFDDescargado, embeddedCertificateMatches, digestAlgorithm);
 
             // SAT certificate validation is skipped when decoding already failed (2.2 error) or
             // when the seal check already fetched a certificate from SAT.
-            Boolean included = resultadoTemp.Where(x => x.codeValidation == "2.2" && (x.validationResult == TypeValidationResult.Error || x.validationResult == TypeValidationResult.Warning)).FirstOrDefault() != null;
-            if (cerCFDDescargado == null && comprobante.Certificado != null && !included)
+            Boolean certificateDecodeFailed = resultadoTemp.Where(x => x.codeValidation == "2.2" && (x.validationResult == TypeValidationResult.Error || x.validationResult == TypeValidationResult.Warning)).FirstOrDefault() != null;
+            if (cerCFDDescargado == null && comprobante.Certificado != null && !certificateDecodeFailed)
             {
                 try
                 {
@@ -181,8 +181,8 @@ namespace CFDStamp.Implement.Validation
             ComprobanteBasicInfo comprobante,
             ref X509Certificate2 certificado,
             ref DSLCommon.CertificadoPublico cerCFDDescargado,
-            Boolean isNoCer_NocerCer,
-            string digestValue
+            Boolean embeddedCertificateMatches,
+            string digestAlgorithm
             )
         {
             ConfigurationClient cc = new ConfigurationClient();
@@ -192,13 +192,13 @@ namespace CFDStamp.Implement.Validation
             // If the embedded certificate is missing or fails, the seal is retried with a
             // certificate found by serial number. This happens only when the embedded one was
             // already judged unusable, either by failing to decode or by a serial mismatch.
-            if (certificado == null || !Stamping.BusinessLayer.BLCryptographicService.validaSello(comprobante.Sello, cadenaOriginal, certificado, digestValue))
+            if (certificado == null || !Stamping.BusinessLayer.BLCryptographicService.validaSello(comprobante.Sello, cadenaOriginal, certificado, digestAlgorithm))
             {
                 if (certificado != null)
                 {
                     resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.8", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.8")), validationResult = TypeValidationResult.Error });
                 }
-                if (!isNoCer_NocerCer)
+                if (!embeddedCertificateMatches)
                 {
                     /*Búsqueda de certificado en el SAT*/
                     try
@@ -221,7 +221,7 @@ namespace CFDStamp.Implement.Validation
                         // the caller uses the downloaded certificate.
                         certificado = new X509Certificate2(cerByte);
 
-                        if (!BLCryptographicService.validaSello(comprobante.Sello, cadenaOriginal, certificado, digestValue))
+                        if (!BLCryptographicService.validaSello(comprobante.Sello, cadenaOriginal, certificado, digestAlgorithm))
                         {
                             resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.7", descriptionValidation = string.Format("{0} ({1})", ValidationRecepConfig.getDescriptionKey("2.7"), comprobante.NoCertificado), validationResult = TypeValidationResult.Error });
                         }
