@@ -18,10 +18,10 @@ namespace CFDStamp.Implement.Validation
         /// </summary>
         public static ValidationSchema ValidateFormatAndStructure(List<ValidationItemResult> resultadoTemp, byte[] byteComprobante, ComprobanteBasicInfo comprobanteBasicInfo)
         {
-            ConfigurationClient ser = new ConfigurationClient();
+            ConfigurationClient configurationClient = new ConfigurationClient();
             // The entries are copied into a new dictionary so they can be looked up by key. The
             // lookup of "7.1" throws if that key is missing.
-            Dictionary<string, entry> dicc = ser.GetValues("Fiscal", "AppSettingsDescriptionManager");
+            Dictionary<string, entry> dicc = configurationClient.GetValues("Fiscal", "AppSettingsDescriptionManager");
             Dictionary<string, entry> diccCast = new Dictionary<string, entry>();
             dicc.ToList().ForEach(w =>
             {

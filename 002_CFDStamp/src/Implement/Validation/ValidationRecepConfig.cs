@@ -9,11 +9,11 @@ namespace CFDStamp.Implement.Validation
     /// </summary>
     public static class  ValidationRecepConfig
     {
-        private static ConfigurationClient ser = new ConfigurationClient();
+        private static ConfigurationClient configurationClient = new ConfigurationClient();
 
         public static bool getValueKey(string key)
         {
-            entry lEntry = ser.GetEntryValue("Fiscal", "AppSettingsDescriptionManager", key);
+            entry lEntry = configurationClient.GetEntryValue("Fiscal", "AppSettingsDescriptionManager", key);
             if (lEntry != null)
             {
                 if (lEntry != null)
@@ -29,7 +29,7 @@ namespace CFDStamp.Implement.Validation
 
         public static string getDescriptionKey(string key)
         {
-            entry lEntry = ser.GetEntryValue("Fiscal", "AppSettingsDescriptionManager", key);
+            entry lEntry = configurationClient.GetEntryValue("Fiscal", "AppSettingsDescriptionManager", key);
             if (lEntry != null)
             {
                 if (lEntry != null)
