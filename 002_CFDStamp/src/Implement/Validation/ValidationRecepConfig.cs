@@ -16,12 +16,9 @@ namespace CFDStamp.Implement.Validation
             entry lEntry = configurationClient.GetEntryValue("Fiscal", "AppSettingsDescriptionManager", key);
             if (lEntry != null)
             {
-                if (lEntry != null)
-                {
-                    // If the entry exists but its value is not "true" or "false", bool.Parse
-                    // throws to the caller.
-                    return bool.Parse(lEntry.valueField);
-                }
+                // If the entry exists but its value is not "true" or "false", bool.Parse
+                // throws to the caller.
+                return bool.Parse(lEntry.valueField);
             }
             // A missing entry counts as the switch being off.
             return false;
@@ -32,10 +29,7 @@ namespace CFDStamp.Implement.Validation
             entry lEntry = configurationClient.GetEntryValue("Fiscal", "AppSettingsDescriptionManager", key);
             if (lEntry != null)
             {
-                if (lEntry != null)
-                {
-                    return lEntry.descriptionField;
-                }
+                return lEntry.descriptionField;
             }
             // A missing key gives null, which string.Format then renders as empty text.
             return null;
