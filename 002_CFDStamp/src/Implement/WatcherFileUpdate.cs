@@ -10,19 +10,19 @@ namespace CFDStamp.Implement
     class WatcherFileUpdate
     {
         private FileSystemWatcher watcher;
-        private string fullPathCSDUpload;
+        private string watchedFilePath;
         private Action target;
 
-        public WatcherFileUpdate(string aFullPathCSDUpload, Action _target)
+        public WatcherFileUpdate(string aWatchedFilePath, Action aTarget)
         {
-            this.target = _target;
-            fullPathCSDUpload = aFullPathCSDUpload;
+            this.target = aTarget;
+            watchedFilePath = aWatchedFilePath;
 
             try
             {
                 // If the path is invalid or the folder is missing, watcher stays null, and start
                 // and stop do nothing.
-                watcher = new FileSystemWatcher(Path.GetDirectoryName(fullPathCSDUpload), Path.GetFileName(fullPathCSDUpload));
+                watcher = new FileSystemWatcher(Path.GetDirectoryName(watchedFilePath), Path.GetFileName(watchedFilePath));
                 // Only size changes are watched, so a rewrite that keeps the same length raises no
                 // Changed event.
                 watcher.NotifyFilter = NotifyFilters.Size;
@@ -31,7 +31,7 @@ namespace CFDStamp.Implement
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("Error al crear el listener para {0} , Excepcion {1}", fullPathCSDUpload, ex.Message);
+                System.Console.WriteLine("Error al crear el listener para {0} , Excepcion {1}", watchedFilePath, ex.Message);
             }
         }
 
