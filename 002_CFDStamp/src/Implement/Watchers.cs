@@ -9,14 +9,14 @@ namespace CFDStamp.Implement
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Constructor | AttributeTargets.Field | AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Interface, AllowMultiple = true)]
     class WatcherFile : Attribute
     {
-        #region Constructor & Destruktor
+        #region Constructor
 
         public WatcherFile()
         {
             this.Init();
         }
 
-        #endregion Constructor & Destruktor
+        #endregion Constructor
 
         #region Init
 
@@ -51,11 +51,11 @@ namespace CFDStamp.Implement
 
             string lPathFileFolios =  lConfigurationClient.GetValue("Fiscal", "AppSettings", "FullPathFoliosCFDUpload");
             // The folios file is watched the same way and reloads FoliosCFDList.
-            WatcherFileUpdate lWatcherFileFilioUpdate = new WatcherFileUpdate(lPathFileFolios, () =>
+            WatcherFileUpdate lWatcherFileFolioUpdate = new WatcherFileUpdate(lPathFileFolios, () =>
             {
                 FoliosCFDList.Update(lPathFileFolios);
             });
-            lWatcherFileFilioUpdate.start();
+            lWatcherFileFolioUpdate.start();
 
             System.Console.WriteLine("Watchers Iniciados.");
         }
