@@ -69,7 +69,7 @@ namespace CFDStamp.Implement
                     if (lLineTxt.Contains(((IAutoDownloadFile)this).getNameFile()))
                     {
                         //Se tienen casos de archivos da un listado con mas de 2 espacios (entre fecha y tamaño)
-                        string[] lCharSeparate = (from Match m in Regex.Matches(lLineTxt, @"(\S{1,}\s{2}\S{1,})|(\S*)")
+                        string[] lFields = (from Match m in Regex.Matches(lLineTxt, @"(\S{1,}\s{2}\S{1,})|(\S*)")
                                                  where m.Groups[0].Value != ""
                                                  select m.Groups[0].Value).ToArray();
                         //Tamaño
@@ -78,7 +78,7 @@ namespace CFDStamp.Implement
                             // Index 1 is the size only when the regex kept the date and time
                             // together as token 0, which depends on exactly two spaces between
                             // them.
-                            lFileInfoDownloadValidate.SizeFile = long.Parse(lCharSeparate[1]);
+                            lFileInfoDownloadValidate.SizeFile = long.Parse(lFields[1]);
                         }
                         catch
                         {
@@ -88,7 +88,7 @@ namespace CFDStamp.Implement
                         }
 
                         //Fecha a.m.PM
-                        string lDateText = lCharSeparate[0];
+                        string lDateText = lFields[0];
                         // AM and PM are rewritten as a.m. and p.m. because "tt" is parsed with the
                         // current culture, whose designators must match.
                         lDateText = lDateText.Replace("AM", "a.m.");

@@ -185,18 +185,18 @@ namespace CFDStamp.Implement
                     string lLineTxt = reader.ReadLine();
                     if (lLineTxt.Contains(getNameFile()))
                     {
-                        string[] lCharSeparate = (from Match m in Regex.Matches(lLineTxt, @"(\S{1,}\s{2}\S{1,})|(\S*)")
+                        string[] lFields = (from Match m in Regex.Matches(lLineTxt, @"(\S{1,}\s{2}\S{1,})|(\S*)")
                                                  where m.Groups[0].Value != ""
                                                  select m.Groups[0].Value).ToArray();
                         try
                         {
-                            lFileInfoDownloadValidate.SizeFile = long.Parse(lCharSeparate[1]);
+                            lFileInfoDownloadValidate.SizeFile = long.Parse(lFields[1]);
                         }
                         catch
                         {
                             lFileInfoDownloadValidate.SizeFile = 1;
                         }
-                        string lDateText = lCharSeparate[0].Replace("AM", "a.m.").Replace("PM", "p.m.");
+                        string lDateText = lFields[0].Replace("AM", "a.m.").Replace("PM", "p.m.");
                         try
                         {
                             lFileInfoDownloadValidate.DateFile = DateTime.ParseExact(lDateText, "MM-dd-yy  hh:mmtt", CultureInfo.CurrentCulture);
