@@ -33,7 +33,7 @@ namespace CFDStamp.Implement
         {
             DigitalStorage.DigitalStorage dslService = new DigitalStorage.DigitalStorage();
 
-            string _DBStorageType = StorageTypeList.getActualStorageName(_obSession.ControlTagSaci.GuidDSL,
+            string storageType = StorageTypeList.getActualStorageName(_obSession.ControlTagSaci.GuidDSL,
                     STR_COMPANY, false);
 
             // Documents with isEmitted equal to 1 get no charging process data at all.
@@ -44,21 +44,21 @@ namespace CFDStamp.Implement
                 // incoming object.
                 if (isDuplicated == true)
                 {
-                    if (_DBStorageType.Equals("Lucene"))
+                    if (storageType.Equals("Lucene"))
                     {
-                        dynamic CFDDocument = new DocumentMetaData(doc.GuidDocument, _obSession.ControlTagSaci.GuidDSL);
+                        dynamic storedDocument = new DocumentMetaData(doc.GuidDocument, _obSession.ControlTagSaci.GuidDSL);
 
                         // Loads the stored metadata first so SetValuesProcessInformation can tell
                         // which fields are already filled.
-                        CFDDocument.GetMetadata();
+                        storedDocument.GetMetadata();
 
-                        SetValuesProcessInformation(CFDDocument, validationDoc);
+                        SetValuesProcessInformation(storedDocument, validationDoc);
 
                         // Saves only when at least one field was filled in;
                         // MetaDataModifiedStrings is set solely when something changed.
                         if (validationDoc.MetaDataModifiedStrings != null && validationDoc.MetaDataModifiedStrings != "")
                         {
-                            CFDDocument.SetMetadata();
+                            storedDocument.SetMetadata();
                         }
                     }
                     else
@@ -100,7 +100,7 @@ namespace CFDStamp.Implement
 
                 else
                 {
-                    if (_DBStorageType.Equals("Lucene"))
+                    if (storageType.Equals("Lucene"))
                     {
 
                         SetValuesProcessInformation(doc , validationDoc);
@@ -179,7 +179,7 @@ namespace CFDStamp.Implement
         {
             DSLCommon.ReferenceApp appReference = doc.GetMetadataApp<DSLCommon.ReferenceApp>(DSLCommon.MetadataAppType.REFERENCE);
             DSLCommon.NotesApp appNotes = doc.GetMetadataApp<DSLCommon.NotesApp>(DSLCommon.MetadataAppType.NOTES);
-            DSLCommon.UserResponsibleApp appUserResposible = doc.GetMetadataApp<DSLCommon.UserResponsibleApp>(DSLCommon.MetadataAppType.USR_RESPONSIBLE);
+            DSLCommon.UserResponsibleApp appUserResponsible = doc.GetMetadataApp<DSLCommon.UserResponsibleApp>(DSLCommon.MetadataAppType.USR_RESPONSIBLE);
 
             DSLCommon.ProcessApp appProcess = doc.GetMetadataApp<DSLCommon.ProcessApp>(DSLCommon.MetadataAppType.PROCESS);
 
@@ -203,7 +203,7 @@ namespace CFDStamp.Implement
                     modifiedValues.Add("Observaciones");
                 }
             }
-            if (appUserResposible == null || appUserResposible.Value == null || appUserResposible.Value == "")
+            if (appUserResponsible == null || appUserResponsible.Value == null || appUserResponsible.Value == "")
             {
                 if (_metaDataChargingProcess != null && !string.IsNullOrEmpty(_metaDataChargingProcess.Responsable))
                 {
@@ -262,20 +262,20 @@ namespace CFDStamp.Implement
             dslService.IndexDirectory_worker(parameters);
         }
 
-        private void SetPercentageProgress(int total, int from, int to, int acumulated, string title)
+        private void SetPercentageProgress(int total, int from, int to, int accumulated, string title)
         {
             try
             {
-                int diference = to - from;
+                int difference = to - from;
                 // An empty or inverted band (to <= from) sends no status update at all.
-                if (diference > 0)
+                if (difference > 0)
                 {
                     decimal progress = 0;
                     // Scale maps the accumulated count onto the from..to band; e.g. from 20, to
-                    // 60, total 10, acumulated 5 gives 20 + 4 * 5 = 40. A total of zero throws
+                    // 60, total 10, accumulated 5 gives 20 + 4 * 5 = 40. A total of zero throws
                     // DivideByZeroException, which the catch below logs instead of propagating.
-                    decimal value = (decimal)diference / (decimal)total;
-                    progress = (decimal)from + value * (decimal)acumulated;
+                    decimal value = (decimal)difference / (decimal)total;
+                    progress = (decimal)from + value * (decimal)accumulated;
                     progress = Math.Round(progress, MidpointRounding.AwayFromZero);
                     // Caps the result at the band's upper bound so an accumulated count above
                     // total cannot push progress past to.
