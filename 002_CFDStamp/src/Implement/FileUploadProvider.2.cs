@@ -42,7 +42,7 @@ namespace CFDStamp.Implement
                 // A duplicated document already exists in storage, so its metadata is read back
                 // and only gaps are filled; a new document has its values set directly on the
                 // incoming object.
-                if (isDuplicated == true)
+                if (isDuplicated)
                 {
                     if (storageType.Equals("Lucene"))
                     {
@@ -63,31 +63,29 @@ namespace CFDStamp.Implement
                     }
                     else
                     {
-                        DigitalStorage.DigitalStorage dslObject = dslService;
-
                         string guidDSL = _obSession.ControlTagSaci.GuidDSL;
 
                         // For non-Lucene storage each field is checked and written through the
                         // service one at a time, keyed by the document's guid.
-                        updateMetadataChargingProcessSQL(dslObject,
+                        updateMetadataChargingProcessSQL(dslService,
                                                     guidDSL,
                                                     ((StorageBaseEntities.MetadataDocument)doc).GuidDocument.ToString(),
                                                     _metaDataChargingProcess.Responsable,
                                                     DSLCommon.MetadataAppType.USR_RESPONSIBLE);
 
-                        updateMetadataChargingProcessSQL(dslObject,
+                        updateMetadataChargingProcessSQL(dslService,
                                                     guidDSL,
                                                     ((StorageBaseEntities.MetadataDocument)doc).GuidDocument.ToString(),
                                                     _metaDataChargingProcess.Proceso,
                                                     DSLCommon.MetadataAppType.PROCESS);
 
-                        updateMetadataChargingProcessSQL(dslObject,
+                        updateMetadataChargingProcessSQL(dslService,
                                                     guidDSL,
                                                     ((StorageBaseEntities.MetadataDocument)doc).GuidDocument.ToString(),
                                                     _metaDataChargingProcess.Referencia,
                                                     DSLCommon.MetadataAppType.REFERENCE);
 
-                        updateMetadataChargingProcessSQL(dslObject,
+                        updateMetadataChargingProcessSQL(dslService,
                                                     guidDSL,
                                                     ((StorageBaseEntities.MetadataDocument)doc).GuidDocument.ToString(),
                                                     _metaDataChargingProcess.Observaciones,
@@ -147,19 +145,19 @@ namespace CFDStamp.Implement
         {
             List<string> modifiedValues = new List<string>();
             // A null or empty field is not reported as updated.
-            if ((_metaDataChargingProcess != null) && !string.IsNullOrEmpty(_metaDataChargingProcess.Referencia))
+            if (_metaDataChargingProcess != null && !string.IsNullOrEmpty(_metaDataChargingProcess.Referencia))
             {
                 modifiedValues.Add("Referencia");
             }
-            if ((_metaDataChargingProcess != null) && !string.IsNullOrEmpty(_metaDataChargingProcess.Observaciones))
+            if (_metaDataChargingProcess != null && !string.IsNullOrEmpty(_metaDataChargingProcess.Observaciones))
             {
                 modifiedValues.Add("Observaciones");
             }
-            if ((_metaDataChargingProcess != null) && !string.IsNullOrEmpty(_metaDataChargingProcess.Responsable))
+            if (_metaDataChargingProcess != null && !string.IsNullOrEmpty(_metaDataChargingProcess.Responsable))
             {
                 modifiedValues.Add("Responsable");
             }
-            if ((_metaDataChargingProcess != null) && !string.IsNullOrEmpty(_metaDataChargingProcess.Proceso))
+            if (_metaDataChargingProcess != null && !string.IsNullOrEmpty(_metaDataChargingProcess.Proceso))
             {
                 modifiedValues.Add("Proceso");
             }
