@@ -85,19 +85,19 @@ namespace CFDStamp.Implement.Validation
         public static void ValidateUTF8Encode(List<ValidationItemResult> resultadoTemp, byte[] byteComprobante)
         {
             // Throws if byteComprobante is null.
-            Encoding lDetectBOMBytes = DetectBOMBytes(byteComprobante);
-            System.IO.MemoryStream lstreamReader = new System.IO.MemoryStream(byteComprobante);
-            lstreamReader.Seek(0, System.IO.SeekOrigin.Begin);
-            var lXMLstreamReader = new System.IO.StreamReader(lstreamReader);
+            Encoding lBomEncoding = DetectBOMBytes(byteComprobante);
+            System.IO.MemoryStream lStream = new System.IO.MemoryStream(byteComprobante);
+            lStream.Seek(0, System.IO.SeekOrigin.Begin);
+            var lXMLstreamReader = new System.IO.StreamReader(lStream);
             string lString = lXMLstreamReader.ReadToEnd();
             Encoding lCurrentEncoding = lXMLstreamReader.CurrentEncoding;
             // The message names the encoding from the byte-order mark when one was found, and
             // otherwise the reader's encoding.
-            string lMensajeEncodingEnDocumento = (lDetectBOMBytes != null) ? lDetectBOMBytes.EncodingName : lCurrentEncoding.EncodingName;
+            string lMensajeEncodingEnDocumento = (lBomEncoding != null) ? lBomEncoding.EncodingName : lCurrentEncoding.EncodingName;
 
             // DetectBOMBytes returns the shared Encoding.UTF8 instance, so reference comparison
             // works here.
-            if (lDetectBOMBytes != Encoding.UTF8)
+            if (lBomEncoding != Encoding.UTF8)
             {
                 // StreamReader falls back to UTF-8 when there is no byte-order mark, so files
                 // without a mark land in this branch.
@@ -115,9 +115,9 @@ namespace CFDStamp.Implement.Validation
                 }
                 else
                 {
-                    // In this branch lDetectBOMBytes cannot be null, because a null result would
+                    // In this branch lBomEncoding cannot be null, because a null result would
                     // leave the reader on UTF-8 and take the branch above.
-                    resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.1", descriptionValidation = string.Format("{0}. {1}({2})", ValidationRecepConfig.getDescriptionKey("1.1"), lMensajeEncodingEnDocumento, lDetectBOMBytes.BodyName), validationResult = TypeValidationResult.Error });
+                    resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.1", descriptionValidation = string.Format("{0}. {1}({2})", ValidationRecepConfig.getDescriptionKey("1.1"), lMensajeEncodingEnDocumento, lBomEncoding.BodyName), validationResult = TypeValidationResult.Error });
                 }
             }
             else
