@@ -9,7 +9,7 @@ namespace CFDStamp.Utilities
 {
     public class PACServicesURIS
     {
-        static readonly XDocument dicMan;
+        static readonly XDocument pacServicesXml;
 
         /// <summary>
         /// Runs once per AppDomain. If the file content does not decrypt, it is treated as plain
@@ -17,20 +17,20 @@ namespace CFDStamp.Utilities
         /// </summary>
         static PACServicesURIS()
         {
-            bool ind;
-            bool ind2;
-            string TextFileUsuario;
-            string TextFileEncrypt;
+            bool isDecrypted;
+            bool isEncrypted;
+            string plainText;
+            string encryptedText;
             string fileLocation = AppDomain.CurrentDomain.BaseDirectory + @"\" + "PACServices.config";
-            TextFileUsuario = Util.tryDecrypt(File.ReadAllText(fileLocation), out ind);
-            if (!ind)
+            plainText = Util.tryDecrypt(File.ReadAllText(fileLocation), out isDecrypted);
+            if (!isDecrypted)
             {
-                TextFileEncrypt = Util.tryEncrypt(TextFileUsuario, out ind2);
-                if (ind2)
+                encryptedText = Util.tryEncrypt(plainText, out isEncrypted);
+                if (isEncrypted)
                 {
                     try
                     {
-                        File.WriteAllText(fileLocation, TextFileEncrypt);
+                        File.WriteAllText(fileLocation, encryptedText);
                     }
                     catch (Exception ex)
                     {
@@ -40,17 +40,17 @@ namespace CFDStamp.Utilities
             }
             // Throws if the text is not well-formed XML. A type initializer failure makes every
             // later use of this class throw.
-            dicMan = XDocument.Parse(TextFileUsuario);
+            pacServicesXml = XDocument.Parse(plainText);
         }
 
         public string getURL(string documentType)
         {
-            if (dicMan != null)
+            if (pacServicesXml != null)
             {
                 string url = string.Empty;
                 // Matches on local name only, across the whole document, and throws if two
                 // elements share the name. An element without a value attribute throws.
-                var element = dicMan.Descendants().SingleOrDefault(p => p.Name.LocalName == documentType);
+                var element = pacServicesXml.Descendants().SingleOrDefault(p => p.Name.LocalName == documentType);
                 if (element != null)
                 {
                     url = element.Attribute("value").Value;
