@@ -13,7 +13,7 @@ namespace CFDStamp.Implement.Certificate
     /// Outcome codes for a file download. NotError is the zero value, so a default-initialised
     /// field reads as success.
     /// </summary>
-    public enum ErroFTP
+    public enum ErrorFTP
     {
         NotError,
         NotNetworkAvailable,
