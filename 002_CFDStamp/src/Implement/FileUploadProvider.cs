@@ -31,9 +31,8 @@ namespace CFDStamp.Implement
             // UUID index shared by Reporte and CFDiRetenciones. A stamp UUID seen in either type
             // marks a later document of either type as a duplicate.
             Dictionary<string, Guid> documentsUUID = new Dictionary<string, Guid>();
-            // A value of 1 stores documents with the issued status (metadataStatusEmitido). Any
-            // other value uses metadataStatus.
-            int isIssuedByPac = isIssued;
+            // An isIssued of 1 stores documents with the issued status (metadataStatusEmitido).
+            // Any other value uses metadataStatus.
             Directory.CreateDirectory(_tempFolder);
             // Only documents that passed validation are stored. Enriched-text receipts are split
             // out so that they run in a second loop, after every XML in the batch has been
@@ -108,7 +107,7 @@ namespace CFDStamp.Implement
                                 validationDocument.Result.IsValid = false;
                                 validationDocument.Result.DuplicatedField = "Hash";
                                 validationDocument.Result.DuplicatedGuid = guidDuplicatedCFD.ToString();
-                                this.SetChargingProcessInformation(true, documentCFD, isIssuedByPac, validationDocument);
+                                this.SetChargingProcessInformation(true, documentCFD, isIssued, validationDocument);
                             }
                             #endregion
 
@@ -145,7 +144,7 @@ namespace CFDStamp.Implement
                                 }
 
                                 //Metadata
-                                if (isIssuedByPac == 1)
+                                if (isIssued == 1)
                                 {
                                     documentCFD.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.Estatus, ValueProperty = metadataStatusEmitido.ToString() });
                                 }
@@ -154,7 +153,7 @@ namespace CFDStamp.Implement
                                     documentCFD.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.Estatus, ValueProperty = metadataStatus.ToString() });
                                 }
                                 //Se establece el cálculo del progreso del procesamiento
-                                SetChargingProcessInformation(false, documentCFD, isIssuedByPac, validationDocument);
+                                SetChargingProcessInformation(false, documentCFD, isIssued, validationDocument);
 
                                 // Se establece el resultado de la validacion
                                 documentCFD.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ResultadoValidacion, ValueProperty = (validationDocument.Result.ValidationItemResult.Where(p => (p.validationResult == TypeValidationResult.Corrupto || p.validationResult == TypeValidationResult.Warning)).Count() > 0 ? TypeValidationResult.Error : TypeValidationResult.OK).ToString() });
@@ -198,7 +197,7 @@ namespace CFDStamp.Implement
                                 validationDocument.Result.DuplicatedGuid = guidDuplicatedReporte.ToString();
                                 validationDocument.Result.DuplicatedField = "Hash";
                                 validationDocument.Result.IsValid = false;
-                                this.SetChargingProcessInformation(true, documentReporte, isIssuedByPac, validationDocument);
+                                this.SetChargingProcessInformation(true, documentReporte, isIssued, validationDocument);
                             }
                             else
                             {
@@ -251,7 +250,7 @@ namespace CFDStamp.Implement
                                     validationDocument.Result.DuplicatedValue = reporteUUID;
                                     validationDocument.Result.DuplicatedGuid = guidDuplicatedReporte.ToString();
                                     validationDocument.Result.IsValid = false;
-                                    this.SetChargingProcessInformation(true, documentReporte, isIssuedByPac, validationDocument);
+                                    this.SetChargingProcessInformation(true, documentReporte, isIssued, validationDocument);
                                 }
                             }
                             #endregion
@@ -281,7 +280,7 @@ namespace CFDStamp.Implement
                                 }
                                 
                                 //Metadata
-                                if (isIssuedByPac == 1)
+                                if (isIssued == 1)
                                 {
                                     documentReporte.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.Estatus, ValueProperty = metadataStatusEmitido.ToString() });
                                 }
@@ -290,7 +289,7 @@ namespace CFDStamp.Implement
                                     documentReporte.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.Estatus, ValueProperty = metadataStatus.ToString() });
                                 }
                                 //Se establece el cálculo del progreso del procesamiento
-                                SetChargingProcessInformation(false, documentReporte, isIssuedByPac, validationDocument);
+                                SetChargingProcessInformation(false, documentReporte, isIssued, validationDocument);
 
                                 // Se establece el resultado de la validacion
                                 documentReporte.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ResultadoValidacion, ValueProperty = (validationDocument.Result.ValidationItemResult.Where(p => (p.validationResult == TypeValidationResult.Corrupto || p.validationResult == TypeValidationResult.Warning)).Count() > 0 ? TypeValidationResult.Error : TypeValidationResult.OK).ToString() });
@@ -353,7 +352,7 @@ namespace CFDStamp.Implement
                                 validationDocument.Result.DuplicatedGuid = guidDuplicatedRetenc.ToString();
                                 validationDocument.Result.DuplicatedField = "Hash";
                                 validationDocument.Result.IsValid = false;
-                                this.SetChargingProcessInformation(true, documentRetenc, isIssuedByPac, validationDocument);
+                                this.SetChargingProcessInformation(true, documentRetenc, isIssued, validationDocument);
                             }
                             else
                             {
@@ -398,7 +397,7 @@ namespace CFDStamp.Implement
                                     validationDocument.Result.DuplicatedValue = retUUID;
                                     validationDocument.Result.DuplicatedGuid = guidDuplicatedRetenc.ToString();
                                     validationDocument.Result.IsValid = false;
-                                    this.SetChargingProcessInformation(true, documentRetenc, isIssuedByPac, validationDocument);
+                                    this.SetChargingProcessInformation(true, documentRetenc, isIssued, validationDocument);
                                 }
                             }
                             #endregion
@@ -429,7 +428,7 @@ namespace CFDStamp.Implement
                                 }
                                 
                                 //Metadata
-                                if (isIssuedByPac == 1)
+                                if (isIssued == 1)
                                 {
                                     documentRetenc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.Estatus, ValueProperty = metadataStatusEmitido.ToString() });
                                 }
@@ -438,7 +437,7 @@ namespace CFDStamp.Implement
                                     documentRetenc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.Estatus, ValueProperty = metadataStatus.ToString() });
                                 }
                                 //Se establece el cálculo del progreso del procesamiento
-                                SetChargingProcessInformation(false, documentRetenc, isIssuedByPac, validationDocument);
+                                SetChargingProcessInformation(false, documentRetenc, isIssued, validationDocument);
 
                                 // Se establece el resultado de la validacion
                                 documentRetenc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ResultadoValidacion, ValueProperty = (validationDocument.Result.ValidationItemResult.Where(p => (p.validationResult == TypeValidationResult.Corrupto || p.validationResult == TypeValidationResult.Warning)).Count() > 0 ? TypeValidationResult.Error : TypeValidationResult.OK).ToString() });
@@ -546,7 +545,7 @@ namespace CFDStamp.Implement
                             documentExtra.GuidDocument = guidDuplicatedExtra;
                             validationDocument.Result.IsDuplicated = true;
                             validationDocument.Result.IsValid = false;
-                            this.SetChargingProcessInformation(true, documentExtra, isIssuedByPac, validationDocument);
+                            this.SetChargingProcessInformation(true, documentExtra, isIssued, validationDocument);
                         }
                         #endregion
 
@@ -606,7 +605,7 @@ namespace CFDStamp.Implement
                             }
                             //Metadata
                             documentExtra.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.NombreArchivoOriginal, ValueProperty = Path.GetFileName(validationDocument.FileName) });
-                            this.SetChargingProcessInformation(false, documentExtra, isIssuedByPac, validationDocument);
+                            this.SetChargingProcessInformation(false, documentExtra, isIssued, validationDocument);
                             //Seteo el metadata
                             documentExtra.SetMetadata(this._tempFolder);
                         }
