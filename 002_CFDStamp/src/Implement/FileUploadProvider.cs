@@ -358,9 +358,9 @@ namespace CFDStamp.Implement
                             {
                                 String retUUID = String.Empty;
                                 XmlNode node = null;
-                                 // The stamp of a withholding receipt sits under
-                                 // Retenciones/Complemento instead of Comprobante.
-                                 if (docRetenc.SelectSingleNode("/*[local-name()='Retenciones']/*[local-name()='Complemento']/*[local-name()='TimbreFiscalDigital']") != null)
+                                // The stamp of a withholding receipt sits under
+                                // Retenciones/Complemento instead of Comprobante.
+                                if (docRetenc.SelectSingleNode("/*[local-name()='Retenciones']/*[local-name()='Complemento']/*[local-name()='TimbreFiscalDigital']") != null)
                                 {
                                     node = docRetenc.SelectSingleNode("/*[local-name()='Retenciones']/*[local-name()='Complemento']/*[local-name()='TimbreFiscalDigital']");
                                 }
