@@ -33,24 +33,24 @@ namespace CFDStamp.Implement.Validation
             {
                 //Si viene de portal del SAT y la validacion esta configurada para no incluir esos 
 
-                if (comprobanteBasicInfo.ComplementoRegistroFiscal && diccCast["7.1"].valueField == "false")
+                if (comprobanteBasicInfo.ComplementoRegistroFiscal && diccCast[ValidRecepCodes.Code_7_1].valueField == "false")
                 {
                     // Invoices with a fiscal-registry complement get an OK for 1.3 when 7.1 is
                     // "false", even though schema errors exist.
-                    resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.3", descriptionValidation = string.Format("{0}", ValidationRecepConfig.getDescriptionKey("1.3") + ". Este comprobante fue emitido desde el portal del SAT, por lo que esta validación fue omitida."), validationResult = TypeValidationResult.OK });
+                    resultadoTemp.Add(new ValidationItemResult() { codeValidation = ValidRecepCodes.Code_1_3, descriptionValidation = string.Format("{0}", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_3) + ". Este comprobante fue emitido desde el portal del SAT, por lo que esta validación fue omitida."), validationResult = TypeValidationResult.OK });
                 }
                 else
                 {
                     // One 1.3 error is added for each schema message.
                     foreach (ValidationMessageResult item in lValidationSchemaCFD.messageResult)
                     {
-                        resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.3", descriptionValidation = string.Format("{0} ({1})", ValidationRecepConfig.getDescriptionKey("1.3"), item.message), validationResult = TypeValidationResult.Error });
+                        resultadoTemp.Add(new ValidationItemResult() { codeValidation = ValidRecepCodes.Code_1_3, descriptionValidation = string.Format("{0} ({1})", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_3), item.message), validationResult = TypeValidationResult.Error });
                     }
                 }
             }
             else
             {
-                resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.3", descriptionValidation = string.Format("{0}", ValidationRecepConfig.getDescriptionKey("1.3")), validationResult = TypeValidationResult.OK });
+                resultadoTemp.Add(new ValidationItemResult() { codeValidation = ValidRecepCodes.Code_1_3, descriptionValidation = string.Format("{0}", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_3)), validationResult = TypeValidationResult.OK });
             }
             
             // The expected version keeps the major number: a 3.x invoice is told 3.0 or 3.2, any
@@ -64,16 +64,16 @@ namespace CFDStamp.Implement.Validation
             // skip this rule.
             if ((comprobanteBasicInfo.Version == "3.0" || comprobanteBasicInfo.Version == "2.0") && comprobanteBasicInfo.FechaComprobante.ToUniversalTime() >= lPrimerJulio2012 && !lIsRetenciones)
             {
-                resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.4", descriptionValidation = string.Format("{0}", lTextErrorVersion2), validationResult = TypeValidationResult.Error });
+                resultadoTemp.Add(new ValidationItemResult() { codeValidation = ValidRecepCodes.Code_1_4, descriptionValidation = string.Format("{0}", lTextErrorVersion2), validationResult = TypeValidationResult.Error });
             }
             else if ((comprobanteBasicInfo.Version == "3.2" || comprobanteBasicInfo.Version == "2.2") && comprobanteBasicInfo.FechaComprobante < lPrimero2012 && !lIsRetenciones)
             {
-                resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.4", descriptionValidation = string.Format("{0}", lTextErrorVersion), validationResult = TypeValidationResult.Error });
+                resultadoTemp.Add(new ValidationItemResult() { codeValidation = ValidRecepCodes.Code_1_4, descriptionValidation = string.Format("{0}", lTextErrorVersion), validationResult = TypeValidationResult.Error });
             }
             else
             {
                 // Any other version, such as 3.3 or 4.0, always passes check 1.4.
-                resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.4", descriptionValidation = string.Format("La versión del comprobante es correcta a su fecha de generación"), validationResult = TypeValidationResult.OK });
+                resultadoTemp.Add(new ValidationItemResult() { codeValidation = ValidRecepCodes.Code_1_4, descriptionValidation = string.Format("La versión del comprobante es correcta a su fecha de generación"), validationResult = TypeValidationResult.OK });
             }
             return lValidationSchemaCFD;
         }
@@ -106,23 +106,23 @@ namespace CFDStamp.Implement.Validation
                     long parsedCharFail;
                     if (!isUTF8ValidCharacters(lString, out parsedCharFail))
                     {
-                        resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.1", descriptionValidation = string.Format("{0}. {1} secuencia invalida en posición {2}", ValidationRecepConfig.getDescriptionKey("1.1"), lMensajeEncodingEnDocumento, parsedCharFail), validationResult = TypeValidationResult.Error });
+                        resultadoTemp.Add(new ValidationItemResult() { codeValidation = ValidRecepCodes.Code_1_1, descriptionValidation = string.Format("{0}. {1} secuencia invalida en posición {2}", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_1), lMensajeEncodingEnDocumento, parsedCharFail), validationResult = TypeValidationResult.Error });
                     }
                     else
                     {
-                        resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.1", descriptionValidation = string.Format("{0}. ", ValidationRecepConfig.getDescriptionKey("1.1")), validationResult = TypeValidationResult.OK });
+                        resultadoTemp.Add(new ValidationItemResult() { codeValidation = ValidRecepCodes.Code_1_1, descriptionValidation = string.Format("{0}. ", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_1)), validationResult = TypeValidationResult.OK });
                     }    
                 }
                 else
                 {
                     // In this branch lBomEncoding cannot be null, because a null result would
                     // leave the reader on UTF-8 and take the branch above.
-                    resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.1", descriptionValidation = string.Format("{0}. {1}({2})", ValidationRecepConfig.getDescriptionKey("1.1"), lMensajeEncodingEnDocumento, lBomEncoding.BodyName), validationResult = TypeValidationResult.Error });
+                    resultadoTemp.Add(new ValidationItemResult() { codeValidation = ValidRecepCodes.Code_1_1, descriptionValidation = string.Format("{0}. {1}({2})", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_1), lMensajeEncodingEnDocumento, lBomEncoding.BodyName), validationResult = TypeValidationResult.Error });
                 }
             }
             else
             {
-                resultadoTemp.Add(new ValidationItemResult() { codeValidation = "1.1", descriptionValidation = string.Format("{0}. ", ValidationRecepConfig.getDescriptionKey("1.1")), validationResult = TypeValidationResult.OK });
+                resultadoTemp.Add(new ValidationItemResult() { codeValidation = ValidRecepCodes.Code_1_1, descriptionValidation = string.Format("{0}. ", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_1)), validationResult = TypeValidationResult.OK });
             }
         }
 

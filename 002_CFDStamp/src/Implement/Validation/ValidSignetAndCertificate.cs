@@ -54,19 +54,19 @@ namespace CFDStamp.Implement.Validation
                     // decoded.
                     if (DSLCommon.Util.getCertNumber(certificado) != comprobante.NoCertificado)
                     {
-                        resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.1", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.1")), validationResult = TypeValidationResult.Error });
+                        resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_1, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_1)), validationResult = TypeValidationResult.Error });
                         embeddedCertificateMatches = false;
                     }
                     else
                     {
-                        resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.1", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.1")), validationResult = TypeValidationResult.OK });
+                        resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_1, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_1)), validationResult = TypeValidationResult.OK });
                     }
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.2", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.2")), validationResult = TypeValidationResult.OK });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_2, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_2)), validationResult = TypeValidationResult.OK });
                 }
                 catch
                 {
                     embeddedCertificateMatches = false;
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.2", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.2")), validationResult = TypeValidationResult.Error });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_2, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_2)), validationResult = TypeValidationResult.Error });
                 }
             }
             else
@@ -76,8 +76,8 @@ namespace CFDStamp.Implement.Validation
                 // 2.1 or 2.2 entry is added, and the SAT lookup in the seal check is relied on.
                 if (comprobante.Version.StartsWith("3"))
                 {
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.2", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.2")), validationResult = TypeValidationResult.Error });
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.1", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.1")), validationResult = TypeValidationResult.Error });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_2, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_2)), validationResult = TypeValidationResult.Error });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_1, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_1)), validationResult = TypeValidationResult.Error });
                 }
             }
 
@@ -86,13 +86,13 @@ namespace CFDStamp.Implement.Validation
 
             // SAT certificate validation is skipped when decoding already failed (2.2 error) or
             // when the seal check already fetched a certificate from SAT.
-            Boolean certificateDecodeFailed = resultadoTemp.Where(x => x.codeValidation == "2.2" && (x.validationResult == TypeValidationResult.Error || x.validationResult == TypeValidationResult.Warning)).FirstOrDefault() != null;
+            Boolean certificateDecodeFailed = resultadoTemp.Where(x => x.codeValidation == ValidRecepCodes.Code_2_2 && (x.validationResult == TypeValidationResult.Error || x.validationResult == TypeValidationResult.Warning)).FirstOrDefault() != null;
             if (cerCFDDescargado == null && comprobante.Certificado != null && !certificateDecodeFailed)
             {
                 try
                 {
                     ValidatePublicCerResponse validateCerResponse = Implement.Certificate.PublicCertificateSAT.validateCertificate(comprobante.Certificado);
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.3", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.3")), validationResult = TypeValidationResult.OK });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_3, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_3)), validationResult = TypeValidationResult.OK });
                     if (validateCerResponse != null && validateCerResponse.CertificadoPublico != null)
                     {
                         cerCFDDescargado = Implement.Certificate.PublicCertificateSAT.ParserPublicCertificate(validateCerResponse.CertificadoPublico);
@@ -104,7 +104,7 @@ namespace CFDStamp.Implement.Validation
                     // other error propagates to the caller and aborts the whole validation.
                     if (aEx.Message.StartsWith("160408"))
                     {
-                        resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.3", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.3")), validationResult = TypeValidationResult.Error });
+                        resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_3, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_3)), validationResult = TypeValidationResult.Error });
                     }
                     else
                     {
@@ -117,19 +117,19 @@ namespace CFDStamp.Implement.Validation
             {
                 if (cerCFDDescargado.CertificateSATType != CertificateSATType.Certificado && cerCFDDescargado.CertificateSATType != CertificateSATType.Sello)
                 {
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.4", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.4")), validationResult = TypeValidationResult.Error });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_4, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_4)), validationResult = TypeValidationResult.Error });
                 }
                 else
                 {
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.4", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.4")), validationResult = TypeValidationResult.OK });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_4, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_4)), validationResult = TypeValidationResult.OK });
                 }
                 if (cerCFDDescargado.CertificateInf.IsTestingCertificate)
                 {
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.9", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.9")), validationResult = TypeValidationResult.Error });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_9, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_9)), validationResult = TypeValidationResult.Error });
                 }
                 else
                 {
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.9", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.9")), validationResult = TypeValidationResult.OK });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_9, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_9)), validationResult = TypeValidationResult.OK });
                 }
             }
             if (certificado != null)
@@ -142,11 +142,11 @@ namespace CFDStamp.Implement.Validation
                 // they are sealed with SAT's certificate rather than the issuer's.
                 if (!rfcEmisorValido(comprobante.ComplementoRegistroFiscal ? ValidateReception.SAT_RFC : comprobante.RFCEmisor, certificado))
                 {
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "3.1", descriptionValidation = string.Format("{0}{1}", ValidationRecepConfig.getDescriptionKey("3.1").Trim(),complemento), validationResult = TypeValidationResult.Error });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_3_1, descriptionValidation = string.Format("{0}{1}", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_3_1).Trim(),complemento), validationResult = TypeValidationResult.Error });
                     // The early return has no effect, since nothing follows it.
                     return;
                 }
-                resultadoTemp.Add(new ValidationItemResult { codeValidation = "3.1", descriptionValidation = string.Format("{0}{1}", ValidationRecepConfig.getDescriptionKey("3.1").Trim(), complemento), validationResult = TypeValidationResult.OK });
+                resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_3_1, descriptionValidation = string.Format("{0}{1}", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_3_1).Trim(), complemento), validationResult = TypeValidationResult.OK });
             }
         }
 
@@ -196,7 +196,7 @@ namespace CFDStamp.Implement.Validation
             {
                 if (certificado != null)
                 {
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.8", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.8")), validationResult = TypeValidationResult.Error });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_8, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_8)), validationResult = TypeValidationResult.Error });
                 }
                 if (!embeddedCertificateMatches)
                 {
@@ -223,23 +223,23 @@ namespace CFDStamp.Implement.Validation
 
                         if (!BLCryptographicService.validaSello(comprobante.Sello, cadenaOriginal, certificado, digestAlgorithm))
                         {
-                            resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.7", descriptionValidation = string.Format("{0} ({1})", ValidationRecepConfig.getDescriptionKey("2.7"), comprobante.NoCertificado), validationResult = TypeValidationResult.Error });
+                            resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_7, descriptionValidation = string.Format("{0} ({1})", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_7), comprobante.NoCertificado), validationResult = TypeValidationResult.Error });
                         }
                         else
                         {
-                            resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.7", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.7")), validationResult = TypeValidationResult.OK });
+                            resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_7, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_7)), validationResult = TypeValidationResult.OK });
                             firmaValida = true;
                         }
                     }
                     else
                     {
-                        resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.7", descriptionValidation = string.Format("{0} (Se recomienda cargar el certificado {1} en el almacén)", ValidationRecepConfig.getDescriptionKey("2.7"), comprobante.NoCertificado), validationResult = TypeValidationResult.Error });
+                        resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_7, descriptionValidation = string.Format("{0} (Se recomienda cargar el certificado {1} en el almacén)", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_7), comprobante.NoCertificado), validationResult = TypeValidationResult.Error });
                     }
                 }
             }
             else
             {
-                resultadoTemp.Add(new ValidationItemResult { codeValidation = "2.8", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("2.8")), validationResult = TypeValidationResult.OK });
+                resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_2_8, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_2_8)), validationResult = TypeValidationResult.OK });
                 firmaValida = true;
             }
             return firmaValida;

@@ -101,11 +101,11 @@ namespace CFDStamp.Implement.Validation
                         if(!isSameRFC(comprobante.RFCEmisor, RFC.Trim()))
                         {
                             //No corresponde el RFC ingresado con el del Emisor.
-                            resultadoTemp.Add(new ValidationItemResult { codeValidation = "6.1", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("6.1")), validationResult = TypeValidationResult.Error });
+                            resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_6_1, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_6_1)), validationResult = TypeValidationResult.Error });
                         }
                         else
                         {
-                            resultadoTemp.Add(new ValidationItemResult { codeValidation = "6.1", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("6.1")), validationResult = TypeValidationResult.OK });
+                            resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_6_1, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_6_1)), validationResult = TypeValidationResult.OK });
                         }
                     }
                 }
@@ -116,18 +116,18 @@ namespace CFDStamp.Implement.Validation
                         if (!isSameRFC(comprobante.RFCReceptor, RFC.Trim()))
                         {
                             //No corresponde el RFC ingresado con el del Receptor.
-                            resultadoTemp.Add(new ValidationItemResult { codeValidation = "5.1", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("5.1")), validationResult = TypeValidationResult.Error });
+                            resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_5_1, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_5_1)), validationResult = TypeValidationResult.Error });
                             // When the RFC is not the receiver's but matches the issuer's, check
                             // 5.2 is added so the caller can tell the user the document was issued
                             // by them and belongs in the issued-documents upload.
                             if (isSameRFC(comprobante.RFCEmisor, RFC.Trim()))
                             {
-                                resultadoTemp.Add(new ValidationItemResult { codeValidation = "5.2", descriptionValidation = string.Format("El documento que se desea cargar es un documento emitido, Utilice: 'Cargar docs. emitidos' para esta operación."), validationResult = TypeValidationResult.Error });
+                                resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_5_2, descriptionValidation = string.Format("El documento que se desea cargar es un documento emitido, Utilice: 'Cargar docs. emitidos' para esta operación."), validationResult = TypeValidationResult.Error });
                             }
                         }
                         else
                         {
-                            resultadoTemp.Add(new ValidationItemResult { codeValidation = "5.1", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("5.1")), validationResult = TypeValidationResult.OK });
+                            resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_5_1, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_5_1)), validationResult = TypeValidationResult.OK });
                         }
                     }
                 }
@@ -253,7 +253,7 @@ namespace CFDStamp.Implement.Validation
                                 comprobante.ComplementoRegistroFiscal = true;
                             }
 
-                            resultadoTemp.Add(new ValidationItemResult { codeValidation = "1.2", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("1.2")), validationResult = TypeValidationResult.OK });
+                            resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_1_2, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_2)), validationResult = TypeValidationResult.OK });
                             break;
 
                         case "Retenciones":
@@ -290,22 +290,22 @@ namespace CFDStamp.Implement.Validation
                                     comprobante.RFCReceptor = comprobante.RFCReceptor.Trim();
                             }
 
-                            resultadoTemp.Add(new ValidationItemResult { codeValidation = "1.2", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("1.2")), validationResult = TypeValidationResult.OK });
+                            resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_1_2, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_2)), validationResult = TypeValidationResult.OK });
                             break;
                     }
 
                 }
                 else
                 {
-                    resultadoTemp.Add(new ValidationItemResult { codeValidation = "1.2", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("1.2")), validationResult = TypeValidationResult.Error });
+                    resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_1_2, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_2)), validationResult = TypeValidationResult.Error });
                 }
             }
             catch (Exception ex)
             {
                 resultadoTemp.Add(new ValidationItemResult
                 {
-                    codeValidation = "1.2",
-                    descriptionValidation = string.Format("{0} Excepción ({1})", ValidationRecepConfig.getDescriptionKey("1.2"), ex.Message),
+                    codeValidation = ValidRecepCodes.Code_1_2,
+                    descriptionValidation = string.Format("{0} Excepción ({1})", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_2), ex.Message),
                     validationResult = TypeValidationResult.Error
                 });
                 comprobante = null;
