@@ -198,7 +198,7 @@ namespace CFDStamp.Implement.Validation
 
                     switch (xmlNodes.RootTagName)
                     {
-                        case "Comprobante":
+                        case ValidRootTagNames.kComprobante:
 
                             comprobante.Version = getAttributeValue(xmlNodes.elemList[0].Attributes, "version");
 
@@ -256,7 +256,7 @@ namespace CFDStamp.Implement.Validation
                             resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_1_2, descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_1_2)), validationResult = TypeValidationResult.OK });
                             break;
 
-                        case "Retenciones":
+                        case ValidRootTagNames.kRetenciones:
                             comprobante = new ComprobanteBasicInfo();
                             comprobante.documentType = MetadataType.CFDIRetenciones;
 
@@ -317,7 +317,7 @@ namespace CFDStamp.Implement.Validation
         private static XMLNodesInformation FillXMLNodeInformation(XmlDocument aXmlDocument)
         {
             XMLNodesInformation oXmlNodesInformation = new XMLNodesInformation();
-            List<string> rootTagNames = new List<string> { "Comprobante", "Retenciones" };
+            List<string> rootTagNames = new List<string> { ValidRootTagNames.kComprobante, ValidRootTagNames.kRetenciones };
 
             foreach (string item in rootTagNames)
             {
