@@ -187,7 +187,7 @@ namespace CFDStamp.Implement.Validation
         {
             ConfigurationClient cc = new ConfigurationClient();
             Boolean firmaValida = false;
-            string cadenaOriginal = ComprobanteXML.GetCadenaOriginal((string)cc.GetValue("Fiscal", "AppSettings", "PathXSLT"), xmlStringCFDI, comprobante.Version, comprobante.documentType);
+            string cadenaOriginal = ComprobanteXML.GetCadenaOriginal(cc.GetValue("Fiscal", "AppSettings", "PathXSLT"), xmlStringCFDI, comprobante.Version, comprobante.documentType);
             
             // If the embedded certificate is missing or fails, the seal is retried with a
             // certificate found by serial number. This happens only when the embedded one was

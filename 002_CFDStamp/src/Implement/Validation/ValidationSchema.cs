@@ -61,7 +61,7 @@ namespace CFDStamp.Implement.Validation
         private void setXSDValidation(XmlReaderSettings settings)
         {
             SaciReferences.ConfigurationServices.ConfigurationClient lConfigurationClient = new SaciReferences.ConfigurationServices.ConfigurationClient();
-            string lPathXSD = (string)lConfigurationClient.GetValue("DigitalStorage", "AppSettings", "PathXSD");
+            string lPathXSD = lConfigurationClient.GetValue("DigitalStorage", "AppSettings", "PathXSD");
 
             bool lHaveNamespace = false;
             XmlNodeList attrSchemaLocation = null;
