@@ -143,7 +143,6 @@ namespace CFDStamp.Implement.Validation
                 if (!rfcEmisorValido(comprobante.ComplementoRegistroFiscal ? ValidateReception.SAT_RFC : comprobante.RFCEmisor, certificado))
                 {
                     resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_3_1, descriptionValidation = string.Format("{0}{1}", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_3_1).Trim(),complemento), validationResult = TypeValidationResult.Error });
-                    // The early return has no effect, since nothing follows it.
                     return;
                 }
                 resultadoTemp.Add(new ValidationItemResult { codeValidation = ValidRecepCodes.Code_3_1, descriptionValidation = string.Format("{0}{1}", ValidationRecepConfig.getDescriptionKey(ValidRecepCodes.Code_3_1).Trim(), complemento), validationResult = TypeValidationResult.OK });

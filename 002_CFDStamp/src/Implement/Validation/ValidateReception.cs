@@ -138,9 +138,7 @@ namespace CFDStamp.Implement.Validation
             resultadoTemp.Sort((x, y) => new Version(x.codeValidation).CompareTo(new Version(y.codeValidation)));
             validationResult.ValidationItemResult = resultadoTemp.ToArray();
 
-            // Warnings count as failures as well as errors. An empty list, as when the document
-            // could not be recognised and nothing was added, still yields IsValid true only if no
-            // check failed.
+            // Warnings count as failures as well as errors.
             if (resultadoTemp.Where(p => p.validationResult == TypeValidationResult.Error || p.validationResult == TypeValidationResult.Warning).Count() > 0)
             {
                 validationResult.IsValid = false;

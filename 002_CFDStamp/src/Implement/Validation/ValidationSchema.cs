@@ -106,7 +106,7 @@ namespace CFDStamp.Implement.Validation
             }
             if (!lHaveNamespace)
             {
-                // Unknown versions add no schema, so no schema is added for them.
+                // Any other version gets no fallback schema.
                 switch (this.version)
                 {
                     case "4.0":
