@@ -157,16 +157,13 @@ namespace CFDStamp.Utilities
             {
                 if (StorageTypeList.getActualStorageName(session.ControlTagSaci.GuidDSL, STR_COMPANY, false).Equals("Lucene"))
                 {
-                    dynamic cf = cfdi;
-                    cf.SetDocument(ComprobanteCFDI.InnerXml);
+                    ((dynamic)cfdi).SetDocument(ComprobanteCFDI.InnerXml);
                 }
                 else
                 {
-                    dynamic cf = cfdi;
-                    cf.SetDocumentToMetadata(ComprobanteCFDI.InnerXml);
+                    ((dynamic)cfdi).SetDocumentToMetadata(ComprobanteCFDI.InnerXml);
                 }
-                dynamic cf2 = cfdi;
-                cf2.SetMetadata();
+                ((dynamic)cfdi).SetMetadata();
             }
             catch (Exception newe)
             {
