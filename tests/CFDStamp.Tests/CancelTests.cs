@@ -52,8 +52,10 @@ namespace CFDStamp.Tests
 
             Assert.Equal("4", servers.Wait(company, acuse, "status", "4"));
             Assert.Contains("<EstatusUUID>201</EstatusUUID>", File.ReadAllText(servers.StoreFile(company, acuse, "xml")));
-            Assert.Contains(acuse, servers.Term(company, invoice, "DocumentReferences"));
-            Assert.Equal(company == Servers.Lucene ? "\"Cancelado\"" : "4", servers.Term(company, invoice, company == Servers.Lucene ? "MetadataApp.DocumentoSat" : "status"));
+            // On the SQL company the acknowledgement is marked before the invoice, so the invoice is waited for too.
+            string cancelled = company == Servers.Lucene ? "\"Cancelado\"" : "4";
+            Assert.Equal(cancelled, servers.Wait(company, invoice, company == Servers.Lucene ? "MetadataApp.DocumentoSat" : "status", cancelled));
+            Assert.Contains(acuse, servers.Wait(company, invoice, "DocumentReferences"));
             Assert.Matches("\"UUID\": \"" + uuid + "\"[^}]*\"Estado\": \"Cancelado\"", servers.PacRecord(Servers.AdminPAQOffset));
         }
 
@@ -76,7 +78,7 @@ namespace CFDStamp.Tests
             string session = servers.Login(SaciEntities.Sessions.Type.Desktop, Servers.Sql);
             string uuid = Stamp(session, Servers.Sql, "retenciones.xml", "Retencion33"), withholding = DocumentOf(Servers.Sql, uuid);
             Assert.Equal("4", servers.Wait(Servers.Sql, Servers.Id(Cancel(session, uuid, "Retencion33")), "status", "4"));
-            Assert.Equal("4", servers.Term(Servers.Sql, withholding, "status"));
+            Assert.Equal("4", servers.Wait(Servers.Sql, withholding, "status", "4"));
 
             string follower = servers.Login(SaciEntities.Sessions.Type.CancelRetencionesPage, Servers.Sql);
             var followed = docStyle.SeguimientoCancelacionRetencion(Servers.Rfc, uuid, follower);
