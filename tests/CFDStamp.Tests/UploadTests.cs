@@ -38,10 +38,17 @@ namespace CFDStamp.Tests
             using (FileStream stream = System.IO.File.Create(load))
                 new BinaryFormatter().Serialize(stream, files.Select(f => new UploadDocument { FileName = f, Document = System.IO.File.ReadAllBytes(File(f)) }).ToList());
             string queue = stamp.SetDocumentsIssued(session, load);
-            progress = null;
+            progress = Finished(session, queue);
+            return stamp.SetDocuments_out(queue);
+        }
+
+        /// <summary>The progress of a queued load once it is no longer working, or after 60 s.</summary>
+        QueueProgress Finished(string session, string queue)
+        {
+            QueueProgress progress = null;
             for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 60 && (progress == null || progress.Status == StatusQueue.Working); Thread.Sleep(100))
                 progress = stamp.GetProgressSetDocuments(session, queue);
-            return stamp.SetDocuments_out(queue);
+            return progress;
         }
 
         [Fact]
@@ -71,10 +78,7 @@ namespace CFDStamp.Tests
             new BinaryFormatter().Serialize(content, load);
             content.Position = 0;
             string queue = stamp.SetDocumentsMetadataStreaming(content);
-            QueueProgress progress = null;
-            for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 60 && (progress == null || progress.Status == StatusQueue.Working); Thread.Sleep(100))
-                progress = stamp.GetProgressSetDocuments(load.guidSession, queue);
-            Assert.Equal(StatusQueue.Finished, progress.Status);
+            Assert.Equal(StatusQueue.Finished, Finished(load.guidSession, queue).Status);
             string uuid = Regex.Match(System.IO.File.ReadAllText(File("retenciones.xml")), "UUID=\"([^\"]+)\"").Groups[1].Value;
             Assert.Contains(Directory.GetFiles(Path.Combine(servers.Store, Servers.Sql, "documents"), "*.json").Select(System.IO.File.ReadAllText),
                 terms => terms.Contains(uuid) && terms.Contains("carga-7"));
